@@ -1,0 +1,3 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("8.3.0.2873")]

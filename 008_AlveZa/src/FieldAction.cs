@@ -1,0 +1,1 @@
+internal delegate void FieldAction(AlveZa.Report.NavRecordBase record, string name, object value);

@@ -1,0 +1,54 @@
+using System.Drawing.Imaging;
+using System.Text;
+using System.Text.RegularExpressions;
+
+internal sealed partial class FileSignatures
+{
+    /// <summary>
+    /// Candidates are matched against a file's leading bytes. Tiff has two entries because of its
+    /// two byte orders, and UTF-16 has two for its two byte-order marks.
+    /// </summary>
+    private static FileSignature[] signatures = new FileSignature[]
+    {
+        new FileSignature(Encoding.ASCII.GetBytes(StringLookup.Get(1335178226)), ContentKind.Image, ImageFormat.Bmp),
+        new FileSignature(new byte[] { 137, 80, 78, 71 }, ContentKind.Image, ImageFormat.Png),
+        new FileSignature(new byte[] { 255, 216, 255 }, ContentKind.Image, ImageFormat.Jpeg),
+        new FileSignature(Encoding.ASCII.GetBytes(StringLookup.Get(1335178233)), ContentKind.Pdf, null),
+        new FileSignature(new byte[] { 239, 187, 191 }, ContentKind.UTF8, null),
+        new FileSignature(new byte[] { 254, 255 }, ContentKind.UTF16, null),
+        new FileSignature(new byte[] { 255, 254 }, ContentKind.UTF16, null),
+        new FileSignature(Encoding.ASCII.GetBytes(StringLookup.Get(1335178214)), ContentKind.Image, ImageFormat.Gif),
+        new FileSignature(new byte[] { 73, 73, 42 }, ContentKind.Image, ImageFormat.Tiff),
+        new FileSignature(new byte[] { 77, 77, 42 }, ContentKind.Image, ImageFormat.Tiff)
+    };
+
+    private static Regex pattern = new Regex(StringLookup.Get(1335178195), RegexOptions.Compiled);
+
+    internal enum ContentKind
+    {
+        Image,
+        Pdf,
+        Text,
+        UTF8,
+        UTF16,
+        X509
+    }
+
+    private sealed partial class FileSignature
+    {
+        /// <summary>
+        /// The leading bytes that identify this kind of content.
+        /// </summary>
+        public byte[] Magic;
+        public ContentKind Kind;
+        /// <summary>
+        /// Null for kinds that are not images.
+        /// </summary>
+        public ImageFormat Format;
+    }
+
+    internal sealed class SignatureHolder
+    {
+        internal byte[] Bytes;
+    }
+}

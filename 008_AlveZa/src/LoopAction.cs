@@ -1,0 +1,6 @@
+internal enum LoopAction
+{
+	Skip,
+	Break,
+	Quit
+}

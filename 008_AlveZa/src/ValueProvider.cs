@@ -1,0 +1,1 @@
+internal delegate object ValueProvider(AlveZa.Report.NavRecordBase record, string name);

@@ -1,0 +1,64 @@
+using System;
+using System.Text;
+
+namespace MineLix
+{
+    /// <summary>
+    /// Flattens an exception chain into plain text for event log entries.
+    /// </summary>
+    public class ExceptionHelper
+    {
+        public static string ExtractMessage(Exception exception)
+        {
+            return ExtractMessage(exception, false);
+        }
+
+        /// <summary>
+        /// Returns null for a null exception. It recurses into InnerException and each
+        /// AggregateException child. Any failure while building the text returns a fallback string,
+        /// so callers never get an exception from here.
+        /// </summary>
+        public static string ExtractMessage(Exception exception, bool includeStackTrace)
+        {
+            try
+            {
+                if (exception == null)
+                    return null;
+
+                var message = new StringBuilder();
+
+                message.AppendLine(exception.Message);
+                message.AppendLine();
+
+                // The stack trace is added only when requested and when one exists.
+                if (includeStackTrace && !string.IsNullOrEmpty(exception.StackTrace))
+                {
+                    message.AppendLine("STACK TRACE:");
+                    message.AppendLine(exception.StackTrace);
+                    message.AppendLine();
+                }
+
+                if (exception.InnerException != null)
+                {
+                    message.AppendLine(ExtractMessage(exception.InnerException, includeStackTrace));
+                    message.AppendLine();
+                }
+
+                if (exception is AggregateException)  // this is probably an error from Task.Factory.StartNew and friends
+                {
+                    foreach (var innerException in (exception as AggregateException).InnerExceptions)
+                    {
+                        message.AppendLine(ExtractMessage(innerException, includeStackTrace));
+                        message.AppendLine();
+                    }
+                }
+
+                return message.ToString();
+            }
+            catch (Exception ex)
+            {
+                return "Unable to get message from exception. " + ex.Message;
+            }
+        }
+    }
+}
