@@ -5,6 +5,7 @@ using System.Drawing.Printing;
 
 namespace AlveZa
 {
+#if OLDER_REPORTPROPERTIES // 021's fuller copy of ReportProperties is built
     /// <summary>
     /// Default page setup of a report.
     /// </summary>
@@ -38,6 +39,7 @@ namespace AlveZa
         public string OnPreReportScript;
         public string OnPreReportMasterScript;
     }
+#endif
 
     public class Printing
     {

@@ -656,21 +656,21 @@ namespace AlveZa
                                                                PaperName = "PRC 16K",
                                                                Width = 575,
                                                                Height = 846,
-                                                               RawKind = (int)PaperKind.PrcSixteenK
+                                                               RawKind = (int)PaperKind.Prc16K
                                                            },
                                                        new PaperSize()
                                                            {
                                                                PaperName = "PRC 32K",
                                                                Width = 382,
                                                                Height = 594,
-                                                               RawKind = (int)PaperKind.PrcThirtyTwoK
+                                                               RawKind = (int)PaperKind.Prc32K
                                                            },
                                                        new PaperSize()
                                                            {
                                                                PaperName = "PRC 32K(Big)",
                                                                Width = 382,
                                                                Height = 594,
-                                                               RawKind = (int)PaperKind.PrcThirtyTwoKBig
+                                                               RawKind = (int)PaperKind.Prc32KBig
                                                            },
                                                        new PaperSize()
                                                            {
@@ -747,21 +747,21 @@ namespace AlveZa
                                                                PaperName = "PRC 16K Rotated",
                                                                Width = 846,
                                                                Height = 575,
-                                                               RawKind = (int)PaperKind.PrcSixteenKRotated
+                                                               RawKind = (int)PaperKind.Prc16KRotated
                                                            },
                                                        new PaperSize()
                                                            {
                                                                PaperName = "PRC 32K Rotated",
                                                                Width = 594,
                                                                Height = 382,
-                                                               RawKind = (int)PaperKind.PrcThirtyTwoKRotated
+                                                               RawKind = (int)PaperKind.Prc32KRotated
                                                            },
                                                        new PaperSize()
                                                            {
                                                                PaperName = "PRC 32K(Big) Rotated",
                                                                Width = 594,
                                                                Height = 382,
-                                                               RawKind = (int)PaperKind.PrcThirtyTwoKBigRotated
+                                                               RawKind = (int)PaperKind.Prc32KBigRotated
                                                            },
                                                        new PaperSize()
                                                            {
