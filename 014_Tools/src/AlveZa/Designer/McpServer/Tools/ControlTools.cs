@@ -243,10 +243,9 @@ public static class ControlTools
         [Description("Total width in tenths of a millimeter. Omit (recommended for a list report's header/body row) to default to the full printable page width, so a header table and body table line up - only pass this for a free-standing/narrower table.")] float? width = null,
         [Description("Total height in tenths of a millimeter. Omit to auto-size to the font and row count.")] float? height = null)
     {
-        // The anonymous object's member names become the JSON keys the Designer receives for this
-        // command. Renaming a parameter or property here renames the wire field, and the Designer
-        // then no longer finds it. So these names stay in step with the Designer rather than with
-        // C# style.
+        // The anonymous object's member names, camelCased by DesignerPipeClient, become the JSON
+        // keys the Designer receives for this command. Renaming a parameter or property here
+        // renames the wire field, and the Designer then no longer finds it.
         var response = await client.SendAsync("AddTable", new
         {
             bandId,
