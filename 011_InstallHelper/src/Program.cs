@@ -15,7 +15,7 @@ namespace InstallHelper
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("This tool is run during installation and removal of the software. You should run it yourself.");
+                Console.WriteLine("This tool is run during installation and removal of the software. You should not run it yourself.");
                 return;
             }
 
