@@ -24,7 +24,7 @@ namespace Design.Launcher
         /// RegisterWindowMessage returns the same id for the same string everywhere in the session,
         /// so a running designer can recognise this broadcast.
         /// </summary>
-        private static readonly int WM_ALVEZA_DESIGNREPORT = RegisterWindowMessage("WM_ALVEZA_DESIGNREPORT");
+        private static int WM_ALVEZA_DESIGNREPORT => RegisterWindowMessage("WM_ALVEZA_DESIGNREPORT");
         private const int HWND_BROADCAST = 0xffff;
 
         private const string GlobalDesignerMutexPrefix = "AlveZa.Launcher.";

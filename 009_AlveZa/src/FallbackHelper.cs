@@ -142,7 +142,7 @@ namespace AlveZa
 		static string GetFallbackRegistrySetting(string[] args)
 		{
 			FileInfo myFile = Installer.MyFile;
-			Version myVersion = Installer.MyVersion;
+			var myVersion = Installer.MyVersion;
 
 			string fallbackRegistrySetting = null;
 

@@ -24,7 +24,7 @@ namespace AlveZa
 		[DllImport("user32")]
 		private static extern int RegisterWindowMessage(string message);
 
-		static readonly int WM_ALVEZA_DESIGNREPORT = RegisterWindowMessage("WM_ALVEZA_DESIGNREPORT");
+		static int WM_ALVEZA_DESIGNREPORT => RegisterWindowMessage("WM_ALVEZA_DESIGNREPORT");
 
 		/// <summary>
 		/// The main entry point for the application.
