@@ -237,7 +237,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV10_REGKEY, null, value);
+				Registry.SetValue(DEVENV10_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -251,7 +251,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV11_REGKEY, null, value);
+				Registry.SetValue(DEVENV11_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -265,7 +265,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV12_REGKEY, null, value);
+				Registry.SetValue(DEVENV12_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -279,7 +279,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV14_REGKEY, null, value);
+				Registry.SetValue(DEVENV14_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -293,7 +293,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV15_REGKEY, null, value);
+				Registry.SetValue(DEVENV15_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -345,7 +345,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(REPORTBUILDER_FILE_REGKEY, null, value);
+				Registry.SetValue(REPORTBUILDER_FILE_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
