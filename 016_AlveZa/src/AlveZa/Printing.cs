@@ -51,6 +51,12 @@ namespace AlveZa
         /// Marker text for the default paper. It matches no entry in PaperSizes.
         /// </summary>
         public const string DefaultPaperKind = "<default>";
+
+        /// <summary>
+        /// The size of each paper kind, from Paper.PaperSizes.
+        /// </summary>
+        public static readonly System.Collections.Generic.IDictionary<PaperKind, PaperSize> StandardPaperSizes =
+            System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.GroupBy(Paper.PaperSizes, p => p.Kind), g => g.Key, g => System.Linq.Enumerable.First(g));
         /// <summary>
         /// A null name returns the given printer's default paper size, or null when no printer is
         /// given. An empty printer name means the default printer.

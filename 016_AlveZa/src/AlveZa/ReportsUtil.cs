@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Diagnostics;
 using Microsoft.Win32;
@@ -7,6 +8,29 @@ namespace AlveZa
 {
     public class ReportsUtil
     {
+        /// <summary>
+        /// How the default printer is found; Default and Registry read the user's registry first.
+        /// </summary>
+        public enum DefaultPrinterDetections
+        {
+            Default,
+            Registry
+        }
+
+        /// <summary>
+        /// The DefaultPrinterDetection value beside DebugMode (a number or a name); Default when
+        /// it is missing or unknown.
+        /// </summary>
+        public static DefaultPrinterDetections DefaultPrinterDetection
+        {
+            get
+            {
+                DefaultPrinterDetections value;
+                var setting = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\AlveZa\Reports AlveZa", "DefaultPrinterDetection", null);
+                return setting != null && Enum.TryParse(setting.ToString(), true, out value) ? value : DefaultPrinterDetections.Default;
+            }
+        }
+
         public static bool DebugMode
         {
             get

@@ -60,6 +60,24 @@ namespace AlveZa
 		[System.Xml.Serialization.XmlAttribute()]
 		public string OnPreReportMasterScript;
 
+		/// <summary>
+		/// The include whose margins the report takes; null when none.
+		/// </summary>
+		[System.Xml.Serialization.XmlAttribute()]
+		public string MasterMarginsLayout;
+
+		/// <summary>
+		/// A Report.LayoutTypeEnum name; null keeps the engine's default.
+		/// </summary>
+		[System.Xml.Serialization.XmlAttribute()]
+		public string LayoutType;
+
+		/// <summary>
+		/// The Excel workbook an Excel layout fills.
+		/// </summary>
+		[System.Xml.Serialization.XmlAttribute()]
+		public byte[] ExcelTemplate;
+
 		public ReportProperties() : base(null)
 		{
 
