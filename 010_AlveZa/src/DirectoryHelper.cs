@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.IO;
 
-namespace AlveZa
+namespace AlveZa.IO
 {
     public class DirectoryHelper
     {

@@ -1,9 +1,14 @@
 using System.IO;
 
-namespace AlveZa
+namespace AlveZa.IO
 {
     public class FileHelper
     {
+        public static bool TryDelete(string fileName)
+        {
+            return TryDelete(new FileInfo(fileName));
+        }
+
         /// <summary>
         /// Any failure becomes false instead of an exception. Deleting a file that is already gone
         /// does not throw, so it returns true.

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MineLix
+namespace AlveZa
 {
     /// <summary>
     /// Flattens an exception chain into plain text for event log entries.

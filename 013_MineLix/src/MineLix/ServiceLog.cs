@@ -1,3 +1,4 @@
+using AlveZa;
 using System;
 using System.Diagnostics;
 using System.IO;
