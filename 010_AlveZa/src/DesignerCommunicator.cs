@@ -1,4 +1,3 @@
-using AlveZa.TalraRen;
 using System.Windows.Forms;
 
 namespace AlveZa

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using System.Threading;
-using AlveZa.TalraRen;
 
 namespace AlveZa
 {

@@ -64,7 +64,7 @@ namespace AlveZa {
             // Find returns the first filter of the version, which is always the default one
             // created before parsing, so filters limited to reports are not consulted here.
             // Returns null when empty so Replace skips the work.
-            List<ConversionHelper.FromTo> replace = Find(x => x.Version == (ReportType == TextObject.ReportTypes.Classic ? classic : (ReportType == TextObject.ReportTypes.AlveZa ? alveza : rdlc))).Replace;
+            List<ConversionHelper.FromTo> replace = Find(x => x.Version == (ReportType == TextObject.ReportTypes.REP ? classic : (ReportType == TextObject.ReportTypes.ALVEZA ? alveza : rdlc))).Replace;
             return replace.Count > 0 ? replace : null;
         }
 
@@ -86,7 +86,7 @@ namespace AlveZa {
         public void CurrReportToNew(string[] Lines, TextObject.ReportTypes ReportType, int ObjNo = 0) {
             // Only Classic gets classic comments; AlveZa and RDLC both use the rdlc list. Lines
             // are changed in place.
-            List<string> comments = Find(x => x.Version == (ReportType == TextObject.ReportTypes.Classic ? classic : rdlc)).comments;
+            List<string> comments = Find(x => x.Version == (ReportType == TextObject.ReportTypes.REP ? classic : rdlc)).comments;
             for (int x = 0; x < Lines.Length; x++) {
                 if (Lines[x].Contains("Request" + OptionsGroup + "Page")) {
                     if (Lines[x].Contains("ENABLED") || Lines[x].Contains("EDITABLE") || Lines[x].Contains("VISIBLE")) {

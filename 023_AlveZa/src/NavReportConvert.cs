@@ -1500,7 +1500,7 @@ namespace AlveZa
             {
                 Writer.AppendLine("  OBJECT-PROPERTIES");
                 Writer.AppendLine("  {");
-                Writer.AppendLine(Utils.Prefix(ObjectProperties.FormatProperties(4), 4));
+                Writer.AppendLine(Utils.Prefix(ObjectProperties.FormatProperties(4, null), 4));
                 Writer.AppendLine("  }");
             }
 

@@ -1,4 +1,3 @@
-using NavReportConvert;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
