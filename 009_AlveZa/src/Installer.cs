@@ -1,3 +1,4 @@
+using AlveZa.ClientHelpers;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;

@@ -103,7 +103,7 @@ namespace AlveZa
 
 		private static int RunDesigner(FileInfo rdlFile)
 		{
-			string designerExe = DesignerHelper.GetDesignerPath();
+			string designerExe = DesignerHelper.GetRealDesignerPath();
 			if (!File.Exists(designerExe))
 				throw new FileNotFoundException($"The AlveZa designer was not found at '{designerExe}'. Reinstalling the designer may solve the problem.");
 			// The parent process and launcher names are passed so the designer knows which tool
