@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security;
+using System.Xml.Linq;
 
 namespace Programs.Tests
 {
@@ -50,6 +51,34 @@ namespace Programs.Tests
             string file = RegistryFile(root, key);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, $"<values><value name=\"{name}\" type=\"string\">{SecurityElement.Escape(value)}</value></values>");
+        }
+
+        public string GetRegistryValue(string root, string key, string name)
+        {
+            string file = RegistryFile(root, key);
+            if (!File.Exists(file)) return null;
+            foreach (XElement value in XDocument.Load(file).Root.Elements("value"))
+                if ((string)value.Attribute("name") == name) return value.Value;
+            return null;
+        }
+
+        /// <summary>A program that writes its arguments, one a line, to &lt;name&gt;.args and ends with the exit code given.</summary>
+        public string Script(string name, int exitCode)
+        {
+            string path = Path.Combine(Dir, name);
+            File.WriteAllText(path, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\nexit {exitCode}\n");
+            MakeExecutable(path);
+            return path;
+        }
+
+        public static void MakeExecutable(string path) => Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
+
+        /// <summary>The lines a script wrote, waiting for them up to 30 s (programs may start it without waiting).</summary>
+        public static string[] ArgsOf(string script)
+        {
+            for (int i = 0; i < 300 && !File.Exists(script + ".args"); i++) System.Threading.Thread.Sleep(100);
+            System.Threading.Thread.Sleep(100);
+            return File.ReadAllLines(script + ".args");
         }
 
         private static void Assert(bool condition, string message)
