@@ -73,12 +73,9 @@ namespace AlveZa {
             using (StreamReader sr = new StreamReader(info.FullName, Encoding.Default, true, chars)) {
                 bytesRead = sr.ReadBlock(buffer, 0, chars);
             }
-            // Throws rather than returning false when fewer characters than the computed count
-            // come back.
-            if (bytesRead != chars) {
-                throw new Exception($"Error reading table definition file. {bytesRead} characters read.");
-            }
-            string data = new string(buffer);
+            // The count is of bytes, so multi-byte characters and a byte order mark give fewer
+            // characters; only those read are checked.
+            string data = new string(buffer, 0, bytesRead);
             var objectConstraint = new Regex("^OBJECT Table [0-9]+");
             return objectConstraint.IsMatch(data);
         }

@@ -650,6 +650,7 @@ namespace AlveZa
         {
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
+            settings.NewLineChars = "\r\n";
             return XmlWriter.Create(ms, settings);
         }
 
@@ -660,8 +661,8 @@ namespace AlveZa
             x.Flush();
             byte[] bytes = ms.ToArray();
             // The writer emits the XML declaration itself. The three extra characters are the byte
-            // order mark that UTF-8 writes by default and the line break the indenting writer puts
-            // after the declaration, so the result starts at the first element.
+            // order mark that UTF-8 writes by default and the CRLF the indenting writer puts after
+            // the declaration, so the result starts at the first element.
             return Encoding.UTF8.GetString(bytes).Substring("<?xml version=\"1.0\" encoding=\"utf-8\"?>".Length + 3);
         }
 

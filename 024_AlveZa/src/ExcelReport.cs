@@ -171,8 +171,12 @@ namespace AlveZa
                     {
                         Trace(String.Format("Printing page {0}...", pageno));
                         // printableHeight stays zero until a PageSettings record arrives, so pages
-                        // before it share one offset.
-                        pageOffsetY += printableHeight;
+                        // before it share one offset. An endless page (the engine writes the height
+                        // int.MaxValue) ends where its content ends.
+                        if (printableHeight > 1000000)
+                            pageOffsetY = Math.Max(pageOffsetY, maxY);
+                        else
+                            pageOffsetY += printableHeight;
                         // The blank space between the lowest content and the new page's top is
                         // filled with rows 0.2 apart, counting down from the page top. It becomes
                         // rows of at most 15.6 points instead of one tall row. With maxY 10 and a

@@ -26,7 +26,16 @@ namespace AlveZa
 
             // The OEM code page of the system default locale is used for both reading and writing,
             // so saved files keep the input's encoding.
-            CultureInfo cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(GetSystemDefaultLCID());
+            CultureInfo cultureInfo;
+            try
+            {
+                cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(GetSystemDefaultLCID());
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // No kernel32 (Mono on Linux): the installed culture stands for the system locale.
+                cultureInfo = CultureInfo.InstalledUICulture;
+            }
             CodePage = cultureInfo.TextInfo.OEMCodePage;
 
             this.FileName = FileName;
