@@ -1,3 +1,4 @@
+using AlveZa.ClientHelpers;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
@@ -237,7 +238,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV10_REGKEY, null, value);
+				Registry.SetValue(DEVENV10_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -251,7 +252,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV11_REGKEY, null, value);
+				Registry.SetValue(DEVENV11_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -265,7 +266,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV12_REGKEY, null, value);
+				Registry.SetValue(DEVENV12_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -279,7 +280,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV14_REGKEY, null, value);
+				Registry.SetValue(DEVENV14_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -293,7 +294,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(DEVENV15_REGKEY, null, value);
+				Registry.SetValue(DEVENV15_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
@@ -345,7 +346,7 @@ namespace AlveZa
 			}
 			set
 			{
-				Registry.SetValue(REPORTBUILDER_FILE_REGKEY, null, value);
+				Registry.SetValue(REPORTBUILDER_FILE_REGKEY, "", value);
 			}
 			#pragma warning restore CA1416
 		}
