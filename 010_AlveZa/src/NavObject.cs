@@ -29,7 +29,16 @@ namespace AlveZa
         {
             get
             {
-                CultureInfo lcid = CultureInfo.GetCultureInfo(NavObject.GetSystemDefaultLCID());
+                CultureInfo lcid;
+                try
+                {
+                    lcid = CultureInfo.GetCultureInfo(NavObject.GetSystemDefaultLCID());
+                }
+                catch (EntryPointNotFoundException)
+                {
+                    // No kernel32 (Mono on Linux): the installed culture stands for the system locale.
+                    lcid = CultureInfo.InstalledUICulture;
+                }
                 return lcid.TextInfo.OEMCodePage;
             }
         }
