@@ -533,7 +533,7 @@ namespace AlveZa
                     var o = NavReportConvert.ReportDefinition.SaveAlveZaLayout(xmlString, report.NavTable, report.NavCompatibility, navsipVersion);
 
                     step = "Create RDLC layout";
-                    string layoutString = AlReportDefinition.CreateRdlcLayout(o.Layout, o.Generated);
+                    string layoutString = NavReportConvert.AlReportDefinition.CreateRdlcLayout(o.Layout, o.Generated);
 
                     step = "Save the RDLC layout with BCConnector";
                     BCConnector.ServiceConnector.SaveLayout(layoutString, report.BCPackage,

@@ -1104,8 +1104,8 @@ namespace Designer.Mcp
         /// Every shape type name is accepted, ignoring case; the error message lists the same
         /// names.
         /// </summary>
-        private static readonly Dictionary<string, AlveZa.NavShapeType> ShapeTypes = Enum.GetValues(typeof(AlveZa.NavShapeType))
-            .Cast<AlveZa.NavShapeType>()
+        private static readonly Dictionary<string, AlveZa.ShapeType> ShapeTypes = Enum.GetValues(typeof(AlveZa.ShapeType))
+            .Cast<AlveZa.ShapeType>()
             .ToDictionary(t => t.ToString(), t => t, StringComparer.OrdinalIgnoreCase);
 
         private DesignerCommandResponse AddShape(DesignerCommandRequest request)
@@ -1123,7 +1123,7 @@ namespace Designer.Mcp
             float height = GetFloat(p, "size", "height", 100f);
 
             // Unknown shape types are rejected before any band lookup or component creation.
-            if (!ShapeTypes.TryGetValue(shapeType, out AlveZa.NavShapeType navShapeType))
+            if (!ShapeTypes.TryGetValue(shapeType, out AlveZa.ShapeType navShapeType))
                 return DesignerCommandResponse.Error("InternalError", "Unknown shapeType: " + shapeType + ". Expected one of: " + string.Join(", ", ShapeTypes.Keys));
 
             Band band = FindBand(panel.Report, bandName);

@@ -60,6 +60,11 @@ namespace Designer.Mcp
 
         private NamedPipeServerStream CreatePipe()
         {
+            // Pipe access rules exist only on Windows; elsewhere the pipe is a socket in the
+            // user's own temp folder.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
             var security = new PipeSecurity();
             // Without an owner, no allow rule is added and the pipe gets an empty access list.
             var owner = WindowsIdentity.GetCurrent().Owner;

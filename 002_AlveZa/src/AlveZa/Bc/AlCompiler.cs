@@ -1,0 +1,8 @@
+using System;
+
+namespace AlCompiler
+{
+    public static class GenerateApp
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace AlveZa
+{
+    public enum OfficeDocEnum { Docx, Xlsx }
+}
