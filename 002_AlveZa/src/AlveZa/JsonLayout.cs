@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace AlveZa
+{
+    /// <summary>
+    /// The layout XML as JSON: an element becomes an object, its attributes "@"-prefixed members and
+    /// its child elements members by name (Bands, Controls, Rows, Cells, ItemN). Control types lose
+    /// the AlveZa prefix and the Band suffix ("AlveZaDataItemBand" gives "DataItem"); a control's
+    /// DataSetFieldName is given as its SourceExpression, through the cross reference when it
+    /// names one.
+    /// </summary>
+    public static class JsonLayout
+    {
+        public static string XmlToJson(XmlDocument layout, Dictionary<string, string> crossReference)
+        {
+            var root = layout.DocumentElement;
+            return ToJson(root, crossReference).ToString(Formatting.Indented);
+        }
+
+        /// <summary>As XmlToJson; a layout it cannot read gives an object holding the error.</summary>
+        public static string XmlToJsonSafe(XmlDocument layout, Dictionary<string, string> crossReference)
+        {
+            try
+            {
+                return XmlToJson(layout, crossReference);
+            }
+            catch (Exception ex)
+            {
+                return new JObject(new JProperty("error", ex.Message)).ToString(Formatting.Indented);
+            }
+        }
+
+        private static JObject ToJson(XmlElement element, Dictionary<string, string> crossReference)
+        {
+            var json = new JObject();
+            foreach (XmlAttribute attribute in element.Attributes)
+            {
+                var value = attribute.Value;
+                if (attribute.Name == "ControlType")
+                    json["@ControlType"] = ShortControlType(value);
+                else if (attribute.Name == "DataSetFieldName")
+                    json["@SourceExpression"] = crossReference.TryGetValue(value, out var expression) ? expression : value;
+                else
+                    json["@" + attribute.Name] = value;
+            }
+            foreach (XmlNode child in element.ChildNodes)
+            {
+                if (child is XmlElement)
+                    json[child.Name] = ToJson((XmlElement)child, crossReference);
+            }
+            return json;
+        }
+
+        private static string ShortControlType(string controlType)
+        {
+            if (controlType.StartsWith("AlveZa", StringComparison.Ordinal))
+                controlType = controlType.Substring("AlveZa".Length);
+            else if (controlType.StartsWith("XR", StringComparison.Ordinal))
+                controlType = controlType.Substring("XR".Length);
+            return controlType.EndsWith("Band", StringComparison.Ordinal) && controlType.Length > 4 ? controlType.Substring(0, controlType.Length - 4) : controlType;
+        }
+    }
+}
