@@ -15,7 +15,7 @@ using System.Xml;
 
 namespace AlveZa
 {
-    public class NavReportConvert
+    public partial class NavReportConvert
     {
         /// <summary>
         /// A report section with its properties and controls. The constructors add
@@ -676,7 +676,7 @@ namespace AlveZa
             }
         }
 
-        public class ReportDefinition
+        public partial class ReportDefinition
         {
             long DataSetCheckSum;
 

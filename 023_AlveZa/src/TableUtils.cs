@@ -28,6 +28,10 @@ namespace AlveZa
             public string ExternalName;
             public bool HasDecimalPlacesProperty;
             public bool HasBlankZeroProperty;
+            public int? RelationTableNo;
+            public int? RelationFieldNo;
+            public string OptionString;
+            public string DecimalPlaces;
         }
 
         public class NavTable
@@ -103,6 +107,14 @@ namespace AlveZa
                     field.Class = Regex.Match(text, @"\bFieldClass=(\w+)").Groups[1].Value;
                 field.HasDecimalPlacesProperty |= Regex.IsMatch(text, @"\bDecimalPlaces=");
                 field.HasBlankZeroProperty |= Regex.IsMatch(text, @"\bBlankZero=Yes\b");
+            }
+
+            /// <summary>
+            /// The tables the source holds.
+            /// </summary>
+            public virtual List<NavTable> GetTables()
+            {
+                return new List<NavTable>(Tables.Values);
             }
 
             /// <summary>

@@ -8,7 +8,7 @@ namespace AlveZa
     /// One object of an ERP text export, from its "OBJECT Report 50000 Customer List" line to the
     /// closing brace (CRLF line ends).
     /// </summary>
-    public class TextObject
+    public partial class TextObject
     {
         /// <summary>
         /// REP: a classic report (DATAITEMS with SECTIONS); RDL: a report with an RDL layout;

@@ -39,6 +39,11 @@ namespace AlveZa.DesignerSettings
 
         public static LayoutSyntaxType LayoutSyntaxType { get { return LayoutSyntaxType.Default; } }
     }
+}
+
+namespace AlveZa
+{
+    using AlveZa.DesignerSettings;
 
     /// <summary>Edits the designer's settings; OK saves them.</summary>
     public class SettingsDialog : Form
@@ -48,7 +53,7 @@ namespace AlveZa.DesignerSettings
             Text = "Designer Settings";
             Size = new System.Drawing.Size(520, 480);
             StartPosition = FormStartPosition.CenterParent;
-            var grid = new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = Properties.Settings.Default };
+            var grid = new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = DesignerSettings.Properties.Settings.Default };
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
             Controls.Add(grid);
             Controls.Add(ok);
@@ -58,9 +63,9 @@ namespace AlveZa.DesignerSettings
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             if (DialogResult == DialogResult.OK)
-                Properties.Settings.Default.Save();
+                DesignerSettings.Properties.Settings.Default.Save();
             else
-                Properties.Settings.Default.Reload();
+                DesignerSettings.Properties.Settings.Default.Reload();
             base.OnFormClosed(e);
         }
     }

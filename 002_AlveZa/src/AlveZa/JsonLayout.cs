@@ -18,7 +18,7 @@ namespace AlveZa
         public static string XmlToJson(XmlDocument layout, Dictionary<string, string> crossReference)
         {
             var root = layout.DocumentElement;
-            return ToJson(root, crossReference).ToString(Formatting.Indented);
+            return ToJson(root, crossReference).ToString(Newtonsoft.Json.Formatting.Indented);
         }
 
         /// <summary>As XmlToJson; a layout it cannot read gives an object holding the error.</summary>
@@ -30,7 +30,7 @@ namespace AlveZa
             }
             catch (Exception ex)
             {
-                return new JObject(new JProperty("error", ex.Message)).ToString(Formatting.Indented);
+                return new JObject(new JProperty("error", ex.Message)).ToString(Newtonsoft.Json.Formatting.Indented);
             }
         }
 

@@ -442,7 +442,7 @@ namespace AlveZa
             var o = NavReportConvert.ReportDefinition.SaveAlveZaLayout(xmlString, report.NavTable, report.NavCompatibility, anAssemblyVersion);
 
             var p = new EncodedReportDefinition(o.Layout);
-            report.Communicator.SaveCustomLayout(p, report.OriginalObjectNo, activate);
+            report.Communicator.SaveCustomLayout(p, report.OriginalObjectNo);
             report.LastSaveType = XtraReport.ReportSaveTypes.Custom;
             panel.ReportState = ReportState.Saved;
         }
@@ -661,7 +661,7 @@ namespace AlveZa
             {
                 // On NAV 2013, or for a report that is not a custom layout, the custom-layout
                 // route does not apply and the object route is used instead.
-                if (report.NavCompatibility == Utils.NavCompatibility.Nav2013 ||
+                if (report.NavCompatibility == Utils.NavCompatibility.NAV2013 ||
                     (!report.IsCustomLayout))
                 {
                     saveType = XtraReport.ReportSaveTypes.Object;
@@ -697,7 +697,7 @@ namespace AlveZa
                         !string.IsNullOrEmpty(AlveZa.DesignerSettings.Properties.Settings.Default.FinSqlPath) &&
                         ((!string.IsNullOrEmpty(AlveZa.DesignerSettings.Properties.Settings.Default.SqlUserName) &&
                         !string.IsNullOrEmpty(AlveZa.DesignerSettings.Properties.Settings.Default.SqlPassword)) ||
-                        (AlveZa.DesignerSettings.SettingsHelper.ParseAuthenticationType(AlveZa.DesignerSettings.Properties.Settings.Default.SqlAuthenticationType) == AlveZa.DesignerSettings.SqlAuthenticationType.Windows));
+                        (AlveZa.DesignerSettings.SettingsHelper.ParseAuthenticationType(AlveZa.DesignerSettings.Properties.Settings.Default.SqlAuthenticationType) == AlveZa.DesignerSettings.SqlAuthenticationType.Windows_Authentication));
             }
         }
 
@@ -954,7 +954,7 @@ namespace AlveZa
                 var navVersion = new System.Version(major, minor);
                 var compatibility = Utils.GetNavCompatibility(navVersion);
                 report.NavCompatibility = compatibility;
-                if (compatibility != Utils.NavCompatibility.Nav2013 && compatibility != Utils.NavCompatibility.Nav2015 && compatibility != Utils.NavCompatibility.Nav2017 && compatibility != Utils.NavCompatibility.Nav2018)
+                if (compatibility != Utils.NavCompatibility.NAV2013 && compatibility != Utils.NavCompatibility.Nav2015 && compatibility != Utils.NavCompatibility.NAV2017 && compatibility != Utils.NavCompatibility.Nav2018)
                 {
                     throw new OpenSettingsException("Your compatibility setting '" + Utils.GetDescription(compatibility) + "' cannot be used when saving objects in the database. Please open the designer settings and change the compatibility setting. Also, make sure that the database information is correct.");
                 }
@@ -1072,7 +1072,7 @@ namespace AlveZa
 
             report.NavCompatibility = Utils.NavCompatibility.BCCloud;
 
-            Report reportObject;
+            AlCompiler.Report reportObject;
             byte[] appFileBytes;
 
             FileInfo layoutFile;
@@ -1113,7 +1113,7 @@ namespace AlveZa
                 }
 
 
-                reportObject = new Report(report.ObjectNo, report.ObjectName, appName, appId, appVersion);
+                reportObject = new AlCompiler.Report(report.ObjectNo, report.ObjectName, appName, appId, appVersion);
                 appFileBytes = AppFileManagement.CreateApp(reportObject, report.TextObject.TextDefinition, extendPagesJson,
                     extendTablesJson, createTablesJson, report.CaptionML,
                     report.UsageCategory == XtraReport.UsageCategoryEnum.ReportsAndAnalysis ? "Reports and Analysis" : report.UsageCategory.ToString(),
@@ -1222,7 +1222,7 @@ namespace AlveZa
                             // extension still installs when the full source fails. The catch below
                             // ignores any failure of this fallback.
                             var reportAl = string.Format("report {0} \"{1}\"{{}}", reportObject.Id, reportObject.Name);
-                            extensionBytes = AppFileManagement.UpdateApp(new Report(reportObject.Id, reportObject.Name, reportObject, appFileBytes),
+                            extensionBytes = AppFileManagement.UpdateApp(new AlCompiler.Report(reportObject.Id, reportObject.Name, reportObject, appFileBytes),
                                 report.TextObject.Name, reportAl, null, null, null,
                                 report.CaptionML, report.UsageCategory == XtraReport.UsageCategoryEnum.ReportsAndAnalysis ? "Reports and Analysis" : report.UsageCategory.ToString(),
                                 report.TextObject.WordLayout, report.TextObject.RdlcLayout, dependencies, oDataService, oDataService.HasExcelSupport ? report.LayoutType.ToString() : null);
@@ -1453,7 +1453,7 @@ namespace AlveZa
                     throw new Exception(
                         "Your report is not a text object report. You can save the layout or the AL object instead.");
                 }
-                if (compatibility != Utils.NavCompatibility.Nav2013 && compatibility != Utils.NavCompatibility.Nav2015 && compatibility != Utils.NavCompatibility.Nav2017 && compatibility != Utils.NavCompatibility.Nav2018)
+                if (compatibility != Utils.NavCompatibility.NAV2013 && compatibility != Utils.NavCompatibility.Nav2015 && compatibility != Utils.NavCompatibility.NAV2017 && compatibility != Utils.NavCompatibility.Nav2018)
                 {
                     throw new Exception("You must choose a compatibility setting that supports text object files if you save to a txt file.\n\nThe compatibility setting is a property on the report.");
                 }
@@ -1470,7 +1470,7 @@ namespace AlveZa
                 }
             }
 
-            if (report.TextObject.ReportType == TextObject.ReportTypes.AlveZaReport)
+            if (report.TextObject.ReportType == TextObject.ReportTypes.ALVEZA)
             {
                 if (report.TextObject.RdlcLayout != null || report.TextObject.RdlcPath != null)
                 {
@@ -1655,7 +1655,7 @@ namespace AlveZa
             try
             {
                 NavHelper.Objects.Export(finsql, serverName, database, authenticationType, username, password, NavHelper.Objects.ObjectTypes.Report, originalObjectNumber, textFile, tmpDirInfo);
-                return Utils.GetAll(textFile.FullName);
+                return TalraRen.Utils.GetAll(textFile.FullName);
             }
             catch (NavHelper.Objects.ExportException)
             {

@@ -16,7 +16,11 @@ namespace AlveZa
         public enum NavCompatibility
         {
             NAV2013 = 2013,
-            NAV2017 = 2017
+            Nav2015 = 2015,
+            NAV2017 = 2017,
+            Nav2018 = 2018,
+            BCOnPrem = 2019,
+            BCCloud = 2020
         }
 
         /// <summary>

@@ -87,14 +87,14 @@ namespace DevExpress.XtraReports.UI
         public List<TableUtils.NavField> GetNavFieldList(int tableNo)
         {
             UpdateSchema();
-            return NavTable?.GetFields(tableNo);
+            return NavTable?.GetTables().FirstOrDefault(t => t.TableNo == tableNo)?.Fields;
         }
 
         /// <summary>Loads the table definitions when they are named and not yet loaded.</summary>
         public void UpdateSchema()
         {
             if (NavTable == null && !string.IsNullOrEmpty(TableDefinitions))
-                NavTable = TableUtils.FieldTable.GetInstance(TableDefinitions);
+                TableUtils.SetAndTestFieldWebServiceUrls(TableDefinitions, out NavTable);
         }
 
         /// <summary>The highest data item id in the report.</summary>

@@ -221,9 +221,9 @@ namespace Designer.Mcp
             if (oDataService == null) return DesignerCommandResponse.Error("InternalError", "Not connected to Business Central. Please configure and test the connection in Designer Settings.");
 
             // Extension-report ID range on cloud, every report on-prem.
-            List<AlObject> reports = oDataService.IsCloudProduction
-                ? oDataService.GetData<AlObject>(x => x.Id > 50000 && x.Id < 100000 && x.Type == "Report").ToList()
-                : oDataService.GetData<AlObject>(x => x.Type == "Report").ToList();
+            List<NavoDataTypes.AlObject> reports = oDataService.IsCloudProduction
+                ? oDataService.GetData<NavoDataTypes.AlObject>(x => x.Id > 50000 && x.Id < 100000 && x.Type == "Report").ToList()
+                : oDataService.GetData<NavoDataTypes.AlObject>(x => x.Type == "Report").ToList();
             var result = reports.Select(r => new { id = r.Id, name = r.Name });
             return Ok(JsonSerializer.Serialize(result));
         }
@@ -591,7 +591,7 @@ namespace Designer.Mcp
 
             var result = fields.Select(f => new
             {
-                no = f.No,
+                no = f.FieldNo,
                 fieldName = f.FieldName,
                 type = f.Type,
                 @class = f.Class,
@@ -620,7 +620,7 @@ namespace Designer.Mcp
 
             var fieldGroups = fields
                 .Where(f => f.ExternalName != null && f.ExternalName.EndsWith("Address", StringComparison.OrdinalIgnoreCase))
-                .Select(f => new { no = f.No, fieldName = f.FieldName, externalName = f.ExternalName });
+                .Select(f => new { no = f.FieldNo, fieldName = f.FieldName, externalName = f.ExternalName });
             return Ok(JsonSerializer.Serialize(fieldGroups));
         }
 

@@ -1,8 +1,0 @@
-using System;
-
-namespace AlCompiler
-{
-    public static class GenerateApp
-    {
-    }
-}

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace AlveZa
+{
+    /// <summary>
+    /// The report object as the designer keeps it: C/AL text or AL source ("report 50000 ..."),
+    /// with the layout files an AL report names.
+    /// </summary>
+    public partial class TextObject
+    {
+        public TextObject(string text, string fileName) : this(text, 0, fileName) { }
+
+        public bool IsAl { get { return Regex.IsMatch(TextDefinition, @"^\s*report\s+\d+", RegexOptions.IgnoreCase); } }
+
+        /// <summary>The Word layout's path, as the AL object names it.</summary>
+        public string DocxPath;
+
+        /// <summary>The RDLC layout's path, as the AL object names it.</summary>
+        public string RdlcPath;
+
+        public byte[] WordLayout;
+
+        public string RdlcLayout;
+
+        /// <summary>The extension the report was built into, once it was.</summary>
+        public AlCompiler.Report ReportExtension;
+
+        /// <summary>
+        /// Writes the object to fileName and its layout beside layoutBase, under the path the
+        /// object names; layoutFile is the layout written, or null.
+        /// </summary>
+        public void Save(string fileName, string layoutBase, out FileInfo layoutFile)
+        {
+            File.WriteAllText(fileName, TextDefinition);
+            layoutFile = null;
+            var folder = Path.GetDirectoryName(layoutBase);
+            if (WordLayout != null && DocxPath != null)
+            {
+                layoutFile = new FileInfo(Path.Combine(folder, DocxPath));
+                File.WriteAllBytes(layoutFile.FullName, WordLayout);
+            }
+            else if (RdlcLayout != null && RdlcPath != null)
+            {
+                layoutFile = new FileInfo(Path.Combine(folder, RdlcPath));
+                File.WriteAllText(layoutFile.FullName, RdlcLayout);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlveZa.ClientHelpers
+{
+    /// <summary>The layout helpers' base; ServerHelpers.XtraReportHelper holds them all.</summary>
+    public class XtraReportHelper
+    {
+    }
+}
