@@ -110,8 +110,10 @@ namespace DevExpress.XtraReports.UI
         /// <summary>The name of the element that holds the children in the layout XML.</summary>
         internal virtual string ControlsElementName { get { return "Controls"; } }
 
+        [DefaultValue(typeof(PointFloat), "0, 0")]
         public PointFloat LocationFloat { get; set; }
 
+        [DefaultValue(typeof(SizeF), "0, 0")]
         public SizeF SizeF { get; set; }
 
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

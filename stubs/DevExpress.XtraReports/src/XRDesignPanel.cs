@@ -196,10 +196,11 @@ namespace DevExpress.XtraReports.UserDesigner
                 Site(child);
         }
 
-        // "AlveZaTextBox" gives textBox1, "XRTableRow" tableRow1.
+        // "AlveZaTextBox" gives textBox1, "XRTableRow" tableRow1; a band keeps its whole type name
+        // (alveZaBodyBand1), leaving "BodyBand1" free for the name the designer gives it.
         private string NewName(Type type)
         {
-            var name = type.Name.StartsWith("AlveZa") ? type.Name.Substring(6) : type.Name.StartsWith("XR") ? type.Name.Substring(2) : type.Name;
+            var name = typeof(Band).IsAssignableFrom(type) ? type.Name : type.Name.StartsWith("AlveZa") ? type.Name.Substring(6) : type.Name.StartsWith("XR") ? type.Name.Substring(2) : type.Name;
             name = char.ToLowerInvariant(name[0]) + name.Substring(1);
             int i = 1;
             while (Components[name + i] != null)

@@ -14,6 +14,27 @@ using System.Xml.Linq;
 
 namespace DevExpress.XtraReports.UI
 {
+    /// <summary>Reads and writes margins as "left, right, top, bottom".</summary>
+    public class MarginsConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            var m = ((string)value).Split(',', ';').Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            return new Margins(m[0], m[1], m[2], m[3]);
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+        {
+            var m = (Margins)value;
+            return destinationType == typeof(string) ? string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}", m.Left, m.Right, m.Top, m.Bottom) : base.ConvertTo(context, culture, value, destinationType);
+        }
+    }
+
     public partial class XtraReport : XtraReportBase
     {
         public XtraReport()
@@ -35,6 +56,7 @@ namespace DevExpress.XtraReports.UI
 
         public int PageHeight { get; set; } = 2970;
 
+        [TypeConverter(typeof(MarginsConverter))]
         public Margins Margins { get; set; } = new Margins(100, 100, 100, 100);
 
         [DefaultValue(false)]
