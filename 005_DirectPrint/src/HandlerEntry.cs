@@ -1,5 +1,5 @@
 using DirectPrint;
-using DirectPrint.ServiceConfig;
+using static DirectPrint.ServiceConfig;
 using DirectPrintUtils;
 using AlveZa;
 using Newtonsoft.Json;
@@ -213,24 +213,24 @@ internal sealed class HandlerEntry
         TokenHelper tokenHelper = null;
         // A token is fetched only for Aad authentication. For other modes tokenHelper stays null
         // and is passed to the communicator as null.
-        if (environmentConfig.Authentication == Authentication.Aad)
+        if (environmentConfig.Authentication == AuthType.AAD_Token)
         {
             AccessToken token = null;
             try
             {
                 token = RequestAccessToken();
-                token.fe();
+                token.Save();
             }
             catch (Exception requestException)
             {
                 HandlerLog.Instance.Write(StringDecoder.dc(2053877036), true, requestException, EventLogEntryType.Warning);
 
-                // If the live request or the follow-up call on it throws, AccessToken.ju() is
+                // If the live request or the follow-up call on it throws, AccessToken.Load() is
                 // tried instead. If that also fails, the status records the first exception and
                 // the run ends with 1.
                 try
                 {
-                    token = AccessToken.ju();
+                    token = AccessToken.Load();
                     HandlerLog.Instance.Write(string.Format(StringDecoder.dc(2053877246), token.Expires));
                 }
                 catch (Exception ex)

@@ -332,6 +332,7 @@ public sealed class PrintJobRunner
         PrintJob entryJob;
         PdfDocumentProcessor mergeProcessor;
         PrintJob mergeJob;
+        long lastMergedId = 0;
         int totalPages = 0;
         if (printJob.Document == null)
         {
@@ -377,6 +378,7 @@ public sealed class PrintJobRunner
                         }
                         HandlerLog.Instance.Write(StringDecoder.Decode(2053877858), 1, false);
                         mergeProcessor.AppendDocument(new MemoryStream(entryJob.Document));
+                        lastMergedId = entryJob.Id;
                     }
                     // The run ends when a mergeable non-PDF entry arrives or the archive runs out.
                     // Non-mergeable entries do not end the run; they print on their own between
@@ -389,10 +391,10 @@ public sealed class PrintJobRunner
                         {
                             mergeProcessor.CloseDocument();
                             mergeJob.Document = mergeStream.ToArray();
-                            mergeJob.DocumentName = string.Format(StringDecoder.Decode(2053877844), mergeJob.Id, entryJob.Id);
+                            mergeJob.DocumentName = string.Format(StringDecoder.Decode(2053877844), mergeJob.Id, lastMergedId);
                             // The merged print is reported under the collection's Id, and its name
                             // combines the first and last Ids of the run. Its result is stored
-                            // under the Id of the entry that ended the run.
+                            // under the Id of the last PDF of the run.
                             mergeJob.Id = printJob.Id;
                             byte[] mergedResult;
                             string mergedMessage;
@@ -401,7 +403,7 @@ public sealed class PrintJobRunner
                             ProcessJob(mergeJob, localConfig, out mergedResult, out mergedMessage, insertJobsFailed, out mergedPages, out mergedDuration);
                             // results.Add throws if an Id is already present, which aborts the
                             // rest of the collection.
-                            results.Add(entryJob.Id, mergedResult);
+                            results.Add(lastMergedId, mergedResult);
                             totalPages += mergedPages;
                         }
                         // The state is reset even when nothing was printed, so the next mergeable

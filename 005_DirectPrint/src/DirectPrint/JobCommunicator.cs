@@ -9,7 +9,7 @@ using System.Text;
 using DirectPrintUtils;
 using System.Drawing.Printing;
 using AlveZa;
-using ServiceConfig;
+using static DirectPrint.ServiceConfig;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -79,7 +79,7 @@ namespace DirectPrint
             }
             else
             {
-                return "https://api.businesscentral.dynamics.com/v2.0/" + Uri.EscapeDataString(config.AadTenantId) + "/" + Uri.EscapeDataString(config.EnvironmentName) + "/ODataV4/PrintJob_";
+                return "https://api.businesscentral.dynamics.com/v2.0/" + Uri.EscapeDataString(config.AadTenantId) + "/" + Uri.EscapeDataString(config.EnvironmentName) + "/ODataV4/PrintJob_/" + method;
             }
         }
 
@@ -1122,9 +1122,7 @@ namespace DirectPrint
                         ValidateApiResponse(response, out string getSettingsResult);
                         if (string.IsNullOrEmpty(getSettingsResult) || getSettingsResult == "{}") // Empty response means no settings for current user has been specified
                         {
-                            // This returns null rather than empty settings. The Poll loop reads
-                            // CloudPrinterName from the result right away.
-                            return null;
+                            result = new ServiceSettings();
                         }
                         else
                         {
@@ -1228,7 +1226,7 @@ namespace DirectPrint
                     if (v1PrinterDescription.TryGetValue(printerName, out var printerdesc))
                     {
                         // Information only
-                        HandlerLog.Instance.Write($"V1 Printer description: {printerName} -> {printerdesc.Center} {printerdesc.Ltcode} {printerdesc.Sned} {printerdesc.InitCode}", 1);
+                        HandlerLog.Instance.Write($"V1 Printer description: {printerName} -> {printerdesc.DriverName} {printerdesc.PortName} {printerdesc.Status} {printerdesc.State}", 1);
                     }
                     else
                     {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MineLix
+namespace AlveZa
 {
     /// <summary>
     /// Flattens an exception chain into plain text for event log entries.
@@ -59,6 +59,26 @@ namespace MineLix
             {
                 return "Unable to get message from exception. " + ex.Message;
             }
+        }
+
+        /// <summary>
+        /// The first exception in the chain (itself, inner exceptions and AggregateException
+        /// children) whose message contains messagePart, or null.
+        /// </summary>
+        public static Exception FindInnerException(Exception exception, string messagePart)
+        {
+            if (exception == null || exception.Message.Contains(messagePart))
+                return exception;
+            if (exception is AggregateException)
+            {
+                foreach (var innerException in (exception as AggregateException).InnerExceptions)
+                {
+                    var found = FindInnerException(innerException, messagePart);
+                    if (found != null)
+                        return found;
+                }
+            }
+            return FindInnerException(exception.InnerException, messagePart);
         }
     }
 }
