@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BusinessCentral
 {
-    public class PrintQueueServer : IDisposable
+    public partial class PrintQueueServer : IDisposable
     {
         public class Job
         {
@@ -141,7 +141,7 @@ namespace BusinessCentral
                 Log?.WriteLine("{0} {1} {2}", context.Request.HttpMethod, method, body.Length > 200 ? body.Substring(0, 200) + "..." : body);
 
                 int status;
-                var reply = context.Request.HttpMethod == "GET" ? Tuple.Create(200, "{}") : Call(method, string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body));
+                var reply = DesignerPage(context.Request.HttpMethod, path, body) ?? (context.Request.HttpMethod == "GET" ? Tuple.Create(200, "{}") : Call(method, string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body)));
                 status = reply.Item1;
                 response.StatusCode = status;
                 var bytes = Encoding.UTF8.GetBytes(reply.Item2 ?? string.Empty);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -89,6 +90,35 @@ namespace AlveZa.Designer.Tests
             Assert.Equal("Saved here", (string)saved.Attribute("Caption"));
             Assert.Equal("50, 30", (string)saved.Attribute("LocationFloat"));
             Assert.Equal("HeaderBand1", (string)saved.Parent.Parent.Attribute("Name"));
+        }
+    
+        [Fact]
+        public void TablesAndFieldsComeFromBusinessCentral()
+        {
+            using (var bc = new BusinessCentral.PrintQueueServer(0, "key"))
+            {
+                bc.DesignerPages["ApiSetups"] = new List<object>();
+                bc.DesignerPages["Fields"] = new List<object>
+                {
+                    new { TableNo = 36, TableName = "Sales Header", FieldNo = 3, FieldName = "No.", Type = "Code" },
+                    new { TableNo = 37, TableName = "Sales Line", FieldNo = 3, FieldName = "Document No.", Type = "Code", RelationTableNo = 36, RelationFieldNo = 3 },
+                };
+                string layout = Path.Combine(designer.Folder, "sales.xml");
+                File.WriteAllText(layout, "<XtraReportsLayoutSerializer ControlType=\"DevExpress.XtraReports.UI.XtraReport\" Name=\"Report\" DisplayName=\"Sales\" TableDefinitions=\"" + bc.DesignerUrl + "\" />");
+                designer.Ok("OpenReportFromFile", new { filePath = layout });
+                try
+                {
+                    Assert.Equal(new[] { 36, 37 }, designer.Ok("ListTables", new { }).EnumerateArray().Select(t => t.GetProperty("tableNo").GetInt32()).OrderBy(n => n));
+                    var field = designer.Ok("ListTableFields", new { tableName = "Sales Line" })[0];
+                    Assert.Equal("Sales Header", field.GetProperty("relationTableName").GetString());
+                    Assert.Equal("SalesHeader", designer.Ok("AddRootDataItem", new { tableNo = 36 }).GetProperty("bandName").GetString());
+                }
+                finally
+                {
+                    designer.Ok("CloseReport", new { });
+                }
+                Assert.Equal("Customer List", designer.Ok("ListOpenReports", new { }).EnumerateArray().Single(r => r.GetProperty("isActive").GetBoolean()).GetProperty("displayName").GetString());
+            }
         }
     }
 }

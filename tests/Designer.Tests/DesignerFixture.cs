@@ -47,7 +47,7 @@ namespace AlveZa.Designer.Tests
             string rdlc = Path.Combine(Folder, "Customer List.rdlc");
             File.WriteAllText(rdlc, RdlReport.CreateRdl(EncodedReportDefinition.Encode(layout), Utils.NavCompatibility.NAV2013));
 
-            int display = 90 + new Random().Next(500);
+            int display = 300 + new Random().Next(500);
             xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -screen 0 1280x900x24") { UseShellExecute = false });
             // The designer's own output folder: build/bin/Design/<configuration>.
             string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
