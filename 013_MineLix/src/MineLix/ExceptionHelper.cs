@@ -60,5 +60,25 @@ namespace AlveZa
                 return "Unable to get message from exception. " + ex.Message;
             }
         }
+
+        /// <summary>
+        /// The first exception in the chain (itself, inner exceptions and AggregateException
+        /// children) whose message contains messagePart, or null.
+        /// </summary>
+        public static Exception FindInnerException(Exception exception, string messagePart)
+        {
+            if (exception == null || exception.Message.Contains(messagePart))
+                return exception;
+            if (exception is AggregateException)
+            {
+                foreach (var innerException in (exception as AggregateException).InnerExceptions)
+                {
+                    var found = FindInnerException(innerException, messagePart);
+                    if (found != null)
+                        return found;
+                }
+            }
+            return FindInnerException(exception.InnerException, messagePart);
+        }
     }
 }
