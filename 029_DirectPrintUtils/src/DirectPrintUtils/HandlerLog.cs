@@ -127,14 +127,8 @@ namespace DirectPrintUtils
         {
             foreach (var file in LogFolder.GetFiles("*.log"))
             {
-                try
-                {
-                    if (file.LastWriteTime < DateTime.Now.AddDays(-KeepDays))
-                        file.Delete();
-                }
-                catch
-                {
-                }
+                if (file.LastWriteTime < DateTime.Now.AddDays(-KeepDays))
+                    AlveZa.IO.FileHelper.TryDelete(file);
             }
         }
     }
