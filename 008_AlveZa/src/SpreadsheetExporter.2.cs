@@ -4,7 +4,7 @@ using System;
 using System.Text;
 using Encoding = System.Text.Encoding;
 using System.Collections.Generic;
-using AlveZa.Report;
+using static AlveZa.Report;
 using Dynamic = System.Dynamic;
 
 internal sealed partial class SpreadsheetExporter

@@ -3,7 +3,7 @@ using DevExpress.Utils;
 using DevExpress.XtraSpreadsheet.Export;
 using AlveZa;
 using AlveZa.Properties;
-using AlveZa.Report;
+using static AlveZa.Report;
 using Jint;
 using Newtonsoft.Json;
 using System;

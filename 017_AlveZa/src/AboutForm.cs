@@ -4,12 +4,12 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 
-internal sealed class AboutForm : Form
+internal sealed class TrialDialog : Form
 {
     private string _message;
     private System.ComponentModel.IContainer components;
 
-    public AboutForm()
+    public TrialDialog()
     {
         InitializeComponent();
         // The labels are filled from assembly attributes after the designer has set their
@@ -141,7 +141,7 @@ internal sealed class AboutForm : Form
     /// </summary>
     private void InitializeComponent()
     {
-        System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AboutForm));
+        System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(TrialDialog));
         this._Icon = new System.Windows.Forms.PictureBox();
         this._Product = new System.Windows.Forms.Label();
         this._Version = new System.Windows.Forms.Label();

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using Microsoft.Dynamics.Nav.Runtime;
 using Microsoft.Dynamics.Nav.Types;
-using AlveZa.MixedGraphics;
 
 namespace AlveZa
 {

@@ -1,7 +1,6 @@
 using DevExpress.Pdf;
 using DevExpress.Pdf.Native;
 using AlveZa.PdfUaTagging;
-using AlveZa.ReportExport;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

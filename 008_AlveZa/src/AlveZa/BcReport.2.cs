@@ -112,6 +112,7 @@ namespace AlveZa
             }
         }
 
+#if BCDATA_COLUMN_ENUMERATOR // older EnumerateRows; BcReport.cs holds the one its callers use (skipCount)
         public partial class BCData : Address
         {
             /// <summary>
@@ -164,5 +165,6 @@ namespace AlveZa
                 }
             }
         }
+#endif
     }
 }

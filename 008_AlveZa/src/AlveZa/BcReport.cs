@@ -2158,7 +2158,7 @@ namespace AlveZa
             }
         }
 
-        internal sealed class LookupCollection : Report.GroupDataProvider
+        internal sealed partial class LookupCollection : Report.GroupDataProvider
         {
             private int sessionId;
             private BCData bcData;

@@ -482,7 +482,7 @@ namespace AlveZa
                     case ElementKind.Shape: newObject = new tShape(reader); break;
                     case ElementKind.RowOffset: newObject = new tRowOffset(reader); break;
                     case ElementKind.Error: newObject = new tError(reader); break;
-                    case ElementKind.Image_Ref: newObject = new tImageRef(reader); break;
+                    case ElementKind.ImageRef: newObject = new tImageRef(reader); break;
                     case ElementKind.DataSet: newObject = new tDataSet(reader); break;
                     case ElementKind.TrialMode: newObject = new tTrialMode(reader); break;
                     case ElementKind.Watermark: newObject = new tWatermark(reader); break;

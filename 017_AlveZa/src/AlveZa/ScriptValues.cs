@@ -5,18 +5,24 @@ namespace AlveZa
 {
 public class ScriptValues
 {
-	internal Report.AddressRecord target;
+	internal Report.NavRecordBase ScriptContext;
+	internal ScriptValues(Report.NavRecordBase context, ValueProvider getter, FieldAction setter)
+	{
+		ScriptContext = context;
+		this.getter = getter;
+		this.setter = setter;
+	}
 	/// <summary>
 	/// Reads go through getter and must have one set; writes are silently dropped when no setter is
 	/// present.
 	/// </summary>
 	public object this[string key]
 	{ 
-		get { return getter(target, key); }
-		set { if (setter != null) setter(target, key, value); }					
+		get { return getter(ScriptContext, key); }
+		set { if (setter != null) setter(ScriptContext, key, value); }					
 	}
-	internal FieldReader getter;
-	internal FieldWriter setter;
+	internal ValueProvider getter;
+	internal FieldAction setter;
 
 }
 }
