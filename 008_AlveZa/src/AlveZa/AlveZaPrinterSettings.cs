@@ -747,8 +747,8 @@ namespace AlveZa
 
                         if (ZugferdSettings?.Document != null)
                         {
-                            var profile = InvoiceProfiles.GetProfileType(ZugferdSettings.Profile);
-                            var version = InvoiceProfiles.GetZugferdVersion(InvoiceProfiles.GetZugferdVersion(ZugferdSettings.Version));
+                            var profile = InvoiceProfiles.ParseProfile(ZugferdSettings.Profile);
+                            var version = InvoiceProfiles.ToPdfVersion(InvoiceProfiles.ParseVersion(ZugferdSettings.Version));
                             AddFileAttachment(documentProcessor, profile, version, ZugferdSettings.Document);
                         }
                         // Tagged output is written by SaveWithBaseline, which reloads the document

@@ -157,12 +157,12 @@ namespace AlveZa
             // recursive call, and from then on each row moves down 38 units.
             if (drawY == 0)
             {
-                graphics.DrawString("Table Designer Errors", Printer.avw.CreateFont("Arial", 10 * Printer.axv, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
+                graphics.DrawString("Table Designer Errors", Printer.fontHelper.CreateFont("Arial", 10 * Printer.axv, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
                 drawY = 40;
                 DrawErrorRow(new tError("DataItemId", "SectionId", "Control/ColumnId", "Property", "Value ", "Error"), graphics, true);
             }
 
-            Font font = (Font)Printer.avw.CreateFont("Arial", 6 * Printer.axv, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+            Font font = (Font)Printer.fontHelper.CreateFont("Arial", 6 * Printer.axv, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
             RectangleF boxF = Printer.BoxF(0, drawY, 59, 38);
             graphics.DrawString(error.DataItemId == null ? string.Empty : error.DataItemId, font, color1, boxF);
             boxF.X += 0.6f;
@@ -425,7 +425,7 @@ namespace AlveZa
                                 {
                                     tHiddenInk tHiddenInk = item as tHiddenInk;
                                     SolidBrush solidBrush1 = new SolidBrush(Color.Transparent);
-                                    mixedGraphics.DrawString("Key: " + tHiddenInk.Key + ", Value: " + tHiddenInk.Value, Printer.avw.CreateFont("Arial", 12, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0, 0));
+                                    mixedGraphics.DrawString("Key: " + tHiddenInk.Key + ", Value: " + tHiddenInk.Value, Printer.fontHelper.CreateFont("Arial", 12, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0, 0));
                                 }
                                 break;
                             }
@@ -439,11 +439,11 @@ namespace AlveZa
                                         SolidBrush solidBrush1 = new SolidBrush(tTrialMode.TrialMode ? Color.Red : Color.Blue);
                                         var stringFormat = new StringFormat(StringFormat.GenericTypographic);
                                         string str = "POC Mode";
-                                        Font font = (Font)Printer.avw.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point);
+                                        Font font = (Font)Printer.fontHelper.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point);
                                         SizeF sizeF = mixedGraphics.MeasureString(str, font, int.MaxValue, stringFormat);
                                         mixedGraphics.Save();
                                         mixedGraphics.RotateTranslate(new RectangleF(0, 0, sizeF.Width, sizeF.Height), -90, stringFormat);
-                                        mixedGraphics.DrawString("POC Mode", Printer.avw.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0.1f, -0.1f), stringFormat);
+                                        mixedGraphics.DrawString("POC Mode", Printer.fontHelper.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0.1f, -0.1f), stringFormat);
                                         mixedGraphics.Restore();
                                     }
                                     else if (tTrialMode.NotifyMode && Environment.UserInteractive && !isClosed)

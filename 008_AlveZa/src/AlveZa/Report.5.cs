@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using InvoiceProfile = InvoiceProfiles.InvoiceProfile;
 
 
 namespace AlveZa

@@ -74,7 +74,7 @@ namespace AlveZa {
                     text = AddAffix(text, Suffix);
                 }
 
-                var font = (DXFont) (properties?.GetFont(FontFamilyName, FontSize, FontStyle, ref FontKey, settings.FontManager) ?? settings.FontManager.CreateFont(FontFamilyName, FontSize, FontStyle, GraphicsUnit.Point));
+                var font = (DXFont) (properties?.GetFont(FontFamilyName, FontSize, FontStyle, ref FontKey, settings.fontHelper) ?? settings.fontHelper.CreateFont(FontFamilyName, FontSize, FontStyle, GraphicsUnit.Point));
                 var foreColor = properties != null && properties.ForeColor != null ? ColorHelper.GetColor(StringLookup.Get(1335173886), properties.ForeColor, ControlName) : this.DefaultForeColor;
                 var backColor = properties != null && properties.BackColor != null ? ColorHelper.GetColor(StringLookup.Get(1335173870), properties.BackColor, ControlName) : this.BackColor2;
                 var hyperlink = properties?.Hyperlink ?? this.DefaultHyperlink;
@@ -117,7 +117,7 @@ namespace AlveZa {
                         if (text != string.Empty && textType == RichText.TextType.Text) {
                             var fittedSize = this.FitFontSize(settings, text, graphics, font, stringFormat);
                             if (fittedSize != float.MaxValue) {
-                                font = (DXFont) settings.FontManager.CreateFont(((Font) font).FontFamily.Name, fittedSize, ((Font) font).Style, GraphicsUnit.Point);
+                                font = (DXFont) settings.fontHelper.CreateFont(((Font) font).FontFamily.Name, fittedSize, ((Font) font).Style, GraphicsUnit.Point);
                             }
                         }
                     }
@@ -189,7 +189,7 @@ namespace AlveZa {
                         if (this.IsTableCell) {
                             var available = new SizeF(box.Width + slack, maxHeight);
                             if (textType != RichText.TextType.Text) {
-                                needed = RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.FontManager);
+                                needed = RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.fontHelper);
                             } else {
                                 needed = graphics.MeasureString(text, font, available, stringFormat, out _, out _);
                             }
@@ -215,7 +215,7 @@ namespace AlveZa {
                             }
 
                             needed = textType != RichText.TextType.Text
-                                ? RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.FontManager)
+                                ? RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.fontHelper)
                                 : graphics.MeasureString(text, font, available, stringFormat, out _, out _);
 
                             needed.Height += slack;
@@ -322,10 +322,10 @@ namespace AlveZa {
                             // Otherwise it is rendered to a PDF and embedded, and an empty PDF
                             // draws nothing.
                             if (settings.PrintTo == StringLookup.Get(1335174830) && graphics.RunsOnMetaFile) {
-                                RichTextControl.DrawText(graphics, text, textType, box, true, settings.GetRichTextDefaults(), settings.FontManager);
+                                RichTextControl.DrawText(graphics, text, textType, box, true, settings.GetRichTextDefaults(), settings.fontHelper);
                             } else {
                                 var pdf = RichTextControl.PdfFromText(
-                                    text.Replace(StringLookup.Get(1335174808), string.Empty).Replace(StringLookup.Get(1335174784), string.Empty), textType, box.Width, box.Height, settings.GetRichTextDefaults(), settings.FontManager, settings.FontOptions.Client);
+                                    text.Replace(StringLookup.Get(1335174808), string.Empty).Replace(StringLookup.Get(1335174784), string.Empty), textType, box.Width, box.Height, settings.GetRichTextDefaults(), settings.fontHelper, settings.FontOptions.Client);
                                 if (pdf.Length != 0) {
                                     DrawPdf(settings, graphics, box.Location, pdf);
                                 }
@@ -351,7 +351,7 @@ namespace AlveZa {
                                         // For example, 10pt at 600 DPI against a 96 DPI screen
                                         // becomes 62.5.
                                         var gdiSize = font.Size * graphics.DpiX / GraphicsHelper.ScreenDpiX;
-                                        var gdiFont = (DXFont)(properties?.GetFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, ref FontKey, settings.FontManager) ?? settings.FontManager.CreateFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, GraphicsUnit.Point));
+                                        var gdiFont = (DXFont)(properties?.GetFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, ref FontKey, settings.fontHelper) ?? settings.fontHelper.CreateFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, GraphicsUnit.Point));
                                         var pixelBox = new Rectangle((int)(drawBox.X * graphics.DpiX), (int)(drawBox.Y * graphics.DpiY), (int)(drawBox.Width * graphics.DpiX),
                                                 (int)(drawBox.Height * graphics.DpiY));
 
@@ -365,7 +365,7 @@ namespace AlveZa {
                                 if (!drawnWithGdi) {
                                     var useCustomFont = false;
                                     if (settings.Preview) {
-                                        useCustomFont = settings.FontManager.IsCustomFont(font);
+                                        useCustomFont = settings.fontHelper.IsCustomFont(font);
                                     }
 
                                     if (HasSignature) {
