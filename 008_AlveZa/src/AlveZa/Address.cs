@@ -16,6 +16,20 @@ namespace AlveZa
             internal string Delimiter;
 
             internal CustomFormatField[] Fields;
+
+            internal ParsedFormat(string delimiter, cd layout, ca placement, CustomFormatField[] fields)
+            {
+                Delimiter = delimiter;
+                Layout = layout;
+                Placement = placement;
+                Fields = fields;
+            }
+
+            /// <summary>A fixed layout by its option number, with no delimiter and no custom fields.</summary>
+            internal static ParsedFormat FromDocType(int layout)
+            {
+                return new ParsedFormat(string.Empty, (cd)layout, default(ca), null);
+            }
         }
 
         [Serializable]

@@ -408,8 +408,8 @@ namespace AlveZa
                         previewDialog.MinimumSize = new System.Drawing.Size(375, 250);
                         previewDialog.PerformAutoScale();
                         ZoomMode result2 = default(ZoomMode);
-                        // A stored zoom mode that does not parse falls back to Fit.
-                        previewDialog.ZoomMode = (Enum.TryParse<ZoomMode>(AlveZa.Properties.Settings.Default.PreviewZoomMode, out result2) ? result2 : ZoomMode.Fit);
+                        // A stored zoom mode that does not parse falls back to PageWidth.
+                        previewDialog.ZoomMode = (Enum.TryParse<ZoomMode>(AlveZa.Properties.Settings.Default.PreviewZoomMode, out result2) ? result2 : ZoomMode.PageWidth);
                         previewDialog.Zoom = AlveZa.Properties.Settings.Default.PreviewZoom;
                         FormWindowState result3 = FormWindowState.Maximized;
                         // On a parse failure TryParse sets result3 to its default, Normal,

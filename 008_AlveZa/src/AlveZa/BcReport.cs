@@ -978,7 +978,7 @@ namespace AlveZa
                         section.Count() >= 4 && !String.IsNullOrEmpty(section[3]) ?
                         JsonConvert.DeserializeObject<Address.CustomFormatField[]>(section[3]) :
                         null;
-                    return new Address.ParsedFormat(section[2], (Address.DocType)int.Parse(section[0]), (Address.FormatAddressType)int.Parse(section[1]), customFormatFields);
+                    return new Address.ParsedFormat(section[2], (cd)int.Parse(section[0]), (ca)int.Parse(section[1]), customFormatFields);
                 }
                 return Address.ParsedFormat.FromDocType(DocType);
             }

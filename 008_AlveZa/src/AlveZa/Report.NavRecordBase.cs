@@ -137,11 +137,11 @@ namespace AlveZa {
                                 text = countryRecord.GetFieldValue(2).ToString();
                             }
 
-                            CaptionKind kind = (CaptionKind)countryRecord.GetFieldValue(8).ToInt32();
-                            CaptionSource source = (CaptionSource)countryRecord.GetFieldValue(9).ToInt32();
+                            cd kind = (cd)countryRecord.GetFieldValue(8).ToInt32();
+                            ca source = (ca)countryRecord.GetFieldValue(9).ToInt32();
                             // Custom field definitions are read only for the Custom kind. Other
                             // kinds carry null.
-                            Address.CustomFormatField[] customFields = (kind == CaptionKind.Custom) ? ReadCustomFormatFields(formatCode) : null;
+                            Address.CustomFormatField[] customFields = (kind == cd.CustomFormatV2) ? ReadCustomFormatFields(formatCode) : null;
                             format = new ParsedFormat(text, kind, source, customFields);
                             // Only results built from base text are cached. The cache key is the
                             // code alone, so a translated text cached here would be returned to
@@ -153,7 +153,7 @@ namespace AlveZa {
                         else {
                             // An unknown code yields the fallback format and is not cached. Every
                             // later call with that code queries table 9 again.
-                            format = ParsedFormat.oq(fallback);
+                            format = ParsedFormat.FromDocType(fallback);
                         }
                     }
                     finally {
@@ -169,8 +169,8 @@ namespace AlveZa {
                         setupRecord.ALGet(DataError.ThrowError);
                         // These fields are set as a side effect. They are refreshed only while the
                         // empty code is not yet in the cache.
-                        DefaultKindValue = (CaptionKind)setupRecord.GetFieldValue(57).ToInt32();
-                        DefaultAlignValue = (CaptionSource)setupRecord.GetFieldValue(60).ToInt32();
+                        DefaultKindValue = (cd)setupRecord.GetFieldValue(57).ToInt32();
+                        DefaultAlignValue = (ca)setupRecord.GetFieldValue(60).ToInt32();
                     }
                     finally {
                         ((IDisposable)setupRecord).Dispose();

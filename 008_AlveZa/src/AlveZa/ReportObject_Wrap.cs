@@ -639,8 +639,8 @@ namespace AlveZa
                 }
             }
 
-            private static Address.CaptionKind DefaultKindValue = default(Address.CaptionKind);
-            private static Address.CaptionSource DefaultAlignValue = Address.CaptionSource.Table;
+            private static cd DefaultKindValue = default(cd);
+            private static ca DefaultAlignValue = default(ca);
 
             private static Dictionary<int, int> RelatedTableIds = new Dictionary<int, int>()
             {
