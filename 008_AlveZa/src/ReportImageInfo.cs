@@ -11,6 +11,14 @@ internal sealed class ReportImageInfo
     private Rectangle clipBounds;
     private Uri sourceUri;
 
+    public ReportImageInfo(int index, RectangleF pageBounds, Rectangle clipBounds, Uri sourceUri)
+    {
+        this.index = index;
+        this.pageBounds = pageBounds;
+        this.clipBounds = clipBounds;
+        this.sourceUri = sourceUri;
+    }
+
     public int GetIndex()
     {
         return this.index;

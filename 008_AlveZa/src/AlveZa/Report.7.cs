@@ -401,7 +401,7 @@ namespace AlveZa {
                                                 linkBounds = new Rectangle(0, 0, 0, 0);
                                             }
 
-                                            settings.PageLinks.Add(new PageLink(settings.PageCount2, drawBox, linkBounds,
+                                            settings.PageLinks.Add(new ReportImageInfo(settings.PageCount2, drawBox, linkBounds,
                                                 uri));
                                         } catch {
                                         }

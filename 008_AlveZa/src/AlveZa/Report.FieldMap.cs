@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Text.RegularExpressions;
 using TalraRen;
-using AlveZa.Controls.ReportViewer;
 using System.IO;
 
 namespace AlveZa
