@@ -36,6 +36,13 @@ internal sealed partial class FileSignatures
 
     private sealed partial class FileSignature
     {
+        public FileSignature(byte[] magic, ContentKind kind, ImageFormat format)
+        {
+            Magic = magic;
+            Kind = kind;
+            Format = format;
+        }
+
         /// <summary>
         /// The leading bytes that identify this kind of content.
         /// </summary>

@@ -8,6 +8,12 @@ namespace AlveZa
 {        
     public partial class ImageBytes
     {
+        internal ImageBytes(FileSignatures.ContentKind imageKind, byte[] imageData)
+        {
+            ImageKind = imageKind;
+            ImageData = imageData;
+        }
+
         internal byte[] ImageData;
         internal FileSignatures.ContentKind ImageKind;
 

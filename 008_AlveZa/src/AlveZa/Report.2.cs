@@ -509,17 +509,17 @@ namespace AlveZa
                                     // Post-decrement: copiesLeft holds the count before this pass.
                                     // With Copies = 3 the passes see 3, 2, 1 and 0, so the block
                                     // is replayed until the stored counter reaches zero.
-                                    int copiesLeft = namedSources[dataItem1.DataItemId].ady--;
-                                    if (namedSources[dataItem1.DataItemId].aeb != null)
+                                    int copiesLeft = namedSources[dataItem1.DataItemId].SectionIndex--;
+                                    if (namedSources[dataItem1.DataItemId].Watermark2 != null)
                                     {
-                                        this.ApplyWatermark(namedSources[dataItem1.DataItemId].aeb);
+                                        this.ApplyWatermark(namedSources[dataItem1.DataItemId].Watermark2);
                                     }
                                     // This was the last copy. The caller's copy number (aei) is
                                     // restored, and the saved state is dropped so a later block
                                     // with the same id starts fresh.
                                     if (copiesLeft <= 0)
                                     {
-                                        cursor.aei = namedSources[dataItem1.DataItemId].adz;
+                                        cursor.aei = namedSources[dataItem1.DataItemId].CopyIndex;
                                         // The page break that would follow this block produced no
                                         // output of its own after a PDF page, so the printer is
                                         // told to drop it.
@@ -528,7 +528,7 @@ namespace AlveZa
                                             Printer.RemoveLastPage = true;
                                         }
                                         long savedPosition = cursor.bgu();
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
                                         // This scans the block's opening items for a SubPdf before
                                         // the first section. If one is found, isPrinting stays set
                                         // so the next NewPage does not end the page a second time.
@@ -558,10 +558,10 @@ namespace AlveZa
                                         }
                                         // The cursor rewinds to the start of the block so its
                                         // items are read again for the next copy.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
                                         // Each replayed copy restarts on the paper bin chosen for
                                         // the block's first page.
-                                        Printer.ayc(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].aea, false));
+                                        Printer.ayc(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].PageNo2, false));
                                         if (dataItem1.hasDataSet)
                                         {
                                             Printer.avi = 1;
@@ -581,7 +581,7 @@ namespace AlveZa
                                         }
                                         // The cursor is rewound again because the scan above read
                                         // past the block start.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
                                         e.HasMorePages = true;
                                         if (Printer.RenderContext != null && Printer.PageHeight != int.MaxValue)
                                         {

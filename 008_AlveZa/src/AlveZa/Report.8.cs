@@ -785,6 +785,15 @@ namespace AlveZa
 
         internal sealed class EventSink
         {
+            /// <summary>An event entry of the layout: its name, its value type ("Decimal", "System.String") and its expression.</summary>
+            internal EventSink(string fieldName, string typeName, string fieldCaption)
+            {
+                FieldName = fieldName;
+                FieldCaption = fieldCaption;
+                FieldType = typeName == null ? typeof(string) : Type.GetType(typeName) ?? Type.GetType("System." + typeName, false, true) ?? typeof(string);
+                Values = new List<object>();
+            }
+
             internal string FieldName;
 
             internal string FieldCaption;
@@ -808,6 +817,20 @@ namespace AlveZa
 
         private sealed class StyleProperty
         {
+            internal StyleProperty(string token, string tokenText)
+            {
+                Token = token;
+                TokenText = tokenText;
+            }
+
+            /// <summary>"name:text" (or "name=text"); text without a separator is its own token.</summary>
+            internal StyleProperty(string text)
+            {
+                var separator = text.IndexOfAny(new[] { ':', '=' });
+                Token = separator < 0 ? text.Trim() : text.Substring(0, separator).Trim();
+                TokenText = separator < 0 ? text : text.Substring(separator + 1).Trim();
+            }
+
             internal string Token;
 
             internal string TokenText;

@@ -948,6 +948,16 @@ namespace AlveZa
         /// </summary>
         private sealed class DataItemState
         {
+            /// <summary>Where a data item starts in the stream, kept so that its copies can be replayed.</summary>
+            public DataItemState(int copies, int copyIndex, long position, int pageNo, tWatermark watermark)
+            {
+                SectionIndex = copies;
+                CopyIndex = copyIndex;
+                Timestamp = position;
+                PageNo2 = pageNo;
+                Watermark2 = watermark;
+            }
+
             public long Timestamp;
             public int PageNo2;
             public int SectionIndex;
@@ -957,6 +967,15 @@ namespace AlveZa
 
         internal sealed class ControlInfo
         {
+            public ControlInfo(string text, RectangleF bounds, PrinterDevice properties, float height, XmlNode node)
+            {
+                Text4 = text;
+                Bounds = bounds;
+                Properties = properties;
+                Height2 = height;
+                Node = node;
+            }
+
             public RectangleF Bounds;
             public string Text4;
             public float Height2;
@@ -966,12 +985,27 @@ namespace AlveZa
 
         internal sealed class ImageRef
         {
+            /// <summary>The image's number in the stream and its page count.</summary>
+            internal ImageRef(int imageNo, int pageCount)
+            {
+                EndPage = imageNo;
+                StartPage = pageCount;
+            }
+
             internal int StartPage;
             internal int EndPage;
         }
 
         internal sealed class ControlGroup
         {
+            public ControlGroup(string name, PrinterDevice properties, List<ControlInfo> controls, float height)
+            {
+                Name4 = name;
+                Properties = properties;
+                Controls = controls;
+                Height3 = height;
+            }
+
             public string Name4;
             public PrinterDevice Properties;
             public List<ControlInfo> Controls;

@@ -8,6 +8,12 @@ namespace AlveZa
 {
 	public class ImageOrPdf
     {
+        public ImageOrPdf(Image image, byte[] pdf)
+        {
+            Image = image;
+            Pdf = pdf;
+        }
+
         public Image Image { get; set; } = null;
 
 		public byte[] Pdf { get; set; } = null;
