@@ -1,5 +1,18 @@
 internal sealed class Descriptor
 {
+	internal Descriptor(int count, string name, string code, string description, string unit, string currency, bool isEnabled, string reference, int index)
+	{
+		Count = count;
+		Name = name;
+		Code = code;
+		Description = description;
+		Unit = unit;
+		Currency = currency;
+		IsEnabled = isEnabled;
+		Reference = reference;
+		Index = index;
+	}
+
 	internal int Count;
 
 	internal int Index;

@@ -190,7 +190,7 @@ namespace AlveZa
         /// </summary>
         private void ResetPageState()
         {
-            long position = cursor.bgu();
+            long position = cursor.GetBlockEndPosition();
             Printer.avi = 1;
             rowOffsetTotal = 0;
             footerRenderer = null;
@@ -207,7 +207,7 @@ namespace AlveZa
             }
             tBase item;
             bool stop = false;
-            while (!stop && (item = (tBase)cursor.bgv()) != null)
+            while (!stop && (item = (tBase)cursor.ReadBlock()) != null)
             {
                 switch (item.__n5079c28a0a9fc567a6a3ba48())
                 {
@@ -218,19 +218,19 @@ namespace AlveZa
                             // The saved position advances past each setup item consumed. When the
                             // loop stops at StartDataItem, the cursor goes back to that item so
                             // OnPrintPage handles it too.
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.Watermark:
                         {
                             StoreWatermark(item as tWatermark);
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.PaperSource:
                         {
                             Printer.PaperSource(((tPaperSource)item).PaperBinNo, ((tPaperSource)item).PageNo);
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.PageWatermark:
@@ -242,7 +242,7 @@ namespace AlveZa
                             }
 
                             PageImages[pageWatermark.PageNo] = pageWatermark.b;
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.StartDataItem:
@@ -257,7 +257,7 @@ namespace AlveZa
             }
             // If the stream ends without a StartDataItem, the cursor returns to just after the
             // last setup item.
-            cursor.aem(position);
+            cursor.SeekTo(position);
         }
 
         private void OnBeginPrint(
@@ -303,7 +303,7 @@ namespace AlveZa
             {
                 if (copiesRemaining > 0)
                 {
-                    cursor.bgy(Printer);
+                    cursor.Begin(Printer);
                     ResetPageState();
                     --copiesRemaining;
                     return true;
@@ -395,9 +395,9 @@ namespace AlveZa
                     }
                     // This peeks one item ahead to learn whether the stream has more, then rewinds
                     // so the next call reads that item again.
-                    long savedPosition = cursor.bgu();
-                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                    cursor.aem(savedPosition);
+                    long savedPosition = cursor.GetBlockEndPosition();
+                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                    cursor.SeekTo(savedPosition);
                     return;
                 }
                 else
@@ -410,7 +410,7 @@ namespace AlveZa
                 // Rendering is a pull loop over the recorded stream: every branch either returns,
                 // leaving the cursor just past the item that ended the page, or breaks and reads
                 // on. When the stream runs out, HasMorePages is settled by the copy logic below.
-                while ((item = (tBase)cursor.bgv()) != null)
+                while ((item = (tBase)cursor.ReadBlock()) != null)
                 {
                     switch (item.__n5079c28a0a9fc567a6a3ba48())
                     {
@@ -486,12 +486,12 @@ namespace AlveZa
                                     // The copy state is kept per data item: copies left, the
                                     // caller's copy number, the stream position just after this
                                     // item (the replay point), the start page and the current
-                                    // watermark. aei is then reset so the first pass counts from
+                                    // watermark. copyIndex is then reset so the first pass counts from
                                     // zero.
-                                    this.namedSources[dataItem1.DataItemId] = new DataItemState(tStartDataItem.Copies, cursor.aei,
-                                        cursor.bgu(), tStartDataItem.PageNo, activeWatermark);
+                                    this.namedSources[dataItem1.DataItemId] = new DataItemState(tStartDataItem.Copies, cursor.copyIndex,
+                                        cursor.GetBlockEndPosition(), tStartDataItem.PageNo, activeWatermark);
                                     dataItem1.Copies = tStartDataItem.Copies;
-                                    cursor.aei = 0;
+                                    cursor.copyIndex = 0;
                                 }
 
                                 if (Printer.RenderContext != null)
@@ -514,12 +514,12 @@ namespace AlveZa
                                     {
                                         this.ApplyWatermark(namedSources[dataItem1.DataItemId].Watermark2);
                                     }
-                                    // This was the last copy. The caller's copy number (aei) is
+                                    // This was the last copy. The caller's copy number (copyIndex) is
                                     // restored, and the saved state is dropped so a later block
                                     // with the same id starts fresh.
                                     if (copiesLeft <= 0)
                                     {
-                                        cursor.aei = namedSources[dataItem1.DataItemId].CopyIndex;
+                                        cursor.copyIndex = namedSources[dataItem1.DataItemId].CopyIndex;
                                         // The page break that would follow this block produced no
                                         // output of its own after a PDF page, so the printer is
                                         // told to drop it.
@@ -527,12 +527,12 @@ namespace AlveZa
                                         {
                                             Printer.RemoveLastPage = true;
                                         }
-                                        long savedPosition = cursor.bgu();
-                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
+                                        long savedPosition = cursor.GetBlockEndPosition();
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         // This scans the block's opening items for a SubPdf before
                                         // the first section. If one is found, isPrinting stays set
                                         // so the next NewPage does not end the page a second time.
-                                        while ((item = (tBase)cursor.bgv()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
                                         {
                                             if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.SubPdf)
                                             {
@@ -542,7 +542,7 @@ namespace AlveZa
                                         }
                                         // The scan was only a look-ahead; the cursor goes back to
                                         // the end of this block.
-                                        cursor.aem(savedPosition);
+                                        cursor.SeekTo(savedPosition);
                                         namedSources.Remove(dataItem1.DataItemId);
                                     }
                                     else
@@ -550,7 +550,7 @@ namespace AlveZa
                                         // This is the 1-based number of the copy about to be
                                         // replayed. With Copies = 3 and copiesLeft = 3, 2, 1, it
                                         // yields 1, 2, 3.
-                                        cursor.aei = dataItem1.Copies - copiesLeft + 1;
+                                        cursor.copyIndex = dataItem1.Copies - copiesLeft + 1;
                                         if (Printer.RenderContext != null)
                                         {
                                             Printer.RenderContext.WriteBlockBreak(dataItem1.DataItemId,
@@ -558,7 +558,7 @@ namespace AlveZa
                                         }
                                         // The cursor rewinds to the start of the block so its
                                         // items are read again for the next copy.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         // Each replayed copy restarts on the paper bin chosen for
                                         // the block's first page.
                                         Printer.ayc(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].PageNo2, false));
@@ -570,7 +570,7 @@ namespace AlveZa
                                         // If the block begins with its own NewPage, its page
                                         // number is taken now and isPrinting is set so that
                                         // NewPage does not start a second page.
-                                        while ((item = (tBase)cursor.bgv()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
                                         {
                                             if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
                                             {
@@ -581,7 +581,7 @@ namespace AlveZa
                                         }
                                         // The cursor is rewound again because the scan above read
                                         // past the block start.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].Timestamp);
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         e.HasMorePages = true;
                                         if (Printer.RenderContext != null && Printer.PageHeight != int.MaxValue)
                                         {
@@ -630,8 +630,8 @@ namespace AlveZa
                                         long sectionStart;
                                         do
                                         {
-                                            sectionStart = cursor.bgu();
-                                            item = (tBase)cursor.bgv();
+                                            sectionStart = cursor.GetBlockEndPosition();
+                                            item = (tBase)cursor.ReadBlock();
                                         } while (item != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.EndSection);
 
                                         // The loop can also stop at the end of the stream, where
@@ -651,7 +651,7 @@ namespace AlveZa
                                         // The cursor rewinds to the start of the last item read,
                                         // so the following EndSection is processed normally and
                                         // sets currentY.
-                                        cursor.aem(sectionStart);
+                                        cursor.SeekTo(sectionStart);
                                     }
                                     else
                                     {
@@ -688,17 +688,17 @@ namespace AlveZa
                                 // cells to the smallest fitted size so the row shrinks evenly. For
                                 // fitted sizes 8 and 6.5 against a 9-point font, every cell
                                 // becomes 6.5.
-                                long rowStart = cursor.bgu();
+                                long rowStart = cursor.GetBlockEndPosition();
                                 float minFontSize = float.MaxValue;
                                 double maxFontSize = 0;
                                 bool shrink = false;
-                                while ((item = (tBase)cursor.bgv()) != null &&
+                                while ((item = (tBase)cursor.ReadBlock()) != null &&
                                        item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
                                 {
                                     if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
                                     {
                                         tText tText = (tText)item;
-                                        string str = cursor.aem(tText.Text, Printer.RenderContext != null);
+                                        string str = cursor.SeekTo(tText.Text, Printer.RenderContext != null);
                                         FieldMap field = currentSection.apv[tText.ControlId];
                                         float fittedSize = field.aid(Printer, str, mixedGraphics, tText.controlFormat);
                                         // A shrink is needed only if at least one cell cannot fit
@@ -711,8 +711,8 @@ namespace AlveZa
 
                                 if (shrink)
                                 {
-                                    cursor.aem(rowStart);
-                                    while ((item = (tBase)cursor.bgv()) != null &&
+                                    cursor.SeekTo(rowStart);
+                                    while ((item = (tBase)cursor.ReadBlock()) != null &&
                                            item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
                                     {
                                         if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
@@ -725,7 +725,7 @@ namespace AlveZa
 
                                 // The cursor rewinds so the row's items are then drawn normally
                                 // with the adjusted fonts.
-                                cursor.aem(rowStart);
+                                cursor.SeekTo(rowStart);
                                 break;
                             }
                         case ElementKind.Text:
@@ -771,7 +771,7 @@ namespace AlveZa
                                     }
                                     else if (obj is string)
                                     {
-                                        string str = cursor.aem(obj as string, Printer.RenderContext != null);
+                                        string str = cursor.SeekTo(obj as string, Printer.RenderContext != null);
                                         // rowOffsetTotal shifts text down by the heights
                                         // accumulated across page breaks in continuous output.
                                         // Images and barcodes are placed at currentY alone.
@@ -784,7 +784,7 @@ namespace AlveZa
                                 {
                                     // Continuous (Excel) output uses the raw ExcelText value
                                     // instead of the display text.
-                                    string str2 = cursor.aem(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
+                                    string str2 = cursor.SeekTo(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
                                         Printer.RenderContext != null);
                                     field.Render(Printer, currentY + rowOffsetTotal, str2, tText1.DataType, mixedGraphics,
                                         tText1.controlFormat, true, currentSection.apj);
@@ -811,13 +811,13 @@ namespace AlveZa
                                     this.isPrinting = true;
                                     this.hasPendingOutput = true;
                                     tPdfRef tPdfRef = (tPdfRef)item;
-                                    long savedPosition = cursor.bgu();
+                                    long savedPosition = cursor.GetBlockEndPosition();
                                     // The look-ahead happens before drawing so HasMorePages
                                     // reflects whether anything follows this PDF page, with copy
                                     // repeats included. The embedded page then fills the whole
                                     // sheet and ends it.
-                                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                                    cursor.aem(savedPosition);
+                                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                                    cursor.SeekTo(savedPosition);
                                     mixedGraphics.ClearPage();
                                     // PdfNo indexes the documents collected in avu when Pdf items
                                     // were read, so the Pdf item must come before its references
@@ -849,9 +849,9 @@ namespace AlveZa
                                         e.HasMorePages = true;
                                         return;
                                     }
-                                    long savedPosition = cursor.bgu();
-                                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                                    cursor.aem(savedPosition);
+                                    long savedPosition = cursor.GetBlockEndPosition();
+                                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                                    cursor.SeekTo(savedPosition);
                                     return;
                                 }
                                 break;

@@ -9,6 +9,13 @@ namespace AlveZa
         /// </summary>
         internal sealed class TotalsSet
         {
+            /// <summary>count totals for the field with number index (0: all fields, -1: pending).</summary>
+            public TotalsSet(int count, int index)
+            {
+                totals = new decimal[count];
+                Index = index;
+            }
+
             private decimal[] totals;
 
             public int Index;

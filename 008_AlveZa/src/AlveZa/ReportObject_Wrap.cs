@@ -412,6 +412,20 @@ namespace AlveZa
         {
             private System.IO.BinaryReader reader;
 
+            /// <summary>Opens a page stream at its start and applies its header to the settings.</summary>
+            public DataEngine(System.IO.Stream stream, AlveZaPrinterSettings root)
+                : this(stream, root, out _, out _)
+            {
+            }
+
+            public DataEngine(System.IO.Stream stream, AlveZaPrinterSettings root, out string caption, out string trialMessage)
+            {
+                reader = new System.IO.BinaryReader(stream);
+                SeekTo(0);
+                currentPage = 1;
+                (caption, trialMessage) = ApplyHeader(root);
+            }
+
             public System.IO.Stream GetStream() => reader.BaseStream;
 
             public long GetBlockEndPosition() => blockEndPosition;

@@ -56,7 +56,7 @@ namespace AlveZa
                     atEnd = false;
                     // Replays every element the engine reads back from this writer's stream until
                     // it returns null.
-                    while ((element = (tBase) engine.bgv()) != null)
+                    while ((element = (tBase) engine.ReadBlock()) != null)
                     {
                         if (element.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
                         {
