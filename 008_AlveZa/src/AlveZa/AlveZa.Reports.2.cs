@@ -440,13 +440,13 @@ namespace AlveZa {
             internal string Label;
             internal int[] ColumnIndexes;
             internal int[] RowIndexes;
-            int[] ParseIndexes(string indices, string totalVarType) {
             /// <summary>One match of TotalPattern: its kind ("pageTotals"), the whole text and its column list.</summary>
             internal TotalVar(Match match) {
                 Name2 = match.Groups[1].Value;
                 Label = match.Value;
                 ColumnIndexes = ParseIndexes(match.Groups[2].Value, Name2);
             }
+            int[] ParseIndexes(string indices, string totalVarType) {
                 if (string.IsNullOrEmpty(indices)) {
                     return null;
                 }
