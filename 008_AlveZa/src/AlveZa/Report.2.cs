@@ -28,13 +28,13 @@ namespace AlveZa
             {
                 case "System.Int32":
                     int intValue = (int)value;
-                    value = intValue.ToString(format ?? string.Empty, Env.__nfe5970513392859b6c745b0c());
+                    value = intValue.ToString(format ?? string.Empty, Env.GetCulture());
                     kind = "Int";
                     break;
 
                 case "System.Int64":
                     long longValue = (long)value;
-                    value = longValue.ToString(format ?? string.Empty, Env.__nfe5970513392859b6c745b0c());
+                    value = longValue.ToString(format ?? string.Empty, Env.GetCulture());
                     kind = "Int";
                     break;
 
@@ -60,7 +60,7 @@ namespace AlveZa
                     // example Time gives "ddMMHHmmss". Other dates use the culture's default
                     // format.
                     if (format == null) format = name == "Time" ? "ddMMHHmmss" : name == "Date" ? "ddMMyyyy" : string.Empty;
-                    value = dt.ToLocalTime().ToString(format, Env.__nfe5970513392859b6c745b0c());
+                    value = dt.ToLocalTime().ToString(format, Env.GetCulture());
                     kind = "Date";
                     // Because format is never null at this point, ada is reached only when
                     // Printer.axo is set.
@@ -100,12 +100,12 @@ namespace AlveZa
 
         internal virtual string FormatDecimal(decimal value)
         {
-            return value.ToString("#,##0.##", Env.__nfe5970513392859b6c745b0c());
+            return value.ToString("#,##0.##", Env.GetCulture());
         }
 
         internal virtual string FormatDecimalWithFormat(decimal value, string format)
         {
-            return value.ToString(format, Env.__nfe5970513392859b6c745b0c());
+            return value.ToString(format, Env.GetCulture());
         }
 
         /// <summary>
@@ -117,12 +117,12 @@ namespace AlveZa
             int language = Env.__nd0058c455ed39e377575311a();
             try
             {
-                Env.__nfe5970513392859b6c745b0c(1033);
+                Env.SetCopyCount(1033);
                 record.ALSetView(view);
             }
             finally
             {
-                Env.__nfe5970513392859b6c745b0c(language);
+                Env.SetCopyCount(language);
             }
         }
 
@@ -135,19 +135,19 @@ namespace AlveZa
                 // again. The property never returns null.
                 if (companyCode == null)
                 {
-                    companyCode = Env?.__nfe5970513392859b6c745b0c();
+                    companyCode = Env?.GetInfoText();
                 }
                 return companyCode ?? string.Empty;
             }
         }
 
-        public string RequestPageCaptions { get { return Env?.__nfe5970513392859b6c745b0c(true); } }
+        public string RequestPageCaptions { get { return Env?.FormatBoolean(true); } }
 
-        public string RequestPageValues { get { return Env?.__nfe5970513392859b6c745b0c(false); } }
+        public string RequestPageValues { get { return Env?.FormatBoolean(false); } }
 
         internal object RenderRequest(Descriptor request)
         {
-            return Env.__nfe5970513392859b6c745b0c(request, this);
+            return Env.ApplyMetaItem(request, this);
         }
 
         private void DrawErrorRow(tError error, MixedGraphics graphics, bool bold)
@@ -209,7 +209,7 @@ namespace AlveZa
             bool stop = false;
             while (!stop && (item = (tBase)cursor.ReadBlock()) != null)
             {
-                switch (item.__n5079c28a0a9fc567a6a3ba48())
+                switch (item.GetKind())
                 {
                     case ElementKind.Pdf:
                         {
@@ -412,7 +412,7 @@ namespace AlveZa
                 // on. When the stream runs out, HasMorePages is settled by the copy logic below.
                 while ((item = (tBase)cursor.ReadBlock()) != null)
                 {
-                    switch (item.__n5079c28a0a9fc567a6a3ba48())
+                    switch (item.GetKind())
                     {
                         case ElementKind.Watermark:
                             {
@@ -532,9 +532,9 @@ namespace AlveZa
                                         // This scans the block's opening items for a SubPdf before
                                         // the first section. If one is found, isPrinting stays set
                                         // so the next NewPage does not end the page a second time.
-                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.GetKind() != ElementKind.StartSection)
                                         {
-                                            if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.SubPdf)
+                                            if (item.GetKind() == ElementKind.SubPdf)
                                             {
                                                 isPrinting = true;
                                                 break;
@@ -570,9 +570,9 @@ namespace AlveZa
                                         // If the block begins with its own NewPage, its page
                                         // number is taken now and isPrinting is set so that
                                         // NewPage does not start a second page.
-                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.GetKind() != ElementKind.StartSection)
                                         {
-                                            if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
+                                            if (item.GetKind() == ElementKind.NewPage)
                                             {
                                                 isPrinting = true;
                                                 Printer.avi = ((tNewPage)item).PageNo;
@@ -632,11 +632,11 @@ namespace AlveZa
                                         {
                                             sectionStart = cursor.GetBlockEndPosition();
                                             item = (tBase)cursor.ReadBlock();
-                                        } while (item != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.EndSection);
+                                        } while (item != null && item.GetKind() != ElementKind.EndSection);
 
                                         // The loop can also stop at the end of the stream, where
                                         // item is null and this test would throw.
-                                        if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.EndSection)
+                                        if (item.GetKind() == ElementKind.EndSection)
                                         {
                                             double pageOffset = ((tEndSection)item).PageOffset;
                                             // Only the part of the section's height that lies
@@ -693,9 +693,9 @@ namespace AlveZa
                                 double maxFontSize = 0;
                                 bool shrink = false;
                                 while ((item = (tBase)cursor.ReadBlock()) != null &&
-                                       item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
+                                       item.GetKind() != ElementKind.RowOffset)
                                 {
-                                    if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
+                                    if (item.GetKind() == ElementKind.Text)
                                     {
                                         tText tText = (tText)item;
                                         string str = cursor.SeekTo(tText.Text, Printer.RenderContext != null);
@@ -713,9 +713,9 @@ namespace AlveZa
                                 {
                                     cursor.SeekTo(rowStart);
                                     while ((item = (tBase)cursor.ReadBlock()) != null &&
-                                           item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
+                                           item.GetKind() != ElementKind.RowOffset)
                                     {
-                                        if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
+                                        if (item.GetKind() == ElementKind.Text)
                                         {
                                             tText tText = (tText)item;
                                             currentSection.apv[tText.ControlId].FontSize = minFontSize;

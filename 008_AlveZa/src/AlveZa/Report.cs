@@ -736,15 +736,15 @@ namespace AlveZa
             else if (upperSource == StringLookup.Get(1335226051))
             {
                 // A matching source name looks up the bare field name, without a source.
-                value = Env.ResolveValue(name, out format, formatString);
+                value = Env.ReadFieldValue(name, out format, formatString);
             }
-            else if (HasScriptHost() && !Env.HasSource(source))
+            else if (HasScriptHost() && !Env.IsReservedName(source))
             {
                 value = FormatValue(source + "-" + name, out format, formatString);
             }
             else
             {
-                value = Env.ResolveValue(source, name, out format, formatString);
+                value = Env.GetFieldValueAndText(source, name, out format, formatString);
             }
 
             // Any unresolved value ends in an exception naming the source and the field. A null
@@ -804,12 +804,12 @@ namespace AlveZa
             }
 
             if (upperSource == StringLookup.Get(1335226051))
-                return Env.GetValue(name);
+                return Env.GetVariable(name);
 
-            if (HasScriptHost() && !Env.HasSource(source))
+            if (HasScriptHost() && !Env.IsReservedName(source))
                 return EvaluateScript(source + "-" + name);
 
-            return Env.GetValue(source, name);
+            return Env.GetFieldValue(source, name);
         }
 
         /// <summary>
@@ -856,13 +856,13 @@ namespace AlveZa
             {
                 // With a script host, environment fields take priority. Names the environment does
                 // not find fall back to the script.
-                value = Env.ResolveValue(name, out format, out bool found, formatString);
+                value = Env.ReadFieldValueWithFlag(name, out format, out bool found, formatString);
                 if (!found)
                     value = FormatValue(name, out format, formatString);
             }
             else
             {
-                value = Env.ResolveValue(name, out format, formatString);
+                value = Env.ReadFieldValue(name, out format, formatString);
             }
             return value;
         }
@@ -888,13 +888,13 @@ namespace AlveZa
             {
                 // This uses the same order as ResolveName: environment values first, then the
                 // script, but it returns raw values instead of formatted ones.
-                value = Env.GetValue(expression, out bool found);
+                value = Env.GetOptionalValue(expression, out bool found);
                 if (!found)
                     value = EvaluateScript(expression);
             }
             else
             {
-                value = Env.GetValue(expression);
+                value = Env.GetVariable(expression);
             }
             return value;
         }
@@ -914,7 +914,7 @@ namespace AlveZa
                 Script.AddHostObject(this, StringLookup.Get(1335165676), false);
                 Script.Execute(StringLookup.Get(1335225685));
                 Script.Execute(StringLookup.Get(1335225590));
-                Env.RegisterScriptObjects(Script, report.scriptVariables);
+                Env.BindScriptHost(Script, report.scriptVariables);
                 foreach (Descriptor descriptor in scriptObjects)
                 {
                     // If one descriptor fails, an error is recorded and the rest are still

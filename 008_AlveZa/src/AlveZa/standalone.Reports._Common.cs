@@ -58,7 +58,7 @@ namespace AlveZa
                     // it returns null.
                     while ((element = (tBase) engine.ReadBlock()) != null)
                     {
-                        if (element.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
+                        if (element.GetKind() == ElementKind.NewPage)
                         {
                             // atEnd is measured after the previous element, so a NewPage is marked
                             // LastPage only when the stream position had reached aqw as that
@@ -526,56 +526,56 @@ namespace AlveZa
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174520)) ?? report.bgi(ReportMessages.GetLocalizedString01(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174520)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString01(), true);
                 }
             }
             public string Total
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174504)) ?? report.bgi(ReportMessages.GetLocalizedString13(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174504)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString13(), true);
                 }
             }
             public string SubTotal
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174484)) ?? report.bgi(ReportMessages.GetLocalizedString11(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174484)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString11(), true);
                 }
             }
             public string InclTax
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174469)) ?? report.bgi(ReportMessages.GetLocalizedString07(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174469)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString07(), true);
                 }
             }
             public string ExclTax
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174327)) ?? report.bgi(ReportMessages.GetLocalizedString03(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174327)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString03(), true);
                 }
             }
             public string TaxAmount
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174305)) ?? report.bgi(ReportMessages.GetLocalizedString12(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174305)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString12(), true);
                 }
             }
             public string YourReference
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174289)) ?? report.bgi(ReportMessages.GetLocalizedString15(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174289)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString15(), true);
                 }
             }
             public string Filter
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174277)) ?? report.bgi(ReportMessages.GetLocalizedString04(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174277)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString04(), true);
                 }
             }
         }
