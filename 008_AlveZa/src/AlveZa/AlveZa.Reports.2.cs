@@ -344,6 +344,10 @@ namespace AlveZa {
         }
         public class ScriptHost {
             private Jint.Engine engine;
+            /// <summary>A script engine that formats dates and numbers in the report's culture and time zone.</summary>
+            public ScriptHost(System.Globalization.CultureInfo culture, TimeZoneInfo timeZone) {
+                engine = new Jint.Engine(options => options.Culture(culture).LocalTimeZone(timeZone ?? TimeZoneInfo.Local));
+            }
             private List<String> pendingReferences;
             public void AddHostObject(Report.ScriptBuilder Builder) {
                 // Constraints are reset after running the generated script so that later

@@ -184,6 +184,125 @@ namespace AlveZa
             {
                 throw new NotSupportedException();
             }
+
+            internal override int GetLanguageId()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override System.Globalization.CultureInfo GetCulture()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override TimeZoneInfo GetTimeZone()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override DateTime GetToday()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override DateTime GetTime()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string GetReportName()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string Caption()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string GetCustomRegion()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override void SetCustomRegion(string region)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override bool GetIsWindowsClient()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string Client => throw new NotSupportedException();
+
+            internal override bool KeepParentLinks => throw new NotSupportedException();
+
+            internal override bool EmbedFonts()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override bool OnMessageDefined()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override bool IsOnPreDataItemDefined()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string GetFieldFormat(string dataItemId, string fieldName)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override string GetGroupKey(string dataItemId, int groupIndex)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override IEnumerable<int> GetTotalLevels(string dataItemId, int[] printOrders)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override int GetPaperSource()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override int GetFirstPagePaperSource()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override int GetLastPagePaperSource()
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override (ImageBytes image, bool initWatermarkOutsideAddPage) GetWatermarkForReport(string watermarkType)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override void SetPageData(bool showFooter)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override void SaveAsNavReport(SpreadsheetExporter exporter, string dataItemId)
+            {
+                throw new NotSupportedException();
+            }
+
+            internal override void CompleteExport(string exportTarget, Stream output)
+            {
+                throw new NotSupportedException();
+            }
         }
     }
 }

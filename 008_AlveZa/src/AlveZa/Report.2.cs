@@ -114,7 +114,7 @@ namespace AlveZa
         /// </summary>
         private void SetRecordView(NavRecord record, string view)
         {
-            int language = Env.__nd0058c455ed39e377575311a();
+            int language = Env.GetLanguageId();
             try
             {
                 Env.SetCopyCount(1033);

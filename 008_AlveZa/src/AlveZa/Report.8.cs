@@ -690,6 +690,31 @@ namespace AlveZa
             internal abstract IEnumerable<int> FilterIndices(string name, int[] indices);
             internal abstract object ApplyMetaItem(Descriptor item, Report report);
             internal abstract string FormatDecimal(decimal value, string format, int decimals);
+            internal abstract int GetLanguageId();
+            internal abstract System.Globalization.CultureInfo GetCulture();
+            internal abstract TimeZoneInfo GetTimeZone();
+            internal abstract DateTime GetToday();
+            internal abstract DateTime GetTime();
+            internal abstract string GetReportName();
+            internal abstract string Caption();
+            internal abstract string GetCustomRegion();
+            internal abstract void SetCustomRegion(string region);
+            internal abstract bool GetIsWindowsClient();
+            internal abstract string Client { get; }
+            internal abstract bool KeepParentLinks { get; }
+            internal abstract bool EmbedFonts();
+            internal abstract bool OnMessageDefined();
+            internal abstract bool IsOnPreDataItemDefined();
+            internal abstract string GetFieldFormat(string dataItemId, string fieldName);
+            internal abstract string GetGroupKey(string dataItemId, int groupIndex);
+            internal abstract IEnumerable<int> GetTotalLevels(string dataItemId, int[] printOrders);
+            internal abstract int GetPaperSource();
+            internal abstract int GetFirstPagePaperSource();
+            internal abstract int GetLastPagePaperSource();
+            internal abstract (ImageBytes image, bool initWatermarkOutsideAddPage) GetWatermarkForReport(string watermarkType);
+            internal abstract void SetPageData(bool showFooter);
+            internal abstract void SaveAsNavReport(SpreadsheetExporter exporter, string dataItemId);
+            internal abstract void CompleteExport(string exportTarget, Stream output);
 
             private bool IsCanceled;
 

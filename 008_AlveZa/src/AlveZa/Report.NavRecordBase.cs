@@ -113,13 +113,13 @@ namespace AlveZa {
                             if(Context.bjc(11)) {
                                 translationRecord = new NavRecord(Context.Owner, 11, 0);
                                 try {
-                                    NavValue[] languageKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.LanguageName(Context.__nd0058c455ed39e377575311a()))};
+                                    NavValue[] languageKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.LanguageName(Context.GetLanguageId()))};
                                     // The current language is tried first, then the primary
                                     // language.
                                     if (translationRecord.ALGet(DataError.TrapError, languageKey)) {
                                         text = translationRecord.GetFieldValue(3).ToString();
                                     } else {
-                                        NavValue[] primaryKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.PrimaryLanguageName(Context.__nd0058c455ed39e377575311a()))};
+                                        NavValue[] primaryKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.PrimaryLanguageName(Context.GetLanguageId()))};
                                         if (translationRecord.ALGet(DataError.TrapError, primaryKey)) {
                                             text = translationRecord.GetFieldValue(3).ToString();
                                         }
@@ -315,7 +315,7 @@ namespace AlveZa {
                         // relation's source table has an entry in RelatedTableIds.
                         if (!asCaption && RelatedTableIds.TryGetValue(relation.SourceTableId, out tableId)) {
                             if (ValueCache.TryGetValue(
-                                name + "\t" + Context.__nd0058c455ed39e377575311a() + "\t" + text, out result)) {
+                                name + "\t" + Context.GetLanguageId() + "\t" + text, out result)) {
                                 return result;
                             }
 
@@ -330,11 +330,11 @@ namespace AlveZa {
                                                      (translation.GetFieldValue(2) is NavInteger ?
                                                       (NavValue)NavInteger.Create(
                                                           Context.
-                                                              __nd0058c455ed39e377575311a()) :
+                                                              GetLanguageId()) :
                                                       (NavValue)new NavCode(3,
                                                           MultiLanguageString.LanguageName(
                                                               Context.
-                                                                  __nd0058c455ed39e377575311a())))};
+                                                                  GetLanguageId())))};
                                     // The fallback uses the parent culture's LCID, so a regional
                                     // culture falls back to its neutral language.
                                     NavValue[] primaryKey = new NavValue[] {
@@ -342,20 +342,20 @@ namespace AlveZa {
                                                     (translation.GetFieldValue(2) is NavInteger ?
                                                      (NavValue)NavInteger.Create(
                                                          new System.Globalization.CultureInfo(
-                                                             Context.__nd0058c455ed39e377575311a()).
+                                                             Context.GetLanguageId()).
                                                              Parent.LCID) :
                                                      (NavValue)new NavCode(3,
                                                          MultiLanguageString.
                                                              PrimaryLanguageName(
                                                                  Context.
-                                                                     __nd0058c455ed39e377575311a())))};
+                                                                     GetLanguageId())))};
                                     // The current language is tried first. The primary key is used
                                     // only when that lookup misses.
                                     if (translation.ALGet(DataError.TrapError, languageKey) || translation.ALGet(DataError.TrapError, primaryKey)) {
                                         result = translation.GetFieldValue(3).ToString();
                                         if (ValueCache.Count<100) {
                                             ValueCache.Add(
-                                                name + "\t" + Context.__nd0058c455ed39e377575311a() +
+                                                name + "\t" + Context.GetLanguageId() +
                                                 "\t" + text, result);
                                         }
 
