@@ -810,10 +810,10 @@ namespace AlveZa
                 {
                     // Links the main set and every total column to the pending set; TotalColumns
                     // must exist whenever PendingTotals does.
-                    MainTotals.afl(PendingTotals);
+                    MainTotals.AddTotals(PendingTotals);
                     foreach (TotalsSet totals in TotalColumns)
                     {
-                        totals.afl(PendingTotals);
+                        totals.AddTotals(PendingTotals);
                     }
                 }
             }
@@ -827,20 +827,20 @@ namespace AlveZa
                 {
                     throw new System.Exception(string.Format(StringLookup.gp(1335175934), DataItemId, index));
                 }
-                if (index >= PendingTotals.afk())
+                if (index >= PendingTotals.GetLength())
                 {
                     TotalsSet previousPending = this.PendingTotals;
                     TotalsSet[] previousColumns = this.TotalColumns;
                     this.TotalsSetId = index + 1;
                     CreateTotals();
                     // The main set is copied from the new empty instance and not from the old one.
-                    MainTotals.afk(MainTotals);
-                    PendingTotals.afk(previousPending);
+                    MainTotals.CopyFrom(MainTotals);
+                    PendingTotals.CopyFrom(previousPending);
                     if (this.TotalColumns != null)
                     {
                         for (int i = 0; i < previousColumns.Length; i++)
                         {
-                            this.TotalColumns[i].afk(previousColumns[i]);
+                            this.TotalColumns[i].CopyFrom(previousColumns[i]);
                         }
                     }
                 }
@@ -848,7 +848,7 @@ namespace AlveZa
             internal void AddTotal(int index, decimal amount)
             {
                 SetTotalIndex(index);
-                PendingTotals.afk(index, amount);
+                PendingTotals.SetTotal(index, amount);
             }
             /// <summary>
             /// Kind -3 returns main plus pending, -2 clears pending, -1 reads pending, 0 reads
@@ -861,21 +861,21 @@ namespace AlveZa
                 switch (kind)
                 {
                     case (-3):
-                        return MainTotals.bhn(index) + PendingTotals.bhn(index);
+                        return MainTotals.GetTotal(index) + PendingTotals.GetTotal(index);
                     case (-2):
-                        PendingTotals.afk(index, decimal.Zero);
+                        PendingTotals.SetTotal(index, decimal.Zero);
                         return decimal.Zero;
                     case (-1):
-                        return PendingTotals.bhn(index);
+                        return PendingTotals.GetTotal(index);
                     case (0):
-                        return MainTotals.bhn(index);
+                        return MainTotals.GetTotal(index);
                     default:
                         foreach (TotalsSet totals in TotalColumns)
                         {
-                            if (totals.afj == kind)
+                            if (totals.Index == kind)
                             {
-                                decimal amount = totals.bhn(index);
-                                totals.afk(index, decimal.Zero);
+                                decimal amount = totals.GetTotal(index);
+                                totals.SetTotal(index, decimal.Zero);
                                 return amount;
                             }
                         }
@@ -890,14 +890,14 @@ namespace AlveZa
             {
                 if (PendingTotals != null)
                 {
-                    this.MainTotals.bho();
-                    this.PendingTotals.bho();
+                    this.MainTotals.ClearTotals();
+                    this.PendingTotals.ClearTotals();
                 }
                 if (this.HasTotalColumns())
                 {
                     foreach (TotalsSet totals in TotalColumns)
                     {
-                        totals.bho();
+                        totals.ClearTotals();
                     }
                 }
                 // Rebuilt in reverse order of TotalFieldNos, so TotalsCausedBy reports the field
@@ -910,7 +910,7 @@ namespace AlveZa
             }
             internal void ClearPendingTotals()
             {
-                PendingTotals?.bho();
+                PendingTotals?.ClearTotals();
             }
             /// <summary>
             /// Works out the height sums for each section: headers gather the following header-like
