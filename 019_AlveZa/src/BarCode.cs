@@ -85,6 +85,12 @@ namespace AlveZa
             Control.Dispose();
         }
 
+        /// <summary>The engine's call: drawn through the Graphics overload on each surface of the canvas.</summary>
+        internal static void Draw(RectangleF BoxF, string Text, Dictionary<string, string> Properties, MixedGraphics g, float scaleFactor, FontHelper fontHelper, Font font, int pageLimit, bool notPdf)
+        {
+            g.DrawWith(BoxF, (box, graphics) => Draw(box, Text, Properties, graphics));
+        }
+
         /// <summary>
         /// BoxF is in inches and is converted with the device DPI: a 2 in wide box at 300 dpi
         /// becomes 600 px.

@@ -112,6 +112,12 @@ namespace AlveZa
             else throw new Exception("Chart must have a Data Member");
         }
 
+        /// <summary>The engine's call: drawn through the Graphics overload on each surface of the canvas.</summary>
+        internal static void Draw(RectangleF BoxF, DataSet Set, Dictionary<string, string> Properties, MixedGraphics g, float scaleFactor, FontHelper fontHelper)
+        {
+            g.DrawWith(BoxF, (box, graphics) => Draw(box, Set, Properties, graphics));
+        }
+
         public static void Draw(RectangleF BoxF, DataSet Set, Dictionary<string, string> Properties, Graphics g)
         {
             try

@@ -129,6 +129,12 @@ namespace AlveZa
             return B;
         }
 
+        /// <summary>The engine's call: drawn through the Graphics overload on each surface of the canvas.</summary>
+        internal static void Draw(RectangleF BoxF, string Text, Dictionary<string, string> Properties, MixedGraphics g, FontHelper fontHelper)
+        {
+            g.DrawWith(BoxF, (box, graphics) => Draw(box, Text, Properties, graphics));
+        }
+
         public static void Draw(RectangleF BoxF, string Text, Dictionary<string, string> Properties, Graphics g)
         {
             Gauge G = new Gauge(new Size((int)(BoxF.Width *g.DpiX), (int)(BoxF.Height*g.DpiY)),Properties);

@@ -116,6 +116,12 @@ namespace AlveZa
             return new Bitmap(Control.Width, Control.Height);
         }
 
+        /// <summary>The engine's call: drawn through the Graphics overload on each surface of the canvas.</summary>
+        internal static void Draw(RectangleF BoxF, DataSet Set, Dictionary<string, string> Properties, MixedGraphics g, float scaleFactor, FontHelper fontHelper)
+        {
+            g.DrawWith(BoxF, (box, graphics) => Draw(box, Set, Properties, graphics));
+        }
+
         public static void Draw(RectangleF BoxF, DataSet Set, Dictionary<string, string> Properties, Graphics g)
         {
             // BoxF is in inches. Pixels are inches times the device DPI.

@@ -412,6 +412,32 @@ namespace AlveZa
                     PdfGraphics.FillPath(PdfBrush(brush), pdfPath);
         }
 
+        /// <summary>
+        /// Lets code written for a GDI+ Graphics draw a box (in inches): on the GDI surface
+        /// directly, and for PDF into a bitmap of the box that is then placed on the page.
+        /// </summary>
+        internal void DrawWith(RectangleF box, Action<RectangleF, Graphics> draw)
+        {
+            if (ToGdi)
+                draw(box, Graphics);
+            if (!ToPdf || box.Width <= 0 || box.Height <= 0)
+                return;
+            const float dpi = 300f;
+            using (var bitmap = new Bitmap(Math.Max(1, (int)(box.Width * dpi)), Math.Max(1, (int)(box.Height * dpi))))
+            {
+                bitmap.SetResolution(dpi, dpi);
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.PageUnit = GraphicsUnit.Inch;
+                    draw(new RectangleF(0, 0, box.Width, box.Height), g);
+                }
+                var unit = pageUnit;
+                pageUnit = GraphicsUnit.Inch;
+                PdfGraphics.DrawImage(bitmap, Pdf(box));
+                pageUnit = unit;
+            }
+        }
+
         private static DXFont PdfFont(Font font) => (DXFont)font;
 
         private static DXSolidBrush PdfBrush(Brush brush) => new DXSolidBrush(brush is SolidBrush solid ? solid.Color : Color.Black);
