@@ -436,10 +436,10 @@ namespace AlveZa
         private void OnSavePDF(object sender, EventArgs e)
         {
             // save as pdf
-            if (Report.AlveZaPrinterSettings.HasPrinterFor(Report.ExportFormat.PDF))
+            if (Report.AlveZaPrinterSettings.IsPrinterOutput(Report.OutputFormat.PDF))
             {
                 // With a PDF printer configured, the whole document is printed through it.
-                Report.AlveZaPrinterSettings.ApplyPrinterFor(Document, Report.ExportFormat.PDF, false);
+                Report.AlveZaPrinterSettings.ApplyPrinterName(Document, Report.OutputFormat.PDF, false);
 
                 // Overrides any range left over from an earlier Print.
                 Document.PrinterSettings.PrintRange = PrintRange.AllPages;

@@ -162,7 +162,7 @@ namespace AlveZa {
                 // The extension is compared in lower case. Anything not recognised as a file type
                 // is taken as a printer name: "HP.Color" has the extension ".color" and prints on
                 // the server.
-                OutputType = (extension == ".pdf") ? OutputFormat.Pdf : ((extension == ".xps" || extension == StringLookup.Get(1335176756)) ? OutputFormat.Xps : ((extension == ".bmp") ? OutputFormat.Bitmap : (extension == ".htm" || extension == ".html") ? OutputFormat.Html : OutputFormat.PrintOnServer));
+                OutputType = (extension == ".pdf") ? OutputFormat.PDF : ((extension == ".xps" || extension == StringLookup.Get(1335176756)) ? OutputFormat.Xps : ((extension == ".bmp") ? OutputFormat.Bitmap : (extension == ".htm" || extension == ".html") ? OutputFormat.Html : OutputFormat.PrintOnServer));
                 if (OutputType == OutputFormat.PrintOnServer) {
                     // For server printing the source names the printer; otherwise it is the output
                     // path.

@@ -1241,7 +1241,7 @@ namespace AlveZa
                                         // explicit argument, merges the parsed date into the text.
                                         if (!mixedFormatting && (!bNavFormat || argument != null))
                                             return val;
-                                        return Report.MergeDate(CurrReport.ParseDate((string)value), val);
+                                        return Report.ToShortYearFormat(CurrReport.ParseDate((string)value), val);
                                     case "Time":
                                         return !bNavFormat ? CurrReport.FormatTime((string)value) : CurrReport.ParseTime((string)value).ToString(argument ?? "T", ci);
                                     case "Image":
@@ -3023,7 +3023,7 @@ namespace AlveZa
                     using (var inputStream = new MemoryStream(Convert.FromBase64String(ts.CurrReport.Pdf)))
                     using (var temporaryStream = new MemoryStream())
                     {
-                        Report.NormalizePdf(temporaryStream, inputStream, null);
+                        Report.ConvertToPdfA3(temporaryStream, inputStream, null);
                         using (var document = new PdfDocumentProcessor())
                         {
                             document.LoadDocument(temporaryStream, false);
@@ -3031,13 +3031,13 @@ namespace AlveZa
                             var k = fc.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
                             if (k == null)
                             {
-                                Report.MarkUnlicensed(document);
+                                Report.AddWatermarkPage(document);
                             }
                             {
                                 var invoice = ts.CurrReport.ZugFeRDXml();
                                 var profile = InvoiceProfiles.ParseProfile(ts.CurrReport.JsonProfile);
                                 var version2 = InvoiceProfiles.ToPdfVersion(InvoiceProfiles.ParseVersion(ts.CurrReport.JsonVersion));
-                                Report.AttachInvoice(document, profile, version2, invoice);
+                                Report.AttachZugferdData(document, profile, version2, invoice);
                             }
 
                             noOfPages = document.Document.Pages.Count + 1;

@@ -769,6 +769,8 @@ namespace AlveZa
             PdfPreview,
             PdfPrint,
             ExcelDataset,
+            Xps,
+            Bitmap,
             /// <summary>
             /// PrintOnServer has a fixed value of 255, apart from the 0–8 run of the other members.
             /// Adding members after ExcelDataset leaves its value unchanged.

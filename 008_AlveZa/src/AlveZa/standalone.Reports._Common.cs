@@ -508,6 +508,12 @@ namespace AlveZa
         public class CurrReportStandardCaptions
         {
             private Report report;
+
+            public CurrReportStandardCaptions(Report report)
+            {
+                this.report = report;
+            }
+
             public string Page
             {
                 get

@@ -30,7 +30,7 @@ namespace AlveZa
             //fill list of printers with available Printers
             System.Drawing.Printing.PrinterSettings.StringCollection coll = PrinterSettings.InstalledPrinters;
 
-            if (!Report.IsPrinterInstalled(defaultPrinterName))
+            if (!Report.IsInstalledPrinter(defaultPrinterName))
                 defaultPrinterName = PrinterHelper.DefaultPrinter;
 
             foreach (string item in coll)
