@@ -902,12 +902,12 @@ namespace AlveZa
 
             internal IEnumerable<int> EnumerateOrderedKeys(int[] record_, bool forward_)
             {
-                return new RecordValuesEnumerator(-2) { owner = this, keyFields = record_, forward = forward_ };
+                return GetChangedKeyFields(record_, forward_);
             }
 
             internal IEnumerable<int> EnumerateKeys(int[] record_)
             {
-                return new TableColumnEnumerator(-2) { owner = this, fieldNumbers = record_ };
+                return GetSortKeyFields(record_);
             }
         }
 
