@@ -117,7 +117,7 @@ namespace AlveZa
 					{
 						string format;
 						// The resolved value is turned into text without a null check.
-						object value = ResolveValue(column.Name, out format, null);
+						object value = ReadFieldValue(column.Name, out format, null);
 						yield return new KeyValuePair<string, string>(column.Name, value.ToString());
 					}
 				}
