@@ -615,16 +615,16 @@ namespace AlveZa
                                 {
                                     Printer.RenderContext.SetContext(tStartSection.DataItemId,
                                         dataItem1.Parent == null ? string.Empty : dataItem1.Parent.DataItemId,
-                                        tStartSection.SectionId, currentSection.aph);
+                                        tStartSection.SectionId, currentSection.Kind);
                                     // For continuous (Excel) output with a finite page height,
                                     // repeated headers and footers and transaction sections are
                                     // not drawn. Their items are skipped up to EndSection, and
                                     // their height is taken out of the running offset so the rows
                                     // below do not leave a gap.
                                     if (Printer.PageHeight != int.MaxValue &&
-                                        (currentSection.aph == DataSection.SectionKind.TransHeader || currentSection.aph == DataSection.SectionKind.TransFooter ||
-                                         (currentSection.aph == DataSection.SectionKind.Header && tStartSection.Where != WhereEnum.First ||
-                                          currentSection.aph == DataSection.SectionKind.Footer &&
+                                        (currentSection.Kind == DataSection.SectionKind.TransHeader || currentSection.Kind == DataSection.SectionKind.TransFooter ||
+                                         (currentSection.Kind == DataSection.SectionKind.Header && tStartSection.Where != WhereEnum.First ||
+                                          currentSection.Kind == DataSection.SectionKind.Footer &&
                                           tStartSection.Where != WhereEnum.Last)))
                                     {
                                         long sectionStart;
@@ -655,7 +655,7 @@ namespace AlveZa
                                     }
                                     else
                                     {
-                                        if (currentSection.aph == DataSection.SectionKind.Footer &&
+                                        if (currentSection.Kind == DataSection.SectionKind.Footer &&
                                             tStartSection.Where == WhereEnum.Last)
                                         {
                                             // A last-page footer in continuous output is placed
@@ -699,7 +699,7 @@ namespace AlveZa
                                     {
                                         tText tText = (tText)item;
                                         string str = cursor.SeekTo(tText.Text, Printer.RenderContext != null);
-                                        FieldMap field = currentSection.apv[tText.ControlId];
+                                        FieldMap field = currentSection.Properties[tText.ControlId];
                                         float fittedSize = field.aid(Printer, str, mixedGraphics, tText.controlFormat);
                                         // A shrink is needed only if at least one cell cannot fit
                                         // at its own font size.
@@ -718,7 +718,7 @@ namespace AlveZa
                                         if (item.GetKind() == ElementKind.Text)
                                         {
                                             tText tText = (tText)item;
-                                            currentSection.apv[tText.ControlId].FontSize = minFontSize;
+                                            currentSection.Properties[tText.ControlId].FontSize = minFontSize;
                                         }
                                     }
                                 }
@@ -731,7 +731,7 @@ namespace AlveZa
                         case ElementKind.Text:
                             {
                                 tText tText1 = (tText)item;
-                                FieldMap field = currentSection.apv[tText1.ControlId];
+                                FieldMap field = currentSection.Properties[tText1.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tText1.RealHeight;
@@ -794,7 +794,7 @@ namespace AlveZa
                         case ElementKind.DataSet:
                             {
                                 tDataSet tDataSet = (tDataSet)item;
-                                currentSection.apv[tDataSet.ControlId].aid(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
+                                currentSection.Properties[tDataSet.ControlId].aid(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
                                     tDataSet.XmlDataSet, mixedGraphics);
                                 break;
                             }
@@ -866,7 +866,7 @@ namespace AlveZa
                                     // items later refer to them by that index.
                                     this.pages.Add(imageOrPdf);
                                 }
-                                FieldMap field = currentSection.apv[tImage.ControlId];
+                                FieldMap field = currentSection.Properties[tImage.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tImage.RealHeight;
@@ -877,7 +877,7 @@ namespace AlveZa
                         case ElementKind.EmbeddedImage:
                             {
                                 tEmbeddedImage tEmbeddedImage = (tEmbeddedImage)item;
-                                FieldMap field = currentSection.apv[tEmbeddedImage.ControlId];
+                                FieldMap field = currentSection.Properties[tEmbeddedImage.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tEmbeddedImage.RealHeight;
@@ -888,7 +888,7 @@ namespace AlveZa
                         case ElementKind.ImageRef:
                             {
                                 tImageRef tImageRef = (tImageRef)item;
-                                FieldMap field = currentSection.apv[tImageRef.ControlId];
+                                FieldMap field = currentSection.Properties[tImageRef.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tImageRef.RealHeight;
@@ -900,7 +900,7 @@ namespace AlveZa
                         case ElementKind.Shape:
                             {
                                 tShape tShape = (tShape)item;
-                                FieldMap field = currentSection.apv[tShape.ControlId];
+                                FieldMap field = currentSection.Properties[tShape.ControlId];
                                 field.BoxHeight = tShape.RealHeight;
                                 field.aid(Printer, Convert.ToSingle(currentY), tShape.ExtraSpace, mixedGraphics);
                                 break;

@@ -931,11 +931,11 @@ namespace AlveZa
                 for (int i = 0; i < Sections.Count; i++)
                 {
                     section = Sections[i];
-                    if (section.aph == DataSection.SectionKind.None || section.aph == DataSection.SectionKind.TransHeader)
+                    if (section.Kind == DataSection.SectionKind.None || section.Kind == DataSection.SectionKind.TransHeader)
                     {
                         for (int j = i + 1; j < Sections.Count; j++)
                         {
-                            if (Sections[j].aph != DataSection.SectionKind.None && Sections[j].aph != DataSection.SectionKind.TransHeader)
+                            if (Sections[j].Kind != DataSection.SectionKind.None && Sections[j].Kind != DataSection.SectionKind.TransHeader)
                                 break;
                             // apk for a header is its own block plus every header-like section
                             // directly after it; for example heights 10, 5 and then a body make 5
@@ -943,9 +943,9 @@ namespace AlveZa
                             section.apk += Sections[j].apj;
                         }
                     }
-                    HasFooter |= section.aph == DataSection.SectionKind.Footer && !section.apn;
-                    HasFooterPage |= section.aph == DataSection.SectionKind.Footer && section.apo;
-                    if (section.aph == DataSection.SectionKind.None || section.aph == DataSection.SectionKind.TransHeader)
+                    HasFooter |= section.Kind == DataSection.SectionKind.Footer && !section.apn;
+                    HasFooterPage |= section.Kind == DataSection.SectionKind.Footer && section.apo;
+                    if (section.Kind == DataSection.SectionKind.None || section.Kind == DataSection.SectionKind.TransHeader)
                     {
                         HeaderSum += section.apj;
                     }
@@ -968,20 +968,20 @@ namespace AlveZa
                             }
                         }
                     }
-                    if (section.aph == DataSection.SectionKind.Footer && section.apn || section.aph == DataSection.SectionKind.TransFooter)
+                    if (section.Kind == DataSection.SectionKind.Footer && section.apn || section.Kind == DataSection.SectionKind.TransFooter)
                     {
                         FooterSum += section.apj;
                     }
                     else
                     {
-                        DataSection.SectionKind hdr = section.aph;
+                        DataSection.SectionKind hdr = section.Kind;
                         // Starts at i itself, so apm includes this section's own height.
                         for (int j = i; j < Sections.Count; j++)
                         {
                             DataSection next = Sections[j];
-                            if (next.aph == hdr ||
-                                next.aph == DataSection.SectionKind.Footer && next.apn ||
-                                next.aph == DataSection.SectionKind.TransFooter)
+                            if (next.Kind == hdr ||
+                                next.Kind == DataSection.SectionKind.Footer && next.apn ||
+                                next.Kind == DataSection.SectionKind.TransFooter)
                             {
                                 section.apm += next.apj;
                                 if (!next.app)
@@ -1025,7 +1025,7 @@ namespace AlveZa
                 int i = 0;
                 foreach (DataSection existing in Sections)
                 {
-                    if (section.aph < existing.aph) { Sections.Insert(i, section); return; }
+                    if (section.Kind < existing.Kind) { Sections.Insert(i, section); return; }
                     i++;
                 }
                 Sections.Add(section);
