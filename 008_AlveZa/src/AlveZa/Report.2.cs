@@ -356,8 +356,8 @@ namespace AlveZa
                         // image for every page.
                         if (PageImages.TryGetValue(Printer.avi, out pageImage) || PageImages.TryGetValue(0, out pageImage))
                         {
-                            (bfz()).aid(pageImage.ToImageOrPdf());
-                            (bfz()).RenderSections(Printer, mixedGraphics);
+                            (CreateBackgroundBand()).SetImage(pageImage.ToImageOrPdf());
+                            (CreateBackgroundBand()).RenderSections(Printer, mixedGraphics);
                         }
                     }
 
@@ -372,8 +372,8 @@ namespace AlveZa
 
                     if (hasErrors)
                     {
-                        bfb()?.RenderSections(Printer, mixedGraphics);
-                        bfv()?.RenderSections(Printer, mixedGraphics);
+                        CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                        CreateFooterBand()?.RenderSections(Printer, mixedGraphics);
                     }
                 }
 
@@ -609,7 +609,7 @@ namespace AlveZa
                                 tStartSection tStartSection = (tStartSection)item;
                                 DataItem dataItem1 = GetDataItem(tStartSection.DataItemId);
                                 currentSection = dataItem1.FindSection(tStartSection.SectionId);
-                                currentSection.apj = tStartSection.MaxHeight;
+                                currentSection.TopMargin2 = tStartSection.MaxHeight;
                                 double offset = tStartSection.PageOffset;
                                 if (Printer.RenderContext != null)
                                 {
@@ -645,7 +645,7 @@ namespace AlveZa
                                             // by 2.0, and with pageOffset 2.0 it drops by the full
                                             // 2.0.
                                             rowOffsetTotal = rowOffsetTotal - (pageOffset - (pageOffset >= currentY ? currentY : 0.0));
-                                            offset = currentSection.apo ? currentY : pageOffset;
+                                            offset = currentSection.IsPrintable ? currentY : pageOffset;
                                         }
                                         currentSection = null;
                                         // The cursor rewinds to the start of the last item read,
@@ -700,7 +700,7 @@ namespace AlveZa
                                         tText tText = (tText)item;
                                         string str = cursor.SeekTo(tText.Text, Printer.RenderContext != null);
                                         FieldMap field = currentSection.Properties[tText.ControlId];
-                                        float fittedSize = field.aid(Printer, str, mixedGraphics, tText.controlFormat);
+                                        float fittedSize = field.MeasureTextHeight(Printer, str, mixedGraphics, tText.controlFormat);
                                         // A shrink is needed only if at least one cell cannot fit
                                         // at its own font size.
                                         shrink |= fittedSize < field.FontSize;
@@ -750,7 +750,7 @@ namespace AlveZa
                                             ImageBytes imageBytes = new ImageBytes(FileSignatures.jr(barcodeData), barcodeData);
                                             ImageOrPdf imageOrPdf = imageBytes.ToImageOrPdf();
                                             field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics,
-                                                currentSection.apj - field.Top);
+                                                currentSection.TopMargin2 - field.Top);
                                         }
                                     }
                                     catch
@@ -767,7 +767,7 @@ namespace AlveZa
                                     {
                                         ImageOrPdf imageOrPdf = (obj as ImageBytes).ToImageOrPdf();
                                         field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics,
-                                            currentSection.apj - field.Top);
+                                            currentSection.TopMargin2 - field.Top);
                                     }
                                     else if (obj is string)
                                     {
@@ -776,7 +776,7 @@ namespace AlveZa
                                         // accumulated across page breaks in continuous output.
                                         // Images and barcodes are placed at currentY alone.
                                         field.Render(Printer, currentY + rowOffsetTotal, str, tText1.DataType, mixedGraphics,
-                                            tText1.controlFormat, true, currentSection.apj);
+                                            tText1.controlFormat, true, currentSection.TopMargin2);
                                     }
                                     break;
                                 }
@@ -787,14 +787,14 @@ namespace AlveZa
                                     string str2 = cursor.SeekTo(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
                                         Printer.RenderContext != null);
                                     field.Render(Printer, currentY + rowOffsetTotal, str2, tText1.DataType, mixedGraphics,
-                                        tText1.controlFormat, true, currentSection.apj);
+                                        tText1.controlFormat, true, currentSection.TopMargin2);
                                     break;
                                 }
                             }
                         case ElementKind.DataSet:
                             {
                                 tDataSet tDataSet = (tDataSet)item;
-                                currentSection.Properties[tDataSet.ControlId].aid(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
+                                currentSection.Properties[tDataSet.ControlId].DrawData(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
                                     tDataSet.XmlDataSet, mixedGraphics);
                                 break;
                             }
@@ -871,7 +871,7 @@ namespace AlveZa
                                 {
                                     field.BoxHeight = tImage.RealHeight;
                                 }
-                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.EmbeddedImage:
@@ -882,7 +882,7 @@ namespace AlveZa
                                 {
                                     field.BoxHeight = tEmbeddedImage.RealHeight;
                                 }
-                                field.RenderContent(Printer, currentY, field.bhq().Image, field.bhq().Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, field.GetImage().Image, field.GetImage().Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.ImageRef:
@@ -894,7 +894,7 @@ namespace AlveZa
                                     field.BoxHeight = tImageRef.RealHeight;
                                 }
                                 ImageOrPdf imageOrPdf = pages[tImageRef.ImageNo];
-                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.Shape:
@@ -902,7 +902,7 @@ namespace AlveZa
                                 tShape tShape = (tShape)item;
                                 FieldMap field = currentSection.Properties[tShape.ControlId];
                                 field.BoxHeight = tShape.RealHeight;
-                                field.aid(Printer, Convert.ToSingle(currentY), tShape.ExtraSpace, mixedGraphics);
+                                field.DrawElement(Printer, Convert.ToSingle(currentY), tShape.ExtraSpace, mixedGraphics);
                                 break;
                             }
                         case ElementKind.Error:
@@ -925,8 +925,8 @@ namespace AlveZa
                                     {
                                         if (!hasErrors)
                                         {
-                                            bfb()?.RenderSections(Printer, mixedGraphics);
-                                            bfv()?.RenderSections(Printer, mixedGraphics);
+                                            CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                                            CreateFooterBand()?.RenderSections(Printer, mixedGraphics);
                                         }
                                         e.PageSettings.Landscape = ((tNewPage)item).Landscape;
                                         Printer.ayc(((tNewPage)item).PageNo, ((tNewPage)item).LastPage);
@@ -949,8 +949,8 @@ namespace AlveZa
                                                 mixedGraphics.ClearPage();
                                                 if (!hasErrors)
                                                     break;
-                                                bfb()?.RenderSections(Printer, mixedGraphics);
-                                                var pageFooter = bfv();
+                                                CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                                                var pageFooter = CreateFooterBand();
                                                 if (pageFooter == null)
                                                     break;
                                                 pageFooter.RenderSections(Printer, mixedGraphics);

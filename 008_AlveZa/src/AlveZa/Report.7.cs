@@ -99,12 +99,12 @@ namespace AlveZa {
                     // report.
                     try {
                         if (this.DisplayMode == StringLookup.Get(1335180562)) {
-                            this.RenderAsBarcode(settings, top, text, graphics, font);
+                            this.DrawBarCode(settings, top, text, graphics, font);
                             return 0;
                         }
 
                         if (this.DisplayMode == StringLookup.Get(1335174985)) {
-                            this.RenderAsImage(settings, top, text, graphics);
+                            this.DrawGauge(settings, top, text, graphics);
                             return 0;
                         }
                     } catch (Exception ex) {
@@ -455,12 +455,12 @@ namespace AlveZa {
                         // Locked fields get their border around the adjusted box with its padding.
                         // Unlocked fields get it at their designed position.
                         if (this.IsLocked) {
-                            this.DrawBorder(settings, top, graphics, new RectangleF(
+                            this.DrawBorderSides(settings, top, graphics, new RectangleF(
                                 box.X - this.PaddingLeft / 100, box.Y - this.PaddingTop / 100,
                                 box.Width + this.LeftPadding / 100 + this.PaddingLeft / 100,
                                 box.Height + this.PaddingTop / 100 + this.BottomPadding / 100));
                         } else {
-                            this.DrawBorder(settings, top, graphics);
+                            this.Draw(settings, top, graphics);
                         }
 
                         if (this.Rotation != 0) {

@@ -696,6 +696,73 @@ namespace AlveZa
         /// </summary>
         internal sealed class DataSection
         {
+            /// <summary>
+            /// A section as the layout declares it. A kind that names no SectionKind member gives None.
+            /// </summary>
+            public DataSection(string name, string kind, float offset, float height, bool normalize, bool autoSize,
+                bool keepWithNext, bool measureControls, string condition, string script, bool printAtBottom,
+                bool oncePerPage, string lineKey, bool printOnEveryPage, bool silent, int level)
+            {
+                Caption5 = name;
+                if (!Enum.TryParse(kind, true, out Kind) || !Enum.IsDefined(typeof(SectionKind), Kind))
+                    Kind = SectionKind.None;
+                this.offset = offset;
+                TopMargin2 = height;
+                IsVisible = normalize;
+                IsRepeated = autoSize;
+                IsSplit = keepWithNext;
+                IsCollapsed = measureControls;
+                DataItemId2 = condition;
+                SectionId2 = script;
+                IsPrintable = printAtBottom;
+                IsEnabled = oncePerPage;
+                Tooltip = lineKey;
+                IsHidden = printOnEveryPage;
+                IsLocked = silent;
+                PageIndex = level;
+                Properties = new Dictionary<string, FieldMap>();
+                Items = new List<FieldMap>();
+            }
+
+            /// <summary>
+            /// Adds a top-level control; insert puts it before the others. A second control with the
+            /// same name throws ArgumentException.
+            /// </summary>
+            internal void aqe(FieldMap item, bool insert)
+            {
+                Properties.Add(item.ControlName, item);
+                if (insert)
+                    Items.Insert(0, item);
+                else
+                    Items.Add(item);
+            }
+
+            internal void aqe(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Children = parent.Children ?? new List<FieldMap>();
+                parent.Children.Add(item);
+                item.Parent2 = parent;
+            }
+
+            /// <summary>The variant drawn on odd rows.</summary>
+            internal void aqf(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Headers = parent.Headers ?? new List<FieldMap>();
+                parent.Headers.Add(item);
+                item.Parent2 = parent;
+            }
+
+            /// <summary>The variant drawn on even rows.</summary>
+            internal void aqg(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Details = parent.Details ?? new List<FieldMap>();
+                parent.Details.Add(item);
+                item.Parent2 = parent;
+            }
+
             public string Caption5;
             public SectionKind Kind;
             private float offset;

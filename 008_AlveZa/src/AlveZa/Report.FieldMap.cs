@@ -152,6 +152,55 @@ namespace AlveZa
             private static Dictionary<string, string> MeasuredCharCache = new Dictionary<string, string>();
 
             /// <summary>
+            /// A control as the layout declares it: its name, its kind, its box and its style
+            /// properties (font, paddings, borders, shape and back colour as the loader stores them).
+            /// Properties the layout leaves out keep the printer's font and plain defaults.
+            /// </summary>
+            public FieldMap(AlveZaPrinterSettings settings, string name, string kind, float left, float top, float width, float height,
+                PrinterDevice options, bool isTableCell)
+            {
+                ControlName = name;
+                DisplayMode = kind;
+                Left = left;
+                Top = top;
+                BoxWidth = width;
+                BoxHeight = height;
+                Rotation2 = height;
+                Options = options;
+                IsTableCell = isTableCell;
+                IsVisible = true;
+                Suffix = StringLookup.Get(1335180746);
+                DefaultForeColor = Color.Black;
+                Borders = options.GetOrDefault(StringLookup.gp(1335173970), "None");
+                FormatMask = GetParameterValue(StringLookup.gp(1335173838));
+                FontFamilyName = options.GetOrDefault(StringLookup.gp(1335180410), settings.FontName);
+                FontSize = ReadFloat(StringLookup.gp(1335180395), settings.FontSize);
+                string flag = StringLookup.gp(1335223549);
+                if (GetParameterValue(StringLookup.gp(1335180372)) == flag)
+                    FontStyle |= FontStyle.Bold;
+                if (GetParameterValue(StringLookup.gp(1335174032)) == flag)
+                    FontStyle |= FontStyle.Italic;
+                if (GetParameterValue(StringLookup.gp(1335174100)) == flag)
+                    FontStyle |= FontStyle.Underline;
+                if (GetParameterValue(StringLookup.gp(1335174088)) == flag)
+                    FontStyle |= FontStyle.Strikeout;
+                PaddingLeft = ReadFloat(StringLookup.gp(1335173553), 0f);
+                LeftPadding = ReadFloat(StringLookup.gp(1335180351), 0f);
+                PaddingTop = ReadFloat(StringLookup.gp(1335174117), 0f);
+                BottomPadding = ReadFloat(StringLookup.gp(1335173904), 0f);
+                string backColor = GetParameterValue(StringLookup.gp(1335173870));
+                BackColor2 = backColor == null || backColor == StringLookup.gp(1335165058)
+                    ? Color.Transparent
+                    : ColorHelper.GetColor(StringLookup.gp(1335173870), backColor, name);
+            }
+
+            private float ReadFloat(string key, float defaultValue)
+            {
+                string value = GetParameterValue(key);
+                return value == null ? defaultValue : Utils.ParseFloat(key, value, GetIdString());
+            }
+
+            /// <summary>
             /// The default "0:0" means the setting is unset and yields 0. Asterisks are removed
             /// before parsing, and a parse failure reports the message from GetIdString.
             /// </summary>

@@ -693,7 +693,7 @@ namespace AlveZa
             /// </summary>
             internal void RenderSections(AlveZaPrinterSettings thisAutoS, MixedGraphics mixedGraphics)
             {
-                var text = Options.GetOption(StringLookup.Get(1335174762), null);
+                var text = Options.GetOrDefault(StringLookup.Get(1335174762), null);
                 if (text != null)
                 {
                     var inRange = false;

@@ -153,7 +153,7 @@ namespace AlveZa
                 return;
             }
 
-            FieldMap control = GetControl(dataItemId, sectionName, controlName);
+            FieldMap control = FindSection(dataItemId, sectionName, controlName);
             string mode = control.DisplayMode;
             if (mode == StringLookup.Get(1335180552))
             {
@@ -161,7 +161,7 @@ namespace AlveZa
             }
             else if (mode == StringLookup.Get(1335180572))
             {
-                QueueRecord(new tShape(controlName, control.Height, offset));
+                QueueRecord(new tShape(controlName, control.Rotation2, offset));
             }
             else if (mode == StringLookup.Get(1335175051) || mode == StringLookup.Get(1335175067))
             {
@@ -210,7 +210,7 @@ namespace AlveZa
                 if (Printer.IsExport() && valueType == StringLookup.Get(1335172691))
                     text = ApplyMailMerge(dataItemId, sectionName, controlName, text);
 
-                tText textElement = new tText(controlName, value, text, valueType, properties, control.Height);
+                tText textElement = new tText(controlName, value, text, valueType, properties, control.Rotation2);
                 QueueRecord(textElement);
                 Debug.WriteText(controlName, value, valueType);
             }
@@ -218,16 +218,16 @@ namespace AlveZa
 
         private void RenderImage(string dataItemId, string sectionName, string controlName, ImageBytes image, bool scale)
         {
-            FieldMap control = GetControl(dataItemId, sectionName, controlName);
-            tImage element = new tImage(controlName, image, control.Height, scale);
+            FieldMap control = FindSection(dataItemId, sectionName, controlName);
+            tImage element = new tImage(controlName, image, control.Rotation2, scale);
             QueueRecord(element);
             Debug.WriteText(controlName, StringLookup.Get(1335202096), null);
         }
 
         private void RenderEmbeddedImage(string dataItemId, string sectionName, string controlName)
         {
-            FieldMap control = GetControl(dataItemId, sectionName, controlName);
-            tEmbeddedImage element = new tEmbeddedImage(controlName, control.Height);
+            FieldMap control = FindSection(dataItemId, sectionName, controlName);
+            tEmbeddedImage element = new tEmbeddedImage(controlName, control.Rotation2);
             QueueRecord(element);
             Debug.WriteText(controlName, StringLookup.Get(1335202082), null);
         }
@@ -236,13 +236,13 @@ namespace AlveZa
         {
             // A cached value from the layout pass is reused so the expression and properties
             // script run only once per row; a consuming call clears the cache.
-            if (control.HasCachedValue)
+            if (control.IsVisible2)
             {
-                valueType = control.CachedValueType;
-                properties = control.CachedProperties;
+                valueType = control.Expression;
+                properties = control.Properties;
                 if (consume)
-                    control.HasCachedValue = false;
-                return control.CachedValue;
+                    control.IsVisible2 = false;
+                return control.Tag;
             }
 
             properties = null;
@@ -277,12 +277,12 @@ namespace AlveZa
             // A format string returned by the properties script overrides the control's own
             // format.
             object value = EvaluateWithFallback(dataItemId, sectionName, controlName, ref expression, properties?.FormatString ?? format, silent, out valueType);
-            control.CachedValue = value;
-            control.CachedValueType = valueType;
-            control.CachedProperties = properties;
+            control.Tag = value;
+            control.Expression = valueType;
+            control.Properties = properties;
             // Layout calls with consume false and keeps the value for the render pass; a render
             // call with consume true leaves nothing cached for the next row.
-            control.HasCachedValue = !consume;
+            control.IsVisible2 = !consume;
             return value;
         }
 
@@ -419,7 +419,7 @@ namespace AlveZa
             {
                 if (control.GetImage() != null)
                     RenderImage(dataItemId, sectionName, control.ControlName, control.GetImage(), false);
-                if (control.EmbeddedImage != null)
+                if (control.ImageReference != null)
                     RenderEmbeddedImage(dataItemId, sectionName, control.ControlName);
             }
             catch (Exception ex)
@@ -486,8 +486,8 @@ namespace AlveZa
 
         internal string GetCaptionText(FieldMap control)
         {
-            if (control.DisplayMode == StringLookup.Get(1335173296) && control.CaptionSource != null)
-                return control.CaptionSource.Caption(GetLanguageId(), GetFallbackLanguageId()) ?? string.Empty;
+            if (control.DisplayMode == StringLookup.Get(1335173296) && control.Label != null)
+                return control.Label.Caption(GetLanguageId(), GetFallbackLanguageId()) ?? string.Empty;
             return string.Empty;
         }
 
@@ -503,17 +503,17 @@ namespace AlveZa
             {
                 // Controls that grow with the section are skipped here and sized by LayoutSection
                 // after the section height is known.
-                bool visible = control.IsVisible && !control.GrowsWithSection;
-                if (visible && control.VisibleExpression != null)
-                    visible = EvaluateBoolean(ref control.VisibleExpression, dataItemId, sectionName, silent, control.GetQualifiedName());
+                bool visible = control.IsVisible && !control.IsSuppressed;
+                if (visible && control.DisplayText != null)
+                    visible = EvaluateBoolean(ref control.DisplayText, dataItemId, sectionName, silent, control.GetIdString());
 
                 if (visible)
                 {
                     List<FieldMap> children;
-                    if (oddRow && control.OddRowChildren != null)
-                        children = control.OddRowChildren;
-                    else if (!oddRow && control.EvenRowChildren != null)
-                        children = control.EvenRowChildren;
+                    if (oddRow && control.Headers != null)
+                        children = control.Headers;
+                    else if (!oddRow && control.Details != null)
+                        children = control.Details;
                     else
                         children = control.Children;
 
@@ -524,13 +524,13 @@ namespace AlveZa
                             object value;
                             string valueType;
                             ControlProperties properties;
-                            if (control.IsStatic())
+                            if (control.IsSourceEmpty())
                             {
                                 if (control.DisplayMode == StringLookup.Get(1335180552))
                                 {
                                     // An embedded image is decoded from base64 just for measuring.
-                                    if (control.EmbeddedImage != null)
-                                        value = System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(control.EmbeddedImage)));
+                                    if (control.ImageReference != null)
+                                        value = System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(control.ImageReference)));
                                     else
                                         value = control.GetImage();
                                 }
@@ -543,26 +543,26 @@ namespace AlveZa
                             }
                             else
                             {
-                                value = ComputeCellValue(control, dataItemId, sectionName, control.GetQualifiedName(), ref control.SourceExpression, control.FormatString, control.PropertiesScript, ref control.DefaultHyperlink, silent, false, out valueType, out properties);
+                                value = ComputeCellValue(control, dataItemId, sectionName, control.GetIdString(), ref control.DataSource, control.Path, control.ToolTip, ref control.DefaultHyperlink, silent, false, out valueType, out properties);
                             }
 
                             if (value is string)
-                                value = ApplyMailMerge(dataItemId, sectionName, control.GetQualifiedName(), value as string);
+                                value = ApplyMailMerge(dataItemId, sectionName, control.GetIdString(), value as string);
 
-                            float extra = control.MeasureHeight(Printer, value, valueType, properties);
+                            float extra = control.MeasureContentHeight(Printer, value, valueType, properties);
                             // For example, with Top 10, BoxHeight 5, a measured extra of 20 and
                             // maxHeight 30, extra becomes 15 and Height becomes 20.
                             if (control.Top + control.BoxHeight + extra > maxHeight)
                                 extra = maxHeight - (control.Top + control.BoxHeight);
-                            control.Height = control.BoxHeight + extra;
+                            control.Rotation2 = control.BoxHeight + extra;
                         }
                         else
                         {
-                            control.Height = control.BoxHeight;
+                            control.Rotation2 = control.BoxHeight;
                         }
 
-                        if (control.Top + control.Height > height)
-                            height = control.Top + control.Height;
+                        if (control.Top + control.Rotation2 > height)
+                            height = control.Top + control.Rotation2;
                     }
                     else
                     {
@@ -573,8 +573,8 @@ namespace AlveZa
                             // minus the row's top.
                             float rowHeight = childHeight - control.Top;
                             foreach (FieldMap child in children)
-                                child.Height = rowHeight;
-                            control.Height = rowHeight;
+                                child.Rotation2 = rowHeight;
+                            control.Rotation2 = rowHeight;
                             if (childHeight > height)
                                 height = childHeight;
                         }
@@ -582,17 +582,17 @@ namespace AlveZa
                         {
                             // For a stacked container the height is the sum of its children's
                             // heights.
-                            control.Height = 0f;
+                            control.Rotation2 = 0f;
                             foreach (FieldMap child in children)
-                                control.Height += child.Height;
-                            if (control.Top + control.Height > height)
-                                height = control.Top + control.Height;
+                                control.Rotation2 += child.Rotation2;
+                            if (control.Top + control.Rotation2 > height)
+                                height = control.Top + control.Rotation2;
                         }
                     }
                 }
-                else if (!control.GrowsWithSection)
+                else if (!control.IsSuppressed)
                 {
-                    control.Height = 0f;
+                    control.Rotation2 = 0f;
                 }
             }
             return height;
@@ -604,20 +604,20 @@ namespace AlveZa
         /// </summary>
         private float LayoutSection(string dataItemId, DataSection section, bool oddRow, bool silent, float maxHeight)
         {
-            if (section.AutoSize || section.Normalize || section.MeasureControls)
+            if (section.IsRepeated || section.IsVisible || section.IsCollapsed)
             {
-                float height = LayoutControls(dataItemId, section.Name, section.ChildControls, oddRow, silent, maxHeight);
-                if (section.AutoSize || section.Normalize)
+                float height = LayoutControls(dataItemId, section.Caption5, section.Items, oddRow, silent, maxHeight);
+                if (section.IsRepeated || section.IsVisible)
                 {
-                    foreach (FieldMap control in section.ChildControls)
+                    foreach (FieldMap control in section.Items)
                     {
-                        if (control.GrowsWithSection)
-                            control.Height = control.BoxHeight + height - section.MinHeight;
+                        if (control.IsSuppressed)
+                            control.Rotation2 = control.BoxHeight + height - section.TopMargin2;
                     }
                     return height;
                 }
             }
-            return section.MinHeight;
+            return section.TopMargin2;
         }
 
         /// <summary>
@@ -630,16 +630,16 @@ namespace AlveZa
             foreach (FieldMap control in controls)
             {
                 bool visible = control.IsVisible;
-                if (visible && control.VisibleExpression != null)
-                    visible = EvaluateBoolean(ref control.VisibleExpression, dataItemId, sectionName, silent, control.GetQualifiedName());
+                if (visible && control.DisplayText != null)
+                    visible = EvaluateBoolean(ref control.DisplayText, dataItemId, sectionName, silent, control.GetIdString());
 
                 if (visible)
                 {
                     List<FieldMap> children;
-                    if (oddRow && control.OddRowChildren != null)
-                        children = control.OddRowChildren;
-                    else if (!oddRow && control.EvenRowChildren != null)
-                        children = control.EvenRowChildren;
+                    if (oddRow && control.Headers != null)
+                        children = control.Headers;
+                    else if (!oddRow && control.Details != null)
+                        children = control.Details;
                     else
                         children = control.Children;
 
@@ -647,7 +647,7 @@ namespace AlveZa
                     {
                         string valueType = StringLookup.Get(1335172691);
                         ControlProperties properties = null;
-                        if (control.IsStatic())
+                        if (control.IsSourceEmpty())
                         {
                             if (control.DisplayMode == StringLookup.Get(1335180552))
                             {
@@ -660,8 +660,8 @@ namespace AlveZa
                                 // shifted by the section's offset, so it follows the section when
                                 // it moves down the page.
                                 bool shift = control.DisplayMode == StringLookup.Get(1335180572) && control.Top == 0f
-                                    && (control.AnchorMode == StringLookup.Get(1335173200)
-                                        || control.AnchorMode == StringLookup.Get(1335173138) && control.AnchorTarget != StringLookup.Get(1335180450) && !control.AnchorTarget.Contains(StringLookup.Get(1335173602)));
+                                    && (control.FormatMask == StringLookup.Get(1335173200)
+                                        || control.FormatMask == StringLookup.Get(1335173138) && control.Borders != StringLookup.Get(1335180450) && !control.Borders.Contains(StringLookup.Get(1335173602)));
                                 if (!string.IsNullOrEmpty(control.DefaultHyperlink))
                                 {
                                     string link = EvaluateStringOrNull(ref control.DefaultHyperlink, dataItemId, sectionName, silent, control.ControlName);
@@ -673,7 +673,7 @@ namespace AlveZa
                         }
                         else
                         {
-                            ComputeCellText(control, dataItemId, sectionName, control.ControlName, ref control.SourceExpression, control.FormatString ?? Env.GetFieldFormat(dataItemId, control.SourceField), control.PropertiesScript, ref control.DefaultHyperlink, silent, out valueType, out properties);
+                            ComputeCellText(control, dataItemId, sectionName, control.ControlName, ref control.DataSource, control.Path ?? Env.GetFieldFormat(dataItemId, control.ControlName2), control.ToolTip, ref control.DefaultHyperlink, silent, out valueType, out properties);
                         }
                     }
                     else
@@ -685,8 +685,8 @@ namespace AlveZa
                         string mode = control.DisplayMode;
                         if (mode == StringLookup.Get(1335202155))
                         {
-                            rowOffset += control.Height;
-                            QueueRecord(new tRowOffset(control.Height));
+                            rowOffset += control.Rotation2;
+                            QueueRecord(new tRowOffset(control.Rotation2));
                         }
                         else if (mode == StringLookup.Get(1335202129))
                         {
@@ -696,11 +696,11 @@ namespace AlveZa
                         }
                         else if (mode == StringLookup.Get(1335202141))
                         {
-                            if (control.SourceExpression == null)
-                                control.SourceExpression = string.Empty;
+                            if (control.DataSource == null)
+                                control.DataSource = string.Empty;
                             string valueType;
                             ControlProperties properties;
-                            ComputeCellText(control, dataItemId, sectionName, control.ControlName, ref control.SourceExpression, control.FormatString ?? Env.GetFieldFormat(dataItemId, control.SourceField), control.PropertiesScript, ref control.DefaultHyperlink, silent, out valueType, out properties);
+                            ComputeCellText(control, dataItemId, sectionName, control.ControlName, ref control.DataSource, control.Path ?? Env.GetFieldFormat(dataItemId, control.ControlName2), control.ToolTip, ref control.DefaultHyperlink, silent, out valueType, out properties);
                         }
                     }
                 }
@@ -708,9 +708,9 @@ namespace AlveZa
                 {
                     // The cache is cleared so a value computed during layout does not leak into
                     // the next row. A blank text element keeps the slot in the output.
-                    control.HasCachedValue = false;
+                    control.IsVisible2 = false;
                     if (control.DisplayMode != StringLookup.Get(1335180572))
-                        QueueRecord(new tText(control.ControlName, string.Empty, string.Empty, StringLookup.Get(1335172691), null, control.Height));
+                        QueueRecord(new tText(control.ControlName, string.Empty, string.Empty, StringLookup.Get(1335172691), null, control.Rotation2));
                 }
             }
             return rowOffset;
@@ -730,12 +730,12 @@ namespace AlveZa
                 PrintPageHeader(dataItem, false);
                 position = currentY;
             }
-            else if (section.PrintAtBottom && !Printer.IsExport())
+            else if (section.IsPrintable && !Printer.IsExport())
             {
                 // A bottom-aligned section sits above the page end, its bottom offset and the
                 // parent's footers.
-                position = Printer.End() - section.BottomOffset - (dataItem.Parent == null ? 0f : dataItem.Parent.FooterSum);
-                if (!section.AlwaysPrint && position < currentY - 0.01f)
+                position = Printer.End() - section.BottomMargin2 - (dataItem.Parent == null ? 0f : dataItem.Parent.FooterSum);
+                if (!section.IsHidden && position < currentY - 0.01f)
                 {
                     PrintPageHeader(dataItem, false);
                     position = currentY;
@@ -778,45 +778,45 @@ namespace AlveZa
         /// </summary>
         private void ProcessSection(DataItem dataItem, DataSection section, WhereEnum where)
         {
-            bool written = section.Written;
+            bool written = section.IsMerged;
 
             Output = true;
-            Debug.BeginDataItemSection(dataItem.DataItemId, section.Name);
+            Debug.BeginDataItemSection(dataItem.DataItemId, section.Caption5);
 
-            writeHandler?.Invoke(dataItem.DataItemId, section.Name);
-            preSectionHandlers?.Invoke(dataItem.DataItemId, section.Name);
+            writeHandler?.Invoke(dataItem.DataItemId, section.Caption5);
+            preSectionHandlers?.Invoke(dataItem.DataItemId, section.Caption5);
 
-            if (section.DocumentName != null)
-                ExecuteScript(section.DocumentName, null);
+            if (section.SectionId2 != null)
+                ExecuteScript(section.SectionId2, null);
 
-            if (section.Level != 0 && currentGroupIndex != section.Level)
+            if (section.PageIndex != 0 && currentGroupIndex != section.PageIndex)
                 Output = false;
 
-            if (Output && section.Condition != null)
-                Output = EvaluateBoolean(ref section.Condition, dataItem.DataItemId, section.Name, section.ConditionDataType, null);
+            if (Output && section.DataItemId2 != null)
+                Output = EvaluateBoolean(ref section.DataItemId2, dataItem.DataItemId, section.Caption5, section.IsLocked, null);
 
             if (Output)
-                ReserveSpace(dataItem, section, where, section.Height);
+                ReserveSpace(dataItem, section, where, section.RightMargin2);
 
-            postSectionHandlers?.Invoke(dataItem.DataItemId, section.Name);
+            postSectionHandlers?.Invoke(dataItem.DataItemId, section.Caption5);
 
             // The section is drawn if it was already written before this call, or if the handlers
             // did not mark it written.
-            if (Output && (written || !section.Written))
+            if (Output && (written || !section.IsMerged))
             {
                 double PosStart = currentY;
 
                 // An auto-sized section may grow up to the printable page height minus footers and
                 // reserved space.
-                float approxHeight = (section.AutoSize)
-                    ? Printer.GetHeight() - Printer.TopMargin - Printer.BottomMargin - dataItem.FooterSum - section.ReservedHeight
-                    : section.MinHeight;
+                float approxHeight = (section.IsRepeated)
+                    ? Printer.GetHeight() - Printer.TopMargin - Printer.BottomMargin - dataItem.FooterSum - section.LeftMargin2
+                    : section.TopMargin2;
 
                 // The row is odd when Counter+1 is odd, for example Counter 0 gives an odd first
                 // row.
                 float height = LayoutSection(dataItem.DataItemId, section,
-                    (dataItem.Counter + 1) % 2 == 1, section.ConditionDataType, approxHeight);
-                double newOffset = ReserveSpace(dataItem, section, where, section.Height - section.MinHeight + height);
+                    (dataItem.Counter + 1) % 2 == 1, section.IsLocked, approxHeight);
+                double newOffset = ReserveSpace(dataItem, section, where, section.RightMargin2 - section.TopMargin2 + height);
 
                 // dx is how far the section moved down, for example because of bottom alignment;
                 // shapes anchored at the top use it.
@@ -834,26 +834,26 @@ namespace AlveZa
                 }
 
                 // Adjust region height if autosize and we went over a page
-                if (section.AutoSize && currentY != PosStart && Printer.SpaceLeft(currentY) - dataItem.FooterSum < height)
+                if (section.IsRepeated && currentY != PosStart && Printer.SpaceLeft(currentY) - dataItem.FooterSum < height)
                 {
                     height = LayoutSection(dataItem.DataItemId, section,
-                        (dataItem.Counter + 1) % 2 == 1, section.ConditionDataType, 
+                        (dataItem.Counter + 1) % 2 == 1, section.IsLocked, 
                         (float)Printer.SpaceLeft(currentY) - dataItem.FooterSum);
                 }
 
-                QueueRecord(new tStartSection(dataItem.DataItemId, dataItem.Parent?.DataItemId, section.Name, currentY, where, height));
+                QueueRecord(new tStartSection(dataItem.DataItemId, dataItem.Parent?.DataItemId, section.Caption5, currentY, where, height));
 
                 RenderControls(dataItem.DataItemId,
-                    section.Name,
-                    section.ChildControls,
+                    section.Caption5,
+                    section.Items,
                     (dataItem.Counter + 1) % 2 == 1,
                     dx,
-                    section.ConditionDataType);
+                    section.IsLocked);
 
                 // The cursor advances by the measured height only when auto-size grew or normalize
                 // shrank the section; otherwise it advances by MinHeight.
-                currentY += (section.AutoSize && (height > section.MinHeight))
-                     || (section.Normalize && (height < section.MinHeight)) ? height : section.MinHeight;
+                currentY += (section.IsRepeated && (height > section.TopMargin2))
+                     || (section.IsVisible && (height < section.TopMargin2)) ? height : section.TopMargin2;
 
                 QueueRecord(new tEndSection(currentY));
 
@@ -865,7 +865,7 @@ namespace AlveZa
 
             // After a primary total the parents' transport footers and footers are printed
             // immediately.
-            if (!Printer.IsExport() && section.TotalOnlyIfPrimary && dataItem.ShowDetail)
+            if (!Printer.IsExport() && section.IsSpanning && dataItem.ShowDetail)
             {
                 for (DataItem d = dataItem.Parent; d != null; d = d.Parent)
                 {
@@ -905,8 +905,8 @@ namespace AlveZa
             float height = 0;
             foreach (DataSection section in dataItem.Sections)
             {
-                if (section.Type == DataSection.SectionKind.GroupFooter)
-                    height += section.MinHeight;
+                if (section.Kind == DataSection.SectionKind.GroupFooter)
+                    height += section.TopMargin2;
             }
             return height;
         }
@@ -916,10 +916,10 @@ namespace AlveZa
             // Default position is First before any record and Middle afterwards.
             if (where == WhereEnum.Default)
                 where = dataItem.Counter > 0 ? WhereEnum.Middle : WhereEnum.First;
-            foreach (DataSection section in dataItem.Sections.Where(s => s.Type == type))
+            foreach (DataSection section in dataItem.Sections.Where(s => s.Kind == type))
             {
                 bool process = false;
-                if (section.AlwaysPrint)
+                if (section.IsHidden)
                 {
                     process = true;
                 }
@@ -930,17 +930,17 @@ namespace AlveZa
                     switch (where)
                     {
                         case WhereEnum.Middle:
-                            if (section.Type != DataSection.SectionKind.Header && section.Type != DataSection.SectionKind.Footer)
+                            if (section.Kind != DataSection.SectionKind.Header && section.Kind != DataSection.SectionKind.Footer)
                                 process = true;
                             break;
 
                         case WhereEnum.First:
-                            if (section.Type != DataSection.SectionKind.Footer)
+                            if (section.Kind != DataSection.SectionKind.Footer)
                                 process = true;
                             break;
 
                         case WhereEnum.Last:
-                            if (section.Type != DataSection.SectionKind.Header)
+                            if (section.Kind != DataSection.SectionKind.Header)
                                 process = true;
                             break;
 
@@ -950,10 +950,10 @@ namespace AlveZa
                 {
                     // Data sections are drawn at most once per page; Written is reset when a page
                     // header prints.
-                    if (!section.Written || !section.Data)
+                    if (!section.IsMerged || !section.IsEnabled)
                     {
                         ProcessSection(dataItem, section, where);
-                        section.Written = true;
+                        section.IsMerged = true;
                     }
                 }
             }
@@ -1049,7 +1049,7 @@ namespace AlveZa
             // Transport sections are printed only once the data item has records.
             if (dataItem.Counter > 0 || type != DataSection.SectionKind.TransFooter && type != DataSection.SectionKind.TransHeader)
             {
-                if (dataItem.Sections.Exists(s => s.Type == type))
+                if (dataItem.Sections.Exists(s => s.Kind == type))
                 {
                     NotifyGroupLevel(dataItem, (automaticNewpPageForDelayedPrint ? -3 : 0));
                     RenderSectionsOfType(dataItem, type, position);
@@ -1110,7 +1110,7 @@ namespace AlveZa
                 foreach (DataItem item in DataItems.Values)
                 {
                     foreach (DataSection section in item.Sections)
-                        section.Written = false;
+                        section.IsMerged = false;
                 }
                 RenderSectionWithParents(dataItem, DataSection.SectionKind.Header, WhereEnum.Middle, false);
                 if (!isFirstPass)

@@ -937,65 +937,65 @@ namespace AlveZa
                         {
                             if (Sections[j].Kind != DataSection.SectionKind.None && Sections[j].Kind != DataSection.SectionKind.TransHeader)
                                 break;
-                            // apk for a header is its own block plus every header-like section
+                            // LeftMargin2 for a header is its own block plus every header-like section
                             // directly after it; for example heights 10, 5 and then a body make 5
                             // added to the first header.
-                            section.apk += Sections[j].apj;
+                            section.LeftMargin2 += Sections[j].TopMargin2;
                         }
                     }
-                    HasFooter |= section.Kind == DataSection.SectionKind.Footer && !section.apn;
-                    HasFooterPage |= section.Kind == DataSection.SectionKind.Footer && section.apo;
+                    HasFooter |= section.Kind == DataSection.SectionKind.Footer && !section.IsHidden;
+                    HasFooterPage |= section.Kind == DataSection.SectionKind.Footer && section.IsPrintable;
                     if (section.Kind == DataSection.SectionKind.None || section.Kind == DataSection.SectionKind.TransHeader)
                     {
-                        HeaderSum += section.apj;
+                        HeaderSum += section.TopMargin2;
                     }
-                    if (section.apo)
+                    if (section.IsPrintable)
                     {
                         lastFooterIndex = i;
-                        section.apl = section.apj;
-                        bool afterBgnTrans = section.app;
+                        section.BottomMargin2 = section.TopMargin2;
+                        bool afterBgnTrans = section.IsSplit;
                         for (int j = i + 1; j < Sections.Count; j++)
                         {
-                            // Adds every later section flagged apn, plus the run of app sections
+                            // Adds every later section flagged IsHidden, plus the run of IsSplit sections
                             // right after this one.
-                            if (afterBgnTrans || Sections[j].apn)
+                            if (afterBgnTrans || Sections[j].IsHidden)
                             {
-                                section.apl += Sections[j].apj;
+                                section.BottomMargin2 += Sections[j].TopMargin2;
                             }
-                            if (afterBgnTrans && !Sections[j].app)
+                            if (afterBgnTrans && !Sections[j].IsSplit)
                             {
                                 afterBgnTrans = false;
                             }
                         }
                     }
-                    if (section.Kind == DataSection.SectionKind.Footer && section.apn || section.Kind == DataSection.SectionKind.TransFooter)
+                    if (section.Kind == DataSection.SectionKind.Footer && section.IsHidden || section.Kind == DataSection.SectionKind.TransFooter)
                     {
-                        FooterSum += section.apj;
+                        FooterSum += section.TopMargin2;
                     }
                     else
                     {
                         DataSection.SectionKind hdr = section.Kind;
-                        // Starts at i itself, so apm includes this section's own height.
+                        // Starts at i itself, so RightMargin2 includes this section's own height.
                         for (int j = i; j < Sections.Count; j++)
                         {
                             DataSection next = Sections[j];
                             if (next.Kind == hdr ||
-                                next.Kind == DataSection.SectionKind.Footer && next.apn ||
+                                next.Kind == DataSection.SectionKind.Footer && next.IsHidden ||
                                 next.Kind == DataSection.SectionKind.TransFooter)
                             {
-                                section.apm += next.apj;
-                                if (!next.app)
+                                section.RightMargin2 += next.TopMargin2;
+                                if (!next.IsSplit)
                                     hdr = DataSection.SectionKind.None;
                             }
                         }
                     }
                     if (Parent != null)
-                        section.apm += Parent.FooterSum;
+                        section.RightMargin2 += Parent.FooterSum;
                 }
                 if (lastFooterIndex != -1)
                 {
-                    // Only the last section flagged apo gets aqa set.
-                    Sections[lastFooterIndex].aqa = true;
+                    // Only the last section flagged IsPrintable gets IsSpanning set.
+                    Sections[lastFooterIndex].IsSpanning = true;
                 }
                 if (Parent != null)
                 {
