@@ -195,7 +195,7 @@ internal sealed partial class SpreadsheetExporter
         }
 
         string filename = this.filename;
-        return (filename == null ? null : AlveZaPrinterSettings.GetContentType(reportLayout == OutputFormat.PdfPreview ? OutputFormat.Excel : reportLayout), this.filename);
+        return (filename == null ? null : AlveZaPrinterSettings.GetFileExtension(reportLayout == OutputFormat.PdfPreview ? OutputFormat.Excel : reportLayout), this.filename);
     }
 
     public void AddJsonText(string aReportData)

@@ -180,6 +180,59 @@ namespace AlveZa {
                 Html = 1
             }
             internal sealed class PageSetup {
+                /// <summary>
+                /// Printer output takes the printer's hard margins (never more than the report's) and
+                /// resolution; other output and the preview start at the page edge at 600 dpi. A
+                /// missing paper size takes the default one, then the printer's.
+                /// </summary>
+                internal PageSetup(string printerName, OutputFormat outputType, ref PaperSize paperSize, PaperSize defaultPaperSize,
+                    float leftMargin, float topMargin, bool preview) {
+                    paperSize = paperSize ?? defaultPaperSize;
+                    FromPage = ToPage = 600;
+                    Copies2 = 1;
+                    if (preview || !IsPrinterOutput(outputType))
+                        return;
+                    using (var document = new PrintDocument()) {
+                        if (!string.IsNullOrEmpty(printerName))
+                            document.PrinterSettings.PrinterName = printerName;
+                        if (!document.PrinterSettings.IsValid)
+                            return;
+                        paperSize = paperSize ?? document.DefaultPageSettings.PaperSize;
+                        MarginLeft = Math.Min(document.DefaultPageSettings.HardMarginX, leftMargin);
+                        MarginTop = Math.Min(document.DefaultPageSettings.HardMarginY, topMargin);
+                        ResolveResolution(document, out FromPage, out ToPage);
+                    }
+                }
+
+                /// <summary>
+                /// Reads the printer's own defaults into the settings: orientation, duplex, copies,
+                /// paper size and source, and DevMode, with its hard margins and resolution.
+                /// </summary>
+                internal PageSetup(string printerName, ref bool landscape, ref string duplex, ref int copies, ref PaperSize paperSize,
+                    ref int paperSource, string pageSettings, bool preview, ref string devModeData) {
+                    FromPage = ToPage = 600;
+                    Copies2 = 1;
+                    using (var document = new PrintDocument()) {
+                        if (!string.IsNullOrEmpty(printerName))
+                            document.PrinterSettings.PrinterName = printerName;
+                        if (!document.PrinterSettings.IsValid)
+                            return;
+                        PageSettings page = document.DefaultPageSettings;
+                        landscape = page.Landscape;
+                        duplex = document.PrinterSettings.Duplex.ToString();
+                        copies = Copies2 = document.PrinterSettings.Copies;
+                        Collate = document.PrinterSettings.Collate ? 1 : 0;
+                        paperSize = page.PaperSize;
+                        paperSource = page.PaperSource.RawKind;
+                        devModeData = document.PrinterSettings.GetDevModeData();
+                        if (preview)
+                            return;
+                        MarginLeft = page.HardMarginX;
+                        MarginTop = page.HardMarginY;
+                        ResolveResolution(document, out FromPage, out ToPage);
+                    }
+                }
+
                 public float MarginLeft;
                 public float MarginTop;
                 public System.Drawing.Printing.PrintRange PageRange;

@@ -33,13 +33,13 @@ namespace AlveZa
                     {
                         PaperSources = e.PageSettings.PrinterSettings.PaperSources;
                         DefaultPaperSourceKind = e.PageSettings.PaperSource.RawKind;
-                        DefaultPaperSource = e.PageSettings.PaperSource;
+                        defaultPaperSource = e.PageSettings.PaperSource;
                     }
-                    if (GetPaperSourceId() != -1)
+                    if (GetPaperBinNo() != -1)
                     {
                         foreach (PaperSource ps in PaperSources)
                         {
-                            if (ps.RawKind == GetPaperSourceId())
+                            if (ps.RawKind == GetPaperBinNo())
                             {
                                 e.PageSettings.PaperSource = ps;
                                 return;
@@ -49,7 +49,7 @@ namespace AlveZa
                         // A paper source that is missing on the printer is an error only when
                         // validation is on and the output is sent to a printer. For XML,
                         // spreadsheet and PDF output, it falls back to the default source.
-                        if (ValidatePaperSource && OutputType != OutputFormat.Xml && !IsExcelExport() && OutputType != OutputFormat.PDF)
+                        if (ValidatePaperSource && OutputType != OutputFormat.Xml && !IsSpreadsheetOutput() && OutputType != OutputFormat.PDF)
                         {
                             string ps_available = null;
                             foreach (PaperSource ps in PaperSources)
@@ -58,13 +58,13 @@ namespace AlveZa
                                     ps_available = "; Available paper sources are:";
                                 ps_available += String.Format("{0} ({1}), ", ps.SourceName, ps.RawKind);
                             }
-                            throw new Exception(String.Format("Paper source {0} does not exist on printer {1}. Contact the printer administrator and ask to add this paper tray to the printer and make it available for Dynamics 365 Business Central (error code EXCELREP0012){2}", GetPaperSourceId(), PrinterName, ps_available));
+                            throw new Exception(String.Format("Paper source {0} does not exist on printer {1}. Contact the printer administrator and ask to add this paper tray to the printer and make it available for Dynamics 365 Business Central (error code EXCELREP0012){2}", GetPaperBinNo(), PrinterName, ps_available));
                         }
                     }
                     // When no source matched, the default source is applied again, so one page's
                     // tray choice is not carried over to the next page.
-                    ApplyPaperSource(DefaultPaperSourceKind);
-                    e.PageSettings.PaperSource = DefaultPaperSource;
+                    AddPaperBin(DefaultPaperSourceKind);
+                    e.PageSettings.PaperSource = defaultPaperSource;
                 }
             }
 
@@ -236,7 +236,7 @@ namespace AlveZa
                             printCallback(fileStream);
                             // In preview, the post processor is told the format is PdfPreview
                             // rather than the output type.
-                            PostProcessor.Invoke(Preview ? OutputFormat.PdfPreview : OutputType, fileStream, ExportFlags, _pdfRightToLeftLayout);
+                            PostProcessor.Invoke(Preview ? OutputFormat.PdfPreview : OutputType, fileStream, ExportFlags, clientFileName);
                         }
                     }
                     catch { throw; }
@@ -250,7 +250,7 @@ namespace AlveZa
 
             private void ConvertStream(Stream s)
             {
-                ConvertStreamWithTemp(s, OutputType == OutputFormat.Word ? ConversionKind.DOCX : ConversionKind.HTML, ConverterArguments);
+                ConvertStreamWithTemp(s, OutputType == OutputFormat.Word ? ConversionKind.Word : ConversionKind.Html, ConverterArguments);
             }
 
             /// <summary>
@@ -269,7 +269,7 @@ namespace AlveZa
                         s.CopyTo(fileStream);
                     }
 
-                    ProcessFile(fileName, fileName, ff, password);
+                    ConvertPdf(fileName, fileName, ff, password);
                     using (var fileStream = File.Open(fileName, FileMode.Open))
                     {
                         s.Position = 0;
@@ -320,7 +320,7 @@ namespace AlveZa
                             // The stream is converted before the post processor runs, so the post
                             // processor sees Word or HTML, not PDF.
                             ConvertStream(stream);
-                            PostProcessor.Invoke(OutputType, stream, ExportFlags, _pdfRightToLeftLayout);
+                            PostProcessor.Invoke(OutputType, stream, ExportFlags, clientFileName);
                         }
                     }
                     catch { throw; }
@@ -338,7 +338,7 @@ namespace AlveZa
 
                 // 393700 hundredths of an inch is about 100 metres. Heights at or above this are
                 // clamped to MaxPaperHeight, except for spreadsheet export.
-                if (!IsExcelExport() && PaperSize.Height >= 393700)
+                if (!IsSpreadsheetOutput() && PaperSize.Height >= 393700)
                     PaperSize = new PaperSize("Custom", PaperSize.Width, (int)MaxPaperHeight);
 
                 this.CurrentGraphics = null;
@@ -347,10 +347,10 @@ namespace AlveZa
 
                 // Spreadsheet export sends the rendered pages into an in-memory text stream, which
                 // ExcelReport then converts into the output stream or a file.
-                if (IsExcelExport())
+                if (IsSpreadsheetOutput())
                 {
                     string fileName = null;
-                    PrepareOutput();
+                    UpdateClientFileName();
                     var output = new StreamWriter(new MemoryStream(), Encoding.UTF8);
                     output.AutoFlush = true;
                     RenderContext = new ReportRenderer(this, output, null);
@@ -380,15 +380,15 @@ namespace AlveZa
                         output.BaseStream.Position = 0;
                         if (OutputStream != null)
                         {
-                            e.Convert(output.BaseStream, OutputStream, OutputType.ToString(), ReportsUtil.DebugMode);
-                            PostProcessor?.Invoke(OutputType, OutputStream, ExportFlags, _pdfRightToLeftLayout);
+                            ConvertToExcel(e, output.BaseStream, OutputStream);
+                            PostProcessor?.Invoke(OutputType, OutputStream, ExportFlags, clientFileName);
                         }
                         else
                         {
                             fileName = OutputPath == null ? Path.GetTempFileName() : OutputPath;
                             var fileStream = File.Create(fileName);
-                            e.Convert(output.BaseStream, fileStream, OutputType.ToString(), ReportsUtil.DebugMode);
-                            PostProcessor?.Invoke(OutputType, fileStream, ExportFlags, _pdfRightToLeftLayout);
+                            ConvertToExcel(e, output.BaseStream, fileStream);
+                            PostProcessor?.Invoke(OutputType, fileStream, ExportFlags, clientFileName);
                             fileStream.Close();
                         }
                     }
@@ -401,7 +401,7 @@ namespace AlveZa
                 }
                 if (UseDevExpress)
                 {
-                    PrepareOutput();
+                    UpdateClientFileName();
                     // A file name is needed only when there is no output stream. It is OutputPath
                     // if set, otherwise a new temporary file.
                     var fileName = OutputStream == null ? (OutputPath == null ? Path.GetTempFileName() : OutputPath) : null;
@@ -478,9 +478,9 @@ namespace AlveZa
                         {
                             // Encryption is applied only when at least one of the two passwords is
                             // set.
-                            if (EncryptionSettings.PdfOptions.OwnerPasswordString != null || EncryptionSettings.PdfOptions.UserPasswordString != null)
+                            if (EncryptionSettings.Options.OwnerPasswordString != null || EncryptionSettings.Options.UserPasswordString != null)
                             {
-                                pdfSaveOptions.EncryptionOptions = EncryptionSettings.PdfOptions;
+                                pdfSaveOptions.EncryptionOptions = EncryptionSettings.Options;
                             }
                         }
 
@@ -498,7 +498,7 @@ namespace AlveZa
                                 null, new[] { typeof(PdfCompatibilityOptions) }, null).Invoke(new object[] { internalOptions });
                             mi.Invoke(documentProcessor, new[] { doc, true });
                         }
-                        else if (NeedsTagging())
+                        else if (HasDefaultPrinter())
                         {
                              // For tagged output, the document is created on a throwaway stream.
                              // The final bytes are written later by SaveWithBaseline.
@@ -519,7 +519,7 @@ namespace AlveZa
                                 throw new Exception("Failed to save as pdf: " + fileName + " " + e.Message);
                             }
                         }
-                        PdfDocument.ApplyDocumentInfo(documentProcessor.Document, jobName, filename);
+                        PdfDocument.ApplyTo(documentProcessor.Document, jobName, filename);
                         printBegin.Invoke(null, null);
                         var ev = new PrintPageEventArgs(null, new System.Drawing.Rectangle(0, 0, 0, 0), new System.Drawing.Rectangle(0, 0, 0, 0), pageSettings);
                         ev.HasMorePages = true;
@@ -560,7 +560,7 @@ namespace AlveZa
                             {
                                 // The scale factor and CurrentGraphics are reset for every page,
                                 // because printPage draws through CurrentGraphics.
-                                _scaleFactor = 1;
+                                scaleFactor = 1;
                                 CurrentGraphics = graphics;
                                 if (background != null)
                                 {
@@ -647,26 +647,26 @@ namespace AlveZa
                             documentProcessor.Document.Pages.RemoveAt(PageBefore - 1);
                         }
 
-                        if (_PagesToInsert.Count > 0)
+                        if (pageBinsBySection.Count > 0)
                         {
                             // IncludedIndex is the position in the growing document. It moves past
                             // each inserted page, and also past the original page at the end of
                             // each loop turn, so later keys still refer to original page
                             // positions.
                             int includedIndex = 0;
-                            // _PagesToInsert is keyed by the index of a page in the rendered
+                            // pageBinsBySection is keyed by the index of a page in the rendered
                             // document. Each key lists the added documents whose pages go before
                             // that page.
                             for (int trgPageIndex = 0; trgPageIndex < PageBefore; trgPageIndex++)
                             {
-                                if (_PagesToInsert.TryGetValue(trgPageIndex, out List<int> sourceDocuments))
+                                if (pageBinsBySection.TryGetValue(trgPageIndex, out List<int> sourceDocuments))
                                 {
                                     foreach (var sourceDocIndex in sourceDocuments)
                                     {
                                         PdfDocumentProcessor tmpProcessor = new PdfDocumentProcessor();
                                         try
                                         {
-                                            var sourcePages = _addedDocuments[sourceDocIndex].Item1.Document.Pages;
+                                            var sourcePages = (((DevExpress.Pdf.Drawing.PdfDocumentState, byte[]))pendingObjects[sourceDocIndex]).Item1.Document.Pages;
                                             tmpProcessor.CreateEmptyDocument();
 
                                             // The source pages are first added to a temporary
@@ -749,12 +749,12 @@ namespace AlveZa
                         {
                             var profile = InvoiceProfiles.ParseProfile(ZugferdSettings.Profile);
                             var version = InvoiceProfiles.ToPdfVersion(InvoiceProfiles.ParseVersion(ZugferdSettings.Version));
-                            AddFileAttachment(documentProcessor, profile, version, ZugferdSettings.Document);
+                            Report.AttachZugferdData(documentProcessor, profile, version, ZugferdSettings.Document);
                         }
                         // Tagged output is written by SaveWithBaseline, which reloads the document
                         // after tagging. Word and HTML are excluded because they are converted
                         // from the untagged document.
-                        if (TemplateBytes != null && NeedsTagging() && OutputType != OutputFormat.Word && OutputType != OutputFormat.Html)
+                        if (TemplateBytes != null && HasDefaultPrinter() && OutputType != OutputFormat.Word && OutputType != OutputFormat.Html)
                         {
                             SaveWithBaseline(ref documentProcessor, pdfSaveOptions, fileName);
                         }
@@ -765,7 +765,7 @@ namespace AlveZa
                             else
                                 documentProcessor.SaveDocument(fileName, pdfSaveOptions);
                         }
-                        else if (NeedsTagging() && OutputType != OutputFormat.Word && OutputType != OutputFormat.Html)
+                        else if (HasDefaultPrinter() && OutputType != OutputFormat.Word && OutputType != OutputFormat.Html)
                         {
                             SaveWithBaseline(ref documentProcessor, pdfSaveOptions, fileName);
                         }
@@ -779,7 +779,7 @@ namespace AlveZa
                             documentProcessor.CloseDocument();
                             if (OutputStream == null)
                             {
-                                ProcessFile(fileName, fileName, OutputType == OutputFormat.Word ? ConversionKind.DOCX : ConversionKind.HTML, ConverterArguments);
+                                ConvertPdf(fileName, fileName, OutputType == OutputFormat.Word ? ConversionKind.Word : ConversionKind.Html, ConverterArguments);
                             }
                             else
                             {
@@ -816,7 +816,7 @@ namespace AlveZa
                                     pd.PrinterSettings.PrintFileName = Path.GetTempFileName();
                                 else
                                     pd.PrinterSettings.PrintFileName = OutputPath;
-                                PrepareOutput();
+                                UpdateClientFileName();
                             }
                             else if (OutputPath != null)
                                 pd.PrinterSettings.PrintFileName = OutputPath;
@@ -841,17 +841,17 @@ namespace AlveZa
                             pd.PrinterSettings.PrintToFile = pd.PrinterSettings.PrintFileName != null;
                             QueryPageSettingsEventHandler qchd = new QueryPageSettingsEventHandler(OnQueryPageSettings);
                             PrintPageEventHandler printPageDelegate = new PrintPageEventHandler(printPage);
-                            pd.PrinterSettings.PrintRange = GetPrintRange().PrintRange;
+                            pd.PrinterSettings.PrintRange = GetPageSetup().PageRange;
                             pd.DefaultPageSettings.Landscape = IsLandscape;
-                            if (_duplex != "Default")
-                                pd.PrinterSettings.Duplex = (System.Drawing.Printing.Duplex)Enum.Parse(typeof(System.Drawing.Printing.Duplex), _duplex);
+                            if (duplexValue != "Default")
+                                pd.PrinterSettings.Duplex = (System.Drawing.Printing.Duplex)Enum.Parse(typeof(System.Drawing.Printing.Duplex), duplexValue);
                             // The driver makes the copies only when the copies source is unset or
                             // UseDriver. Otherwise, one copy is sent to the printer.
-                            pd.PrinterSettings.Copies = (short)((GetCopiesSource() == 0 || GetCopiesSource() == CopiesSource.UseDriver) ? _printCopies : 1);
-                            if (GetPrintRange().PrintRange == PrintRange.SomePages)
+                            pd.PrinterSettings.Copies = (short)((GetPrintOptions() == 0 || GetPrintOptions() == CopiesSource.UseDriver) ? copyCount : 1);
+                            if (GetPageSetup().PageRange == PrintRange.SomePages)
                             {
-                                pd.PrinterSettings.FromPage = GetPrintRange().FromPage;
-                                pd.PrinterSettings.ToPage = GetPrintRange().ToPage;
+                                pd.PrinterSettings.FromPage = GetPageSetup().FromPage;
+                                pd.PrinterSettings.ToPage = GetPageSetup().ToPage;
                             }
                             pd.PrintPage += printPageDelegate;
                             pd.BeginPrint += printBegin;
@@ -862,13 +862,13 @@ namespace AlveZa
                                 // Interlocked gives each print job a unique id across threads. The
                                 // id pairs the before and after audit entries.
                                 long printID = Interlocked.Increment(ref PrintJobCounter);
-                                LogAudit(string.Format("Before DocID {0} Sent to {1}", printID, pd.PrinterSettings.PrinterName), EventLogEntryType.Information, 0);
+                                WriteEventLog(string.Format("Before DocID {0} Sent to {1}", printID, pd.PrinterSettings.PrinterName), EventLogEntryType.Information, 0);
                                 pd.Print();
-                                LogAudit(string.Format("After  DocID {0} Sent to {1}", printID, pd.PrinterSettings.PrinterName), EventLogEntryType.Information, 0);
+                                WriteEventLog(string.Format("After  DocID {0} Sent to {1}", printID, pd.PrinterSettings.PrinterName), EventLogEntryType.Information, 0);
                             }
                             catch (Exception e)
                             {
-                                LogAudit("Printing error: " + e.Message, EventLogEntryType.Error, 10);
+                                WriteEventLog("Printing error: " + e.Message, EventLogEntryType.Error, 10);
 
                                 throw new Exception("Failed to print report to printer: " + e.Message + " Check that it is visible in the domain, that the service has access right to it and can print to it from a windows service");
                             }

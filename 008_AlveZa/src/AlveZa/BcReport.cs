@@ -52,7 +52,7 @@ namespace AlveZa
             : base(caption, languageId, serialNumber, userId, companyName, new LookupCollection(languageId, data, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers))
         {
             this.reportData = data;
-            Printer.Fonts.InitializeFonts();
+            Printer.fontHelper.InitializeFonts();
             // Default reports that carry invoice JSON get the ZugFeRD XML embedded in the output
             // PDF.
             if (data.CurrReport.reportKind == ReportKind.Default && data.CurrReport.Json != null)
@@ -75,7 +75,7 @@ namespace AlveZa
                         // The bytes are detected by signature. A PDF becomes the page background,
                         // and anything else is used as a watermark image.
                         if (FileSignatures.Detect(pdf) == FileSignatures.ContentKind.Pdf)
-                            PrinterSettings.BackgroundPdf = pdf;
+                            PrinterSettings.TemplateBytes = pdf;
                         else
                             Watermark.Image.Image = (ImageBytes)FileSignatures.ToImage(pdf);
                     }
@@ -2221,14 +2221,14 @@ namespace AlveZa
 
         internal override string FormatDecimal(decimal arg)
         {
-            if (!IsNativeFormatting())
+            if (!Printer.useNativeLayout)
                 return reportData.CurrReport.FormatNumber(arg);
             else
                 return base.FormatDecimal(arg);
         }
         internal override string FormatDecimalWithFormat(decimal arg, string formatString)
         {
-            if (!IsNativeFormatting())
+            if (!Printer.useNativeLayout)
                 return reportData.CurrReport.FormatNumberWith(arg, formatString);
             else
                 return base.FormatDecimalWithFormat(arg, formatString);
@@ -2550,7 +2550,7 @@ namespace AlveZa
         private void WriteDocument(Stream stream, License aeo, string version)
         {
             var exporter = new SpreadsheetExporter(stream, null);
-            exporter.Initialize(Caption, UserId, PrinterSettings.ExportFormat, PrinterSettings.ExportTemplate, GetExportFlags(), DataItems, aeo, version);
+            exporter.Initialize(Caption, UserId, PrinterSettings.ExportFormat, PrinterSettings.reportLayout, GetExportFlags(), DataItems, aeo, version);
             exporter.AddJsonDocuments(reportData.documentParts);
             var td = new Dictionary<string, List<Descriptor>>();
             // Descriptors are grouped under their data item, or under a parent descriptor when the
@@ -3083,7 +3083,7 @@ namespace AlveZa
 
                     // Excel layouts and dataset exports go through the spreadsheet writer instead
                     // of Render.
-                    if (ts.CurrReport.reportKind == ReportKind.SaveAsExcelDataset || report.PrinterSettings.LayoutType == Report.LayoutTypeEnum.Excel)
+                    if (ts.CurrReport.reportKind == ReportKind.SaveAsExcelDataset || report.PrinterSettings.layoutType == Report.LayoutTypeEnum.Excel)
                     {
                         var cloudConnectorReport = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
                         report.PrinterSettings.ExportFormat = GetOutputFormat(ts.CurrReport.reportKind);
@@ -3094,7 +3094,7 @@ namespace AlveZa
                         report.Render();
                     }
                     var delta = DateTime.Now - time;
-                    noOfPages = report.Printer.TotalPages == 0 ? report.PageNo - 1 : report.Printer.TotalPages - 1;
+                    noOfPages = report.Printer.maxPages == 0 ? report.PageNo - 1 : report.Printer.maxPages - 1;
                     content = new JObject
                     {
                         ["requestId"] = requestId,

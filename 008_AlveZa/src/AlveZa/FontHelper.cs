@@ -18,6 +18,13 @@ namespace AlveZa
         private readonly PrivateFontCollection privateFonts = new PrivateFontCollection();
         private readonly Dictionary<string, FontFamily> customFamilies = new Dictionary<string, FontFamily>(System.StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Starts a report with no layout fonts, so one report's fonts never serve the next.</summary>
+        internal void InitializeFonts()
+        {
+            lock (_FontSystemLock)
+                customFamilies.Clear();
+        }
+
         internal void AddPrivateFont(byte[] data, string familyName)
         {
             lock (_FontSystemLock)

@@ -63,8 +63,8 @@ namespace AlveZa
                     value = dt.ToLocalTime().ToString(format, Env.GetCulture());
                     kind = "Date";
                     // Because format is never null at this point, ada is reached only when
-                    // Printer.axo is set.
-                    if (!Printer.axo && format != null) break;
+                    // Printer.LocalizeDates is set.
+                    if (!Printer.LocalizeDates && format != null) break;
                     value = ada(dt, (string)value);
                     break;
 
@@ -157,12 +157,12 @@ namespace AlveZa
             // recursive call, and from then on each row moves down 38 units.
             if (drawY == 0)
             {
-                graphics.DrawString("Table Designer Errors", Printer.fontHelper.CreateFont("Arial", 10 * Printer.axv, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
+                graphics.DrawString("Table Designer Errors", Printer.fontHelper.CreateFont("Arial", 10 * Printer.scaleFactor, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
                 drawY = 40;
                 DrawErrorRow(new tError("DataItemId", "SectionId", "Control/ColumnId", "Property", "Value ", "Error"), graphics, true);
             }
 
-            Font font = (Font)Printer.fontHelper.CreateFont("Arial", 6 * Printer.axv, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+            Font font = (Font)Printer.fontHelper.CreateFont("Arial", 6 * Printer.scaleFactor, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
             RectangleF boxF = Printer.BoxF(0, drawY, 59, 38);
             graphics.DrawString(error.DataItemId == null ? string.Empty : error.DataItemId, font, color1, boxF);
             boxF.X += 0.6f;
@@ -191,7 +191,7 @@ namespace AlveZa
         private void ResetPageState()
         {
             long position = cursor.GetBlockEndPosition();
-            Printer.avi = 1;
+            Printer.CurrentPage = 1;
             rowOffsetTotal = 0;
             footerRenderer = null;
             fieldMap = null;
@@ -213,8 +213,8 @@ namespace AlveZa
                 {
                     case ElementKind.Pdf:
                         {
-                            byte[] pdfData = ((tPdf)item).b.xy;
-                            Printer.avu.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
+                            byte[] pdfData = ((tPdf)item).Image2.ImageData;
+                            Printer.pendingObjects.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
                             // The saved position advances past each setup item consumed. When the
                             // loop stops at StartDataItem, the cursor goes back to that item so
                             // OnPrintPage handles it too.
@@ -241,7 +241,7 @@ namespace AlveZa
                                 PageImages = new Dictionary<int, ImageBytes>();
                             }
 
-                            PageImages[pageWatermark.PageNo] = pageWatermark.b;
+                            PageImages[pageWatermark.PageNo] = pageWatermark.Image2;
                             position = cursor.GetBlockEndPosition();
                             break;
                         }
@@ -249,7 +249,7 @@ namespace AlveZa
                         if (Printer.PaperSourceMap != null)
                         {
                             int paperSource = Printer.GetPaperSource(((tStartDataItem)item).PageNo, false);
-                            Printer.ayc(paperSource);
+                            Printer.AddPaperBin(paperSource);
                         }
                         stop = true;
                         break;
@@ -273,17 +273,17 @@ namespace AlveZa
             // laid out.
             if (sender != null && (sender as PrintDocument).PrinterSettings.PrinterName != Printer.PrinterName)
             {
-                Printer.bkb((sender as PrintDocument).PrinterSettings.PrinterName);
+                Printer.ChangePrinter((sender as PrintDocument).PrinterSettings.PrinterName);
             }
 
             bool repeatCopies = false;
             if (sender != null)
             {
-                // Repeat always replays the stream for each copy. Auto does so only when the
+                // Repeat always replays the stream for each copy. Default does so only when the
                 // printer cannot make copies itself (MaximumCopies == 1). Without a sender, as in
                 // preview or export, copies are never repeated.
-                if (Printer.bjy() != CopiesSource.Repeat)
-                    repeatCopies = Printer.bjy() == CopiesSource.Auto && (sender as PrintDocument).PrinterSettings.MaximumCopies == 1;
+                if (Printer.GetPrintOptions() != CopiesSource.Repeat)
+                    repeatCopies = Printer.GetPrintOptions() == CopiesSource.Default && (sender as PrintDocument).PrinterSettings.MaximumCopies == 1;
                 else repeatCopies = true;
             }
 
@@ -291,6 +291,7 @@ namespace AlveZa
                 copiesRemaining = Printer.Copies - 1;
             else
                 copiesRemaining = 0;
+            Printer.CopyNumber = 1;
             ResetPageState();
         }
 
@@ -306,6 +307,7 @@ namespace AlveZa
                     cursor.Begin(Printer);
                     ResetPageState();
                     --copiesRemaining;
+                    Printer.CopyNumber++;
                     return true;
                 }
                 return false;
@@ -334,9 +336,9 @@ namespace AlveZa
             DevExpress.Pdf.PdfGraphics pdfGraphics = Printer.CurrentGraphics;
             // A PrintPage event carrying Graphics replaces this with GDI-only output, so PDF
             // drawing is used only when no GDI surface is supplied.
-            MixedGraphics mixedGraphics = new MixedGraphics(graphics, pdfGraphics, pdfGraphics == null ? MixedGraphics.RenderModes.Gdi : MixedGraphics.RenderModes.Both, Printer.avr);
+            MixedGraphics mixedGraphics = new MixedGraphics(graphics, pdfGraphics, pdfGraphics == null ? MixedGraphics.RenderModes.Gdi : MixedGraphics.RenderModes.Both, Printer.isPreviewOnly);
             if (e.Graphics != null)
-                mixedGraphics = new MixedGraphics(e.Graphics, null, MixedGraphics.RenderModes.Gdi, Printer.avr);
+                mixedGraphics = new MixedGraphics(e.Graphics, null, MixedGraphics.RenderModes.Gdi, Printer.isPreviewOnly);
 
             if (cursor == null)
             {
@@ -354,7 +356,7 @@ namespace AlveZa
                         ImageBytes pageImage;
                         // A watermark for the current page number wins, and page 0 serves as the
                         // image for every page.
-                        if (PageImages.TryGetValue(Printer.avi, out pageImage) || PageImages.TryGetValue(0, out pageImage))
+                        if (PageImages.TryGetValue(Printer.CurrentPage, out pageImage) || PageImages.TryGetValue(0, out pageImage))
                         {
                             (CreateBackgroundBand()).SetImage(pageImage.ToImageOrPdf());
                             (CreateBackgroundBand()).RenderSections(Printer, mixedGraphics);
@@ -561,10 +563,10 @@ namespace AlveZa
                                         cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         // Each replayed copy restarts on the paper bin chosen for
                                         // the block's first page.
-                                        Printer.ayc(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].PageNo2, false));
+                                        Printer.AddPaperBin(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].PageNo2, false));
                                         if (dataItem1.hasDataSet)
                                         {
-                                            Printer.avi = 1;
+                                            Printer.CurrentPage = 1;
                                         }
 
                                         // If the block begins with its own NewPage, its page
@@ -575,7 +577,7 @@ namespace AlveZa
                                             if (item.GetKind() == ElementKind.NewPage)
                                             {
                                                 isPrinting = true;
-                                                Printer.avi = ((tNewPage)item).PageNo;
+                                                Printer.CurrentPage = ((tNewPage)item).PageNo;
                                                 break;
                                             }
                                         }
@@ -800,8 +802,8 @@ namespace AlveZa
                             }
                         case ElementKind.Pdf:
                             {
-                                byte[] pdfData = ((tPdf)item).b.xy;
-                                Printer.avu.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
+                                byte[] pdfData = ((tPdf)item).Image2.ImageData;
+                                Printer.pendingObjects.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
                                 break;
                             }
                         case ElementKind.PdfRef:
@@ -822,7 +824,7 @@ namespace AlveZa
                                     // PdfNo indexes the documents collected in avu when Pdf items
                                     // were read, so the Pdf item must come before its references
                                     // in the stream.
-                                    var pdfEntry = ((PdfDocumentState, byte[]))Printer.avu[tPdfRef.PdfNo];
+                                    var pdfEntry = ((PdfDocumentState, byte[]))Printer.pendingObjects[tPdfRef.PdfNo];
                                     FieldMap.DrawPdfPage(this.Printer, pdfEntry.Item1, tPdfRef.PdfPageNo, mixedGraphics, new PointF(0, 0), null, true, pdfEntry.Item2);
                                     return;
                                 }
@@ -834,7 +836,7 @@ namespace AlveZa
                                 {
                                     this.isPrinting = true;
                                     this.hasPendingOutput = true;
-                                    byte[] subPdfData = ((tSubPdf)item).b.xy;
+                                    byte[] subPdfData = ((tSubPdf)item).Image2.ImageData;
                                     PdfDocumentState pdfDocumentState = FieldMap.LoadDocumentState(subPdfData);
                                     mixedGraphics.ClearPage();
                                     FieldMap.DrawPdfPage(this.Printer, pdfDocumentState, 0, mixedGraphics, new PointF(0, 0), null, true, subPdfData);
@@ -859,7 +861,7 @@ namespace AlveZa
                         case ElementKind.Image:
                             {
                                 tImage tImage = (tImage)item;
-                                ImageOrPdf imageOrPdf = tImage.b.ToImageOrPdf();
+                                ImageOrPdf imageOrPdf = tImage.Image2.ToImageOrPdf();
                                 if (tImage.Cache)
                                 {
                                     // Cached images are appended in stream order, and ImageRef
@@ -929,9 +931,9 @@ namespace AlveZa
                                             CreateFooterBand()?.RenderSections(Printer, mixedGraphics);
                                         }
                                         e.PageSettings.Landscape = ((tNewPage)item).Landscape;
-                                        Printer.ayc(((tNewPage)item).PageNo, ((tNewPage)item).LastPage);
+                                        Printer.ApplyPaperSource(((tNewPage)item).PageNo, ((tNewPage)item).LastPage);
                                         Printer.PageCount2 += 1;
-                                        Printer.avi = ((tNewPage)item).PageNo;
+                                        Printer.CurrentPage = ((tNewPage)item).PageNo;
                                         // Page-range filtering works on PageCount2 - 1, the number
                                         // of the page just finished. Past ToPage, the job ends or
                                         // moves on to the next copy. Before FromPage, the page is

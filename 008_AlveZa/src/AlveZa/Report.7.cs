@@ -25,7 +25,7 @@ namespace AlveZa {
                      ControlProperties properties, bool draw, float maxHeight) {
                 // The caller's limit is capped by the settings, so a field can never grow past
                 // what the settings allow, whatever the caller passes.
-                maxHeight = Math.Min(maxHeight, settings.GetMaxHeight());
+                maxHeight = Math.Min(maxHeight, settings.End());
 
                 // Hidden fields report no growth, so the rows below them do not move.
                 if (!IsVisible || properties != null && !properties.GetVisible()) {
@@ -202,14 +202,14 @@ namespace AlveZa {
                                 // Left aligned text may extend to the right margin. Right aligned
                                 // text may extend back to the left margin, and centred text to
                                 // whichever margin is closer, doubled.
-                                available = new SizeF((settings.GetPageWidth() - settings.RightMargin) / 100f - box.X + slack, maxHeight);
+                                available = new SizeF((settings.PageWidth - settings.RightMargin) / 100f - box.X + slack, maxHeight);
                                 break;
                             case StringAlignment.Far:
                                 available = new SizeF(box.X + box.Width + slack - settings.LeftMargin / 100f, maxHeight);
                                 break;
                             default:
                                 var center = box.X + box.Width / 2;
-                                var halfWidth = Math.Min(center - settings.LeftMargin / 100f, (settings.GetPageWidth() - settings.RightMargin) / 100f - center);
+                                var halfWidth = Math.Min(center - settings.LeftMargin / 100f, (settings.PageWidth - settings.RightMargin) / 100f - center);
                                 available = new SizeF(2 * halfWidth + slack, maxHeight);
                                 break;
                             }
@@ -344,7 +344,7 @@ namespace AlveZa {
                                 // device pixels, so both the font size and the box are scaled by
                                 // the DPI.
                                 if (this.Target == RenderTarget.Gdi ||
-                                    settings.GetRenderTarget() == RenderTarget.Gdi && this.Target == RenderTarget.Default) {
+                                    settings.GetPageLayout() == RenderTarget.Gdi && this.Target == RenderTarget.Default) {
                                     if (graphics.Graphics != null) {
                                         var textFormatFlags = TextLayout.ToTextFormatFlags(stringFormat);
                                         // The font size is scaled by device DPI over screen DPI.
@@ -407,7 +407,7 @@ namespace AlveZa {
                                         }
                                     }
 
-                                    var tagged = settings.IsTaggedPdf() &&
+                                    var tagged = settings.HasDefaultPrinter() &&
                                         settings.OutputType == OutputFormat.PDF;
 
 

@@ -352,7 +352,7 @@ namespace AlveZa
                         if ((hasRenderContext || mixedGraphics.Graphics != null) && firstPage != null)
                         {
                             var renderingParameters = PdfPageRenderingParameters.CreateWithResolution(
-                                hasRenderContext ? thisAutoS.GetRenderResolution() : mixedGraphics.Graphics.DpiX);
+                                hasRenderContext ? thisAutoS.GetResolution() : mixedGraphics.Graphics.DpiX);
                             InputImage = inputPDFProcessor.CreateDXBitmap(1, renderingParameters).ConvertToGdiPlusImage();
                             bytesStream = null;
                         }
@@ -374,7 +374,7 @@ namespace AlveZa
                         BoxHeight - PaddingTop - BottomPadding);
                     if (hasRenderContext)
                     {
-                        var resolution = thisAutoS.GetRenderResolution();
+                        var resolution = thisAutoS.GetResolution();
                         if (resolution > 0f)
                         {
                             // The off-screen bitmap covers just the box at the render resolution.
@@ -663,7 +663,7 @@ namespace AlveZa
                         // Accessibility tags are added only for raster images in tagged PDF
                         // output, and only when a description is set. The region is in points,
                         // with Y flipped to count from the bottom of the visible page.
-                        if (thisAutoS.IsTaggingEnabled() && thisAutoS.OutputType == OutputFormat.PDF && !blockRedirect &&
+                        if (thisAutoS.HasDefaultPrinter() && thisAutoS.OutputType == OutputFormat.PDF && !blockRedirect &&
                             !string.IsNullOrEmpty(TagDescription) && mixedGraphics.Graphics != null)
                         {
                             var pageHeight = mixedGraphics.Graphics.VisibleClipBounds.Height * 72f;
@@ -677,7 +677,7 @@ namespace AlveZa
 
                 // Only here is the off-screen bitmap turned into PNG and written as base64 text
                 // for the current field.
-                if (hasRenderContext && thisAutoS.GetRenderResolution() > 0f && bitmapImg != null)
+                if (hasRenderContext && thisAutoS.GetResolution() > 0f && bitmapImg != null)
                 {
                     using var memoryStream = new MemoryStream();
                     bitmapImg.Save(memoryStream, ImageFormat.Png);
@@ -739,18 +739,18 @@ namespace AlveZa
 
                 if (IsVisible)
                 {
-                    if (ResolveContent() != null)
+                    if (GetImage() != null)
                     {
                         if (Content.Pdf != null)
                         {
-                            DrawPdfPage(thisAutoS, LoadDocumentState(ResolveContent().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
-                                null, false, ResolveContent().Pdf);
+                            DrawPdfPage(thisAutoS, LoadDocumentState(GetImage().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
+                                null, false, GetImage().Pdf);
                         }
                         else
                         {
                             // 2.1474836E+09 is int.MaxValue as a float, so the height is
                             // effectively unlimited.
-                            RenderContent(thisAutoS, 0.0, ResolveContent().Image, null, mixedGraphics, 2.1474836E+09f);
+                            RenderContent(thisAutoS, 0.0, GetImage().Image, null, mixedGraphics, 2.1474836E+09f);
                         }
                     }
 

@@ -207,7 +207,7 @@ namespace AlveZa
                 // When empty text is suppressed, this value type is downgraded to plain text.
                 if (suppressEmptyText && valueType == StringLookup.Get(1335175026))
                     valueType = StringLookup.Get(1335172691);
-                if (Printer.IsExport() && valueType == StringLookup.Get(1335172691))
+                if (Printer.IsSpreadsheetOutput() && valueType == StringLookup.Get(1335172691))
                     text = ApplyMailMerge(dataItemId, sectionName, controlName, text);
 
                 tText textElement = new tText(controlName, value, text, valueType, properties, control.Rotation2);
@@ -297,7 +297,7 @@ namespace AlveZa
             try
             {
                 string text;
-                if (Printer.IsExport() || Printer.Preview)
+                if (Printer.IsSpreadsheetOutput() || Printer.Preview)
                 {
                     // The export and preview text packs the raw value, a separator, the formatted
                     // value, the type name and the properties, so the consumer can rebuild both
@@ -487,7 +487,7 @@ namespace AlveZa
         internal string GetCaptionText(FieldMap control)
         {
             if (control.DisplayMode == StringLookup.Get(1335173296) && control.Label != null)
-                return control.Label.Caption(GetLanguageId(), GetFallbackLanguageId()) ?? string.Empty;
+                return control.Label.Caption(Language, GlobalLanguage) ?? string.Empty;
             return string.Empty;
         }
 
@@ -730,7 +730,7 @@ namespace AlveZa
                 PrintPageHeader(dataItem, false);
                 position = currentY;
             }
-            else if (section.IsPrintable && !Printer.IsExport())
+            else if (section.IsPrintable && !Printer.IsSpreadsheetOutput())
             {
                 // A bottom-aligned section sits above the page end, its bottom offset and the
                 // parent's footers.
@@ -809,7 +809,7 @@ namespace AlveZa
                 // An auto-sized section may grow up to the printable page height minus footers and
                 // reserved space.
                 float approxHeight = (section.IsRepeated)
-                    ? Printer.GetHeight() - Printer.TopMargin - Printer.BottomMargin - dataItem.FooterSum - section.LeftMargin2
+                    ? Printer.GetOrientedHeight() - Printer.TopMargin - Printer.BottomMargin - dataItem.FooterSum - section.LeftMargin2
                     : section.TopMargin2;
 
                 // The row is odd when Counter+1 is odd, for example Counter 0 gives an odd first
@@ -865,7 +865,7 @@ namespace AlveZa
 
             // After a primary total the parents' transport footers and footers are printed
             // immediately.
-            if (!Printer.IsExport() && section.IsSpanning && dataItem.ShowDetail)
+            if (!Printer.IsSpreadsheetOutput() && section.IsSpanning && dataItem.ShowDetail)
             {
                 for (DataItem d = dataItem.Parent; d != null; d = d.Parent)
                 {
@@ -1101,7 +1101,7 @@ namespace AlveZa
         /// </summary>
         private void PrintPageHeader(DataItem dataItem, bool beforeSections)
         {
-            if (!isPrintingHeader && (!Printer.IsExport() || beforeSections))
+            if (!isPrintingHeader && (!Printer.IsSpreadsheetOutput() || beforeSections))
             {
                 isPrintingHeader = true;
                 EndGroup(dataItem, false);

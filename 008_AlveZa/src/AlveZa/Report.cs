@@ -725,7 +725,7 @@ namespace AlveZa
                 else if (field == StringLookup.Get(1335225822))
                 {
                     format = StringLookup.Get(1335172530);
-                    value = GetCopyNo().ToString();
+                    value = Printer.CopyNumber.ToString();
                 }
                 else
                 {
@@ -796,7 +796,7 @@ namespace AlveZa
                 if (field == StringLookup.Get(1335225928))
                     return PageCaption + StringLookup.Get(1335171269) + PageNo.ToString() + StringLookup.Get(1335225655) + PageCount;
                 if (field == StringLookup.Get(1335225822))
-                    return GetCopyNo();
+                    return Printer.CopyNumber;
 
                 // An unknown built-in name throws here. It does not fall through to the
                 // environment lookup.
