@@ -24,6 +24,30 @@ internal sealed partial class FileSignatures
 
     private static Regex pattern = new Regex(StringLookup.Get(1335178195), RegexOptions.Compiled);
 
+    /// <summary>The kind the leading bytes show; bytes that no signature starts are Text.</summary>
+    internal static ContentKind Detect(byte[] bytes)
+    {
+        foreach (var signature in signatures)
+        {
+            if (signature.StartsOf(bytes))
+                return signature.Kind;
+        }
+        return ContentKind.Text;
+    }
+
+    /// <summary>
+    /// Images and PDFs come back as ImageBytes, text (with or without a byte-order mark) as a
+    /// string.
+    /// </summary>
+    internal static object FromByteArray(byte[] bytes)
+    {
+        var kind = Detect(bytes);
+        if (kind == ContentKind.Image || kind == ContentKind.Pdf)
+            return new AlveZa.ImageBytes(kind, bytes);
+        using (var reader = new System.IO.StreamReader(new System.IO.MemoryStream(bytes), Encoding.UTF8, true))
+            return reader.ReadToEnd();
+    }
+
     internal enum ContentKind
     {
         Image,
@@ -41,6 +65,18 @@ internal sealed partial class FileSignatures
             Magic = magic;
             Kind = kind;
             Format = format;
+        }
+
+        public bool StartsOf(byte[] bytes)
+        {
+            if (bytes == null || bytes.Length < Magic.Length)
+                return false;
+            for (int i = 0; i < Magic.Length; i++)
+            {
+                if (bytes[i] != Magic[i])
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

@@ -198,7 +198,7 @@ namespace AlveZa
                             // Field 3 is calculated before its bytes are read, and FileSignatures
                             // decides how those bytes become an image.
                             rec.ALCalcFields(3);
-                            return FileSignatures.ToImage(rec.GetFieldValue(3).GetBytes());
+                            return FileSignatures.FromByteArray(rec.GetFieldValue(3).GetBytes());
                         }
                     }
                     finally

@@ -122,12 +122,12 @@ namespace AlveZa
                 message = StringLookup.gp(1335199312);
                 if (Printer.IsDirectPrint())
                 {
-                    // The margin summary seeds PageSettings for the abs callback. An empty string
+                    // The margin summary seeds PageSettings for the select-printer handler. An empty string
                     // afterwards means the callback cancelled, and the run stops.
-                    if (abs != null && IsWindowsClient)
+                    if (selectPrinterHandler != null && IsWindowsClient)
                     {
                         Printer.PageSettings = BuildMarginSettings();
-                        abs();
+                        selectPrinterHandler();
                         if (Printer.PageSettings == string.Empty)
                         {
                             return false;

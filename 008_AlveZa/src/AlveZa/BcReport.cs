@@ -77,7 +77,7 @@ namespace AlveZa
                         if (FileSignatures.Detect(pdf) == FileSignatures.ContentKind.Pdf)
                             PrinterSettings.TemplateBytes = pdf;
                         else
-                            Watermark.Image.Image = (ImageBytes)FileSignatures.ToImage(pdf);
+                            Watermark.Image.Image = (ImageBytes)FileSignatures.FromByteArray(pdf);
                     }
                 }
             }
@@ -90,7 +90,7 @@ namespace AlveZa
                 foreach (string entry in appended)
                 {
                     string[] parts = entry.Split('$');
-                    GetDataItem(parts[0]).Pdf.Append(ImageBytes.FromBase64(parts[1]));
+                    GetDataItem(parts[0]).Pdf.Append(ImageBytes.Deserialize(parts[1]));
                 }
             }
             string[] prepended = data.GetPrependedImages();
@@ -99,7 +99,7 @@ namespace AlveZa
                 foreach (string entry in prepended)
                 {
                     string[] parts = entry.Split('$');
-                    GetDataItem(parts[0]).Pdf.Prepend(ImageBytes.FromBase64(parts[1]));
+                    GetDataItem(parts[0]).Pdf.Prepend(ImageBytes.Deserialize(parts[1]));
                 }
             }
             // Initialize must run after Definition is set. It needs the data items and columns
@@ -497,7 +497,7 @@ namespace AlveZa
                                     break;
                                 case "Image":
                                     if (!string.IsNullOrEmpty((string)val))
-                                        return FileSignatures.ToImage(Convert.FromBase64String((string)val));
+                                        return FileSignatures.FromByteArray(Convert.FromBase64String((string)val));
                                     return string.Empty;
                             }
                         }
@@ -1247,7 +1247,7 @@ namespace AlveZa
                                     case "Image":
                                         type = "Image";
                                         if (!string.IsNullOrEmpty((string)value))
-                                            return FileSignatures.ToImage(Convert.FromBase64String((string)value));
+                                            return FileSignatures.FromByteArray(Convert.FromBase64String((string)value));
                                         return string.Empty;
                                 }
                             }
@@ -1767,7 +1767,7 @@ namespace AlveZa
                     {
                         var thumbnail = this.This.GetScriptValue(this.ExternalFieldName + "$Thumbnail");
                         if (thumbnail is string)
-                            return FileSignatures.ToImage(Convert.FromBase64String(thumbnail as string));
+                            return FileSignatures.FromByteArray(Convert.FromBase64String(thumbnail as string));
                         return null;
                     }
                 }

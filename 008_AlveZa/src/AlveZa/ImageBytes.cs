@@ -17,6 +17,18 @@ namespace AlveZa
         internal byte[] ImageData;
         internal FileSignatures.ContentKind ImageKind;
 
+        /// <summary>FNV-1a of the bytes, so that the same picture is written to a page stream once.</summary>
+        internal uint Hash
+        {
+            get
+            {
+                uint hash = 2166136261;
+                foreach (byte b in ImageData)
+                    hash = (hash ^ b) * 16777619;
+                return hash;
+            }
+        }
+
         /// <summary>
         /// Binary layout: Int32 kind, Int32 length, then the bytes, little-endian as BinaryWriter
         /// writes them. A 10-byte payload takes 4 + 4 + 10 = 18 bytes. A stream that ends early

@@ -10,6 +10,9 @@ namespace AlveZa
             private NavRecord nextRecord;
 
             private NavRecord record => CurrentRecord;
+
+            /// <summary>The key filter that GetKeyFilter and SetKeyFilter hold.</summary>
+            private string KeyPostFix;
         }
     }
 }

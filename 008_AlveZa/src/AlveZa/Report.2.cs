@@ -62,10 +62,10 @@ namespace AlveZa
                     if (format == null) format = name == "Time" ? "ddMMHHmmss" : name == "Date" ? "ddMMyyyy" : string.Empty;
                     value = dt.ToLocalTime().ToString(format, Env.GetCulture());
                     kind = "Date";
-                    // Because format is never null at this point, ada is reached only when
+                    // Because format is never null at this point, ToShortYearFormat is reached only when
                     // Printer.LocalizeDates is set.
                     if (!Printer.LocalizeDates && format != null) break;
-                    value = ada(dt, (string)value);
+                    value = ToShortYearFormat(dt, (string)value);
                     break;
 
                 case "System.Boolean":
@@ -323,8 +323,8 @@ namespace AlveZa
 
         private void StoreWatermark(tWatermark watermark)
         {
-            watermark.azz(ref exportDevice);
-            watermark.baa(ref captionMap);
+            watermark.ApplyTextWatermark(ref exportDevice);
+            watermark.ApplyImageWatermark(ref captionMap);
             activeWatermark = watermark;
         }
 
@@ -749,7 +749,7 @@ namespace AlveZa
                                         if (tText1.Text != string.Empty)
                                         {
                                             byte[] barcodeData = Convert.FromBase64String(tText1.Text);
-                                            ImageBytes imageBytes = new ImageBytes(FileSignatures.jr(barcodeData), barcodeData);
+                                            ImageBytes imageBytes = new ImageBytes(FileSignatures.Detect(barcodeData), barcodeData);
                                             ImageOrPdf imageOrPdf = imageBytes.ToImageOrPdf();
                                             field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics,
                                                 currentSection.TopMargin2 - field.Top);
@@ -764,7 +764,7 @@ namespace AlveZa
                                 {
                                     // A blob may decode to an image or PDF, which is drawn as
                                     // content, or to text, which is formatted like a field.
-                                    object obj = FileSignatures.bdl(Convert.FromBase64String(tText1.Text));
+                                    object obj = FileSignatures.FromByteArray(Convert.FromBase64String(tText1.Text));
                                     if (obj is ImageBytes)
                                     {
                                         ImageOrPdf imageOrPdf = (obj as ImageBytes).ToImageOrPdf();
@@ -1003,7 +1003,7 @@ namespace AlveZa
 
             if (record is tNewPage)
                 ++this.pageCounter;
-            this.dataSource.__nffaa058cca35584497d653a1(record);
+            this.dataSource.RenderItem(record);
         }
 
         private bool HasQueuedRecords()

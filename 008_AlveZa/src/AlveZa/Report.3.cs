@@ -382,8 +382,8 @@ namespace AlveZa
                         var item = new FieldMap(Printer, cell.Text4, StringLookup.gp(1335202141), cell.Bounds.X, cell.Bounds.Y, cell.Bounds.Width, cell.Bounds.Height, cell.Properties, true);
                         ApplyItemScale(item, cell.Height2, rowWidth, row.Height3, tableHeight, offsetX, rows.Count);
                         section.aqe(rowItem, item);
-                        if (cell.any != null)
-                            LoadItems(definition, cell.any.ChildNodes, dataItemName, sectionName, item);
+                        if (cell.Node != null)
+                            LoadItems(definition, cell.Node.ChildNodes, dataItemName, sectionName, item);
 
                         PrinterDevice rowAlternate = FindSection(definition, row.Properties, StringLookup.gp(1335201856), null);
                         PrinterDevice cellAlternate = FindSection(definition, cell.Properties, StringLookup.gp(1335201856), null);

@@ -123,7 +123,7 @@ namespace AlveZa
                                             {
                                                 if (c.Name == "PlainTextControl")
                                                 {
-                                                    string checksum = Utils.CalculateSha1Hash(c.OuterXml + Control.ChecksumSalt);
+                                                    string checksum = Utils.CalculateSha1Hash(c.OuterXml + StringLookup.gp(1335204823));
                                                     ((XmlAttribute)include.Attributes["Checksum"]).Value = checksum;
                                                     break;
                                                 }
@@ -911,7 +911,7 @@ namespace AlveZa
                 // The init method is built only when no OnInit handler is attached and the report
                 // defines one.
                 if (initHandler == null && (Env is NavReportContext) && (Env as NavReportContext).OnInitDefined())
-                    ((Env as NavReportContext).buildInitMethod());
+                    initHandler = (Env as NavReportContext).buildInitMethod();
 
                 initHandler?.Invoke();
 
@@ -1044,7 +1044,7 @@ namespace AlveZa
             // page, and a later image for the same page replaces the earlier one.
             if (dataSource != null && IsWindowsClient)
             {
-                dataSource.RenderItem(new tPageWatermark(pageNo, (ImageBytes)FileSignatures.CreateImage(image)));
+                dataSource.RenderItem(new tPageWatermark(pageNo, (ImageBytes)FileSignatures.FromByteArray(image)));
             }
             else
             {
@@ -1052,7 +1052,7 @@ namespace AlveZa
                 {
                     PageImages = new Dictionary<int, ImageBytes>();
                 }
-                PageImages[pageNo] = (ImageBytes)FileSignatures.CreateImage(image);
+                PageImages[pageNo] = (ImageBytes)FileSignatures.FromByteArray(image);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace AlveZa {
                 var textType = RichText.GetTextType(ref text);
                 var stringFormat = CreateStringFormat();
                 if (UseWordWrap && textType == RichText.TextType.Text) {
-                    text = PrepareWrappedText(text);
+                    text = ConvertLineBreaks(text);
                 }
 
                 var lineAlignment = UseVerticalAlign
@@ -67,11 +67,11 @@ namespace AlveZa {
                 }
 
                 if (ApplyPrefix) {
-                    text = AddAffix(text, StringLookup.Get(1335173854));
+                    text = FormatNumber(text, StringLookup.Get(1335173854));
                 }
 
                 if (Suffix != StringLookup.Get(1335180746)) {
-                    text = AddAffix(text, Suffix);
+                    text = FormatNumber(text, Suffix);
                 }
 
                 var font = (DXFont) (properties?.GetFont(FontFamilyName, FontSize, FontStyle, ref FontKey, settings.fontHelper) ?? settings.fontHelper.CreateFont(FontFamilyName, FontSize, FontStyle, GraphicsUnit.Point));
@@ -79,13 +79,13 @@ namespace AlveZa {
                 var backColor = properties != null && properties.BackColor != null ? ColorHelper.GetColor(StringLookup.Get(1335173870), properties.BackColor, ControlName) : this.BackColor2;
                 var hyperlink = properties?.Hyperlink ?? this.DefaultHyperlink;
                 if (!string.IsNullOrEmpty(hyperlink)) {
-                    hyperlink = ResolveHyperlink(hyperlink);
+                    hyperlink = NormalizeText(hyperlink);
                 }
 
                 var growth = 0f;
 
                 if (graphics.HasGraphics) {
-                    this.RemoveUnmeasurableChars(ref text, font, graphics);
+                    RemoveUnmeasurableChars(ref text, font, graphics);
                     // The box is in inches while offsetY is in the caller's hundredths, which BoxF
                     // converts along with the field's position.
                     var top = Convert.ToSingle(offsetY);

@@ -733,6 +733,15 @@ namespace AlveZa
 
         private sealed class ReportGroup
         {
+            /// <summary>
+            /// A frame the layout draws across sections, built from the frame control. Its start and
+            /// end sections and its corners stay unset until a layout names them.
+            /// </summary>
+            public ReportGroup(FieldMap page, Utils.Unit unit)
+            {
+                Page2 = page;
+            }
+
             public FieldMap Page2;
 
             public string Text5;

@@ -986,12 +986,24 @@ namespace AlveZa
         private sealed class TextHolder
         {
             public string Text2;
+
+            /// <summary>A data item whose variable name is the text.</summary>
+            public bool Matches(DataItem dataItem)
+            {
+                return dataItem.DataItemVarName == Text2;
+            }
         }
 
         private sealed class DataItemFilter
         {
             public DataItem DataItem2;
             public Func<DataItem, bool> Predicate;
+
+            /// <summary>A direct child of DataItem2; with no DataItem2, a top-level data item.</summary>
+            public bool Matches(DataItem dataItem)
+            {
+                return dataItem.Parent == DataItem2;
+            }
         }
 
         private sealed class DataItemContext

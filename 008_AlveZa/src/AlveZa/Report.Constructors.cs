@@ -7,6 +7,24 @@ namespace AlveZa
         /// <summary>Column of a BC dataset row that holds the language the field values are shown in.</summary>
         internal const string FieldViewLanguageId = "FieldViewLanguageId";
 
+        /// <summary>Where LoadReportXml did not find a master margins layout or master script.</summary>
+        private const string MasterLayout = "MasterMarginsLayout";
+        private const string MasterScript = "OnPreReportMasterScript";
+
+        /// <summary>Options of a frame that runs through several sections, which is split into lines.</summary>
+        private static class allTokens
+        {
+            /// <summary>The frame's sides, under the key LoadItems gives them.</summary>
+            internal static readonly string DataItemControlNameProperty = StringLookup.gp(1335173970);
+            internal const string InvisibleProperty = PropertyName.BackTransparent;
+        }
+
+        private static class em
+        {
+            /// <summary>Spaces in the side list, which the comma split would keep.</summary>
+            internal const string TextfieldItem = " ";
+        }
+
         /// <summary>
         /// An engine bound to a data provider: the running ERP report (NavReportContext) or a BC
         /// JSON dataset (BcReport.LookupCollection). A leading "Report " is not part of the name.

@@ -245,12 +245,12 @@ namespace AlveZa
                 var result = font.Size;
                 for (float f = font.Size - 1F; f > 1F; f--)
                 {
-                    font = settings.fontHelper.CreateFont(font.Name, f, this.FontStyle, GraphicsUnit.Point);
+                    font = (DXFont)settings.fontHelper.CreateFont(font.Name, f, this.FontStyle, GraphicsUnit.Point);
                     if (TextFits(r, controlname, g, font, sf))
                     {
                         for (float i = f + 1; i >= f; i -= 0.1f)
                         {
-                            font = settings.fontHelper.CreateFont(font.Name, i, this.FontStyle, GraphicsUnit.Point);
+                            font = (DXFont)settings.fontHelper.CreateFont(font.Name, i, this.FontStyle, GraphicsUnit.Point);
                             if (TextFits(r, controlname, g, font, sf)) 
                                 return font.Size;
                         }

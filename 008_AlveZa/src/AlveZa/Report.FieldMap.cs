@@ -275,7 +275,7 @@ namespace AlveZa
                             // Any failure while reading or recognizing the file is rethrown with
                             // the file name and the control name.
                             try {
-                                object content = FileSignatures.bdl(
+                                object content = FileSignatures.FromByteArray(
                                     File.ReadAllBytes(fileName));
                                 if (content is ImageBytes) {
                                     imageBytes = content as ImageBytes;

@@ -464,7 +464,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174837))
                         {
@@ -474,7 +474,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF.X, rectF.Y);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics, rectangleF);
+                                DrawBorderSides(thisAutoS, offset, mixedGraphics, rectangleF);
                         }
                         else if (text2 == StringLookup.Get(1335180466) || text2 == StringLookup.Get(1335174691))
                         {
@@ -519,7 +519,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335180289))
                         {
@@ -544,7 +544,7 @@ namespace AlveZa
                             }
 
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174772) || text2 == StringLookup.Get(1335180583) ||
                                  text2 == StringLookup.Get(1335174671))
@@ -651,7 +651,7 @@ namespace AlveZa
                             }
 
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
 
                         // The signature is placed over the final box with the full image as its
@@ -812,6 +812,12 @@ namespace AlveZa
             {
                 public static Func<PdfAnnotationFacade, bool> AnnotationFilter;
                 public static readonly AnnotationFilterHolder Instance = new AnnotationFilterHolder();
+
+                /// <summary>Every annotation is flattened, so form fields and stamps print with the page.</summary>
+                internal bool ShouldFlatten(PdfAnnotationFacade annotation)
+                {
+                    return true;
+                }
             }
         }
 

@@ -94,7 +94,7 @@ namespace AlveZa
                         DataItems[((tStartDataItem)element).DataItemId].TotalFieldIds = null;
                     else if (element is tNewPage)
                         pageCounter++;
-                    dataSource.Write(element);
+                    dataSource.RenderItem(element);
                 }
                 baseItems.Clear();
             }
@@ -189,7 +189,7 @@ namespace AlveZa
                                 columnType = cell.GetType();
                             }
                             columns++;
-                            table.Columns.Add(new DataColumn(sink.Name, columnType));
+                            table.Columns.Add(new DataColumn(sink.FieldName, columnType));
                         }
                         for (int row = 0; row < rows; row++)
                         {
@@ -212,7 +212,7 @@ namespace AlveZa
 
                 tText textElement = new tText(controlName, value, text, valueType, properties, control.Rotation2);
                 QueueRecord(textElement);
-                Debug.WriteText(controlName, value, valueType);
+                Debug.WriteControl2(controlName, value, valueType);
             }
         }
 
@@ -221,7 +221,7 @@ namespace AlveZa
             FieldMap control = FindSection(dataItemId, sectionName, controlName);
             tImage element = new tImage(controlName, image, control.Rotation2, scale);
             QueueRecord(element);
-            Debug.WriteText(controlName, StringLookup.Get(1335202096), null);
+            Debug.WriteControl2(controlName, StringLookup.Get(1335202096), null);
         }
 
         private void RenderEmbeddedImage(string dataItemId, string sectionName, string controlName)
@@ -229,7 +229,7 @@ namespace AlveZa
             FieldMap control = FindSection(dataItemId, sectionName, controlName);
             tEmbeddedImage element = new tEmbeddedImage(controlName, control.Rotation2);
             QueueRecord(element);
-            Debug.WriteText(controlName, StringLookup.Get(1335202082), null);
+            Debug.WriteControl2(controlName, StringLookup.Get(1335202082), null);
         }
 
         private object ComputeCellValue(FieldMap control, string dataItemId, string sectionName, string controlName, ref string expression, string format, string propertiesScript, ref string hyperlink, bool silent, bool consume, out string valueType, out ControlProperties properties)
@@ -417,8 +417,8 @@ namespace AlveZa
         {
             try
             {
-                if (control.GetImage() != null)
-                    RenderImage(dataItemId, sectionName, control.ControlName, control.GetImage(), false);
+                if (control.LoadImageBytes() != null)
+                    RenderImage(dataItemId, sectionName, control.ControlName, control.LoadImageBytes(), false);
                 if (control.ImageReference != null)
                     RenderEmbeddedImage(dataItemId, sectionName, control.ControlName);
             }
@@ -781,7 +781,7 @@ namespace AlveZa
             bool written = section.IsMerged;
 
             Output = true;
-            Debug.BeginDataItemSection(dataItem.DataItemId, section.Caption5);
+            Debug.WriteSection2(dataItem.DataItemId, section.Caption5);
 
             writeHandler?.Invoke(dataItem.DataItemId, section.Caption5);
             preSectionHandlers?.Invoke(dataItem.DataItemId, section.Caption5);
@@ -829,7 +829,7 @@ namespace AlveZa
                 // state is reset and a new-page marker is queued.
                 if (currentY == 0 || PosStart == 0)
                 {
-                    ResetPageState(true);
+                    WriteWatermark(true);
                     QueueRecord(new tNewPage(dataItem.DataItemId, exitCode, Printer.Landscape, false));
                 }
 
@@ -874,7 +874,7 @@ namespace AlveZa
                 }
             }
 
-            Debug.EndDataItemSection(Output, Convert.ToSingle(currentY));
+            Debug.WriteOutputSection(Output, Convert.ToSingle(currentY));
 
             // The page-increment skip holds for one section only.
             skipPageIncrement = false;
@@ -970,12 +970,12 @@ namespace AlveZa
                 Printer.MaxPaperHeight = currentY;
 
                 if (!autoNewPage)
-                    IncreasePage(pageCounter);
+                    ShowMessageResource(pageCounter);
                 currentY = 0;
-                if (TrialMode || HasTrialMessages() || HasPdfPrinterTrial())
+                if (TrialMode || IsVersionWarned() || IsExpiringSoonFlag())
                 {
-                    QueueRecord(new tTrialMode(TrialMode, HasTrialMessages(), GetTrialMessages(), HasPdfPrinterTrial(),
-                        GetPdfPrinterName(), GetPdfPrinterText(), GetPdfPrinterLink()));
+                    QueueRecord(new tTrialMode(TrialMode, IsVersionWarned(), GetVersionWarningText(), IsExpiringSoonFlag(),
+                        GetExpiryWarningText(), GetExpiryActionText(), GetExpiryNoteText()));
                 }
 
                 if (skipPageIncrement)
@@ -1106,7 +1106,7 @@ namespace AlveZa
                 isPrintingHeader = true;
                 EndGroup(dataItem, false);
 
-                ResetPageState(false);
+                WriteWatermark(false);
                 foreach (DataItem item in DataItems.Values)
                 {
                     foreach (DataSection section in item.Sections)
@@ -1128,7 +1128,7 @@ namespace AlveZa
 
                 foreach (int level in Env.GetTotalLevels(dataItem.DataItemId, dataItem.PrintOrders))
                     WriteGroupTotal(dataItem, level);
-                Debug.WriteGroupTotals(dataItem.DataItemId);
+                Debug.WriteDefaultGroupTotal(dataItem.DataItemId);
             }
         }
 
@@ -1146,7 +1146,7 @@ namespace AlveZa
                     totalsHandler(dataItem.DataItemId, "BEFORECLEAR", 0);
                 dataItem.LinkTotals();
                 PrintGroupTotals(dataItem);
-                NotifyTotalsAfter(dataItem, -2);
+                RaiseTotalsEvent(dataItem, -2);
                 return;
             }
             PrintGroupTotals(dataItem);

@@ -447,7 +447,7 @@ namespace AlveZa
                     {
                         if (resourceName.EndsWith(StringLookup.Get(1335171928)) && !resourceName.EndsWith(StringLookup.Get(1335226301)))
                         {
-                            LoadEmbeddedResource(assembly, resourceName);
+                            LoadCompressedAssembly(assembly, resourceName);
                         }
                     }
                 }
@@ -669,7 +669,7 @@ namespace AlveZa
                     value = today.ToString(formatString ?? StringLookup.Get(1335225807), Env.GetCulture());
                     // Date localization runs after formatting and works on the formatted text.
                     if (Printer.LocalizeDates)
-                        value = LocalizeDate(Env.GetCulture(), (string)value);
+                        value = ToShortYearFormat(today, (string)value);
                 }
                 else if (field == StringLookup.Get(1335225942))
                 {

@@ -75,7 +75,7 @@ namespace AlveZa
         private bool IsVersionWarned() => isDirty;
         private string GetExpiryWarningText() => formatName ?? string.Empty;
         private string GetExpiryActionText() => currencyCode ?? string.Empty;
-        private string GetExpiryNoteText() => act ?? string.Empty;
+        private string GetExpiryNoteText() => numberFormat ?? string.Empty;
         private bool IsExpiringSoonFlag() => hasCaptions;
         internal void SetTrialMessage(string trialMessage) => sessionUser = trialMessage;
         public string TrialMessage => sessionUser ?? string.Empty;
@@ -146,7 +146,7 @@ namespace AlveZa
                         hasCaptions = true;
                         formatName = String.Format(StringLookup.gp(1335200276), dayCountText);
                         currencyCode = StringLookup.gp(1335200357);
-                        act = StringLookup.gp(1335202236);
+                        numberFormat = StringLookup.gp(1335202236);
                     }
                 }
             }

@@ -50,7 +50,7 @@ namespace AlveZa
                         // known before the first page is replayed.
                         foreach (int source in settings.PaperSourceMap.Keys)
                         {
-                            chainedWriter.__nffaa058cca35584497d653a1((tBase) new tPaperSource(settings.PaperSourceMap[source], source));
+                            chainedWriter.RenderItem((tBase) new tPaperSource(settings.PaperSourceMap[source], source));
                         }
                     }
                     atEnd = false;
@@ -61,7 +61,7 @@ namespace AlveZa
                         if (element.GetKind() == ElementKind.NewPage)
                         {
                             // atEnd is measured after the previous element, so a NewPage is marked
-                            // LastPage only when the stream position had reached aqw as that
+                            // LastPage only when the stream position had reached PageStartOffset as that
                             // element began.
                             if (atEnd)
                             {
@@ -69,10 +69,10 @@ namespace AlveZa
                             }
                             pageCount = pageCount + 1;
                         }
-                        chainedWriter.ard(element);
-                        // Compares the source stream position with aqw after each element; this
+                        chainedWriter.WriteRecord(element);
+                        // Compares the source stream position with PageStartOffset after each element; this
                         // result drives the LastPage flag on the next NewPage.
-                        atEnd = outputWriter.BaseStream.Position == aqw;
+                        atEnd = outputWriter.BaseStream.Position == PageStartOffset;
                     }
                     // Rewound so the caller reads the chained output from its first byte.
                     chainedWriter.outputWriter.BaseStream.Seek(0, SeekOrigin.Begin);
@@ -302,6 +302,11 @@ namespace AlveZa
         }
         public class ControlProperties : PropertiesBase
         {
+            /// <summary>The BlankNumbers choices that FieldMap.FormatNumber names this way.</summary>
+            internal const string HideIfNegative = "BlankNeg";
+            internal const string ShowWhenPositive = "BlankZero";
+            internal const string ShowWhenNegative = "BlankPos";
+
             public FontType Font = new FontType();
             public ControlProperties()
             {
@@ -678,7 +683,7 @@ namespace AlveZa
                 {
                     foreach (EventSink eventSink in Events)
                     {
-                        eventSink.aqk.Clear();
+                        eventSink.Values.Clear();
                     }
                 }
             }
@@ -1010,7 +1015,7 @@ namespace AlveZa
                 var filter = new NameFilter();
                 filter.Name = name;
                 DataSection section;
-                if ((section = Sections.Find(new Predicate<DataSection>(filter.atx))) != null)
+                if ((section = Sections.Find(new Predicate<DataSection>(filter.Matches))) != null)
                     return section;
                 // An unknown section name throws rather than returning null.
                 throw new System.Exception(string.Format(StringLookup.gp(1335175740), DataItemId, filter.Name));
@@ -1167,6 +1172,11 @@ namespace AlveZa
             internal sealed partial class NameFilter
             {
                 public string Name;
+
+                public bool Matches(DataSection section)
+                {
+                    return section.Caption5 == Name;
+                }
             }
         }
         public partial class Debugger
@@ -1189,7 +1199,7 @@ namespace AlveZa
                     // Switching output on with an empty file name picks a default file name first,
                     // which also opens the writer.
                     if (value && OutputFileName == string.Empty)
-                        OutputFileName = bgc(StringLookup.gp(1335175448), string.Empty, StringLookup.gp(1335175428));
+                        OutputFileName = Report.CreateTempFilePath(StringLookup.gp(1335175448), string.Empty, StringLookup.gp(1335175428));
                     showOutput = value;
                 }
             }
