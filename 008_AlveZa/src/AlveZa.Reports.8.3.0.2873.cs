@@ -212,6 +212,19 @@ internal sealed partial class SheetExporter
     private Dictionary<string, SheetExporter.TableSettings> tableSettings;
     private HashSet<int> hiddenFields;
 
+    /// <summary>
+    /// A new worksheet for one table. It takes the sheet name when the table is applied, and
+    /// fieldNames (empty when null) maps export keys to the field names written so far.
+    /// </summary>
+    internal SheetExporter(Workbook workbook, string tableName, string sheetName, Dictionary<string, string> fieldNames)
+    {
+        sheet = workbook.Worksheets.Add();
+        this.sheetName = sheetName ?? tableName;
+        this.fieldNames = fieldNames ?? new Dictionary<string, string>();
+        tableSettings = new Dictionary<string, SheetExporter.TableSettings>();
+        hiddenFields = new HashSet<int>();
+    }
+
     private string SanitizeSheetName(string name)
     {
         if (name != null)
@@ -333,16 +346,16 @@ internal sealed partial class SheetExporter
                 for (int index = 0; index < table.Columns.Count; ++index)
                 {
                     SheetExporter.ColumnFormat columnFormat;
-                    if (settings.bdz().TryGetValue(table.Columns[index].Name, out columnFormat))
+                    if (settings.columnFormats.TryGetValue(table.Columns[index].Name, out columnFormat))
                         this.sheet.Columns[table.Columns[index].Range.LeftColumnIndex].NumberFormat = columnFormat.NumberFormat;
                 }
-                table.ShowHeaders = settings.nn();
-                table.ShowTableStyleRowStripes = settings.no();
-                table.ShowTableStyleColumnStripes = settings.np();
-                table.ShowTotals = settings.ns();
-                table.ShowTableStyleFirstColumn = settings.nq();
-                table.ShowTableStyleLastColumn = settings.nr();
-                table.Style = settings.bdy();
+                table.ShowHeaders = settings.showHeaders;
+                table.ShowTableStyleRowStripes = settings.showRowStripes;
+                table.ShowTableStyleColumnStripes = settings.showColumnStripes;
+                table.ShowTotals = settings.showTotals;
+                table.ShowTableStyleFirstColumn = settings.showFirstColumn;
+                table.ShowTableStyleLastColumn = settings.showLastColumn;
+                table.Style = settings.style;
             }
             else
                 table.Style = workbook.TableStyles[StringLookup.gp(1335177761)];
@@ -458,13 +471,13 @@ internal sealed partial class SheetExporter
 
     private sealed partial class TableSettings
     {
-        private bool showHeaders;
-        private bool showRowStripes;
-        private bool showColumnStripes;
-        private bool showFirstColumn;
-        private bool showLastColumn;
-        private bool showTotals;
-        private TableStyle style;
-        private Dictionary<string, SheetExporter.ColumnFormat> columnFormats;
+        internal bool showHeaders;
+        internal bool showRowStripes;
+        internal bool showColumnStripes;
+        internal bool showFirstColumn;
+        internal bool showLastColumn;
+        internal bool showTotals;
+        internal TableStyle style;
+        internal Dictionary<string, SheetExporter.ColumnFormat> columnFormats;
     }
 }

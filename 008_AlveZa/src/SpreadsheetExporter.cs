@@ -30,6 +30,22 @@ internal sealed partial class SpreadsheetExporter
     int languageId;
     bool printTrailerOnWorksheet;
     Dictionary<string, SheetExporter> sheetExporters = new Dictionary<string, SheetExporter>();
+
+    /// <summary>
+    /// Writes to the stream, or without one to a file (the given one, else a temporary one) that
+    /// Finish closes and names.
+    /// </summary>
+    internal SpreadsheetExporter(System.IO.Stream output, string filename)
+    {
+        if (output == null)
+        {
+            filename = filename ?? System.IO.Path.GetTempFileName();
+            output = System.IO.File.Create(filename);
+            closeOutput = true;
+        }
+        this.output = output;
+        this.filename = filename;
+    }
     /// <summary>
     /// Registering by table name means a second writer for the same table replaces the first, so
     /// only the last one gets its table applied in Finish.

@@ -21,6 +21,14 @@ namespace AlveZa
             private NCLMetaField field;
             private string addressFormat;
 
+            /// <summary>The field of the context's record; its name is the address format it formats with.</summary>
+            internal FieldExtension(NavRecordBase context, NCLMetaField field, string addressFormat)
+            {
+                this.context = context;
+                this.field = field;
+                this.addressFormat = addressFormat;
+            }
+
 
             public bool HasValue
             {

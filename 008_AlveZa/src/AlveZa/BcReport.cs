@@ -48,6 +48,12 @@ namespace AlveZa
         private BCData reportData;
         private DateTime startedAt;
 
+        /// <summary>The printer the BC request names is installed here.</summary>
+        private bool HasPrinter()
+        {
+            return PrinterHelper.IsPrinterValid(reportData.CurrReport.PrinterName);
+        }
+
         internal BcReport(string caption, int languageId, string serialNumber, string userId, string companyName, BCData data, Stream outStream, string licenseList, string serverSerialNumber, int serverMaxNoOfUsers)
             : base(caption, languageId, serialNumber, userId, companyName, new LookupCollection(languageId, data, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers))
         {
@@ -63,7 +69,7 @@ namespace AlveZa
             }
             PrinterSettings.RenderMode = data.renderMode;
             byte[] pdf = data.GetPdfBytes();
-            this.SetPrintFlag(data.GetPrintFlag());
+            this.ShowOutput = data.GetPrintFlag();
             if (pdf != null)
             {
                 // The background PDF or image is not used when printing on an available printer,
@@ -437,6 +443,9 @@ namespace AlveZa
                 }
             }
 
+            /// <summary>The column that holds a caption in a language: language id, then the name.</summary>
+            private const string FieldCaptionFormat = "NavMLC{0}${1}";
+
             internal string GetTranslation(string name)
             {
                 int languageId;
@@ -454,6 +463,17 @@ namespace AlveZa
 
             public partial class Row
             {
+                public Row() : this(null, 0, new Dictionary<string, object>())
+                {
+                }
+
+                internal Row(string dataItemId, int dataSetId, Dictionary<string, object> columns)
+                {
+                    DataItemId = dataItemId;
+                    DataSetId = dataSetId;
+                    Columns = columns;
+                }
+
                 public string DataItemId;
                 public int DataSetId;
                 public string nextDataItemId;
@@ -524,6 +544,12 @@ namespace AlveZa
                 private string[] fieldNames;
                 private bool ascending;
 
+                internal RowComparer(string[] fieldNames, bool ascending)
+                {
+                    this.fieldNames = fieldNames;
+                    this.ascending = ascending;
+                }
+
                 /// <summary>
                 /// Fields are compared in order, and the first one that differs decides. A field
                 /// missing from either row is skipped. A value type not listed below counts as
@@ -559,6 +585,13 @@ namespace AlveZa
 
             public partial class SortRow
             {
+                /// <summary>A row to sort, with the rows of its children that move with it.</summary>
+                internal SortRow(Row row)
+                {
+                    this.row = row;
+                    rest = new List<Row>();
+                }
+
                 internal Row row;
                 internal List<Row> rest;
             }
@@ -1494,6 +1527,12 @@ namespace AlveZa
                 {
                     throw new NotSupportedException();
                 }
+
+                /// <summary>A column of the row; a name given twice keeps its last value.</summary>
+                private static void AddValue(Dictionary<string, object> columns, string dataItemId, string name, object value)
+                {
+                    columns[name] = value;
+                }
             }
 
             internal delegate string BooleanFormatter(bool Value);
@@ -1501,6 +1540,24 @@ namespace AlveZa
 
         public partial class ScriptValues
         {
+            /// <summary>Reads the current row's columns whose names start with prefix.</summary>
+            internal ScriptValues(BCData data, string prefix, LookupCollection session)
+            {
+                dataRow = data.settingsRow;
+                currReport = data.CurrReport;
+                this.session = session;
+                this.prefix = prefix;
+            }
+
+            /// <summary>The columns of one field of the values that page reads.</summary>
+            internal ScriptValues(ScriptValues page, string fieldName)
+            {
+                dataRow = page.dataRow;
+                currReport = page.currReport;
+                session = page.session;
+                prefix = page.prefix + fieldName + "$";
+            }
+
             internal BCData.Row dataRow;
             internal BCData.CurrReportValues currReport;
             internal LookupCollection session;
@@ -1520,7 +1577,7 @@ namespace AlveZa
                 name = this.prefix + name;
                 bool found;
                 // Without a session there is no translation, and the column is read as it is.
-                var val = this.session == null ? this.dataRow.ReadColumn(name, this.currReport, out found) : this.dataRow.ReadColumnTranslated(name, this.currReport, out found, this.session.GetLanguageId(), this.session.MultiLanguageStrings);
+                var val = this.session == null ? this.dataRow.ReadColumn(name, this.currReport, out found) : this.dataRow.ReadColumnTranslated(name, this.currReport, out found, this.session.GetLanguageId(), this.session.Options);
                 if (found)
                     return val;
                 return null;
@@ -1668,6 +1725,14 @@ namespace AlveZa
                 internal FieldValueGetter valueGetter;
                 protected ScriptValues This;
                 protected string ExternalFieldName;
+
+                internal FieldExtension(ScriptValues values, string externalFieldName, FieldValueGetter valueGetter, Address addressFormatter)
+                {
+                    This = values;
+                    ExternalFieldName = externalFieldName;
+                    this.valueGetter = valueGetter;
+                    this.addressFormatter = addressFormatter;
+                }
 
                 public bool HasValue
                 {
@@ -2266,8 +2331,8 @@ namespace AlveZa
             if (this.indentLevel == 0)
                 throw new Exception("Recursion detected");
             TraceLine(new string(' ', --this.indentLevel) + "Post Section: " + rD);
-            AfterDataItem(rD);
-            CloseDataItem(rD);
+            base.EndDataItem(rD);
+            ApplyPendingNewPage(rD);
 
             // The data item that set the format region clears it again when it closes.
             if (this.formatOwnerId == rD)
@@ -2293,7 +2358,7 @@ namespace AlveZa
             {
                 // When the item's start handler declines, or breaks out, its remaining rows are
                 // skipped.
-                if (!BeforeDataItem(rD))
+                if (!ProcessDataItem(rD))
                     this.reportData.TrackSkipCount(DataItems[rD]);
             }
             catch (ReportException ex)
@@ -2376,7 +2441,7 @@ namespace AlveZa
                 NewPageWithoutTransportTotals();
             else if (acn.NewPage)
                 NewPage();
-            StartRecord(acn.DataItemId);
+            StartDataItem(acn.DataItemId);
             try
             {
                 // The first data item that brings a FieldView keeps the format region until it
@@ -2402,7 +2467,7 @@ namespace AlveZa
                     }
                     acn.Columns.Remove(acn.DataItemId + "$FrontPage");
                 }
-                ProcessRecord(acn.DataItemId);
+                PrintDataItem(acn.DataItemId);
             }
             catch (ReportException k)
             {
@@ -2411,7 +2476,7 @@ namespace AlveZa
                 switch (k.Failure)
                 {
                     case LoopAction.Skip:
-                        SkipRecord(acn.DataItemId);
+                        FinishDataItemGroup(acn.DataItemId);
                         break;
                     case LoopAction.Quit:
                         throw k;
@@ -2550,7 +2615,7 @@ namespace AlveZa
         private void WriteDocument(Stream stream, License aeo, string version)
         {
             var exporter = new SpreadsheetExporter(stream, null);
-            exporter.Initialize(Caption, UserId, PrinterSettings.ExportFormat, PrinterSettings.reportLayout, GetExportFlags(), DataItems, aeo, version);
+            exporter.Initialize(Caption, UserId, PrinterSettings.OutputType, PrinterSettings.reportLayout, reportData.GetLanguage(), DataItems, aeo, version);
             exporter.AddJsonDocuments(reportData.documentParts);
             var td = new Dictionary<string, List<Descriptor>>();
             // Descriptors are grouped under their data item, or under a parent descriptor when the
@@ -2824,7 +2889,7 @@ namespace AlveZa
 
                     var r = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
                     var bytes = Convert.FromBase64String(ts.Pdf);
-                    bool unlicensed = r.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string licenseVersion) == null;
+                    bool unlicensed = r.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string licenseVersion) == null;
 
                     using (var stream = new MemoryStream(bytes))
                     {
@@ -2891,7 +2956,7 @@ namespace AlveZa
                 else if (ts.CurrReport.reportKind == ReportKind.LicenseCheck)
                 {
                     var r = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                    var licenseData = r.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
+                    var licenseData = r.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
                     var r1 = JsonConvert.SerializeObject(new LicenseCheckResult<bool, string, License>((object)licenseData != null, version, licenseData));
                     var bytes = Encoding.UTF8.GetBytes(r1);
                     outStream.Write(bytes, 0, bytes.Length);
@@ -3028,7 +3093,7 @@ namespace AlveZa
                         {
                             document.LoadDocument(temporaryStream, false);
                             var fc = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                            var k = fc.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
+                            var k = fc.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
                             if (k == null)
                             {
                                 Report.AddWatermarkPage(document);
@@ -3086,8 +3151,8 @@ namespace AlveZa
                     if (ts.CurrReport.reportKind == ReportKind.SaveAsExcelDataset || report.PrinterSettings.layoutType == Report.LayoutTypeEnum.Excel)
                     {
                         var cloudConnectorReport = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                        report.PrinterSettings.ExportFormat = GetOutputFormat(ts.CurrReport.reportKind);
-                        report.WriteDocument(outStream, cloudConnectorReport.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string ams), ams);
+                        report.PrinterSettings.OutputType = GetOutputFormat(ts.CurrReport.reportKind);
+                        report.WriteDocument(outStream, cloudConnectorReport.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string ams), ams);
                     }
                     else
                     {
