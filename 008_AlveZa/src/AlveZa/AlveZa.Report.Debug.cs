@@ -72,7 +72,7 @@ namespace AlveZa
 
                         bool first = true;
 
-                        foreach (var item in dataFE.GetFiltersForTable(dataItem))
+                        foreach (var item in dataFE.GetColumnValues(dataItem))
                         {
                             if (first)
                             {

@@ -399,14 +399,14 @@ namespace AlveZa {
             private Jint.Engine engine;
             /// <summary>A script engine that formats dates and numbers in the report's culture and time zone.</summary>
             public ScriptHost(System.Globalization.CultureInfo culture, TimeZoneInfo timeZone) {
-                engine = new Jint.Engine(options => options.Culture(culture).LocalTimeZone(timeZone ?? TimeZoneInfo.Local));
+                engine = new Jint.Engine(options => { options.Culture = culture; options.LocalTimeZone(timeZone ?? TimeZoneInfo.Local); });
             }
             private List<String> pendingReferences;
             public void AddHostObject(Report.ScriptBuilder Builder) {
                 // Constraints are reset after running the generated script so that later
                 // evaluations start with fresh limits.
                 engine.Execute(Builder.ToString());
-                engine.ResetConstraints();
+                engine.Constraints.Reset();
             }
             public void AddHostObject(object Object, string Name, bool Global = false) {
                 engine.SetValue(Name, Object);
@@ -426,7 +426,7 @@ namespace AlveZa {
                 try {
                     // Each evaluation starts with fresh limits, including the nested ones made for
                     // queued references.
-                    engine.ResetConstraints();
+                    engine.Constraints.Reset();
                     Jint.Native.JsValue v = engine.Evaluate(code);
                     // Queued references apply only when the result is a string; otherwise they are
                     // dropped and the raw value is returned.
@@ -459,7 +459,7 @@ namespace AlveZa {
                         res = EvaluateScript("imageHelper.lastImageHeight");
                     } else {
                         // Other script errors are rethrown with the script's line and column.
-                        throw new Exception(string.Format("JavaScript {0}, at Line:{1} Column:{2}", jsException.Error, jsException.LineNumber, jsException.Column));
+                        throw new Exception(string.Format("JavaScript {0}, at Line:{1} Column:{2}", jsException.Error, jsException.Location.Start.Line, jsException.Location.Start.Column));
                     }
                 } catch (Exception ex) {
                     // Wrapped exceptions are unwrapped to their inner exception.

@@ -401,7 +401,7 @@ namespace AlveZa
                         printDocument.BeginPrint += OnBeginPrint;
                         printDocument.PrintPage += OnPrintPage;
                         printDocument.EndPrint += HandleEndPrint;
-                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName, this);
+                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName);
                         previewDialog.Document = printDocument;
                         previewDialog.ReportName = Caption;
                         previewDialog.TrialMessage = TrialMessage;
@@ -568,7 +568,7 @@ namespace AlveZa
                 if (HasPrintPreviewHandler() && Printer.OutputType == Report.OutputFormat.None && Printer.Preview)
                 {
                     CloseMessageWindow();
-                    printPreviewHandler(cursor.GetStream(), Env.GetReportName());
+                    printPreviewHandler(cursor.GetStream(), Printer.Preview);
                 }
                 else
                 {

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using Microsoft.Dynamics.Nav.Types;
+using Microsoft.Dynamics.Nav.Types.Metadata;
 using Microsoft.Dynamics.Nav.Runtime;
 
 namespace AlveZa
@@ -13,6 +16,17 @@ namespace AlveZa
 
             /// <summary>The key filter that GetKeyFilter and SetKeyFilter hold.</summary>
             private string KeyPostFix;
+        }
+
+        /// <summary>A data item's record accessor that also knows the dataset columns it writes.</summary>
+        internal sealed class ColumnKeyAccessor : NavKeyAccessor
+        {
+            internal List<MetaDataItemColumn> Columns = new List<MetaDataItemColumn>();
+
+            internal ColumnKeyAccessor(NavReportContext context, NavRecord record, string key)
+                : base(context, record, key)
+            {
+            }
         }
     }
 }

@@ -700,7 +700,7 @@ namespace AlveZa
                                     if (item.GetKind() == ElementKind.Text)
                                     {
                                         tText tText = (tText)item;
-                                        string str = cursor.SeekTo(tText.Text, Printer.RenderContext != null);
+                                        string str = cursor.ExpandPlaceholders(tText.Text, Printer.RenderContext != null);
                                         FieldMap field = currentSection.Properties[tText.ControlId];
                                         float fittedSize = field.MeasureTextHeight(Printer, str, mixedGraphics, tText.controlFormat);
                                         // A shrink is needed only if at least one cell cannot fit
@@ -773,7 +773,7 @@ namespace AlveZa
                                     }
                                     else if (obj is string)
                                     {
-                                        string str = cursor.SeekTo(obj as string, Printer.RenderContext != null);
+                                        string str = cursor.ExpandPlaceholders(obj as string, Printer.RenderContext != null);
                                         // rowOffsetTotal shifts text down by the heights
                                         // accumulated across page breaks in continuous output.
                                         // Images and barcodes are placed at currentY alone.
@@ -786,7 +786,7 @@ namespace AlveZa
                                 {
                                     // Continuous (Excel) output uses the raw ExcelText value
                                     // instead of the display text.
-                                    string str2 = cursor.SeekTo(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
+                                    string str2 = cursor.ExpandPlaceholders(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
                                         Printer.RenderContext != null);
                                     field.Render(Printer, currentY + rowOffsetTotal, str2, tText1.DataType, mixedGraphics,
                                         tText1.controlFormat, true, currentSection.TopMargin2);

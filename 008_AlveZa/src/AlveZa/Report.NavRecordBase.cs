@@ -108,9 +108,9 @@ namespace AlveZa {
                             bool fromBase = false;
                             text = null;
                             NavRecord translationRecord;
-                            // Translations from table 11 are tried only when Context.bjc(11)
+                            // Translations from table 11 are tried only when Context.TableExists(11)
                             // returns true. Otherwise the base text of table 9 is used.
-                            if(Context.bjc(11)) {
+                            if(Context.TableExists(11)) {
                                 translationRecord = new NavRecord(Context.Owner, 11, 0);
                                 try {
                                     NavValue[] languageKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.LanguageName(Context.GetLanguageId()))};

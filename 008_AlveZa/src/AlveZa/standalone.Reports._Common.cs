@@ -137,6 +137,14 @@ namespace AlveZa
 					private string sectionName;
 					private string languageId;
 					private DataSection.SectionKind sectionType;
+					/// <summary>A layout log of the page being rendered for the settings, written to logWriter.</summary>
+					internal ReportRenderer(AlveZaPrinterSettings settings, TextWriter logWriter, string definition)
+					{
+						this.logWriter = logWriter;
+						this.definition = definition ?? string.Empty;
+						sectionName = string.Empty;
+						languageId = string.Empty;
+					}
 					/// <summary>
 					/// Comma-joins items, with no separator before the first one.
 					/// </summary>
