@@ -69,7 +69,7 @@ internal sealed partial class SpreadsheetExporter
         this.printTrailerOnWorksheet = License == null;
         // The first data item carrying an open table filter list becomes the one that gets a pivot
         // sheet in Finish.
-        DataItem ActiveDataItem = ReportDataItems.Values.FirstOrDefault(i => i.openTableFilterList != null);
+        DataItem ActiveDataItem = ReportDataItems.Values.FirstOrDefault(i => i.TableAlias != null);
         this.ActiveDataItemId = ActiveDataItem == null ? null : ActiveDataItem.DataItemId;
         this.isTemplate = Template == null || reportFormatType == OutputFormat.ExcelDataset;
         if (isTemplate)

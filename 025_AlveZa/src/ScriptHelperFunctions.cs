@@ -18,7 +18,7 @@ namespace AlveZa
 
         public object GetFieldValue(string ClassName, string FieldName)
         {
-            return report.Bridge.GetValueByName(ClassName, FieldName);
+            return report.Env.GetFieldValue(ClassName, FieldName);
         }
 
         public object IIF(bool Expr, object IfTrue, object IfFalse)

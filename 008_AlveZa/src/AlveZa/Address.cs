@@ -38,6 +38,12 @@ namespace AlveZa
             public static Func<string, bool> FirstFilter;
             public static Func<string, bool> SecondFilter;
             public static readonly FilterCache Instance = new FilterCache();
+
+            /// <summary>Empty parts of an address line are left out.</summary>
+            internal bool HasText(string part)
+            {
+                return !string.IsNullOrEmpty(part);
+            }
         }
 
         public class CustomFormatField
@@ -157,7 +163,7 @@ namespace AlveZa
                 };
                 // The filter delegate is created on first use and then reused from the static
                 // cache.
-                builder.Append(string.Concat(isFirst ? string.Empty : separator, string.Join(StringLookup.gp(1335171269), array.Where(FilterCache.FirstFilter ?? (FilterCache.FirstFilter = new Func<string, bool>(FilterCache.Instance.ov))))));
+                builder.Append(string.Concat(isFirst ? string.Empty : separator, string.Join(StringLookup.gp(1335171269), array.Where(FilterCache.FirstFilter ?? (FilterCache.FirstFilter = new Func<string, bool>(FilterCache.Instance.HasText))))));
                 isFirst = false;
             }
         }
@@ -272,7 +278,7 @@ namespace AlveZa
                         GetFieldValue(StringLookup.gp(1335171301), null),
                         GetFieldValue(StringLookup.gp(1335171284), null)
                     };
-                    stringBuilder.Append(string.Concat(isFirst ? string.Empty : separator, string.Join(StringLookup.gp(1335171269), array.Where(FilterCache.SecondFilter ?? (FilterCache.SecondFilter = new Func<string, bool>(FilterCache.Instance.ow))))));
+                    stringBuilder.Append(string.Concat(isFirst ? string.Empty : separator, string.Join(StringLookup.gp(1335171269), array.Where(FilterCache.SecondFilter ?? (FilterCache.SecondFilter = new Func<string, bool>(FilterCache.Instance.HasText))))));
                     isFirst = false;
                 }
 

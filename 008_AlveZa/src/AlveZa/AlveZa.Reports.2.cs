@@ -399,7 +399,7 @@ namespace AlveZa {
             private Jint.Engine engine;
             /// <summary>A script engine that formats dates and numbers in the report's culture and time zone.</summary>
             public ScriptHost(System.Globalization.CultureInfo culture, TimeZoneInfo timeZone) {
-                engine = new Jint.Engine(options => { options.Culture = culture; options.LocalTimeZone(timeZone ?? TimeZoneInfo.Local); });
+                engine = new Jint.Engine(options => { options.Culture = culture; options.TimeZone = timeZone ?? TimeZoneInfo.Local; });
             }
             private List<String> pendingReferences;
             public void AddHostObject(Report.ScriptBuilder Builder) {

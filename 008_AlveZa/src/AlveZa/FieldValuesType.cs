@@ -21,13 +21,13 @@ namespace AlveZa
         }
 
         internal static object ReadValue(Report.NavRecordBase report, string name) {
-            // Passing false here differs from FieldExtensionsType, which calls GetValue with the
+            // Passing false here differs from FieldExtensionsType, which reads the field extension by
             // name only.
-            return report.GetValue(name, false);
+            return report.ReadFormattedValue(name, false);
         }
 
         internal static void WriteValue(Report.NavRecordBase report, string name, object value) {
-            report.SetValue(name, value);
+            report.WriteFieldValue(name, value);
         }
 
         /// Get the external field caption corresponding to an external report field.
@@ -67,7 +67,7 @@ namespace AlveZa
 
         /// Get the field caption for the current data item column.
         public string GetCaption() {
-            return (ScriptContext.GetCaption());
+            return (ScriptContext.GetWrappedCaption(ScriptContext.tableCaptionName));
         }
 
         /// Get the option index value that corresponds to the value of an option type field identified by it's external report field name.
@@ -79,24 +79,24 @@ namespace AlveZa
         /// Get the filter applied to the Designer Data Item column identified with ExternalFieldName
         /// ExternalFieldName Name of the column
         public string GetFilter(string ExternalFieldName) {
-            return (ScriptContext.GetFilter(ExternalFieldName));
+            return (ScriptContext.GetFilterText(ExternalFieldName));
         }
 
         /// Get Designer Data Item filter string for the current column.
         public string GetFilters() {
-            return (ScriptContext.GetFilters());
+            return (ScriptContext.GetAllFilters());
         }
 
         /// Recalculate the value of formula fields
         /// ExternalFieldNames "list of fields to calculate (not required if field list is defined in the data item)"
         public void CalcFields(params string[] ExternalFieldNames) {
-            ScriptContext.CalcFields(ExternalFieldNames);
+            ScriptContext.CalcFieldsByName(ExternalFieldNames);
         }
 
         /// Automatically recalculate the value of the formula fields of the current data item.
         /// ExternalFieldNames "list of formula fields that are included for automatic calculation (not required if field list is defined in the data item)"
         public void SetAutoCalcFields(params string[] ExternalFieldNames) {
-            ScriptContext.SetAutoCalcFields(ExternalFieldNames);
+            ScriptContext.SetAutoCalcFieldsByName(ExternalFieldNames);
         }
 
         /// Get the Salutation Captions assigned to the Sales Header or Sales Line
@@ -106,7 +106,7 @@ namespace AlveZa
             Microsoft.Dynamics.Nav.Runtime.NavCode code;
             // Zero means that no salutation field was found, and line 160 relies on that.
             fieldNo = 0;
-            tableId = ScriptContext.Record.TableID;
+            tableId = ScriptContext.CurrentRecord.TableID;
             switch (tableId) {
                 case 18:
                     fieldNo = 5049;
@@ -116,7 +116,7 @@ namespace AlveZa
                     // Field 1 is read as an option and picks the field by its index: 0, 1 and 5
                     // use 5052, and 2, 3 and 4 use 5053. Any other index leaves fieldNo at 0, so
                     // the result is empty.
-                    switch (((Microsoft.Dynamics.Nav.Runtime.NavOption)(ScriptContext.Record.GetFieldValue(1))).Value) {
+                    switch (((Microsoft.Dynamics.Nav.Runtime.NavOption)(ScriptContext.CurrentRecord.GetFieldValue(1))).Value) {
                         case 0:
                         case 1:
                         case 5:
@@ -151,7 +151,7 @@ namespace AlveZa
                     // For any other table, scan every field for a relation whose source table is
                     // 5050; if several match, the last one found wins, and if none match fieldNo
                     // stays 0 and an empty string is returned.
-                    foreach (Microsoft.Dynamics.Nav.Runtime.NCLMetaField f in ScriptContext.Record.MetaTable.Fields) {
+                    foreach (Microsoft.Dynamics.Nav.Runtime.NCLMetaField f in ScriptContext.CurrentRecord.MetaTable.Fields) {
                         if ((f.FieldRelations != null)) {
                             foreach (Microsoft.Dynamics.Nav.Runtime.NCLMetaFieldRelation fieldRelation in f.FieldRelations) {
                                 if ((fieldRelation.SourceTableId == 5050)) {
@@ -165,8 +165,8 @@ namespace AlveZa
             if ((fieldNo != 0)) {
                 // The field value is cast straight to NavCode, so the chosen field must hold a
                 // code value or the cast throws.
-                code = ((Microsoft.Dynamics.Nav.Runtime.NavCode)(ScriptContext.Record.GetFieldValue(fieldNo)));
-                return (ScriptContext.Language.LanguageCaption(code));
+                code = ((Microsoft.Dynamics.Nav.Runtime.NavCode)(ScriptContext.CurrentRecord.GetFieldValue(fieldNo)));
+                return (ScriptContext.Context.LanguageCaption(code));
             }
             return string.Empty;
         }
@@ -179,13 +179,13 @@ namespace AlveZa
                 // The check is made on a separate record copy, so the script's own record keeps
                 // its cursor. Temporary records also pass the source record and company so that
                 // the copy can reach the same temporary data.
-                if ((ScriptContext.Record.IsTemporary == false)) {
-                    record = new Microsoft.Dynamics.Nav.Runtime.NavRecord(ScriptContext.Record.Parent, ScriptContext.Record.ObjectId.ObjectNumber, Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Validated);
+                if ((ScriptContext.CurrentRecord.IsTemporary == false)) {
+                    record = new Microsoft.Dynamics.Nav.Runtime.NavRecord(ScriptContext.CurrentRecord.Parent, ScriptContext.CurrentRecord.ObjectId.ObjectNumber, Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Validated);
                 }
                 else {
-                    record = new Microsoft.Dynamics.Nav.Runtime.NavRecord(ScriptContext.Record.Parent, ScriptContext.Record.ObjectId.ObjectNumber, ScriptContext.Record.MetaTable, ScriptContext.Record.IsTemporary, ScriptContext.Record, ScriptContext.Record.CompanyName, Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Validated);
+                    record = new Microsoft.Dynamics.Nav.Runtime.NavRecord(ScriptContext.CurrentRecord.Parent, ScriptContext.CurrentRecord.ObjectId.ObjectNumber, ScriptContext.CurrentRecord.MetaTable, ScriptContext.CurrentRecord.IsTemporary, ScriptContext.CurrentRecord, ScriptContext.CurrentRecord.CompanyName, Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Validated);
                 }
-                record.ALCopy(ScriptContext.Record, ScriptContext.Record.IsTemporary);
+                record.ALCopy(ScriptContext.CurrentRecord, ScriptContext.CurrentRecord.IsTemporary);
                 // ALNext returns the number of steps moved. Only 1 counts as "not last", so a
                 // result of 0 means the current record is the last one.
                 isLast = ((record.ALNext() == 1));
@@ -203,7 +203,7 @@ namespace AlveZa
             }
 
             internal static object ReadCaption(Report.NavRecordBase report, string name) {
-                return report.GetExternalFieldCaption(name);
+                return report.GetWrappedCaption(name);
             }
         }
 
@@ -214,7 +214,7 @@ namespace AlveZa
             }
 
             internal static object ReadExtension(Report.NavRecordBase report, string name) {
-                return report.GetValue(name);
+                return report.GetFieldExtension(name);
             }
         }
 
@@ -235,7 +235,7 @@ namespace AlveZa
             /// Converts a set of columns from one external field group into a string
             /// Delimiter Character Filter Delimiter character to be used in group
             public string Format(string Delimiter) {
-                return Format(Delimiter, this.report.Language.GetGlobalLanguageId());
+                return Format(Delimiter, this.report.Context.GetPageHeight());
             }
 
             /// Converts a set of columns from one external field group into a string
@@ -244,7 +244,7 @@ namespace AlveZa
             public string Format(string Delimiter, int LanguageId) {
                 // Values are formatted in the requested language, with the company default
                 // language passed as the second language.
-                return this.report.FormatValues(this.groupName, Delimiter, LanguageId, this.report.Language.GetDefaultCompanyLanguageId());
+                return this.report.FormatAddress2(this.groupName, Delimiter, LanguageId, this.report.Context.GetPageWidth());
             }
         }
 
@@ -257,8 +257,8 @@ namespace AlveZa
             internal static object ReadGroup(Report.NavRecordBase report, string name) {
                 // FieldGroups[name] returns the formatted string directly, using a comma and the
                 // global language. It does not return a FieldGroup object.
-                return report.FormatValues(name, new string(new char[1] {
-                                ','}), report.Language.GetGlobalLanguageId(), report.Language.GetDefaultCompanyLanguageId());
+                return report.FormatAddress2(name, new string(new char[1] {
+                                ','}), report.Context.GetPageHeight(), report.Context.GetPageWidth());
             }
         }
 
@@ -271,7 +271,7 @@ namespace AlveZa
             internal static object ReadLookup(Report.NavRecordBase report, string name) {
                 // This returns a related record for a field with a table relation, looked up from
                 // the external field name.
-                return report.GetLookupValue(name, false);
+                return report.ReadValue(name, false);
             }
         }
 
@@ -280,9 +280,9 @@ namespace AlveZa
             internal FieldOptionType(Report.NavRecordBase report, string column) : 
                     base(report, new ValueProvider(FieldOptionType.ReadOption), null) {
                 // This stores the column on the shared report object, not on this instance.
-                // ReadOption later reads report.lastDataItemColumn, so creating another
+                // ReadOption later reads report.tableCaptionName, so creating another
                 // FieldOptionType before reading this one redirects it to the other column.
-                report.lastDataItemColumn = column;
+                report.tableCaptionName = column;
             }
 
             /// Get the value of field option index for external report field that is defined as an Option (Enum) type.
@@ -292,7 +292,7 @@ namespace AlveZa
                 string[] options;
                 // The meta field comes from the column stored at construction, not from the option
                 // name passed in.
-                metaField = report.GetMetaField(report.lastDataItemColumn, false);
+                metaField = report.FindField(report.tableCaptionName, false);
                 if ((metaField.FieldOptionMetadata.OptionString != null)) {
                     options = metaField.FieldOptionMetadata.OptionString.Split(new char[1] {
                                 ','});
@@ -317,8 +317,8 @@ namespace AlveZa
                 // This is reached both when no option matches and when the field has no option
                 // string. The message includes the option, the data item name and the column.
                 throw new System.Exception(((((StringLookup.Get(1335179160) + option) 
-                                + (StringLookup.Get(1335179146) + report.DataItemName))
-                                + (StringLookup.Get(1335171843) + report.lastDataItemColumn))));
+                                + (StringLookup.Get(1335179146) + report.ObjectName))
+                                + (StringLookup.Get(1335171843) + report.tableCaptionName))));
             }
 
             public object Item {

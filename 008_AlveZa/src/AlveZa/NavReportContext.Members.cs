@@ -78,6 +78,12 @@ namespace AlveZa
                 throw new NotSupportedException();
             }
 
+            /// <summary>The salutation text of a salutation code, in the report's language.</summary>
+            internal string LanguageCaption(NavCode code)
+            {
+                throw new NotSupportedException();
+            }
+
             internal string record_caption(string fieldName)
             {
                 throw new NotSupportedException();
@@ -143,7 +149,7 @@ namespace AlveZa
                 throw new NotSupportedException();
             }
 
-            internal void DownloadOrPipe(string reportId, string printerName, string localPrinterName, Stream document, string settings)
+            internal void DownloadOrPipe(int reportId, string printerName, string localPrinterName, Stream document, string settings)
             {
                 throw new NotSupportedException();
             }

@@ -655,6 +655,53 @@ namespace AlveZa
             internal List<int> TotalsCausedByList;
             internal List<int> TotalFieldNos;
             internal List<string> ContextLabels;
+
+            /// <summary>
+            /// A data item as the layout declares it. The item joins its parent's children. The
+            /// request filter fields are its open table filter list, which the spreadsheet export
+            /// pivots on.
+            /// </summary>
+            internal DataItem(int dataSetId, string dataItemId, DataItem parent, bool newPagePerRecord, bool newPagePerGroup,
+                bool printOnlyIfDetail, int totalsCount, string onPreDataItem, string varName, int copies, bool showHeader,
+                string[] groupTotalFields, string requestFilterFields, string tableName, string tableView, int[] totalFields,
+                TotalVar[] totalVars, bool newPageAfterLastRecord, bool hasDataSet, string linkReference, string link,
+                int maxIteration, string onAfterGetRecord, string[] calcFields, string skipCondition, List<string> parameterNames,
+                bool temporary, bool indented, string siblingName)
+            {
+                DataSetId = dataSetId;
+                DataItemId = dataItemId;
+                Parent = parent;
+                this.newPagePerRecord = newPagePerRecord;
+                this.newPagePerGroup = newPagePerGroup;
+                this.printOnlyIfDetail = printOnlyIfDetail;
+                TotalsSetId = totalsCount;
+                SortKey = onPreDataItem;
+                DataItemVarName = varName;
+                this.copies = copies;
+                ShowHeader = showHeader;
+                ColumnNames = groupTotalFields;
+                TableAlias = requestFilterFields;
+                DataItemTable = tableName;
+                LinkKey = tableView;
+                RecordIndexes = totalFields;
+                TotalVars = totalVars;
+                this.newPageAfterLastRecord = newPageAfterLastRecord;
+                this.hasDataSet = hasDataSet;
+                DataSourceName = linkReference;
+                Caption2 = link;
+                Level = maxIteration;
+                FilterText = onAfterGetRecord;
+                GroupFields = calcFields;
+                GroupName = skipCondition;
+                Labels2 = parameterNames;
+                IsLoaded = temporary;
+                Pdf = new PDF();
+                Sections = new List<DataSection>();
+                TotalsCausedByList = new List<int>();
+                TotalFieldNos = new List<int>();
+                ContextLabels = new List<string>();
+                parent?.ContextLabels.Add(dataItemId);
+            }
             /// <summary>
             /// Throws when TotalColumns was never created, because CreateTotals only allocates it
             /// when there are total field numbers.
