@@ -373,7 +373,7 @@ namespace AlveZa
             if (ToGdi)
                 Graphics.FillEllipse(brush, rect);
             if (ToPdf)
-                PdfGraphics.FillEllipse(PdfBrush(brush), Pdf(rect));
+                PdfGraphics.FillEllipse(brush, Pdf(rect));
         }
 
         internal void DrawPolygon(Pen pen, PointF[] points)
@@ -390,7 +390,7 @@ namespace AlveZa
             if (ToGdi)
                 Graphics.FillPolygon(brush, points);
             if (ToPdf)
-                PdfGraphics.FillPolygon(PdfBrush(brush), Pdf(points));
+                PdfGraphics.FillPolygon(brush, Pdf(points));
         }
 
         internal void DrawPath(Pen pen, GraphicsPath path)
@@ -409,7 +409,7 @@ namespace AlveZa
                 Graphics.FillPath(brush, path);
             if (ToPdf)
                 using (var pdfPath = Pdf(path))
-                    PdfGraphics.FillPath(PdfBrush(brush), pdfPath);
+                    PdfGraphics.FillPath(brush, pdfPath);
         }
 
         /// <summary>
