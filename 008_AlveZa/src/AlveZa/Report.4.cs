@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using AlveZa.Drawing;
 using System.Linq;
 using System.Drawing;
 using System.Drawing.Printing;
