@@ -195,7 +195,7 @@ internal sealed partial class SpreadsheetExporter
                 // PdfPreview is saved as a workbook, and its content type is reported as Excel.
                 case OutputFormat.PdfPreview:
                 case OutputFormat.ExcelDataset:
-                    workbook.SaveDocument(output, DocumentFormat.OpenXml);
+                    workbook.SaveDocument(output, DevExpress.Spreadsheet.DocumentFormat.OpenXml);
                     break;
                 default:
                     workbook.ExportToPdf(output);
