@@ -25,7 +25,7 @@ namespace AlveZa {
                      ControlProperties properties, bool draw, float maxHeight) {
                 // The caller's limit is capped by the settings, so a field can never grow past
                 // what the settings allow, whatever the caller passes.
-                maxHeight = Math.Min(maxHeight, settings.GetMaxHeight());
+                maxHeight = Math.Min(maxHeight, settings.End());
 
                 // Hidden fields report no growth, so the rows below them do not move.
                 if (!IsVisible || properties != null && !properties.GetVisible()) {
@@ -38,7 +38,7 @@ namespace AlveZa {
                 var textType = RichText.GetTextType(ref text);
                 var stringFormat = CreateStringFormat();
                 if (UseWordWrap && textType == RichText.TextType.Text) {
-                    text = PrepareWrappedText(text);
+                    text = ConvertLineBreaks(text);
                 }
 
                 var lineAlignment = UseVerticalAlign
@@ -67,25 +67,25 @@ namespace AlveZa {
                 }
 
                 if (ApplyPrefix) {
-                    text = AddAffix(text, StringLookup.Get(1335173854));
+                    text = FormatNumber(text, StringLookup.Get(1335173854));
                 }
 
                 if (Suffix != StringLookup.Get(1335180746)) {
-                    text = AddAffix(text, Suffix);
+                    text = FormatNumber(text, Suffix);
                 }
 
-                var font = (DXFont) (properties?.GetFont(FontFamilyName, FontSize, FontStyle, ref FontKey, settings.FontManager) ?? settings.FontManager.CreateFont(FontFamilyName, FontSize, FontStyle, GraphicsUnit.Point));
+                var font = (DXFont) (properties?.GetFont(FontFamilyName, FontSize, FontStyle, ref FontKey, settings.fontHelper) ?? settings.fontHelper.CreateFont(FontFamilyName, FontSize, FontStyle, GraphicsUnit.Point));
                 var foreColor = properties != null && properties.ForeColor != null ? ColorHelper.GetColor(StringLookup.Get(1335173886), properties.ForeColor, ControlName) : this.DefaultForeColor;
                 var backColor = properties != null && properties.BackColor != null ? ColorHelper.GetColor(StringLookup.Get(1335173870), properties.BackColor, ControlName) : this.BackColor2;
                 var hyperlink = properties?.Hyperlink ?? this.DefaultHyperlink;
                 if (!string.IsNullOrEmpty(hyperlink)) {
-                    hyperlink = ResolveHyperlink(hyperlink);
+                    hyperlink = NormalizeText(hyperlink);
                 }
 
                 var growth = 0f;
 
                 if (graphics.HasGraphics) {
-                    this.RemoveUnmeasurableChars(ref text, font, graphics);
+                    RemoveUnmeasurableChars(ref text, font, graphics);
                     // The box is in inches while offsetY is in the caller's hundredths, which BoxF
                     // converts along with the field's position.
                     var top = Convert.ToSingle(offsetY);
@@ -99,12 +99,12 @@ namespace AlveZa {
                     // report.
                     try {
                         if (this.DisplayMode == StringLookup.Get(1335180562)) {
-                            this.RenderAsBarcode(settings, top, text, graphics, font);
+                            this.DrawBarCode(settings, top, text, graphics, font);
                             return 0;
                         }
 
                         if (this.DisplayMode == StringLookup.Get(1335174985)) {
-                            this.RenderAsImage(settings, top, text, graphics);
+                            this.DrawGauge(settings, top, text, graphics);
                             return 0;
                         }
                     } catch (Exception ex) {
@@ -117,7 +117,7 @@ namespace AlveZa {
                         if (text != string.Empty && textType == RichText.TextType.Text) {
                             var fittedSize = this.FitFontSize(settings, text, graphics, font, stringFormat);
                             if (fittedSize != float.MaxValue) {
-                                font = (DXFont) settings.FontManager.CreateFont(((Font) font).FontFamily.Name, fittedSize, ((Font) font).Style, GraphicsUnit.Point);
+                                font = (DXFont) settings.fontHelper.CreateFont(((Font) font).FontFamily.Name, fittedSize, ((Font) font).Style, GraphicsUnit.Point);
                             }
                         }
                     }
@@ -189,7 +189,7 @@ namespace AlveZa {
                         if (this.IsTableCell) {
                             var available = new SizeF(box.Width + slack, maxHeight);
                             if (textType != RichText.TextType.Text) {
-                                needed = RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.FontManager);
+                                needed = RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.fontHelper);
                             } else {
                                 needed = graphics.MeasureString(text, font, available, stringFormat, out _, out _);
                             }
@@ -202,20 +202,20 @@ namespace AlveZa {
                                 // Left aligned text may extend to the right margin. Right aligned
                                 // text may extend back to the left margin, and centred text to
                                 // whichever margin is closer, doubled.
-                                available = new SizeF((settings.GetPageWidth() - settings.RightMargin) / 100f - box.X + slack, maxHeight);
+                                available = new SizeF((settings.PageWidth - settings.RightMargin) / 100f - box.X + slack, maxHeight);
                                 break;
                             case StringAlignment.Far:
                                 available = new SizeF(box.X + box.Width + slack - settings.LeftMargin / 100f, maxHeight);
                                 break;
                             default:
                                 var center = box.X + box.Width / 2;
-                                var halfWidth = Math.Min(center - settings.LeftMargin / 100f, (settings.GetPageWidth() - settings.RightMargin) / 100f - center);
+                                var halfWidth = Math.Min(center - settings.LeftMargin / 100f, (settings.PageWidth - settings.RightMargin) / 100f - center);
                                 available = new SizeF(2 * halfWidth + slack, maxHeight);
                                 break;
                             }
 
                             needed = textType != RichText.TextType.Text
-                                ? RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.FontManager)
+                                ? RichTextControl.RealSize(settings.UseDevExpress, graphics, text, textType, available, settings.GetRichTextDefaults(), settings.fontHelper)
                                 : graphics.MeasureString(text, font, available, stringFormat, out _, out _);
 
                             needed.Height += slack;
@@ -322,10 +322,10 @@ namespace AlveZa {
                             // Otherwise it is rendered to a PDF and embedded, and an empty PDF
                             // draws nothing.
                             if (settings.PrintTo == StringLookup.Get(1335174830) && graphics.RunsOnMetaFile) {
-                                RichTextControl.DrawText(graphics, text, textType, box, true, settings.GetRichTextDefaults(), settings.FontManager);
+                                RichTextControl.DrawText(graphics, text, textType, box, true, settings.GetRichTextDefaults(), settings.fontHelper);
                             } else {
                                 var pdf = RichTextControl.PdfFromText(
-                                    text.Replace(StringLookup.Get(1335174808), string.Empty).Replace(StringLookup.Get(1335174784), string.Empty), textType, box.Width, box.Height, settings.GetRichTextDefaults(), settings.FontManager, settings.FontOptions.Client);
+                                    text.Replace(StringLookup.Get(1335174808), string.Empty).Replace(StringLookup.Get(1335174784), string.Empty), textType, box.Width, box.Height, settings.GetRichTextDefaults(), settings.fontHelper, settings.FontOptions.Client);
                                 if (pdf.Length != 0) {
                                     DrawPdf(settings, graphics, box.Location, pdf);
                                 }
@@ -344,14 +344,14 @@ namespace AlveZa {
                                 // device pixels, so both the font size and the box are scaled by
                                 // the DPI.
                                 if (this.Target == RenderTarget.Gdi ||
-                                    settings.GetRenderTarget() == RenderTarget.Gdi && this.Target == RenderTarget.Default) {
+                                    settings.GetPageLayout() == RenderTarget.Gdi && this.Target == RenderTarget.Default) {
                                     if (graphics.Graphics != null) {
                                         var textFormatFlags = TextLayout.ToTextFormatFlags(stringFormat);
                                         // The font size is scaled by device DPI over screen DPI.
                                         // For example, 10pt at 600 DPI against a 96 DPI screen
                                         // becomes 62.5.
                                         var gdiSize = font.Size * graphics.DpiX / GraphicsHelper.ScreenDpiX;
-                                        var gdiFont = (DXFont)(properties?.GetFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, ref FontKey, settings.FontManager) ?? settings.FontManager.CreateFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, GraphicsUnit.Point));
+                                        var gdiFont = (DXFont)(properties?.GetFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, ref FontKey, settings.fontHelper) ?? settings.fontHelper.CreateFont(((Font)font).FontFamily.Name, gdiSize, ((Font)font).Style, GraphicsUnit.Point));
                                         var pixelBox = new Rectangle((int)(drawBox.X * graphics.DpiX), (int)(drawBox.Y * graphics.DpiY), (int)(drawBox.Width * graphics.DpiX),
                                                 (int)(drawBox.Height * graphics.DpiY));
 
@@ -365,7 +365,7 @@ namespace AlveZa {
                                 if (!drawnWithGdi) {
                                     var useCustomFont = false;
                                     if (settings.Preview) {
-                                        useCustomFont = settings.FontManager.IsCustomFont(font);
+                                        useCustomFont = settings.fontHelper.IsCustomFont(font);
                                     }
 
                                     if (HasSignature) {
@@ -401,13 +401,13 @@ namespace AlveZa {
                                                 linkBounds = new Rectangle(0, 0, 0, 0);
                                             }
 
-                                            settings.PageLinks.Add(new PageLink(settings.PageCount2, drawBox, linkBounds,
+                                            settings.PageLinks.Add(new ReportImageInfo(settings.PageCount2, drawBox, linkBounds,
                                                 uri));
                                         } catch {
                                         }
                                     }
 
-                                    var tagged = settings.IsTaggedPdf() &&
+                                    var tagged = settings.HasDefaultPrinter() &&
                                         settings.OutputType == OutputFormat.PDF;
 
 
@@ -455,12 +455,12 @@ namespace AlveZa {
                         // Locked fields get their border around the adjusted box with its padding.
                         // Unlocked fields get it at their designed position.
                         if (this.IsLocked) {
-                            this.DrawBorder(settings, top, graphics, new RectangleF(
+                            this.DrawBorderSides(settings, top, graphics, new RectangleF(
                                 box.X - this.PaddingLeft / 100, box.Y - this.PaddingTop / 100,
                                 box.Width + this.LeftPadding / 100 + this.PaddingLeft / 100,
                                 box.Height + this.PaddingTop / 100 + this.BottomPadding / 100));
                         } else {
-                            this.DrawBorder(settings, top, graphics);
+                            this.Draw(settings, top, graphics);
                         }
 
                         if (this.Rotation != 0) {

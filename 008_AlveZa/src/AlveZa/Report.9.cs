@@ -696,6 +696,73 @@ namespace AlveZa
         /// </summary>
         internal sealed class DataSection
         {
+            /// <summary>
+            /// A section as the layout declares it. A kind that names no SectionKind member gives None.
+            /// </summary>
+            public DataSection(string name, string kind, float offset, float height, bool normalize, bool autoSize,
+                bool keepWithNext, bool measureControls, string condition, string script, bool printAtBottom,
+                bool oncePerPage, string lineKey, bool printOnEveryPage, bool silent, int level)
+            {
+                Caption5 = name;
+                if (!Enum.TryParse(kind, true, out Kind) || !Enum.IsDefined(typeof(SectionKind), Kind))
+                    Kind = SectionKind.None;
+                this.offset = offset;
+                TopMargin2 = height;
+                IsVisible = normalize;
+                IsRepeated = autoSize;
+                IsSplit = keepWithNext;
+                IsCollapsed = measureControls;
+                DataItemId2 = condition;
+                SectionId2 = script;
+                IsPrintable = printAtBottom;
+                IsEnabled = oncePerPage;
+                Tooltip = lineKey;
+                IsHidden = printOnEveryPage;
+                IsLocked = silent;
+                PageIndex = level;
+                Properties = new Dictionary<string, FieldMap>();
+                Items = new List<FieldMap>();
+            }
+
+            /// <summary>
+            /// Adds a top-level control; insert puts it before the others. A second control with the
+            /// same name throws ArgumentException.
+            /// </summary>
+            internal void aqe(FieldMap item, bool insert)
+            {
+                Properties.Add(item.ControlName, item);
+                if (insert)
+                    Items.Insert(0, item);
+                else
+                    Items.Add(item);
+            }
+
+            internal void aqe(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Children = parent.Children ?? new List<FieldMap>();
+                parent.Children.Add(item);
+                item.Parent2 = parent;
+            }
+
+            /// <summary>The variant drawn on odd rows.</summary>
+            internal void aqf(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Headers = parent.Headers ?? new List<FieldMap>();
+                parent.Headers.Add(item);
+                item.Parent2 = parent;
+            }
+
+            /// <summary>The variant drawn on even rows.</summary>
+            internal void aqg(FieldMap parent, FieldMap item)
+            {
+                Properties.Add(item.ControlName, item);
+                parent.Details = parent.Details ?? new List<FieldMap>();
+                parent.Details.Add(item);
+                item.Parent2 = parent;
+            }
+
             public string Caption5;
             public SectionKind Kind;
             private float offset;
@@ -769,6 +836,8 @@ namespace AlveZa
             PdfPreview,
             PdfPrint,
             ExcelDataset,
+            Xps,
+            Bitmap,
             /// <summary>
             /// PrintOnServer has a fixed value of 255, apart from the 0–8 run of the other members.
             /// Adding members after ExcelDataset leaves its value unchanged.
@@ -917,12 +986,24 @@ namespace AlveZa
         private sealed class TextHolder
         {
             public string Text2;
+
+            /// <summary>A data item whose variable name is the text.</summary>
+            public bool Matches(DataItem dataItem)
+            {
+                return dataItem.DataItemVarName == Text2;
+            }
         }
 
         private sealed class DataItemFilter
         {
             public DataItem DataItem2;
             public Func<DataItem, bool> Predicate;
+
+            /// <summary>A direct child of DataItem2; with no DataItem2, a top-level data item.</summary>
+            public bool Matches(DataItem dataItem)
+            {
+                return dataItem.Parent == DataItem2;
+            }
         }
 
         private sealed class DataItemContext
@@ -948,6 +1029,16 @@ namespace AlveZa
         /// </summary>
         private sealed class DataItemState
         {
+            /// <summary>Where a data item starts in the stream, kept so that its copies can be replayed.</summary>
+            public DataItemState(int copies, int copyIndex, long position, int pageNo, tWatermark watermark)
+            {
+                SectionIndex = copies;
+                CopyIndex = copyIndex;
+                Timestamp = position;
+                PageNo2 = pageNo;
+                Watermark2 = watermark;
+            }
+
             public long Timestamp;
             public int PageNo2;
             public int SectionIndex;
@@ -957,6 +1048,15 @@ namespace AlveZa
 
         internal sealed class ControlInfo
         {
+            public ControlInfo(string text, RectangleF bounds, PrinterDevice properties, float height, XmlNode node)
+            {
+                Text4 = text;
+                Bounds = bounds;
+                Properties = properties;
+                Height2 = height;
+                Node = node;
+            }
+
             public RectangleF Bounds;
             public string Text4;
             public float Height2;
@@ -966,12 +1066,27 @@ namespace AlveZa
 
         internal sealed class ImageRef
         {
+            /// <summary>The image's number in the stream and its page count.</summary>
+            internal ImageRef(int imageNo, int pageCount)
+            {
+                EndPage = imageNo;
+                StartPage = pageCount;
+            }
+
             internal int StartPage;
             internal int EndPage;
         }
 
         internal sealed class ControlGroup
         {
+            public ControlGroup(string name, PrinterDevice properties, List<ControlInfo> controls, float height)
+            {
+                Name4 = name;
+                Properties = properties;
+                Controls = controls;
+                Height3 = height;
+            }
+
             public string Name4;
             public PrinterDevice Properties;
             public List<ControlInfo> Controls;
