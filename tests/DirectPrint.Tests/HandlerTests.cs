@@ -100,7 +100,7 @@ public class HandlerTests : IClassFixture<PollingHandler>
 
         Assert.Equal("Finished", _Polling.Server.WaitForStatus(job.Id, Wait)?.Status);
         Assert.True(await Task.WhenAny(received, Task.Delay(Wait)) == received);
-        Assert.Equal(label, received.Result);
+        Assert.Equal(label, await received);
     }
 
     [Fact]
