@@ -7,13 +7,13 @@ using System.ServiceProcess;
 
 static class ServiceEntry
 {
-    const string VallaViaServiceName = "VallaVia Direct Print Service";
+    const string VallaViaServiceName = DirectPrint.ServiceConfig.SERVICE_NAME;
 
     static int Main(string[] argv)
     {
         try
         {
-            HandlerLog.Instance.Init(Module.DirectPrintHandler);
+            HandlerLog.Instance.Init(DirectPrintUtils.Module.DirectPrintHandler);
 
             /* Switches */
             bool console = false;

@@ -35,7 +35,8 @@ public sealed class SpoolerWatchService : ServiceBase {
         if(_ProcessId == 0 || _IDE) return true;
         try {
             // This throws when no process has that id, which ends the console run.
-            Process.GetProcessById(_ProcessId);
+            // (Disposed at once: Mono keeps finding an ended process through a handle left open.)
+            Process.GetProcessById(_ProcessId).Dispose();
             return true;
         }
         catch {

@@ -616,7 +616,8 @@ namespace DirectPrint
             if (_parentProcessId == 0) return true;
             try
             {
-                Process.GetProcessById(_parentProcessId);
+                // Disposed at once: Mono keeps finding an ended process through a handle left open.
+                Process.GetProcessById(_parentProcessId).Dispose();
                 return true;
             }
             catch
