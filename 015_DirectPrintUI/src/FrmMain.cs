@@ -183,8 +183,9 @@ namespace DirectPrintUI
             }
 
             // A process that is not user-interactive, such as one started under the service
-            // control manager, can show no message box, so it is always treated as silent.
-            silent = silent || !Environment.UserInteractive;
+            // control manager, can show no message box, so it is always treated as silent. Mono
+            // reports every process as not interactive; there an X display counts as interactive.
+            silent = silent || !(Environment.UserInteractive || Environment.GetEnvironmentVariable("DISPLAY") != null);
 
             if (files.Count > 0)
             {

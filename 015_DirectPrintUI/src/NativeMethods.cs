@@ -20,6 +20,26 @@ namespace DirectPrintUI
         /// Every process that registers this same name gets the same message id, which lets the
         /// second launch talk to the first.
         /// </summary>
-        internal readonly static int WM_ALVEZA_DIRECT_PRINT_UI = RegisterWindowMessage("WM_ALVEZA_DIRECT_PRINT_UI");
+        internal readonly static int WM_ALVEZA_DIRECT_PRINT_UI = RegisterWindowMessageOrNone("WM_ALVEZA_DIRECT_PRINT_UI");
+
+        /// <summary>
+        /// Where user32 has no such entry (Mono off Windows) no message is registered; -1 matches
+        /// no window message.
+        /// </summary>
+        static int RegisterWindowMessageOrNone(string message)
+        {
+            try
+            {
+                return RegisterWindowMessage(message);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return -1;
+            }
+            catch (DllNotFoundException)
+            {
+                return -1;
+            }
+        }
     }
 }

@@ -15,7 +15,8 @@ namespace DirectPrintUI
 
         static RegistryKey GetStartupRegistryKey()
         {
-            return Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            // Created where it is missing (Mono's registry starts empty); Windows always has it.
+            return Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
         }
 
         /// <summary>

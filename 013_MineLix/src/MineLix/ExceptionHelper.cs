@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Windows.Forms;
 
 namespace AlveZa
 {
@@ -79,6 +80,16 @@ namespace AlveZa
                 }
             }
             return FindInnerException(exception.InnerException, messagePart);
+        }
+
+        /// <summary>
+        /// Shows the message in a message box, followed by the text of the exception that caused it.
+        /// </summary>
+        public static void ShowError(IWin32Window owner, string message, string caption, MessageBoxIcon icon, Exception innerException)
+        {
+            if (innerException != null)
+                message += "\n\n" + ExtractMessage(innerException);
+            MessageBox.Show(owner, message, caption, MessageBoxButtons.OK, icon);
         }
     }
 }
