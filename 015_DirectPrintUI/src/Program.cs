@@ -88,6 +88,9 @@ namespace DirectPrintUI
                         SingleInstanceApp.CleanOldPackages();
 
                         Application.ApplicationExit += new EventHandler(Application_ApplicationExit);
+                        // The framework's own error dialog for a failing event handler; Mono shows it
+                        // only to processes it deems interactive, and ends the others.
+                        Application.ThreadException += (sender, e) => new ThreadExceptionDialog(e.Exception).ShowDialog();
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
                         Application.Run(new FrmMain(args));
