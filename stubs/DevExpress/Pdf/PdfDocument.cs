@@ -63,7 +63,7 @@ namespace DevExpress.Pdf
         public void AttachZugferdInvoice(byte[] data, PdfZugferdVersion version, PdfZugferdConformanceLevel conformanceLevel)
         {
             var fileName = conformanceLevel == PdfZugferdConformanceLevel.XRechnung ? "xrechnung.xml"
-                : version == PdfZugferdVersion.Version1 ? "ZUGFeRD-invoice.xml" : "factur-x.xml";
+                : version == PdfZugferdVersion.Version1_0 ? "ZUGFeRD-invoice.xml" : "factur-x.xml";
             Attachments.Add(Native, new PdfFileAttachment
             {
                 FileName = fileName,
@@ -71,7 +71,7 @@ namespace DevExpress.Pdf
                 MimeType = "text/xml",
                 Description = "Invoice " + conformanceLevel,
                 CreationDate = DateTimeOffset.Now,
-                Relationship = version == PdfZugferdVersion.Version1 ? PdfAssociatedFileRelationship.Alternative : PdfAssociatedFileRelationship.Data
+                Relationship = version == PdfZugferdVersion.Version1_0 ? PdfAssociatedFileRelationship.Alternative : PdfAssociatedFileRelationship.Data
             });
             Invoice = new InvoiceInfo { FileName = fileName, Version = version, Level = conformanceLevel };
             Compatibility = PdfCompatibility.PdfA3b;
@@ -188,8 +188,8 @@ namespace DevExpress.Pdf
             xmp = System.Text.RegularExpressions.Regex.Replace(xmp, "<pdfaid:conformance>[^<]*</pdfaid:conformance>", "<pdfaid:conformance>B</pdfaid:conformance>");
             if (Invoice != null)
             {
-                var version = Invoice.Version == PdfZugferdVersion.Version1 ? "1.0" : Invoice.Version == PdfZugferdVersion.Version2 ? "2.0" : Invoice.Version == PdfZugferdVersion.Version21 ? "2.1" : "2.3";
-                var ns = Invoice.Version == PdfZugferdVersion.Version1 ? "urn:ferd:pdfa:CrossIndustryDocument:invoice:1p0#" : "urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#";
+                var version = Invoice.Version == PdfZugferdVersion.Version1_0 ? "1.0" : Invoice.Version == PdfZugferdVersion.Version2_0 ? "2.0" : Invoice.Version == PdfZugferdVersion.Version2_1 ? "2.1" : "2.3";
+                var ns = Invoice.Version == PdfZugferdVersion.Version1_0 ? "urn:ferd:pdfa:CrossIndustryDocument:invoice:1p0#" : "urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#";
                 var level = Invoice.Level == PdfZugferdConformanceLevel.EN16931 ? "EN 16931" : Invoice.Level.ToString().ToUpperInvariant();
                 var fx = string.Format("<rdf:Description rdf:about=\"\" xmlns:fx=\"{0}\"><fx:DocumentType>INVOICE</fx:DocumentType><fx:DocumentFileName>{1}</fx:DocumentFileName><fx:Version>{2}</fx:Version><fx:ConformanceLevel>{3}</fx:ConformanceLevel></rdf:Description>\n",
                     ns, Invoice.FileName, version, level);

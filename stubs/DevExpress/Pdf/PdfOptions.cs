@@ -158,8 +158,8 @@ namespace DevExpress.Pdf
         public PdfAssociatedFileRelationship Relationship { get; set; } = PdfAssociatedFileRelationship.Unspecified;
     }
 
-    /// <summary>The invoice standard versions; names follow the engine's own schema versions.</summary>
-    public enum PdfZugferdVersion { Version1, Version2, Version21, Version23 }
+    /// <summary>The invoice standard versions; one per schema version.</summary>
+    public enum PdfZugferdVersion { Version1_0, Version2_0, Version2_1, Version2_3 }
 
     /// <summary>The invoice profiles; names follow the engine's own invoice profiles.</summary>
     public enum PdfZugferdConformanceLevel { Minimum, Basic, Comfort, Extended, BasicWL, EN16931, XRechnung }
