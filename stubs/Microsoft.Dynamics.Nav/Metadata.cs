@@ -14,20 +14,32 @@ namespace Microsoft.Dynamics.Nav.Runtime
     public class NCLOptionMetadata
     {
         private readonly string[] captions;
-        public NCLOptionMetadata(params string[] captions) { this.captions = captions ?? new string[0]; }
+        private readonly string[] options;
+
+        /// <summary>The options (as "A,B,C") and their captions in the same order; without captions the options are shown.</summary>
+        public NCLOptionMetadata(string optionString = null, params string[] captions)
+        {
+            OptionString = optionString;
+            options = optionString?.Split(',') ?? new string[0];
+            this.captions = captions != null && captions.Length > 0 ? captions : options;
+        }
+
+        public string OptionString { get; }
         public string GetCaptionFromIndex(int index) => index >= 0 && index < captions.Length ? captions[index] : index.ToString();
+        public int GetIndexFromOption(string option) => Array.IndexOf(options, option);
     }
 
     public class NCLMetaFieldRelation
     {
-        public NCLMetaFieldRelation(int sourceTableId, int sourceFieldNo = 0)
+        public NCLMetaFieldRelation(int sourceTableId, int sourceFieldId = 0)
         {
             SourceTableId = sourceTableId;
-            SourceFieldNo = sourceFieldNo;
+            SourceFieldId = sourceFieldId;
         }
 
         public int SourceTableId { get; }
-        public int SourceFieldNo { get; }
+        /// <summary>The related field, 0 for the related table's primary key.</summary>
+        public int SourceFieldId { get; }
     }
 
     public class NCLMetaField
@@ -49,6 +61,7 @@ namespace Microsoft.Dynamics.Nav.Runtime
         public int FieldLength { get; }
         public FieldClass FieldClass { get; set; }
         public bool FieldIsTimestamp { get; set; }
+        public bool FieldActive { get; set; } = true;
         public NCLOptionMetadata FieldOptionMetadata { get; set; } = new NCLOptionMetadata();
         public IList<NCLMetaFieldRelation> FieldRelations { get; set; } = new List<NCLMetaFieldRelation>();
     }
@@ -87,6 +100,12 @@ namespace Microsoft.Dynamics.Nav.Runtime
         public int KeyCount => keys.Count;
 
         public NCLMetaField GetFieldByNo(int fieldNo) => Fields.FirstOrDefault(f => f.FieldNo == fieldNo);
+
+        public bool TryGetFieldByNo(int fieldNo, out NCLMetaField field)
+        {
+            field = GetFieldByNo(fieldNo);
+            return field != null;
+        }
 
         public bool TryGetFieldByName(string name, out NCLMetaField field)
         {

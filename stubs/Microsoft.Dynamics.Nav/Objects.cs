@@ -103,6 +103,20 @@ namespace Microsoft.Dynamics.Nav.Runtime
         }
     }
 
+    public static class NavFormatEvaluateHelper
+    {
+        /// <summary>The value as text; format 9 is the standard XML format (invariant culture).</summary>
+        public static string Format(NavValue value, int length, int format)
+        {
+            var culture = format == 9 ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+            var text = value?.ClientObject is IFormattable f ? f.ToString(null, culture) : value?.ToString() ?? string.Empty;
+            return length > 0 && text.Length > length ? text.Substring(0, length) : text;
+        }
+    }
+}
+
+namespace Microsoft.Dynamics.Nav.Types
+{
     public static class NavAutomationHelper
     {
         /// <summary>Makes an instance of the type from the named assembly (loaded if need be).</summary>
@@ -118,16 +132,6 @@ namespace Microsoft.Dynamics.Nav.Runtime
         }
     }
 
-    public static class NavFormatEvaluateHelper
-    {
-        /// <summary>The value as text; format 9 is the standard XML format (invariant culture).</summary>
-        public static string Format(NavValue value, int length, int format)
-        {
-            var culture = format == 9 ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
-            var text = value?.ClientObject is IFormattable f ? f.ToString(null, culture) : value?.ToString() ?? string.Empty;
-            return length > 0 && text.Length > length ? text.Substring(0, length) : text;
-        }
-    }
 }
 
 namespace Microsoft.Dynamics.Nav.Types.Exceptions

@@ -100,6 +100,8 @@ namespace Microsoft.Dynamics.Nav.Runtime
             return NavValue.Create(field?.FieldNavType ?? NavType.Text, null, field?.FieldLength ?? 250);
         }
 
+        public NavValue GetFieldValue(NCLMetaField field) => GetFieldValue(field.FieldNo);
+
         public void SetFieldValue(int fieldNo, NavValue value)
         {
             var field = MetaTable.GetFieldByNo(fieldNo);
@@ -158,6 +160,8 @@ namespace Microsoft.Dynamics.Nav.Runtime
 
         /// <summary>A filter "field op value" with op one of =, &lt;&gt;, &lt;, &gt;, &lt;=, &gt;=.</summary>
         public void SetFilter(NCLMetaField field, string op, NavValue value) => SetFilterOn(field.FieldNo, Filter.Compare(op, value));
+
+        public void SetFilter(NCLMetaField field, string expression) => ALSetFilter(field.FieldNo, expression);
 
         /// <summary>A filter in the ERP's filter syntax (a|b, a..b, &lt;&gt;a, *part*, '').</summary>
         public void ALSetFilter(int fieldNo, string expression)

@@ -44,6 +44,9 @@ namespace Microsoft.Dynamics.Nav.Runtime
 
         public virtual int ToInt32() => Convert.ToInt32(ClientObject, CultureInfo.InvariantCulture);
 
+        /// <summary>The value's bytes: a BLOB's content, text as UTF-8.</summary>
+        public virtual byte[] GetBytes() => ClientObject as byte[] ?? System.Text.Encoding.UTF8.GetBytes(ToString());
+
         public virtual decimal ToDecimal() => Convert.ToDecimal(ClientObject, CultureInfo.InvariantCulture);
 
         public override string ToString() => Convert.ToString(ClientObject, CultureInfo.CurrentCulture);
@@ -84,6 +87,8 @@ namespace Microsoft.Dynamics.Nav.Runtime
                 case NavType.Date: return NavDate.CreateDate(value == null ? DateTime.MinValue : Convert.ToDateTime(value, ci), false);
                 case NavType.Time: return NavTime.CreateTime(value == null ? DateTime.MinValue : Convert.ToDateTime(value, ci));
                 case NavType.DateTime: return new NavDateTime(value == null ? DateTime.MinValue : Convert.ToDateTime(value, ci));
+                case NavType.Blob:
+                case NavType.Media: return new NavBlob(value as byte[] ?? new byte[0]);
                 case NavType.Guid: return new NavGuid(value is Guid g ? g : value == null ? Guid.Empty : Guid.Parse(value.ToString()));
                 default: return NavText.Create(Convert.ToString(value, ci));
             }
@@ -189,6 +194,21 @@ namespace Microsoft.Dynamics.Nav.Runtime
         public NavDateTime(DateTime value) { this.value = value; }
         public override NavType NavType => NavType.DateTime;
         public override object ClientObject => value;
+    }
+
+    public class NavBlob : NavValue
+    {
+        private readonly byte[] value;
+        public NavBlob(byte[] value) { this.value = value ?? new byte[0]; }
+        public override NavType NavType => NavType.Blob;
+        public override object ClientObject => value;
+        public override string ToString() => string.Empty;
+    }
+
+    /// <summary>The decimal kind the ERP computes amounts in (18 significant digits).</summary>
+    public struct Decimal18
+    {
+        public static decimal ToDecimal(decimal value) => Math.Round(value, 18 - Math.Min(18, (int)Math.Floor(Math.Log10((double)Math.Max(1m, Math.Abs(value)))) + 1));
     }
 
     public class NavGuid : NavValue
