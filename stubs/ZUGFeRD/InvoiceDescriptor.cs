@@ -169,7 +169,9 @@ namespace s2industries.ZUGFeRD
                             Amount("TaxTotalAmount", TaxTotalAmount, true), Amount("GrandTotalAmount", GrandTotalAmount), Amount("DuePayableAmount", DuePayableAmount)))));
             if (version == ZUGFeRDVersion.Version1)
                 root = Rename(root, Rsm2, Ram2, Udt2, Rsm1, Ram1, Udt1, Version1Names);
-            new XDocument(new XDeclaration("1.0", "UTF-8", null), root).Save(stream);
+            // UTF-8 without a byte order mark, so the bytes start with the XML itself.
+            using (var writer = System.Xml.XmlWriter.Create(stream, new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true, CloseOutput = false }))
+                new XDocument(new XDeclaration("1.0", "UTF-8", null), root).Save(writer);
             Profile = profile;
         }
 

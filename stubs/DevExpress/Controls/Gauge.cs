@@ -162,7 +162,7 @@ namespace DevExpress.XtraGauges.Win
             {
                 var text = scale.Value.ToString("G6");
                 var size = g.MeasureString(text, font);
-                g.DrawString(text, font, brush, cx - size.Width / 2, cy + thickness);
+                g.DrawString(text, font, brush, cx - size.Width / 2, Math.Min(cy + thickness, bounds.Bottom - size.Height));
             }
         }
 

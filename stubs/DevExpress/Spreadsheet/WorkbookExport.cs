@@ -22,11 +22,13 @@ namespace DevExpress.Spreadsheet
             foreach (var sheet in sheets)
             {
                 var range = sheet.GetDataRange();
+                int lastRow = Math.Max(range.BottomRowIndex, sheet.Pictures.Select(p => p.Row).DefaultIfEmpty(0).Max());
+                int lastColumn = Math.Max(range.RightColumnIndex, sheet.Pictures.Select(p => p.Column).DefaultIfEmpty(0).Max());
                 html.Append("<table style=\"border-collapse:collapse;font-family:Calibri,Arial,sans-serif;font-size:11pt\">\n");
-                for (int r = 0; r <= range.BottomRowIndex; r++)
+                for (int r = 0; r <= lastRow; r++)
                 {
                     html.AppendFormat("<tr style=\"height:{0}pt\">", sheet.RowHeight(r));
-                    for (int c = 0; c <= range.RightColumnIndex; c++)
+                    for (int c = 0; c <= lastColumn; c++)
                     {
                         var cell = sheet.Cells[r, c];
                         var data = sheet.Data(r, c, false);
@@ -69,9 +71,11 @@ namespace DevExpress.Spreadsheet
                 foreach (var sheet in workbook.Worksheets)
                 {
                     var range = sheet.GetDataRange();
+                    int lastRow = Math.Max(range.BottomRowIndex, sheet.Pictures.Select(p => p.Row).DefaultIfEmpty(0).Max());
+                    int lastColumn = Math.Max(range.RightColumnIndex, sheet.Pictures.Select(p => p.Column).DefaultIfEmpty(0).Max());
                     var graphics = processor.CreateGraphics();
                     float y = margin;
-                    for (int r = 0; r <= range.BottomRowIndex; r++)
+                    for (int r = 0; r <= lastRow; r++)
                     {
                         float height = (float)Math.Max(12, sheet.RowHeight(r));
                         var pictures = sheet.Pictures.Where(p => p.Row == r).ToList();
@@ -82,7 +86,7 @@ namespace DevExpress.Spreadsheet
                             y = margin;
                         }
                         float x = margin;
-                        for (int c = 0; c <= range.RightColumnIndex; c++)
+                        for (int c = 0; c <= lastColumn; c++)
                         {
                             float width = (float)sheet.ColumnWidth(c);
                             if (x + width > pageWidth - margin)
