@@ -221,9 +221,9 @@ namespace Designer.Mcp
             if (oDataService == null) return DesignerCommandResponse.Error("InternalError", "Not connected to Business Central. Please configure and test the connection in Designer Settings.");
 
             // Extension-report ID range on cloud, every report on-prem.
-            List<AlObject> reports = oDataService.IsCloudProduction
-                ? oDataService.GetData<AlObject>(x => x.Id > 50000 && x.Id < 100000 && x.Type == "Report").ToList()
-                : oDataService.GetData<AlObject>(x => x.Type == "Report").ToList();
+            List<NavoDataTypes.AlObject> reports = oDataService.IsCloudProduction
+                ? oDataService.GetData<NavoDataTypes.AlObject>(x => x.Id > 50000 && x.Id < 100000 && x.Type == "Report").ToList()
+                : oDataService.GetData<NavoDataTypes.AlObject>(x => x.Type == "Report").ToList();
             var result = reports.Select(r => new { id = r.Id, name = r.Name });
             return Ok(JsonSerializer.Serialize(result));
         }
@@ -591,7 +591,7 @@ namespace Designer.Mcp
 
             var result = fields.Select(f => new
             {
-                no = f.No,
+                no = f.FieldNo,
                 fieldName = f.FieldName,
                 type = f.Type,
                 @class = f.Class,
@@ -620,7 +620,7 @@ namespace Designer.Mcp
 
             var fieldGroups = fields
                 .Where(f => f.ExternalName != null && f.ExternalName.EndsWith("Address", StringComparison.OrdinalIgnoreCase))
-                .Select(f => new { no = f.No, fieldName = f.FieldName, externalName = f.ExternalName });
+                .Select(f => new { no = f.FieldNo, fieldName = f.FieldName, externalName = f.ExternalName });
             return Ok(JsonSerializer.Serialize(fieldGroups));
         }
 
@@ -1104,8 +1104,8 @@ namespace Designer.Mcp
         /// Every shape type name is accepted, ignoring case; the error message lists the same
         /// names.
         /// </summary>
-        private static readonly Dictionary<string, AlveZa.NavShapeType> ShapeTypes = Enum.GetValues(typeof(AlveZa.NavShapeType))
-            .Cast<AlveZa.NavShapeType>()
+        private static readonly Dictionary<string, AlveZa.ShapeType> ShapeTypes = Enum.GetValues(typeof(AlveZa.ShapeType))
+            .Cast<AlveZa.ShapeType>()
             .ToDictionary(t => t.ToString(), t => t, StringComparer.OrdinalIgnoreCase);
 
         private DesignerCommandResponse AddShape(DesignerCommandRequest request)
@@ -1123,7 +1123,7 @@ namespace Designer.Mcp
             float height = GetFloat(p, "size", "height", 100f);
 
             // Unknown shape types are rejected before any band lookup or component creation.
-            if (!ShapeTypes.TryGetValue(shapeType, out AlveZa.NavShapeType navShapeType))
+            if (!ShapeTypes.TryGetValue(shapeType, out AlveZa.ShapeType navShapeType))
                 return DesignerCommandResponse.Error("InternalError", "Unknown shapeType: " + shapeType + ". Expected one of: " + string.Join(", ", ShapeTypes.Keys));
 
             Band band = FindBand(panel.Report, bandName);
