@@ -4073,7 +4073,9 @@ namespace AlveZa
                 var file = File.Create(XmlOutputFileName);
                 if (file == null)
                 {
+#if NETFRAMEWORK
                     System.Windows.Forms.MessageBox.Show(string.Format("Cannot create XmlOutput file {0} ", XmlOutputFileName));
+#endif
                     return;
                 }
 

@@ -10,7 +10,7 @@ namespace AlveZa
     /// (.txt); other sources (the OData "Fields" page, extension symbols) come through the hooks
     /// a program sets.
     /// </summary>
-    public class TableUtils
+    public partial class TableUtils
     {
         public class NavField
         {
@@ -41,7 +41,7 @@ namespace AlveZa
             public List<NavField> Fields = new List<NavField>();
         }
 
-        public class FieldTable
+        public partial class FieldTable
         {
             /// <summary>
             /// Makes the table for a web service URL.

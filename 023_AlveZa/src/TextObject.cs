@@ -20,7 +20,12 @@ namespace AlveZa
             REP,
             RDL,
             ALVEZA,
-            PROCESSINGONLY
+            PROCESSINGONLY,
+            // The names the PowerShell module (018) and the converter program (012) use.
+            ClassicReport = REP,
+            RDLReport = RDL,
+            AlveZaReport = ALVEZA,
+            RDLProcessingOnly = PROCESSINGONLY
         }
 
         public int No;

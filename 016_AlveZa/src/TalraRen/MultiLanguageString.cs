@@ -9,7 +9,7 @@ namespace TalraRen
     /// three-letter Windows language name and '='. A text without that form is the same in
     /// every language.
     /// </summary>
-    public class MultiLanguageString
+    public partial class MultiLanguageString
     {
         /// <summary>
         /// The text for languageId; else, when useGlobalLanguage is set, the one for

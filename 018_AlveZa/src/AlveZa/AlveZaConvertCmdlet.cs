@@ -9,13 +9,13 @@ namespace AlveZa
     using System.Reflection;
     using System.Text;
     using System.Xml;
-    using NavReportConvert;
-    using TableUtils;
+    using static NavReportConvert;
+    using static TableUtils;
 
     /// <summary>
     /// AlveZaConvertCmdlet converts RDL, CLASSIC, NAV3.1 reports to XtraReport format
     /// </summary>
-    [Cmdlet(VerbsData.Invoke, "ReportsAlveZaConvert")]
+    [Cmdlet(VerbsLifecycle.Invoke, "ReportsAlveZaConvert")]
     public class AlveZaConvertCmdlet : PSCmdlet
     {
         /// <summary>
@@ -28,14 +28,14 @@ namespace AlveZa
             /// Nav2018 and BCTxt; comparisons and the cast to Utils.NavCompatibility cannot tell
             /// them apart.
             /// </summary>
-            Nav2013 = 5,
-            Nav2015 = 4,
-            Nav2016 = 4,
-            Nav2017 = 3,
-            Nav2018 = 3,
-            BCTxt = 3,
-            BCCloud = 0,
-            BCOnPrem = 1,
+            Nav2013 = (int)Utils.NavCompatibility.NAV2013,
+            Nav2015 = (int)Utils.NavCompatibility.Nav2015,
+            Nav2016 = (int)Utils.NavCompatibility.Nav2015,
+            Nav2017 = (int)Utils.NavCompatibility.NAV2017,
+            Nav2018 = (int)Utils.NavCompatibility.NAV2017,
+            BCTxt = (int)Utils.NavCompatibility.NAV2017,
+            BCCloud = (int)Utils.NavCompatibility.BCCloud,
+            BCOnPrem = (int)Utils.NavCompatibility.BCOnPrem,
         }
 
         private FieldTable fieldTable;
@@ -442,9 +442,9 @@ namespace AlveZa
             if (this.Destination != null)
             {
                 string extn = System.IO.Path.GetExtension(this.Destination).ToLower();
-                if (extn != ".xlsx" && extn != ".xml")
+                if (extn != ".txt" && extn != ".al")
                 {
-                    throw new Exception("Destination file type should be Xml spreadsheet (.xml) or MS Excel (.xlsx)");
+                    throw new Exception("Destination file type should be text (.txt) or AL (.al)");
                 }
 
                 if (this.Destination.ToLower().EndsWith(".xml") && this.Path.ToLower().EndsWith(".txt"))

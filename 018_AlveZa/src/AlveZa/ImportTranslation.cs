@@ -5,7 +5,7 @@ namespace AlveZa
     /// <summary>
     /// Implement Invoke-ImportTranslationFromExcelToTxt cmdlet
     /// </summary>
-    [Cmdlet(VerbsData.Invoke, "ImportTranslationFromExcelToTxt")]
+    [Cmdlet(VerbsLifecycle.Invoke, "ImportTranslationFromExcelToTxt")]
     public class ImportTranslationFromExcelToTxt : AlveZaCmdlet
     {
         /// <summary>
@@ -46,7 +46,7 @@ namespace AlveZa
     /// <summary>
     /// Implement Invoke-ImportTranslationFromExcelToXlf cmdlet
     /// </summary>
-    [Cmdlet(VerbsData.Invoke, "ImportTranslationFromExcelToXlf")]
+    [Cmdlet(VerbsLifecycle.Invoke, "ImportTranslationFromExcelToXlf")]
     public class ImportTranslationFromExcelToXlf : AlveZaCmdlet
     {
         /// <summary>

@@ -179,12 +179,13 @@ namespace AlveZa
         /// </summary>
         private static void CollectAllMultiLanguageObjects(string appSymbols, string fileLines, Dictionary<string, Dictionary<string, string>> translations, List<string> allLanguages)
         {
-            appSymbols = appSymbols + @"([([\s]+new MLS|MLLabel|MLPreview|MLAPLMLS)";
+            Regex pattern = new Regex(Regex.Escape(appSymbols) + @"([([\s]+new MLS|MLLabel|MLPreview|MLAPLMLS)");
             int startIndex = 0;
-            while ((startIndex = fileLines.IndexOf(appSymbols, startIndex)) >= 0)
+            Match found;
+            while ((found = pattern.Match(fileLines, startIndex)).Success)
             {
                 int num2;
-                startIndex += appSymbols.Length;
+                startIndex = found.Index + found.Length;
                 // The bracketed form ends at ']'. Otherwise the object ends at the next '}',
                 // unless a comma appears before it, in which case it ends at ')'. A missing
                 // terminator gives -1 and Substring throws.
@@ -279,14 +280,15 @@ namespace AlveZa
             int num;
             int num2;
             StringBuilder builder = new StringBuilder();
-            appSymbols = appSymbols + @"([([\s]+new MLS|MLLabel|MLPreview|MLAPLMLS)";
+            Regex pattern = new Regex(Regex.Escape(appSymbols) + @"([([\s]+new MLS|MLLabel|MLPreview|MLAPLMLS)");
             num = 0;
             num2 = 0;
-            while ((num = fileLines.IndexOf(appSymbols, num)) >= 0)
+            Match found;
+            while ((found = pattern.Match(fileLines, num)).Success)
             {
                 MultiLanguageString ls;
                 int num5;
-                num += appSymbols.Length;
+                num = found.Index + found.Length;
                 builder.Append(fileLines, num2, num - num2);
                 if (fileLines[num] == '[')
                 {
@@ -400,7 +402,7 @@ namespace AlveZa
                     {
                         if (pair2.Value != null)
                         {
-                            builder.Append(new string(' ', num3) + "_x0022_" + pair2.Key + @"([([\s]+new MLS|MLLabel|MLPreview|MLAPLMLS)" + MultiLanguageString.EncodedValue(pair2.Value) + "_x0022_");
+                            builder.Append(new string(' ', num3) + "_x0022_" + pair2.Key + "=" + MultiLanguageString.EncodedValue(pair2.Value) + "_x0022_");
                             if (pair2.Key == str2)
                             {
                                 builder.Append(';');
@@ -812,6 +814,7 @@ namespace AlveZa
             File.WriteAllText(fileName, JsonConvert.SerializeObject(translations, Formatting.Indented));
         }
 
+#if NETFRAMEWORK
         private static void SetInevitableSecurityZone(Assembly asm)
         {
             bool flag = true;
@@ -835,6 +838,7 @@ namespace AlveZa
                 Evidence objA = Thread.GetDomain().Evidence;
             }
         }
+#endif
 
         /// <summary>
         /// args[0] selects the mode, and args[1] and args[2] must have the extensions each mode
@@ -842,7 +846,9 @@ namespace AlveZa
         /// </summary>
         internal static void Run(string[] args)
         {
+#if NETFRAMEWORK
             SetInevitableSecurityZone(Assembly.GetCallingAssembly());
+#endif
             if (args.Count<string>() < 3)
             {
                 Console.WriteLine(ev);
@@ -871,11 +877,11 @@ namespace AlveZa
                 }
                 case "combine":
                 {
-                    if (((extension != ".al") || (str2 != ".xlsx")) || (Path.GetExtension(args[3]).ToLower() != ".al"))
+                    if (args.Count<string>() < 4)
                     {
                         throw new Exception(ev);
                     }
-                    if (args.Count<string>() < 4)
+                    if (((extension != ".al") || (str2 != ".xlsx")) || (Path.GetExtension(args[3]).ToLower() != ".al"))
                     {
                         throw new Exception(ev);
                     }
@@ -894,14 +900,14 @@ namespace AlveZa
                 case "json":
                 {
                     object[] objArray1;
+                    if (args.Count<string>() < 4)
+                    {
+                        throw new Exception(ev);
+                    }
                     if (((extension != ".al") || (str2 != ".json")) || (Path.GetExtension(args[3]).ToLower() != ".al"))
                     {
                         Console.WriteLine(ev);
                         return;
-                    }
-                    if (args.Count<string>() < 4)
-                    {
-                        throw new Exception(ev);
                     }
                     if (!File.Exists(args[1]))
                     {
@@ -973,6 +979,12 @@ namespace AlveZa
                     MergeTranslations(args[1], args[3], translations, allLanguages, userColumns);
                     return;
                 }
+                case "importtxt":
+                case "importxlf":
+                {
+                    RunEtl("/TF:Import /FF:MultiLanguageJson /NF:" + args[0].Substring("import".Length), args, translations, allLanguages, userColumns);
+                    return;
+                }
                 case "mlslist2":
                 {
                     if (((extension != ".mlts") && (extension != ".mlsx")) || (str2 != ".json"))
@@ -993,6 +1005,14 @@ namespace AlveZa
                     }
                     FromJsonFile(args[2], translations, allLanguages);
                     MergeTranslations(args[1], args[3], translations, allLanguages, userColumns);
+                    return;
+                }
+                default:
+                {
+                    if (args[0].StartsWith("/"))
+                    {
+                        RunEtl(args[0], args, translations, allLanguages, userColumns);
+                    }
                     return;
                 }
             }

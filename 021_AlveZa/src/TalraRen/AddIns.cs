@@ -153,6 +153,7 @@ namespace TalraRen
             }
         }
 
+#if NETFRAMEWORK
         /// <summary>
         /// Populates the combo box with AddIns found on the local harddisk
         /// </summary>
@@ -188,6 +189,7 @@ namespace TalraRen
             } 
         }
 
+#endif
         // designer value = DTS.ReportingAddinVersion
         /// <summary>
         /// Gets the targeted DLL version.
@@ -208,7 +210,11 @@ namespace TalraRen
             v = latest != null ? latest.Version : null;
             if (v != null) return v;
             // last resort - use the version number of the current utility
+#if NETFRAMEWORK
             v = Version.Parse(Application.ProductVersion);
+#else
+            v = Version.Parse(FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion.Split('+')[0]);
+#endif
             return v;
         }
 
