@@ -32,7 +32,8 @@ namespace AlveZa
             /// </summary>
             public string Generate(TextObject textObject, TableUtils.FieldTable NavFieldTableRef, string RequestPageOptionCaptionML, bool UseRequestPage, Utils.NavCompatibility navCompability, LayoutSyntaxType layoutSyntaxType, Version targetDllVersion, bool textScript, bool createCrossReferenceInformation, bool convertAutoFormat)
             {
-                textObject.TextDefinition = Generate(RequestPageOptionCaptionML, UseRequestPage, navCompability, targetDllVersion);
+                // CRLF, as the ERP reads object text, whatever line end AppendLine writes here.
+                textObject.TextDefinition = StringHelper.FixCrLf(Generate(RequestPageOptionCaptionML, UseRequestPage, navCompability, targetDllVersion));
                 textObject.ReportType = TextObject.ReportTypes.ALVEZA;
                 return textObject.TextDefinition;
             }

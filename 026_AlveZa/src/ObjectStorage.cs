@@ -31,9 +31,9 @@ namespace AlveZa
             {
                 cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(GetSystemDefaultLCID());
             }
-            catch (EntryPointNotFoundException)
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
             {
-                // No kernel32 (Mono on Linux): the installed culture stands for the system locale.
+                // No kernel32 (Mono or .NET on Linux): the installed culture stands for the system locale.
                 cultureInfo = CultureInfo.InstalledUICulture;
             }
             CodePage = cultureInfo.TextInfo.OEMCodePage;

@@ -14,9 +14,6 @@ namespace AlveZa
         /// </summary>
         public static int GetSystemDefaultCodePage()
         {
-#if !NETFRAMEWORK
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-#endif
             return CultureInfo.CurrentCulture.TextInfo.OEMCodePage;
         }
 
