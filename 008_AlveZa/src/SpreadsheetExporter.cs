@@ -3,7 +3,7 @@ using DevExpress.Utils;
 using DevExpress.XtraSpreadsheet.Export;
 using AlveZa;
 using AlveZa.Properties;
-using AlveZa.Report;
+using static AlveZa.Report;
 using Jint;
 using Newtonsoft.Json;
 using System;
@@ -30,6 +30,22 @@ internal sealed partial class SpreadsheetExporter
     int languageId;
     bool printTrailerOnWorksheet;
     Dictionary<string, SheetExporter> sheetExporters = new Dictionary<string, SheetExporter>();
+
+    /// <summary>
+    /// Writes to the stream, or without one to a file (the given one, else a temporary one) that
+    /// Finish closes and names.
+    /// </summary>
+    internal SpreadsheetExporter(System.IO.Stream output, string filename)
+    {
+        if (output == null)
+        {
+            filename = filename ?? System.IO.Path.GetTempFileName();
+            output = System.IO.File.Create(filename);
+            closeOutput = true;
+        }
+        this.output = output;
+        this.filename = filename;
+    }
     /// <summary>
     /// Registering by table name means a second writer for the same table replaces the first, so
     /// only the last one gets its table applied in Finish.
@@ -195,7 +211,7 @@ internal sealed partial class SpreadsheetExporter
         }
 
         string filename = this.filename;
-        return (filename == null ? null : AlveZaPrinterSettings.GetContentType(reportLayout == OutputFormat.PdfPreview ? OutputFormat.Excel : reportLayout), this.filename);
+        return (filename == null ? null : AlveZaPrinterSettings.GetFileExtension(reportLayout == OutputFormat.PdfPreview ? OutputFormat.Excel : reportLayout), this.filename);
     }
 
     public void AddJsonText(string aReportData)

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using Microsoft.Dynamics.Nav.Runtime;
 using Microsoft.Dynamics.Nav.Types;
-using AlveZa.MixedGraphics;
 
 namespace AlveZa
 {
@@ -21,6 +20,14 @@ namespace AlveZa
             private NavRecordBase context;
             private NCLMetaField field;
             private string addressFormat;
+
+            /// <summary>The field of the context's record; its name is the address format it formats with.</summary>
+            internal FieldExtension(NavRecordBase context, NCLMetaField field, string addressFormat)
+            {
+                this.context = context;
+                this.field = field;
+                this.addressFormat = addressFormat;
+            }
 
 
             public bool HasValue
@@ -199,7 +206,7 @@ namespace AlveZa
                             // Field 3 is calculated before its bytes are read, and FileSignatures
                             // decides how those bytes become an image.
                             rec.ALCalcFields(3);
-                            return FileSignatures.ToImage(rec.GetFieldValue(3).GetBytes());
+                            return FileSignatures.FromByteArray(rec.GetFieldValue(3).GetBytes());
                         }
                     }
                     finally

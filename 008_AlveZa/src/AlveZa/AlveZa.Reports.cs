@@ -122,12 +122,12 @@ namespace AlveZa
                 message = StringLookup.gp(1335199312);
                 if (Printer.IsDirectPrint())
                 {
-                    // The margin summary seeds PageSettings for the abs callback. An empty string
+                    // The margin summary seeds PageSettings for the select-printer handler. An empty string
                     // afterwards means the callback cancelled, and the run stops.
-                    if (abs != null && IsWindowsClient)
+                    if (selectPrinterHandler != null && IsWindowsClient)
                     {
                         Printer.PageSettings = BuildMarginSettings();
-                        abs();
+                        selectPrinterHandler();
                         if (Printer.PageSettings == string.Empty)
                         {
                             return false;
@@ -401,15 +401,15 @@ namespace AlveZa
                         printDocument.BeginPrint += OnBeginPrint;
                         printDocument.PrintPage += OnPrintPage;
                         printDocument.EndPrint += HandleEndPrint;
-                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName, this);
+                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName);
                         previewDialog.Document = printDocument;
                         previewDialog.ReportName = Caption;
                         previewDialog.TrialMessage = TrialMessage;
                         previewDialog.MinimumSize = new System.Drawing.Size(375, 250);
                         previewDialog.PerformAutoScale();
                         ZoomMode result2 = default(ZoomMode);
-                        // A stored zoom mode that does not parse falls back to Fit.
-                        previewDialog.ZoomMode = (Enum.TryParse<ZoomMode>(AlveZa.Properties.Settings.Default.PreviewZoomMode, out result2) ? result2 : ZoomMode.Fit);
+                        // A stored zoom mode that does not parse falls back to PageWidth.
+                        previewDialog.ZoomMode = (Enum.TryParse<ZoomMode>(AlveZa.Properties.Settings.Default.PreviewZoomMode, out result2) ? result2 : ZoomMode.PageWidth);
                         previewDialog.Zoom = AlveZa.Properties.Settings.Default.PreviewZoom;
                         FormWindowState result3 = FormWindowState.Maximized;
                         // On a parse failure TryParse sets result3 to its default, Normal,
@@ -568,7 +568,7 @@ namespace AlveZa
                 if (HasPrintPreviewHandler() && Printer.OutputType == Report.OutputFormat.None && Printer.Preview)
                 {
                     CloseMessageWindow();
-                    printPreviewHandler(cursor.GetStream(), Env.GetReportName());
+                    printPreviewHandler(cursor.GetStream(), Printer.Preview);
                 }
                 else
                 {

@@ -48,11 +48,17 @@ namespace AlveZa
         private BCData reportData;
         private DateTime startedAt;
 
+        /// <summary>The printer the BC request names is installed here.</summary>
+        private bool HasPrinter()
+        {
+            return PrinterHelper.IsPrinterValid(reportData.CurrReport.PrinterName);
+        }
+
         internal BcReport(string caption, int languageId, string serialNumber, string userId, string companyName, BCData data, Stream outStream, string licenseList, string serverSerialNumber, int serverMaxNoOfUsers)
             : base(caption, languageId, serialNumber, userId, companyName, new LookupCollection(languageId, data, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers))
         {
             this.reportData = data;
-            Printer.Fonts.InitializeFonts();
+            Printer.fontHelper.InitializeFonts();
             // Default reports that carry invoice JSON get the ZugFeRD XML embedded in the output
             // PDF.
             if (data.CurrReport.reportKind == ReportKind.Default && data.CurrReport.Json != null)
@@ -63,7 +69,7 @@ namespace AlveZa
             }
             PrinterSettings.RenderMode = data.renderMode;
             byte[] pdf = data.GetPdfBytes();
-            this.SetPrintFlag(data.GetPrintFlag());
+            this.ShowOutput = data.GetPrintFlag();
             if (pdf != null)
             {
                 // The background PDF or image is not used when printing on an available printer,
@@ -75,9 +81,9 @@ namespace AlveZa
                         // The bytes are detected by signature. A PDF becomes the page background,
                         // and anything else is used as a watermark image.
                         if (FileSignatures.Detect(pdf) == FileSignatures.ContentKind.Pdf)
-                            PrinterSettings.BackgroundPdf = pdf;
+                            PrinterSettings.TemplateBytes = pdf;
                         else
-                            Watermark.Image.Image = (ImageBytes)FileSignatures.ToImage(pdf);
+                            Watermark.Image.Image = (ImageBytes)FileSignatures.FromByteArray(pdf);
                     }
                 }
             }
@@ -90,7 +96,7 @@ namespace AlveZa
                 foreach (string entry in appended)
                 {
                     string[] parts = entry.Split('$');
-                    GetDataItem(parts[0]).Pdf.Append(ImageBytes.FromBase64(parts[1]));
+                    GetDataItem(parts[0]).Pdf.Append(ImageBytes.Deserialize(parts[1]));
                 }
             }
             string[] prepended = data.GetPrependedImages();
@@ -99,7 +105,7 @@ namespace AlveZa
                 foreach (string entry in prepended)
                 {
                     string[] parts = entry.Split('$');
-                    GetDataItem(parts[0]).Pdf.Prepend(ImageBytes.FromBase64(parts[1]));
+                    GetDataItem(parts[0]).Pdf.Prepend(ImageBytes.Deserialize(parts[1]));
                 }
             }
             // Initialize must run after Definition is set. It needs the data items and columns
@@ -437,6 +443,9 @@ namespace AlveZa
                 }
             }
 
+            /// <summary>The column that holds a caption in a language: language id, then the name.</summary>
+            private const string FieldCaptionFormat = "NavMLC{0}${1}";
+
             internal string GetTranslation(string name)
             {
                 int languageId;
@@ -454,6 +463,17 @@ namespace AlveZa
 
             public partial class Row
             {
+                public Row() : this(null, 0, new Dictionary<string, object>())
+                {
+                }
+
+                internal Row(string dataItemId, int dataSetId, Dictionary<string, object> columns)
+                {
+                    DataItemId = dataItemId;
+                    DataSetId = dataSetId;
+                    Columns = columns;
+                }
+
                 public string DataItemId;
                 public int DataSetId;
                 public string nextDataItemId;
@@ -497,7 +517,7 @@ namespace AlveZa
                                     break;
                                 case "Image":
                                     if (!string.IsNullOrEmpty((string)val))
-                                        return FileSignatures.ToImage(Convert.FromBase64String((string)val));
+                                        return FileSignatures.FromByteArray(Convert.FromBase64String((string)val));
                                     return string.Empty;
                             }
                         }
@@ -523,6 +543,12 @@ namespace AlveZa
             {
                 private string[] fieldNames;
                 private bool ascending;
+
+                internal RowComparer(string[] fieldNames, bool ascending)
+                {
+                    this.fieldNames = fieldNames;
+                    this.ascending = ascending;
+                }
 
                 /// <summary>
                 /// Fields are compared in order, and the first one that differs decides. A field
@@ -559,6 +585,13 @@ namespace AlveZa
 
             public partial class SortRow
             {
+                /// <summary>A row to sort, with the rows of its children that move with it.</summary>
+                internal SortRow(Row row)
+                {
+                    this.row = row;
+                    rest = new List<Row>();
+                }
+
                 internal Row row;
                 internal List<Row> rest;
             }
@@ -978,7 +1011,7 @@ namespace AlveZa
                         section.Count() >= 4 && !String.IsNullOrEmpty(section[3]) ?
                         JsonConvert.DeserializeObject<Address.CustomFormatField[]>(section[3]) :
                         null;
-                    return new Address.ParsedFormat(section[2], (Address.DocType)int.Parse(section[0]), (Address.FormatAddressType)int.Parse(section[1]), customFormatFields);
+                    return new Address.ParsedFormat(section[2], (cd)int.Parse(section[0]), (ca)int.Parse(section[1]), customFormatFields);
                 }
                 return Address.ParsedFormat.FromDocType(DocType);
             }
@@ -1241,13 +1274,13 @@ namespace AlveZa
                                         // explicit argument, merges the parsed date into the text.
                                         if (!mixedFormatting && (!bNavFormat || argument != null))
                                             return val;
-                                        return Report.MergeDate(CurrReport.ParseDate((string)value), val);
+                                        return Report.ToShortYearFormat(CurrReport.ParseDate((string)value), val);
                                     case "Time":
                                         return !bNavFormat ? CurrReport.FormatTime((string)value) : CurrReport.ParseTime((string)value).ToString(argument ?? "T", ci);
                                     case "Image":
                                         type = "Image";
                                         if (!string.IsNullOrEmpty((string)value))
-                                            return FileSignatures.ToImage(Convert.FromBase64String((string)value));
+                                            return FileSignatures.FromByteArray(Convert.FromBase64String((string)value));
                                         return string.Empty;
                                 }
                             }
@@ -1494,6 +1527,12 @@ namespace AlveZa
                 {
                     throw new NotSupportedException();
                 }
+
+                /// <summary>A column of the row; a name given twice keeps its last value.</summary>
+                private static void AddValue(Dictionary<string, object> columns, string dataItemId, string name, object value)
+                {
+                    columns[name] = value;
+                }
             }
 
             internal delegate string BooleanFormatter(bool Value);
@@ -1501,6 +1540,24 @@ namespace AlveZa
 
         public partial class ScriptValues
         {
+            /// <summary>Reads the current row's columns whose names start with prefix.</summary>
+            internal ScriptValues(BCData data, string prefix, LookupCollection session)
+            {
+                dataRow = data.settingsRow;
+                currReport = data.CurrReport;
+                this.session = session;
+                this.prefix = prefix;
+            }
+
+            /// <summary>The columns of one field of the values that page reads.</summary>
+            internal ScriptValues(ScriptValues page, string fieldName)
+            {
+                dataRow = page.dataRow;
+                currReport = page.currReport;
+                session = page.session;
+                prefix = page.prefix + fieldName + "$";
+            }
+
             internal BCData.Row dataRow;
             internal BCData.CurrReportValues currReport;
             internal LookupCollection session;
@@ -1520,7 +1577,7 @@ namespace AlveZa
                 name = this.prefix + name;
                 bool found;
                 // Without a session there is no translation, and the column is read as it is.
-                var val = this.session == null ? this.dataRow.ReadColumn(name, this.currReport, out found) : this.dataRow.ReadColumnTranslated(name, this.currReport, out found, this.session.GetLanguageId(), this.session.MultiLanguageStrings);
+                var val = this.session == null ? this.dataRow.ReadColumn(name, this.currReport, out found) : this.dataRow.ReadColumnTranslated(name, this.currReport, out found, this.session.GetLanguageId(), this.session.Options);
                 if (found)
                     return val;
                 return null;
@@ -1669,6 +1726,14 @@ namespace AlveZa
                 protected ScriptValues This;
                 protected string ExternalFieldName;
 
+                internal FieldExtension(ScriptValues values, string externalFieldName, FieldValueGetter valueGetter, Address addressFormatter)
+                {
+                    This = values;
+                    ExternalFieldName = externalFieldName;
+                    this.valueGetter = valueGetter;
+                    this.addressFormatter = addressFormatter;
+                }
+
                 public bool HasValue
                 {
                     get
@@ -1767,7 +1832,7 @@ namespace AlveZa
                     {
                         var thumbnail = this.This.GetScriptValue(this.ExternalFieldName + "$Thumbnail");
                         if (thumbnail is string)
-                            return FileSignatures.ToImage(Convert.FromBase64String(thumbnail as string));
+                            return FileSignatures.FromByteArray(Convert.FromBase64String(thumbnail as string));
                         return null;
                     }
                 }
@@ -2158,7 +2223,7 @@ namespace AlveZa
             }
         }
 
-        internal sealed class LookupCollection : Report.GroupDataProvider
+        internal sealed partial class LookupCollection : Report.GroupDataProvider
         {
             private int sessionId;
             private BCData bcData;
@@ -2221,14 +2286,14 @@ namespace AlveZa
 
         internal override string FormatDecimal(decimal arg)
         {
-            if (!IsNativeFormatting())
+            if (!Printer.useNativeLayout)
                 return reportData.CurrReport.FormatNumber(arg);
             else
                 return base.FormatDecimal(arg);
         }
         internal override string FormatDecimalWithFormat(decimal arg, string formatString)
         {
-            if (!IsNativeFormatting())
+            if (!Printer.useNativeLayout)
                 return reportData.CurrReport.FormatNumberWith(arg, formatString);
             else
                 return base.FormatDecimalWithFormat(arg, formatString);
@@ -2266,8 +2331,8 @@ namespace AlveZa
             if (this.indentLevel == 0)
                 throw new Exception("Recursion detected");
             TraceLine(new string(' ', --this.indentLevel) + "Post Section: " + rD);
-            AfterDataItem(rD);
-            CloseDataItem(rD);
+            base.EndDataItem(rD);
+            ApplyPendingNewPage(rD);
 
             // The data item that set the format region clears it again when it closes.
             if (this.formatOwnerId == rD)
@@ -2293,7 +2358,7 @@ namespace AlveZa
             {
                 // When the item's start handler declines, or breaks out, its remaining rows are
                 // skipped.
-                if (!BeforeDataItem(rD))
+                if (!ProcessDataItem(rD))
                     this.reportData.TrackSkipCount(DataItems[rD]);
             }
             catch (ReportException ex)
@@ -2376,7 +2441,7 @@ namespace AlveZa
                 NewPageWithoutTransportTotals();
             else if (acn.NewPage)
                 NewPage();
-            StartRecord(acn.DataItemId);
+            StartDataItem(acn.DataItemId);
             try
             {
                 // The first data item that brings a FieldView keeps the format region until it
@@ -2402,7 +2467,7 @@ namespace AlveZa
                     }
                     acn.Columns.Remove(acn.DataItemId + "$FrontPage");
                 }
-                ProcessRecord(acn.DataItemId);
+                PrintDataItem(acn.DataItemId);
             }
             catch (ReportException k)
             {
@@ -2411,7 +2476,7 @@ namespace AlveZa
                 switch (k.Failure)
                 {
                     case LoopAction.Skip:
-                        SkipRecord(acn.DataItemId);
+                        FinishDataItemGroup(acn.DataItemId);
                         break;
                     case LoopAction.Quit:
                         throw k;
@@ -2550,7 +2615,7 @@ namespace AlveZa
         private void WriteDocument(Stream stream, License aeo, string version)
         {
             var exporter = new SpreadsheetExporter(stream, null);
-            exporter.Initialize(Caption, UserId, PrinterSettings.ExportFormat, PrinterSettings.ExportTemplate, GetExportFlags(), DataItems, aeo, version);
+            exporter.Initialize(Caption, UserId, PrinterSettings.OutputType, PrinterSettings.reportLayout, reportData.GetLanguage(), DataItems, aeo, version);
             exporter.AddJsonDocuments(reportData.documentParts);
             var td = new Dictionary<string, List<Descriptor>>();
             // Descriptors are grouped under their data item, or under a parent descriptor when the
@@ -2824,7 +2889,7 @@ namespace AlveZa
 
                     var r = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
                     var bytes = Convert.FromBase64String(ts.Pdf);
-                    bool unlicensed = r.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string licenseVersion) == null;
+                    bool unlicensed = r.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string licenseVersion) == null;
 
                     using (var stream = new MemoryStream(bytes))
                     {
@@ -2891,7 +2956,7 @@ namespace AlveZa
                 else if (ts.CurrReport.reportKind == ReportKind.LicenseCheck)
                 {
                     var r = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                    var licenseData = r.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
+                    var licenseData = r.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
                     var r1 = JsonConvert.SerializeObject(new LicenseCheckResult<bool, string, License>((object)licenseData != null, version, licenseData));
                     var bytes = Encoding.UTF8.GetBytes(r1);
                     outStream.Write(bytes, 0, bytes.Length);
@@ -3023,21 +3088,21 @@ namespace AlveZa
                     using (var inputStream = new MemoryStream(Convert.FromBase64String(ts.CurrReport.Pdf)))
                     using (var temporaryStream = new MemoryStream())
                     {
-                        Report.NormalizePdf(temporaryStream, inputStream, null);
+                        Report.ConvertToPdfA3(temporaryStream, inputStream, null);
                         using (var document = new PdfDocumentProcessor())
                         {
                             document.LoadDocument(temporaryStream, false);
                             var fc = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                            var k = fc.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
+                            var k = fc.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string version);
                             if (k == null)
                             {
-                                Report.MarkUnlicensed(document);
+                                Report.AddWatermarkPage(document);
                             }
                             {
                                 var invoice = ts.CurrReport.ZugFeRDXml();
                                 var profile = InvoiceProfiles.ParseProfile(ts.CurrReport.JsonProfile);
                                 var version2 = InvoiceProfiles.ToPdfVersion(InvoiceProfiles.ParseVersion(ts.CurrReport.JsonVersion));
-                                Report.AttachInvoice(document, profile, version2, invoice);
+                                Report.AttachZugferdData(document, profile, version2, invoice);
                             }
 
                             noOfPages = document.Document.Pages.Count + 1;
@@ -3083,18 +3148,18 @@ namespace AlveZa
 
                     // Excel layouts and dataset exports go through the spreadsheet writer instead
                     // of Render.
-                    if (ts.CurrReport.reportKind == ReportKind.SaveAsExcelDataset || report.PrinterSettings.LayoutType == Report.LayoutTypeEnum.Excel)
+                    if (ts.CurrReport.reportKind == ReportKind.SaveAsExcelDataset || report.PrinterSettings.layoutType == Report.LayoutTypeEnum.Excel)
                     {
                         var cloudConnectorReport = new LookupCollection(ts.GetLanguage(), ts, outStream, licenseList, serverSerialNumber, serverMaxNoOfUsers);
-                        report.PrinterSettings.ExportFormat = GetOutputFormat(ts.CurrReport.reportKind);
-                        report.WriteDocument(outStream, cloudConnectorReport.CheckLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string ams), ams);
+                        report.PrinterSettings.OutputType = GetOutputFormat(ts.CurrReport.reportKind);
+                        report.WriteDocument(outStream, cloudConnectorReport.CreateLicense(false, DateTime.Now, Properties.Resources.Blacklist, out string ams), ams);
                     }
                     else
                     {
                         report.Render();
                     }
                     var delta = DateTime.Now - time;
-                    noOfPages = report.Printer.TotalPages == 0 ? report.PageNo - 1 : report.Printer.TotalPages - 1;
+                    noOfPages = report.Printer.maxPages == 0 ? report.PageNo - 1 : report.Printer.maxPages - 1;
                     content = new JObject
                     {
                         ["requestId"] = requestId,

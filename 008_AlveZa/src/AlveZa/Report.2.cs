@@ -28,13 +28,13 @@ namespace AlveZa
             {
                 case "System.Int32":
                     int intValue = (int)value;
-                    value = intValue.ToString(format ?? string.Empty, Env.__nfe5970513392859b6c745b0c());
+                    value = intValue.ToString(format ?? string.Empty, Env.GetCulture());
                     kind = "Int";
                     break;
 
                 case "System.Int64":
                     long longValue = (long)value;
-                    value = longValue.ToString(format ?? string.Empty, Env.__nfe5970513392859b6c745b0c());
+                    value = longValue.ToString(format ?? string.Empty, Env.GetCulture());
                     kind = "Int";
                     break;
 
@@ -60,12 +60,12 @@ namespace AlveZa
                     // example Time gives "ddMMHHmmss". Other dates use the culture's default
                     // format.
                     if (format == null) format = name == "Time" ? "ddMMHHmmss" : name == "Date" ? "ddMMyyyy" : string.Empty;
-                    value = dt.ToLocalTime().ToString(format, Env.__nfe5970513392859b6c745b0c());
+                    value = dt.ToLocalTime().ToString(format, Env.GetCulture());
                     kind = "Date";
-                    // Because format is never null at this point, ada is reached only when
-                    // Printer.axo is set.
-                    if (!Printer.axo && format != null) break;
-                    value = ada(dt, (string)value);
+                    // Because format is never null at this point, ToShortYearFormat is reached only when
+                    // Printer.LocalizeDates is set.
+                    if (!Printer.LocalizeDates && format != null) break;
+                    value = ToShortYearFormat(dt, (string)value);
                     break;
 
                 case "System.Boolean":
@@ -100,12 +100,12 @@ namespace AlveZa
 
         internal virtual string FormatDecimal(decimal value)
         {
-            return value.ToString("#,##0.##", Env.__nfe5970513392859b6c745b0c());
+            return value.ToString("#,##0.##", Env.GetCulture());
         }
 
         internal virtual string FormatDecimalWithFormat(decimal value, string format)
         {
-            return value.ToString(format, Env.__nfe5970513392859b6c745b0c());
+            return value.ToString(format, Env.GetCulture());
         }
 
         /// <summary>
@@ -114,15 +114,15 @@ namespace AlveZa
         /// </summary>
         private void SetRecordView(NavRecord record, string view)
         {
-            int language = Env.__nd0058c455ed39e377575311a();
+            int language = Env.GetLanguageId();
             try
             {
-                Env.__nfe5970513392859b6c745b0c(1033);
+                Env.SetCopyCount(1033);
                 record.ALSetView(view);
             }
             finally
             {
-                Env.__nfe5970513392859b6c745b0c(language);
+                Env.SetCopyCount(language);
             }
         }
 
@@ -135,19 +135,19 @@ namespace AlveZa
                 // again. The property never returns null.
                 if (companyCode == null)
                 {
-                    companyCode = Env?.__nfe5970513392859b6c745b0c();
+                    companyCode = Env?.GetInfoText();
                 }
                 return companyCode ?? string.Empty;
             }
         }
 
-        public string RequestPageCaptions { get { return Env?.__nfe5970513392859b6c745b0c(true); } }
+        public string RequestPageCaptions { get { return Env?.FormatBoolean(true); } }
 
-        public string RequestPageValues { get { return Env?.__nfe5970513392859b6c745b0c(false); } }
+        public string RequestPageValues { get { return Env?.FormatBoolean(false); } }
 
         internal object RenderRequest(Descriptor request)
         {
-            return Env.__nfe5970513392859b6c745b0c(request, this);
+            return Env.ApplyMetaItem(request, this);
         }
 
         private void DrawErrorRow(tError error, MixedGraphics graphics, bool bold)
@@ -157,12 +157,12 @@ namespace AlveZa
             // recursive call, and from then on each row moves down 38 units.
             if (drawY == 0)
             {
-                graphics.DrawString("Table Designer Errors", Printer.avw.CreateFont("Arial", 10 * Printer.axv, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
+                graphics.DrawString("Table Designer Errors", Printer.fontHelper.CreateFont("Arial", 10 * Printer.scaleFactor, FontStyle.Regular, GraphicsUnit.Point), color1, Printer.BoxF(240, 0, 225, 25));
                 drawY = 40;
                 DrawErrorRow(new tError("DataItemId", "SectionId", "Control/ColumnId", "Property", "Value ", "Error"), graphics, true);
             }
 
-            Font font = (Font)Printer.avw.CreateFont("Arial", 6 * Printer.axv, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+            Font font = (Font)Printer.fontHelper.CreateFont("Arial", 6 * Printer.scaleFactor, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
             RectangleF boxF = Printer.BoxF(0, drawY, 59, 38);
             graphics.DrawString(error.DataItemId == null ? string.Empty : error.DataItemId, font, color1, boxF);
             boxF.X += 0.6f;
@@ -190,8 +190,8 @@ namespace AlveZa
         /// </summary>
         private void ResetPageState()
         {
-            long position = cursor.bgu();
-            Printer.avi = 1;
+            long position = cursor.GetBlockEndPosition();
+            Printer.CurrentPage = 1;
             rowOffsetTotal = 0;
             footerRenderer = null;
             fieldMap = null;
@@ -207,30 +207,30 @@ namespace AlveZa
             }
             tBase item;
             bool stop = false;
-            while (!stop && (item = (tBase)cursor.bgv()) != null)
+            while (!stop && (item = (tBase)cursor.ReadBlock()) != null)
             {
-                switch (item.__n5079c28a0a9fc567a6a3ba48())
+                switch (item.GetKind())
                 {
                     case ElementKind.Pdf:
                         {
-                            byte[] pdfData = ((tPdf)item).b.xy;
-                            Printer.avu.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
+                            byte[] pdfData = ((tPdf)item).Image2.ImageData;
+                            Printer.pendingObjects.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
                             // The saved position advances past each setup item consumed. When the
                             // loop stops at StartDataItem, the cursor goes back to that item so
                             // OnPrintPage handles it too.
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.Watermark:
                         {
                             StoreWatermark(item as tWatermark);
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.PaperSource:
                         {
                             Printer.PaperSource(((tPaperSource)item).PaperBinNo, ((tPaperSource)item).PageNo);
-                            position = cursor.bgu();
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.PageWatermark:
@@ -241,15 +241,15 @@ namespace AlveZa
                                 PageImages = new Dictionary<int, ImageBytes>();
                             }
 
-                            PageImages[pageWatermark.PageNo] = pageWatermark.b;
-                            position = cursor.bgu();
+                            PageImages[pageWatermark.PageNo] = pageWatermark.Image2;
+                            position = cursor.GetBlockEndPosition();
                             break;
                         }
                     case ElementKind.StartDataItem:
                         if (Printer.PaperSourceMap != null)
                         {
                             int paperSource = Printer.GetPaperSource(((tStartDataItem)item).PageNo, false);
-                            Printer.ayc(paperSource);
+                            Printer.AddPaperBin(paperSource);
                         }
                         stop = true;
                         break;
@@ -257,7 +257,7 @@ namespace AlveZa
             }
             // If the stream ends without a StartDataItem, the cursor returns to just after the
             // last setup item.
-            cursor.aem(position);
+            cursor.SeekTo(position);
         }
 
         private void OnBeginPrint(
@@ -273,17 +273,17 @@ namespace AlveZa
             // laid out.
             if (sender != null && (sender as PrintDocument).PrinterSettings.PrinterName != Printer.PrinterName)
             {
-                Printer.bkb((sender as PrintDocument).PrinterSettings.PrinterName);
+                Printer.ChangePrinter((sender as PrintDocument).PrinterSettings.PrinterName);
             }
 
             bool repeatCopies = false;
             if (sender != null)
             {
-                // Repeat always replays the stream for each copy. Auto does so only when the
+                // Repeat always replays the stream for each copy. Default does so only when the
                 // printer cannot make copies itself (MaximumCopies == 1). Without a sender, as in
                 // preview or export, copies are never repeated.
-                if (Printer.bjy() != CopiesSource.Repeat)
-                    repeatCopies = Printer.bjy() == CopiesSource.Auto && (sender as PrintDocument).PrinterSettings.MaximumCopies == 1;
+                if (Printer.GetPrintOptions() != CopiesSource.Repeat)
+                    repeatCopies = Printer.GetPrintOptions() == CopiesSource.Default && (sender as PrintDocument).PrinterSettings.MaximumCopies == 1;
                 else repeatCopies = true;
             }
 
@@ -291,6 +291,7 @@ namespace AlveZa
                 copiesRemaining = Printer.Copies - 1;
             else
                 copiesRemaining = 0;
+            Printer.CopyNumber = 1;
             ResetPageState();
         }
 
@@ -303,9 +304,10 @@ namespace AlveZa
             {
                 if (copiesRemaining > 0)
                 {
-                    cursor.bgy(Printer);
+                    cursor.Begin(Printer);
                     ResetPageState();
                     --copiesRemaining;
+                    Printer.CopyNumber++;
                     return true;
                 }
                 return false;
@@ -321,8 +323,8 @@ namespace AlveZa
 
         private void StoreWatermark(tWatermark watermark)
         {
-            watermark.azz(ref exportDevice);
-            watermark.baa(ref captionMap);
+            watermark.ApplyTextWatermark(ref exportDevice);
+            watermark.ApplyImageWatermark(ref captionMap);
             activeWatermark = watermark;
         }
 
@@ -334,9 +336,9 @@ namespace AlveZa
             DevExpress.Pdf.PdfGraphics pdfGraphics = Printer.CurrentGraphics;
             // A PrintPage event carrying Graphics replaces this with GDI-only output, so PDF
             // drawing is used only when no GDI surface is supplied.
-            MixedGraphics mixedGraphics = new MixedGraphics(graphics, pdfGraphics, pdfGraphics == null ? MixedGraphics.RenderModes.Gdi : MixedGraphics.RenderModes.Both, Printer.avr);
+            MixedGraphics mixedGraphics = new MixedGraphics(graphics, pdfGraphics, pdfGraphics == null ? MixedGraphics.RenderModes.Gdi : MixedGraphics.RenderModes.Both, Printer.isPreviewOnly);
             if (e.Graphics != null)
-                mixedGraphics = new MixedGraphics(e.Graphics, null, MixedGraphics.RenderModes.Gdi, Printer.avr);
+                mixedGraphics = new MixedGraphics(e.Graphics, null, MixedGraphics.RenderModes.Gdi, Printer.isPreviewOnly);
 
             if (cursor == null)
             {
@@ -354,10 +356,10 @@ namespace AlveZa
                         ImageBytes pageImage;
                         // A watermark for the current page number wins, and page 0 serves as the
                         // image for every page.
-                        if (PageImages.TryGetValue(Printer.avi, out pageImage) || PageImages.TryGetValue(0, out pageImage))
+                        if (PageImages.TryGetValue(Printer.CurrentPage, out pageImage) || PageImages.TryGetValue(0, out pageImage))
                         {
-                            (bfz()).aid(pageImage.ToImageOrPdf());
-                            (bfz()).RenderSections(Printer, mixedGraphics);
+                            (CreateBackgroundBand()).SetImage(pageImage.ToImageOrPdf());
+                            (CreateBackgroundBand()).RenderSections(Printer, mixedGraphics);
                         }
                     }
 
@@ -372,8 +374,8 @@ namespace AlveZa
 
                     if (hasErrors)
                     {
-                        bfb()?.RenderSections(Printer, mixedGraphics);
-                        bfv()?.RenderSections(Printer, mixedGraphics);
+                        CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                        CreateFooterBand()?.RenderSections(Printer, mixedGraphics);
                     }
                 }
 
@@ -395,9 +397,9 @@ namespace AlveZa
                     }
                     // This peeks one item ahead to learn whether the stream has more, then rewinds
                     // so the next call reads that item again.
-                    long savedPosition = cursor.bgu();
-                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                    cursor.aem(savedPosition);
+                    long savedPosition = cursor.GetBlockEndPosition();
+                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                    cursor.SeekTo(savedPosition);
                     return;
                 }
                 else
@@ -410,9 +412,9 @@ namespace AlveZa
                 // Rendering is a pull loop over the recorded stream: every branch either returns,
                 // leaving the cursor just past the item that ended the page, or breaks and reads
                 // on. When the stream runs out, HasMorePages is settled by the copy logic below.
-                while ((item = (tBase)cursor.bgv()) != null)
+                while ((item = (tBase)cursor.ReadBlock()) != null)
                 {
-                    switch (item.__n5079c28a0a9fc567a6a3ba48())
+                    switch (item.GetKind())
                     {
                         case ElementKind.Watermark:
                             {
@@ -425,7 +427,7 @@ namespace AlveZa
                                 {
                                     tHiddenInk tHiddenInk = item as tHiddenInk;
                                     SolidBrush solidBrush1 = new SolidBrush(Color.Transparent);
-                                    mixedGraphics.DrawString("Key: " + tHiddenInk.Key + ", Value: " + tHiddenInk.Value, Printer.avw.CreateFont("Arial", 12, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0, 0));
+                                    mixedGraphics.DrawString("Key: " + tHiddenInk.Key + ", Value: " + tHiddenInk.Value, Printer.fontHelper.CreateFont("Arial", 12, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0, 0));
                                 }
                                 break;
                             }
@@ -439,11 +441,11 @@ namespace AlveZa
                                         SolidBrush solidBrush1 = new SolidBrush(tTrialMode.TrialMode ? Color.Red : Color.Blue);
                                         var stringFormat = new StringFormat(StringFormat.GenericTypographic);
                                         string str = "POC Mode";
-                                        Font font = (Font)Printer.avw.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point);
+                                        Font font = (Font)Printer.fontHelper.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point);
                                         SizeF sizeF = mixedGraphics.MeasureString(str, font, int.MaxValue, stringFormat);
                                         mixedGraphics.Save();
                                         mixedGraphics.RotateTranslate(new RectangleF(0, 0, sizeF.Width, sizeF.Height), -90, stringFormat);
-                                        mixedGraphics.DrawString("POC Mode", Printer.avw.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0.1f, -0.1f), stringFormat);
+                                        mixedGraphics.DrawString("POC Mode", Printer.fontHelper.CreateFont("Arial", 20, FontStyle.Regular, GraphicsUnit.Point), solidBrush1, new PointF(0.1f, -0.1f), stringFormat);
                                         mixedGraphics.Restore();
                                     }
                                     else if (tTrialMode.NotifyMode && Environment.UserInteractive && !isClosed)
@@ -486,12 +488,12 @@ namespace AlveZa
                                     // The copy state is kept per data item: copies left, the
                                     // caller's copy number, the stream position just after this
                                     // item (the replay point), the start page and the current
-                                    // watermark. aei is then reset so the first pass counts from
+                                    // watermark. copyIndex is then reset so the first pass counts from
                                     // zero.
-                                    this.namedSources[dataItem1.DataItemId] = new DataItemState(tStartDataItem.Copies, cursor.aei,
-                                        cursor.bgu(), tStartDataItem.PageNo, activeWatermark);
+                                    this.namedSources[dataItem1.DataItemId] = new DataItemState(tStartDataItem.Copies, cursor.copyIndex,
+                                        cursor.GetBlockEndPosition(), tStartDataItem.PageNo, activeWatermark);
                                     dataItem1.Copies = tStartDataItem.Copies;
-                                    cursor.aei = 0;
+                                    cursor.copyIndex = 0;
                                 }
 
                                 if (Printer.RenderContext != null)
@@ -509,17 +511,17 @@ namespace AlveZa
                                     // Post-decrement: copiesLeft holds the count before this pass.
                                     // With Copies = 3 the passes see 3, 2, 1 and 0, so the block
                                     // is replayed until the stored counter reaches zero.
-                                    int copiesLeft = namedSources[dataItem1.DataItemId].ady--;
-                                    if (namedSources[dataItem1.DataItemId].aeb != null)
+                                    int copiesLeft = namedSources[dataItem1.DataItemId].SectionIndex--;
+                                    if (namedSources[dataItem1.DataItemId].Watermark2 != null)
                                     {
-                                        this.ApplyWatermark(namedSources[dataItem1.DataItemId].aeb);
+                                        this.ApplyWatermark(namedSources[dataItem1.DataItemId].Watermark2);
                                     }
-                                    // This was the last copy. The caller's copy number (aei) is
+                                    // This was the last copy. The caller's copy number (copyIndex) is
                                     // restored, and the saved state is dropped so a later block
                                     // with the same id starts fresh.
                                     if (copiesLeft <= 0)
                                     {
-                                        cursor.aei = namedSources[dataItem1.DataItemId].adz;
+                                        cursor.copyIndex = namedSources[dataItem1.DataItemId].CopyIndex;
                                         // The page break that would follow this block produced no
                                         // output of its own after a PDF page, so the printer is
                                         // told to drop it.
@@ -527,14 +529,14 @@ namespace AlveZa
                                         {
                                             Printer.RemoveLastPage = true;
                                         }
-                                        long savedPosition = cursor.bgu();
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        long savedPosition = cursor.GetBlockEndPosition();
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         // This scans the block's opening items for a SubPdf before
                                         // the first section. If one is found, isPrinting stays set
                                         // so the next NewPage does not end the page a second time.
-                                        while ((item = (tBase)cursor.bgv()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.GetKind() != ElementKind.StartSection)
                                         {
-                                            if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.SubPdf)
+                                            if (item.GetKind() == ElementKind.SubPdf)
                                             {
                                                 isPrinting = true;
                                                 break;
@@ -542,7 +544,7 @@ namespace AlveZa
                                         }
                                         // The scan was only a look-ahead; the cursor goes back to
                                         // the end of this block.
-                                        cursor.aem(savedPosition);
+                                        cursor.SeekTo(savedPosition);
                                         namedSources.Remove(dataItem1.DataItemId);
                                     }
                                     else
@@ -550,7 +552,7 @@ namespace AlveZa
                                         // This is the 1-based number of the copy about to be
                                         // replayed. With Copies = 3 and copiesLeft = 3, 2, 1, it
                                         // yields 1, 2, 3.
-                                        cursor.aei = dataItem1.Copies - copiesLeft + 1;
+                                        cursor.copyIndex = dataItem1.Copies - copiesLeft + 1;
                                         if (Printer.RenderContext != null)
                                         {
                                             Printer.RenderContext.WriteBlockBreak(dataItem1.DataItemId,
@@ -558,30 +560,30 @@ namespace AlveZa
                                         }
                                         // The cursor rewinds to the start of the block so its
                                         // items are read again for the next copy.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         // Each replayed copy restarts on the paper bin chosen for
                                         // the block's first page.
-                                        Printer.ayc(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].aea, false));
+                                        Printer.AddPaperBin(Printer.GetPaperSource(namedSources[dataItem1.DataItemId].PageNo2, false));
                                         if (dataItem1.hasDataSet)
                                         {
-                                            Printer.avi = 1;
+                                            Printer.CurrentPage = 1;
                                         }
 
                                         // If the block begins with its own NewPage, its page
                                         // number is taken now and isPrinting is set so that
                                         // NewPage does not start a second page.
-                                        while ((item = (tBase)cursor.bgv()) != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.StartSection)
+                                        while ((item = (tBase)cursor.ReadBlock()) != null && item.GetKind() != ElementKind.StartSection)
                                         {
-                                            if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
+                                            if (item.GetKind() == ElementKind.NewPage)
                                             {
                                                 isPrinting = true;
-                                                Printer.avi = ((tNewPage)item).PageNo;
+                                                Printer.CurrentPage = ((tNewPage)item).PageNo;
                                                 break;
                                             }
                                         }
                                         // The cursor is rewound again because the scan above read
                                         // past the block start.
-                                        cursor.aem(namedSources[dataItem1.DataItemId].adx);
+                                        cursor.SeekTo(namedSources[dataItem1.DataItemId].Timestamp);
                                         e.HasMorePages = true;
                                         if (Printer.RenderContext != null && Printer.PageHeight != int.MaxValue)
                                         {
@@ -609,34 +611,34 @@ namespace AlveZa
                                 tStartSection tStartSection = (tStartSection)item;
                                 DataItem dataItem1 = GetDataItem(tStartSection.DataItemId);
                                 currentSection = dataItem1.FindSection(tStartSection.SectionId);
-                                currentSection.apj = tStartSection.MaxHeight;
+                                currentSection.TopMargin2 = tStartSection.MaxHeight;
                                 double offset = tStartSection.PageOffset;
                                 if (Printer.RenderContext != null)
                                 {
                                     Printer.RenderContext.SetContext(tStartSection.DataItemId,
                                         dataItem1.Parent == null ? string.Empty : dataItem1.Parent.DataItemId,
-                                        tStartSection.SectionId, currentSection.aph);
+                                        tStartSection.SectionId, currentSection.Kind);
                                     // For continuous (Excel) output with a finite page height,
                                     // repeated headers and footers and transaction sections are
                                     // not drawn. Their items are skipped up to EndSection, and
                                     // their height is taken out of the running offset so the rows
                                     // below do not leave a gap.
                                     if (Printer.PageHeight != int.MaxValue &&
-                                        (currentSection.aph == DataSection.SectionKind.TransHeader || currentSection.aph == DataSection.SectionKind.TransFooter ||
-                                         (currentSection.aph == DataSection.SectionKind.Header && tStartSection.Where != WhereEnum.First ||
-                                          currentSection.aph == DataSection.SectionKind.Footer &&
+                                        (currentSection.Kind == DataSection.SectionKind.TransHeader || currentSection.Kind == DataSection.SectionKind.TransFooter ||
+                                         (currentSection.Kind == DataSection.SectionKind.Header && tStartSection.Where != WhereEnum.First ||
+                                          currentSection.Kind == DataSection.SectionKind.Footer &&
                                           tStartSection.Where != WhereEnum.Last)))
                                     {
                                         long sectionStart;
                                         do
                                         {
-                                            sectionStart = cursor.bgu();
-                                            item = (tBase)cursor.bgv();
-                                        } while (item != null && item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.EndSection);
+                                            sectionStart = cursor.GetBlockEndPosition();
+                                            item = (tBase)cursor.ReadBlock();
+                                        } while (item != null && item.GetKind() != ElementKind.EndSection);
 
                                         // The loop can also stop at the end of the stream, where
                                         // item is null and this test would throw.
-                                        if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.EndSection)
+                                        if (item.GetKind() == ElementKind.EndSection)
                                         {
                                             double pageOffset = ((tEndSection)item).PageOffset;
                                             // Only the part of the section's height that lies
@@ -645,17 +647,17 @@ namespace AlveZa
                                             // by 2.0, and with pageOffset 2.0 it drops by the full
                                             // 2.0.
                                             rowOffsetTotal = rowOffsetTotal - (pageOffset - (pageOffset >= currentY ? currentY : 0.0));
-                                            offset = currentSection.apo ? currentY : pageOffset;
+                                            offset = currentSection.IsPrintable ? currentY : pageOffset;
                                         }
                                         currentSection = null;
                                         // The cursor rewinds to the start of the last item read,
                                         // so the following EndSection is processed normally and
                                         // sets currentY.
-                                        cursor.aem(sectionStart);
+                                        cursor.SeekTo(sectionStart);
                                     }
                                     else
                                     {
-                                        if (currentSection.aph == DataSection.SectionKind.Footer &&
+                                        if (currentSection.Kind == DataSection.SectionKind.Footer &&
                                             tStartSection.Where == WhereEnum.Last)
                                         {
                                             // A last-page footer in continuous output is placed
@@ -688,19 +690,19 @@ namespace AlveZa
                                 // cells to the smallest fitted size so the row shrinks evenly. For
                                 // fitted sizes 8 and 6.5 against a 9-point font, every cell
                                 // becomes 6.5.
-                                long rowStart = cursor.bgu();
+                                long rowStart = cursor.GetBlockEndPosition();
                                 float minFontSize = float.MaxValue;
                                 double maxFontSize = 0;
                                 bool shrink = false;
-                                while ((item = (tBase)cursor.bgv()) != null &&
-                                       item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
+                                while ((item = (tBase)cursor.ReadBlock()) != null &&
+                                       item.GetKind() != ElementKind.RowOffset)
                                 {
-                                    if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
+                                    if (item.GetKind() == ElementKind.Text)
                                     {
                                         tText tText = (tText)item;
-                                        string str = cursor.aem(tText.Text, Printer.RenderContext != null);
-                                        FieldMap field = currentSection.apv[tText.ControlId];
-                                        float fittedSize = field.aid(Printer, str, mixedGraphics, tText.controlFormat);
+                                        string str = cursor.ExpandPlaceholders(tText.Text, Printer.RenderContext != null);
+                                        FieldMap field = currentSection.Properties[tText.ControlId];
+                                        float fittedSize = field.MeasureTextHeight(Printer, str, mixedGraphics, tText.controlFormat);
                                         // A shrink is needed only if at least one cell cannot fit
                                         // at its own font size.
                                         shrink |= fittedSize < field.FontSize;
@@ -711,27 +713,27 @@ namespace AlveZa
 
                                 if (shrink)
                                 {
-                                    cursor.aem(rowStart);
-                                    while ((item = (tBase)cursor.bgv()) != null &&
-                                           item.__n5079c28a0a9fc567a6a3ba48() != ElementKind.RowOffset)
+                                    cursor.SeekTo(rowStart);
+                                    while ((item = (tBase)cursor.ReadBlock()) != null &&
+                                           item.GetKind() != ElementKind.RowOffset)
                                     {
-                                        if (item.__n5079c28a0a9fc567a6a3ba48() == ElementKind.Text)
+                                        if (item.GetKind() == ElementKind.Text)
                                         {
                                             tText tText = (tText)item;
-                                            currentSection.apv[tText.ControlId].FontSize = minFontSize;
+                                            currentSection.Properties[tText.ControlId].FontSize = minFontSize;
                                         }
                                     }
                                 }
 
                                 // The cursor rewinds so the row's items are then drawn normally
                                 // with the adjusted fonts.
-                                cursor.aem(rowStart);
+                                cursor.SeekTo(rowStart);
                                 break;
                             }
                         case ElementKind.Text:
                             {
                                 tText tText1 = (tText)item;
-                                FieldMap field = currentSection.apv[tText1.ControlId];
+                                FieldMap field = currentSection.Properties[tText1.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tText1.RealHeight;
@@ -747,10 +749,10 @@ namespace AlveZa
                                         if (tText1.Text != string.Empty)
                                         {
                                             byte[] barcodeData = Convert.FromBase64String(tText1.Text);
-                                            ImageBytes imageBytes = new ImageBytes(FileSignatures.jr(barcodeData), barcodeData);
+                                            ImageBytes imageBytes = new ImageBytes(FileSignatures.Detect(barcodeData), barcodeData);
                                             ImageOrPdf imageOrPdf = imageBytes.ToImageOrPdf();
                                             field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics,
-                                                currentSection.apj - field.Top);
+                                                currentSection.TopMargin2 - field.Top);
                                         }
                                     }
                                     catch
@@ -762,21 +764,21 @@ namespace AlveZa
                                 {
                                     // A blob may decode to an image or PDF, which is drawn as
                                     // content, or to text, which is formatted like a field.
-                                    object obj = FileSignatures.bdl(Convert.FromBase64String(tText1.Text));
+                                    object obj = FileSignatures.FromByteArray(Convert.FromBase64String(tText1.Text));
                                     if (obj is ImageBytes)
                                     {
                                         ImageOrPdf imageOrPdf = (obj as ImageBytes).ToImageOrPdf();
                                         field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics,
-                                            currentSection.apj - field.Top);
+                                            currentSection.TopMargin2 - field.Top);
                                     }
                                     else if (obj is string)
                                     {
-                                        string str = cursor.aem(obj as string, Printer.RenderContext != null);
+                                        string str = cursor.ExpandPlaceholders(obj as string, Printer.RenderContext != null);
                                         // rowOffsetTotal shifts text down by the heights
                                         // accumulated across page breaks in continuous output.
                                         // Images and barcodes are placed at currentY alone.
                                         field.Render(Printer, currentY + rowOffsetTotal, str, tText1.DataType, mixedGraphics,
-                                            tText1.controlFormat, true, currentSection.apj);
+                                            tText1.controlFormat, true, currentSection.TopMargin2);
                                     }
                                     break;
                                 }
@@ -784,24 +786,24 @@ namespace AlveZa
                                 {
                                     // Continuous (Excel) output uses the raw ExcelText value
                                     // instead of the display text.
-                                    string str2 = cursor.aem(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
+                                    string str2 = cursor.ExpandPlaceholders(Printer.RenderContext == null ? tText1.Text : tText1.ExcelText,
                                         Printer.RenderContext != null);
                                     field.Render(Printer, currentY + rowOffsetTotal, str2, tText1.DataType, mixedGraphics,
-                                        tText1.controlFormat, true, currentSection.apj);
+                                        tText1.controlFormat, true, currentSection.TopMargin2);
                                     break;
                                 }
                             }
                         case ElementKind.DataSet:
                             {
                                 tDataSet tDataSet = (tDataSet)item;
-                                currentSection.apv[tDataSet.ControlId].aid(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
+                                currentSection.Properties[tDataSet.ControlId].DrawData(Printer, Convert.ToSingle(currentY), tDataSet.XmlSchema,
                                     tDataSet.XmlDataSet, mixedGraphics);
                                 break;
                             }
                         case ElementKind.Pdf:
                             {
-                                byte[] pdfData = ((tPdf)item).b.xy;
-                                Printer.avu.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
+                                byte[] pdfData = ((tPdf)item).Image2.ImageData;
+                                Printer.pendingObjects.Add((FieldMap.LoadDocumentState(pdfData), pdfData));
                                 break;
                             }
                         case ElementKind.PdfRef:
@@ -811,18 +813,18 @@ namespace AlveZa
                                     this.isPrinting = true;
                                     this.hasPendingOutput = true;
                                     tPdfRef tPdfRef = (tPdfRef)item;
-                                    long savedPosition = cursor.bgu();
+                                    long savedPosition = cursor.GetBlockEndPosition();
                                     // The look-ahead happens before drawing so HasMorePages
                                     // reflects whether anything follows this PDF page, with copy
                                     // repeats included. The embedded page then fills the whole
                                     // sheet and ends it.
-                                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                                    cursor.aem(savedPosition);
+                                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                                    cursor.SeekTo(savedPosition);
                                     mixedGraphics.ClearPage();
                                     // PdfNo indexes the documents collected in avu when Pdf items
                                     // were read, so the Pdf item must come before its references
                                     // in the stream.
-                                    var pdfEntry = ((PdfDocumentState, byte[]))Printer.avu[tPdfRef.PdfNo];
+                                    var pdfEntry = ((PdfDocumentState, byte[]))Printer.pendingObjects[tPdfRef.PdfNo];
                                     FieldMap.DrawPdfPage(this.Printer, pdfEntry.Item1, tPdfRef.PdfPageNo, mixedGraphics, new PointF(0, 0), null, true, pdfEntry.Item2);
                                     return;
                                 }
@@ -834,7 +836,7 @@ namespace AlveZa
                                 {
                                     this.isPrinting = true;
                                     this.hasPendingOutput = true;
-                                    byte[] subPdfData = ((tSubPdf)item).b.xy;
+                                    byte[] subPdfData = ((tSubPdf)item).Image2.ImageData;
                                     PdfDocumentState pdfDocumentState = FieldMap.LoadDocumentState(subPdfData);
                                     mixedGraphics.ClearPage();
                                     FieldMap.DrawPdfPage(this.Printer, pdfDocumentState, 0, mixedGraphics, new PointF(0, 0), null, true, subPdfData);
@@ -849,9 +851,9 @@ namespace AlveZa
                                         e.HasMorePages = true;
                                         return;
                                     }
-                                    long savedPosition = cursor.bgu();
-                                    e.HasMorePages = this.TryAdvanceCopy(cursor.bgv() != null);
-                                    cursor.aem(savedPosition);
+                                    long savedPosition = cursor.GetBlockEndPosition();
+                                    e.HasMorePages = this.TryAdvanceCopy(cursor.ReadBlock() != null);
+                                    cursor.SeekTo(savedPosition);
                                     return;
                                 }
                                 break;
@@ -859,50 +861,50 @@ namespace AlveZa
                         case ElementKind.Image:
                             {
                                 tImage tImage = (tImage)item;
-                                ImageOrPdf imageOrPdf = tImage.b.ToImageOrPdf();
+                                ImageOrPdf imageOrPdf = tImage.Image2.ToImageOrPdf();
                                 if (tImage.Cache)
                                 {
                                     // Cached images are appended in stream order, and ImageRef
                                     // items later refer to them by that index.
                                     this.pages.Add(imageOrPdf);
                                 }
-                                FieldMap field = currentSection.apv[tImage.ControlId];
+                                FieldMap field = currentSection.Properties[tImage.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tImage.RealHeight;
                                 }
-                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.EmbeddedImage:
                             {
                                 tEmbeddedImage tEmbeddedImage = (tEmbeddedImage)item;
-                                FieldMap field = currentSection.apv[tEmbeddedImage.ControlId];
+                                FieldMap field = currentSection.Properties[tEmbeddedImage.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tEmbeddedImage.RealHeight;
                                 }
-                                field.RenderContent(Printer, currentY, field.bhq().Image, field.bhq().Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, field.GetImage().Image, field.GetImage().Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.ImageRef:
                             {
                                 tImageRef tImageRef = (tImageRef)item;
-                                FieldMap field = currentSection.apv[tImageRef.ControlId];
+                                FieldMap field = currentSection.Properties[tImageRef.ControlId];
                                 if (field.IsTableCell)
                                 {
                                     field.BoxHeight = tImageRef.RealHeight;
                                 }
                                 ImageOrPdf imageOrPdf = pages[tImageRef.ImageNo];
-                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.apj - field.Top);
+                                field.RenderContent(Printer, currentY, imageOrPdf.Image, imageOrPdf.Pdf, mixedGraphics, currentSection.TopMargin2 - field.Top);
                                 break;
                             }
                         case ElementKind.Shape:
                             {
                                 tShape tShape = (tShape)item;
-                                FieldMap field = currentSection.apv[tShape.ControlId];
+                                FieldMap field = currentSection.Properties[tShape.ControlId];
                                 field.BoxHeight = tShape.RealHeight;
-                                field.aid(Printer, Convert.ToSingle(currentY), tShape.ExtraSpace, mixedGraphics);
+                                field.DrawElement(Printer, Convert.ToSingle(currentY), tShape.ExtraSpace, mixedGraphics);
                                 break;
                             }
                         case ElementKind.Error:
@@ -925,13 +927,13 @@ namespace AlveZa
                                     {
                                         if (!hasErrors)
                                         {
-                                            bfb()?.RenderSections(Printer, mixedGraphics);
-                                            bfv()?.RenderSections(Printer, mixedGraphics);
+                                            CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                                            CreateFooterBand()?.RenderSections(Printer, mixedGraphics);
                                         }
                                         e.PageSettings.Landscape = ((tNewPage)item).Landscape;
-                                        Printer.ayc(((tNewPage)item).PageNo, ((tNewPage)item).LastPage);
+                                        Printer.ApplyPaperSource(((tNewPage)item).PageNo, ((tNewPage)item).LastPage);
                                         Printer.PageCount2 += 1;
-                                        Printer.avi = ((tNewPage)item).PageNo;
+                                        Printer.CurrentPage = ((tNewPage)item).PageNo;
                                         // Page-range filtering works on PageCount2 - 1, the number
                                         // of the page just finished. Past ToPage, the job ends or
                                         // moves on to the next copy. Before FromPage, the page is
@@ -949,8 +951,8 @@ namespace AlveZa
                                                 mixedGraphics.ClearPage();
                                                 if (!hasErrors)
                                                     break;
-                                                bfb()?.RenderSections(Printer, mixedGraphics);
-                                                var pageFooter = bfv();
+                                                CreateHeaderBand()?.RenderSections(Printer, mixedGraphics);
+                                                var pageFooter = CreateFooterBand();
                                                 if (pageFooter == null)
                                                     break;
                                                 pageFooter.RenderSections(Printer, mixedGraphics);
@@ -1001,7 +1003,7 @@ namespace AlveZa
 
             if (record is tNewPage)
                 ++this.pageCounter;
-            this.dataSource.__nffaa058cca35584497d653a1(record);
+            this.dataSource.RenderItem(record);
         }
 
         private bool HasQueuedRecords()

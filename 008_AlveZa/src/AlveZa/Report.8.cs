@@ -690,6 +690,31 @@ namespace AlveZa
             internal abstract IEnumerable<int> FilterIndices(string name, int[] indices);
             internal abstract object ApplyMetaItem(Descriptor item, Report report);
             internal abstract string FormatDecimal(decimal value, string format, int decimals);
+            internal abstract int GetLanguageId();
+            internal abstract System.Globalization.CultureInfo GetCulture();
+            internal abstract TimeZoneInfo GetTimeZone();
+            internal abstract DateTime GetToday();
+            internal abstract DateTime GetTime();
+            internal abstract string GetReportName();
+            internal abstract string Caption();
+            internal abstract string GetCustomRegion();
+            internal abstract void SetCustomRegion(string region);
+            internal abstract bool GetIsWindowsClient();
+            internal abstract string Client { get; }
+            internal abstract bool KeepParentLinks { get; }
+            internal abstract bool EmbedFonts();
+            internal abstract bool OnMessageDefined();
+            internal abstract bool IsOnPreDataItemDefined();
+            internal abstract string GetFieldFormat(string dataItemId, string fieldName);
+            internal abstract string GetGroupKey(string dataItemId, int groupIndex);
+            internal abstract IEnumerable<int> GetTotalLevels(string dataItemId, int[] printOrders);
+            internal abstract int GetPaperSource();
+            internal abstract int GetFirstPagePaperSource();
+            internal abstract int GetLastPagePaperSource();
+            internal abstract (ImageBytes image, bool initWatermarkOutsideAddPage) GetWatermarkForReport(string watermarkType);
+            internal abstract void SetPageData(bool showFooter);
+            internal abstract void SaveAsNavReport(SpreadsheetExporter exporter, string dataItemId);
+            internal abstract void CompleteExport(string exportTarget, Stream output);
 
             private bool IsCanceled;
 
@@ -708,6 +733,15 @@ namespace AlveZa
 
         private sealed class ReportGroup
         {
+            /// <summary>
+            /// A frame the layout draws across sections, built from the frame control. Its start and
+            /// end sections and its corners stay unset until a layout names them.
+            /// </summary>
+            public ReportGroup(FieldMap page, Utils.Unit unit)
+            {
+                Page2 = page;
+            }
+
             public FieldMap Page2;
 
             public string Text5;
@@ -785,6 +819,15 @@ namespace AlveZa
 
         internal sealed class EventSink
         {
+            /// <summary>An event entry of the layout: its name, its value type ("Decimal", "System.String") and its expression.</summary>
+            internal EventSink(string fieldName, string typeName, string fieldCaption)
+            {
+                FieldName = fieldName;
+                FieldCaption = fieldCaption;
+                FieldType = typeName == null ? typeof(string) : Type.GetType(typeName) ?? Type.GetType("System." + typeName, false, true) ?? typeof(string);
+                Values = new List<object>();
+            }
+
             internal string FieldName;
 
             internal string FieldCaption;
@@ -808,6 +851,20 @@ namespace AlveZa
 
         private sealed class StyleProperty
         {
+            internal StyleProperty(string token, string tokenText)
+            {
+                Token = token;
+                TokenText = tokenText;
+            }
+
+            /// <summary>"name:text" (or "name=text"); text without a separator is its own token.</summary>
+            internal StyleProperty(string text)
+            {
+                var separator = text.IndexOfAny(new[] { ':', '=' });
+                Token = separator < 0 ? text.Trim() : text.Substring(0, separator).Trim();
+                TokenText = separator < 0 ? text : text.Substring(separator + 1).Trim();
+            }
+
             internal string Token;
 
             internal string TokenText;

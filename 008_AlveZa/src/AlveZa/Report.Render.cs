@@ -352,7 +352,7 @@ namespace AlveZa
                         if ((hasRenderContext || mixedGraphics.Graphics != null) && firstPage != null)
                         {
                             var renderingParameters = PdfPageRenderingParameters.CreateWithResolution(
-                                hasRenderContext ? thisAutoS.GetRenderResolution() : mixedGraphics.Graphics.DpiX);
+                                hasRenderContext ? thisAutoS.GetResolution() : mixedGraphics.Graphics.DpiX);
                             InputImage = inputPDFProcessor.CreateDXBitmap(1, renderingParameters).ConvertToGdiPlusImage();
                             bytesStream = null;
                         }
@@ -374,7 +374,7 @@ namespace AlveZa
                         BoxHeight - PaddingTop - BottomPadding);
                     if (hasRenderContext)
                     {
-                        var resolution = thisAutoS.GetRenderResolution();
+                        var resolution = thisAutoS.GetResolution();
                         if (resolution > 0f)
                         {
                             // The off-screen bitmap covers just the box at the render resolution.
@@ -464,7 +464,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174837))
                         {
@@ -474,7 +474,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF.X, rectF.Y);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics, rectangleF);
+                                DrawBorderSides(thisAutoS, offset, mixedGraphics, rectangleF);
                         }
                         else if (text2 == StringLookup.Get(1335180466) || text2 == StringLookup.Get(1335174691))
                         {
@@ -519,7 +519,7 @@ namespace AlveZa
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335180289))
                         {
@@ -544,7 +544,7 @@ namespace AlveZa
                             }
 
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174772) || text2 == StringLookup.Get(1335180583) ||
                                  text2 == StringLookup.Get(1335174671))
@@ -651,7 +651,7 @@ namespace AlveZa
                             }
 
                             if (!hasRenderContext)
-                                DrawBorders(thisAutoS, offset, mixedGraphics);
+                                Draw(thisAutoS, offset, mixedGraphics);
                         }
 
                         // The signature is placed over the final box with the full image as its
@@ -663,7 +663,7 @@ namespace AlveZa
                         // Accessibility tags are added only for raster images in tagged PDF
                         // output, and only when a description is set. The region is in points,
                         // with Y flipped to count from the bottom of the visible page.
-                        if (thisAutoS.IsTaggingEnabled() && thisAutoS.OutputType == OutputFormat.PDF && !blockRedirect &&
+                        if (thisAutoS.HasDefaultPrinter() && thisAutoS.OutputType == OutputFormat.PDF && !blockRedirect &&
                             !string.IsNullOrEmpty(TagDescription) && mixedGraphics.Graphics != null)
                         {
                             var pageHeight = mixedGraphics.Graphics.VisibleClipBounds.Height * 72f;
@@ -677,7 +677,7 @@ namespace AlveZa
 
                 // Only here is the off-screen bitmap turned into PNG and written as base64 text
                 // for the current field.
-                if (hasRenderContext && thisAutoS.GetRenderResolution() > 0f && bitmapImg != null)
+                if (hasRenderContext && thisAutoS.GetResolution() > 0f && bitmapImg != null)
                 {
                     using var memoryStream = new MemoryStream();
                     bitmapImg.Save(memoryStream, ImageFormat.Png);
@@ -693,7 +693,7 @@ namespace AlveZa
             /// </summary>
             internal void RenderSections(AlveZaPrinterSettings thisAutoS, MixedGraphics mixedGraphics)
             {
-                var text = Options.GetOption(StringLookup.Get(1335174762), null);
+                var text = Options.GetOrDefault(StringLookup.Get(1335174762), null);
                 if (text != null)
                 {
                     var inRange = false;
@@ -739,18 +739,18 @@ namespace AlveZa
 
                 if (IsVisible)
                 {
-                    if (ResolveContent() != null)
+                    if (GetImage() != null)
                     {
                         if (Content.Pdf != null)
                         {
-                            DrawPdfPage(thisAutoS, LoadDocumentState(ResolveContent().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
-                                null, false, ResolveContent().Pdf);
+                            DrawPdfPage(thisAutoS, LoadDocumentState(GetImage().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
+                                null, false, GetImage().Pdf);
                         }
                         else
                         {
                             // 2.1474836E+09 is int.MaxValue as a float, so the height is
                             // effectively unlimited.
-                            RenderContent(thisAutoS, 0.0, ResolveContent().Image, null, mixedGraphics, 2.1474836E+09f);
+                            RenderContent(thisAutoS, 0.0, GetImage().Image, null, mixedGraphics, 2.1474836E+09f);
                         }
                     }
 
@@ -812,6 +812,12 @@ namespace AlveZa
             {
                 public static Func<PdfAnnotationFacade, bool> AnnotationFilter;
                 public static readonly AnnotationFilterHolder Instance = new AnnotationFilterHolder();
+
+                /// <summary>Every annotation is flattened, so form fields and stamps print with the page.</summary>
+                internal bool ShouldFlatten(PdfAnnotationFacade annotation)
+                {
+                    return true;
+                }
             }
         }
 
@@ -902,12 +908,12 @@ namespace AlveZa
 
             internal IEnumerable<int> EnumerateOrderedKeys(int[] record_, bool forward_)
             {
-                return new RecordValuesEnumerator(-2) { owner = this, keyFields = record_, forward = forward_ };
+                return GetChangedKeyFields(record_, forward_);
             }
 
             internal IEnumerable<int> EnumerateKeys(int[] record_)
             {
-                return new TableColumnEnumerator(-2) { owner = this, fieldNumbers = record_ };
+                return GetSortKeyFields(record_);
             }
         }
 
@@ -941,25 +947,25 @@ namespace AlveZa
             private Dictionary<string, MethodInfo> methodCache;
             private ReportDataContext dataContext;
             internal object Owner;
-            private Type type1;
-            private Type type2;
-            private Type type3;
-            private Type type4;
-            private Type type5;
-            private Type type6;
-            private Type type7;
-            private Type type8;
-            private Type type9;
-            private Type type10;
-            private Type type11;
+            private Type NavHostType;
+            private Type MetadataType;
+            private Type DataSetType;
+            private Type DataItemType;
+            private Type SectionType;
+            private Type ColumnType;
+            private Type TriggerType;
+            private Type EventType;
+            private Type PrinterType;
+            private Type SettingsType;
+            private Type LabelType;
             internal object Target;
-            private Type type12;
-            private Type type13;
-            private Type type14;
-            private Type type15;
-            private Type type16;
-            private Type type17;
-            private object instance;
+            private Type FilterType;
+            private Type ReportRecordType;
+            private Type HeaderType;
+            private Type FooterType;
+            private Type ImageType;
+            private Type TextType;
+            private object ServerSession;
             internal NCLMetadata Metadata;
             internal MethodInfo Handler;
             internal string Caption3;

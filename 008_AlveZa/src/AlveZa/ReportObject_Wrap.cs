@@ -75,7 +75,7 @@ namespace AlveZa
         private bool IsVersionWarned() => isDirty;
         private string GetExpiryWarningText() => formatName ?? string.Empty;
         private string GetExpiryActionText() => currencyCode ?? string.Empty;
-        private string GetExpiryNoteText() => act ?? string.Empty;
+        private string GetExpiryNoteText() => numberFormat ?? string.Empty;
         private bool IsExpiringSoonFlag() => hasCaptions;
         internal void SetTrialMessage(string trialMessage) => sessionUser = trialMessage;
         public string TrialMessage => sessionUser ?? string.Empty;
@@ -146,7 +146,7 @@ namespace AlveZa
                         hasCaptions = true;
                         formatName = String.Format(StringLookup.gp(1335200276), dayCountText);
                         currencyCode = StringLookup.gp(1335200357);
-                        act = StringLookup.gp(1335202236);
+                        numberFormat = StringLookup.gp(1335202236);
                     }
                 }
             }
@@ -412,6 +412,20 @@ namespace AlveZa
         {
             private System.IO.BinaryReader reader;
 
+            /// <summary>Opens a page stream at its start and applies its header to the settings.</summary>
+            public DataEngine(System.IO.Stream stream, AlveZaPrinterSettings root)
+                : this(stream, root, out _, out _)
+            {
+            }
+
+            public DataEngine(System.IO.Stream stream, AlveZaPrinterSettings root, out string caption, out string trialMessage)
+            {
+                reader = new System.IO.BinaryReader(stream);
+                SeekTo(0);
+                currentPage = 1;
+                (caption, trialMessage) = ApplyHeader(root);
+            }
+
             public System.IO.Stream GetStream() => reader.BaseStream;
 
             public long GetBlockEndPosition() => blockEndPosition;
@@ -482,7 +496,7 @@ namespace AlveZa
                     case ElementKind.Shape: newObject = new tShape(reader); break;
                     case ElementKind.RowOffset: newObject = new tRowOffset(reader); break;
                     case ElementKind.Error: newObject = new tError(reader); break;
-                    case ElementKind.Image_Ref: newObject = new tImageRef(reader); break;
+                    case ElementKind.ImageRef: newObject = new tImageRef(reader); break;
                     case ElementKind.DataSet: newObject = new tDataSet(reader); break;
                     case ElementKind.TrialMode: newObject = new tTrialMode(reader); break;
                     case ElementKind.Watermark: newObject = new tWatermark(reader); break;
@@ -639,8 +653,8 @@ namespace AlveZa
                 }
             }
 
-            private static Address.CaptionKind DefaultKindValue = default(Address.CaptionKind);
-            private static Address.CaptionSource DefaultAlignValue = Address.CaptionSource.Table;
+            private static cd DefaultKindValue = default(cd);
+            private static ca DefaultAlignValue = default(ca);
 
             private static Dictionary<int, int> RelatedTableIds = new Dictionary<int, int>()
             {

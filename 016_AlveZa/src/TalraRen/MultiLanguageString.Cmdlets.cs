@@ -11,14 +11,21 @@ namespace TalraRen
     /// </summary>
     public partial class MultiLanguageString
     {
-        /// <summary>
-        /// The text per language name, in the order written; the names match in any case.
-        /// </summary>
-        public Dictionary<string, string> LanguageStrings { get; set; }
+        private Dictionary<string, string> languageStrings;
 
-        public MultiLanguageString(string ml)
+        /// <summary>
+        /// The text per language name, in the order written (read from the text the string was
+        /// made of); the names match in any case.
+        /// </summary>
+        public Dictionary<string, string> LanguageStrings
         {
-            LanguageStrings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            get { return languageStrings ?? (languageStrings = Parse(text)); }
+            set { languageStrings = value; }
+        }
+
+        static Dictionary<string, string> Parse(string ml)
+        {
+            var languageStrings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string language = null;
             foreach (string part in Split(ml ?? ""))
             {
@@ -27,11 +34,12 @@ namespace TalraRen
                 if (equals > 0 && !entry.Substring(0, equals).Contains('"'))
                 {
                     language = entry.Substring(0, equals).Trim();
-                    LanguageStrings[language] = Unquote(entry.Substring(equals + 1));
+                    languageStrings[language] = Unquote(entry.Substring(equals + 1));
                 }
                 else if (language != null)
-                    LanguageStrings[language] += ";" + part;
+                    languageStrings[language] += ";" + part;
             }
+            return languageStrings;
         }
 
         /// <summary>
