@@ -10,7 +10,7 @@ using DevExpress.Drawing;
 
 namespace DevExpress.Pdf
 {
-    public class PdfDocumentProcessor : IDisposable
+    public partial class PdfDocumentProcessor : IDisposable
     {
         private Stream targetStream;
         private string targetPath;
