@@ -3,7 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
+using System.IO.Compression;
 using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Cmdlets.Tests
@@ -42,6 +45,64 @@ namespace Cmdlets.Tests
     </group></body>
   </file>
 </xliff>
+";
+
+        const string Table = @"OBJECT Table 18 Customer
+{
+  FIELDS
+  {
+    { 1   ;   ;No.                 ;Code20         }
+  }
+}
+";
+
+        // An RDL report: a table with a caption row and a detail row.
+        const string Report = @"OBJECT Report 50000 Customer List
+{
+  OBJECT-PROPERTIES
+  {
+    Version List=;
+  }
+  PROPERTIES
+  {
+  }
+  DATASET
+  {
+    { 1   ;    ;DataItem;Customer            ;
+               DataItemTable=Table18 }
+
+    { 2   ;1   ;Column  ;No_Customer         ;
+               SourceExpr=""No."" }
+
+  }
+  REQUESTPAGE
+  {
+  }
+  LABELS
+  {
+  }
+  CODE
+  {
+    BEGIN
+    END.
+  }
+  RDLDATA
+  {
+    <Report xmlns=""http://schemas.microsoft.com/sqlserver/reporting/2010/01/reportdefinition""><ReportSections><ReportSection>
+<Body><ReportItems><Tablix Name=""Table1""><TablixBody>
+<TablixColumns><TablixColumn><Width>2in</Width></TablixColumn></TablixColumns>
+<TablixRows>
+<TablixRow><Height>0.25in</Height><TablixCells><TablixCell><CellContents><Textbox Name=""NoCaption""><Paragraphs><Paragraph><TextRuns><TextRun><Value>No.</Value></TextRun></TextRuns></Paragraph></Paragraphs></Textbox></CellContents></TablixCell></TablixCells></TablixRow>
+<TablixRow><Height>0.25in</Height><TablixCells><TablixCell><CellContents><Textbox Name=""No_Customer""><Paragraphs><Paragraph><TextRuns><TextRun><Value>=Fields!No_Customer.Value</Value></TextRun></TextRuns></Paragraph></Paragraphs></Textbox></CellContents></TablixCell></TablixCells></TablixRow>
+</TablixRows></TablixBody>
+<TablixColumnHierarchy><TablixMembers><TablixMember /></TablixMembers></TablixColumnHierarchy>
+<TablixRowHierarchy><TablixMembers><TablixMember><KeepWithGroup>After</KeepWithGroup></TablixMember><TablixMember><Group Name=""Details"" /></TablixMember></TablixMembers></TablixRowHierarchy>
+<Top>0.5in</Top><Height>0.5in</Height><Width>2in</Width></Tablix></ReportItems><Height>2in</Height></Body>
+<Width>6.5in</Width><Page />
+</ReportSection></ReportSections></Report>
+    END_OF_RDLDATA
+  }
+}
 ";
 
         string Write(string name, string text)
@@ -90,6 +151,56 @@ Invoke-ImportTranslationFromJsonToXlf -FromXlf $d/App.xlf -FromJson $d/captions.
             Assert.Equal(ErrorCategory.InvalidArgument, error.CategoryInfo.Category);
             Assert.Equal($"File {folder}/missing.txt not found!", error.Exception.Message);
             Assert.False(File.Exists(Path.Combine(folder, "out.json")));
+        }
+    
+
+        [Fact]
+        public void ReportConvertsToAlveZaReportWithItsLayout()
+        {
+            Write("table.txt", Table);
+            Write("report.txt", Report);
+
+            var errors = Run("Invoke-ReportsAlveZaConvert -TableDefinitions $d/table.txt -NavCompatibility Nav2017 -Path $d/report.txt -Destination $d/converted.txt -ObjectIdDelta 50000 -Comment 'AlveZa.Reports - #'");
+
+            Assert.True(errors.Length == 0, string.Join("\n", errors.Select(e => e.ToString())));
+            string text = File.ReadAllText(Path.Combine(folder, "converted.txt"));
+            Assert.StartsWith("OBJECT Report 100000 Customer List(50000)\r\n{", text);
+            Assert.Contains("\r\n      AlveZa.Reports - 50000\r\n    }\r\n    END.", text);
+            // The layout travels in the RDL: base64 of its length and the deflated XML.
+            byte[] layout = Convert.FromBase64String(Regex.Match(text, "<Name>AlveZaDefinition</Name><Value>(.*?)</Value>").Groups[1].Value);
+            using var xml = new StreamReader(new DeflateStream(new MemoryStream(layout, 4, layout.Length - 4), CompressionMode.Decompress));
+            Assert.Contains("DataSetFieldName=\"No_Customer\"", xml.ReadToEnd());
+        }
+
+        [Fact]
+        public void PdfBecomesTestDataByLineAndFont()
+        {
+            string content = "BT /F2 14 Tf 1 0 0 1 72 800 Tm (Invoice 1001) Tj /F1 10 Tf 1 0 0 1 72 770 Tm (Customer) Tj 1 0 0 1 200 770 Tm (Total 1234.50) Tj ET";
+            string[] objects =
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R /F2 6 0 R >> >> >>",
+                $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>",
+                "<< /Title (Invoice 1001) >>",
+            };
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = objects.Select((o, i) => { int at = pdf.Length; pdf.Append($"{i + 1} 0 obj\n{o}\nendobj\n"); return at; }).ToList();
+            int xref = pdf.Length;
+            pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n").Append(string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")));
+            pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R /Info 7 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            File.WriteAllText(Path.Combine(folder, "invoice.pdf"), pdf.ToString());
+
+            var errors = Run("[AlveZa.PdfCompare]::Pdf2TestData([IO.FileInfo]\"$d/invoice.pdf\", [IO.FileInfo]\"$d/invoice.json\")");
+
+            Assert.Empty(errors);
+            var data = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "invoice.json"))).RootElement;
+            Assert.Equal("Invoice 1001", data.GetProperty("title").GetString());
+            var lines = data.GetProperty("pages")[0].GetProperty("lines").EnumerateArray().Select(l => l.GetProperty("fontSize").GetString() + "|" + l.GetProperty("line").GetString());
+            // One space per half font size of distance from the left edge and between words.
+            Assert.Equal(new[] { "14@Helvetica-Bold|          Invoice 1001", "10@Helvetica|              Customer                 Total 1234.50" }, lines);
         }
     }
 }
