@@ -12,7 +12,7 @@ namespace AlveZa
         [Parameter(Mandatory = true, HelpMessage = "Path to txt source file")]
         public string FromTxt { get => fromTxt; set => fromTxt = value; }
 
-        [Parameter(Mandatory = true, HelpMessage = "Path to excel destination file")]
+        [Parameter(Mandatory = true, HelpMessage = "Path to json destination file")]
         public string ToJson { get => toJson; set => toJson = value; }
 
         protected override void ProcessRecord()

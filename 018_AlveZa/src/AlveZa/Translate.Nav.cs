@@ -27,7 +27,8 @@ namespace AlveZa
 
         /// <summary>
         /// options: "/TF:Export|Import /LF:1033 /FF:MultiLanguageExcel|MultiLanguageJson /NF:Txt|Xlf".
-        /// Export reads args[1] (.txt or .xlf) and writes the translation file args[2]. Import reads
+        /// Export reads args[1] (a .txt, or .xlf files: a folder or a pattern such as "App.*.xlf")
+        /// and writes the translation file args[2]. Import reads
         /// the NAV file args[1] and the translation file args[2], and writes args[3]: a .txt, or one
         /// "args[3]-{culture}.xlf" per language of the translation file.
         /// </summary>
@@ -42,12 +43,12 @@ namespace AlveZa
             string keyLanguage = MultiLanguageString.LanguageName(option.TryGetValue("LF", out value) ? int.Parse(value) : 1033);
             bool json = option.TryGetValue("FF", out value) && value.Equals("MultiLanguageJson", StringComparison.OrdinalIgnoreCase);
             bool import = option.TryGetValue("TF", out value) && value.Equals("Import", StringComparison.OrdinalIgnoreCase);
-            bool xlf = option.TryGetValue("NF", out value) ? value.Equals("Xlf", StringComparison.OrdinalIgnoreCase) : Path.GetExtension(args[1]).ToLower() == ".xlf";
+            bool xlf = option.TryGetValue("NF", out value) ? value.Equals("Xlf", StringComparison.OrdinalIgnoreCase) : Path.GetExtension(args[1]).ToLower() == ".xlf" || Directory.Exists(args[1]);
             if (args.Length < (import ? 4 : 3))
             {
                 throw new Exception(ev);
             }
-            for (int i = 1; i < (import ? 3 : 2); i++)
+            for (int i = !import && xlf ? 2 : 1; i < (import ? 3 : 2); i++)
             {
                 if (!File.Exists(args[i]))
                 {
@@ -58,7 +59,18 @@ namespace AlveZa
             {
                 if (xlf)
                 {
-                    ReadXlf(args[1], translations, allLanguages);
+                    // The xlf source files: those of a folder, or those a file name pattern matches.
+                    string pattern = string.IsNullOrEmpty(Path.GetExtension(args[1])) ? Path.Combine(args[1], "*.xlf") : args[1];
+                    string folder = Path.GetDirectoryName(Path.GetFullPath(pattern));
+                    string[] files = Directory.Exists(folder) ? Directory.GetFiles(folder, Path.GetFileName(pattern)) : new string[0];
+                    if (files.Length == 0)
+                    {
+                        throw new Exception("File " + args[1] + " not found!");
+                    }
+                    foreach (string file in files.OrderBy(f => f))
+                    {
+                        ReadXlf(file, translations, allLanguages);
+                    }
                 }
                 else
                 {
