@@ -842,7 +842,8 @@ namespace AlveZa
 
         /// <summary>
         /// args[0] selects the mode, and args[1] and args[2] must have the extensions each mode
-        /// checks. An unknown mode does nothing.
+        /// checks; an args[0] starting with '/' holds the options of the ETL modes (RunEtl). An
+        /// unknown mode does nothing.
         /// </summary>
         internal static void Run(string[] args)
         {
