@@ -48,6 +48,7 @@ public sealed class PollingHandler : IDisposable
     }
 }
 
+[Collection("Direct print data folder")]
 public class HandlerTests : IClassFixture<PollingHandler>
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);

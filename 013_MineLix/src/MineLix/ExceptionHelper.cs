@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Windows.Forms;
 
 namespace AlveZa
 {
@@ -82,14 +81,16 @@ namespace AlveZa
             return FindInnerException(exception.InnerException, messagePart);
         }
 
+#if NETFRAMEWORK
         /// <summary>
         /// Shows the message in a message box, followed by the text of the exception that caused it.
         /// </summary>
-        public static void ShowError(IWin32Window owner, string message, string caption, MessageBoxIcon icon, Exception innerException)
+        public static void ShowError(System.Windows.Forms.IWin32Window owner, string message, string caption, System.Windows.Forms.MessageBoxIcon icon, Exception innerException)
         {
             if (innerException != null)
                 message += "\n\n" + ExtractMessage(innerException);
-            MessageBox.Show(owner, message, caption, MessageBoxButtons.OK, icon);
+            System.Windows.Forms.MessageBox.Show(owner, message, caption, System.Windows.Forms.MessageBoxButtons.OK, icon);
         }
+#endif
     }
 }
