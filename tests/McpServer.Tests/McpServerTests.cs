@@ -16,8 +16,12 @@ public class McpServerTests : IAsyncLifetime
 {
     private McpClient _client = null!;
 
+    // A temp folder of its own, so that designers that other tests run beside these are not seen.
+    private static readonly string TempFolder = Directory.CreateTempSubdirectory("mcp").FullName;
+
     public async Task InitializeAsync()
     {
+        Environment.SetEnvironmentVariable("TMPDIR", TempFolder);
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Name;
         var server = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "McpServer", configuration, "AlveZa.Designer.McpServer.dll"));
         _client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions { Command = "dotnet", Arguments = [server] }));
