@@ -146,6 +146,14 @@ namespace Design.Launcher
 
         private static bool DeliverPackage()
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // No window messages here (Mono): a running designer watches for the package file
+                // and claims it by renaming it; none has when it is still there after a while.
+                for (int i = 0; i < 40 && File.Exists(PackageFileName); i++)
+                    Thread.Sleep(50);
+                return !File.Exists(PackageFileName);
+            }
             // wParam carries this launcher's process id. The receiver can rebuild the package file
             // name from it, for example 4321 gives %TEMP%\AlveZa.Designer.Launcher.4321.
             PostMessage((IntPtr)HWND_BROADCAST, WM_ALVEZA_DESIGNREPORT, new IntPtr(PackageId), IntPtr.Zero);
@@ -294,6 +302,9 @@ namespace Design.Launcher
 
         private static bool IsDesignerRunning()
         {
+            // Mono names every program's process "mono"; DeliverPackage finds out instead.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return true;
             var processes = Process.GetProcessesByName("Design");
             if (processes.Length > 0)
             {

@@ -44,7 +44,6 @@ namespace AlveZa
 
         public void CloseReport()
         {
-            MessageBox.Show("CloseReport called");
             ClientWaitingSemaphore = false;
             StillDesigningSemaphore = false;
         }

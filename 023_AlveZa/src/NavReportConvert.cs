@@ -1234,7 +1234,8 @@ namespace AlveZa
 
                 Writer.Append("  ");
                 REQUESTPAGEProperties = REQUESTPAGEProperties.Replace("\r\n", "\r\n      ");
-                Input.Replace("\r\n", "\r\n      ");
+                // AppendLine above writes the platform's line end; the indent below needs CRLF.
+                Input.Replace("\r\n", "\n").Replace("\n", "\r\n").Replace("\r\n", "\r\n      ");
                 Writer.AppendFormat(StringHelper.FixCrLf(AlveZa.Properties.Resources.RequestPage).Replace("\r\n", "\r\n  "),
                     REQUESTPAGEProperties,
                     Input,
@@ -1694,7 +1695,8 @@ namespace AlveZa
                 // Only objects read from REP have their dimension filters rewritten.
                 if (FromReportType == TextObject.ReportTypes.REP)
                     FixDimensions(ref NewReportDefinition);
-                return NewReportDefinition;
+                // AppendLine writes the platform's line end; text objects are CRLF throughout.
+                return StringHelper.FixCrLf(NewReportDefinition);
             }
 
             /// <summary>

@@ -56,20 +56,32 @@ namespace AlveZa
         }
 
         /// <summary>
-        /// Reads number and name from the header line "OBJECT Report 50000 Customer List".
+        /// Reads number and name from the header line "OBJECT Report 50000 Customer List" (or the
+        /// AL object's first line).
         /// </summary>
         public void GetHeaderInformation(string line)
         {
+            Match al = Regex.Match(line, @"^\s*report\s+(\d+)\s+(""(?:[^""]|"""")*""|\w+)", RegexOptions.IgnoreCase);
+            if (al.Success)
+            {
+                // An AL object: report 50000 "Customer List"
+                No = int.Parse(al.Groups[1].Value);
+                Name = al.Groups[2].Value.Trim('"').Replace("\"\"", "\"");
+                return;
+            }
             string[] header = line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
             No = int.Parse(header[2]);
             Name = header.Length > 3 ? header[3] : "";
         }
 
         /// <summary>
-        /// The RDL report in the RDLDATA section; null when there is none.
+        /// The RDL report in the RDLDATA section (an AL object's RDLC layout); null when there is none.
         /// </summary>
         string GetRdl()
         {
+            // An AL object keeps its layout in a file of its own.
+            if (IsAl)
+                return RdlcLayout;
             int start = TextDefinition.IndexOf("\r\n  RDLDATA");
             start = start < 0 ? -1 : TextDefinition.IndexOf("<Report", start);
             int stop = start < 0 ? -1 : TextDefinition.IndexOf("</Report>", start);

@@ -11,7 +11,7 @@ namespace AlveZa
     /// its child elements members by name (Bands, Controls, Rows, Cells, ItemN). Control types lose
     /// the AlveZa prefix and the Band suffix ("AlveZaDataItemBand" gives "DataItem"); a control's
     /// DataSetFieldName is given as its SourceExpression, through the cross reference when it
-    /// names one.
+    /// names one (the DataSetFieldName then stays too, so that JsonToXml gives the layout back).
     /// </summary>
     public static class JsonLayout
     {
@@ -42,8 +42,13 @@ namespace AlveZa
                 var value = attribute.Value;
                 if (attribute.Name == "ControlType")
                     json["@ControlType"] = ShortControlType(value);
+                else if (attribute.Name == "DataSetFieldName" && crossReference.TryGetValue(value, out var expression))
+                {
+                    json["@DataSetFieldName"] = value;
+                    json["@SourceExpression"] = expression;
+                }
                 else if (attribute.Name == "DataSetFieldName")
-                    json["@SourceExpression"] = crossReference.TryGetValue(value, out var expression) ? expression : value;
+                    json["@SourceExpression"] = value;
                 else
                     json["@" + attribute.Name] = value;
             }
@@ -57,11 +62,47 @@ namespace AlveZa
 
         private static string ShortControlType(string controlType)
         {
-            if (controlType.StartsWith("AlveZa", StringComparison.Ordinal))
-                controlType = controlType.Substring("AlveZa".Length);
-            else if (controlType.StartsWith("XR", StringComparison.Ordinal))
-                controlType = controlType.Substring("XR".Length);
+            if (!controlType.StartsWith("AlveZa", StringComparison.Ordinal))
+                return controlType;
+            controlType = controlType.Substring("AlveZa".Length);
             return controlType.EndsWith("Band", StringComparison.Ordinal) && controlType.Length > 4 ? controlType.Substring(0, controlType.Length - 4) : controlType;
+        }
+
+        /// <summary>The layout XML of a JSON layout (as XmlToJson writes it).</summary>
+        public static string JsonToXml(string json)
+        {
+            var doc = new XmlDocument();
+            doc.AppendChild(ToXml(doc, "XtraReportsLayoutSerializer", JObject.Parse(json)));
+            return doc.OuterXml;
+        }
+
+        private static XmlElement ToXml(XmlDocument doc, string name, JObject json)
+        {
+            var element = doc.CreateElement(name);
+            foreach (var property in json.Properties())
+            {
+                if (property.Value is JObject)
+                    element.AppendChild(ToXml(doc, property.Name, (JObject)property.Value));
+                else if (property.Name == "@ControlType")
+                    element.SetAttribute("ControlType", LongControlType((string)property.Value));
+                else if (property.Name == "@SourceExpression")
+                {
+                    if (json["@DataSetFieldName"] == null)
+                        element.SetAttribute("DataSetFieldName", (string)property.Value);
+                }
+                else if (property.Name.StartsWith("@"))
+                    element.SetAttribute(property.Name.Substring(1), (string)property.Value);
+            }
+            return element;
+        }
+
+        private static string LongControlType(string controlType)
+        {
+            var assembly = typeof(DevExpress.XtraReports.UI.XtraReport).Assembly;
+            foreach (var name in new[] { "AlveZa" + controlType + "Band", "AlveZa" + controlType })
+                if (assembly.GetType("DevExpress.XtraReports.UI." + name) != null)
+                    return name;
+            return controlType;
         }
     }
 }

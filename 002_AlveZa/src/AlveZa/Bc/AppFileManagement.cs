@@ -71,7 +71,7 @@ namespace AlveZa
 
         public static byte[] CreateApp(AlCompiler.Report report, string source, string extendPagesJson, string extendTablesJson, string createTablesJson, string captionML, string usageCategory, byte[] wordLayout, string rdlcLayout, List<Extension> dependencies, NavoDataClient oDataService, string layoutType)
         {
-            return BuildApp(report, report.Name, source, extendPagesJson, extendTablesJson, createTablesJson, wordLayout, rdlcLayout, dependencies, layoutType);
+            return BuildApp(report, report.Name, source, extendPagesJson, extendTablesJson, createTablesJson, captionML, usageCategory, wordLayout, rdlcLayout, dependencies, layoutType);
         }
 
         /// <summary>The report's app again, with the next revision of its version.</summary>
@@ -79,13 +79,26 @@ namespace AlveZa
         {
             var v = report.Version;
             report.Version = new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision) + 1);
-            return BuildApp(report, name, source, extendPagesJson, extendTablesJson, createTablesJson, wordLayout, rdlcLayout, dependencies, layoutType);
+            return BuildApp(report, name, source, extendPagesJson, extendTablesJson, createTablesJson, captionML, usageCategory, wordLayout, rdlcLayout, dependencies, layoutType);
         }
 
-        /// <summary>app.json, the report's source and its layout, zipped into an app.</summary>
-        private static byte[] BuildApp(AlCompiler.Report report, string name, string source, string extendPagesJson, string extendTablesJson, string createTablesJson, byte[] wordLayout, string rdlcLayout, List<Extension> dependencies, string layoutType)
+        /// <summary>
+        /// app.json, the report's source (with its caption and usage category), the table and page
+        /// extensions it needs and its layout under the path the source names, zipped into an app.
+        /// </summary>
+        private static byte[] BuildApp(AlCompiler.Report report, string name, string source, string extendPagesJson, string extendTablesJson, string createTablesJson, string captionML, string usageCategory, byte[] wordLayout, string rdlcLayout, List<Extension> dependencies, string layoutType)
         {
-            var file = AlveZa.Utils.CreateValidFilename(name ?? report.AppName);
+            var file = AlveZa.Utils.CreateValidFilename((name ?? report.AppName).Replace(" ", ""));
+            var caption = Regex.Match(captionML ?? "", @"(^|;)ENU=(?<caption>[^;]*)").Groups["caption"].Value;
+            var properties = (usageCategory != null && usageCategory != "None" && !Regex.IsMatch(source, @"^\s*UsageCategory\s*=", RegexOptions.Multiline | RegexOptions.IgnoreCase) ? "    UsageCategory = " + usageCategory.Replace(" ", "") + ";\r\n    ApplicationArea = All;\r\n" : "")
+                + (caption.Length > 0 && !Regex.IsMatch(source, @"^\s*Caption\s*=", RegexOptions.Multiline | RegexOptions.IgnoreCase) ? "    Caption = '" + caption.Replace("'", "''") + "';\r\n" : "");
+            int open = source.IndexOf('{');
+            source = source.Substring(0, open + 1) + "\r\n" + properties + source.Substring(open + 1).TrimStart('\r', '\n');
+            Func<string, string, string> layoutPath = (property, extension) =>
+            {
+                var m = Regex.Match(source, @"^\s*" + property + @"\s*=\s*'(?<path>[^']*)'", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                return m.Success ? m.Groups["path"].Value.TrimStart('.', '/') : "src/" + file + extension;
+            };
             using (var stream = new MemoryStream())
             {
                 using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
@@ -96,9 +109,9 @@ namespace AlveZa
                     if (extendPagesJson != null || extendTablesJson != null || createTablesJson != null)
                         Write(zip, "src/" + file + ".Extensions.al", GetExtensionSource(extendPagesJson, extendTablesJson, createTablesJson, name, layoutType));
                     if (wordLayout != null)
-                        zip.CreateEntry("src/" + file + ".docx").Open().Using(s => s.Write(wordLayout, 0, wordLayout.Length));
+                        zip.CreateEntry(layoutPath("WordLayout", ".docx")).Open().Using(s => s.Write(wordLayout, 0, wordLayout.Length));
                     if (rdlcLayout != null)
-                        Write(zip, "src/" + file + ".rdlc", rdlcLayout);
+                        Write(zip, layoutPath("RDLCLayout", ".rdlc"), rdlcLayout);
                 }
                 report.ZippedExtension = new ZippedExtension { Zip = stream.ToArray(), HasReportSource = true };
                 return GenerateApp.ConvertZipToApp(stream.ToArray(), Guid.NewGuid(), report.Version, true);
@@ -117,10 +130,49 @@ namespace AlveZa
                 write(stream);
         }
 
-        /// <summary>The table, table extension and page extension objects the report's JSON describes.</summary>
+        /// <summary>
+        /// The tables, table extensions and page extensions the report's JSON describes, numbered
+        /// from 70000000: new tables [{"Id","Name","Fields":[{"Id","Name","Type"}]}], fields added to
+        /// tables [{"Table","Fields":[...]}] and to pages [{"Page","Fields":[{"Name","After"}]}].
+        /// </summary>
         public static string GetExtensionSource(string extendPagesJson, string extendTablesJson, string createTablesJson, string name, string layoutType)
         {
-            throw new NotSupportedException("Table and page extensions of a report are not in this build.");
+            var source = new StringBuilder();
+            int id = 70000000;
+            Func<string, string> quote = n => "\"" + n.Replace("\"", "\"\"") + "\"";
+            Func<string, string> objectName = n => quote(((name ?? "") + " " + n).Trim().Substring(0, Math.Min(30, ((name ?? "") + " " + n).Trim().Length)));
+            Action<Newtonsoft.Json.Linq.JToken> fields = t =>
+            {
+                source.Append("    fields\r\n    {\r\n");
+                foreach (var f in t["Fields"] ?? new Newtonsoft.Json.Linq.JArray())
+                    source.AppendFormat("        field({0}; {1}; {2})\r\n        {{\r\n        }}\r\n", (int)f["Id"], quote((string)f["Name"]), (string)f["Type"]);
+                source.Append("    }\r\n");
+            };
+            foreach (var table in Parse(createTablesJson))
+            {
+                source.AppendFormat("table {0} {1}\r\n{{\r\n", (int)table["Id"], quote((string)table["Name"]));
+                fields(table);
+                source.Append("}\r\n\r\n");
+            }
+            foreach (var table in Parse(extendTablesJson))
+            {
+                source.AppendFormat("tableextension {0} {1} extends {2}\r\n{{\r\n", id++, objectName((string)table["Table"]), quote((string)table["Table"]));
+                fields(table);
+                source.Append("}\r\n\r\n");
+            }
+            foreach (var page in Parse(extendPagesJson))
+            {
+                source.AppendFormat("pageextension {0} {1} extends {2}\r\n{{\r\n    layout\r\n    {{\r\n", id++, objectName((string)page["Page"]), quote((string)page["Page"]));
+                foreach (var f in page["Fields"] ?? new Newtonsoft.Json.Linq.JArray())
+                    source.AppendFormat("        addafter({0})\r\n        {{\r\n            field({1}; Rec.{1})\r\n            {{\r\n                ApplicationArea = All;\r\n            }}\r\n        }}\r\n", quote((string)f["After"]), quote((string)f["Name"]));
+                source.Append("    }\r\n}\r\n\r\n");
+            }
+            return source.ToString();
+        }
+
+        private static Newtonsoft.Json.Linq.JArray Parse(string json)
+        {
+            return string.IsNullOrEmpty(json) ? new Newtonsoft.Json.Linq.JArray() : Newtonsoft.Json.Linq.JArray.Parse(json);
         }
     }
 }

@@ -8,15 +8,21 @@ namespace AlveZa.BCConnector
     /// <summary>Hands a layout to Business Central.</summary>
     public static class ServiceConnector
     {
-        /// <summary>Posts the layout of the package's report to the package's web service.</summary>
+        /// <summary>
+        /// Posts the layout of the package's report to the package's web service: an RDLC layout
+        /// as its text, a Word layout as the base64 of the document (as the caller hands it
+        /// over); the record carries the layout file in base64.
+        /// </summary>
         public static void SaveLayout(string layout, BCHelper.BCPackage package, string company, bool isPreview, ICredentials credentials, bool activate)
         {
+            var rdlc = package.PackageType == BCHelper.BCPackage.PackageTypeEnum.Rdlc;
             using (var client = new WebClient { Credentials = credentials ?? CredentialCache.DefaultCredentials })
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 client.UploadString(package.WebServiceUrl.TrimEnd('/') + "/CustomLayouts", string.Format(
-                    "{{\"ReportId\":{0},\"Code\":\"{1}\",\"Company\":\"{2}\",\"IsPreview\":{3},\"Activate\":{4},\"Layout\":\"{5}\"}}",
-                    package.ReportNo, package.Code, company, isPreview ? "true" : "false", activate ? "true" : "false", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(layout))));
+                    "{{\"ReportId\":{0},\"Code\":\"{1}\",\"Company\":\"{2}\",\"IsPreview\":{3},\"Activate\":{4},\"LayoutType\":\"{5}\",\"Layout\":\"{6}\"}}",
+                    package.ReportNo, package.Code, company, isPreview ? "true" : "false", activate ? "true" : "false", package.PackageType,
+                    rdlc ? Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(layout)) : layout));
             }
         }
     }

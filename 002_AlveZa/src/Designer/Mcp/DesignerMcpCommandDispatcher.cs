@@ -2107,12 +2107,10 @@ namespace Designer.Mcp
 
             string currentCalcFields = calcFieldsProp.GetValue(dataItemOrRecord) as string;
             var existing = new AlveZa.FieldList(currentCalcFields ?? string.Empty, true, '\0');
-            // The check uses the field name as given, but the appended entry is the valid variable
-            // name built from it.
-            if (existing.Fields.Contains(field.FieldName))
+            string calcFieldName = AlveZa.Utils.CreateValidVariableName(field.FieldName);
+            if (existing.Fields.Contains(calcFieldName))
                 return;
 
-            string calcFieldName = AlveZa.Utils.CreateValidVariableName(field.FieldName);
             // For example, "Amount" plus Picture becomes "Amount,Picture"; an empty list becomes
             // "Picture".
             string newCalcFields = string.IsNullOrEmpty(currentCalcFields) ? calcFieldName : currentCalcFields + "," + calcFieldName;
