@@ -184,14 +184,13 @@ namespace AlveZa
 
                 string text = StringHelper.FixCrLf(alSource);
                 var block = Regex.Match(text, @"^[ \t]*dataset\s*\{", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                int open = text.IndexOf('{');
                 if (block.Success)
                     text = text.Substring(0, block.Index) + dataset + text.Substring(EndOfBlock(text, block.Index + block.Length - 1));
                 else
-                    text = text.Substring(0, open + 1) + "\r\n" + dataset + text.Substring(open + 1);
+                    text = text.Substring(0, text.LastIndexOf('}')).TrimEnd() + "\r\n" + dataset + "\r\n}\r\n";
 
                 text = Regex.Replace(text, @"^[ \t]*(RDLCLayout|WordLayout|DefaultLayout)\s*=[^;]*;\r\n", "", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                open = text.IndexOf('{');
+                int open = text.IndexOf('{');
                 string properties = (rdlcPath != null ? "    RDLCLayout = '" + rdlcPath + "';\r\n    DefaultLayout = RDLC;\r\n" : "")
                     + (docxPath != null ? "    WordLayout = '" + docxPath + "';\r\n    DefaultLayout = Word;\r\n" : "");
                 return text.Substring(0, open + 1) + "\r\n" + properties + text.Substring(open + 1).TrimStart('\r', '\n');

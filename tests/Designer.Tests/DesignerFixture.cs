@@ -21,11 +21,18 @@ namespace AlveZa.Designer.Tests
         private readonly Process xvfb, designer;
         private readonly NamedPipeClientStream pipe;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "designer-tests-" + Guid.NewGuid().ToString("n"));
+        /// <summary>The table export and the layout the fixture's report was made of.</summary>
+        public readonly string Tables, Layout;
 
-        public DesignerFixture()
+        public DesignerFixture() : this(null)
+        {
+        }
+
+        /// <summary>A designer of its own whose table definitions setting names a Business Central service.</summary>
+        internal DesignerFixture(string tableDefinitionSetting)
         {
             Directory.CreateDirectory(Folder);
-            string tables = Path.Combine(Folder, "tables.txt");
+            string tables = Tables = Path.Combine(Folder, "tables.txt");
             File.WriteAllText(tables, string.Join("\r\n",
                 "OBJECT Table 18 Customer", "{", "  FIELDS", "  {",
                 "    { 1   ;   ;No.                 ;Code20        }",
@@ -39,7 +46,7 @@ namespace AlveZa.Designer.Tests
                 "OBJECT Table 13 Salesperson/Purchaser", "{", "  FIELDS", "  {",
                 "    { 1   ;   ;Code                ;Code20        }",
                 "  }", "}", ""));
-            string layout = "<XtraReportsLayoutSerializer ControlType=\"DevExpress.XtraReports.UI.XtraReport\" Name=\"Report\" DisplayName=\"Customer List\" TableDefinitions=\"" + tables + "\">"
+            string layout = Layout = "<XtraReportsLayoutSerializer ControlType=\"DevExpress.XtraReports.UI.XtraReport\" Name=\"Report\" DisplayName=\"Customer List\" ReportsAlveZaVersion=\"8.3.0.2873\" TableDefinitions=\"" + tables + "\">"
                 + "<Bands><Item1 ControlType=\"AlveZaDataItemBand\" Name=\"Customer\" Id=\"1\" DataItemTable=\"Table18\"><Bands>"
                 + "<Item1 ControlType=\"AlveZaHeaderBand\" Name=\"HeaderBand1\" HeightF=\"100\"><Controls>"
                 + "<Item1 ControlType=\"AlveZaLabel\" Name=\"label1\" LocationFloat=\"0, 0\" SizeF=\"600, 60\" Caption=\"Customer List\" />"
@@ -49,11 +56,24 @@ namespace AlveZa.Designer.Tests
 
             int display = 300 + new Random().Next(500);
             xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -screen 0 1280x900x24") { UseShellExecute = false });
-            // The designer's own output folder: build/bin/Design/<configuration>.
-            string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            string exe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(output)), "Design", Path.GetFileName(output), "Design.exe");
+            string exe = Program("Design", "Design.exe");
+            // The add-in the designer targets, where its installer puts it (the file name gives the version).
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(exe), "Add-ins", "ReportsAlveZa"));
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(exe), "Add-ins", "ReportsAlveZa", "AlveZa.Reports.8.3.0.2873.dll"), new byte[0]);
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" \"file=" + rdlc + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["DISPLAY"] = ":" + display;
+            if (tableDefinitionSetting != null)
+            {
+                // The user settings file as Mono keeps it, in a data folder of the designer's own.
+                start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Folder, "data");
+                string hash = BitConverter.ToString(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("file://" + exe))).Replace("-", "").ToLowerInvariant();
+                string config = Path.Combine(Folder, "data", "Design", "Design.exe_Url_" + hash, "user.config");
+                Directory.CreateDirectory(Path.GetDirectoryName(config));
+                File.WriteAllText(config, "<configuration><configSections><sectionGroup name=\"userSettings\" type=\"System.Configuration.UserSettingsGroup, System\">"
+                    + "<section name=\"AlveZa.DesignerSettings.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System\" /></sectionGroup></configSections>"
+                    + "<userSettings><AlveZa.DesignerSettings.Properties.Settings><setting name=\"TableDefinition\" serializeAs=\"String\"><value>" + tableDefinitionSetting + "</value></setting>"
+                    + "</AlveZa.DesignerSettings.Properties.Settings></userSettings></configuration>");
+            }
             designer = Process.Start(start);
 
             string name = "AlveZa.Designer.Mcp." + designer.Id;
@@ -61,6 +81,13 @@ namespace AlveZa.Designer.Tests
                 Thread.Sleep(100);
             pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut);
             pipe.Connect(10000);
+        }
+
+        /// <summary>A program in its own output folder: build/bin/&lt;project&gt;/&lt;configuration&gt;.</summary>
+        public static string Program(string project, string file)
+        {
+            string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(output)), project, Path.GetFileName(output), file);
         }
 
         /// <summary>Sends one command and returns the designer's reply.</summary>
@@ -71,8 +98,11 @@ namespace AlveZa.Designer.Tests
             pipe.Write(BitConverter.GetBytes(payload.Length), 0, 4);
             pipe.Write(payload, 0, payload.Length);
             pipe.Flush();
-            byte[] reply = new byte[BitConverter.ToInt32(Read(4), 0)];
-            return JsonSerializer.Deserialize<DesignerCommandResponse>(Read(reply.Length));
+            // A dialog the designer shows holds the reply back; the test then fails instead of waiting.
+            var reply = System.Threading.Tasks.Task.Run(() => Read(BitConverter.ToInt32(Read(4), 0)));
+            if (!reply.Wait(120000))
+                throw new TimeoutException(command + ": no reply; the designer shows a dialog.");
+            return JsonSerializer.Deserialize<DesignerCommandResponse>(reply.Result);
         }
 
         /// <summary>Sends a command that must succeed and returns its result.</summary>

@@ -129,6 +129,7 @@ namespace AlveZa
         {
             if (string.IsNullOrEmpty(report.TableDefinitions))
                 report.TableDefinitions = SettingsHelper.GetTableDefinition();
+            report.UpdateSchema();
             var panel = mdiController.OpenReport(report);
             DesignerMcpBridge.Instance.RegisterPanel(panel);
             panel.ReportStateChanged += (s, e) => Text = Application.ProductName + " - " + (report.DisplayName ?? report.Name) + " *";
@@ -253,8 +254,10 @@ namespace AlveZa
             }
             else
             {
+                // The table definitions the object's layout was made with, else the setting.
+                var stored = textObject.GetReportDefinitionBase64();
                 TableUtils.FieldTable fieldTable;
-                string error = TableUtils.SetAndTestFieldWebServiceUrls(SettingsHelper.GetTableDefinition(), out fieldTable);
+                string error = TableUtils.SetAndTestFieldWebServiceUrls((stored != null ? LayoutTableDefinitions(EncodedReportDefinition.Decode(stored)) : null) ?? SettingsHelper.GetTableDefinition(), out fieldTable);
                 if (error != null)
                     throw new Exception(error);
                 report = Decode(NavReportConvert.ReportDefinition.GetEncodedReportDefinition(textObject, fieldTable, null));
@@ -285,12 +288,15 @@ namespace AlveZa
         {
             var report = XtraReportHelper.DecodeXtraReport(definition);
             if (string.IsNullOrEmpty(report.TableDefinitions))
-            {
-                var match = System.Text.RegularExpressions.Regex.Match(definition.XtraReportXml, @"<XtraReportsLayoutSerializer[^>]* FieldWebServiceUrl=""(?<url>[^""]+)""");
-                if (match.Success)
-                    report.TableDefinitions = System.Net.WebUtility.HtmlDecode(match.Groups["url"].Value);
-            }
+                report.TableDefinitions = LayoutTableDefinitions(definition.XtraReportXml);
             return report;
+        }
+
+        /// <summary>The table definitions a layout names (TableDefinitions, or the converter's FieldWebServiceUrl); null for none.</summary>
+        private static string LayoutTableDefinitions(string layoutXml)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(layoutXml, @"<XtraReportsLayoutSerializer[^>]* (TableDefinitions|FieldWebServiceUrl)=""(?<url>[^""]+)""");
+            return match.Success ? WebUtility.HtmlDecode(match.Groups["url"].Value) : null;
         }
 
         /// <summary>
@@ -346,12 +352,15 @@ namespace AlveZa
                 return;
             }
             launcherPackages = new FileSystemWatcher(Path.GetTempPath(), "AlveZa.Designer.Launcher.*") { SynchronizingObject = this };
-            launcherPackages.Created += (s, e) =>
+            // The file is made empty and then written; it is taken once it holds the command line.
+            FileSystemEventHandler written = (s, e) =>
             {
                 int launcher;
-                if (int.TryParse(Path.GetExtension(e.Name).TrimStart('.'), out launcher) && e.Name == "AlveZa.Designer.Launcher." + launcher)
+                if (int.TryParse(Path.GetExtension(e.Name).TrimStart('.'), out launcher) && e.Name == "AlveZa.Designer.Launcher." + launcher && new FileInfo(e.FullPath) is var file && file.Exists && file.Length > 0)
                     ClaimPackage(launcher);
             };
+            launcherPackages.Created += written;
+            launcherPackages.Changed += written;
             launcherPackages.EnableRaisingEvents = true;
         }
 

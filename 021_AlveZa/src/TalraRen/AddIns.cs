@@ -85,8 +85,8 @@ namespace TalraRen
             if (!addinPath.Exists)
             {
                 // On a 64-bit OS, ProgramW6432 points a 32-bit process at the native Program Files
-                // rather than the x86 one.
-                addinPath = new DirectoryInfo(Path.Combine(Environment.Is64BitOperatingSystem ? Environment.GetEnvironmentVariable("ProgramW6432") : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Reports AlveZa", "Add-ins", "ReportsAlveZa"));
+                // rather than the x86 one (Windows only; elsewhere Program Files it is).
+                addinPath = new DirectoryInfo(Path.Combine((Environment.Is64BitOperatingSystem ? Environment.GetEnvironmentVariable("ProgramW6432") : null) ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Reports AlveZa", "Add-ins", "ReportsAlveZa"));
             }
 
             if (!addinPath.Exists)
