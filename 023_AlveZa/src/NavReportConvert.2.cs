@@ -132,9 +132,12 @@ namespace AlveZa
             readonly string layoutXml;
 
             internal AlReportDefinition(string layoutXml, TableUtils.FieldTable fieldTable, Version targetDllVersion, int no, string name)
-                : base(Skeleton(layoutXml, targetDllVersion, no, name), fieldTable, layoutXml)
+                : base(Skeleton(layoutXml, targetDllVersion, no, name), fieldTable ?? new TableUtils.FieldTable(), layoutXml)
             {
                 this.layoutXml = layoutXml;
+                // A data item the layout names only by its table gets that name in the text too.
+                foreach (var item in DataItems.Where(d => d.Value("DataItemVarName") == null && !string.IsNullOrEmpty(d.DataItemVarName)))
+                    item.ReplaceOrAddProperty("DataItemVarName", item.DataItemVarName);
             }
 
             /// <summary>An empty report object for the layout, numbered and named as the layout (or the caller) says.</summary>
