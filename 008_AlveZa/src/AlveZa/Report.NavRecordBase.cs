@@ -108,18 +108,18 @@ namespace AlveZa {
                             bool fromBase = false;
                             text = null;
                             NavRecord translationRecord;
-                            // Translations from table 11 are tried only when Context.bjc(11)
+                            // Translations from table 11 are tried only when Context.TableExists(11)
                             // returns true. Otherwise the base text of table 9 is used.
-                            if(Context.bjc(11)) {
+                            if(Context.TableExists(11)) {
                                 translationRecord = new NavRecord(Context.Owner, 11, 0);
                                 try {
-                                    NavValue[] languageKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.LanguageName(Context.__nd0058c455ed39e377575311a()))};
+                                    NavValue[] languageKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.LanguageName(Context.GetLanguageId()))};
                                     // The current language is tried first, then the primary
                                     // language.
                                     if (translationRecord.ALGet(DataError.TrapError, languageKey)) {
                                         text = translationRecord.GetFieldValue(3).ToString();
                                     } else {
-                                        NavValue[] primaryKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.PrimaryLanguageName(Context.__nd0058c455ed39e377575311a()))};
+                                        NavValue[] primaryKey = new NavValue[] {key[0], new NavCode(3, MultiLanguageString.PrimaryLanguageName(Context.GetLanguageId()))};
                                         if (translationRecord.ALGet(DataError.TrapError, primaryKey)) {
                                             text = translationRecord.GetFieldValue(3).ToString();
                                         }
@@ -137,11 +137,11 @@ namespace AlveZa {
                                 text = countryRecord.GetFieldValue(2).ToString();
                             }
 
-                            CaptionKind kind = (CaptionKind)countryRecord.GetFieldValue(8).ToInt32();
-                            CaptionSource source = (CaptionSource)countryRecord.GetFieldValue(9).ToInt32();
+                            cd kind = (cd)countryRecord.GetFieldValue(8).ToInt32();
+                            ca source = (ca)countryRecord.GetFieldValue(9).ToInt32();
                             // Custom field definitions are read only for the Custom kind. Other
                             // kinds carry null.
-                            Address.CustomFormatField[] customFields = (kind == CaptionKind.Custom) ? ReadCustomFormatFields(formatCode) : null;
+                            Address.CustomFormatField[] customFields = (kind == cd.CustomFormatV2) ? ReadCustomFormatFields(formatCode) : null;
                             format = new ParsedFormat(text, kind, source, customFields);
                             // Only results built from base text are cached. The cache key is the
                             // code alone, so a translated text cached here would be returned to
@@ -153,7 +153,7 @@ namespace AlveZa {
                         else {
                             // An unknown code yields the fallback format and is not cached. Every
                             // later call with that code queries table 9 again.
-                            format = ParsedFormat.oq(fallback);
+                            format = ParsedFormat.FromDocType(fallback);
                         }
                     }
                     finally {
@@ -169,8 +169,8 @@ namespace AlveZa {
                         setupRecord.ALGet(DataError.ThrowError);
                         // These fields are set as a side effect. They are refreshed only while the
                         // empty code is not yet in the cache.
-                        DefaultKindValue = (CaptionKind)setupRecord.GetFieldValue(57).ToInt32();
-                        DefaultAlignValue = (CaptionSource)setupRecord.GetFieldValue(60).ToInt32();
+                        DefaultKindValue = (cd)setupRecord.GetFieldValue(57).ToInt32();
+                        DefaultAlignValue = (ca)setupRecord.GetFieldValue(60).ToInt32();
                     }
                     finally {
                         ((IDisposable)setupRecord).Dispose();
@@ -315,7 +315,7 @@ namespace AlveZa {
                         // relation's source table has an entry in RelatedTableIds.
                         if (!asCaption && RelatedTableIds.TryGetValue(relation.SourceTableId, out tableId)) {
                             if (ValueCache.TryGetValue(
-                                name + "\t" + Context.__nd0058c455ed39e377575311a() + "\t" + text, out result)) {
+                                name + "\t" + Context.GetLanguageId() + "\t" + text, out result)) {
                                 return result;
                             }
 
@@ -330,11 +330,11 @@ namespace AlveZa {
                                                      (translation.GetFieldValue(2) is NavInteger ?
                                                       (NavValue)NavInteger.Create(
                                                           Context.
-                                                              __nd0058c455ed39e377575311a()) :
+                                                              GetLanguageId()) :
                                                       (NavValue)new NavCode(3,
                                                           MultiLanguageString.LanguageName(
                                                               Context.
-                                                                  __nd0058c455ed39e377575311a())))};
+                                                                  GetLanguageId())))};
                                     // The fallback uses the parent culture's LCID, so a regional
                                     // culture falls back to its neutral language.
                                     NavValue[] primaryKey = new NavValue[] {
@@ -342,20 +342,20 @@ namespace AlveZa {
                                                     (translation.GetFieldValue(2) is NavInteger ?
                                                      (NavValue)NavInteger.Create(
                                                          new System.Globalization.CultureInfo(
-                                                             Context.__nd0058c455ed39e377575311a()).
+                                                             Context.GetLanguageId()).
                                                              Parent.LCID) :
                                                      (NavValue)new NavCode(3,
                                                          MultiLanguageString.
                                                              PrimaryLanguageName(
                                                                  Context.
-                                                                     __nd0058c455ed39e377575311a())))};
+                                                                     GetLanguageId())))};
                                     // The current language is tried first. The primary key is used
                                     // only when that lookup misses.
                                     if (translation.ALGet(DataError.TrapError, languageKey) || translation.ALGet(DataError.TrapError, primaryKey)) {
                                         result = translation.GetFieldValue(3).ToString();
                                         if (ValueCache.Count<100) {
                                             ValueCache.Add(
-                                                name + "\t" + Context.__nd0058c455ed39e377575311a() +
+                                                name + "\t" + Context.GetLanguageId() +
                                                 "\t" + text, result);
                                         }
 
