@@ -6,7 +6,7 @@ namespace AlveZa
     /// <summary>
     /// Checks on an extension (.app) and the AL source it was built from.
     /// </summary>
-    public static class ExtensionHelper
+    public static partial class ExtensionHelper
     {
         /// <summary>
         /// Null when the extension is newer than every .al file of the source (a file or a folder),
