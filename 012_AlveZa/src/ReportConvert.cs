@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading;
 
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Drawing;
@@ -885,7 +884,7 @@ namespace AlveZa
             try
             {
                 LoadNavAssembly.Register();
-                if (Environment.OSVersion.Version.Major >= 6)
+                if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
                     SetProcessDPIAware();
                 }

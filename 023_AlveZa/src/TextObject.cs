@@ -25,7 +25,9 @@ namespace AlveZa
             ClassicReport = REP,
             RDLReport = RDL,
             AlveZaReport = ALVEZA,
-            RDLProcessingOnly = PROCESSINGONLY
+            RDLProcessingOnly = PROCESSINGONLY,
+            // A report whose data comes from an SQL query; the converter (012) leaves it as it is.
+            SqlReport
         }
 
         public int No;

@@ -20,7 +20,9 @@ namespace AlveZa
             NAV2017 = 2017,
             Nav2018 = 2018,
             BCOnPrem = 2019,
-            BCCloud = 2020
+            BCCloud = 2020,
+            // The name the converter program (012) uses.
+            BC = BCCloud
         }
 
         /// <summary>

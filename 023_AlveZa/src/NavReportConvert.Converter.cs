@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace AlveZa
+{
+    /// <summary>
+    /// The members of the newer converter that the converter program (012) calls.
+    /// </summary>
+    public partial class NavReportConvert
+    {
+        public partial class ReportDefinition
+        {
+            /// <summary>
+            /// The lines of footer section triggers that assign a total of the section's data item
+            /// (a CREATETOTALS variable), as "DataItemId SectionId: line". Business Central runs
+            /// section code in the report service, after the totals are summed.
+            /// </summary>
+            public List<string> AssignsTotalVariableInFooter
+            {
+                get
+                {
+                    var result = new List<string>();
+                    foreach (var item in DataItems)
+                        foreach (var section in item.Sections)
+                        {
+                            if (!(section.Value("SectionType") ?? "").EndsWith("Footer"))
+                                continue;
+                            foreach (var trigger in new[] { "OnPreSection", "OnPostSection" })
+                                foreach (var line in (section.Value(trigger) ?? "").Split('\n'))
+                                {
+                                    var m = Regex.Match(line, @"^\s*(?<var>""[^""]+""|\w+)(\.(?<field>""[^""]+""|\w+))?\s*[-+]?:?=");
+                                    if (!m.Success)
+                                        continue;
+                                    string name = Utils.CreateValidVariableName(m.Groups["var"].Value.Trim('"'));
+                                    if (m.Groups["field"].Success)
+                                        name += "." + Utils.CreateValidVariableName(m.Groups["field"].Value.Trim('"'));
+                                    if (item.Totals.Fields.Contains(name))
+                                        result.Add(item.DataItemId + " " + section.SectionId + ": " + line.Trim());
+                                }
+                        }
+                    return result;
+                }
+            }
+        }
+    }
+
+    public partial class TableUtils
+    {
+        /// <summary>
+        /// As SetAndTestFieldWebServiceUrls(url, out fieldTable); errors lists the error (empty
+        /// when there is none), and an extension's table gets its symbols (AppSymbolsReference).
+        /// </summary>
+        public static string SetAndTestFieldWebServiceUrls(string url, out FieldTable fieldTable, out List<string> errors)
+        {
+            return SetAndTestFieldWebServiceUrls(url, out fieldTable, out errors, false, null);
+        }
+    }
+}
