@@ -162,7 +162,7 @@ namespace AlveZa {
                 // The extension is compared in lower case. Anything not recognised as a file type
                 // is taken as a printer name: "HP.Color" has the extension ".color" and prints on
                 // the server.
-                OutputType = (extension == ".pdf") ? OutputFormat.Pdf : ((extension == ".xps" || extension == StringLookup.Get(1335176756)) ? OutputFormat.Xps : ((extension == ".bmp") ? OutputFormat.Bitmap : (extension == ".htm" || extension == ".html") ? OutputFormat.Html : OutputFormat.PrintOnServer));
+                OutputType = (extension == ".pdf") ? OutputFormat.PDF : ((extension == ".xps" || extension == StringLookup.Get(1335176756)) ? OutputFormat.Xps : ((extension == ".bmp") ? OutputFormat.Bitmap : (extension == ".htm" || extension == ".html") ? OutputFormat.Html : OutputFormat.PrintOnServer));
                 if (OutputType == OutputFormat.PrintOnServer) {
                     // For server printing the source names the printer; otherwise it is the output
                     // path.
@@ -180,6 +180,59 @@ namespace AlveZa {
                 Html = 1
             }
             internal sealed class PageSetup {
+                /// <summary>
+                /// Printer output takes the printer's hard margins (never more than the report's) and
+                /// resolution; other output and the preview start at the page edge at 600 dpi. A
+                /// missing paper size takes the default one, then the printer's.
+                /// </summary>
+                internal PageSetup(string printerName, OutputFormat outputType, ref PaperSize paperSize, PaperSize defaultPaperSize,
+                    float leftMargin, float topMargin, bool preview) {
+                    paperSize = paperSize ?? defaultPaperSize;
+                    FromPage = ToPage = 600;
+                    Copies2 = 1;
+                    if (preview || !IsPrinterOutput(outputType))
+                        return;
+                    using (var document = new PrintDocument()) {
+                        if (!string.IsNullOrEmpty(printerName))
+                            document.PrinterSettings.PrinterName = printerName;
+                        if (!document.PrinterSettings.IsValid)
+                            return;
+                        paperSize = paperSize ?? document.DefaultPageSettings.PaperSize;
+                        MarginLeft = Math.Min(document.DefaultPageSettings.HardMarginX, leftMargin);
+                        MarginTop = Math.Min(document.DefaultPageSettings.HardMarginY, topMargin);
+                        ResolveResolution(document, out FromPage, out ToPage);
+                    }
+                }
+
+                /// <summary>
+                /// Reads the printer's own defaults into the settings: orientation, duplex, copies,
+                /// paper size and source, and DevMode, with its hard margins and resolution.
+                /// </summary>
+                internal PageSetup(string printerName, ref bool landscape, ref string duplex, ref int copies, ref PaperSize paperSize,
+                    ref int paperSource, string pageSettings, bool preview, ref string devModeData) {
+                    FromPage = ToPage = 600;
+                    Copies2 = 1;
+                    using (var document = new PrintDocument()) {
+                        if (!string.IsNullOrEmpty(printerName))
+                            document.PrinterSettings.PrinterName = printerName;
+                        if (!document.PrinterSettings.IsValid)
+                            return;
+                        PageSettings page = document.DefaultPageSettings;
+                        landscape = page.Landscape;
+                        duplex = document.PrinterSettings.Duplex.ToString();
+                        copies = Copies2 = document.PrinterSettings.Copies;
+                        Collate = document.PrinterSettings.Collate ? 1 : 0;
+                        paperSize = page.PaperSize;
+                        paperSource = page.PaperSource.RawKind;
+                        devModeData = document.PrinterSettings.GetDevModeData();
+                        if (preview)
+                            return;
+                        MarginLeft = page.HardMarginX;
+                        MarginTop = page.HardMarginY;
+                        ResolveResolution(document, out FromPage, out ToPage);
+                    }
+                }
+
                 public float MarginLeft;
                 public float MarginTop;
                 public System.Drawing.Printing.PrintRange PageRange;
@@ -344,12 +397,16 @@ namespace AlveZa {
         }
         public class ScriptHost {
             private Jint.Engine engine;
+            /// <summary>A script engine that formats dates and numbers in the report's culture and time zone.</summary>
+            public ScriptHost(System.Globalization.CultureInfo culture, TimeZoneInfo timeZone) {
+                engine = new Jint.Engine(options => { options.Culture = culture; options.TimeZone = timeZone ?? TimeZoneInfo.Local; });
+            }
             private List<String> pendingReferences;
             public void AddHostObject(Report.ScriptBuilder Builder) {
                 // Constraints are reset after running the generated script so that later
                 // evaluations start with fresh limits.
                 engine.Execute(Builder.ToString());
-                engine.ResetConstraints();
+                engine.Constraints.Reset();
             }
             public void AddHostObject(object Object, string Name, bool Global = false) {
                 engine.SetValue(Name, Object);
@@ -369,7 +426,7 @@ namespace AlveZa {
                 try {
                     // Each evaluation starts with fresh limits, including the nested ones made for
                     // queued references.
-                    engine.ResetConstraints();
+                    engine.Constraints.Reset();
                     Jint.Native.JsValue v = engine.Evaluate(code);
                     // Queued references apply only when the result is a string; otherwise they are
                     // dropped and the raw value is returned.
@@ -402,7 +459,7 @@ namespace AlveZa {
                         res = EvaluateScript("imageHelper.lastImageHeight");
                     } else {
                         // Other script errors are rethrown with the script's line and column.
-                        throw new Exception(string.Format("JavaScript {0}, at Line:{1} Column:{2}", jsException.Error, jsException.LineNumber, jsException.Column));
+                        throw new Exception(string.Format("JavaScript {0}, at Line:{1} Column:{2}", jsException.Error, jsException.Location.Start.Line, jsException.Location.Start.Column));
                     }
                 } catch (Exception ex) {
                     // Wrapped exceptions are unwrapped to their inner exception.
@@ -440,6 +497,12 @@ namespace AlveZa {
             internal string Label;
             internal int[] ColumnIndexes;
             internal int[] RowIndexes;
+            /// <summary>One match of TotalPattern: its kind ("pageTotals"), the whole text and its column list.</summary>
+            internal TotalVar(Match match) {
+                Name2 = match.Groups[1].Value;
+                Label = match.Value;
+                ColumnIndexes = ParseIndexes(match.Groups[2].Value, Name2);
+            }
             int[] ParseIndexes(string indices, string totalVarType) {
                 if (string.IsNullOrEmpty(indices)) {
                     return null;

@@ -8,8 +8,26 @@ namespace AlveZa
 {        
     public partial class ImageBytes
     {
+        internal ImageBytes(FileSignatures.ContentKind imageKind, byte[] imageData)
+        {
+            ImageKind = imageKind;
+            ImageData = imageData;
+        }
+
         internal byte[] ImageData;
         internal FileSignatures.ContentKind ImageKind;
+
+        /// <summary>FNV-1a of the bytes, so that the same picture is written to a page stream once.</summary>
+        internal uint Hash
+        {
+            get
+            {
+                uint hash = 2166136261;
+                foreach (byte b in ImageData)
+                    hash = (hash ^ b) * 16777619;
+                return hash;
+            }
+        }
 
         /// <summary>
         /// Binary layout: Int32 kind, Int32 length, then the bytes, little-endian as BinaryWriter

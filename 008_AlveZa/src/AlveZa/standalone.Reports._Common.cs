@@ -50,18 +50,18 @@ namespace AlveZa
                         // known before the first page is replayed.
                         foreach (int source in settings.PaperSourceMap.Keys)
                         {
-                            chainedWriter.__nffaa058cca35584497d653a1((tBase) new tPaperSource(settings.PaperSourceMap[source], source));
+                            chainedWriter.RenderItem((tBase) new tPaperSource(settings.PaperSourceMap[source], source));
                         }
                     }
                     atEnd = false;
                     // Replays every element the engine reads back from this writer's stream until
                     // it returns null.
-                    while ((element = (tBase) engine.bgv()) != null)
+                    while ((element = (tBase) engine.ReadBlock()) != null)
                     {
-                        if (element.__n5079c28a0a9fc567a6a3ba48() == ElementKind.NewPage)
+                        if (element.GetKind() == ElementKind.NewPage)
                         {
                             // atEnd is measured after the previous element, so a NewPage is marked
-                            // LastPage only when the stream position had reached aqw as that
+                            // LastPage only when the stream position had reached PageStartOffset as that
                             // element began.
                             if (atEnd)
                             {
@@ -69,10 +69,10 @@ namespace AlveZa
                             }
                             pageCount = pageCount + 1;
                         }
-                        chainedWriter.ard(element);
-                        // Compares the source stream position with aqw after each element; this
+                        chainedWriter.WriteRecord(element);
+                        // Compares the source stream position with PageStartOffset after each element; this
                         // result drives the LastPage flag on the next NewPage.
-                        atEnd = outputWriter.BaseStream.Position == aqw;
+                        atEnd = outputWriter.BaseStream.Position == PageStartOffset;
                     }
                     // Rewound so the caller reads the chained output from its first byte.
                     chainedWriter.outputWriter.BaseStream.Seek(0, SeekOrigin.Begin);
@@ -137,6 +137,14 @@ namespace AlveZa
 					private string sectionName;
 					private string languageId;
 					private DataSection.SectionKind sectionType;
+					/// <summary>A layout log of the page being rendered for the settings, written to logWriter.</summary>
+					internal ReportRenderer(AlveZaPrinterSettings settings, TextWriter logWriter, string definition)
+					{
+						this.logWriter = logWriter;
+						this.definition = definition ?? string.Empty;
+						sectionName = string.Empty;
+						languageId = string.Empty;
+					}
 					/// <summary>
 					/// Comma-joins items, with no separator before the first one.
 					/// </summary>
@@ -302,6 +310,11 @@ namespace AlveZa
         }
         public class ControlProperties : PropertiesBase
         {
+            /// <summary>The BlankNumbers choices that FieldMap.FormatNumber names this way.</summary>
+            internal const string HideIfNegative = "BlankNeg";
+            internal const string ShowWhenPositive = "BlankZero";
+            internal const string ShowWhenNegative = "BlankPos";
+
             public FontType Font = new FontType();
             public ControlProperties()
             {
@@ -508,6 +521,12 @@ namespace AlveZa
         public class CurrReportStandardCaptions
         {
             private Report report;
+
+            public CurrReportStandardCaptions(Report report)
+            {
+                this.report = report;
+            }
+
             public string Page
             {
                 get
@@ -526,56 +545,56 @@ namespace AlveZa
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174520)) ?? report.bgi(ReportMessages.GetLocalizedString01(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174520)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString01(), true);
                 }
             }
             public string Total
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174504)) ?? report.bgi(ReportMessages.GetLocalizedString13(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174504)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString13(), true);
                 }
             }
             public string SubTotal
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174484)) ?? report.bgi(ReportMessages.GetLocalizedString11(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174484)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString11(), true);
                 }
             }
             public string InclTax
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174469)) ?? report.bgi(ReportMessages.GetLocalizedString07(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174469)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString07(), true);
                 }
             }
             public string ExclTax
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174327)) ?? report.bgi(ReportMessages.GetLocalizedString03(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174327)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString03(), true);
                 }
             }
             public string TaxAmount
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174305)) ?? report.bgi(ReportMessages.GetLocalizedString12(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174305)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString12(), true);
                 }
             }
             public string YourReference
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174289)) ?? report.bgi(ReportMessages.GetLocalizedString15(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174289)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString15(), true);
                 }
             }
             public string Filter
             {
                 get
                 {
-                    return report.Env?.__nfe5970513392859b6c745b0c(StringLookup.gp(1335174277)) ?? report.bgi(ReportMessages.GetLocalizedString04(), true);
+                    return report.Env?.ResolveText(StringLookup.gp(1335174277)) ?? report.GetMultiLanguageCaption(ReportMessages.GetLocalizedString04(), true);
                 }
             }
         }
@@ -636,6 +655,53 @@ namespace AlveZa
             internal List<int> TotalsCausedByList;
             internal List<int> TotalFieldNos;
             internal List<string> ContextLabels;
+
+            /// <summary>
+            /// A data item as the layout declares it. The item joins its parent's children. The
+            /// request filter fields are its open table filter list, which the spreadsheet export
+            /// pivots on.
+            /// </summary>
+            internal DataItem(int dataSetId, string dataItemId, DataItem parent, bool newPagePerRecord, bool newPagePerGroup,
+                bool printOnlyIfDetail, int totalsCount, string onPreDataItem, string varName, int copies, bool showHeader,
+                string[] groupTotalFields, string requestFilterFields, string tableName, string tableView, int[] totalFields,
+                TotalVar[] totalVars, bool newPageAfterLastRecord, bool hasDataSet, string linkReference, string link,
+                int maxIteration, string onAfterGetRecord, string[] calcFields, string skipCondition, List<string> parameterNames,
+                bool temporary, bool indented, string siblingName)
+            {
+                DataSetId = dataSetId;
+                DataItemId = dataItemId;
+                Parent = parent;
+                this.newPagePerRecord = newPagePerRecord;
+                this.newPagePerGroup = newPagePerGroup;
+                this.printOnlyIfDetail = printOnlyIfDetail;
+                TotalsSetId = totalsCount;
+                SortKey = onPreDataItem;
+                DataItemVarName = varName;
+                this.copies = copies;
+                ShowHeader = showHeader;
+                ColumnNames = groupTotalFields;
+                TableAlias = requestFilterFields;
+                DataItemTable = tableName;
+                LinkKey = tableView;
+                RecordIndexes = totalFields;
+                TotalVars = totalVars;
+                this.newPageAfterLastRecord = newPageAfterLastRecord;
+                this.hasDataSet = hasDataSet;
+                DataSourceName = linkReference;
+                Caption2 = link;
+                Level = maxIteration;
+                FilterText = onAfterGetRecord;
+                GroupFields = calcFields;
+                GroupName = skipCondition;
+                Labels2 = parameterNames;
+                IsLoaded = temporary;
+                Pdf = new PDF();
+                Sections = new List<DataSection>();
+                TotalsCausedByList = new List<int>();
+                TotalFieldNos = new List<int>();
+                ContextLabels = new List<string>();
+                parent?.ContextLabels.Add(dataItemId);
+            }
             /// <summary>
             /// Throws when TotalColumns was never created, because CreateTotals only allocates it
             /// when there are total field numbers.
@@ -672,7 +738,7 @@ namespace AlveZa
                 {
                     foreach (EventSink eventSink in Events)
                     {
-                        eventSink.aqk.Clear();
+                        eventSink.Values.Clear();
                     }
                 }
             }
@@ -810,10 +876,10 @@ namespace AlveZa
                 {
                     // Links the main set and every total column to the pending set; TotalColumns
                     // must exist whenever PendingTotals does.
-                    MainTotals.afl(PendingTotals);
+                    MainTotals.AddTotals(PendingTotals);
                     foreach (TotalsSet totals in TotalColumns)
                     {
-                        totals.afl(PendingTotals);
+                        totals.AddTotals(PendingTotals);
                     }
                 }
             }
@@ -827,20 +893,20 @@ namespace AlveZa
                 {
                     throw new System.Exception(string.Format(StringLookup.gp(1335175934), DataItemId, index));
                 }
-                if (index >= PendingTotals.afk())
+                if (index >= PendingTotals.GetLength())
                 {
                     TotalsSet previousPending = this.PendingTotals;
                     TotalsSet[] previousColumns = this.TotalColumns;
                     this.TotalsSetId = index + 1;
                     CreateTotals();
                     // The main set is copied from the new empty instance and not from the old one.
-                    MainTotals.afk(MainTotals);
-                    PendingTotals.afk(previousPending);
+                    MainTotals.CopyFrom(MainTotals);
+                    PendingTotals.CopyFrom(previousPending);
                     if (this.TotalColumns != null)
                     {
                         for (int i = 0; i < previousColumns.Length; i++)
                         {
-                            this.TotalColumns[i].afk(previousColumns[i]);
+                            this.TotalColumns[i].CopyFrom(previousColumns[i]);
                         }
                     }
                 }
@@ -848,7 +914,7 @@ namespace AlveZa
             internal void AddTotal(int index, decimal amount)
             {
                 SetTotalIndex(index);
-                PendingTotals.afk(index, amount);
+                PendingTotals.SetTotal(index, amount);
             }
             /// <summary>
             /// Kind -3 returns main plus pending, -2 clears pending, -1 reads pending, 0 reads
@@ -861,21 +927,21 @@ namespace AlveZa
                 switch (kind)
                 {
                     case (-3):
-                        return MainTotals.bhn(index) + PendingTotals.bhn(index);
+                        return MainTotals.GetTotal(index) + PendingTotals.GetTotal(index);
                     case (-2):
-                        PendingTotals.afk(index, decimal.Zero);
+                        PendingTotals.SetTotal(index, decimal.Zero);
                         return decimal.Zero;
                     case (-1):
-                        return PendingTotals.bhn(index);
+                        return PendingTotals.GetTotal(index);
                     case (0):
-                        return MainTotals.bhn(index);
+                        return MainTotals.GetTotal(index);
                     default:
                         foreach (TotalsSet totals in TotalColumns)
                         {
-                            if (totals.afj == kind)
+                            if (totals.Index == kind)
                             {
-                                decimal amount = totals.bhn(index);
-                                totals.afk(index, decimal.Zero);
+                                decimal amount = totals.GetTotal(index);
+                                totals.SetTotal(index, decimal.Zero);
                                 return amount;
                             }
                         }
@@ -890,14 +956,14 @@ namespace AlveZa
             {
                 if (PendingTotals != null)
                 {
-                    this.MainTotals.bho();
-                    this.PendingTotals.bho();
+                    this.MainTotals.ClearTotals();
+                    this.PendingTotals.ClearTotals();
                 }
                 if (this.HasTotalColumns())
                 {
                     foreach (TotalsSet totals in TotalColumns)
                     {
-                        totals.bho();
+                        totals.ClearTotals();
                     }
                 }
                 // Rebuilt in reverse order of TotalFieldNos, so TotalsCausedBy reports the field
@@ -910,7 +976,7 @@ namespace AlveZa
             }
             internal void ClearPendingTotals()
             {
-                PendingTotals?.bho();
+                PendingTotals?.ClearTotals();
             }
             /// <summary>
             /// Works out the height sums for each section: headers gather the following header-like
@@ -925,71 +991,71 @@ namespace AlveZa
                 for (int i = 0; i < Sections.Count; i++)
                 {
                     section = Sections[i];
-                    if (section.aph == DataSection.SectionKind.None || section.aph == DataSection.SectionKind.TransHeader)
+                    if (section.Kind == DataSection.SectionKind.None || section.Kind == DataSection.SectionKind.TransHeader)
                     {
                         for (int j = i + 1; j < Sections.Count; j++)
                         {
-                            if (Sections[j].aph != DataSection.SectionKind.None && Sections[j].aph != DataSection.SectionKind.TransHeader)
+                            if (Sections[j].Kind != DataSection.SectionKind.None && Sections[j].Kind != DataSection.SectionKind.TransHeader)
                                 break;
-                            // apk for a header is its own block plus every header-like section
+                            // LeftMargin2 for a header is its own block plus every header-like section
                             // directly after it; for example heights 10, 5 and then a body make 5
                             // added to the first header.
-                            section.apk += Sections[j].apj;
+                            section.LeftMargin2 += Sections[j].TopMargin2;
                         }
                     }
-                    HasFooter |= section.aph == DataSection.SectionKind.Footer && !section.apn;
-                    HasFooterPage |= section.aph == DataSection.SectionKind.Footer && section.apo;
-                    if (section.aph == DataSection.SectionKind.None || section.aph == DataSection.SectionKind.TransHeader)
+                    HasFooter |= section.Kind == DataSection.SectionKind.Footer && !section.IsHidden;
+                    HasFooterPage |= section.Kind == DataSection.SectionKind.Footer && section.IsPrintable;
+                    if (section.Kind == DataSection.SectionKind.None || section.Kind == DataSection.SectionKind.TransHeader)
                     {
-                        HeaderSum += section.apj;
+                        HeaderSum += section.TopMargin2;
                     }
-                    if (section.apo)
+                    if (section.IsPrintable)
                     {
                         lastFooterIndex = i;
-                        section.apl = section.apj;
-                        bool afterBgnTrans = section.app;
+                        section.BottomMargin2 = section.TopMargin2;
+                        bool afterBgnTrans = section.IsSplit;
                         for (int j = i + 1; j < Sections.Count; j++)
                         {
-                            // Adds every later section flagged apn, plus the run of app sections
+                            // Adds every later section flagged IsHidden, plus the run of IsSplit sections
                             // right after this one.
-                            if (afterBgnTrans || Sections[j].apn)
+                            if (afterBgnTrans || Sections[j].IsHidden)
                             {
-                                section.apl += Sections[j].apj;
+                                section.BottomMargin2 += Sections[j].TopMargin2;
                             }
-                            if (afterBgnTrans && !Sections[j].app)
+                            if (afterBgnTrans && !Sections[j].IsSplit)
                             {
                                 afterBgnTrans = false;
                             }
                         }
                     }
-                    if (section.aph == DataSection.SectionKind.Footer && section.apn || section.aph == DataSection.SectionKind.TransFooter)
+                    if (section.Kind == DataSection.SectionKind.Footer && section.IsHidden || section.Kind == DataSection.SectionKind.TransFooter)
                     {
-                        FooterSum += section.apj;
+                        FooterSum += section.TopMargin2;
                     }
                     else
                     {
-                        DataSection.SectionKind hdr = section.aph;
-                        // Starts at i itself, so apm includes this section's own height.
+                        DataSection.SectionKind hdr = section.Kind;
+                        // Starts at i itself, so RightMargin2 includes this section's own height.
                         for (int j = i; j < Sections.Count; j++)
                         {
                             DataSection next = Sections[j];
-                            if (next.aph == hdr ||
-                                next.aph == DataSection.SectionKind.Footer && next.apn ||
-                                next.aph == DataSection.SectionKind.TransFooter)
+                            if (next.Kind == hdr ||
+                                next.Kind == DataSection.SectionKind.Footer && next.IsHidden ||
+                                next.Kind == DataSection.SectionKind.TransFooter)
                             {
-                                section.apm += next.apj;
-                                if (!next.app)
+                                section.RightMargin2 += next.TopMargin2;
+                                if (!next.IsSplit)
                                     hdr = DataSection.SectionKind.None;
                             }
                         }
                     }
                     if (Parent != null)
-                        section.apm += Parent.FooterSum;
+                        section.RightMargin2 += Parent.FooterSum;
                 }
                 if (lastFooterIndex != -1)
                 {
-                    // Only the last section flagged apo gets aqa set.
-                    Sections[lastFooterIndex].aqa = true;
+                    // Only the last section flagged IsPrintable gets IsSpanning set.
+                    Sections[lastFooterIndex].IsSpanning = true;
                 }
                 if (Parent != null)
                 {
@@ -1004,7 +1070,7 @@ namespace AlveZa
                 var filter = new NameFilter();
                 filter.Name = name;
                 DataSection section;
-                if ((section = Sections.Find(new Predicate<DataSection>(filter.atx))) != null)
+                if ((section = Sections.Find(new Predicate<DataSection>(filter.Matches))) != null)
                     return section;
                 // An unknown section name throws rather than returning null.
                 throw new System.Exception(string.Format(StringLookup.gp(1335175740), DataItemId, filter.Name));
@@ -1019,7 +1085,7 @@ namespace AlveZa
                 int i = 0;
                 foreach (DataSection existing in Sections)
                 {
-                    if (section.aph < existing.aph) { Sections.Insert(i, section); return; }
+                    if (section.Kind < existing.Kind) { Sections.Insert(i, section); return; }
                     i++;
                 }
                 Sections.Add(section);
@@ -1161,6 +1227,11 @@ namespace AlveZa
             internal sealed partial class NameFilter
             {
                 public string Name;
+
+                public bool Matches(DataSection section)
+                {
+                    return section.Caption5 == Name;
+                }
             }
         }
         public partial class Debugger
@@ -1183,7 +1254,7 @@ namespace AlveZa
                     // Switching output on with an empty file name picks a default file name first,
                     // which also opens the writer.
                     if (value && OutputFileName == string.Empty)
-                        OutputFileName = bgc(StringLookup.gp(1335175448), string.Empty, StringLookup.gp(1335175428));
+                        OutputFileName = Report.CreateTempFilePath(StringLookup.gp(1335175448), string.Empty, StringLookup.gp(1335175428));
                     showOutput = value;
                 }
             }
