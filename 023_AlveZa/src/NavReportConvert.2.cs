@@ -122,7 +122,7 @@ namespace AlveZa
         /// files Business Central stores for a report (RDLC, Word, Excel), each carrying the
         /// encoded AlveZa layout.
         /// </summary>
-        public class AlReportDefinition : ReportDefinition
+        public partial class AlReportDefinition : ReportDefinition
         {
             /// <summary>The namespace of the custom XML part that holds the encoded layout in Word and Excel layouts.</summary>
             public const string LayoutNamespace = "urn:alveza/reports/layout";

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
+using Acornima;
 
 namespace AlveZa
 {
@@ -40,6 +43,34 @@ namespace AlveZa
                         }
                     return result;
                 }
+            }
+        }
+
+        public partial class AlReportDefinition
+        {
+            /// <summary>
+            /// The syntax errors of the layout's JavaScript (the attributes ending in "Script"), one
+            /// "Element.Attribute: error" line each; null when there are none. The report service
+            /// runs these scripts on Business Central.
+            /// </summary>
+            public string FormatScriptErrors()
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(layoutXml.Substring(layoutXml.IndexOf("<XtraReportsLayoutSerializer")));
+                var errors = new StringBuilder();
+                foreach (XmlAttribute script in doc.SelectNodes("//@*[substring(name(), string-length(name()) - 5) = 'Script']"))
+                {
+                    try
+                    {
+                        new Parser(new ParserOptions { AllowReturnOutsideFunction = true }).ParseScript(script.Value);
+                    }
+                    catch (ParseErrorException e)
+                    {
+                        string owner = script.OwnerElement.GetAttribute("Name");
+                        errors.AppendLine(string.Format("{0}.{1}: {2}", owner.Length > 0 ? owner : script.OwnerElement.Name, script.Name, e.Message));
+                    }
+                }
+                return errors.Length == 0 ? null : errors.ToString();
             }
         }
     }
