@@ -24,6 +24,7 @@ namespace AlveZa
         public readonly CheckBox SeparateOutput = new CheckBox();
         public readonly CheckBox UseRequestPage = new CheckBox();
         public readonly CheckBox ConvertRdlc = new CheckBox();
+        public readonly Button TestButton = new Button { Text = "Test" };
         public readonly Button ConvertButton = new Button();
         public readonly Label StatusLine = new Label();
         public readonly RichTextBox LogView = new RichTextBox();
@@ -40,10 +41,10 @@ namespace AlveZa
 
             AddRow("Objects file", InputFile, Browse("Select Objects File", "Object files (*.txt;*.al)|*.txt;*.al|All files (*.*)|*.*", InputFile, false));
             AddRow("Table definitions", TableDefinitions, (s, e) => Choose(TableDefinitions, ConversionGuiHelpers.BrowseTableDefinition(this, TableDefinitions.Text)));
-            var test = new Button { Text = "Test", Bounds = new Rectangle(TableDefinitions.Right - 60, TableDefinitions.Top, 60, 23) };
+            TestButton.Bounds = new Rectangle(TableDefinitions.Right - 60, TableDefinitions.Top, 60, 23);
             TableDefinitions.Width -= 66;
-            test.Click += (s, e) => ConversionGuiHelpers.TestWebService(TableDefinitions.Text);
-            Controls.Add(test);
+            TestButton.Click += (s, e) => ConversionGuiHelpers.TestWebService(TableDefinitions.Text);
+            Controls.Add(TestButton);
             AddRow("Replace file", ReplaceFile, (s, e) => Choose(ReplaceFile, ConversionGuiHelpers.BrowseReplaceFile(this, ReplaceFile.Text)));
             AddRow("Output file", OutputFile, Browse("Select Output File", "C/AL objects (*.txt)|*.txt|AL objects (*.al)|*.al", OutputFile, true));
 

@@ -22,6 +22,8 @@ namespace AlveZa
         {
             public static ReportDefinition CreateReportDefinitionForConversion(TextObject textObject, TableUtils.FieldTable NavFieldTableRef, ConversionHelper FindReplace, string NewReportDefinition, bool GetDataSetFromReport = true)
             {
+                if (textObject.IsAl)
+                    return AlReportDefinition.FromAlObject(textObject, NavFieldTableRef);
                 return CreateReportDefinitionForConversion(textObject, NavFieldTableRef, 0, FindReplace, NewReportDefinition, GetDataSetFromReport, null);
             }
 
@@ -32,6 +34,8 @@ namespace AlveZa
             /// </summary>
             public string Generate(TextObject textObject, TableUtils.FieldTable NavFieldTableRef, string RequestPageOptionCaptionML, bool UseRequestPage, Utils.NavCompatibility navCompability, LayoutSyntaxType layoutSyntaxType, Version targetDllVersion, bool textScript, bool createCrossReferenceInformation, bool convertAutoFormat)
             {
+                if (this is AlReportDefinition al)
+                    return al.GenerateAlObject(textObject, NavFieldTableRef, navCompability, targetDllVersion);
                 // CRLF, as the ERP reads object text, whatever line end AppendLine writes here.
                 textObject.TextDefinition = StringHelper.FixCrLf(Generate(RequestPageOptionCaptionML, UseRequestPage, navCompability, targetDllVersion));
                 textObject.ReportType = TextObject.ReportTypes.ALVEZA;

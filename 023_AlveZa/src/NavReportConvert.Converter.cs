@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -48,6 +49,27 @@ namespace AlveZa
 
         public partial class AlReportDefinition
         {
+            /// <summary>
+            /// An AL report object as the converter reads it: its data items, columns and labels
+            /// come from the AlveZa layout its RDLC layout file carries.
+            /// </summary>
+            internal static AlReportDefinition FromAlObject(TextObject textObject, TableUtils.FieldTable fieldTable)
+            {
+                string base64 = textObject.GetReportDefinitionBase64();
+                if (base64 == null)
+                    throw new Exception(string.Format("The report {0} has no AlveZa layout.", textObject.No));
+                return new AlReportDefinition(EncodedReportDefinition.Decode(base64), fieldTable, textObject.TargetDllVersion, textObject.No, textObject.Name);
+            }
+
+            /// <summary>
+            /// Writes the AL object again as the layout has it: its dataset, and its layout file.
+            /// </summary>
+            internal string GenerateAlObject(TextObject textObject, TableUtils.FieldTable fieldTable, Utils.NavCompatibility navCompatibility, Version targetDllVersion)
+            {
+                SaveAlveZaReport(textObject, Encoding.UTF8.GetBytes(layoutXml), fieldTable, navCompatibility, targetDllVersion);
+                return textObject.TextDefinition;
+            }
+
             /// <summary>
             /// The syntax errors of the layout's JavaScript (the attributes ending in "Script"), one
             /// "Element.Attribute: error" line each; null when there are none. The report service

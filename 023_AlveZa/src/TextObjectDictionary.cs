@@ -21,10 +21,11 @@ namespace AlveZa
         {
             string[] files = Directory.Exists(fileName)
                 ? Directory.GetFiles(fileName, "*.txt", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                : fileName.Contains("*") ? Directory.GetFiles(Path.GetDirectoryName(fileName), Path.GetFileName(fileName))
                 : new[] { fileName };
             foreach (string file in files)
             {
-                foreach (TextObject textObject in new ObjectStorage(file).TextObjects.Values)
+                foreach (TextObject textObject in file.EndsWith(".al", StringComparison.OrdinalIgnoreCase) ? AlObject(file) : new ObjectStorage(file).TextObjects.Values)
                 {
                     if (!string.Equals(textObject.Type, objectType, StringComparison.OrdinalIgnoreCase))
                         continue;
@@ -36,20 +37,43 @@ namespace AlveZa
         }
 
         /// <summary>
+        /// The AL report object of an .al file (one object a file), with the layouts it names;
+        /// none for another kind of object.
+        /// </summary>
+        static IEnumerable<TextObject> AlObject(string file)
+        {
+            var textObject = new TextObject(StringHelper.FixCrLf(File.ReadAllText(file)), file);
+            if (!textObject.IsAl)
+                yield break;
+            textObject.LoadLayouts(file);
+            yield return textObject;
+        }
+
+        /// <summary>
         /// Writes the objects to outputFileName (a folder, ending in a path separator or existing,
         /// gets the input's file name), or with separateFiles one file per object with its number
         /// after the name ("out50000.txt"). Text objects are renumbered by objectIdDelta, named
         /// "Name(oldId)" with appendOldId, and get comment ('#' standing for the old id) in their
-        /// documentation. progress is told each object's number.
+        /// documentation. progress is told each object's number. An AL object read from a file of
+        /// its own goes into a folder under that file's name, its layout beside it.
         /// </summary>
         public void Save(string outputFileName, string inputFileName, bool separateFiles, Action<int> progress, int objectIdDelta, bool appendOldId, string comment)
         {
+            string folder = null;
             if (outputFileName.EndsWith("\\") || outputFileName.EndsWith("/") || Directory.Exists(outputFileName))
-                outputFileName = Path.Combine(outputFileName.TrimEnd('\\', '/'), Path.GetFileName(inputFileName));
+                outputFileName = Path.Combine(folder = outputFileName.TrimEnd('\\', '/'), Path.GetFileName(inputFileName));
             var all = new StringBuilder();
             foreach (TextObject textObject in Values)
             {
                 progress?.Invoke(textObject.No);
+                if (folder != null && textObject.IsAl && textObject.FileName != null)
+                {
+                    Directory.CreateDirectory(folder);
+                    string file = Path.Combine(folder, Path.GetFileName(textObject.FileName));
+                    FileInfo layoutFile;
+                    textObject.Save(file, file, out layoutFile);
+                    continue;
+                }
                 int no = textObject.No;
                 string text = textObject.IsAl ? textObject.TextDefinition : Renumber(textObject, objectIdDelta, appendOldId, comment, out no);
                 if (separateFiles)
@@ -60,7 +84,7 @@ namespace AlveZa
                 else
                     all.Append(text).Append("\r\n");
             }
-            if (!separateFiles)
+            if (!separateFiles && all.Length > 0)
                 Write(outputFileName, all.ToString());
         }
 
