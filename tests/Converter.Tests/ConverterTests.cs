@@ -287,5 +287,55 @@ namespace AlveZa.Converter.Tests
             }, messages));
             Assert.Contains("The file does not contain exported tables.", Assert.Single(messages));
         }
+
+        const string Layout = @"<XtraReportsLayoutSerializer ReportUnit=""TenthsOfAMillimeter"" DisplayName=""Customer Labels"" ObjectNo=""50100""><Bands>
+<Item1 ControlType=""AlveZaDataItemBand"" Name=""Customer"" DataItemTable=""Table18""><Columns><Item1 Id=""2"" DataSetFieldName=""No_Customer"" SourceExpr=""&quot;No.&quot;""/></Columns>
+<Bands><Item1 ControlType=""AlveZaBodyBand"" Name=""Body1"" HeightF=""50""><Controls/></Item1></Bands></Item1></Bands></XtraReportsLayoutSerializer>";
+
+        [Fact]
+        public void Cloud2OnPremBuildsTheOnPremProjects()
+        {
+            string dir = Folder("batch"), repo = Path.Combine(dir, "repo"), template = Path.Combine(dir, "template"), symbols = Path.Combine(dir, "symbols");
+            // The symbols: an app file holding the Customer table.
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("SymbolReference.json").Open()))
+                writer.Write(@"{""Tables"":[{""Id"":18,""Name"":""Customer"",""Fields"":[{""Id"":1,""Name"":""No."",""TypeDefinition"":{""Name"":""Code""}}]}]}");
+            Directory.CreateDirectory(symbols);
+            File.WriteAllBytes(Path.Combine(symbols, "AlveZa_Customizable Report Pack e4_1.0.0.0.app"), AlCompiler.GenerateApp.ConvertZipToApp(zip.ToArray(), Guid.NewGuid(), "1.0.0.0", false));
+            // The cloud project: an AL report with its AlveZa layout, and code each version rewrites.
+            NavReportConvert.CurrentCulture = System.Globalization.CultureInfo.CurrentCulture;
+            TableUtils.FieldTable fields;
+            TableUtils.SetAndTestFieldWebServiceUrls(Write(dir, "tables.txt", Tables), out fields);
+            var layout = NavReportConvert.ReportDefinition.SaveAlveZaLayout(Layout, fields, Utils.NavCompatibility.BCOnPrem, new Version(8, 3, 0, 2873));
+            Write(repo, "Report Pack/CustomerLabels.Report.al", "report 50100 \"Customer Labels\"\n{\n    RDLCLayout = 'CustomerLabels.rdlc';\n}\n");
+            Write(repo, "Report Pack/CustomerLabels.rdlc", NavReportConvert.AlReportDefinition.CreateRdlcLayout(layout.Layout, layout.Generated));
+            string code = "codeunit 6189100 Archive\n{\n    var TempBlob: Codeunit \"Temp Blob\";\n#if OnPrem\n    // on premises\n#else\n    // cloud\n#endif\n}\n";
+            foreach (var file in new[] { "Language/Upgrade/Upgrade.al", "Core/Archive/Archive.Codeunit.al", "Core/Ledger Entries/Entries.al", "Core/TempTable.Codeunit.al", "Core/ExcelManagement.Codeunit.al",
+                "Core/Translation.codeunit.al", "Core/Parameters.Table.al", "Core/OnPremReportSessions.Table.al", "Core/ReportDefault.Table.al", ".alpackages/x.app", "Translations/translation.xlf",
+                "Report Pack/Layouts/AlveZa VAT Sales E-mail.docx", "Report Pack/Layouts/AlveZa Tax Sales E-mail.docx", "Report Pack/Layouts/AlveZa Statement E-mail.docx" })
+                Write(repo, file, code);
+            // The template: the project files and the folders each version's clean-up expects.
+            foreach (var file in new[] { "ProjectTemplate/app.json", "ProjectTemplate/.alpackages/x.app", "ProjectTemplate/Layouts/x.txt", "ProjectTemplate/Report Pack/Enums/x.al", "ProjectTemplate/Report Pack/Swiss QR/x.al",
+                "ProjectTemplate/Report Pack/Upgrade/x.al", "ProjectTemplate/Report Pack/Local Print/x.al", "ProjectTemplate/Report Pack/Setup/x.al", "ProjectTemplate/Report Pack/Tools/x.al",
+                "ProjectTemplate/Report Pack/Documents/x.al", "BC18 Files/x.txt", "BC16 Files/.alpackages/x.app", "BC15 Files/.alpackages/x.app", "BC14 Files/x.txt" })
+                Write(template, file, "{}");
+            string output = Path.Combine(dir, "out");
+            Directory.CreateDirectory(output);
+
+            var messages = new List<string>();
+            Assert.Equal(0, Run(null, messages, "Cloud2OnPrem", repo, output, template, "8.3.0.2873", symbols));
+
+            Assert.Empty(messages);
+            Assert.Equal("Conversion completed", ReportConvert.Log.Last().Text);
+            Assert.Equal(new[] { "BC14", "BC15", "BC16", "BC18", "BCXX" }, Directory.GetDirectories(output).Select(Path.GetFileName).OrderBy(d => d));
+            // Each tree has the #if blocks resolved for on premises, BC14 the record TempBlob.
+            Assert.Contains("// on premises", File.ReadAllText(Path.Combine(output, "BCXX/Core/Archive/Archive.Codeunit.al")));
+            Assert.DoesNotContain("cloud", File.ReadAllText(Path.Combine(output, "BCXX/Core/Archive/Archive.Codeunit.al")));
+            Assert.Contains("TempBlob: Record TempBlob", File.ReadAllText(Path.Combine(output, "BC14/Core/Archive/Archive.Codeunit.al")));
+            // The report got its dataset from its layout.
+            Assert.Contains("column(No_Customer; \"No.\")", File.ReadAllText(Path.Combine(output, "BCXX/Report Pack/CustomerLabels.Report.al")));
+            Assert.True(File.Exists(Path.Combine(output, "BC14/Report Pack/CustomerLabels.rdlc")));
+        }
     }
 }
