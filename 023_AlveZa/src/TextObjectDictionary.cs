@@ -42,9 +42,10 @@ namespace AlveZa
         /// </summary>
         static IEnumerable<TextObject> AlObject(string file)
         {
-            var textObject = new TextObject(StringHelper.FixCrLf(File.ReadAllText(file)), file);
-            if (!textObject.IsAl)
+            string text = StringHelper.FixCrLf(File.ReadAllText(file));
+            if (!Regex.IsMatch(text, @"^\s*report\s+\d+", RegexOptions.IgnoreCase))
                 yield break;
+            var textObject = new TextObject(text, file);
             textObject.LoadLayouts(file);
             yield return textObject;
         }

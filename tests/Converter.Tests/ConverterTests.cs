@@ -313,7 +313,7 @@ namespace AlveZa.Converter.Tests
             string code = "codeunit 6189100 Archive\n{\n    var TempBlob: Codeunit \"Temp Blob\";\n#if OnPrem\n    // on premises\n#else\n    // cloud\n#endif\n}\n";
             foreach (var file in new[] { "Language/Upgrade/Upgrade.al", "Core/Archive/Archive.Codeunit.al", "Core/Ledger Entries/Entries.al", "Core/TempTable.Codeunit.al", "Core/ExcelManagement.Codeunit.al",
                 "Core/Translation.codeunit.al", "Core/Parameters.Table.al", "Core/OnPremReportSessions.Table.al", "Core/ReportDefault.Table.al", ".alpackages/x.app", "Translations/translation.xlf",
-                "Report Pack/Layouts/AlveZa VAT Sales E-mail.docx", "Report Pack/Layouts/AlveZa Tax Sales E-mail.docx", "Report Pack/Layouts/AlveZa Statement E-mail.docx" })
+                "Report Pack/Setup.Codeunit.al", "Report Pack/Layouts/AlveZa VAT Sales E-mail.docx", "Report Pack/Layouts/AlveZa Tax Sales E-mail.docx", "Report Pack/Layouts/AlveZa Statement E-mail.docx" })
                 Write(repo, file, code);
             // The template: the project files and the folders each version's clean-up expects.
             foreach (var file in new[] { "ProjectTemplate/app.json", "ProjectTemplate/.alpackages/x.app", "ProjectTemplate/Layouts/x.txt", "ProjectTemplate/Report Pack/Enums/x.al", "ProjectTemplate/Report Pack/Swiss QR/x.al",
