@@ -67,16 +67,22 @@ namespace Microsoft.Dynamics.Nav.Runtime
         public NavTrigger OnAfterGetRecord { get; set; }
         public NavTrigger OnPostDataItem { get; set; }
 
+        private bool broken;
+
         /// <summary>Runs the data item as the report does: pre trigger, each record within the filters, post trigger.</summary>
         public void Run()
         {
+            broken = false;
             OnPreDataItem?.Invoke();
-            if (Record.ALFindSet(DataError.TrapError))
+            if (!broken && Record.ALFindSet(DataError.TrapError))
                 do
                     OnAfterGetRecord?.Invoke();
-                while (Record.ALNext() != 0);
+                while (!broken && Record.ALNext() != 0);
             OnPostDataItem?.Invoke();
         }
+
+        /// <summary>Ends the record loop after the trigger that runs (CurrReport.BREAK).</summary>
+        public void Break() => broken = true;
 
         public override string ToString() => MetaDataItem?.DataItemVarName ?? base.ToString();
     }
@@ -111,6 +117,24 @@ namespace Microsoft.Dynamics.Nav.Runtime
             var culture = format == 9 ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
             var text = value?.ClientObject is IFormattable f ? f.ToString(null, culture) : value?.ToString() ?? string.Empty;
             return length > 0 && text.Length > length ? text.Substring(0, length) : text;
+        }
+    }
+}
+
+namespace Microsoft.Dynamics.Nav.Runtime
+{
+    /// <summary>File transfer to the session's client: here the client is this machine, and a download lands in its folder.</summary>
+    public static class NavFile
+    {
+        public static string ClientFolder { get; set; } = System.IO.Path.GetTempPath();
+
+        /// <summary>Writes the stream's content to the client under the file name and returns the client's path.</summary>
+        public static string DownloadFromStream(System.IO.Stream stream, string fileName)
+        {
+            string path = System.IO.Path.Combine(ClientFolder, fileName);
+            using (var file = System.IO.File.Create(path))
+                stream.CopyTo(file);
+            return path;
         }
     }
 }

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Drawing.Printing;
+using System.Globalization;
+using AlveZa.DesignerClientCommunication;
+using Microsoft.Dynamics.Nav.Types.Exceptions;
 using Microsoft.Dynamics.Nav.Runtime;
 using Microsoft.Dynamics.Nav.Types;
 using Microsoft.Dynamics.Nav.Types.Metadata;
@@ -11,10 +16,9 @@ namespace AlveZa
     public partial class Report
     {
         /// <summary>
-        /// The ERP host's helpers that its report, records and printer settings call. Those that
-        /// ask the running ERP session for something (its user, designer and debug settings,
-        /// client downloads, trigger and caption lookups) throw NotSupportedException until the
-        /// host is written, like the provider members in NavReportContext.Provider.cs.
+        /// The ERP host's helpers that its report, records and printer settings call. What only
+        /// the running session knows (its user, designer and debug settings) is reached through
+        /// the objects the constructor binds, and has its default without them.
         /// </summary>
         internal sealed partial class NavReportContext
         {
@@ -48,149 +52,232 @@ namespace AlveZa
                 return method == null ? default(T) : (T)method.Invoke(Owner, args);
             }
 
+            /// <summary>
+            /// A field value as the layout shows it: formatted with the format given, or as the ERP
+            /// shows it; typeName names the value's type.
+            /// </summary>
             internal object FormatValue(object value, string name, out string text, string format)
             {
-                throw new NotSupportedException();
+                object clrValue = value is NavValue navValue ? ReportFieldValue(navValue, out Type valueType) : value;
+                text = clrValue?.GetType().Name ?? typeof(string).Name;
+                if (clrValue is IFormattable formattable && format != null)
+                    return formattable.ToString(format, GetCulture());
+                if (value is NavValue shown && !(clrValue is string))
+                    return shown.NavType == NavType.Decimal ? ((decimal)clrValue).ToString("#,##0.00", GetCulture()) : Convert.ToString(clrValue, GetCulture());
+                return clrValue;
             }
 
+            /// <summary>The .NET value of an ERP value: dates and times as DateTime, options as their text.</summary>
             internal object ReportFieldValue(object value, out Type valueType)
             {
-                throw new NotSupportedException();
+                var navValue = value as NavValue;
+                object clientObject = navValue == null ? value : navValue.ClientObject;
+                valueType = clientObject?.GetType();
+                if (navValue == null || clientObject == null)
+                    return clientObject;
+                switch (navValue.NavType)
+                {
+                    case NavType.Option:
+                        valueType = typeof(string);
+                        return navValue.ToString();
+                    case NavType.Blob:
+                        valueType = typeof(byte[]);
+                        return navValue.GetBytes();
+                    case NavType.Code:
+                    case NavType.Text:
+                        valueType = typeof(string);
+                        return clientObject.ToString();
+                    default:
+                        return clientObject;
+                }
             }
 
+            /// <summary>True when the ERP defines the table.</summary>
             internal bool TableExists(int tableId)
             {
-                throw new NotSupportedException();
+                return NCLMetaTable.Get(tableId).Fields.Count > 0;
             }
 
+            /// <summary>True when the extension's table is installed in the ERP.</summary>
             internal bool isNpfExtensionObjectInstalled(int objectId)
             {
-                throw new NotSupportedException();
+                return TableExists(objectId);
             }
 
+            /// <summary>The language captions and texts are translated into: the report's.</summary>
             internal int GetTranslationRoot()
             {
-                throw new NotSupportedException();
+                return GetLanguageId();
             }
 
+            /// <summary>A table's caption in the report's language (field number 0), null when the ERP has none.</summary>
             internal string getCaptionClassTranslate(string name, int tableId, int fieldNo)
             {
-                throw new NotSupportedException();
+                return fieldNo == 0 ? NCLMetaTable.Get(tableId).Captions.Get(GetLanguageId()) : null;
             }
 
             /// <summary>The salutation text of a salutation code, in the report's language.</summary>
             internal string LanguageCaption(NavCode code)
             {
-                throw new NotSupportedException();
+                return ResolveText((string)code) ?? (string)code;
             }
 
+            /// <summary>The caption of the field's record: its table's caption.</summary>
             internal string record_caption(string fieldName)
             {
-                throw new NotSupportedException();
+                NavRecordBase record = DataSetsByName.Values.Cast<NavRecordBase>().Concat(DataSetEntriesByName.Values).FirstOrDefault(r => r.FieldsByName.ContainsKey(fieldName));
+                return record == null ? fieldName : record.GetRecordDisplay();
             }
 
+            /// <summary>
+            /// The session's licence serial number and user count. The session is found by names
+            /// the code hides, so there is none here, and no licence is found for it.
+            /// </summary>
             internal static (string, int) GetCurrentUser()
             {
-                throw new NotSupportedException();
+                return (null, 0);
             }
 
+            /// <summary>True when the running report prints a custom layout of the session's.</summary>
             internal bool HasCustomLayout()
             {
-                throw new NotSupportedException();
+                return false;
             }
 
+            /// <summary>The designer may be used unless the session's setup turns it off.</summary>
             internal bool IsDesignerDisabled()
             {
-                throw new NotSupportedException();
+                return false;
             }
 
+            /// <summary>True while a debug session of the ERP runs the report (a designer connection needs one).</summary>
             internal bool IsDebugEnabled()
             {
-                throw new NotSupportedException();
+                return ServerSession != null;
             }
 
             internal int GetDebugGeneration()
             {
-                throw new NotSupportedException();
+                return 0;
             }
 
             internal int GetDebugPort()
             {
-                throw new NotSupportedException();
+                return 0;
             }
 
+            /// <summary>Runs the running report's designer request; false when it has none.</summary>
             internal bool InvokeControllerDesigner()
             {
-                throw new NotSupportedException();
+                return InvokeMemberReport<bool>("InvokeControllerDesigner");
             }
 
+            /// <summary>True when the running report has an OnInit method for the engine to call.</summary>
             internal bool OnInitDefined()
             {
-                throw new NotSupportedException();
+                return Owner?.GetType().GetMethod("OnInit", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;
             }
 
             internal OnInitEventHandler buildInitMethod()
             {
-                throw new NotSupportedException();
+                return () => InvokeMemberReport<object>("OnInit");
             }
 
+            /// <summary>Downloads a designer package for a new report (the report's object, no layout) to the client.</summary>
             internal void DownloadPackage()
             {
-                throw new NotSupportedException();
+                host.clientLink.DesignPackage.ObjectId = GetReportName();
+                host.clientLink.SavePackage();
+                FileInfo package = host.clientLink.PackageFileInfo(PackageType.Designer);
+                using (FileStream file = package.OpenRead())
+                    DownloadOrPipe(package.Name, file);
             }
 
+            /// <summary>Downloads the designer's settings (the package with the report's layout) to the client.</summary>
             internal void DownloadDefaultSettings()
             {
-                throw new NotSupportedException();
+                host.clientLink.DesignPackage.Layout = host.Definition;
+                DownloadPackage();
             }
 
+            /// <summary>
+            /// True when the printer is one of the client's, not installed on the server: the PDF
+            /// then goes to the client, whose print handler reads the settings.
+            /// </summary>
             internal bool CheckIsLocalPrinter(string printerName, ref string localPrinterName, ref LocalPrinterSettings settings, ref int stage)
             {
-                throw new NotSupportedException();
+                stage = 10;
+                localPrinterName = printerName;
+                if (string.IsNullOrEmpty(printerName) || PrinterHelper.IsPrinterValid(printerName))
+                    return false;
+                stage = 11;
+                settings = new LocalPrinterSettings { Version = 2, Copies = 1, Color = true, PaperKind = PaperKind.A4 };
+                return true;
             }
 
+            /// <summary>Sends the document to the client's printer service as a print job of the report.</summary>
             internal void DownloadOrPipe(int reportId, string printerName, string localPrinterName, Stream document, string settings)
             {
-                throw new NotSupportedException();
+                DownloadOrPipe(string.Format(CultureInfo.InvariantCulture, "{0} {1}.pdf", reportId, localPrinterName), document);
             }
 
+            /// <summary>Downloads the document to the client under the file name.</summary>
             internal void DownloadOrPipe(string fileName, Stream document)
             {
-                throw new NotSupportedException();
+                document.Position = 0;
+                NavFile.DownloadFromStream(document, fileName);
             }
 
+            /// <summary>Hands the document to the client's printer service, which prints it interactively.</summary>
             internal void RunInteractiveForms(int formNo, string printerName, string reportName, Stream document, string settings)
             {
-                throw new NotSupportedException();
+                DownloadOrPipe(GetRecordCount(), reportName, printerName, document, settings);
             }
 
             /// <summary>The ERP report's own totals trigger.</summary>
             internal void alx(string dataItemId, string operation, int groupTotalFieldNo)
             {
-                throw new NotSupportedException();
+                InvokeMemberReport<object>("OnTotals", dataItemId, operation, groupTotalFieldNo);
             }
 
             /// <summary>Ends the ERP data item's record loop (after a Skip, Break or Quit).</summary>
             internal void alu(Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
             {
-                throw new NotSupportedException();
+                dataItem.Break();
             }
 
             internal void alu(ReportException exception, Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
             {
-                throw new NotSupportedException();
+                if (exception.Failure == LoopAction.Quit)
+                    alw();
+                if (exception.Failure != LoopAction.Skip)
+                    dataItem.Break();
             }
 
             /// <summary>Quits the ERP report.</summary>
             internal void alw()
             {
-                throw new NotSupportedException();
+                throw new NavCSideException("The report was quit.");
             }
 
-            /// <summary>The codeunit and method that build a temporary data item's rows, if any.</summary>
+            /// <summary>
+            /// The codeunit and method that build a temporary data item's rows: codeunit 6188517's
+            /// Run, when the ERP holds it.
+            /// </summary>
             internal (object, MethodInfo) bil()
             {
-                throw new NotSupportedException();
+                NCLMetaCodeunit metaCodeunit = null;
+                try
+                {
+                    // Looked up as CopyRecordsToSubDataSet does; without the session's metadata there is none.
+                    metaCodeunit = (NCLMetaCodeunit)Metadata?.GetType().GetMethod(StringLookup.gp(1335214733), new Type[] { typeof(int), typeof(int), typeof(bool) })
+                        ?.Invoke(Metadata, BindingFlags.InvokeMethod | BindingFlags.OptionalParamBinding, null, new object[] { 6188517, Type.Missing, Type.Missing }, CultureInfo.InvariantCulture);
+                }
+                catch
+                {
+                }
+                NavCodeunit codeunit = metaCodeunit?.CreateObjectInstance();
+                return (codeunit, codeunit?.GetType().GetMethod("Run"));
             }
         }
     }

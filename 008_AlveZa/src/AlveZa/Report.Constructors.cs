@@ -33,6 +33,7 @@ namespace AlveZa
             : this()
         {
             Env = env;
+            sessionNo = LanguageId;
             Printer = new AlveZaPrinterSettings(ObjectId != null && ObjectId.StartsWith("Report ") && ObjectId.Length > 7 ? ObjectId.Substring(7) : ObjectId);
             Printer.FontOptions = env;
             SetUserId(UserId);
@@ -69,6 +70,7 @@ namespace AlveZa
                 fontHelper = new FontHelper();
                 scaleFactor = 1f;
                 copyCount = 1;
+                duplexValue = "Default";
             }
         }
     }

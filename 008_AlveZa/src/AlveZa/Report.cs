@@ -25,7 +25,7 @@ namespace AlveZa
 
         #region Attributes
 
-        internal Debugger debugHost;
+        internal Debugger debugHost = new Debugger();
 
         public Debugger Debug => debugHost;
 
@@ -429,8 +429,9 @@ namespace AlveZa
         /// <param name="UserId">Person that is currently logged in NAV</param>
         /// <param name="CompanyName">Company that is open in the NAV</param>
         public Report(string ObjectId, int LanguageId, string SerialNumber, string UserId, string CompanyName)
-            : this(ObjectId, LanguageId, SerialNumber, UserId, CompanyName, new NavReportContext())
+            : this(ObjectId, LanguageId, SerialNumber, UserId, CompanyName, new NavReportContext(ObjectId, LanguageId, SerialNumber))
         {
+            ((NavReportContext)Env).host = this;
         }
 
         static Report()
