@@ -35,6 +35,17 @@ namespace AlveZa
             }
         }
 
+        /// <summary>
+        /// The engine's preview: the report whose page stream is shown, which saves it to a file.
+        /// </summary>
+        public AlveZaPrintPreviewDialog(bool PreviewCanPrint, string defaultPrinterName, Report report)
+            : this(PreviewCanPrint, defaultPrinterName)
+        {
+            this.report = report;
+        }
+
+        private Report report;
+
         public string Action = string.Empty;
         /// <summary>
         /// Determines if Pdf export is enabled for this report.
@@ -75,7 +86,7 @@ namespace AlveZa
         void OnFormClosed(object b, FormClosedEventArgs c)
         {
 
-            Action = "Closed Report";
+            Action = StringLookup.gp(1335179041);
 
             Properties.Settings.Default.PreviewWindowState = WindowState.ToString();
             Properties.Settings.Default.PreviewZoomMode = ZoomMode.ToString();
@@ -447,9 +458,10 @@ namespace AlveZa
             }
             else
             {
-                // Without a PDF printer, only the request is recorded in Action. Nothing is
-                // exported here.
+                // Without a PDF printer, the request is recorded in Action and the report saves
+                // its pages to a file.
                 Action = "Save As PDF";
+                report?.SaveReportAs(Report.OutputFormat.PDF);
             }
         }
         private void OnSaveWord(object sender, EventArgs e)

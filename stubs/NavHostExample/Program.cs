@@ -2,7 +2,7 @@
 // code that 023's converter generates runs it, with the engine in the DotNet variable ReportAlveZa (OnInitReport,
 // OnPreReport, the data item's triggers over the records it holds, OnPostReport and the engine's events), and
 // does the client's part with the output (DOWNLOAD, and the client-side engine that prints and previews).
-//   mono NavHostExample.exe [client folder] [printer]
+//   mono NavHostExample.exe [client folder] [server printer] [preview]
 using System;
 using System.IO;
 using System.Text;
@@ -25,6 +25,9 @@ namespace NavHostExample
             var report = new Report50000(args.Length > 1 ? args[1] : "PDF");
             report.Run();
             Console.WriteLine("Trial: {0}", report.TrialMessage);
+            report.PrintCustomerStatement();
+            if (args.Length > 2 && args[2] == "preview")
+                report.ShowPreview();
             return 0;
         }
     }
@@ -91,6 +94,8 @@ namespace NavHostExample
             Customer = new DataItem(metaDataItem, customer) { OnAfterGetRecord = Customer_OnAfterGetRecord };
         }
 
+        private Stream pages;
+
         internal string TrialMessage => ReportAlveZa.TrialMessage;
 
         internal void Run()
@@ -151,22 +156,78 @@ namespace NavHostExample
         private void ReportAlveZa_OnPrint(Stream InStream)
         {
             // The client-side engine prints the page stream the server made.
-            string file = Download(InStream);
-            new AlveZa.Report(string.Empty).Print(file);
+            new AlveZa.Report(Layout).Print(Download(InStream));
             Console.WriteLine("Printed on {0}", printer);
         }
 
         private void ReportAlveZa_OnPrintPreview(Stream InStream, bool Preview)
         {
-            // The client-side engine shows the page stream in its preview until the user closes it.
-            string file = Download(InStream);
-            var client = new AlveZa.Report(string.Empty);
+            pages = new MemoryStream();
+            InStream.CopyTo(pages);
+        }
+
+        /// <summary>
+        /// The client-side engine shows the page stream the server sent for the preview (this
+        /// run's, which has no pages, when none came) until the user closes the window.
+        /// </summary>
+        internal void ShowPreview()
+        {
+            string file = Download(pages ?? new MemoryStream());
+            var client = new AlveZa.Report(Layout);
             while (File.Exists(file))
             {
-                client.PrintPreviewDialog(file, printer, Preview);
+                client.PrintPreviewDialog(file, printer, true);
                 System.Windows.Forms.Application.DoEvents();
                 System.Threading.Thread.Sleep(50);
             }
+        }
+
+        /// <summary>
+        /// The customer statement the ERP saved as PDF goes to a printer through the engine
+        /// (PrintPdf, as the AL print code calls it): once to the server's printer, once to a
+        /// printer of the client's, which gets the encoded PDF as a download.
+        /// </summary>
+        internal void PrintCustomerStatement()
+        {
+            byte[] statement = StatementPdf();
+            foreach (string printerName in new[] { printer, "Client Printer" })
+            {
+                string payload = "{\"objectname\":\"Customer Statement\",\"printername\":\"" + printerName + "\",\"defaultcopies\":1,\"papertray\":{\"paperkind\":9}}";
+                bool printed = ReportAlveZa.PrintPdf(50000, payload, new MemoryStream(statement));
+                Console.WriteLine("PrintPdf on {0}: {1}", printerName, printed);
+            }
+        }
+
+        /// <summary>The ERP's own PDF of the customers (its built-in renderer's output): one page of text.</summary>
+        private byte[] StatementPdf()
+        {
+            var text = new StringBuilder("BT /F1 12 Tf 72 770 Td 16 TL (Customer Statement) Tj");
+            if (customer.ALFindSet(DataError.TrapError))
+                do
+                    text.AppendFormat(" T* ({0} {1} {2:0.00}) Tj", customer.GetFieldValue(1), customer.GetFieldValue(2), customer.GetFieldValue(59).ToDecimal());
+                while (customer.ALNext() != 0);
+            text.Append(" ET");
+            var objects = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                "<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
+            };
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = new int[objects.Length];
+            for (int i = 0; i < objects.Length; i++)
+            {
+                offsets[i] = pdf.Length;
+                pdf.AppendFormat("{0} 0 obj\n{1}\nendobj\n", i + 1, objects[i]);
+            }
+            int xref = pdf.Length;
+            pdf.AppendFormat("xref\n0 {0}\n0000000000 65535 f \n", objects.Length + 1);
+            foreach (int offset in offsets)
+                pdf.AppendFormat("{0:0000000000} 00000 n \n", offset);
+            pdf.AppendFormat("trailer\n<< /Size {0} /Root 1 0 R >>\nstartxref\n{1}\n%%EOF\n", objects.Length + 1, xref);
+            return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 
         private static string Download(Stream stream)

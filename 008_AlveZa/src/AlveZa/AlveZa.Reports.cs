@@ -401,7 +401,7 @@ namespace AlveZa
                         printDocument.BeginPrint += OnBeginPrint;
                         printDocument.PrintPage += OnPrintPage;
                         printDocument.EndPrint += HandleEndPrint;
-                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName);
+                        previewDialog = new AlveZaPrintPreviewDialog(Preview, defaultPrinterName, this);
                         previewDialog.Document = printDocument;
                         previewDialog.ReportName = Caption;
                         previewDialog.TrialMessage = TrialMessage;

@@ -194,7 +194,7 @@ namespace AlveZa
 
         internal SizeF MeasureString(string text, Font font, int width, StringFormat format)
         {
-            return Measurer.MeasureString(text, font, width, format);
+            return MeasureString(text, font, new SizeF(width, 0f), format, out _, out _);
         }
 
         internal SizeF MeasureString(string text, DXFont font, int width, StringFormat format)
@@ -202,9 +202,25 @@ namespace AlveZa
             return MeasureString(text, (Font)font, width, format);
         }
 
+        /// <summary>
+        /// Measures in the page unit. libgdiplus (Mono) measures in pixels whatever the page unit
+        /// is, so the text is measured on the surface in pixels and the size turned back.
+        /// </summary>
         internal SizeF MeasureString(string text, Font font, SizeF layoutArea, StringFormat format, out int charactersFitted, out int linesFilled)
         {
-            return Measurer.MeasureString(text, font, layoutArea, format, out charactersFitted, out linesFilled);
+            Graphics measurer = Measurer;
+            GraphicsUnit unit = measurer.PageUnit;
+            float x = measurer.DpiX / UnitsPerInch(unit, measurer.DpiX), y = measurer.DpiY / UnitsPerInch(unit, measurer.DpiY);
+            measurer.PageUnit = GraphicsUnit.Pixel;
+            try
+            {
+                SizeF size = measurer.MeasureString(text, font, new SizeF(layoutArea.Width * x, layoutArea.Height * y), format, out charactersFitted, out linesFilled);
+                return new SizeF(size.Width / x, size.Height / y);
+            }
+            finally
+            {
+                measurer.PageUnit = unit;
+            }
         }
 
         internal SizeF MeasureString(string text, DXFont font, SizeF layoutArea, StringFormat format, out int charactersFitted, out int linesFilled)

@@ -129,8 +129,16 @@ namespace AlveZa
                 return false;
 
             // Validity is checked by giving the name to a new PrinterSettings and reading IsValid.
-            var settings = new PrinterSettings { PrinterName = printerName };
-            return settings.IsValid;
+            // Mono's printing throws on a name its print system does not know.
+            try
+            {
+                var settings = new PrinterSettings { PrinterName = printerName };
+                return settings.IsValid;
+            }
+            catch (NullReferenceException)
+            {
+                return false;
+            }
         }
     }
 }
