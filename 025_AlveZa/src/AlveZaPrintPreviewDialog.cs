@@ -35,16 +35,11 @@ namespace AlveZa
             }
         }
 
-        /// <summary>
-        /// The engine's preview: the report whose page stream is shown, which saves it to a file.
-        /// </summary>
+        /// <summary>The engine's preview of a report's pages (the report renders them into Document).</summary>
         public AlveZaPrintPreviewDialog(bool PreviewCanPrint, string defaultPrinterName, Report report)
             : this(PreviewCanPrint, defaultPrinterName)
         {
-            this.report = report;
         }
-
-        private Report report;
 
         public string Action = string.Empty;
         /// <summary>
@@ -197,6 +192,9 @@ namespace AlveZa
                     Document.PrinterSettings.Copies = (short)dlg.Copies;
                     Document.PrinterSettings.Collate = dlg.Collate;
                     Document.DocumentName = ReportName;
+                    // Mono's preview leaves its own controller on the document, which would print
+                    // into the preview.
+                    Document.PrintController = new StandardPrintController();
                     Document.Print();
                 }
             }
@@ -458,10 +456,9 @@ namespace AlveZa
             }
             else
             {
-                // Without a PDF printer, the request is recorded in Action and the report saves
-                // its pages to a file.
+                // Without a PDF printer, only the request is recorded in Action. Nothing is
+                // exported here.
                 Action = "Save As PDF";
-                report?.SaveReportAs(Report.OutputFormat.PDF);
             }
         }
         private void OnSaveWord(object sender, EventArgs e)

@@ -77,6 +77,8 @@ namespace NavHostExample
         private const string Layout = "<Report><ReportStructure><Item naam=\"79\" caption=\"CompanyInformation\" /></ReportStructure>"
             + "<CustomLabels><Item caption=\"Customer List\" /></CustomLabels></Report>";
 
+        private static readonly string Definition = EncodedReportDefinition.Encode(Layout).Base64Value;
+
         private readonly string printer;
         private readonly NavRecord customer;
         private readonly DataItem Customer;
@@ -115,7 +117,7 @@ namespace NavHostExample
             ReportAlveZa.OnView += ReportAlveZa_OnView;
             ReportAlveZa.OnPrint += ReportAlveZa_OnPrint;
             ReportAlveZa.OnPrintPreview += ReportAlveZa_OnPrintPreview;
-            ReportAlveZa.Definition = EncodedReportDefinition.Encode(Layout).Base64Value;
+            ReportAlveZa.Definition = Definition;
             ReportAlveZa.Init();
             ReportAlveZa.PrinterSettings.PrinterName = printer;
         }
@@ -156,7 +158,7 @@ namespace NavHostExample
         private void ReportAlveZa_OnPrint(Stream InStream)
         {
             // The client-side engine prints the page stream the server made.
-            new AlveZa.Report(Layout).Print(Download(InStream));
+            new AlveZa.Report(Definition).Print(Download(InStream));
             Console.WriteLine("Printed on {0}", printer);
         }
 
@@ -173,7 +175,7 @@ namespace NavHostExample
         internal void ShowPreview()
         {
             string file = Download(pages ?? new MemoryStream());
-            var client = new AlveZa.Report(Layout);
+            var client = new AlveZa.Report(Definition);
             while (File.Exists(file))
             {
                 client.PrintPreviewDialog(file, printer, true);
