@@ -173,8 +173,11 @@ namespace AlveZa
             /// <summary>A dataset column's value, unformatted.</summary>
             internal override object GetOptionalValue(string name, out bool found)
             {
-                found = ColumnsByName.TryGetValue(name, out var column) && TryGetColumnRecord(column, out _);
-                return found && TryGetColumnRecord(column, out var record) ? ReportFieldValue(record.CurrentRecord.GetFieldValue(column.FieldNo), out _) : null;
+                found = false;
+                if (!ColumnsByName.TryGetValue(name, out var column) || !TryGetColumnRecord(column, out var record))
+                    return null;
+                found = true;
+                return ReportFieldValue(record.CurrentRecord.GetFieldValue(column.FieldNo), out _);
             }
 
             /// <summary>The report's object number: the running report's, or the one in the object id ("Report 50000").</summary>
