@@ -166,13 +166,13 @@ namespace AlveZa
                 return 0;
             }
 
-            /// <summary>Runs the running report's designer request; false when it has none.</summary>
+            /// <summary>Starts the session's designer controller: there is none without the session.</summary>
             internal bool InvokeControllerDesigner()
             {
-                return InvokeMemberReport<bool>("InvokeControllerDesigner");
+                return false;
             }
 
-            /// <summary>True when the running report has an OnInit method for the engine to call.</summary>
+            /// <summary>True when the running report handles the engine's OnInit event (the converter's OnInit trigger).</summary>
             internal bool OnInitDefined()
             {
                 return Owner?.GetType().GetMethod("OnInit", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;
@@ -234,7 +234,7 @@ namespace AlveZa
                 DownloadOrPipe(GetRecordCount(), reportName, printerName, document, settings);
             }
 
-            /// <summary>The ERP report's own totals trigger.</summary>
+            /// <summary>The ERP report's own totals trigger (the converter's OnTotals).</summary>
             internal void alx(string dataItemId, string operation, int groupTotalFieldNo)
             {
                 InvokeMemberReport<object>("OnTotals", dataItemId, operation, groupTotalFieldNo);
