@@ -35,6 +35,12 @@ namespace AlveZa
             }
         }
 
+        /// <summary>The engine's preview of a report's pages (the report renders them into Document).</summary>
+        public AlveZaPrintPreviewDialog(bool PreviewCanPrint, string defaultPrinterName, Report report)
+            : this(PreviewCanPrint, defaultPrinterName)
+        {
+        }
+
         public string Action = string.Empty;
         /// <summary>
         /// Determines if Pdf export is enabled for this report.
@@ -75,7 +81,7 @@ namespace AlveZa
         void OnFormClosed(object b, FormClosedEventArgs c)
         {
 
-            Action = "Closed Report";
+            Action = StringLookup.gp(1335179041);
 
             Properties.Settings.Default.PreviewWindowState = WindowState.ToString();
             Properties.Settings.Default.PreviewZoomMode = ZoomMode.ToString();
@@ -186,6 +192,9 @@ namespace AlveZa
                     Document.PrinterSettings.Copies = (short)dlg.Copies;
                     Document.PrinterSettings.Collate = dlg.Collate;
                     Document.DocumentName = ReportName;
+                    // Mono's preview leaves its own controller on the document, which would print
+                    // into the preview.
+                    Document.PrintController = new StandardPrintController();
                     Document.Print();
                 }
             }
