@@ -2229,7 +2229,7 @@ namespace AlveZa
             private BCData bcData;
             private Stream outputStream;
             private string licenseList;
-            private string tempPath;
+            private string serverSerialNumber;
             private int maxUsers;
             private HashSet<string> ignoredNames = new HashSet<string>
             {
@@ -2246,13 +2246,13 @@ namespace AlveZa
                 "NAV$CurrReport$ExcelSheetId",
                 "NAV$CurrReport$ExcelSheetName"
             };
-            internal LookupCollection(int sessionId, BCData bcData, Stream outputStream, string licenseList, string tempPath, int maxUsers)
+            internal LookupCollection(int sessionId, BCData bcData, Stream outputStream, string licenseList, string serverSerialNumber, int maxUsers)
             {
                 this.outputStream = outputStream;
                 this.sessionId = sessionId;
                 this.bcData = bcData;
                 this.licenseList = licenseList;
-                this.tempPath = tempPath;
+                this.serverSerialNumber = serverSerialNumber;
                 this.maxUsers = maxUsers;
             }
 

@@ -33,6 +33,7 @@ namespace AlveZa
             : this()
         {
             Env = env;
+            sessionNo = LanguageId;
             Printer = new AlveZaPrinterSettings(ObjectId != null && ObjectId.StartsWith("Report ") && ObjectId.Length > 7 ? ObjectId.Substring(7) : ObjectId);
             Printer.FontOptions = env;
             SetUserId(UserId);
@@ -57,6 +58,7 @@ namespace AlveZa
         public Report()
         {
             dataItemStore = new ReportDataItems();
+            debugHost = new Debugger();
         }
 
         public partial class AlveZaPrinterSettings
@@ -69,6 +71,7 @@ namespace AlveZa
                 fontHelper = new FontHelper();
                 scaleFactor = 1f;
                 copyCount = 1;
+                duplexValue = "Default";
             }
         }
     }

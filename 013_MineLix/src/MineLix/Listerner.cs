@@ -648,7 +648,7 @@ namespace MineLix
                 context.Response.OutputStream.Write(renderedDocBuf, 0, renderedDocBuf.Length);
                 context.Response.OutputStream.Flush();
                 context.Response.Close(); // Ensure the response is sent
-                AddServiceStat(requestGuid, content["ObjectName"].ToString(), content["Action"].ToString(), int.Parse(content["DatasetSize"].ToString()), (int)renderReportResult, start);
+                AddServiceStat(requestGuid, content["name"].ToString(), content["reportAction"].ToString(), int.Parse(content["jsonDatasetLength"].ToString()), (int)renderReportResult, start);
                 if (_Configuration.DebugLevel > 0)
                 {
                     ExtraLog.Instance.WriteLine($"Request {correlationText} completed in {(DateTime.Now - start).TotalSeconds:##.##} seconds");
@@ -675,7 +675,7 @@ namespace MineLix
                 try
                 {
                     if (content != null)
-                        AddServiceStat(requestGuid, content["ObjectName"]?.ToString(), content["Action"]?.ToString(), content["DatasetSize"] == null ? 0 : int.Parse(content["DatasetSize"].ToString()),
+                        AddServiceStat(requestGuid, content["name"]?.ToString(), content["reportAction"]?.ToString(), content["jsonDatasetLength"] == null ? 0 : int.Parse(content["jsonDatasetLength"].ToString()),
                             0, start, ex.Message);
                 }
                 catch
