@@ -117,7 +117,11 @@ namespace AlveZa
             return copy;
         }
 
-        /// <summary>A GDI surface in the current page unit, for measuring text when only PDF is drawn.</summary>
+        /// <summary>
+        /// A GDI surface for measuring text when only PDF is drawn. It measures in pixels at the PDF
+        /// world unit (1/96 inch), which the callers get back in the page unit: libgdiplus (Mono)
+        /// measures in those pixels whatever the page unit is.
+        /// </summary>
         private Graphics Measurer
         {
             get
@@ -130,11 +134,14 @@ namespace AlveZa
                     bitmap.SetResolution(PdfDpi, PdfDpi);
                     measureGraphics = Graphics.FromImage(bitmap);
                 }
-                measureGraphics.PageUnit = pageUnit;
+                measureGraphics.PageUnit = GraphicsUnit.Pixel;
                 measureGraphics.TextRenderingHint = textRenderingHint;
                 return measureGraphics;
             }
         }
+
+        /// <summary>Measurer's units per page unit: 1 when a GDI surface measures in its own page unit.</summary>
+        private float MeasureScale => Graphics != null ? 1f : Pdf(1f);
 
         internal void Save()
         {
@@ -194,7 +201,9 @@ namespace AlveZa
 
         internal SizeF MeasureString(string text, Font font, int width, StringFormat format)
         {
-            return Measurer.MeasureString(text, font, width, format);
+            var scale = MeasureScale;
+            var size = Measurer.MeasureString(text, font, (int)Math.Min(int.MaxValue, (double)width * scale), format);
+            return new SizeF(size.Width / scale, size.Height / scale);
         }
 
         internal SizeF MeasureString(string text, DXFont font, int width, StringFormat format)
@@ -204,7 +213,9 @@ namespace AlveZa
 
         internal SizeF MeasureString(string text, Font font, SizeF layoutArea, StringFormat format, out int charactersFitted, out int linesFilled)
         {
-            return Measurer.MeasureString(text, font, layoutArea, format, out charactersFitted, out linesFilled);
+            var scale = MeasureScale;
+            var size = Measurer.MeasureString(text, font, new SizeF(layoutArea.Width * scale, layoutArea.Height * scale), format, out charactersFitted, out linesFilled);
+            return new SizeF(size.Width / scale, size.Height / scale);
         }
 
         internal SizeF MeasureString(string text, DXFont font, SizeF layoutArea, StringFormat format, out int charactersFitted, out int linesFilled)
