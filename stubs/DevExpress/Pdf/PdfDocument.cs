@@ -158,7 +158,9 @@ namespace DevExpress.Pdf
                 return;
             }
             var copy = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Modify);
-            if (pdfA)
+            // A file that is PDF/A already (its output intent is there) keeps its PDF/A parts; PDFsharp
+            // cannot add them a second time.
+            if (pdfA && !copy.Internals.Catalog.Elements.ContainsKey("/OutputIntents"))
                 copy.SetPdfA();
             options?.EncryptionOptions?.ApplyTo(copy);
             if (options?.Signature != null)
