@@ -14,6 +14,11 @@ namespace ReportService.Tests
     /// The built service copied to a scratch folder with the engine in its Add-ins folder, its
     /// configuration pointing at a free loopback port, started as `mono MineLix.exe /IDE`.
     /// </summary>
+    [Xunit.CollectionDefinition("Report service")]
+    public sealed class ReportServiceCollection : Xunit.ICollectionFixture<ReportServiceFixture>
+    {
+    }
+
     public sealed class ReportServiceFixture : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "minelix-" + Guid.NewGuid().ToString("N"));

@@ -2,13 +2,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using AlveZa;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ReportService.Tests
 {
-    public class ReportServiceTests : IClassFixture<ReportServiceFixture>
+    [Collection("Report service")]
+    public class ReportServiceTests
     {
         private readonly ReportServiceFixture service;
 
@@ -18,24 +17,6 @@ namespace ReportService.Tests
         }
 
         private int ReportRequests() => int.Parse(Regex.Match(service.Status(), "Report requests</th><td>(\\d+)<").Groups[1].Value);
-
-        /// <summary>
-        /// A BC dataset as the engine reads it: CurrReport, then the report row carrying the layout
-        /// (deflated, base64) and the formats, then the rows of the data item Customer.
-        /// </summary>
-        private static string Dataset(string action)
-        {
-            var layout = EncodedReportDefinition.Encode("<Report><ReportStructure><Record naam=\"18\" caption=\"Customer\"/></ReportStructure>" +
-                "<CustomLabels><Label caption=\"ENU=Customer List\"/></CustomLabels></Report>").Base64Value;
-            var rows = new JArray(new JObject { ["Report"] = new JObject { ["AppLayout"] = layout, ["DateFormat"] = "mm/dd/yyyy", ["DecimalFormat"] = "1,111.11", ["TimeFormat"] = "hh:mm:ss" } });
-            foreach (var (no, name) in new[] { ("10000", "Adatum Corporation"), ("20000", "Trey Research"), ("30000", "School of Fine Art") })
-                rows.Add(new JObject { ["Customer"] = new JObject { ["Customer$No"] = no, ["Customer$Name"] = name, ["Customer$Balance"] = 100.5m } });
-            return new JObject
-            {
-                ["CurrReport"] = new JObject { ["Version"] = 2, ["Name"] = "Customer List", ["Caption"] = "Customer List", ["No"] = 50100, ["ReportAction"] = action, ["GlobalLanguage"] = 1033, ["FormatLanguage"] = 1033, ["CompanyName"] = "CRONUS", ["UserId"] = "ADMIN", ["TimeZone"] = "UTC" },
-                ["DataSet"] = rows
-            }.ToString();
-        }
 
         [Fact]
         public void StatusPageShowsTheVersionAndCountsReportRequests()
@@ -57,7 +38,7 @@ namespace ReportService.Tests
         [Fact]
         public void DatasetRowsOfDataItemsTheLayoutLacksEndInNoDataFound()
         {
-            var reply = service.Post(Dataset("Default"));
+            var reply = service.Post(Datasets.Dataset("Default").ToString());
 
             Assert.Equal(218, (int)reply.StatusCode);
             Assert.Contains("\n\nNo data found", reply.Content.ReadAsStringAsync().Result);

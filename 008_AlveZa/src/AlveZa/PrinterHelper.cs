@@ -129,8 +129,16 @@ namespace AlveZa
                 return false;
 
             // Validity is checked by giving the name to a new PrinterSettings and reading IsValid.
-            var settings = new PrinterSettings { PrinterName = printerName };
-            return settings.IsValid;
+            // Mono's PrinterSettings fails on a name its print system does not know: not valid.
+            try
+            {
+                var settings = new PrinterSettings { PrinterName = printerName };
+                return settings.IsValid;
+            }
+            catch (NullReferenceException)
+            {
+                return false;
+            }
         }
     }
 }
