@@ -58,6 +58,7 @@ namespace AlveZa
         public Report()
         {
             dataItemStore = new ReportDataItems();
+            debugHost = new Debugger();
         }
 
         public partial class AlveZaPrinterSettings
