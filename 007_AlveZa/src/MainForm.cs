@@ -331,7 +331,7 @@ namespace AlveZa
                 {
                     foreach (var attachment in printerPdfDocumentProcessor.Document.FileAttachments)
                     {
-                        if (attachment.FileName == "ReportsAlveZaMetaData.txt")
+                        if (attachment.FileName == "print.ini")
                         {
                             using (var stream = new MemoryStream(attachment.Data))
                             {
@@ -679,7 +679,6 @@ namespace AlveZa
             // bntView
             //
             this.bntView.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            this.bntView.DialogResult = DialogResult.Cancel;
             this.bntView.Location = new Point(517, 382);
             this.bntView.Margin = new Padding(4);
             this.bntView.Name = "bntView";

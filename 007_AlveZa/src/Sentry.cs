@@ -50,6 +50,10 @@ namespace AlveZa
 
         private void Sentry_Load(object sender, EventArgs e)
         {
+            // Mono raises Load a second time for a form hidden in its own Load; start only once.
+            if (_ProcessingThread != null)
+                return;
+
             MinimizeToTray();
             InitializeIdleTimer();
             InitializeWatcher();
