@@ -1,0 +1,187 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using DevExpress.Pdf;
+using DirectPrint;
+using DirectPrintUtils;
+using Newtonsoft.Json;
+using Xunit;
+
+/// <summary>
+/// Runs the client (007) as the file association does: one .fornavprint job file as its argument.
+/// Client.json in the data folder makes it end after the job instead of waiting in the tray.
+/// </summary>
+public class ClientTests
+{
+    static readonly string Jobs = Path.Combine(Path.GetTempPath(), "alveza-client-tests-" + Process.GetCurrentProcess().Id);
+
+    static ClientTests()
+    {
+        // The handler tests' helpers choose the data folder.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Handlers).TypeHandle);
+        File.WriteAllText(Path.Combine(ServiceConfig.ConfigurationDirectory.FullName, "Client.json"), "{\"StayInMemory\": false}");
+        Directory.CreateDirectory(Jobs);
+    }
+
+    static Process Run(string fileName, byte[] job, out string error)
+    {
+        var file = Path.Combine(Jobs, fileName);
+        File.WriteAllBytes(file, job);
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlveZa.DirectPrintClient.exe");
+        var client = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + file + "\"") { UseShellExecute = false, RedirectStandardError = true });
+        var errorText = client.StandardError.ReadToEndAsync();
+        // An error in the job shows a message box, which waits for the user.
+        if (!client.WaitForExit(90000))
+            client.Kill();
+        client.WaitForExit();
+        error = errorText.Result;
+        return client;
+    }
+
+    /// <summary>A PDF job with the JSON line the engine appends: printer, licence and base64 settings.</summary>
+    static byte[] PdfJob(string text, bool licenseValid)
+    {
+        var info = new { LocalPrinter = "PDF", LicenseValid = licenseValid, LicenseMessage = licenseValid ? "" : "Trial", Settings = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"Copies\": 1}")) };
+        return Handlers.MakePdf(text).Concat(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(info))).ToArray();
+    }
+
+    [Fact]
+    public void LicensedPdfJobIsPrinted()
+    {
+        var text = "Licensed" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string error;
+        var client = Run(text + ".pdf.fornavprint", PdfJob(text, true), out error);
+
+        Assert.Equal(0, client.ExitCode);
+        Assert.NotNull(Handlers.WaitForPrintedPdf(text));
+        Assert.False(File.Exists(Path.Combine(Jobs, text + ".pdf.fornavprint")));
+    }
+
+    [Fact]
+    public void MetadataAttachmentNamesThePrinter()
+    {
+        var text = "Attached" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var pdf = new MemoryStream();
+        using (var processor = new PdfDocumentProcessor())
+        {
+            // As the engine's EncodePdf writes it: version 2, the printer, the settings.
+            processor.LoadDocument(new MemoryStream(Handlers.MakePdf(text)));
+            processor.AttachFile(new PdfFileAttachment { FileName = "print.ini", Data = Encoding.UTF8.GetBytes("2\r\nPDF\r\n\r\n") });
+            processor.SaveDocument(pdf);
+        }
+        string error;
+        var client = Run(text + ".fornavprint", pdf.ToArray(), out error);
+
+        // The attachment makes the stand-in's page a transparency group, which the queue prints as a picture.
+        Assert.NotNull(WaitForPrintedPage(client));
+    }
+
+    [Fact]
+    public void UnlicensedPdfIsPrintedWithTheTrialStamp()
+    {
+        string error;
+        var client = Run("Unlicensed.pdf.fornavprint", PdfJob("Unlicensed", false), out error);
+
+        var page = WaitForPrintedPage(client);
+        Assert.NotNull(page);
+        Assert.True(RedPixelsAtTheTop(page) > 20);
+    }
+
+    [Fact]
+    public void ZipOfTwoJobsIsPrintedEntryByEntry()
+    {
+        var first = "First" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var second = "Second" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            foreach (var text in new[] { first, second })
+                using (var entry = archive.CreateEntry(text + ".pdf").Open())
+                {
+                    var job = PdfJob(text, true);
+                    entry.Write(job, 0, job.Length);
+                }
+        }
+        string error;
+        Run("Two.fornavprint", zip.ToArray(), out error);
+
+        Assert.NotNull(Handlers.WaitForPrintedPdf(first));
+        Assert.NotNull(Handlers.WaitForPrintedPdf(second));
+    }
+
+    [Fact]
+    public async Task ZebraJobBytesReachThePrinter()
+    {
+        var zebra = new TcpListener(IPAddress.Loopback, 0);
+        zebra.Start();
+        Handlers.Run("lpadmin", "-p ZebraClientTest -E -v socket://127.0.0.1:" + ((IPEndPoint)zebra.LocalEndpoint).Port);
+        try
+        {
+            var label = Encoding.ASCII.GetBytes("^XA^FO50,50^ADN,36,20^FDClient^FS^XZ");
+            var job = new PrintJob { DocumentName = "Label", LocalPrinterName = "ZebraClientTest", LicenseValid = true, ContentType = JobContentType.Zebra, Document = label };
+            var accepted = zebra.AcceptTcpClientAsync();
+            string error;
+            Run("Label.fornavprint", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(job)), out error);
+
+            Assert.True(await Task.WhenAny(accepted, Task.Delay(60000)) == accepted);
+            using (var client = await accepted)
+            using (var data = new MemoryStream())
+            {
+                await client.GetStream().CopyToAsync(data);
+                Assert.Equal(label, data.ToArray());
+            }
+        }
+        finally
+        {
+            Handlers.Run("lpadmin", "-x ZebraClientTest");
+            zebra.Stop();
+        }
+    }
+
+    [Fact]
+    public void ConfigFileIsRefused()
+    {
+        string error;
+        var client = Run("Service.fornavprintconfig", Encoding.UTF8.GetBytes("{}"), out error);
+
+        Assert.NotEqual(0, client.ExitCode);
+        Assert.Contains("should be opened by the AlveZa Direct Print program", error);
+    }
+
+    /// <summary>
+    /// The first page of the PDF the print queue wrote for the client process, as a picture, or
+    /// null. The queue names the file after the job title, the name of the captured job file.
+    /// </summary>
+    static Bitmap WaitForPrintedPage(Process client)
+    {
+        var folder = new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF"));
+        var png = Path.Combine(Jobs, "page" + client.Id);
+        for (var i = 0; i < 120; i++, System.Threading.Thread.Sleep(500))
+        {
+            var file = folder.Exists ? folder.GetFiles("alveza-client-print-" + client.Id + "-*.pdf").FirstOrDefault() : null;
+            if (file != null && Handlers.Run("pdftoppm", "-r 50 -png -singlefile \"" + file.FullName + "\" \"" + png + "\"") != null && File.Exists(png + ".png"))
+                return new Bitmap(png + ".png");
+        }
+        return null;
+    }
+
+    static int RedPixelsAtTheTop(Bitmap page)
+    {
+        var red = 0;
+        for (var y = 0; y < page.Height / 8; y++)
+            for (var x = 0; x < page.Width; x++)
+            {
+                var c = page.GetPixel(x, y);
+                if (c.R - c.G > 80 && c.R - c.B > 80)
+                    red++;
+            }
+        return red;
+    }
+}
