@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
@@ -15,7 +16,7 @@ using Newtonsoft.Json;
 using Xunit;
 
 /// <summary>
-/// Runs the client (007) as the file association does: one .fornavprint job file as its argument.
+/// Runs the client (007) as the file association does: one job file as its argument.
 /// Client.json in the data folder makes it end after the job instead of waiting in the tray.
 /// </summary>
 public class ClientTests
@@ -28,7 +29,13 @@ public class ClientTests
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Handlers).TypeHandle);
         File.WriteAllText(Path.Combine(ServiceConfig.ConfigurationDirectory.FullName, "Client.json"), "{\"StayInMemory\": false}");
         Directory.CreateDirectory(Jobs);
+        // The job file extension, as the client names it when it refuses another one.
+        string error;
+        Run("Probe.txt", new byte[0], out error);
+        Extension = Regex.Match(error, @"only handles files with the (\.\w+) extension").Groups[1].Value;
     }
+
+    static readonly string Extension;
 
     static Process Run(string fileName, byte[] job, out string error)
     {
@@ -57,11 +64,11 @@ public class ClientTests
     {
         var text = "Licensed" + Guid.NewGuid().ToString("N").Substring(0, 8);
         string error;
-        var client = Run(text + ".pdf.fornavprint", PdfJob(text, true), out error);
+        var client = Run(text + ".pdf" + Extension, PdfJob(text, true), out error);
 
         Assert.Equal(0, client.ExitCode);
         Assert.NotNull(Handlers.WaitForPrintedPdf(text));
-        Assert.False(File.Exists(Path.Combine(Jobs, text + ".pdf.fornavprint")));
+        Assert.False(File.Exists(Path.Combine(Jobs, text + ".pdf" + Extension)));
     }
 
     [Fact]
@@ -77,7 +84,7 @@ public class ClientTests
             processor.SaveDocument(pdf);
         }
         string error;
-        var client = Run(text + ".fornavprint", pdf.ToArray(), out error);
+        var client = Run(text + Extension, pdf.ToArray(), out error);
 
         // The attachment makes the stand-in's page a transparency group, which the queue prints as a picture.
         Assert.NotNull(WaitForPrintedPage(client));
@@ -87,7 +94,7 @@ public class ClientTests
     public void UnlicensedPdfIsPrintedWithTheTrialStamp()
     {
         string error;
-        var client = Run("Unlicensed.pdf.fornavprint", PdfJob("Unlicensed", false), out error);
+        var client = Run("Unlicensed.pdf" + Extension, PdfJob("Unlicensed", false), out error);
 
         var page = WaitForPrintedPage(client);
         Assert.NotNull(page);
@@ -110,7 +117,7 @@ public class ClientTests
                 }
         }
         string error;
-        Run("Two.fornavprint", zip.ToArray(), out error);
+        Run("Two" + Extension, zip.ToArray(), out error);
 
         Assert.NotNull(Handlers.WaitForPrintedPdf(first));
         Assert.NotNull(Handlers.WaitForPrintedPdf(second));
@@ -128,7 +135,7 @@ public class ClientTests
             var job = new PrintJob { DocumentName = "Label", LocalPrinterName = "ZebraClientTest", LicenseValid = true, ContentType = JobContentType.Zebra, Document = label };
             var accepted = zebra.AcceptTcpClientAsync();
             string error;
-            Run("Label.fornavprint", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(job)), out error);
+            Run("Label" + Extension, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(job)), out error);
 
             Assert.True(await Task.WhenAny(accepted, Task.Delay(60000)) == accepted);
             using (var client = await accepted)
@@ -149,7 +156,7 @@ public class ClientTests
     public void ConfigFileIsRefused()
     {
         string error;
-        var client = Run("Service.fornavprintconfig", Encoding.UTF8.GetBytes("{}"), out error);
+        var client = Run("Service" + Extension + "config", Encoding.UTF8.GetBytes("{}"), out error);
 
         Assert.NotEqual(0, client.ExitCode);
         Assert.Contains("should be opened by the AlveZa Direct Print program", error);
