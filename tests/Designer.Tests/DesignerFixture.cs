@@ -62,18 +62,16 @@ namespace AlveZa.Designer.Tests
             File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(exe), "Add-ins", "ReportsAlveZa", "AlveZa.Reports.8.3.0.2873.dll"), new byte[0]);
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" \"file=" + rdlc + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["DISPLAY"] = ":" + display;
-            if (tableDefinitionSetting != null)
-            {
-                // The user settings file as Mono keeps it, in a data folder of the designer's own.
-                start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Folder, "data");
-                string hash = BitConverter.ToString(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("file://" + exe))).Replace("-", "").ToLowerInvariant();
-                string config = Path.Combine(Folder, "data", "Design", "Design.exe_Url_" + hash, "user.config");
-                Directory.CreateDirectory(Path.GetDirectoryName(config));
-                File.WriteAllText(config, "<configuration><configSections><sectionGroup name=\"userSettings\" type=\"System.Configuration.UserSettingsGroup, System\">"
-                    + "<section name=\"AlveZa.DesignerSettings.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System\" /></sectionGroup></configSections>"
-                    + "<userSettings><AlveZa.DesignerSettings.Properties.Settings><setting name=\"TableDefinition\" serializeAs=\"String\"><value>" + tableDefinitionSetting + "</value></setting>"
-                    + "</AlveZa.DesignerSettings.Properties.Settings></userSettings></configuration>");
-            }
+            // The user settings file as Mono keeps it, in a data folder of the designer's own;
+            // its table definitions are the fixture's table export unless a test names others.
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Folder, "data");
+            string hash = BitConverter.ToString(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("file://" + exe))).Replace("-", "").ToLowerInvariant();
+            string config = Path.Combine(Folder, "data", "Design", "Design.exe_Url_" + hash, "user.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "<configuration><configSections><sectionGroup name=\"userSettings\" type=\"System.Configuration.UserSettingsGroup, System\">"
+                + "<section name=\"AlveZa.DesignerSettings.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System\" /></sectionGroup></configSections>"
+                + "<userSettings><AlveZa.DesignerSettings.Properties.Settings><setting name=\"TableDefinition\" serializeAs=\"String\"><value>" + (tableDefinitionSetting ?? tables) + "</value></setting>"
+                + "</AlveZa.DesignerSettings.Properties.Settings></userSettings></configuration>");
             designer = Process.Start(start);
 
             string name = "AlveZa.Designer.Mcp." + designer.Id;

@@ -260,6 +260,8 @@ namespace AlveZa
                 string error = TableUtils.SetAndTestFieldWebServiceUrls((stored != null ? LayoutTableDefinitions(EncodedReportDefinition.Decode(stored)) : null) ?? SettingsHelper.GetTableDefinition(), out fieldTable);
                 if (error != null)
                     throw new Exception(error);
+                // An object not yet tagged with an AlveZa version targets the designer's one.
+                textObject.TargetDllVersion = textObject.TargetDllVersion ?? SettingsHelper.GetDefaultTargetVersion();
                 report = Decode(NavReportConvert.ReportDefinition.GetEncodedReportDefinition(textObject, fieldTable, null));
             }
             report.TextObject = textObject;
