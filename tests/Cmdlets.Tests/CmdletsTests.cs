@@ -159,17 +159,25 @@ Invoke-ImportTranslationFromJsonToXlf -FromXlf $d/App.xlf -FromJson $d/captions.
         {
             Write("table.txt", Table);
             Write("report.txt", Report);
+            // The same table as an extension's symbols.
+            using (var app = ZipFile.Open(Path.Combine(folder, "table.app"), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(app.CreateEntry("SymbolReference.json").Open()))
+                writer.Write(@"{""Tables"":[{""Id"":18,""Name"":""Customer"",""Fields"":[{""Id"":1,""Name"":""No."",""TypeDefinition"":{""Name"":""Code""}}]}]}");
 
-            var errors = Run("Invoke-ReportsAlveZaConvert -TableDefinitions $d/table.txt -NavCompatibility Nav2017 -Path $d/report.txt -Destination $d/converted.txt -ObjectIdDelta 50000 -Comment 'AlveZa.Reports - #'");
+            // The .app first: the session's first convert reads it.
+            foreach (string tables in new[] { "table.app", "table.txt" })
+            {
+                var errors = Run($"Invoke-ReportsAlveZaConvert -TableDefinitions $d/{tables} -NavCompatibility Nav2017 -Path $d/report.txt -Destination $d/converted.txt -ObjectIdDelta 50000 -Comment 'AlveZa.Reports - #'");
 
-            Assert.True(errors.Length == 0, string.Join("\n", errors.Select(e => e.ToString())));
-            string text = File.ReadAllText(Path.Combine(folder, "converted.txt"));
-            Assert.StartsWith("OBJECT Report 100000 Customer List(50000)\r\n{", text);
-            Assert.Contains("\r\n      AlveZa.Reports - 50000\r\n    }\r\n    END.", text);
-            // The layout travels in the RDL: base64 of its length and the deflated XML.
-            byte[] layout = Convert.FromBase64String(Regex.Match(text, "<Name>AlveZaDefinition</Name><Value>(.*?)</Value>").Groups[1].Value);
-            using var xml = new StreamReader(new DeflateStream(new MemoryStream(layout, 4, layout.Length - 4), CompressionMode.Decompress));
-            Assert.Contains("DataSetFieldName=\"No_Customer\"", xml.ReadToEnd());
+                Assert.True(errors.Length == 0, string.Join("\n", errors.Select(e => e.ToString())));
+                string text = File.ReadAllText(Path.Combine(folder, "converted.txt"));
+                Assert.StartsWith("OBJECT Report 100000 Customer List(50000)\r\n{", text);
+                Assert.Contains("\r\n      AlveZa.Reports - 50000\r\n    }\r\n    END.", text);
+                // The layout travels in the RDL: base64 of its length and the deflated XML.
+                byte[] layout = Convert.FromBase64String(Regex.Match(text, "<Name>AlveZaDefinition</Name><Value>(.*?)</Value>").Groups[1].Value);
+                using var xml = new StreamReader(new DeflateStream(new MemoryStream(layout, 4, layout.Length - 4), CompressionMode.Decompress));
+                Assert.Contains("DataSetFieldName=\"No_Customer\"", xml.ReadToEnd());
+            }
         }
 
         [Fact]

@@ -38,6 +38,16 @@ namespace AlveZa
             BCOnPrem = (int)Utils.NavCompatibility.BCOnPrem,
         }
 
+        static AlveZaConvertCmdlet()
+        {
+            // These hooks must be set before any FieldTable work (the TableDefinitions setter
+            // loads the field table while PowerShell binds the parameter) so that loading and
+            // decoding go through the NewFieldTable and AppFile implementations.
+            TableUtils.FieldTable.GetInstance = NewFieldTable.NewFieldTableFactory;
+            TableUtils.FieldTable.DeserializeJson = NewFieldTable.DeserializeJson;
+            TableUtils.FieldTable.DecodeAppFile = AppFile.Decode;
+        }
+
         private FieldTable fieldTable;
 
         private string tableDefinitions = null;
@@ -433,12 +443,6 @@ namespace AlveZa
         {
             LoadNavAssembly.Register();
 
-            // These hooks must be set before any FieldTable work below so that loading and
-            // decoding go through the NewFieldTable and AppFile implementations.
-            TableUtils.FieldTable.GetInstance = NewFieldTable.NewFieldTableFactory;
-            TableUtils.FieldTable.DeserializeJson = NewFieldTable.DeserializeJson;
-            TableUtils.FieldTable.DecodeAppFile = AppFile.Decode;
-            
             if (this.Destination != null)
             {
                 string extn = System.IO.Path.GetExtension(this.Destination).ToLower();
