@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using AlveZa.Tests;
 using BusinessCentral;
 using DirectPrintUtils;
 using Newtonsoft.Json;
@@ -63,7 +64,7 @@ public class HandlerTests : IClassFixture<PollingHandler>
     public void JobFileIsPrinted()
     {
         var text = "JobFile" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var job = new PrintJob { Id = 7, DocumentName = text, LocalPrinterName = "PDF", LicenseValid = true, Document = Handlers.MakePdf(text) };
+        var job = new PrintJob { Id = 7, DocumentName = text, LocalPrinterName = "PDF", LicenseValid = true, Document = Pdfs.MakePdf(text) };
         var file = Path.GetTempFileName();
         File.WriteAllText(file, JsonConvert.SerializeObject(job));
 
@@ -78,7 +79,7 @@ public class HandlerTests : IClassFixture<PollingHandler>
     public void QueuedPdfIsPrintedAndReportedFinished()
     {
         var text = "Queued" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var job = _Polling.Server.Enqueue(new PrintQueueServer.Job { ServiceName = "TEST", ReportId = "1306", DocumentName = text, LocalPrinterName = "PDF", LicenseValid = true, ContentType = "Pdf", Document = Handlers.MakePdf(text) });
+        var job = _Polling.Server.Enqueue(new PrintQueueServer.Job { ServiceName = "TEST", ReportId = "1306", DocumentName = text, LocalPrinterName = "PDF", LicenseValid = true, ContentType = "Pdf", Document = Pdfs.MakePdf(text) });
 
         Assert.Equal("Finished", _Polling.Server.WaitForStatus(job.Id, Wait)?.Status);
         Assert.NotNull(Handlers.WaitForPrintedPdf(text));

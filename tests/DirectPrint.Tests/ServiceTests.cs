@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using AlveZa.Tests;
 using BusinessCentral;
 using DirectPrint;
 using DirectPrintUtils;
@@ -18,7 +19,7 @@ public class ServiceTests
     [Fact]
     public void ServiceKeepsAHandlerPerEnvironmentUntilItsStopSignal()
     {
-        var document = Handlers.MakePdf("Service");
+        var document = Pdfs.MakePdf("Service");
         using (var server = new PrintQueueServer(0, "first"))
         {
             var config = new ServiceConfig.EnvironmentConfiguration { Version = 2, AadTenantId = "tenant", EnvironmentName = "service", ServiceName = "SERVICE", ODataV4 = server.ODataV4Url, SecurityKey = "first", Authentication = ServiceConfig.AuthType.UserPassword };

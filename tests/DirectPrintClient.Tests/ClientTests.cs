@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using AlveZa.Tests;
 using DevExpress.Pdf;
 using DirectPrint;
 using DirectPrintUtils;
@@ -56,7 +57,7 @@ public class ClientTests
     static byte[] PdfJob(string text, bool licenseValid)
     {
         var info = new { LocalPrinter = "PDF", LicenseValid = licenseValid, LicenseMessage = licenseValid ? "" : "Trial", Settings = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"Copies\": 1}")) };
-        return Handlers.MakePdf(text).Concat(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(info))).ToArray();
+        return Pdfs.MakePdf(text).Concat(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(info))).ToArray();
     }
 
     [Fact]
@@ -79,7 +80,7 @@ public class ClientTests
         using (var processor = new PdfDocumentProcessor())
         {
             // As the engine's EncodePdf writes it: version 2, the printer, the settings.
-            processor.LoadDocument(new MemoryStream(Handlers.MakePdf(text)));
+            processor.LoadDocument(new MemoryStream(Pdfs.MakePdf(text)));
             processor.AttachFile(new PdfFileAttachment { FileName = "print.ini", Data = Encoding.UTF8.GetBytes("2\r\nPDF\r\n\r\n") });
             processor.SaveDocument(pdf);
         }

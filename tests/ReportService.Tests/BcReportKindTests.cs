@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using AlveZa.Tests;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -37,7 +38,7 @@ namespace ReportService.Tests
         public void EncodePdfMarksTheUnlicensedPdfForDirectPrintAndPrintPdfOnServerPrintsIt()
         {
             var text = "Encoded " + Guid.NewGuid().ToString("N");
-            var pdf = Convert.ToBase64String(Datasets.MakePdf(text));
+            var pdf = Convert.ToBase64String(Pdfs.MakePdf(text));
 
             var dataset = Datasets.Dataset("EncodePdf", new JObject { ["PrinterName"] = "PDF" });
             dataset["Pdf"] = pdf;
@@ -92,7 +93,7 @@ namespace ReportService.Tests
         public void AddAttachment2PdfEmbedsTheInvoiceThatPdf2JsonReadsBack()
         {
             var currReport = Datasets.Invoice();
-            currReport["Pdf"] = Convert.ToBase64String(Datasets.MakePdf("Invoice 1001"));
+            currReport["Pdf"] = Convert.ToBase64String(Pdfs.MakePdf("Invoice 1001"));
 
             var pdf = Convert.FromBase64String((string)PostForJson("AddAttachment2Pdf", currReport)["Pdf"]);
             Assert.Contains("factur-x.xml", Datasets.Poppler("pdfdetach", pdf, "-list {0}"));
