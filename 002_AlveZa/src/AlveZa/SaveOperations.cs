@@ -21,6 +21,9 @@ namespace AlveZa
             Extension
         }
 
+        // Set by the inner object saves once the object has actually been stored.
+        private static bool objectSaved;
+
         /// <summary>
         /// Returns true when report.TableDefinitions is non-empty. It first fills the value from
         /// settings and, if still empty, opens SettingsDialog once before giving up. This blocks on
@@ -277,8 +280,8 @@ namespace AlveZa
                             report.LastSaveType = XtraReport.ReportSaveTypes.ExtensionApp;
                             try
                             {
+                                // SaveObject marks the report saved only when the app file was written.
                                 SaveObject(panel, parent, false, false, report.FileInfo);
-                                panel.ReportState = ReportState.Saved;
                             }
                             catch (Exception x)
                             {
@@ -966,6 +969,7 @@ namespace AlveZa
                 {
                     NavHelper.Objects.Import(finSqlFileInfo, serverName, database, authenticationType, username, password, textFile, tmpDirInfo);
                     NavHelper.Objects.Compile(finSqlFileInfo, serverName, database, authenticationType, username, password, NavHelper.Objects.ObjectTypes.Report, objectNumber, tmpDirInfo);
+                    objectSaved = true;
                     MainWindowHelper.Instance.HideDonut?.Invoke();
                     if (AlveZa.DesignerSettings.Properties.Settings.Default.ShowSaveToNavInformation)
                         MessageBox.Show(parent, "The report was successfully saved to:\n\nDatabase: " + database + "\nServer: " + serverName + "\n\nIt is compiled and ready to run!", "Report Saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1181,6 +1185,7 @@ namespace AlveZa
                 {
                     File.WriteAllBytes(appFile.FullName, appFileBytes);
                 }
+                objectSaved = true;
                 reportObject.App = appFileBytes;
                 reportObject.Name = report.TextObject.Name;
                 report.TextObject.ReportExtension = reportObject;
@@ -1314,8 +1319,8 @@ namespace AlveZa
 
         /// <summary>
         /// Creates a unique temp folder, saves to the on-premises database or to BC/app depending
-        /// on IsAl, and marks the report saved. The finally block removes the folder unless debug
-        /// mode is on and restores the cursor.
+        /// on IsAl, and marks the report saved once the object was stored. The finally block removes
+        /// the folder unless debug mode is on and restores the cursor.
         /// </summary>
         public static void SaveObject(XRDesignPanel panel, Form parent, bool validateTableDefinitions, bool viewReport, FileInfo appFile)
         {
@@ -1329,6 +1334,7 @@ namespace AlveZa
                 if (validateTableDefinitions && !ValidateTableDefinitions(report))
                     return;
                 Directory.CreateDirectory(tmpDirName);
+                objectSaved = false;
                 if (report.IsAl)
                 {
                     SaveObjectInBCorApp(panel, parent, report, tmpDirName, viewReport, appFile);
@@ -1338,12 +1344,15 @@ namespace AlveZa
                     SaveObjectInNav(panel, parent, report, tmpDirName);
                 }
 
-                // This runs even when the inner save returned early after a message, because those
-                // paths do not throw.
-                report.LastSaveType = appFile == null ? XtraReport.ReportSaveTypes.Object : XtraReport.ReportSaveTypes.ExtensionApp;
-                panel.ReportState = ReportState.Saved;
-                panel.Report.DataSetChanged = false;
-                panel.Report.ReportsAlveZaVersionChanged = false;
+                // The inner saves can return early after a message without throwing, so the
+                // report is marked saved only when the object was actually stored.
+                if (objectSaved)
+                {
+                    report.LastSaveType = appFile == null ? XtraReport.ReportSaveTypes.Object : XtraReport.ReportSaveTypes.ExtensionApp;
+                    panel.ReportState = ReportState.Saved;
+                    panel.Report.DataSetChanged = false;
+                    panel.Report.ReportsAlveZaVersionChanged = false;
+                }
             }
             finally
             {
