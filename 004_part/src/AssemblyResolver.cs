@@ -137,8 +137,8 @@ static class AssemblyResolver
     /// <returns></returns>
     private static Assembly GetAssemblyFromResources(Dictionary<string, string> assembliesResources, Dictionary<string, string> symbolsResources, AssemblyName requestedAssembly)
     {
-        // The lookup key is the lowercased simple name, with the culture name in front for
-        // satellites. The dictionary keys hold a comma and token, so the key must match that form
+        // The lookup key is the lowercased simple name and public key token, with the culture name
+        // in front for satellites. The dictionary keys hold a comma and token, so the key must match that form
         // exactly for a hit.
         string resName = GetResourcePath(requestedAssembly);
         byte[] assemblyData;
@@ -173,6 +173,9 @@ static class AssemblyResolver
         // Lowercasing matches the lowercase keys of the resource maps, so lookup is
         // case-insensitive in effect.
         string path = requestedAssembly.Name.ToLowerInvariant();
+        byte[] token = requestedAssembly.GetPublicKeyToken();
+        if (token != null && token.Length > 0)
+            path += "," + string.Concat(token.Select(b => b.ToString("x2")));
 
         // A neutral culture has an empty name and is treated the same as no culture, so it adds no
         // prefix.
