@@ -10,14 +10,17 @@ public sealed class ServiceSetupInstaller : Installer {
 
     /// <summary>
     /// The values from InstallSettings are set after InitializeComponent, so they override its
-    /// defaults of Automatic and delayed start.
+    /// defaults of Automatic and delayed start; a Boot start mode (the unset default) keeps Automatic.
     /// </summary>
     public ServiceSetupInstaller() {
         InitializeComponent();
 
         serviceInstaller.ServiceName = DirectPrint.ServiceConfig.SERVICE_NAME;
         serviceInstaller.DisplayName = DirectPrint.ServiceConfig.SERVICE_DISPLAY_NAME;
-        serviceInstaller.StartType = InstallSettings.GetInstance().GetStartMode();
+        ServiceStartMode startMode = InstallSettings.GetInstance().GetStartMode();
+        if(startMode != ServiceStartMode.Boot) {
+            serviceInstaller.StartType = startMode;
+        }
         serviceInstaller.DelayedAutoStart = InstallSettings.GetInstance().GetDelayedAutoStart();
     }
 
