@@ -56,7 +56,10 @@ namespace AlveZa
                     // Thrown as IOException so the outer catch retries the whole capture until the
                     // 60-second limit runs out.
                     if (!isLocked)
+                    {
+                        File.Move(capturedJobFilePath, jobFile.FullName);
                         throw new IOException("Captured file '" + capturedJobFilePath + "' is locked by another process and cannot be accessed.");
+                    }
 
                     return new FileInfo(capturedJobFilePath);
                 }
