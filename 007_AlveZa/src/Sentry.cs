@@ -138,7 +138,8 @@ namespace AlveZa
                 }
                 catch
                 {
-                    // Ignore errors in background thread
+                    // Stop the background loop on an unexpected error, e.g. the mutex cannot be opened
+                    _ShouldExit = true;
                     continue;
                 }
                 finally
@@ -418,6 +419,8 @@ namespace AlveZa
                     {
                         // Only the entry name is used, so folder paths inside the archive are
                         // flattened; two entries with the same name make ExtractToFile throw.
+                        if (string.IsNullOrEmpty(entry.Name))
+                            continue;
                         var fileName = Path.Combine(tempFolder.FullName, entry.Name);
                         entry.ExtractToFile(fileName);
                         PrintFile(new FileInfo(fileName), originalJobFile);
