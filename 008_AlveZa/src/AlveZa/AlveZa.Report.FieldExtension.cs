@@ -201,7 +201,7 @@ namespace AlveZa
                     try
                     {
                         rec.ALSetRange(2, new NavGuid(key));
-                        if (rec.ALFindFirst(DataError.ThrowError))
+                        if (rec.ALFindFirst(DataError.TrapError))
                         {
                             // Field 3 is calculated before its bytes are read, and FileSignatures
                             // decides how those bytes become an image.
