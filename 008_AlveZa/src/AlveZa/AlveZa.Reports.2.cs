@@ -60,7 +60,7 @@ namespace AlveZa {
                                         // Subscribed before loading so that format problems raised
                                         // during LoadDocument reach this handler.
                                         wb.InvalidFormatException += OnInvalidFormat;
-                                        wb.LoadDocument(tempFile2, DevExpress.Spreadsheet.DocumentFormat.Xls);
+                                        wb.LoadDocument(tempFile2, DevExpress.Spreadsheet.DocumentFormat.OpenXml);
                                         wb.ExportToHtml(outputHtmlFile, op);
                                     }
                                 } finally {
@@ -129,7 +129,7 @@ namespace AlveZa {
                             if (line.StartsWith(@"<rect")) {
                                 var m = System.Text.RegularExpressions.Regex.Match(line, @"id=""flink_(\d+)""");
                                 int id;
-                                if (m.Success && int.TryParse(m.Value, out id)) {
+                                if (m.Success && int.TryParse(m.Groups[1].Value, out id)) {
                                     foreach (var l in list) {
                                         // Element ids count from one, so the image whose
                                         // GetIndex() returns 0 pairs with id "flink_1".
@@ -624,12 +624,12 @@ namespace AlveZa {
                 foreach (var prop in obj.GetType().GetProperties()) {
                     object val = prop.CanRead ? prop.GetValue(obj, null) : null;
                     if (val != null) {
+                        Type type = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
                         // Separates every entry after the first in the whole builder, including
-                        // entries from nested calls.
-                        if (b.Length != 0) {
+                        // entries from nested calls, which write their own separators.
+                        if (b.Length != 0 && (type.FullName.StartsWith("System.") || type.Name == "ImageBytes")) {
                             b.Append(',');
                         }
-                        Type type = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
                         if (type.FullName.StartsWith("System.")) {
                             string valStr;
                             if (val is string) {
@@ -649,8 +649,11 @@ namespace AlveZa {
                             AppendProperties(b, val, $"{path}{prop.Name}.");
                         }
                     }
-                    foreach (var field in obj.GetType().GetFields()) {
-                        AppendProperties(b, field.GetValue(obj), $"{path}{field.Name}.");
+                }
+                foreach (var field in obj.GetType().GetFields()) {
+                    object fieldVal = field.GetValue(obj);
+                    if (fieldVal != null) {
+                        AppendProperties(b, fieldVal, $"{path}{field.Name}.");
                     }
                 }
             }

@@ -163,11 +163,11 @@ namespace AlveZa
                }
              }
            }
-           // Public fields are recursed into for every property visited, so a type with both
-           // fields and properties emits its field contents once per property.
-           foreach(FieldInfo field in source.GetType().GetFields())
-             AppendProperties(builder,field.GetValue(source),prefix + field.Name + ResourceStrings.gp(1812818530));
          }
+         // Public fields are recursed into once, after the properties; null fields are skipped.
+         foreach(FieldInfo field in source.GetType().GetFields())
+           if(field.GetValue(source) != null)
+             AppendProperties(builder,field.GetValue(source),prefix + field.Name + ResourceStrings.gp(1812818530));
        }
        /// <summary>
        /// Walks all but the last path segment through fields, falling back to properties, then
