@@ -653,7 +653,7 @@ namespace AlveZa
 
                     if (text != null)
                     {
-                        viewHandler(
+                        viewHandler?.Invoke(
                             BuildOutputFileName(Name + value),
                             string.Empty,
                             text
