@@ -75,11 +75,10 @@ namespace AlveZa
             {
                 get
                 {
-                    // The comparison is with "Advanced", which has an uppercase letter, while
-                    // ToLower returns only lowercase. So this inequality holds for any
-                    // ExportFormat value.
+                    // The comparison is with "advanced" after ToLower, so any casing of the
+                    // advanced export format leaves PDF output off the DevExpress path.
                     return
-                        (OutputType == OutputFormat.PDF && !PrintAfterExport && ExportFormat?.ToLower() != "Advanced") ||
+                        (OutputType == OutputFormat.PDF && !PrintAfterExport && ExportFormat?.ToLower() != "advanced") ||
                         OutputType == OutputFormat.Word ||
                         OutputType == OutputFormat.Html;
                 }
@@ -462,8 +461,8 @@ namespace AlveZa
                                     X509Certificate2 x5092Certificate = new X509Certificate2();
                                     // MachineKeySet keeps the private key in the machine store,
                                     // which matters when this runs as a service with no user
-                                    // profile. PersistKeySet keeps the key after import.
-                                    x5092Certificate.Import(ms.ToArray(), SignatureSettings.Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                                    // profile. The key is not persisted, so it goes with the certificate.
+                                    x5092Certificate.Import(ms.ToArray(), SignatureSettings.Password, X509KeyStorageFlags.MachineKeySet);
                                     var pkcs7Signer = new Pkcs7Signer(x5092Certificate);
                                     step = "setting PDF signature";
                                     pdfSaveOptions.Signature = new PdfSignature(pkcs7Signer);
