@@ -391,7 +391,7 @@ namespace AlveZa
                             sb = sb.Replace("AM/PM", "tt");
                             sb = sb.Replace("ss", "kk");
                             sb = sb.Replace("mm", "ss");
-                            sb = sb.Replace("kk", "ss");
+                            sb = sb.Replace("kk", "mm");
 
                             timeFormatValue = sb.ToString();
                         }
@@ -1081,8 +1081,6 @@ namespace AlveZa
                 {
                     if (++currentRowIndex >= this.rows.Count)
                         break;
-                    if (skipCount > 0)
-                        skipCount--;
                     // With an empty dataset this still runs through the row indices but yields
                     // nothing.
                     if (IsDataSetEmpty())
@@ -2309,7 +2307,7 @@ namespace AlveZa
             var fieldNo = dataItem.LinkKey.IndexOf("<Field No=\"2000000026\">", 0, StringComparison.OrdinalIgnoreCase);
             if (fieldNo >= 0)
             {
-                fieldNo += 8;
+                fieldNo += "<Field No=\"2000000026\">".Length;
                 var startOfXmlPart = dataItem.LinkKey.IndexOf("<XmlPart>", fieldNo, dataItem.LinkKey.Length - fieldNo, StringComparison.OrdinalIgnoreCase);
                 if (startOfXmlPart == -1)
                     startOfXmlPart = dataItem.LinkKey.IndexOf("<XmlParts>", fieldNo, dataItem.LinkKey.Length - fieldNo, StringComparison.OrdinalIgnoreCase);
