@@ -188,7 +188,7 @@ namespace AlveZa
                 record.ALCopy(ScriptContext.CurrentRecord, ScriptContext.CurrentRecord.IsTemporary);
                 // ALNext returns the number of steps moved. Only 1 counts as "not last", so a
                 // result of 0 means the current record is the last one.
-                isLast = ((record.ALNext() == 1));
+                isLast = ((record.ALNext() != 1));
                 // The copy is disposed before returning. Because this runs on every read of the
                 // property, it avoids holding an extra record for each call.
                 record.Dispose();
