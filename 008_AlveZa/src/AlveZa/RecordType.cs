@@ -183,7 +183,7 @@ namespace AlveZa
                 try
                 {
                     ScriptContext.CurrentRecord.SetRecordDataItemLink(parentRecord, new RecordDataItemLink(parentRecord.MetaTable, ScriptContext.CurrentRecord.MetaTable, LinkFields));                    
-                } catch {}
+                } catch { throw; }
 
             // parentRecord must not be null when ViewFilter is set. ALSetRecFilter limits the test
             // to the current parent row, and the parent's own view is restored before continuing.

@@ -221,6 +221,7 @@ namespace AlveZa
                 }
                 catch
                 {
+                    throw;
                 }
             }
 
