@@ -237,8 +237,9 @@ namespace AlveZa
                         foreach (XmlNode child in node.ChildNodes)
                         {
                             // A child without child nodes is skipped entirely, so an empty section
-                            // neither checks a checksum nor sets IsUnchecked.
-                            if (!child.HasChildNodes) continue;
+                            // neither checks a checksum nor sets IsUnchecked. The definition child
+                            // carries only attributes and is read all the same.
+                            if (!child.HasChildNodes && child.Name != StringDecryptor.Get(1314585048)) continue;
                             string childName = child.Name;
                             if (childName == StringDecryptor.Get(1314585065))
                             {

@@ -46,7 +46,7 @@ namespace AlveZa
                     {
                         // The number is parsed with the invariant culture, so the decimal
                         // separator is always '.'. Each unit suffix then applies its own fixed
-                        // factor or divisor before the size is stored.
+                        // factor to points before the size is stored.
                         float size = float.Parse(match.Groups[StringLookup.gp(1335165390)].Value, CultureInfo.InvariantCulture);
                         string unit = match.Groups[StringLookup.gp(1335173543)].Value;
                         if (unit == StringLookup.gp(1335201943))
@@ -54,7 +54,7 @@ namespace AlveZa
                         else if (unit == StringLookup.gp(1335172746))
                             size *= 2.8346457f;
                         else if (unit == StringLookup.gp(1335201950))
-                            size /= 72f;
+                            size *= 72f;
                         properties.AddOrThrow(prefix + StringLookup.gp(1335180395), size.ToString(CultureInfo.InvariantCulture));
                         break;
                     }
@@ -327,13 +327,13 @@ namespace AlveZa
                     rows.Add(new ControlGroup(rowName, rowProperties, cells, rowHeight));
                 }
 
+                var table = new FieldMap(Printer, name, StringLookup.gp(1335202129), position.X, position.Y, size.Width, size.Height, properties, false);
+                LinkItems(dataItemName, sectionName, parent, table, false);
                 if (parent != null)
                 {
                     position.X += parent.Left;
                     position.Y += parent.Top;
                 }
-                var table = new FieldMap(Printer, name, StringLookup.gp(1335202129), position.X, position.Y, size.Width, size.Height, properties, false);
-                LinkItems(dataItemName, sectionName, parent, table, false);
 
                 foreach (ControlGroup row in rows)
                 {

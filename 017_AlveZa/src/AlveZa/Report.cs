@@ -219,14 +219,14 @@ namespace AlveZa
 						}
 						rows.Add(new Report.ControlGroup(rowName, rowStyle, cells, rowHeight));
 					}
-					// location is a value copy, so shifting it by the parent here affects only
-					// this table, not the caller.
+					// ConnectBlocks shifts the table by the parent itself, so location is shifted
+					// only afterwards, for the rows. It is a value copy, so the caller is unaffected.
+					Report.ReportElement table = new Report.ReportElement(Printer, id, Report.z_Rectangle, location.X, location.Y, size.Width, size.Height, style, false);
+					this.ConnectBlocks(dataItemName, sectionName, parent, table, false);
 					if (parent != null) {
 						location.X += parent.Left2;
 						location.Y += parent.Top2;
 					}
-					Report.ReportElement table = new Report.ReportElement(Printer, id, Report.z_Rectangle, location.X, location.Y, size.Width, size.Height, style, false);
-					this.ConnectBlocks(dataItemName, sectionName, parent, table, false);
 
 					foreach (Report.ControlGroup row in rows) {
 						float totalWidth = 0;
