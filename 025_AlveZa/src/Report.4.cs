@@ -207,7 +207,7 @@ namespace AlveZa
         {
             foreach (XmlNode node in nodes)
             {
-                if (node.Attributes.GetNamedItem("isComponent") != null)
+                if (node.Attributes != null && node.Attributes.GetNamedItem("isComponent") != null)
                     node.Attributes.RemoveNamedItem("isComponent");
 
                 if (node.HasChildNodes)
@@ -488,8 +488,8 @@ namespace AlveZa
                             // The master report is looked up in the same cache as the components.
                             // Its onPreReportScriptID attribute, or an empty string when absent,
                             // is placed in front of this report's own script. If the master cannot
-                            // be loaded in designer mode, null is cached and preReportScript keeps
-                            // its previous value.
+                            // be loaded in designer mode, null is cached and only this report's own
+                            // script is used.
                             if (!componentReports.TryGetValue(rdlrdcBuilder.OnPreReportMasterScript, out tryReportParsing))
                             {
                                 // get and cache report reference
@@ -501,6 +501,8 @@ namespace AlveZa
                                 XmlNode reportBody = tryReportParsing.ChildNodes[0];
                                 preReportScript = reportBody.Attributes["onPreReportScriptID"]?.Value + rdlrdcBuilder.OnPreReportScript;
                             }
+                            else
+                                preReportScript = rdlrdcBuilder.OnPreReportScript;
                         }
                         else
                         {

@@ -61,9 +61,8 @@ namespace AlveZa
                     // children.
                     if (type != StringLookup.gp(1335203172) && type != StringLookup.gp(1335203160))
                     {
-                        // A non-null type must be at least 6 characters long here, or Substring
-                        // throws.
-                        if (type != null && type.Substring(0, 6) == StringLookup.gp(1335202993))
+                        // A type shorter than 6 characters takes the other branch.
+                        if (type != null && type.Length >= 6 && type.Substring(0, 6) == StringLookup.gp(1335202993))
                         {
                             // Drops the 6-character prefix and the last 4 characters, so type
                             // needs at least 10 characters. A 15-character type gives a
@@ -128,8 +127,9 @@ namespace AlveZa
                                     foreach (XmlNode childNode in n.ChildNodes)
                                     {
                                         // Empty child elements are skipped, so an empty items
-                                        // element leaves ready unchanged.
-                                        if (!childNode.HasChildNodes)
+                                        // element leaves ready unchanged. The settings element
+                                        // carries only attributes and is read all the same.
+                                        if (!childNode.HasChildNodes && childNode.Name != StringLookup.gp(1335204849))
                                         {
                                             continue;
                                         }
@@ -462,7 +462,7 @@ namespace AlveZa
                     p.FieldIndexes = new Dictionary<string, int>();
                     for (int i = 0; i < indexNames.Length; i++)
                     {
-                        if (int.TryParse(groupFields[i], out var fieldIndex))
+                        if (groupFields != null && i < groupFields.Length && int.TryParse(groupFields[i], out var fieldIndex))
                         {
                             p.FieldIndexes.Add(indexNames[i], fieldIndex);
                         }

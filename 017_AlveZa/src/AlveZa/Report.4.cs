@@ -128,7 +128,7 @@ namespace AlveZa
                                                     // id of "42" from "Ext1" becomes "42Ext1". This
                                                     // keeps ids unique when several extension files use
                                                     // the same id.
-                                                    var addedAttribute = (XmlAttribute)(relationship.Attributes.SetNamedItem(a));
+                                                    var addedAttribute = (XmlAttribute)(relationship.Attributes.SetNamedItem(relationship.OwnerDocument.ImportNode(a, true)));
                                                     if (addedAttribute.Name == "LinkedObjectId")
                                                         addedAttribute.Value += Split[0];
                                                 }
@@ -284,6 +284,8 @@ namespace AlveZa
                                 var node = ModelChangesDocument.ChildNodes[0].Attributes["OnPreReport"]?.Value;
                                 preReportScript = node + TempColumns.OnPreReportScript;
                             }
+                            else
+                                preReportScript = TempColumns.OnPreReportScript;
                         }
                         else
                         {
