@@ -758,7 +758,7 @@ namespace AlveZa
         {
             foreach (XmlNode node in nodeList)
             {
-                if (node.Attributes.GetNamedItem("ld") != null)
+                if (node.Attributes != null && node.Attributes.GetNamedItem("ld") != null)
                 {
                     node.Attributes.RemoveNamedItem("ld");
                 }
@@ -782,6 +782,10 @@ namespace AlveZa
                     throw new Exception("GetXmlFile parse error. Message: " + name + ".GetXml has been called when BodyLayout for .HTML was set in " + database + ". Please call GetHtml instead.");
                 }
                 throw new Exception("GetXmlFile parse error. Message: " + name + ".GetXml failed. Didn't find in " + database + " folder and in any of the extensions.");
+            }
+            if (outerDoc == null)
+            {
+                return null;
             }
             // Only the first ReportStructure under the root is read, so data items are known
             // before the layout is parsed.

@@ -745,7 +745,7 @@ namespace AlveZa
         {
             foreach (XmlNode node in nodes)
             {
-                if (node.Attributes.GetNamedItem("DesignerTag") != null)
+                if (node.Attributes != null && node.Attributes.GetNamedItem("DesignerTag") != null)
                 {
                     node.Attributes.RemoveNamedItem("DesignerTag");
                 }
