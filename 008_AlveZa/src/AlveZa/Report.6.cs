@@ -87,7 +87,7 @@ namespace AlveZa
                                         {
                                             if (attribute.Name != "IncludeObject" && attribute.Name != "Name")
                                             {
-                                                XmlAttribute includeAttribute = (XmlAttribute)include.Attributes.SetNamedItem(attribute);
+                                                XmlAttribute includeAttribute = (XmlAttribute)include.Attributes.SetNamedItem(include.OwnerDocument.ImportNode(attribute, true));
                                                 if (includeAttribute.Name == "DataItemLinkReference")
                                                 {
                                                     // The include file name is appended to the link
@@ -250,6 +250,8 @@ namespace AlveZa
                                 // script by plain concatenation. A null part counts as empty text.
                                 layoutName = masterScript + variables.OnPreReportScript;
                             }
+                            else
+                                layoutName = variables.OnPreReportScript;
                         }
                         else
                             layoutName = variables.OnPreReportScript;
@@ -906,7 +908,7 @@ namespace AlveZa
                 ReportID = Env.GetRecordCount();
                 // ReportID is set before the definition loads. A preview layout from the client
                 // takes precedence over the stored payload.
-                Definition = this.clientLink.PreviewLayout == null ? ReadReportPayload() : this.clientLink.PreviewLayout;
+                Definition = this.clientLink?.PreviewLayout == null ? ReadReportPayload() : this.clientLink.PreviewLayout;
 
                 // The init method is built only when no OnInit handler is attached and the report
                 // defines one.
