@@ -409,7 +409,7 @@ namespace AlveZa
                             }
                         }
                         NavRecordBase parentDataSet = (parent == null) ? null : (OwnerReport.Env as NavReportContext).DataSetsById[parent.DataSetId];
-                        NavRecordRef parentRef = new NavRecordRef(record, parentDataSet.CurrentRecord);
+                        NavRecordRef parentRef = (parentDataSet == null) ? null : new NavRecordRef(record, parentDataSet.CurrentRecord);
                         NavReportContext.ByRefValue<NavRecordRef> recordRefHolder = new NavReportContext.ByRefValue<NavRecordRef>(recordRef);
                         // The sub-dataset is emptied before the codeunit runs. The rows it returns
                         // replace the old contents instead of adding to them.
