@@ -357,7 +357,7 @@ namespace AlveZa
                         else
                         {
                             var picture = image.ToImage();
-                            extra = BoxHeight < picture.Height * 100f / settings.GetPrintableWidth() ? picture.Height * 100 / settings.GetPrintableHeight() - BoxHeight : 0f;
+                            extra = BoxHeight < picture.Height * 100f / settings.GetPrintableHeight() ? picture.Height * 100f / settings.GetPrintableHeight() - BoxHeight : 0f;
                         }
                         // Extra height depends on vertical placement. Table cells and top-aligned
                         // content need all of it, centred content needs half, and any other

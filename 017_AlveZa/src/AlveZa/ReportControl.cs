@@ -419,9 +419,8 @@ namespace AlveZa
                         {
                             var image = imageBytes.ToImage();
                             // Pixels times 100 divided by resolution gives hundredths of an inch.
-                            // For example, 300 px at 150 dpi gives 200. The test uses the width
-                            // offset, while the height uses the height offset.
-                            extraHeight = Height2 < image.Height * 100f / printerSettings.GetWidthOffset()
+                            // For example, 300 px at 150 dpi gives 200.
+                            extraHeight = Height2 < image.Height * 100f / printerSettings.GetHeightOffset()
                                 ? image.Height * 100 / printerSettings.GetHeightOffset() - Height2
                                 : 0f;
                         }
