@@ -186,7 +186,7 @@ namespace AlveZa {
             internal string BuildSchemaText(string name, int languageId) {
                 // Only names ending in "Address2" are supported. Any other name throws.
                 if (name.EndsWith("Address2")) {
-                    string prefix = name.Substring(0, (name.Length - 7));
+                    string prefix = name.Substring(0, (name.Length - 8));
                     string phone;
                     string fax, email, payerId;
                     System.Text.StringBuilder builder = new System.Text.StringBuilder();
@@ -376,13 +376,14 @@ namespace AlveZa {
                                         result = FieldCaption(related, relatedMeta.FieldNo);
                                     }
                                     else {
-                                        related.ALGet(value);
-                                        if (relatedMeta.FieldClass ==
+                                        // A missing related record gives empty text.
+                                        bool found = related.ALGet(DataError.TrapError, value);
+                                        if (found && relatedMeta.FieldClass ==
                                             FieldClass.FlowField) {
                                             related.CalcFields(DataError.TrapError, new int[] { relatedMeta.FieldNo });
                                         }
 
-                                        result = related.GetFieldValue(relatedMeta.FieldNo).ToString();
+                                        result = found ? related.GetFieldValue(relatedMeta.FieldNo).ToString() : string.Empty;
                                     }
 
                                     if (ValueCache.Count<100) {
