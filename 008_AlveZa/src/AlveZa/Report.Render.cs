@@ -226,7 +226,7 @@ namespace AlveZa
                                 pdfDocumentProcessor.LoadDocument(memoryStreamDoc);
                                 // The processor counts pages from 1, while pageIndex counts from
                                 // 0.
-                                var image = pdfDocumentProcessor.CreateDXBitmap(pageIndex + 1, pdfViewerCommandInterpreterParameters).ConvertToGdiPlusImage();
+                                using var image = pdfDocumentProcessor.CreateDXBitmap(pageIndex + 1, pdfViewerCommandInterpreterParameters).ConvertToGdiPlusImage();
 
                                 // The caller's unit is restored before drawing, because the
                                 // destination rectangle is in inches.
@@ -241,7 +241,7 @@ namespace AlveZa
                     {
                         // The bitmap holds the destination at the chosen dpi, e.g. 4 in x 250 dpi
                         // = 1000 px. The size is truncated, so a fractional pixel is dropped.
-                        var pdfBox = new Bitmap((int)(destination.Width * dpiCount),
+                        using var pdfBox = new Bitmap((int)(destination.Width * dpiCount),
                             (int)(destination.Height * dpiCount));
                         pdfBox.SetResolution(dpiCount, dpiCount);
 
@@ -535,8 +535,13 @@ namespace AlveZa
                                         index3 == (int)(rectF.Height / imageHeight) ? rectF.Height - imageHeight * index3 : imageHeight);
                                     var rectangle = new RectangleF(0f, 0f, rectangle4.Width, rectangle4.Height);
                                     if (blockRedirect)
-                                        RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectangle4, null,
+                                    {
+                                        // Each tile is drawn from a fresh copy of the page, because RenderPage changes the page it draws.
+                                        var tileState = LoadDocumentState(bytesStream);
+                                        tileState.Document.Pages[0].Rotate = inputPage.Rotate;
+                                        RenderPage(thisAutoS, tileState, 0, mixedGraphics, rectangle4, null,
                                             false, bytesStream);
+                                    }
                                     else
                                         mixedGraphics.DrawImage(InputImage, rectangle4, rectangle,
                                             mixedGraphics.PageUnit);
@@ -684,6 +689,8 @@ namespace AlveZa
                     var base64 = Convert.ToBase64String(memoryStream.ToArray());
                     thisAutoS.RenderContext.WriteTextItem(this, base64, StringLookup.Get(1335173445), null, yOffset, null, DefaultForeColor,
                         BackColor2);
+                    mixedGraphics.Graphics.Dispose();
+                    bitmapImg.Dispose();
                 }
             }
 
