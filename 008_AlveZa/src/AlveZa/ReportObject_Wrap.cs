@@ -465,6 +465,8 @@ namespace AlveZa
                 SeekTo(0);
                 currentPage = 1;
                 copyIndex = 0;
+                pageScanEnd = 0;
+                lastPage = 0;
                 ApplyHeader(root);
             }
 
@@ -573,6 +575,8 @@ namespace AlveZa
                // run cost nothing extra.
                if (savePosition > pageScanEnd)
                {
+                    var saveCurrentPage = currentPage;
+                    var saveBlockEndPosition = blockEndPosition;
                     object currentObject;
                     while ((currentObject = ReadBlock()) != null)
                     {
@@ -597,6 +601,8 @@ namespace AlveZa
                     // A relative seek by the difference returns to savePosition, so the caller's
                     // next ReadBlock continues where it was.
                     reader.BaseStream.Seek(savePosition - reader.BaseStream.Position, SeekOrigin.Current);
+                    currentPage = saveCurrentPage;
+                    blockEndPosition = saveBlockEndPosition;
                     lastPage = maxPage;
                 }
                 else
