@@ -19,7 +19,7 @@ internal sealed partial class FileSignatures
         new FileSignature(new byte[] { 255, 254 }, ContentKind.UTF16, null),
         new FileSignature(Encoding.ASCII.GetBytes(StringLookup.Get(1335178214)), ContentKind.Image, ImageFormat.Gif),
         new FileSignature(new byte[] { 73, 73, 42 }, ContentKind.Image, ImageFormat.Tiff),
-        new FileSignature(new byte[] { 77, 77, 42 }, ContentKind.Image, ImageFormat.Tiff)
+        new FileSignature(new byte[] { 77, 77, 0, 42 }, ContentKind.Image, ImageFormat.Tiff)
     };
 
     private static Regex pattern = new Regex(StringLookup.Get(1335178195), RegexOptions.Compiled);

@@ -15,10 +15,10 @@ sealed class FileSignatures
     private static readonly byte[] HeaderUTF16LE = { 0xFF, 0xFE };
     private static readonly byte[] HeaderGif = Encoding.ASCII.GetBytes("GIF8");
     /// <summary>
-    /// TIFF begins with "II" or "MM" followed by 42, covering both byte orders.
+    /// TIFF begins with "II" followed by 42 or "MM" followed by 0 and 42, covering both byte orders.
     /// </summary>
     private static readonly byte[] HeaderTIFFLittleEndian = { 73, 73, 42 };
-    private static readonly byte[] HeaderTIFFBigEndian = { 77, 77, 42 };
+    private static readonly byte[] HeaderTIFFBigEndian = { 77, 77, 0, 42 };
 
     internal enum FileType
     {
