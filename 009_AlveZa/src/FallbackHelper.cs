@@ -238,7 +238,7 @@ namespace AlveZa
 			//
 			// https://stackoverflow.com/questions/9011956/regular-expression-to-split-command-line-with-quotations
 
-			Regex reg = new Regex(@"(?:""(?<filename>[^""]*)"".*)| (?<filename>[^""].*\.exe)(?:\s.*)?");
+			Regex reg = new Regex(@"(?:""(?<filename>[^""]*)"".*)|(?<filename>[^""].*\.exe)(?:\s.*)?");
 			Match match = reg.Match(s);
 
 			return match.Success ? match.Groups["filename"].Value : null;
