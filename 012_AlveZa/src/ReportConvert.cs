@@ -388,11 +388,11 @@ namespace AlveZa
                                 error_match = s >= 0;
                                 if (error_match)
                                 {
-                                    // Deletes from the interface keyword up to, but not including,
-                                    // the first closing brace after it, so each matched interface
-                                    // leaves a lone "}" behind. If no "}" follows, IndexOf returns
-                                    // -1 and the negative count makes Remove throw.
-                                    b = b.Remove(s, b.IndexOf('}', s) - s);
+                                    // Deletes from the interface keyword through the first closing
+                                    // brace after it, so no lone "}" is left behind. If no "}"
+                                    // follows, IndexOf returns -1 and the negative count makes
+                                    // Remove throw.
+                                    b = b.Remove(s, b.IndexOf('}', s) - s).Remove(s, 1);
                                 }
                             } while (error_match);
                         }
