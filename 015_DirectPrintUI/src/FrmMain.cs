@@ -962,7 +962,7 @@ namespace DirectPrintUI
             }
 
             var serviceController = new ServiceController("AlveZaDirectPrintService");
-            if (serviceController == null)
+            if (serviceController == null || !ServiceHelper.DoesServiceExist())
             {
                 MessageBox.Show(this, "Unable to check the status of the service.", "Check Service Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -1044,16 +1044,32 @@ namespace DirectPrintUI
 
         private void InstallAsService()
         {
-            var process = Process.Start(new ProcessStartInfo
+            Process process;
+            try
             {
-                FileName = ServiceExecutable.FullName,
-                Arguments = "/INSTALL",
-                WorkingDirectory = ServiceExecutable.DirectoryName,
-                Verb = "runas"
-            });
+                process = Process.Start(new ProcessStartInfo
+                {
+                    FileName = ServiceExecutable.FullName,
+                    Arguments = "/INSTALL",
+                    WorkingDirectory = ServiceExecutable.DirectoryName,
+                    Verb = "runas"
+                });
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                if (ex.NativeErrorCode == 1223)
+                {
+                    // The operation was canceled by the user.
+                    return;
+                }
+                else
+                {
+                    throw;
+                }
+            }
 
             // A wait of at most 60 s blocks the UI thread. The install runs elevated through
-            // runas, and Process.Start throws if the prompt is declined.
+            // runas; a declined prompt returns above without a message.
             if (process.WaitForExit(60000))
             {
                 if (process.ExitCode == 0)
@@ -1083,13 +1099,29 @@ namespace DirectPrintUI
 
         private void BtnUninstallService_Click(object sender, EventArgs e)
         {
-            var process = Process.Start(new ProcessStartInfo
+            Process process;
+            try
             {
-                FileName = ServiceExecutable.FullName,
-                Arguments = "/UNINSTALL",
-                WorkingDirectory = ServiceExecutable.DirectoryName,
-                Verb = "runas"
-            });
+                process = Process.Start(new ProcessStartInfo
+                {
+                    FileName = ServiceExecutable.FullName,
+                    Arguments = "/UNINSTALL",
+                    WorkingDirectory = ServiceExecutable.DirectoryName,
+                    Verb = "runas"
+                });
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                if (ex.NativeErrorCode == 1223)
+                {
+                    // The operation was canceled by the user.
+                    return;
+                }
+                else
+                {
+                    throw;
+                }
+            }
 
             if (process.WaitForExit(60000))
             {
