@@ -74,6 +74,7 @@ namespace DirectPrintUI
                     ReferenceLoopHandling = ReferenceLoopHandling.Ignore
                 });
 
+                System.IO.Directory.CreateDirectory(@"c:\temp");
                 System.IO.File.WriteAllText(@"c:\temp\settings-before.json", sjson);
                 System.IO.File.WriteAllText(@"c:\temp\settings-after.json", sjson2);
                 System.IO.File.WriteAllText(@"c:\temp\devmode-before.json", devMode);
