@@ -158,7 +158,7 @@ namespace AlveZa
                 // Adds 7, the length of "BEGIN\r\n", so the call lands on the first line of the
                 // body. Without "BEGIN\r\n" IndexOf gives -1 and the insert goes at index 6.
                 i = p.Value.IndexOf("BEGIN\r\n") + 7;
-                ReplaceProperty(p.Name, p.Value.Insert(i, "  " + FunctionCall + "\r\n" + FunctionCall));
+                ReplaceProperty(p.Name, p.Value.Insert(i, "  " + FunctionCall + "\r\n"));
             }
             else //procedure is postevent AND not have the FORNAVSIGNATURE
             {
@@ -274,7 +274,7 @@ namespace AlveZa
                                 l.AppendFormat(";\r\n{0}{1}", Utils.CreateIndent(p.Name.Length + 2), c[i]);
                             }
                             else
-                                l.AppendFormat("{0}", c[i]);
+                                l.AppendFormat(";{0}", c[i]);
 
                         }
                         l.Append(";\r\n");
