@@ -29,15 +29,15 @@ namespace TalraRen
             /// <summary>
             /// Each version part is padded to 10 digits so the dictionary's string order follows
             /// numeric order. For example, 2.10 gives "0000000002.0000000010..." and sorts after
-            /// 2.9's "0000000002.0000000009...". Revision goes before Build in the key, so it is
+            /// 2.9's "0000000002.0000000009...". Build goes before Revision in the key, so it is
             /// compared first.
             /// </summary>
             public static string GetKey(AddIn addin)
             {
                 return addin.Version.Major.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
                     addin.Version.Minor.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
-                    addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
-                    addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
+                    addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
+                    addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
             }
 
         }
