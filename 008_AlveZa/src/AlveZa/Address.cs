@@ -348,11 +348,12 @@ namespace AlveZa
                         // Inside a group the outer separator is replaced by an empty one, so
                         // members are joined only by the group's separators. isFirst is shared
                         // with the top level.
+                        int memberStart = StringBuild.Length;
                         AppendFormatField(StringBuild, prefix, fieldType, string.Empty, format.Delimiter, ref isFirst);
-                        if (StringBuild.Length != length)
+                        if (StringBuild.Length != memberStart)
                         {
-                            // After the group has produced text, each further member adds its
-                            // separator. A blank separator falls back to a shared default.
+                            // A member that produced text adds its separator, so empty members
+                            // add none. A blank separator falls back to a shared default.
                             StringBuild.Append(string.IsNullOrEmpty(customFormatLine.Separator) ? StringLookup.gp(1335171269) : customFormatLine.Separator);
                         }
                     }

@@ -124,10 +124,11 @@ namespace AlveZa
                     foreach (var line in field.LineFormat)
                     {
                         element = (FieldKind)line.FieldNo;
+                        var fieldStart = b.Length;
                         OutputField(b, pre, element, string.Empty, ca.Suffix, ref skipSeparator);
                         // The default separator is used when a line entry leaves its separator
                         // null or empty.
-                        if (b.Length != oldLength)
+                        if (b.Length != fieldStart)
                             b.Append(string.IsNullOrEmpty(line.Separator) ? ResourceStrings.gp(1812819748) : line.Separator);
                     }
                     // Inserting at oldLength puts the line break ahead of the line's own content.
