@@ -1415,7 +1415,7 @@ namespace AlveZa
                                 // Copies the column onto the nearest earlier row of each ancestor
                                 // in turn. It stops as soon as an ancestor row already has the
                                 // key, so a value closer to the root is never overwritten.
-                                for (int i = pos - 1; i >= 0; i--)
+                                for (int i = pos - 1; i >= 0 && dataItem.Parent != null; i--)
                                 {
                                     if (rows[i].DataItemId == dataItem.Parent.DataItemId)
                                     {
@@ -1548,11 +1548,9 @@ namespace AlveZa
                         {
                             throw new Exception(StringTable.gp(1812795923) + dataItem.Parent.DataItemId + StringTable.gp(1812795969));
                         }
-                        // Shifts the rows from target onward right by count, so the block can be
-                        // written in front of them. This copy only matches a move when the block
-                        // sits directly after the rows it jumps over, that is when target + count
-                        // equals pos.
-                        Array.Copy(DataSet, target, DataSet, target + count, count);
+                        // Shifts the rows from target up to pos right by count, so the block can be
+                        // written in front of them.
+                        Array.Copy(DataSet, target, DataSet, target + count, pos - target);
                         block.CopyTo(DataSet, target);
                     }
                 }
