@@ -1251,9 +1251,9 @@ namespace AlveZa
                 }
             set
                 {
-                    // Switching output on with an empty file name picks a default file name first,
+                    // Switching output on without a file name picks a default file name first,
                     // which also opens the writer.
-                    if (value && OutputFileName == string.Empty)
+                    if (value && string.IsNullOrEmpty(OutputFileName))
                         OutputFileName = Report.CreateTempFilePath(StringLookup.gp(1335175448), string.Empty, StringLookup.gp(1335175428));
                     showOutput = value;
                 }
@@ -1335,15 +1335,13 @@ namespace AlveZa
                 WriteElement(Element.Post);
                 this.Close();
             }
-            /// <summary>
-            /// Closing does not null the writer, so later writes still reach a closed writer.
-            /// </summary>
             public void Close()
             {
                 if (xmlWriter != null)
                 {
                     xmlWriter.Flush();
                     xmlWriter.Close();
+                    xmlWriter = null;
                 }
             }
             /// <summary>

@@ -750,7 +750,7 @@ namespace AlveZa
                 {
                     // Switching output on without a file name first creates a default temp path.
                     // Setting OutputFileName opens the writer at once.
-                    if (value && OutputFileName == string.Empty)
+                    if (value && string.IsNullOrEmpty(OutputFileName))
                         OutputFileName = BuildTempFilePath(ResourceStrings.GetString(1812807140)/*@"\AlveZaReports.xml"*/, string.Empty, ResourceStrings.GetString(1812806928)/*@"tmp"*/);
                     showOutput = value;
                 }
@@ -863,6 +863,7 @@ namespace AlveZa
                 {
                     writer.Flush();
                     writer.Close();
+                    writer = null;
                 }
             }
 
@@ -1113,7 +1114,7 @@ namespace AlveZa
                             using (Microsoft.Dynamics.Nav.Runtime.NavRecord local1 = new Microsoft.Dynamics.Nav.Runtime.NavRecord((Microsoft.Dynamics.Nav.Runtime.NavReport)Report2.Context.CurrentView, 2000000185, 0))
                             {
                                 local1.ALSetRange(2, (Microsoft.Dynamics.Nav.Runtime.NavValue)new Microsoft.Dynamics.Nav.Runtime.NavGuid(mediaId));
-                                if (local1.ALFindFirst(0))
+                                if (local1.ALFindFirst(Microsoft.Dynamics.Nav.Types.DataError.TrapError))
                                 {
                                     local1.ALCalcFields(new int[1] {3});
                                     return
