@@ -292,9 +292,9 @@ namespace AlveZa
                 // number only. Security filtering is ignored either way.
                 var r = bao.Record.IsTemporary ? new global::Microsoft.Dynamics.Nav.Runtime.NavRecord(bao.Record.Parent, bao.Record.ObjectId.ObjectNumber, bao.Record.MetaTable, bao.Record.IsTemporary, bao.Record, bao.Record.CompanyName, global::Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Ignored) : new global::Microsoft.Dynamics.Nav.Runtime.NavRecord(bao.Record.Parent, bao.Record.ObjectId.ObjectNumber, global::Microsoft.Dynamics.Nav.Runtime.SecurityFiltering.Ignored);
                 // Stepping the copy leaves the script's record at its current position. ALNext
-                // returns the number of records moved, so only exactly 1 makes the result true.
+                // returns the number of records moved, so any result other than 1 makes the result true.
                 r.ALCopy(bao.Record, bao.Record.IsTemporary);
-                var retVal = ((r.ALNext() == 1));
+                var retVal = ((r.ALNext() != 1));
                 // The copy is disposed before returning so it does not outlive this call.
                 r.Dispose();
                 return retVal;
