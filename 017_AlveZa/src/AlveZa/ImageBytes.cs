@@ -66,7 +66,7 @@ namespace AlveZa
                 using (BinaryWriter w = new BinaryWriter(ms))
                 {
                     //Write header file
-                    w.Write(Encoding.ASCII.GetBytes(RdlContext.ImageBytesHeaderFile));
+                    w.Write(Convert.FromBase64String(RdlContext.ImageBytesHeaderFile));
                     Write(w);
                 }
                 // ToArray runs after the writer is disposed, so its data is flushed. MemoryStream
