@@ -47,8 +47,8 @@ namespace AlveZa
 					if (typeValue != StringTable.gp(1812850975) && typeValue != StringTable.gp(1812850995))
 					{
 						// The type is the text between a 6-character prefix and a 4-character
-						// suffix; a typeValue shorter than 6 characters makes Substring throw.
-						if (typeValue != null && typeValue.Substring(0, 6) == StringTable.gp(1812850980))
+						// suffix; a typeValue shorter than 6 characters takes the other branch.
+						if (typeValue != null && typeValue.Length >= 6 && typeValue.Substring(0, 6) == StringTable.gp(1812850980))
 						{
 							type = typeValue.Substring(6, (typeValue.Length - 6) - 4);
 							if (type == StringTable.gp(1812849338))
@@ -103,10 +103,10 @@ namespace AlveZa
 								{
 									foreach (XmlNode dataItemNode in node.ChildNodes)
 									{
-										// Empty child nodes are ignored, so an element with only
-										// attributes and no content is never applied as section
-										// properties.
-										if (!dataItemNode.HasChildNodes)
+										// Empty child nodes are ignored, except the section
+										// properties element, which carries only attributes and
+										// no content.
+										if (!dataItemNode.HasChildNodes && dataItemNode.Name != StringTable.gp(1812850788))
 											continue;
 										string childName = dataItemNode.Name;
 										if (childName == StringTable.gp(1812849781))
