@@ -89,12 +89,12 @@ namespace AlveZa
                                         // same file reuse the cached document and skip the merge.
                                         if (!RDLCFileCache.TryGetValue(Split[0], out ModelChangesDocument))
                                         {
-                                            // The second argument concatenates ".xml" with the
-                                            // linked id, so a part of "42" becomes ".xml42". A
+                                            // The second argument appends ".xml" to the linked
+                                            // id, so a part of "42" becomes "42.xml". A
                                             // null result skips this relationship without caching
                                             // it, so the same file is tried again for the next
                                             // relationship.
-                                            ModelChangesDocument = LoadReportXml(Split[0], string.Concat(".xml", Split[1]), OpenDesigner);
+                                            ModelChangesDocument = LoadReportXml(Split[0], string.Concat(Split[1], ".xml"), OpenDesigner);
                                             if (ModelChangesDocument == null)
                                                 continue;
 
