@@ -814,7 +814,7 @@ namespace AlveZa
                     {
                         // Excel output that produced a file is passed to the client viewer and
                         // then deleted. An Item2 of null means there is nothing to show.
-                        viewHandler(BuildOutputFileName(Name + prqq.Item1), string.Empty, prqq.Item2);
+                        viewHandler?.Invoke(BuildOutputFileName(Name + prqq.Item1), string.Empty, prqq.Item2);
                         File.Delete(prqq.Item2);
                     }
                 }
