@@ -451,21 +451,21 @@ namespace AlveZa
                                 else
                                 {
                                     // The related record is read by the current value as its whole
-                                    // key, with no error trapping.
-                                    related.ALGet(new NavValue[]
+                                    // key. A missing record gives empty text.
+                                    bool found = related.ALGet(DataError.TrapError, new NavValue[]
                                     {
                                         value
                                     });
                                     // FlowFields hold no stored value and must be calculated
                                     // before they are read.
-                                    if (relatedField.FieldClass == FieldClass.FlowField)
+                                    if (found && relatedField.FieldClass == FieldClass.FlowField)
                                     {
                                         related.CalcFields(DataError.TrapError, new int[]
                                         {
                                             relatedField.FieldNo
                                         });
                                     }
-                                    result = related.GetFieldValue(relatedField.FieldNo).ToString();
+                                    result = found ? related.GetFieldValue(relatedField.FieldNo).ToString() : string.Empty;
                                 }
                                 if (this.FieldValueCache.Count < 100)
                                 {
