@@ -957,8 +957,8 @@ namespace AlveZa
                                         value1n = AddressRecord.ALFieldCaption(mm.FieldNo);
                                     else
                                     {
-                                        AddressRecord.ALGet(new NavValue[] { fieldValue });
-                                        value1n = AddressRecord.GetFieldValue(mm.FieldNo).ToString();
+                                        // A missing related record gives empty text.
+                                        value1n = AddressRecord.ALGet(DataError.TrapError, new NavValue[] { fieldValue }) ? AddressRecord.GetFieldValue(mm.FieldNo).ToString() : string.Empty;
                                     }
                                     if (FieldAliases.Count < 100)
                                         FieldAliases.Add(AddressField + "-" + (IsOption ? "<TRUE>" : fieldValueString) + "-" + FieldNo, value1n);

@@ -33,11 +33,11 @@ namespace AlveZa
                 foreach (var c in columns)
                 {
                     // A column whose name begins with "$SubRecord#" carries a sub-record id,
-                    // parsed from character 15 onward, which replaces the item Id as DataItemIndex
-                    // and is kept out of columnMap. Text of 15 characters or fewer makes Substring
-                    // throw, and one that does not parse as an int falls through to the else
+                    // parsed from the text after the prefix, which replaces the item Id as DataItemIndex
+                    // and is kept out of columnMap. A name whose remaining text does not parse as an
+                    // int falls through to the else
                     // branch and lands in columnMap.
-                    if (c.Name.ToString().StartsWith("$SubRecord#") && int.TryParse(c.Name.ToString().Substring(15), out int id))
+                    if (c.Name.ToString().StartsWith("$SubRecord#") && int.TryParse(c.Name.ToString().Substring("$SubRecord#".Length), out int id))
                     {
                         this.DataItemIndex = id;
                     }
@@ -181,10 +181,9 @@ namespace AlveZa
                             }
                         }
 
-                        // When no parent is found, dataset2 stays null and the next line throws a
-                        // NullReferenceException.
+                        // When no parent is found, dataset2 stays null and so does the parent reference.
                         AddressRecord dataset2 = parent == null ? null : (this.Owner.Backend as DesignerHost).TableViewCache[parent.DataSetId];
-                        NavRecordRef w = new NavRecordRef(l, dataset2.Record);
+                        NavRecordRef w = dataset2 == null ? null : new NavRecordRef(l, dataset2.Record);
                         tmpList = new DesignerHost.ByRefHolder<NavRecordRef>(v);
                         // The target record is emptied before the lookup, so it holds only rows
                         // returned by this call.
