@@ -89,6 +89,7 @@ namespace AlveZa {
           var    pageSettings = BuildPageSettings();
           double paperWidth   = IsLandscape ? pageSettings.PaperSize.GetExactHeight() : pageSettings.PaperSize.GetExactWidth();
           double paperHeight  = IsLandscape ? pageSettings.PaperSize.GetExactWidth() : pageSettings.PaperSize.GetExactHeight();
+          using var  signingCertificate = SignatureSettings != null ? new X509Certificate2() : null;
           using var  processor = new PdfDocumentProcessor();
           var        options   = new PdfCreationOptions();
           // Embedded e-invoice data forces PDF/A-3b, the PDF/A level that allows embedded files,
@@ -134,10 +135,10 @@ namespace AlveZa {
               certificateLength = publicKeyCrtMemoryStream.Length;
               stage             = ResourceStrings.gp(1812802366);
 
-              var certificate = new X509Certificate2();
-              // The key is imported into the machine store and persisted, which needs write access
-              // to that store under the process account.
-              certificate.Import(publicKeyCrtMemoryStream.ToArray(), SignatureSettings.Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+              var certificate = signingCertificate;
+              // The key is imported into the machine store for the lifetime of the certificate,
+              // which needs write access to that store under the process account.
+              certificate.Import(publicKeyCrtMemoryStream.ToArray(), SignatureSettings.Password, X509KeyStorageFlags.MachineKeySet);
 
               var signer = new Pkcs7Signer(certificate);
               stage = ResourceStrings.gp(1812802391);
