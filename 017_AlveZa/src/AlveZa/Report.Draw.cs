@@ -601,6 +601,7 @@ namespace AlveZa
                     output.PageUnit = pageUnit;
                     RectangleF sourceRect = new RectangleF(0f, 0f, bounds.Width, bounds.Height);
                     output.DrawImage(bitmap, bounds, sourceRect, GraphicsUnit.Inch);
+                    bitmap.Dispose();
                 }
                 else if (output.Mode == MixedGraphics.RenderModes.Pdf)
                 {
