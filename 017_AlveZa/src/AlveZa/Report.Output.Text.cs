@@ -1111,7 +1111,7 @@ namespace AlveZa
                 fontsize *= 2.8346457f;
                 break;
               case "in":
-                fontsize /= 72f;
+                fontsize *= 72f;
                 break;
               }
 
