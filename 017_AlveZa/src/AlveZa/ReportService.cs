@@ -603,6 +603,8 @@ namespace AlveZa
                 this.SetPosition(0);
                 this.pageNo = 1;
                 this.CopyNo = 0;
+                this.lastPosition = 0;
+                this.cachedPage = 0;
                 this.ApplyHeader(bhf);
             }
             ///<summary>
@@ -763,6 +765,7 @@ namespace AlveZa
                 // already scanned. Otherwise the page count cached by the previous scan is reused.
                 if (position > this.lastPosition)
                 {
+                    int savedPageNo = this.pageNo;
                     object o;
                     while ((o = this.ReadNextRecord()) != null)
                     {
@@ -790,9 +793,10 @@ namespace AlveZa
                         this.lastPosition = this.reader.BaseStream.Position;
                     }
                     // Seeks back by a relative offset to where the scan started, so the caller's
-                    // next ReadNextRecord continues from the same record. The scan itself also
-                    // moved pageNo through ReadNextRecord.
+                    // next ReadNextRecord continues from the same record. The pageNo moved by the
+                    // scan through ReadNextRecord is restored as well.
                     this.reader.BaseStream.Seek(position - this.reader.BaseStream.Position, System.IO.SeekOrigin.Current);
+                    this.pageNo = savedPageNo;
                     this.cachedPage = num;
                 }
                 else
@@ -993,7 +997,7 @@ namespace AlveZa
                 {
                     if (c)
                         return this.GetWrappedText(b);
-                    obj = this.GetFieldObject(ResourceStrings.gp(1812803198), false);
+                    obj = this.GetFieldObject(b, false);
                     if (!(obj.ToString() == string.Empty))
                         return obj;
                     return this.Context.bii(b);
