@@ -50,7 +50,8 @@ namespace AlveZa
             }
 
             // If no entry matches, j equals Items.Count and the first printer is selected instead.
-            listBoxPrinters.SelectedIndex = j < listBoxPrinters.Items.Count ? j : 0;
+            if (listBoxPrinters.Items.Count > 0)
+                listBoxPrinters.SelectedIndex = j < listBoxPrinters.Items.Count ? j : 0;
         }
 
         public string SelectedPrinter
