@@ -255,9 +255,9 @@ internal sealed partial class SheetExporter
             for (int index = 0; index < name.Length; ++index)
             {
                 // The first character must be a letter or underscore; later characters may also be
-                // digits, commas or dots. Replace rewrites every occurrence, so a disallowed first
+                // digits or dots. Replace rewrites every occurrence, so a disallowed first
                 // character such as '1' also turns later '1's into '_', e.g. "1a1" becomes "_a_".
-                if (index == 0 ? !char.IsLetter(name[0]) && name[0] != '_' : !char.IsLetterOrDigit(name[index]) && name[index] != '_' && name[index] != ',' && name[index] != '.')
+                if (index == 0 ? !char.IsLetter(name[0]) && name[0] != '_' : !char.IsLetterOrDigit(name[index]) && name[index] != '_' && name[index] != '.')
                     name = name.Replace(name[index], '_');
             }
         }

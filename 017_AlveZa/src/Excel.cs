@@ -75,9 +75,9 @@ internal sealed partial class WorksheetExporter
             for (int i = 0; i < name.Length; ++i)
             {
                 // The first character must be a letter or underscore; later ones may also be
-                // digits, commas or dots. Replace rewrites all copies of the offending character,
+                // digits or dots. Replace rewrites all copies of the offending character,
                 // including in the first position.
-                if (!(i == 0 ? char.IsLetter(name[0]) || (name[0] == '_') : char.IsLetterOrDigit(name[i]) || (name[i] == '_') || (name[i] == ',') || (name[i] == '.')))
+                if (!(i == 0 ? char.IsLetter(name[0]) || (name[0] == '_') : char.IsLetterOrDigit(name[i]) || (name[i] == '_') || (name[i] == '.')))
                 {
                     name = name.Replace(name[i], '_');
                 }
