@@ -80,7 +80,7 @@ internal sealed partial class SpreadsheetExporter
         {
             this.workbook.LoadDocument(Template);
         }
-        // The update opened here is not closed in this method.
+        // The update opened here stays open while sheets are filled; Finish closes it.
         this.workbook.BeginUpdate();
         this.workbook.Unit = DevExpress.Office.DocumentUnit.Point;
 
@@ -178,6 +178,7 @@ internal sealed partial class SpreadsheetExporter
                         worksheet.Pictures.AddPicture(Resources.Trial, worksheet.GetDataRange().Offset(5, 0), true);
                 }
 
+            workbook.EndUpdate();
             // Recalculates every formula before export so the output shows current values.
             workbook.CalculateFullRebuild();
             switch (reportLayout)

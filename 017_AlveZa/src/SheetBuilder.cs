@@ -158,6 +158,7 @@ internal sealed partial class SheetBuilder
                     }
                 }
             }
+            workbook.EndUpdate();
             // Formulas are fully recalculated before export so the written values are current.
             workbook.CalculateFullRebuild();
             switch (outputFormat)
