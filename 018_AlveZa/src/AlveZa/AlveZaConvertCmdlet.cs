@@ -351,9 +351,9 @@ namespace AlveZa
         {
             foreach (XmlNode node in nodeList)
             {
-                // Text and other nodes without attributes have a null Attributes collection, so
-                // the list passed in must hold elements only.
-                if (node.Attributes.GetNamedItem("xmlns") != null)
+                // Text and other nodes without attributes have a null Attributes collection and
+                // are skipped here.
+                if (node.Attributes?.GetNamedItem("xmlns") != null)
                 {
                     node.Attributes.RemoveNamedItem("xmlns");
                 }
@@ -371,7 +371,7 @@ namespace AlveZa
         /// </summary>
         private void ImportReportUsagesIn(XmlDocument controlsDefinition, Dictionary<string, XmlDocument> masterReports)
         {
-            var nodes = controlsDefinition.SelectNodes("//MyNamespace:ReportUsage[@MasterReport]");
+            var nodes = controlsDefinition.SelectNodes("//*[local-name()='ReportUsage'][@MasterReport]");
 
             string[] ids;
             
@@ -408,7 +408,7 @@ namespace AlveZa
                                 // markup carries no namespace declaration.
                                 if (attr.Name != "type"  && attr.Name != "MasterReport" && attr.Name != "xmlns")
                                 {
-                                    node.Attributes.SetNamedItem(attr);
+                                    node.Attributes.SetNamedItem(node.OwnerDocument.ImportNode(attr, true));
                                 }
                             }
                             if (node.HasChildNodes)
@@ -615,7 +615,7 @@ namespace AlveZa
 
                                 if (this.RemoveMasterReference)
                                 {
-                                    XmlNodeList nodesToRemoveMasterReference = ControlsDefinition.SelectNodes("//MyNamespace:ReportUsage[@MasterReport]");
+                                    XmlNodeList nodesToRemoveMasterReference = ControlsDefinition.SelectNodes("//*[local-name()='ReportUsage'][@MasterReport]");
 
                                     if (nodesToRemoveMasterReference.Count > 0)
                                     {
@@ -629,7 +629,7 @@ namespace AlveZa
 
                                 if (this.ImportCaptions != null || this.ExportCaptions != null)
                                 {
-                                    foreach (XmlNode n in ControlsDefinition.SelectNodes("//MyNamespace:ClassicCaption"))
+                                    foreach (XmlNode n in ControlsDefinition.SelectNodes("//*[local-name()='ClassicCaption']"))
                                     {
                                         string name = n.Attributes["TempName"].Value;
                                         XmlNode handleAttribute = n.Attributes["Handle"];
