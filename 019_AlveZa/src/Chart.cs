@@ -123,13 +123,17 @@ namespace AlveZa
             try
             {
                 Chart Cht = new Chart(new Size((int)(BoxF.Width*g.DpiX), (int)(BoxF.Height*g.DpiY)), Properties, Set);            
-                // Fonts are scaled from 96 dpi to the device: 300 dpi gives 3.125.
-                Cht.Control.ScaleFont(g.DpiY / 96.0F);
+                using (Cht.Control)
+                {
+                    // Fonts are scaled from 96 dpi to the device: 300 dpi gives 3.125.
+                    Cht.Control.ScaleFont(g.DpiY / 96.0F);
 
-                MemoryStream MS = new MemoryStream();
-                Cht.Control.ExportToImage(MS, ImageFormat.Bmp);
+                    MemoryStream MS = new MemoryStream();
+                    Cht.Control.ExportToImage(MS, ImageFormat.Bmp);
+                    MS.Position = 0;
 
-                g.DrawImage(Image.FromStream(MS), BoxF);
+                    g.DrawImage(Image.FromStream(MS), BoxF);
+                }
             }
             catch (Exception Ex)
             {
