@@ -38,7 +38,7 @@ namespace AlveZa
         }
 
         /// <summary>
-        /// A dotted name walks down one property per segment. When that property is declared by a
+        /// A dotted name walks down one property per segment. When that property is a
         /// Collection&lt;T&gt;, each call builds a new T with its parameterless constructor, adds
         /// it to the collection and applies the rest of the name to that new item.
         /// </summary>
@@ -51,9 +51,9 @@ namespace AlveZa
                 if (Prop != null)
                 {
                     object Obj;
-                    if (Prop.DeclaringType.IsGenericType && Prop.DeclaringType.GetGenericTypeDefinition() == typeof(Collection<>))
+                    if (Prop.PropertyType.IsGenericType && Prop.PropertyType.GetGenericTypeDefinition() == typeof(Collection<>))
                     {
-                        Obj = Prop.DeclaringType.GetGenericArguments()[0].GetConstructor(Type.EmptyTypes).Invoke(null);
+                        Obj = Prop.PropertyType.GetGenericArguments()[0].GetConstructor(Type.EmptyTypes).Invoke(null);
                         Type[] Types = new Type[] { Obj.GetType() };
                         object Target = Prop.GetValue(o, null);
                         MethodInfo Method = Target.GetType().GetMethod("Add", Types);
@@ -89,7 +89,7 @@ namespace AlveZa
                             Size = Splitted[pos].Substring(0,Splitted[pos].Length - "pt".Length);
                             break;
                         }
-                        if (pos != 0) Family += ",";
+                        if (pos == 0) Family = ""; else Family += ",";
                         Family += Splitted[pos];
                     }
                     pos++;
