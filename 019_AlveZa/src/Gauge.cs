@@ -144,8 +144,15 @@ namespace AlveZa
             // shows 0.
             float.TryParse(Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out Value);
 
-            Bitmap B = G.Draw(Value,g);
-            g.DrawImage(B, BoxF);
+            try
+            {
+                Bitmap B = G.Draw(Value,g);
+                g.DrawImage(B, BoxF);
+            }
+            finally
+            {
+                G.Control.Dispose();
+            }
         }
     }
 }

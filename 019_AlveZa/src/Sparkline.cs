@@ -126,8 +126,11 @@ namespace AlveZa
         {
             // BoxF is in inches. Pixels are inches times the device DPI.
             Sparkline SparkLine = new Sparkline(new Size((int)(BoxF.Width * g.DpiX), (int)(BoxF.Height * g.DpiY)), Properties);            
-            Bitmap B = SparkLine.Draw(Set);
-            g.DrawImage(B, BoxF);
+            using (SparkLine.Control)
+            {
+                Bitmap B = SparkLine.Draw(Set);
+                g.DrawImage(B, BoxF);
+            }
         }
     }
 }
