@@ -56,8 +56,8 @@ namespace AlveZa
                     {
                         uint val;
                         bool HasHashTab = color[0] == '#';
-                        // "#RRGGBB" holds no alpha byte, so a back color given this way gets alpha
-                        // 0. Plain decimal text is parsed with the current culture.
+                        // "#RRGGBB" holds no alpha byte, so it is opaque. Plain decimal text is
+                        // parsed with the current culture.
                         if (HasHashTab && color.Length != 7 ||
                             !uint.TryParse(HasHashTab ? color.Substring(1) : color, HasHashTab ? NumberStyles.HexNumber : NumberStyles.Integer, CultureInfo.CurrentCulture, out val))
                         {   // if can't parse then assign WHITE for backgounr or BLACK for any other color.
@@ -65,7 +65,7 @@ namespace AlveZa
                         }
                         else
                         {
-                            int alpha = andAlpha ? (byte)((val >> 24) & 0xff) : 255;
+                            int alpha = andAlpha && !HasHashTab ? (byte)((val >> 24) & 0xff) : 255;
                             int red = (byte)((val >> 16) & 0xff);
                             int green = (byte)((val >> 8) & 0xff);
                             int blue = (byte)(val & 0xff);

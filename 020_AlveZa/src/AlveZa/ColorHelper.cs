@@ -55,9 +55,9 @@ namespace AlveZa
                     ret = backgorund ? System.Drawing.Color.White : System.Drawing.Color.Black;
                     return ret;
                 }
-                // Only background colours take alpha from the top byte; others are always opaque.
-                // For example, "4278190335" (0xFF0000FF) is opaque blue.
-                var A = backgorund ? (byte)((val & 0xFF000000) >> 24) : 255;
+                // Only decimal background colours take alpha from the top byte; others are always
+                // opaque. For example, "4278190335" (0xFF0000FF) is opaque blue.
+                var A = backgorund && !isHTML ? (byte)((val & 0xFF000000) >> 24) : 255;
                 var R = (byte)((val & 0x00FF0000) >> 16);
                 var G = (byte)((val & 0x0000FF00) >> 8);
                 var B = (byte)((val & 0x000000FF) >> 0);

@@ -67,10 +67,9 @@ namespace AlveZa
                 {
                     return IsBack ? Color.White : Color.Black;
                 }
-                // Foreground colours are always opaque. Background colours take alpha from the top
-                // byte, which is 0 for "#RRGGBB", so "#FF0000" gives A=0. Decimal "2130739200"
-                // gives A=127, G=128.
-                int A = IsBack ? (byte)((ucolor >> 24) & 255) : 255;
+                // Foreground colours and "#RRGGBB" are always opaque. Other background colours take
+                // alpha from the top byte: "#7F008000" or decimal "2130739200" gives A=127, G=128.
+                int A = IsBack && !(hash && color.Length == 7) ? (byte)((ucolor >> 24) & 255) : 255;
                 int R = (byte)((ucolor >> 16) & 255);
                 int G = (byte)((ucolor >> 8) & 255);
                 int B = (byte)((ucolor) & 255);
