@@ -108,7 +108,7 @@ namespace AlveZa
 
             for (int i = 0; i < PaperSizes.Length; i++)
             {
-                if (PaperSizes[i].PaperName.ToUpper() == paperName)
+                if (PaperSizes[i].PaperName.Replace(" ", "").ToUpper() == paperName)
                     return PaperSizes[i];
             }
             foreach (PaperSize ps1 in ps.PaperSizes)
