@@ -32,7 +32,7 @@ namespace TalraRen
             /// </summary>
             public static string GetKey(AddIn addin)
             {
-                return addin.Version.Major.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Minor.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
+                return addin.Version.Major.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Minor.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." + addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
             }
         }
         public class AddInDictionary : SortedDictionary<string, AddIns.AddIn>
