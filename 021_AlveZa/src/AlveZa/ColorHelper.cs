@@ -56,9 +56,9 @@ namespace AlveZa
 
                 // now it is a number like #abc or #7F008000
                 bool hash = color[0] == '#';
-                // With '#', only six hex digits are accepted; any other length gets the default
+                // With '#', six or eight hex digits are accepted; any other length gets the default
                 // colour.
-                if (hash && color.Length != 7)
+                if (hash && color.Length != 7 && color.Length != 9)
                 {
                     return IsBack ? Color.White : Color.Black;
                 }
