@@ -61,8 +61,8 @@ namespace TalraRen
             {
                 return addin.Version.Major.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
                     addin.Version.Minor.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
-                    addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
-                    addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
+                    addin.Version.Build.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0') + "." +
+                    addin.Version.Revision.ToString(CultureInfo.InvariantCulture).PadLeft(10, '0');
             }
         }
 
