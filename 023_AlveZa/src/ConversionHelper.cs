@@ -156,7 +156,7 @@ namespace AlveZa {
                                     foreach (XmlAttribute attr in n.Attributes) {
                                         newnode.Attributes.Append((XmlAttribute)attr.Clone());
                                     }
-                                    foreach (XmlNode n2 in n.ChildNodes) {
+                                    foreach (XmlNode n2 in n.ChildNodes.Cast<XmlNode>().ToList()) {
                                         newnode.AppendChild(n2);
                                     }
                                     parent.InsertBefore(newnode, n);
