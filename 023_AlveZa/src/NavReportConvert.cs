@@ -3162,7 +3162,7 @@ namespace AlveZa
                                 Sections.Add(NextSection);
                         }
                         DataItems.Add(new DataItem(Sections, GetProperties(DataItemProps, 8), NavFieldTableRef));
-                        Offset = SectionsBlock.NextLineNo();
+                        Offset = SectionsBlock != null ? SectionsBlock.NextLineNo() : DataItemProps.NextLineNo();
                     }
                     LineNo = FindBlock(DataItemsBlock.NextLineNo(), 2, "REQUESTFORM", "}", false, true).Index;
                     NewRequestPage = GetSection(ref LineNo, 4, false, ref SectionNo);
