@@ -454,6 +454,8 @@ namespace AlveZa
             {"LEFT","Left"},
             {"RIGHT","Right"},
             {"SPLIT","Split"},
+            // Crossed on purpose: the engine's NavHelperFunction.TrimEnd trims the start and
+            // TrimStart the end (025 ScriptHelperFunctions), so LTRIM still trims the start.
             {"LTRIM","TrimEnd"},
             {"REPLACE","Replace"},
             {"RTRIM","TrimStart"},
@@ -698,6 +700,11 @@ namespace AlveZa
             Dictionary<string, ColumnFlags> Columns = new Dictionary<string, ColumnFlags>();
             MemoryStream ms = new MemoryStream();
             XmlWriter x = CreateXmlWriter(ms);
+            foreach (Control Ctrl in Controls)
+            {
+                Ctrl.DataSetFieldName(this, Columns);
+                Visible(Ctrl.Hidden, Columns);
+            }
             ModifyDataItemId(Columns, ref DataItemId);
             ModifySectionType(Columns, DataItemId, ref SectionType);
 
@@ -2260,6 +2267,11 @@ namespace AlveZa
                 int Index = 0;
                 SetTablixMemberItemArray(Members, ref Index, TablixRowHierarchy.TablixMembers);
 
+                while (Index < NoOfRows)
+                {
+                    Members[Index++] = new TablixMemberItem();
+                }
+
                 for (int i = Members.Length - 2; i >= 0; i--)
                 {
                     if (Members[i].KeepWithGroup == "After" && Members[i].DataElementOutput != "Output" && Members[i].Parent != null)
@@ -2275,7 +2287,7 @@ namespace AlveZa
                     }
                 }
 
-                for (int i = 0; i < Members.Length - 1; i++)
+                for (int i = 0; i < Members.Length; i++)
                 {
                     if (Members[i].KeepWithGroup == "Before" && Members[i].DataElementOutput != "Output" && Members[i].Parent != null)
                     {
@@ -2288,11 +2300,6 @@ namespace AlveZa
                             }
                         }
                     }
-                }
-
-                while (Index < NoOfRows)
-                {
-                    Members[Index++] = new TablixMemberItem();
                 }
 
                 return Members;
@@ -2556,6 +2563,10 @@ namespace AlveZa
                         string SectionType = (Members[FromRow].DataElementOutput != "Output" && Members[FromRow].KeepWithGroup != null) || Members[FromRow].Group?.Name == null ? "Header" : "Body";
                         AddSection(Rdlc, SectionRows, Sections, Members, FromRow, Name, DataItemId, SectionType, Box.Height);
                     }
+                }
+                else if (Controls != null && Controls.Count > 0)
+                {
+                    AddSection(Rdlc, SectionRows, Sections, Members, 0, Name, DataItemId, "Body", Box.Height);
                 }
             }
         }
