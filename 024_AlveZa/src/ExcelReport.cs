@@ -253,7 +253,7 @@ namespace AlveZa
 
                     fontStyleRecord.HorizontalAlignment = StyleHelpers.FontHelper.ReportStyle.ParseHorizontalAlignment(halign);
                     fontStyleRecord.VerticalAlignment = StyleHelpers.FontHelper.ReportStyle.ParseVerticalAlignment(valign);
-                    fontStyleRecord.WrapText = wrapping != "True";
+                    fontStyleRecord.WrapText = wrapping == "True";
                     fontStyleRecord.NumberFormat = valueFormat;
 
                     // Records with the same style key share one entry.
