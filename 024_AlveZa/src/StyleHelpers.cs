@@ -243,6 +243,18 @@ namespace AlveZa
                         {
                             font.Append(new Italic());
                         }
+                        if (Strike)
+                        {
+                            font.Append(new Strike());
+                        }
+                        if (Outline)
+                        {
+                            font.Append(new Outline());
+                        }
+                        if (Underline)
+                        {
+                            font.Append(new Underline());
+                        }
 
                         Color color = new Color
                         {
