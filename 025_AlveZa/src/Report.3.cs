@@ -189,9 +189,9 @@ namespace AlveZa
                 if (type == StringDecryptor.Get(1314586174) || type == StringDecryptor.Get(1314586154))
                     continue;
 
-                // Type needs at least six characters here, and at least ten for subType below, or
-                // Substring throws ArgumentOutOfRangeException.
-                if (type != null && type.Substring(0, 6) == StringDecryptor.Get(1314586129))
+                // A type shorter than six characters takes the other branch; a matching type needs
+                // at least ten for subType below, or Substring throws ArgumentOutOfRangeException.
+                if (type != null && type.Length >= 6 && type.Substring(0, 6) == StringDecryptor.Get(1314586129))
                 {
                     // Drops the first six and the last four characters. For a 20-character type,
                     // subType is the 10 characters starting at index 6.
