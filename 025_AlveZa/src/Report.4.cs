@@ -382,7 +382,7 @@ namespace AlveZa
                                                 {
                                                     if (attribute.Name != "DataSetName")
                                                     {
-                                                        reportComponent.Attributes.SetNamedItem(attribute);
+                                                        reportComponent.Attributes.SetNamedItem(reportXmlDocument.ImportNode(attribute, true));
                                                     }
                                                 }
                                             }
