@@ -105,7 +105,7 @@ namespace AlveZa
                 int start;
                 if ((start = content.IndexOf("handlerCaptionsFunctionName")) >= 0) {
                     int end;
-                    if ((end = content.IndexOf("\"")) >= 0) {
+                    if ((end = content.IndexOf("\"", start + 13)) >= 0) {
                         start += 13;
                         return content.Substring(start, end - start);
                     }
@@ -562,9 +562,12 @@ namespace AlveZa
                                 handle != null && column.SourceExpression.StartsWith(
                                     field.Name + ".")) // the part before the dot can either be the name of the variable or the name of the table (backwards compatability).
                             {
+                                var prefixLength = column.SourceExpression.StartsWith(handle.Target.ALTableName + ".")
+                                    ? handle.Target.ALTableName.Length
+                                    : field.Name.Length;
                                 caption = handle.Target.MetaTable
                                     .GetFieldByName(
-                                        column.SourceExpression.Substring(handle.Target.ALTableName.Length + 1))
+                                        column.SourceExpression.Substring(prefixLength + 1))
                                     .FieldCaption;
                                 return true;
                             }
