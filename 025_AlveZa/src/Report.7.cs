@@ -748,7 +748,7 @@ namespace AlveZa
                 {
                     var addAddress_Builder = new StringBuilder();
                     bool line = true;
-                    string fieldBase = value1.Substring(0, value1.Length - 7);
+                    string fieldBase = value1.Substring(0, value1.Length - 8);
 
                     string CountryCode = GetFieldTextOrEmpty(fieldBase + "CountryRegionCode");
                     FilterCache format = GetAddressFormat(langId, ParCompanyInfo, CountryCode);
@@ -830,7 +830,7 @@ namespace AlveZa
                 if (AddressField.EndsWith("Address1"))
                 {
                     var sb = new StringBuilder();
-                    string fieldBase = AddressField.Substring(0, AddressField.Length - 7);
+                    string fieldBase = AddressField.Substring(0, AddressField.Length - 8);
                     sb.AppendLine("START");
                     sb.AppendLine("BEGIN");
                     bool line = true;
