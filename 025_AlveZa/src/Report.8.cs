@@ -170,6 +170,7 @@ namespace AlveZa
                 {
                     xmlWriter.Flush();
                     xmlWriter.Close();
+                    xmlWriter = null;
                 }
             }
             /// <summary>
