@@ -264,7 +264,7 @@ namespace AlveZa
             // With no subscriber the event is dropped, and the path is not rewritten.
             if (previewHandler != null)
             {
-                filePath = filePath.Replace("file:///", @"""");
+                filePath = filePath.Replace("file:///", String.Empty);
                 previewHandler(filePath, xml);
             }
         }
@@ -795,6 +795,7 @@ namespace AlveZa
             {
                 scriptHost.DisposeScriptHost();
                 scriptHost = null;
+                hostObjectAdded = false;
             }
         }
 
