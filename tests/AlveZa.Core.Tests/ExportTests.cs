@@ -12,7 +12,7 @@ namespace AlveZa.Core.Tests
         // The engine's recorded report: an endless page (height int.MaxValue) and a second page.
         const string Csv = @"PageSettings,827,2147483647,50,50,25,25,False,A4
 FormatInfo
-Control,Customer List,Sales,101,Body,Body1,TextBox,100,100,200,20,""Arial"",9,""Bold"",0,16777215,Near,Center,False,""Customer"",Text
+Control,Customer List,Sales,101,Body,Body1,TextBox,100,100,200,20,""Arial"",9,""Bold"",0,16777215,Near,Center,True,""Customer"",Text
 Control,Customer List,Sales,101,Body,Body1,TextBox,300,100,150,20,""Arial"",9,"""",0,16777215,Far,Center,False,""1234.5,1,234.50"",Decimal
 NewPage
 Control,Customer List,Sales,101,Body,Body2,TextBox,100,120,200,20,""Arial"",9,"""",0,16777215,Near,Center,False,""Other"",Text
@@ -40,6 +40,11 @@ Control,Customer List,Sales,101,Body,Body2,TextBox,100,120,200,20,""Arial"",9,""
                 Assert.Equal(1234.5m, decimal.Parse(cells["C2"], System.Globalization.CultureInfo.InvariantCulture));
                 // The endless page ends where its content ends, so the second page follows at once.
                 Assert.Equal(new[] { "B2", "C2", "B4" }, cells.Keys.ToArray());
+                // Only the text box that wraps gets a wrapping cell.
+                var formats = doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats.Elements<CellFormat>().ToArray();
+                var wraps = doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Cell>().Where(c => c.CellValue != null)
+                    .Select(c => formats[(int)(c.StyleIndex?.Value ?? 0)].Alignment?.WrapText?.Value == true).ToArray();
+                Assert.Equal(new[] { true, false, false }, wraps);
             }
         }
 

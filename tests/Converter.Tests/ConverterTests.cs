@@ -270,6 +270,8 @@ namespace AlveZa.Converter.Tests
                 "Core/Translation.codeunit.al", "Core/Parameters.Table.al", "Core/OnPremReportSessions.Table.al", "Core/ReportDefault.Table.al", ".alpackages/x.app", "Translations/translation.xlf",
                 "Report Pack/Setup.Codeunit.al", "Report Pack/Layouts/AlveZa VAT Sales E-mail.docx", "Report Pack/Layouts/AlveZa Tax Sales E-mail.docx", "Report Pack/Layouts/AlveZa Statement E-mail.docx" })
                 Write(repo, file, code);
+            // An interface that BC16 has no use for: its tree drops it whole.
+            Write(repo, "Core/Archive/Printer.Interface.al", "interface \"AlveZa Printer\"\n{\n    procedure Print();\n}\n");
             // The template: the project files and the folders each version's clean-up expects.
             foreach (var file in new[] { "ProjectTemplate/app.json", "ProjectTemplate/.alpackages/x.app", "ProjectTemplate/Layouts/x.txt", "ProjectTemplate/Report Pack/Enums/x.al", "ProjectTemplate/Report Pack/Swiss QR/x.al",
                 "ProjectTemplate/Report Pack/Upgrade/x.al", "ProjectTemplate/Report Pack/Local Print/x.al", "ProjectTemplate/Report Pack/Setup/x.al", "ProjectTemplate/Report Pack/Tools/x.al",
@@ -291,6 +293,7 @@ namespace AlveZa.Converter.Tests
             // The report got its dataset from its layout.
             Assert.Contains("column(No_Customer; \"No.\")", File.ReadAllText(Path.Combine(output, "BCXX/Report Pack/CustomerLabels.Report.al")));
             Assert.True(File.Exists(Path.Combine(output, "BC14/Report Pack/CustomerLabels.rdlc")));
+            Assert.Equal("", File.ReadAllText(Path.Combine(output, "BC16/Core/Archive/Printer.Interface.al")).Trim());
         }
     }
 }

@@ -110,8 +110,10 @@ public class ClientTests
         var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
         {
+            // A folder entry, as zip tools write one, holds no job.
+            archive.CreateEntry("Jobs/");
             foreach (var text in new[] { first, second })
-                using (var entry = archive.CreateEntry(text + ".pdf").Open())
+                using (var entry = archive.CreateEntry("Jobs/" + text + ".pdf").Open())
                 {
                     var job = PdfJob(text, true);
                     entry.Write(job, 0, job.Length);
