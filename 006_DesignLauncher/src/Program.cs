@@ -27,7 +27,7 @@ namespace Design.Launcher
         private static int WM_ALVEZA_DESIGNREPORT => RegisterWindowMessage("WM_ALVEZA_DESIGNREPORT");
         private const int HWND_BROADCAST = 0xffff;
 
-        private const string GlobalDesignerMutexPrefix = "AlveZa.Launcher.";
+        private const string LauncherSemaphorePrefix = "AlveZa.Launcher.";
         private const string DesignerMutexPrefix = "AlveZa.Designer.";
 
         [STAThread]
@@ -44,7 +44,7 @@ namespace Design.Launcher
                 {
                     // This named semaphore is scoped to the session id and is closed in the
                     // finally block.
-                    semaphore = new Semaphore(1, 1, GlobalDesignerMutexPrefix + sessionId);
+                    semaphore = new Semaphore(1, 1, LauncherSemaphorePrefix + sessionId);
                 }
 
                 RemoveOldPackages();
@@ -208,10 +208,10 @@ namespace Design.Launcher
 
         private static void RemoveOldPackages()
         {
-            var legacyDfns = Directory.GetFiles(Path.GetDirectoryName(PackageFileName),
+            var oldPackages = Directory.GetFiles(Path.GetDirectoryName(PackageFileName),
                 Path.GetFileName(PackageFileName) + ".*");
 
-            foreach (var file in legacyDfns)
+            foreach (var file in oldPackages)
             {
                 try
                 {
@@ -317,8 +317,7 @@ namespace Design.Launcher
                         // are ignored.
                         if (process.SessionId == sessionId)
                         {
-                            var mi = process.MainModule;
-                            var fileVersion = mi.FileVersionInfo;
+                            var fileVersion = process.MainModule.FileVersionInfo;
                             // The product name tells the real designer apart from any unrelated
                             // process also named Design.
                             if (fileVersion.ProductName == REPORTS_DESKTOP_EXE_PRODUCT_NAME)

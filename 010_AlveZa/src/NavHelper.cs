@@ -129,25 +129,25 @@ namespace AlveZa
             public static void Compile(FileInfo finsql, string servername, string database, SqlAuthenticationType authenticationtype, string username, string password, ObjectTypes objectType, int objectNumber, DirectoryInfo tempFolder)
             {
                 FileInfo logFile = new FileInfo(Path.Combine(tempFolder.FullName, "compile.log"));
-                string exportParameters = string.Format("command=compileobjects, servername=\"{0}\", database=\"{1}\", logfile=\"{2}\", filter=\"Type={3};ID={4}\"", EncodeFinSqlParameter(servername), EncodeFinSqlParameter(database), logFile.Name, objectType.ToString(), objectNumber.ToString(CultureInfo.InvariantCulture));
+                string compileParameters = string.Format("command=compileobjects, servername=\"{0}\", database=\"{1}\", logfile=\"{2}\", filter=\"Type={3};ID={4}\"", EncodeFinSqlParameter(servername), EncodeFinSqlParameter(database), logFile.Name, objectType.ToString(), objectNumber.ToString(CultureInfo.InvariantCulture));
                 if (authenticationtype == SqlAuthenticationType.Windows_Authentication)
                 {
-                    exportParameters += ", ntauthentication=1";
+                    compileParameters += ", ntauthentication=1";
                 }
                 else
                 {
-                    exportParameters += string.Format(", ntauthentication=0, username=\"{0}\", password=\"{1}\"", EncodeFinSqlParameter(username), EncodeFinSqlParameter(password));
+                    compileParameters += string.Format(", ntauthentication=0, username=\"{0}\", password=\"{1}\"", EncodeFinSqlParameter(username), EncodeFinSqlParameter(password));
                 }
                 if (logFile.Exists)
                 {
                     logFile.Delete();
                 }
-                Process exportProcess = new Process();
-                exportProcess.StartInfo.FileName = finsql.FullName;
-                exportProcess.StartInfo.Arguments = exportParameters;
-                exportProcess.StartInfo.WorkingDirectory = tempFolder.FullName;
-                exportProcess.Start();
-                while (!exportProcess.HasExited)
+                Process compileProcess = new Process();
+                compileProcess.StartInfo.FileName = finsql.FullName;
+                compileProcess.StartInfo.Arguments = compileParameters;
+                compileProcess.StartInfo.WorkingDirectory = tempFolder.FullName;
+                compileProcess.Start();
+                while (!compileProcess.HasExited)
                 {
                     Application.DoEvents();
                     Thread.Sleep(10);

@@ -29,17 +29,17 @@ namespace AlveZa
         {
             get
             {
-                CultureInfo lcid;
+                CultureInfo culture;
                 try
                 {
-                    lcid = CultureInfo.GetCultureInfo(NavObject.GetSystemDefaultLCID());
+                    culture = CultureInfo.GetCultureInfo(NavObject.GetSystemDefaultLCID());
                 }
                 catch (EntryPointNotFoundException)
                 {
                     // No kernel32 (Mono on Linux): the installed culture stands for the system locale.
-                    lcid = CultureInfo.InstalledUICulture;
+                    culture = CultureInfo.InstalledUICulture;
                 }
-                return lcid.TextInfo.OEMCodePage;
+                return culture.TextInfo.OEMCodePage;
             }
         }
 

@@ -349,8 +349,8 @@ namespace AlveZa
 
         static void SaveBin(XtraReport report, FileInfo fileInfo)
         {
-            var o = DebugBinFiles.GetBinDocument(report);
-            System.IO.File.WriteAllText(fileInfo.FullName, o);
+            var binDocument = DebugBinFiles.GetBinDocument(report);
+            System.IO.File.WriteAllText(fileInfo.FullName, binDocument);
         }
 
         /// <summary>
@@ -363,8 +363,7 @@ namespace AlveZa
                 return;
             if ((report.NavCompatibility == Utils.NavCompatibility.BCCloud || report.NavCompatibility == Utils.NavCompatibility.BCOnPrem))
             {
-                var o = GetRdlcDocument(report);
-                File.WriteAllText(fileInfo.FullName, o);
+                File.WriteAllText(fileInfo.FullName, GetRdlcDocument(report));
             }
             else
             {
@@ -378,8 +377,7 @@ namespace AlveZa
         {
             if (!ValidateTableDefinitions(report))
                 return;
-            var o = officeDocType == OfficeDocEnum.Docx ? GetBCWordDocument(report) : GetBCExcelDocument(report);
-            File.WriteAllBytes(fileInfo.FullName, o);
+            File.WriteAllBytes(fileInfo.FullName, officeDocType == OfficeDocEnum.Docx ? GetBCWordDocument(report) : GetBCExcelDocument(report));
         }
 
         /// <summary>
@@ -433,16 +431,16 @@ namespace AlveZa
 
             var xmlString = AlveZa.ServerHelpers.XtraReportHelper.GetXmlString(report);
 
-            string cAppVersion = TalraRen.AddIns.Latest.Version?.ToString();
-            if (!System.Version.TryParse(report.ReportsAlveZaVersion, out Version anAssemblyVersion))
+            string latestAddInVersion = TalraRen.AddIns.Latest.Version?.ToString();
+            if (!System.Version.TryParse(report.ReportsAlveZaVersion, out Version targetVersion))
             {
-                if (!System.Version.TryParse(cAppVersion, out anAssemblyVersion))
+                if (!System.Version.TryParse(latestAddInVersion, out targetVersion))
                 {
-                    anAssemblyVersion = new System.Version("0.0.0.0");
+                    targetVersion = new System.Version("0.0.0.0");
                 }
             }
 
-            var o = NavReportConvert.ReportDefinition.SaveAlveZaLayout(xmlString, report.NavTable, report.NavCompatibility, anAssemblyVersion);
+            var o = NavReportConvert.ReportDefinition.SaveAlveZaLayout(xmlString, report.NavTable, report.NavCompatibility, targetVersion);
 
             var p = new EncodedReportDefinition(o.Layout);
             report.Communicator.SaveCustomLayout(p, report.OriginalObjectNo);
@@ -456,9 +454,7 @@ namespace AlveZa
                 report.NavTable, Utils.NavCompatibility.BCCloud,
                 TalraRen.AddIns.GetTargetDllVersion(report.ReportsAlveZaVersion, AlveZa.DesignerSettings.Properties.Settings.Default.TargetDllVersion));
 
-            var bytes = NavReportConvert.AlReportDefinition.CreateWordLayout(o.Layout, o.Generated, o.BuiltInFooter);
-
-            return bytes;
+            return NavReportConvert.AlReportDefinition.CreateWordLayout(o.Layout, o.Generated, o.BuiltInFooter);
         }
 
         public static byte[] GetBCExcelDocument(XtraReport report)
@@ -469,11 +465,9 @@ namespace AlveZa
 
             // The Excel layout is keyed to the Id of the first data-item band, or to 1 when the
             // report has no such band.
-            var bytes = NavReportConvert.AlReportDefinition.CreateExcelLayout(o.Layout, o.Generated, report.Xlsx,
+            return NavReportConvert.AlReportDefinition.CreateExcelLayout(o.Layout, o.Generated, report.Xlsx,
                     (report.Bands.FirstOrDefault(x => x is DevExpress.XtraReports.UI.AlveZaDataItemBand) as DevExpress.XtraReports.UI.AlveZaDataItemBand) == null ? 1 :
                     (report.Bands.FirstOrDefault(x => x is DevExpress.XtraReports.UI.AlveZaDataItemBand) as DevExpress.XtraReports.UI.AlveZaDataItemBand).Id);
-
-            return bytes;
         }
 
         public static string GetRdlcDocument(XtraReport report)
@@ -481,8 +475,7 @@ namespace AlveZa
             var o = NavReportConvert.ReportDefinition.SaveAlveZaLayout(AlveZa.ServerHelpers.XtraReportHelper.GetXmlString(report),
                 report.NavTable, report.NavCompatibility,
                 TalraRen.AddIns.GetTargetDllVersion(report.ReportsAlveZaVersion, AlveZa.DesignerSettings.Properties.Settings.Default.TargetDllVersion));
-            var a = NavReportConvert.AlReportDefinition.CreateRdlcLayout(o.Layout, o.Generated);
-            return a;
+            return NavReportConvert.AlReportDefinition.CreateRdlcLayout(o.Layout, o.Generated);
         }
 
         /// <summary>
@@ -551,10 +544,9 @@ namespace AlveZa
                 else if (report.BCPackage.PackageType == BCHelper.BCPackage.PackageTypeEnum.Word)
                 {
                     step = "Save Word report";
-                    var o1 = GetBCWordDocument(report);
-                    var s2 = Convert.ToBase64String(o1);
-                    BCConnector.ServiceConnector.SaveLayout(s2, report.BCPackage, company, isPreview, credentials, activate);
-                    bytes = o1;
+                    var wordDocument = GetBCWordDocument(report);
+                    BCConnector.ServiceConnector.SaveLayout(Convert.ToBase64String(wordDocument), report.BCPackage, company, isPreview, credentials, activate);
+                    bytes = wordDocument;
                     fileExtension = ".docx";
                 }
                 // Only RDLC and Word packages produce a backup; other package types still get
@@ -589,7 +581,7 @@ namespace AlveZa
         /// </summary>
         public static XtraReport.ReportSaveTypes GetDefaultSaveType(XtraReport report)
         {
-            if (report.LastSaveType != 0)
+            if (report.LastSaveType != XtraReport.ReportSaveTypes.None)
             {
                 return report.LastSaveType;
             }
@@ -1274,16 +1266,16 @@ namespace AlveZa
                             tableNames.Add(tableName);
                         }
                     }
-                    var dependencies1 = new HashSet<Extension>();
+                    var missingExtensions = new HashSet<Extension>();
                     foreach (var tableName in tableNames)
                     {
                         try
                         {
                             var table = oDataService.GetRecord<NavoDataTypes.AlObject>(x1 => x1.Type == "Table" && x1.Name == tableName);
                             var extension = oDataService.GetRecord<Extension>(x1 => x1.AppPackageId == table.AppPackageId);
-                            if (dependencies1.FirstOrDefault(x1 => x1.AppPackageId == table.AppPackageId) == null)
+                            if (missingExtensions.FirstOrDefault(x1 => x1.AppPackageId == table.AppPackageId) == null)
                             {
-                                dependencies1.Add(extension);
+                                missingExtensions.Add(extension);
                             }
                         }
                         catch
@@ -1291,17 +1283,17 @@ namespace AlveZa
                             // no table
                         }
                     }
-                    if (dependencies1.Count > 0)
+                    if (missingExtensions.Count > 0)
                     {
                         string missingDependencies = "Your extension is missing the following dependencies:\n\n";
-                        foreach (var missingDependency in dependencies1)
+                        foreach (var missingDependency in missingExtensions)
                         {
                             missingDependencies += missingDependency.AppName + "\n";
                         }
                         missingDependencies += "\nDo you want add the dependencies to your report?";
                         if (MessageBox.Show(parent, preMessage + "\n\n" + missingDependencies, appFile == null ? "Upload Extension" : "Save Extension", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                         {
-                            foreach (var dependency in dependencies1)
+                            foreach (var dependency in missingExtensions)
                             {
                                 report.Dependencies.Add(new DevExpress.XtraReports.UI.XtraReport.ExtensionComponent(dependency));
                             }
@@ -1443,10 +1435,10 @@ namespace AlveZa
                 // report property and is written back to the report.
                 if (AlveZa.DesignerSettings.Properties.Settings.Default.DetectCompatibility)
                 {
-                    var compatibility2 = ExtensionHelper.GetNavCompatibility(textFile.Directory);
-                    if (compatibility2 != null)
+                    var detectedCompatibility = ExtensionHelper.GetNavCompatibility(textFile.Directory);
+                    if (detectedCompatibility != null)
                     {
-                        compatibility = compatibility2.Value;
+                        compatibility = detectedCompatibility.Value;
                         report.NavCompatibility = compatibility;
                     }
                 }
@@ -1590,16 +1582,16 @@ namespace AlveZa
 
             // Keeps the old text object so the layouts, paths, target version and extension link
             // carry over to the rebuilt TextObject, which is created from the rewritten text only.
-            var o = report.TextObject;
+            var oldTextObject = report.TextObject;
             report.OriginalTextDefinition = txt;
             report.TextObject = new TextObject(txt, null);
             report.TextObject.FileName = textFile.FullName;
-            report.TextObject.WordLayout = o.WordLayout;
-            report.TextObject.RdlcLayout = o.RdlcLayout;
-            report.TextObject.DocxPath = o.DocxPath;
-            report.TextObject.RdlcPath = o.RdlcPath;
-            report.TextObject.TargetDllVersion = o.TargetDllVersion;
-            report.TextObject.ReportExtension = o.ReportExtension;
+            report.TextObject.WordLayout = oldTextObject.WordLayout;
+            report.TextObject.RdlcLayout = oldTextObject.RdlcLayout;
+            report.TextObject.DocxPath = oldTextObject.DocxPath;
+            report.TextObject.RdlcPath = oldTextObject.RdlcPath;
+            report.TextObject.TargetDllVersion = oldTextObject.TargetDllVersion;
+            report.TextObject.ReportExtension = oldTextObject.ReportExtension;
 
             // Checked after the text object has been replaced in memory, so a thrown exception
             // still leaves the report holding the rewritten definition.

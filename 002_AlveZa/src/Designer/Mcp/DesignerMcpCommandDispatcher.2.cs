@@ -83,7 +83,7 @@ namespace Designer.Mcp
             if (host == null || changeService == null)
                 return DesignerCommandResponse.Error("InternalError", "Designer host services are unavailable.");
 
-            XRControl control = (XRControl)FindControlInReport(panel.Report, controlId) ?? FindBand(panel.Report, controlId);
+            XRControl control = FindControlInReport(panel.Report, controlId) ?? FindBand(panel.Report, controlId);
             if (control != null)
             {
                 XRControl parent = control.Parent;

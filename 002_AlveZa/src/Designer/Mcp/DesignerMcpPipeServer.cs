@@ -132,8 +132,7 @@ namespace Designer.Mcp
 
             var payload = await ReadPayloadAsync(stream, length).ConfigureAwait(false);
 
-            var result = JsonSerializer.Deserialize<T>(payload);
-            return result;
+            return JsonSerializer.Deserialize<T>(payload);
         }
 
         private static async Task<byte[]> ReadPayloadAsync(Stream stream, int length)
