@@ -6,7 +6,7 @@ using System.ServiceProcess;
 /// </summary>
 public sealed class InstallSettings {
 	private ServiceStartMode _start;
-	private bool _autoStart;
+	private bool _delayedAutoStart;
 
 	private static readonly InstallSettings _instance = new InstallSettings();
 
@@ -19,11 +19,11 @@ public sealed class InstallSettings {
 	}
 
 	public bool GetDelayedAutoStart() {
-		return _autoStart;
+		return _delayedAutoStart;
 	}
 
 	public void SetDelayedAutoStart(bool value) {
-		_autoStart = value;
+		_delayedAutoStart = value;
 	}
 
 	public static InstallSettings GetInstance() {

@@ -26,7 +26,7 @@ static class ServiceEntry
             bool delayedAutoStart = false;
 
             /* Parameters */
-            int restartCount_deprecated = 0;
+            int parentProcessId = 0;
 
             string serviceStartMode = null;
             string configFilePath = null;
@@ -45,7 +45,7 @@ static class ServiceEntry
                     case CommandLine.InstallService: serviceInstall = true; break;
                     case CommandLine.InstallMonitoringService: installMonitoringService = true; break;
                     case CommandLine.UninstallService: serviceUninstall = true; break;
-                    case CommandLine.RestartCount: restartCount_deprecated = CommandLine.GetParameter(argv, ref i, 0); break;
+                    case CommandLine.ParentProcessId: parentProcessId = CommandLine.GetParameter(argv, ref i, 0); break;
                     case CommandLine.ServiceStartMode: serviceStartMode = CommandLine.GetParameter(argv, ref i); break;
                     case CommandLine.DelayedAutoStart: delayedAutoStart = true; break;
                     case CommandLine.ConfigPath: configFilePath = CommandLine.GetParameter(argv, ref i); break;
@@ -73,7 +73,7 @@ static class ServiceEntry
                 ServiceInstall(startService, serviceStartMode, delayedAutoStart);
 
             if (run)
-                exitCode = ServiceMain(restartCount_deprecated, console, noShutdown, handlerConfig);
+                exitCode = ServiceMain(parentProcessId, console, noShutdown, handlerConfig);
 
             return ((int)exitCode);
         }
@@ -90,7 +90,7 @@ static class ServiceEntry
     /// Returns AlreadyRunning without starting anything when the semaphore is already held by
     /// another instance.
     /// </summary>
-    static DirectPrintUtils.ServiceCommunicaiton.ExitCodes ServiceMain(int restartCount_deprecated, bool console, bool noShutdown, DirectPrint.HandlerConfig handlerConfig)
+    static DirectPrintUtils.ServiceCommunicaiton.ExitCodes ServiceMain(int parentProcessId, bool console, bool noShutdown, DirectPrint.HandlerConfig handlerConfig)
     {
         try
         {
@@ -100,12 +100,12 @@ static class ServiceEntry
             {
                 var serviceArray = new ServiceBase[]
                 {
-                    new SpoolerWatchService(restartCount_deprecated, console, noShutdown, handlerConfig)
+                    new SpoolerWatchService(parentProcessId, console, noShutdown, handlerConfig)
                 };
 
-                // Only a plain start with no restart count and no no-shutdown switch goes through
+                // Only a plain start with no parent process id and no no-shutdown switch goes through
                 // the service manager; everything else runs in-process.
-                if (restartCount_deprecated == 0 && !noShutdown)
+                if (parentProcessId == 0 && !noShutdown)
                 {
                     ServiceSemaphore.Instance.Context = ServiceSemaphore.ContextValue.Service;
                     ServiceSemaphore.Instance.SetStatus(ServiceSemaphore.Status.Running);
@@ -129,10 +129,10 @@ static class ServiceEntry
 
             return DirectPrintUtils.ServiceCommunicaiton.ExitCodes.Success;
         }
-        catch (Exception SME)
+        catch (Exception ex)
         {
             // Wraps the failure so Main logs it and returns 1.
-            throw new Exception("Handler failed.", SME);
+            throw new Exception("Handler failed.", ex);
         }
     }
 
@@ -188,9 +188,9 @@ static class ServiceEntry
             if (!ignoreError)
                 throw new Exception("Failed to install VallaVia Direct Print Service.", installException);
         }
-        catch (Exception SME)
+        catch (Exception ex)
         {
-            throw new Exception("Failed to install VallaVia Direct Print Service.", SME);
+            throw new Exception("Failed to install VallaVia Direct Print Service.", ex);
         }
 
         // Starting needs the installed service to carry exactly the name in VallaViaServiceName.
@@ -201,9 +201,9 @@ static class ServiceEntry
                 (new System.ServiceProcess.ServiceController(VallaViaServiceName)).Start();
                 HandlerLog.Instance.Write("VallaVia Direct Print Service successfully started.", true);
             }
-            catch (Exception SME)
+            catch (Exception ex)
             {
-                throw new Exception("Failed to start VallaVia Direct Print Service. Assure that VallaVia Direct Print Service is properly installed.", SME);
+                throw new Exception("Failed to start VallaVia Direct Print Service. Assure that VallaVia Direct Print Service is properly installed.", ex);
             }
         }
     }
@@ -216,9 +216,9 @@ static class ServiceEntry
             ManagedInstallerClass.InstallHelper(new string[] { @"/u", System.Reflection.Assembly.GetExecutingAssembly().Location });
             HandlerLog.Instance.Write("VallaVia Direct Print Service successfully uninstalled.", true);
         }
-        catch (Exception SME)
+        catch (Exception ex)
         {
-            throw new Exception("Failed to uninstall Direct Print Service. Assure that VallaVia Direct Print Service is properly installed.", SME);
+            throw new Exception("Failed to uninstall Direct Print Service. Assure that VallaVia Direct Print Service is properly installed.", ex);
         }
     }
 

@@ -15,7 +15,7 @@ public sealed class SpoolerWatchService : ServiceBase {
     private System.Timers.Timer _timerService;
     private ServiceConfig _serviceConfig;
     private DateTime _lastConfigCheckRead;
-    private DateTime _lastConfigChanged;
+    private DateTime _lastConfigRefresh;
     private DateTime _lastHandleLogCleanup;
     private HandlerConfig _HandlerConfig;
     private ProcessMonitor _directPrintManager;
@@ -52,7 +52,7 @@ public sealed class SpoolerWatchService : ServiceBase {
             _serviceConfig = new ServiceConfig("DP");
             _directPrintManager = new ProcessMonitor(_serviceConfig, _debug, _HandlerConfig);
             _lastConfigCheckRead = DateTime.Now;
-            _lastConfigChanged = DateTime.Now;
+            _lastConfigRefresh = DateTime.Now;
             _directPrintManager.Start();
             _timerService = new System.Timers.Timer();
             _timerService.Interval = 1000; //Intervall 1sec
@@ -71,12 +71,12 @@ public sealed class SpoolerWatchService : ServiceBase {
             _timerService.Stop();
             // Refresh when the config reports a newer change, or at least every 10 seconds
             // regardless.
-            if (_serviceConfig.LastChanged > _lastConfigCheckRead || DateTime.Now - _lastConfigChanged > TimeSpan.FromSeconds(10)) {
+            if (_serviceConfig.LastChanged > _lastConfigCheckRead || DateTime.Now - _lastConfigRefresh > TimeSpan.FromSeconds(10)) {
                 _directPrintManager.RefreshServiceConfig();
                 // The stored change time becomes the new baseline, so the same change does not
                 // trigger a second refresh.
                 _lastConfigCheckRead = _serviceConfig.LastChanged;
-                _lastConfigChanged = DateTime.Now;
+                _lastConfigRefresh = DateTime.Now;
             }
             // The field starts at DateTime.MinValue, so the first tick always runs cleanup; after
             // that it runs at most once per day.

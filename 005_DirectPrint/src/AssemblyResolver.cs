@@ -67,7 +67,7 @@ static class AssemblyResolver
         {StringDecoder.dc(2053868687), StringDecoder.dc(2053868413)},
     };
 
-    static readonly Dictionary<string, string> ResolveryCultureResourceLocationsByAssemblyName = new Dictionary<string, string>
+    static readonly Dictionary<string, string> ResolverySymbolResourceLocationsByAssemblyName = new Dictionary<string, string>
     {
         {StringDecoder.dc(2053873075), StringDecoder.dc(2053873038)},
         {StringDecoder.dc(2053871329), StringDecoder.dc(2053871274)},
@@ -98,7 +98,7 @@ static class AssemblyResolver
             return resolvedAssembly;
 
         // Attempt to load assembly from resource
-        resolvedAssembly = LocateManifestResourceAssembly(ResolveryResourceLocationsByAssemblyName, ResolveryCultureResourceLocationsByAssemblyName, assemblyName);
+        resolvedAssembly = LocateManifestResourceAssembly(ResolveryResourceLocationsByAssemblyName, ResolverySymbolResourceLocationsByAssemblyName, assemblyName);
         if (resolvedAssembly == null)
         {
             // All attempts failed
@@ -115,7 +115,7 @@ static class AssemblyResolver
     /// <summary>
     /// Locate embedded assembly in the current assembly
     /// </summary>
-    static Assembly LocateManifestResourceAssembly(Dictionary<string, string> resolveryResourceLocations, Dictionary<string, string> resolveryCultureResourceLocations, AssemblyName assemblyName)
+    static Assembly LocateManifestResourceAssembly(Dictionary<string, string> resolveryResourceLocations, Dictionary<string, string> resolverySymbolResourceLocations, AssemblyName assemblyName)
     {
         var resourceName = GetNameWithCulture(assemblyName);
 
@@ -126,7 +126,7 @@ static class AssemblyResolver
 
             assemblyBytes = ToByteArray(assemblyResourceStream);
         }
-        using var pdbResourceStream = LocateResourceStream(resolveryCultureResourceLocations, resourceName);
+        using var pdbResourceStream = LocateResourceStream(resolverySymbolResourceLocations, resourceName);
         return pdbResourceStream == null
             ? Assembly.Load(assemblyBytes)
             : Assembly.Load(assemblyBytes, ToByteArray(pdbResourceStream));

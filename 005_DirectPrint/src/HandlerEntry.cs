@@ -44,9 +44,9 @@ internal sealed class HandlerEntry
         try
         {
             string configPath = null;
-            string jobParameter = null;
+            string processGuid = null;
             var instanceNo = 0;
-            var pollParameter = 0;
+            var parentProcessId = 0;
             string jobFile = null;
             string handlerConfigPath = null;
             // Switches are compared upper-cased, so they match in any case. GetParameter takes the
@@ -65,11 +65,11 @@ internal sealed class HandlerEntry
                 }
                 else if (argument == StringDecoder.dc(2053877795))
                 {
-                    jobParameter = CommandLine.GetParameter(args, ref index, (string)null);
+                    processGuid = CommandLine.GetParameter(args, ref index, (string)null);
                 }
                 else if (argument == StringDecoder.dc(2053877783))
                 {
-                    pollParameter = CommandLine.GetParameter(args, ref index, 0);
+                    parentProcessId = CommandLine.GetParameter(args, ref index, 0);
                 }
                 else if (argument == StringDecoder.dc(2053877785))
                 {
@@ -89,8 +89,8 @@ internal sealed class HandlerEntry
                 return 0;
             }
 
-            return Run(configPath, jobParameter, handlerConfigPath,
-                instanceNo, pollParameter);
+            return Run(configPath, processGuid, handlerConfigPath,
+                instanceNo, parentProcessId);
         }
         catch (ArgumentNullException argumentException)
         {
@@ -113,7 +113,7 @@ internal sealed class HandlerEntry
     /// Returns 0 after polling ends and 1 when no access token can be obtained. Other failures
     /// propagate to Main as exceptions.
     /// </summary>
-    private static int Run(string configPath, string jobParameter, string handlerConfigPath, int instanceNo, int pollParameter)
+    private static int Run(string configPath, string processGuid, string handlerConfigPath, int instanceNo, int parentProcessId)
     {
         Console.OutputEncoding = Encoding.UTF8;
 
@@ -247,7 +247,7 @@ internal sealed class HandlerEntry
         }
 
         var communicator = new DirectPrint.JobCommunicator(environmentConfig, tokenHelper, serviceCommunication,
-            pollParameter, jobParameter, environmentHandlerConfig, instanceNo);
+            parentProcessId, processGuid, environmentHandlerConfig, instanceNo);
         // Poll blocks until polling finishes. Only then are the stop message and the final status
         // written.
         communicator.Poll();

@@ -253,8 +253,8 @@ namespace AlveZa
                 MessageBox.Show(this, "This message is shown because you do not have a valid AlveZa license.\n\n" + job.LicenseMessage, "Trial Version", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             byte[] data;
-            string fileName;
-            PackageHandler.HandlePackage(job, out data, out fileName);
+            string message;
+            PackageHandler.HandlePackage(job, out data, out message);
         }
 
         private string GetDialogPrinterName(string jobPrinterName)
@@ -284,8 +284,8 @@ namespace AlveZa
 
         private string GetDefaultPrinter()
         {
-            var printDoc = new PrinterSettings();
-            var printerName = printDoc.PrinterName;
+            var printerSettings = new PrinterSettings();
+            var printerName = printerSettings.PrinterName;
             if (string.IsNullOrEmpty(printerName))
                 throw new Exception("Unable to get the default printer. Please select a default printer under Windows printer settings.");
             return printerName;
@@ -496,8 +496,8 @@ namespace AlveZa
         {
             get
             {
-                var printDoc = new PrinterSettings();
-                return printDoc.PrinterName;
+                var printerSettings = new PrinterSettings();
+                return printerSettings.PrinterName;
             }
         }
 

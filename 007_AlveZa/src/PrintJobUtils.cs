@@ -31,9 +31,9 @@ namespace AlveZa
                     // Try to move the file
                     File.Move(jobFile.FullName, capturedJobFilePath);
 
-                    // Despite its name, isLocked is true when the captured file could be opened
-                    // and read, i.e. it is usable.
-                    bool isLocked = false;
+                    // isReadable is true when the captured file could be opened and read, i.e. it
+                    // is usable.
+                    bool isReadable = false;
                     var checkStart = DateTime.Now;
                     // A move can succeed while the writer still holds the data, so the file is
                     // polled for up to 10 seconds until a byte can be read.
@@ -44,7 +44,7 @@ namespace AlveZa
                             using (FileStream stream = File.OpenRead(capturedJobFilePath))
                                 stream.ReadByte();
 
-                            isLocked = true;
+                            isReadable = true;
                             break;
                         }
                         catch
@@ -55,7 +55,7 @@ namespace AlveZa
 
                     // Thrown as IOException so the outer catch retries the whole capture until the
                     // 60-second limit runs out.
-                    if (!isLocked)
+                    if (!isReadable)
                     {
                         File.Move(capturedJobFilePath, jobFile.FullName);
                         throw new IOException("Captured file '" + capturedJobFilePath + "' is locked by another process and cannot be accessed.");

@@ -281,7 +281,7 @@ namespace AlveZa
             if (_IsProcessingQueue)
                 return;
 
-            bool restart = false;
+            bool exiting = false;
             try
             {
                 // The timer is paused while handling the tick and restarted unless the application
@@ -289,7 +289,7 @@ namespace AlveZa
                 _IdleTimer.Stop();
                 if (_ShouldExit)
                 {
-                    restart = true;
+                    exiting = true;
                     ExitApplication();
                 }
             }
@@ -299,7 +299,7 @@ namespace AlveZa
             }
             finally
             {
-                if (!restart)
+                if (!exiting)
                     _IdleTimer.Start();
             }
         }

@@ -14,16 +14,16 @@ namespace AlveZa
 			ProcessStartInfo processStartInfo = GetFallbackStartInfo(args);
 			if (processStartInfo == null)
 			{
-				string key = GetFallbackName();
+				string fallbackName = GetFallbackName();
 				if (isRunFromNav)
 				{
 					throw new Exception(string.Format(
 						"You need to install {0} if you want to design an RDLC report. Alternatively, you can convert it to a AlveZa report and design it with the installed AlveZa designer.",
-						key));
+						fallbackName));
 				}
 
 				throw new Exception(string.Format("Unable to determine the fall-back executable.\n\nAre you missing an installation of {0}?",
-						key));
+						fallbackName));
 			}
 
 			process.StartInfo = processStartInfo;

@@ -745,11 +745,11 @@ namespace AlveZa
 
 				// Read after the fallback value has been removed, so the proxy path is taken from
 				// the current default command.
-				string pfn = ReportBuilderProxyFileName;
-				if (File.Exists(pfn))
+				string proxyFileName = ReportBuilderProxyFileName;
+				if (File.Exists(proxyFileName))
 				{
 					// Delete the proxy file
-					File.Delete(pfn);
+					File.Delete(proxyFileName);
 				}
 			}
 		}

@@ -20,7 +20,7 @@ namespace InstallHelper
             }
 
             bool doRegister = false;
-            string dllFolder = null;
+            string dllPath = null;
             string mcpExePath = null;
             bool mcpUnregister = false;
 
@@ -34,7 +34,7 @@ namespace InstallHelper
                         doRegister = true;
                         break;
                     case "/S" when i + 1 < args.Length:
-                        dllFolder = args[i + 1];
+                        dllPath = args[i + 1];
                         i++;
                         break;
                     case "/REGISTERMCP" when i + 1 < args.Length:
@@ -54,9 +54,9 @@ namespace InstallHelper
                 RegisterEventSource();
             }
 
-            if (!string.IsNullOrEmpty(dllFolder))
+            if (!string.IsNullOrEmpty(dllPath))
             {
-                DeployDll(dllFolder);
+                DeployDll(dllPath);
             }
 
             if (!string.IsNullOrEmpty(mcpExePath))

@@ -47,15 +47,15 @@ namespace DirectPrintUI
                 ps.Property("SupportsColor").Remove();
                 // PaperSize sits inside DefaultPageSettings, so it is reached through two levels
                 // of objects.
-                var ppss = (JObject)((JObject)ps.Property("DefaultPageSettings").Value).Property("PaperSize").Value;
+                var paperSize = (JObject)((JObject)ps.Property("DefaultPageSettings").Value).Property("PaperSize").Value;
 
                 // For non-custom paper sizes, clear the following properties
-                if (ppss.Property("Kind").Value.ToString() != "0")
+                if (paperSize.Property("Kind").Value.ToString() != "0")
                 {
-                    ppss.Property("Height").Remove();
-                    ppss.Property("PaperName").Remove();
-                    ppss.Property("RawKind").Remove();
-                    ppss.Property("Width").Remove();
+                    paperSize.Property("Height").Remove();
+                    paperSize.Property("PaperName").Remove();
+                    paperSize.Property("RawKind").Remove();
+                    paperSize.Property("Width").Remove();
                 }
 
                 string setJson = JsonConvert.SerializeObject(ps, Formatting.Indented);

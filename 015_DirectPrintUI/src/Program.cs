@@ -116,9 +116,7 @@ namespace DirectPrintUI
             }
             catch (Exception ex)
             {
-                var msg = $"Error running the Direct Print UI.";
-
-                HandlerLog.Instance.Write(msg, true, ex, EventLogEntryType.Error);
+                HandlerLog.Instance.Write($"Error running the Direct Print UI.", true, ex, EventLogEntryType.Error);
                 return 1;
             }
         }

@@ -19,17 +19,17 @@ namespace DirectPrintUI
 
             public static void Save(String fileName, LauncherPackage pkg)
             {
-                string xml = String.Join("\n", pkg.args);
-                File.WriteAllText(fileName, xml);
+                string text = String.Join("\n", pkg.args);
+                File.WriteAllText(fileName, text);
             }
 
             public static LauncherPackage Load(String fileName)
             {
-                string xml = File.ReadAllText(fileName);
+                string text = File.ReadAllText(fileName);
                 // Carriage returns are removed first, so files with CRLF line endings split the
                 // same way as files with LF endings.
-                xml = xml.Replace("\r", "");
-                var res = xml.Split(new char[] { '\n' });
+                text = text.Replace("\r", "");
+                var res = text.Split(new char[] { '\n' });
                 return new LauncherPackage { args = res };
             }
         }

@@ -21,8 +21,7 @@ namespace AlveZa.ServerHelpers
             // then stored beside it as the definition.
             if (string.IsNullOrEmpty(report.OriginalRdlDefinition))
             {
-                var compatibility = report.NavCompatibility;
-                Rdl = CreateRdl(definition, compatibility);
+                Rdl = CreateRdl(definition, report.NavCompatibility);
             }
             else
             {

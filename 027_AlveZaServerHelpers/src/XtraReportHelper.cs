@@ -79,7 +79,7 @@ namespace AlveZa.ServerHelpers
                 }
             }
 
-            var missingFond = new List<string>();
+            var missingFonts = new List<string>();
 
             foreach (var key in fonts.Keys)
             {
@@ -87,17 +87,17 @@ namespace AlveZa.ServerHelpers
 
                 if (!FontExists(font))
                 {
-                    missingFond.Add(font);
+                    missingFonts.Add(font);
                 }
             }
 
             // When every font exists, MissingFonts is left as it was rather than set to empty.
-            if (missingFond.Count == 0)
+            if (missingFonts.Count == 0)
             {
                 return;
             }
 
-            report.MissingFonts = missingFond.ToArray();
+            report.MissingFonts = missingFonts.ToArray();
         }
 
         static bool FontExists(string fontName)

@@ -129,11 +129,11 @@ namespace DirectPrint
             }
         }
 
-        private void TestAndUpgradeSsl()
+        private void UpdatePollingStrategy()
         {
             try
             {
-                string nvPrintingSettingsValue;
+                string strategyJson;
                 // Only API versions above 1 fetch the strategy from the hub. Version 1 loads it
                 // from an embedded resource.
                 if(_apiVersion > 1)
@@ -148,10 +148,10 @@ namespace DirectPrint
                         // The current strategy is sent so that the hub can reply with an updated
                         // one. If the update fails, the existing strategy is kept and only a
                         // warning is logged.
-                        nvPrintingSettingsValue = _environmentHandlerConfig == null ? string.Empty : JsonConvert.SerializeObject(_environmentHandlerConfig.Strategy);
+                        strategyJson = _environmentHandlerConfig == null ? string.Empty : JsonConvert.SerializeObject(_environmentHandlerConfig.Strategy);
                         var content = new FormUrlEncodedContent(new[]
                         {
-                            new KeyValuePair<string, string>("strategy", nvPrintingSettingsValue)
+                            new KeyValuePair<string, string>("strategy", strategyJson)
                         });
 
                         var uri = new Uri(_apiSettings.CloudPrinterName + "/UpdateStrategy");
@@ -200,9 +200,9 @@ namespace DirectPrint
 
         public static void ProcessJob(string fileName)
         {
-            var title = JsonConvert.DeserializeObject<PrintJob>(System.IO.File.ReadAllText(fileName));
+            var job = JsonConvert.DeserializeObject<PrintJob>(System.IO.File.ReadAllText(fileName));
             // This runs a job saved as JSON in a file, with no server communication.
-            PrintJobRunner.Print(title);
+            PrintJobRunner.Print(job);
         }
 
         public void Poll()
@@ -336,7 +336,7 @@ namespace DirectPrint
                             else if (infoStadyStateNeeded)
                             {
                                 HandlerLog.Instance.Write("infoStadyStateNeeded");
-                                TestAndUpgradeSsl();
+                                UpdatePollingStrategy();
                                 var handlerEnvironmentStatus = $"Handler environment status: {JsonConvert.SerializeObject(_environmentHandlerConfig, Newtonsoft.Json.Formatting.Indented)}";
                                 HandlerLog.Instance.Write(handlerEnvironmentStatus, true);
                                 HandlerStatus.Instance.SetStatus(HandlerStatus.HandlerStatusType.Green, "Startup in progress", handlerEnvironmentStatus);
@@ -434,19 +434,19 @@ namespace DirectPrint
                                 else if (DateTime.Now >= delayDateHub && _apiVersion > 1)
                                 {
                                     DateTime pollHubDateTime;
-                                    long tempInt64;
+                                    long remoteFlag;
 
                                     pollHubDateTime = DateTime.Now;
                                     HandlerLog.Instance.Write("Testing polling flag", 1);
 
-                                    tempInt64 = GetPrintingSettingsFlag(pollFlag);
+                                    remoteFlag = GetPrintingSettingsFlag(pollFlag);
                                     HandlerLog.Instance.Write(string.Format("Testing ticket took {0} ms", (DateTime.Now - pollHubDateTime).TotalMilliseconds), 1, false);
-                                    HandlerLog.Instance.Write(string.Format("Testing ticket local {0} remote {1}", pollFlag, tempInt64), 3);
+                                    HandlerLog.Instance.Write(string.Format("Testing ticket local {0} remote {1}", pollFlag, remoteFlag), 3);
 
                                     //Check if polling flag is increased
-                                    if (tempInt64 > pollFlag)
+                                    if (remoteFlag > pollFlag)
                                     {
-                                        pollFlag = tempInt64;
+                                        pollFlag = remoteFlag;
                                         delayDateNextPrint = DateTime.Now;
                                     }
 
@@ -472,9 +472,9 @@ namespace DirectPrint
                 catch (Exception ex)
                 {
                     // Business Central may be temporarily inaccessible, so keep working but increase the waiting time.
-                    string tempStr = "Error";
+                    string statusMessage = "Error";
                     var message = ExceptionHelper.ExtractMessage(ex);
-                    int tempInt1 = 0;
+                    int waitMilliseconds = 0;
                     httpConnectError = false;
                     // When a connection cannot be made, the loop waits 5 minutes and then sets
                     // httpConnectError. That flag ends the handler instead of retrying in this
@@ -482,14 +482,14 @@ namespace DirectPrint
                     if (ExceptionHelper.FindInnerException(ex, "Unable to connect. Incorrect address") != null)
                     {
                         var retryTime = 5f;
-                        tempInt1 = (int)(retryTime * 60 * 1000);
+                        waitMilliseconds = (int)(retryTime * 60 * 1000);
                         httpConnectError = true;
-                        tempStr = "Unable to connect";
+                        statusMessage = "Unable to connect";
                         message = $"Retry Time {retryTime} min" + message;
                     }
                     else if (_environment.IsOnPrem && message.Contains("401") && message.Contains("Unauthorized"))
                     {
-                        tempStr = "Unauthorized";
+                        statusMessage = "Unauthorized";
                         message = "Check your SecurityKey and NAV Web Server Instance. " + message;
                     }
                     else
@@ -503,7 +503,7 @@ namespace DirectPrint
                     {
                         lastErrorMessage = message;
                         //Status bar display
-                        HandlerStatus.Instance.SetStatus(HandlerStatus.HandlerStatusType.Red, tempStr, message);
+                        HandlerStatus.Instance.SetStatus(HandlerStatus.HandlerStatusType.Red, statusMessage, message);
                         HandlerLog.Instance.Write(message, true, null, EventLogEntryType.Error, _environment.LogInfo);
                     }
 
@@ -511,33 +511,33 @@ namespace DirectPrint
 
                     // Other errors back off in steps by failure count: 0 ms for the first 9, then
                     // 500 ms, 1 s and 2 s, and 10 s from the 40th failure onward.
-                    if (tempInt1 == 0)
+                    if (waitMilliseconds == 0)
                     {
                         if (connectionErrorsCount < 10)
                         {
-                            tempInt1 = 0;
+                            waitMilliseconds = 0;
                         }
                         else if (connectionErrorsCount < 20)
                         {
-                            tempInt1 = 500;
+                            waitMilliseconds = 500;
                         }
                         else if (connectionErrorsCount < 30)
                         {
-                            tempInt1 = 1000;
+                            waitMilliseconds = 1000;
                         }
                         else if (connectionErrorsCount < 40)
                         {
-                            tempInt1 = 2000;
+                            waitMilliseconds = 2000;
                         }
                         else
                         {
-                            tempInt1 = 10000;
+                            waitMilliseconds = 10000;
                         }
                     }
 
-                    HandlerLog.Instance.Write(string.Format("Waiting {0}ms before calling the web service again", tempInt1), false, null, EventLogEntryType.Warning);
+                    HandlerLog.Instance.Write(string.Format("Waiting {0}ms before calling the web service again", waitMilliseconds), false, null, EventLogEntryType.Warning);
 
-                    Thread.Sleep(tempInt1);
+                    Thread.Sleep(waitMilliseconds);
                     HandlerLog.Instance.Write("DirectPrint will now continue trying to reach the Business Central Server... ", false, null, EventLogEntryType.Warning, false);
 
                     // The shared HTTP client is replaced after every error, so a broken connection
@@ -591,13 +591,13 @@ namespace DirectPrint
                     builder.AppendLine(pkGuid);
                 }
 
-                var tempStr = builder.ToString();
+                var printersAsText = builder.ToString();
 
                 // The first call always reports a change, because the cached text starts as null.
                 // This makes instance 0 publish its printers once at startup.
-                if (_printersAsText != tempStr)
+                if (_printersAsText != printersAsText)
                 {
-                    _printersAsText = tempStr;
+                    _printersAsText = printersAsText;
                     return true;
                 }
 
@@ -656,7 +656,7 @@ namespace DirectPrint
         {
             try
             {
-                PrintJob title = null;
+                PrintJob job = null;
                 HttpContent content;
                 string path;
 
@@ -705,7 +705,7 @@ namespace DirectPrint
                     { 
                     }
 
-                    title = new PrintJob
+                    job = new PrintJob
                     {
                         Id = result.Id,
                         CloudPrinterName = result.CloudPrinterName,
@@ -729,27 +729,27 @@ namespace DirectPrint
                     // size.
                     if (_apiVersion >= 6)
                     {
-                        title.DocumentSize = result.DocumentSize;
-                        title.MaxResponseSize = result.MaxResponseSize;
+                        job.DocumentSize = result.DocumentSize;
+                        job.MaxResponseSize = result.MaxResponseSize;
 
                     }
                     else
                     {
-                        title.DocumentSize = title.Document.Length;
+                        job.DocumentSize = job.Document.Length;
                     }
                 }
 
                 var documentBuilder = new List<byte[]>();
                 // The first response may hold only the first part of the document. DocumentSize
                 // from API version 6 onward says how many bytes remain to be fetched.
-                var documentIndex = (long)title.Document.Length;
+                var documentIndex = (long)job.Document.Length;
 
-                while (documentIndex < title.DocumentSize)
+                while (documentIndex < job.DocumentSize)
                 {
                     HttpContent contentAPI6 = JsonContent.Create(new
                     {
                         SecurityKey = _environment.SecurityKey,
-                        Id = title.Id,
+                        Id = job.Id,
                         StartPosition = documentIndex + 1 //Business Central Service functions uses position in document starting from 1
                     });
 
@@ -780,17 +780,17 @@ namespace DirectPrint
                 {
                     // Copy the next parts as well into the document received in the initial call 
                     var document = new byte[documentIndex];
-                    Array.Copy(title.Document, document, title.Document.Length);
-                    var index = (long)title.Document.Length;
+                    Array.Copy(job.Document, document, job.Document.Length);
+                    var index = (long)job.Document.Length;
                     for (var i = 0; i < documentBuilder.Count; i++)
                     {
                         Array.Copy(documentBuilder[i], 0, document, index, documentBuilder[i].Length);
                         index += documentBuilder[i].Length;
                     }
-                    title.Document = document;
+                    job.Document = document;
                 }
 
-                return title;
+                return job;
             }
             catch (Exception ex)
             {
@@ -814,22 +814,22 @@ namespace DirectPrint
             return result;
         }
 
-        private bool DownloadPrint(PrintJob title, bool isODataV4)
+        private bool DownloadPrint(PrintJob job, bool isODataV4)
         {
             bool result;
             try
             {
                 HandlerLog.Instance.Write(
                     string.Format("Downloading Job (id:'{0}', Content Type:'{1}', Title:'{2}'{3} and Size:'{4} bytes')",
-                        title.Id, title.ContentType, title.DocumentName, string.IsNullOrEmpty(title.LocalPrinterName) ? string.Empty : ", Printer:'" + title.LocalPrinterName + "'", title.Document.Length), true);
+                        job.Id, job.ContentType, job.DocumentName, string.IsNullOrEmpty(job.LocalPrinterName) ? string.Empty : ", Printer:'" + job.LocalPrinterName + "'", job.Document.Length), true);
                 byte[] reportDocument;
                 string logPdfStatus;
-                int errorCode;
+                int numberOfPages;
                 TimeSpan generationElapsed;
-                PrintJobRunner.ProcessJob(title, _environmentHandlerConfig, out reportDocument, out logPdfStatus, isODataV4, out errorCode, out generationElapsed);
+                PrintJobRunner.ProcessJob(job, _environmentHandlerConfig, out reportDocument, out logPdfStatus, isODataV4, out numberOfPages, out generationElapsed);
                 HandlerLog.Instance.Write(string.Format("Completed Pdf report in {0} ms with result {1}",
                     generationElapsed.TotalMilliseconds, logPdfStatus).TrimEnd(), false, false);
-                NotifyPrintingJobCompleted(title, JobStatus.Finished, "Pdf print completed", true, reportDocument);
+                NotifyPrintingJobCompleted(job, JobStatus.Finished, "Pdf print completed", true, reportDocument);
                 result = true;
             }
             catch (Exception ex)
@@ -841,9 +841,9 @@ namespace DirectPrint
                     HandlerLog.Instance.Write(
                         string.Format(
                             "Received an invalid printer exception for Report Job (id:'{0}', Title:'{1}') for printer '{2}'",
-                            title.Id, title.DocumentName, title.LocalPrinterName), true, ex,
+                            job.Id, job.DocumentName, job.LocalPrinterName), true, ex,
                         EventLogEntryType.Error);
-                    NotifyPrintingJobCompleted(title, JobStatus.Error,
+                    NotifyPrintingJobCompleted(job, JobStatus.Error,
                         ExceptionHelper.ExtractMessage(ex) ?? string.Empty, true, null);
                     _resetNeeded = true;
                 }
@@ -852,9 +852,9 @@ namespace DirectPrint
                     HandlerLog.Instance.Write(
                         string.Format(
                             "Received an exception while running Report Job (id:'{0}', Title:'{1}') for printer '{2}'",
-                            title.Id, title.DocumentName, title.LocalPrinterName), true, ex,
+                            job.Id, job.DocumentName, job.LocalPrinterName), true, ex,
                         EventLogEntryType.Error);
-                    NotifyPrintingJobCompleted(title, JobStatus.Error,
+                    NotifyPrintingJobCompleted(job, JobStatus.Error,
                         ex?.InnerException?.InnerException?.Message ?? ex?.InnerException?.Message ?? ex.Message ?? string.Empty, true, null);
                 }
                 result = false;
@@ -863,12 +863,12 @@ namespace DirectPrint
             return result;
         }
 
-        private void NotifyPrintingJobCompleted(PrintJob title, JobStatus outputStatus, bool wait, byte[] outputDocument)
+        private void NotifyPrintingJobCompleted(PrintJob job, JobStatus outputStatus, bool wait, byte[] outputDocument)
         {
-            NotifyPrintingJobCompleted(title, outputStatus, null, wait, outputDocument);
+            NotifyPrintingJobCompleted(job, outputStatus, null, wait, outputDocument);
         }
 
-        private void NotifyPrintingJobCompleted(PrintJob title, JobStatus outputStatus, string outputMessage, bool wait, byte[] outputDocument)
+        private void NotifyPrintingJobCompleted(PrintJob job, JobStatus outputStatus, string outputMessage, bool wait, byte[] outputDocument)
         {
             int chunkSize;
             byte[] chunk;
@@ -879,7 +879,7 @@ namespace DirectPrint
 
             try
             {
-                HandlerLog.Instance.Write(string.Format("NotifyPrintingJobCompleted for status: {0} and title.Id: {1} {2}, Document Size/length: {3}", outputStatus, title.Id, wait ? string.Empty : " with wait disabled", outputDocument == null ? "(null)" : string.Format("{0}", outputDocument.Length)), 1);
+                HandlerLog.Instance.Write(string.Format("NotifyPrintingJobCompleted for status: {0} and title.Id: {1} {2}, Document Size/length: {3}", outputStatus, job.Id, wait ? string.Empty : " with wait disabled", outputDocument == null ? "(null)" : string.Format("{0}", outputDocument.Length)), 1);
                 // Line breaks become spaces and repeated spaces collapse to one, so the message
                 // stays on one line when it is sent back. For example, "a\r\n\nb" becomes "a b".
                 outputMessageWithoutCRLF = outputMessage.Replace("\r", string.Empty).Replace('\n', ' ');
@@ -895,7 +895,7 @@ namespace DirectPrint
                         path = "FinishedMe";
                         content = JsonContent.Create(new { // No document
                             SecurityKey = _environment.SecurityKey,
-                            Id = title.Id,
+                            Id = job.Id,
                             Status = outputStatus.ToString(),
                             ServiceName = _environment.ServiceName,
                             Message = outputMessageWithoutCRLF
@@ -907,7 +907,7 @@ namespace DirectPrint
                         var outputDocumentBase64 = outputDocument == null ? null : Convert.ToBase64String(outputDocument);
                         content = JsonContent.Create(new { // Upload to BC (generated report)
                             SecurityKey = _environment.SecurityKey,
-                            Id = title.Id,
+                            Id = job.Id,
                             Status = outputStatus.ToString(),
                             ServiceName = _environment.ServiceName,
                             Message = outputMessageWithoutCRLF,
@@ -934,9 +934,9 @@ namespace DirectPrint
                     path = CreateURL2(_environment, "FinishedMe3");
                     // The server's MaxResponseSize sets the upload chunk size. Without it, 50 MB
                     // (52,428,800 bytes) is used.
-                    if (title.MaxResponseSize > 0)
+                    if (job.MaxResponseSize > 0)
                     {
-                        chunkSize = (int)title.MaxResponseSize;
+                        chunkSize = (int)job.MaxResponseSize;
                     }
                     else
                     {
@@ -971,7 +971,7 @@ namespace DirectPrint
                         content = JsonContent.Create(new
                         { // Upload to BC (generated report)
                             SecurityKey = _environment.SecurityKey,
-                            Id = title.Id,
+                            Id = job.Id,
                             Status = lastChunk ? outputStatus.ToString() : "NotImplemented",
                             ServiceName = _environment.ServiceName,
                             Message = lastChunk ? outputMessageWithoutCRLF : string.Format("OutputDocument Chunk bytes {0} (out of {1}) starting in position {2}", chunk == null ? 0 : chunk.Length, outputDocument == null ? 0 : outputDocument.Length, chunkStart),
@@ -999,7 +999,7 @@ namespace DirectPrint
             }
             catch (Exception ex)
             {
-                var innerMessage = string.Format("Unable to notify Print job {1}/{2} ({0}) completed to Business Central, it will be lost", outputStatus, title.Id, title.DocumentName);
+                var innerMessage = string.Format("Unable to notify Print job {1}/{2} ({0}) completed to Business Central, it will be lost", outputStatus, job.Id, job.DocumentName);
                 HandlerLog.Instance.Write(innerMessage, true, ex, EventLogEntryType.Error);
                 // The original exception is logged above but not attached here. Callers only see
                 // this summary message.

@@ -607,9 +607,9 @@ namespace MineLix
                 }
                 requestGuid = Guid.Parse(reportGuid);
 
-                using (BinaryReader bw = new BinaryReader(context.Request.InputStream))
+                using (BinaryReader reader = new BinaryReader(context.Request.InputStream))
                 {
-                    buf = bw.ReadBytes((int)context.Request.ContentLength64);
+                    buf = reader.ReadBytes((int)context.Request.ContentLength64);
                     if (_Configuration.DebugLevel > 1)
                     {
                         ExtraLog.Instance.WriteRequest(buf, correlationText);
@@ -705,14 +705,14 @@ namespace MineLix
             {
                 string uri = SiteSettings.DEBUGLIST_URL;
                 string body = "apikey=YOUR_API_KEY";
-                byte[] stream = Encoding.ASCII.GetBytes(body);
+                byte[] bodyBytes = Encoding.ASCII.GetBytes(body);
                 var request = (HttpWebRequest)WebRequest.Create(uri);
                 request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = stream.Length;
+                request.ContentLength = bodyBytes.Length;
                 request.Method = "POST";
                 using (BinaryWriter requestBody = new BinaryWriter(request.GetRequestStream()))
                 {
-                    requestBody.Write(stream, 0, stream.Length);
+                    requestBody.Write(bodyBytes, 0, bodyBytes.Length);
                     requestBody.Flush();
                     requestBody.Close();
                 }

@@ -16,7 +16,7 @@ namespace DirectPrintUtils
         public const string InstallService = "/INSTALL";
         public const string InstallMonitoringService = "/REGISTEREVENTS";
         public const string UninstallService = "/UNINSTALL";
-        public const string RestartCount = "/PARENT";
+        public const string ParentProcessId = "/PARENT";
         public const string ServiceStartMode = "/STARTMODE";
         public const string DelayedAutoStart = "/DELAYEDAUTOSTART";
         public const string ConfigPath = "/CONFIG";
