@@ -50,35 +50,35 @@ namespace AlveZa
         {
             public class CustomFormatLine
             {
-                private int oz;
-                private string pa;
+                private int fieldNo;
+                private string separator;
 
                 public int FieldNo
                 {
-                    get => oz;
-                    set => oz = value;
+                    get => fieldNo;
+                    set => fieldNo = value;
                 }
 
                 public string Separator
                 {
-                    get => pa;
-                    set => pa = value;
+                    get => separator;
+                    set => separator = value;
                 }
             }
 
-            private int ox;
-            private CustomFormatLine[] oy;
+            private int fieldNo;
+            private CustomFormatLine[] lineFormat;
 
             public int FieldNo
             {
-                get => ox;
-                set => ox = value;
+                get => fieldNo;
+                set => fieldNo = value;
             }
 
             public CustomFormatLine[] LineFormat
             {
-                get => oy;
-                set => oy = value;
+                get => lineFormat;
+                set => lineFormat = value;
             }
         }
 

@@ -65,14 +65,14 @@ namespace AlveZa
 
                     xmlWriter.WriteAttributeString(Element.LanguageId.ToString(), languageId.ToString());
 
-                    var dataFE = data as NavReportContext;
-                    if (dataFE != null)
+                    var navContext = data as NavReportContext;
+                    if (navContext != null)
                     {
-                        xmlWriter.WriteAttributeString(Element.CurrentKey.ToString(), dataFE.GetCurrKey(dataItem));
+                        xmlWriter.WriteAttributeString(Element.CurrentKey.ToString(), navContext.GetCurrKey(dataItem));
 
                         bool first = true;
 
-                        foreach (var item in dataFE.GetColumnValues(dataItem))
+                        foreach (var item in navContext.GetColumnValues(dataItem))
                         {
                             if (first)
                             {

@@ -464,14 +464,14 @@ namespace AlveZa
             return false;
         }
 
-        private void AddError(string partId, string stDataItemId, string recId, string triggerType, string triggerName, string errorMessage)
+        private void AddError(string partId, string dataItemId, string recId, string triggerType, string triggerName, string errorMessage)
         {
             if (errorList == null)
             {
                 errorList = new List<Report.tError>();
             }
 
-            errorList.Add(new Report.tError(partId, stDataItemId, recId, triggerType, triggerName, errorMessage));
+            errorList.Add(new Report.tError(partId, dataItemId, recId, triggerType, triggerName, errorMessage));
         }
 
         /// <summary>

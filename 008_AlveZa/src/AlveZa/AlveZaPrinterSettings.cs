@@ -51,14 +51,14 @@ namespace AlveZa
                         // spreadsheet and PDF output, it falls back to the default source.
                         if (ValidatePaperSource && OutputType != OutputFormat.Xml && !IsSpreadsheetOutput() && OutputType != OutputFormat.PDF)
                         {
-                            string ps_available = null;
+                            string availableSources = null;
                             foreach (PaperSource ps in PaperSources)
                             {
-                                if (ps_available == null)
-                                    ps_available = "; Available paper sources are:";
-                                ps_available += String.Format("{0} ({1}), ", ps.SourceName, ps.RawKind);
+                                if (availableSources == null)
+                                    availableSources = "; Available paper sources are:";
+                                availableSources += String.Format("{0} ({1}), ", ps.SourceName, ps.RawKind);
                             }
-                            throw new Exception(String.Format("Paper source {0} does not exist on printer {1}. Contact the printer administrator and ask to add this paper tray to the printer and make it available for Dynamics 365 Business Central (error code EXCELREP0012){2}", GetPaperBinNo(), PrinterName, ps_available));
+                            throw new Exception(String.Format("Paper source {0} does not exist on printer {1}. Contact the printer administrator and ask to add this paper tray to the printer and make it available for Dynamics 365 Business Central (error code EXCELREP0012){2}", GetPaperBinNo(), PrinterName, availableSources));
                         }
                     }
                     // When no source matched, the default source is applied again, so one page's
@@ -838,7 +838,7 @@ namespace AlveZa
                             // The printer prints to a file whenever a print file name was set
                             // above.
                             pd.PrinterSettings.PrintToFile = pd.PrinterSettings.PrintFileName != null;
-                            QueryPageSettingsEventHandler qchd = new QueryPageSettingsEventHandler(OnQueryPageSettings);
+                            QueryPageSettingsEventHandler queryPageSettingsHandler = new QueryPageSettingsEventHandler(OnQueryPageSettings);
                             PrintPageEventHandler printPageDelegate = new PrintPageEventHandler(printPage);
                             pd.PrinterSettings.PrintRange = GetPageSetup().PageRange;
                             pd.DefaultPageSettings.Landscape = IsLandscape;
@@ -854,7 +854,7 @@ namespace AlveZa
                             }
                             pd.PrintPage += printPageDelegate;
                             pd.BeginPrint += printBegin;
-                            pd.QueryPageSettings += qchd;
+                            pd.QueryPageSettings += queryPageSettingsHandler;
                             pd.DocumentName = jobName;
                             try
                             {
@@ -875,7 +875,7 @@ namespace AlveZa
                             {
                                 pd.Dispose();
                                 pd.PrintPage -= printPageDelegate;
-                                pd.QueryPageSettings -= qchd;
+                                pd.QueryPageSettings -= queryPageSettingsHandler;
                                 pd.BeginPrint -= printBegin;
                                 // This reads PrintFileName after pd has been disposed. The fonts
                                 // are restored in the file written by Microsoft Print to PDF.

@@ -350,13 +350,13 @@ namespace AlveZa
                     }
                 }
 
-                internal DateTime ParseDate(string syd)
+                internal DateTime ParseDate(string externalDate)
                 {
                     // Dates arrive as "yyyy-MM-dd" at fixed character positions. Example:
                     // "2021-03-07" gives year 2021, month 3, day 7. Any other layout throws.
-                    int year = Int32.Parse(syd.Substring(0, 4));
-                    int month = Int32.Parse(syd.Substring(5, 2));
-                    int day = Int32.Parse(syd.Substring(8, 2));
+                    int year = Int32.Parse(externalDate.Substring(0, 4));
+                    int month = Int32.Parse(externalDate.Substring(5, 2));
+                    int day = Int32.Parse(externalDate.Substring(8, 2));
                     return new DateTime(year, month, day);
                 }
 
@@ -402,13 +402,13 @@ namespace AlveZa
                     }
 
                 }
-                internal DateTime ParseTime(string syd)
+                internal DateTime ParseTime(string externalTime)
                 {
                     // Times arrive as "HH:mm:ss" at fixed positions. The result carries today's
                     // date, so only its time part has meaning.
-                    int hr = Int32.Parse(syd.Substring(0, 2));
-                    int min = Int32.Parse(syd.Substring(3, 2));
-                    int sec = Int32.Parse(syd.Substring(6, 2));
+                    int hr = Int32.Parse(externalTime.Substring(0, 2));
+                    int min = Int32.Parse(externalTime.Substring(3, 2));
+                    int sec = Int32.Parse(externalTime.Substring(6, 2));
                     return new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, hr, min, sec);
                 }
                 internal string FormatTime(string formattedTime)
@@ -721,18 +721,18 @@ namespace AlveZa
                 {
                     foreach (var c in DeserializeChildren(nextDataItemId))
                     {
-                        foreach (var iR in c.Value)
-                            AddChildRows(rows, iR, c.Key);
+                        foreach (var childRow in c.Value)
+                            AddChildRows(rows, childRow, c.Key);
                     }
                 }
             }
-            private void AppendDataSetRows(ref int iV, string children, bool v)
+            private void AppendDataSetRows(ref int iV, string children, bool isChildrenMarker)
             {
                 foreach (var childsRow in DeserializeChildren(children))
                 {
                     var rows = new List<Row>();
-                    foreach (var iR in childsRow.Value)
-                        AddChildRows(rows, iR, childsRow.Key);
+                    foreach (var childRow in childsRow.Value)
+                        AddChildRows(rows, childRow, childsRow.Key);
                     if (iV < this.DataSet.Length - 1)
                     {
                         var childDataItem = this.dataItemsById[childsRow.Key];
@@ -756,7 +756,7 @@ namespace AlveZa
                     // For the "Children" marker on the first dataset row, the child rows are
                     // placed ahead of that row. For "NextChildren", or for any later row, they are
                     // appended.
-                    if (iV == 0 && v)
+                    if (iV == 0 && isChildrenMarker)
                     {
                         var first = this.rows[0];
                         this.rows.Clear();
@@ -923,31 +923,31 @@ namespace AlveZa
             private void MoveGroupedRows()
             {
                 int iV, iV2;
-                Report.DataItem rD;
+                Report.DataItem dataItem;
                 int iV3, iV4;
                 string dataItemId = null;
-                rD = null;
+                dataItem = null;
                 for (iV2 = 0; iV2 < this.DataSet.Length; iV2++)
                 {
                     dataItemId = this.DataSet[iV2].DataItemId;
-                    if (!this.dataItemsById.TryGetValue(dataItemId, out rD))
+                    if (!this.dataItemsById.TryGetValue(dataItemId, out dataItem))
                         throw new Exception($"Dataset dataitem: {dataItemId} not defined in DataItems");
-                    if (rD.SourceExpression != null)
+                    if (dataItem.SourceExpression != null)
                     {
                         // The block starts at the grouped row and runs over every following row
                         // whose data item sits inside it. iV4 is the block length.
-                        for (iV3 = iV2 + 1; iV3 < DataSet.Length && ContainsItem(rD, DataSet[iV3].DataItemId); iV3++) { }
+                        for (iV3 = iV2 + 1; iV3 < DataSet.Length && ContainsItem(dataItem, DataSet[iV3].DataItemId); iV3++) { }
                         iV4 = iV3 - iV2;
                         var rows = new Row[iV4];
                         Array.Copy(DataSet, iV2, rows, 0, iV4);
                         // This searches backwards for the nearest row of either the source data
                         // item or the parent data item. The block is inserted in front of that
                         // row.
-                        for (iV = iV2 - 1; iV >= 0 && DataSet[iV].DataItemId != rD.SourceExpression && DataSet[iV].DataItemId != rD.Parent.DataItemId; iV--) ;
+                        for (iV = iV2 - 1; iV >= 0 && DataSet[iV].DataItemId != dataItem.SourceExpression && DataSet[iV].DataItemId != dataItem.Parent.DataItemId; iV--) ;
                         // If no such row exists earlier in the dataset, the grouping cannot be
                         // placed, so the request fails.
                         if (iV < 0)
-                            throw new Exception($"Dataset dataitem: {rD.Parent.DataItemId} not applicable");
+                            throw new Exception($"Dataset dataitem: {dataItem.Parent.DataItemId} not applicable");
                         // Grouped rows are moved as one block in front of the row they belong
                         // under. The rows in between slide back to make room. Example: with a
                         // block of 2 rows starting at index 5 and its target at index 2, indices 2
@@ -958,9 +958,9 @@ namespace AlveZa
 
                 }
             }
-            internal void Initialize(Dictionary<string, Report.DataItem> dataItems, Dictionary<string, bool> processOnly, Dictionary<string, List<string>> lines, bool v)
+            internal void Initialize(Dictionary<string, Report.DataItem> dataItems, Dictionary<string, bool> processOnly, Dictionary<string, List<string>> lines, bool keepLinks)
             {
-                keepParentLinks = v;
+                keepParentLinks = keepLinks;
                 rows = new List<Row>();
                 columnFlags = processOnly;
                 dataItemsById = dataItems;
@@ -1046,19 +1046,19 @@ namespace AlveZa
                  "DsId$ExcelSheetPart",
                  "DsId$ExcelSheetId"
             };
-            internal void TrackSkipCount(Report.DataItem rF)
+            internal void TrackSkipCount(Report.DataItem dataItem)
             {
 
                 // This applies only when the data item that was broken out of is the next one
                 // scheduled and no skip is already in progress. It counts the following rows that
                 // belong to none of its child chain, its ancestors, or the child chains of those
                 // ancestors. Those rows are then skipped.
-                if (settingsRow.nextDataItemId == rF.DataItemId && skipCount == 0)
+                if (settingsRow.nextDataItemId == dataItem.DataItemId && skipCount == 0)
                 {
                     var ids = new HashSet<string>();
-                    for (var x = rF.FirstChild; x != null; x = x.FirstChild)
+                    for (var x = dataItem.FirstChild; x != null; x = x.FirstChild)
                         ids.Add(x.DataItemId);
-                    for (var x = rF.Parent; x != null; x = x.Parent)
+                    for (var x = dataItem.Parent; x != null; x = x.Parent)
                     {
                         ids.Add(x.DataItemId);
                         for (var y = x.FirstChild; y != null; y = y.FirstChild)
@@ -1138,31 +1138,31 @@ namespace AlveZa
             /// Otherwise it compares the field values. Decimals and Int64 are compared by value,
             /// and a missing next value means no change.
             /// </summary>
-            internal bool HasChangedValue(string rO, string dataItemId)
+            internal bool HasChangedValue(string fieldName, string dataItemId)
             {
                 int iV2 = currentRowIndex + 1;
                 for (; iV2 < rows.Count && rows[iV2].DataItemId != dataItemId; iV2++)
                 {
-                    Row rN = this.rows[iV2];
-                    if (rN.DataItemId == this.dataItemsById[dataItemId].FirstChild?.DataItemId || this.IsAncestor(this.dataItemsById[dataItemId], rN.DataItemId))
+                    Row row = this.rows[iV2];
+                    if (row.DataItemId == this.dataItemsById[dataItemId].FirstChild?.DataItemId || this.IsAncestor(this.dataItemsById[dataItemId], row.DataItemId))
                         return true;
                 }
                 if (iV2 < rows.Count)
                 {
                     Row next = this.rows[iV2];
-                    object rP;
-                    if (!settingsRow.Columns.TryGetValue(dataItemId + "$" + rO, out rP))
-                        rP = null;
-                    object rQ;
-                    if (!next.Columns.TryGetValue(dataItemId + "$" + rO, out rQ))
-                        rQ = null;
-                    if (rQ != null)
+                    object currentValue;
+                    if (!settingsRow.Columns.TryGetValue(dataItemId + "$" + fieldName, out currentValue))
+                        currentValue = null;
+                    object nextValue;
+                    if (!next.Columns.TryGetValue(dataItemId + "$" + fieldName, out nextValue))
+                        nextValue = null;
+                    if (nextValue != null)
                     {
-                        if ((rP is decimal) && (rQ is decimal))
-                            return ((decimal)rP != (decimal)rQ);
-                        if ((rP is Int64) && (rQ is Int64))
-                            return ((Int64)rP != (Int64)rQ);
-                        return !Equals(rP, rQ);
+                        if ((currentValue is decimal) && (nextValue is decimal))
+                            return ((decimal)currentValue != (decimal)nextValue);
+                        if ((currentValue is Int64) && (nextValue is Int64))
+                            return ((Int64)currentValue != (Int64)nextValue);
+                        return !Equals(currentValue, nextValue);
                     }
                     return false;
                 }
@@ -1312,15 +1312,15 @@ namespace AlveZa
 
             }
 
-            internal decimal GetDecimalValue(string rV)
+            internal decimal GetDecimalValue(string columnName)
             {
                 object value;
-                if (this.settingsRow.Columns.TryGetValue(rV, out value))
+                if (this.settingsRow.Columns.TryGetValue(columnName, out value))
                 {
-                    decimal rU;
+                    decimal result;
                     // Values that are missing or cannot be parsed count as 0 for totals.
-                    if (Decimal.TryParse(value.ToString(), out rU))
-                        return rU;
+                    if (Decimal.TryParse(value.ToString(), out result))
+                        return result;
                     return 0;
                 }
                 return 0;
@@ -1332,16 +1332,16 @@ namespace AlveZa
             }
             #region One
 
-            internal void RemoveColumn(string rX)
+            internal void RemoveColumn(string columnName)
             {
                 // The first row is never altered. A value removed from settingsRow is first saved
                 // into the current row, unless that row is the last one or already has its own
                 // value.
-                if (currentRowIndex > 0 && this.settingsRow.Columns.ContainsKey(rX))
+                if (currentRowIndex > 0 && this.settingsRow.Columns.ContainsKey(columnName))
                 {
-                    if (currentRowIndex < rows.Count - 1 && !rows[currentRowIndex].Columns.ContainsKey(rX))
-                        rows[currentRowIndex].Columns[rX] = this.settingsRow.Columns[rX];
-                    this.settingsRow.Columns.Remove(rX);
+                    if (currentRowIndex < rows.Count - 1 && !rows[currentRowIndex].Columns.ContainsKey(columnName))
+                        rows[currentRowIndex].Columns[columnName] = this.settingsRow.Columns[columnName];
+                    this.settingsRow.Columns.Remove(columnName);
                 }
             }
 
@@ -1401,13 +1401,13 @@ namespace AlveZa
                     reader.FloatParseHandling = FloatParseHandling.Decimal;
                     reader.Read();
                     string DataItem = reader.Value.ToString();
-                    int iI = 0;
+                    int dataSetId = 0;
                     string d = null;
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     if (formatVersion < 2)
                     {
                         if (rowIdsByKey.TryGetValue(DataItem, out int i))
-                            iI = i;
+                            dataSetId = i;
                     }
                     while (reader.Read())
                     {
@@ -1507,7 +1507,7 @@ namespace AlveZa
                                     // rows that follow.
                                     if (d.StartsWith("Children") && int.TryParse(reader.Value as string, out int i))
                                     {
-                                        iI = i;
+                                        dataSetId = i;
                                         rowIdsByKey[DataItem] = i;
                                     }
                                 }
@@ -1516,10 +1516,10 @@ namespace AlveZa
                                 // This moves past the row's closing token, so the next row starts
                                 // on its own object.
                                 reader.Read();
-                                return new Row(DataItem, iI, dict);
+                                return new Row(DataItem, dataSetId, dict);
                         }
                     }
-                    return new Row(DataItem, iI, dict);
+                    return new Row(DataItem, dataSetId, dict);
                 }
                 public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
                 {
@@ -1583,14 +1583,14 @@ namespace AlveZa
         }
         public class FieldValuesType : ScriptValues
         {
-            internal FieldValuesType(BCData dataSetRow, string parent, Address page, FieldValueGetter pl, LastRecordPredicate pageCalcFormula = null)
+            internal FieldValuesType(BCData dataSetRow, string parent, Address page, FieldValueGetter valueGetter, LastRecordPredicate lastRecordTest = null)
                 : base(dataSetRow, parent, null)
             {
-                this.lastRecordTest = pageCalcFormula;
+                this.lastRecordTest = lastRecordTest;
                 this.groupsValues = new FieldGroupsType(dataSetRow, parent, page);
                 this.captionsValues = new FieldCaptionsType(dataSetRow, parent);
                 this.lookupsValues = new FieldLookupsType(dataSetRow, parent);
-                this.extensionsValues = new FieldExtensionsType(dataSetRow, parent, pl);
+                this.extensionsValues = new FieldExtensionsType(dataSetRow, parent, valueGetter);
                 this.optionsValues = new FieldOptionsType(dataSetRow, parent);
                 dataSetRow.fieldValueOwners.Add(parent.TrimEnd('$'));
             }
@@ -1839,10 +1839,10 @@ namespace AlveZa
             {
                 FieldValueGetter valueGetter;
                 Address addressFormatter;
-                internal FieldExtensionsType(BCData dataSetRow, string dataItem, FieldValueGetter pl)
+                internal FieldExtensionsType(BCData dataSetRow, string dataItem, FieldValueGetter valueGetter)
                     : base(dataSetRow, dataItem, null)
                 {
-                    this.valueGetter = pl;
+                    this.valueGetter = valueGetter;
                     this.addressFormatter = dataSetRow;
                 }
                 public override object this[string key]
@@ -2138,8 +2138,8 @@ namespace AlveZa
 
         public class RecordType : FieldValuesType
         {
-            internal RecordType(BCData dataSetRow, string parent, Address page, FieldValueGetter pl)
-                : base(dataSetRow, parent, page, pl, null)
+            internal RecordType(BCData dataSetRow, string parent, Address page, FieldValueGetter valueGetter)
+                : base(dataSetRow, parent, page, valueGetter, null)
             {
 
             }
@@ -2323,24 +2323,24 @@ namespace AlveZa
             return new ValueTuple<FieldList, bool>(null, true);
         }
 
-        private void EndDataItem(string rD)
+        private void EndDataItem(string dataItemId)
         {
             // This guards against closing more data items than were opened.
             if (this.indentLevel == 0)
                 throw new Exception("Recursion detected");
-            TraceLine(new string(' ', --this.indentLevel) + "Post Section: " + rD);
-            base.EndDataItem(rD);
-            ApplyPendingNewPage(rD);
+            TraceLine(new string(' ', --this.indentLevel) + "Post Section: " + dataItemId);
+            base.EndDataItem(dataItemId);
+            ApplyPendingNewPage(dataItemId);
 
             // The data item that set the format region clears it again when it closes.
-            if (this.formatOwnerId == rD)
+            if (this.formatOwnerId == dataItemId)
             {
                 this.formatOwnerId = null;
                 FormatRegion = null;
             }
             // Front page images belong to a single pass of the data item and are dropped when it
             // closes.
-            var x = DataItems[rD].Pdf;
+            var x = DataItems[dataItemId].Pdf;
             x.lastImage = null;
             x.firstImage = null;
         }
@@ -2349,30 +2349,30 @@ namespace AlveZa
         {
         }
 
-        private void BeginDataItem(string rD)
+        private void BeginDataItem(string dataItemId)
         {
-            TraceLine(new string(' ', this.indentLevel++) + "Pre Section: " + rD);
+            TraceLine(new string(' ', this.indentLevel++) + "Pre Section: " + dataItemId);
             try
             {
                 // When the item's start handler declines, or breaks out, its remaining rows are
                 // skipped.
-                if (!ProcessDataItem(rD))
-                    this.reportData.TrackSkipCount(DataItems[rD]);
+                if (!ProcessDataItem(dataItemId))
+                    this.reportData.TrackSkipCount(DataItems[dataItemId]);
             }
             catch (ReportException ex)
             {
                 if (ex.Failure == LoopAction.Break)
-                    this.reportData.TrackSkipCount(DataItems[rD]);
+                    this.reportData.TrackSkipCount(DataItems[dataItemId]);
                 else
                     throw ex;
             }
         }
-        private void ProcessChildren(string rD, string rO, DataItem rF)
+        private void ProcessChildren(string dataItemId, string nextDataItemId, DataItem parent)
         {
-            for (DataItem rK = DataItems[rD].FirstChild; rK != null && rK.DataItemId != rO; rK = rK.FirstChild)
+            for (DataItem child = DataItems[dataItemId].FirstChild; child != null && child.DataItemId != nextDataItemId; child = child.FirstChild)
             {
-                this.BeginDataItem(rK.DataItemId);
-                this.EndDataItem(rK.DataItemId);
+                this.BeginDataItem(child.DataItemId);
+                this.EndDataItem(child.DataItemId);
             }
         }
         /// <summary>
@@ -2381,91 +2381,91 @@ namespace AlveZa
         /// the common parent of the next item is reached, and then the next item is opened. A row
         /// with no next item closes everything.
         /// </summary>
-        private void ProcessRow(BCData.Row rI)
+        private void ProcessRow(BCData.Row row)
         {
-            DataItem rF = GetDataItem(rI.DataItemId).Parent;
-            if (rI.nextDataItemId != null)
+            DataItem parent = GetDataItem(row.DataItemId).Parent;
+            if (row.nextDataItemId != null)
             {
-                if (rF?.DataItemId == rI.nextDataItemId)
+                if (parent?.DataItemId == row.nextDataItemId)
                 {
-                    this.EndDataItem(rI.DataItemId);
-                    this.ProcessChildren(rI.DataItemId, rI.nextDataItemId, rF);
+                    this.EndDataItem(row.DataItemId);
+                    this.ProcessChildren(row.DataItemId, row.nextDataItemId, parent);
                 }
-                else if (rI.DataItemId != GetDataItem(rI.nextDataItemId).Parent?.DataItemId)
+                else if (row.DataItemId != GetDataItem(row.nextDataItemId).Parent?.DataItemId)
                 {
-                    this.EndDataItem(rI.DataItemId);
-                    this.ProcessChildren(rI.DataItemId, rI.nextDataItemId, rF);
-                    for (; rF != null && rF.DataItemId != rI.nextDataItemId && GetDataItem(rI.nextDataItemId).Parent != rF; rF = rF.Parent)
+                    this.EndDataItem(row.DataItemId);
+                    this.ProcessChildren(row.DataItemId, row.nextDataItemId, parent);
+                    for (; parent != null && parent.DataItemId != row.nextDataItemId && GetDataItem(row.nextDataItemId).Parent != parent; parent = parent.Parent)
                     {
-                        this.EndDataItem(rF.DataItemId);
-                        this.ProcessChildren(rF.DataItemId, rI.nextDataItemId, rF);
+                        this.EndDataItem(parent.DataItemId);
+                        this.ProcessChildren(parent.DataItemId, row.nextDataItemId, parent);
                     }
                 }
-                if (rF == null || rF.DataItemId != rI.nextDataItemId)
+                if (parent == null || parent.DataItemId != row.nextDataItemId)
                 {
-                    this.BeginDataItem(rI.nextDataItemId);
+                    this.BeginDataItem(row.nextDataItemId);
                     // The first time a root item moves on, its id is stored and the new item is
                     // left open.
-                    if (rF == null && rI.DataItemId != this.pendingRootId)
+                    if (parent == null && row.DataItemId != this.pendingRootId)
                     {
-                        this.pendingRootId = rI.DataItemId;
+                        this.pendingRootId = row.DataItemId;
                         return;
                     }
                 }
             }
             else
             {
-                this.EndDataItem(rI.DataItemId);
-                this.ProcessChildren(rI.DataItemId, null, rF);
-                for (; rF != null; rF = rF.Parent)
+                this.EndDataItem(row.DataItemId);
+                this.ProcessChildren(row.DataItemId, null, parent);
+                for (; parent != null; parent = parent.Parent)
                 {
-                    this.EndDataItem(rF.DataItemId);
-                    this.ProcessChildren(rF.DataItemId, null, rF.Parent);
+                    this.EndDataItem(parent.DataItemId);
+                    this.ProcessChildren(parent.DataItemId, null, parent.Parent);
                 }
             }
         }
-        private void ProcessSubItems(DataItem rD)
+        private void ProcessSubItems(DataItem dataItem)
         {
-            foreach (var son in rD.ContextLabels)
+            foreach (var son in dataItem.ContextLabels)
             {
                 this.BeginDataItem(son);
                 this.EndDataItem(son);
             }
         }
-        private void BeginRow(BCData.Row acn)
+        private void BeginRow(BCData.Row row)
         {
-            TraceLine(new string(' ', this.indentLevel) + "Process: " + acn.DataItemId);
-            if (acn.NewPageWithoutTransportTotals)
+            TraceLine(new string(' ', this.indentLevel) + "Process: " + row.DataItemId);
+            if (row.NewPageWithoutTransportTotals)
                 NewPageWithoutTransportTotals();
-            else if (acn.NewPage)
+            else if (row.NewPage)
                 NewPage();
-            StartDataItem(acn.DataItemId);
+            StartDataItem(row.DataItemId);
             try
             {
                 // The first data item that brings a FieldView keeps the format region until it
                 // closes.
-                if (this.formatOwnerId == null || this.formatOwnerId == acn.DataItemId)
+                if (this.formatOwnerId == null || this.formatOwnerId == row.DataItemId)
                 {
-                    if (acn.Columns.TryGetValue(acn.DataItemId + "$FieldView", out var val) && val is string)
+                    if (row.Columns.TryGetValue(row.DataItemId + "$FieldView", out var val) && val is string)
                     {
-                        this.formatOwnerId = acn.DataItemId;
+                        this.formatOwnerId = row.DataItemId;
                         FormatRegion = val as string;
                     }
                 }
-                DataItems[acn.DataItemId].Pdf.lastImage = DataItems[acn.DataItemId].Pdf.firstImage;
-                DataItems[acn.DataItemId].Pdf.firstImage = null;
+                DataItems[row.DataItemId].Pdf.lastImage = DataItems[row.DataItemId].Pdf.firstImage;
+                DataItems[row.DataItemId].Pdf.firstImage = null;
                 // The FrontPage column is removed after use, so the image is applied only once for
                 // the row.
-                if (acn.Columns.TryGetValue(acn.DataItemId + "$FrontPage", out var val2))
+                if (row.Columns.TryGetValue(row.DataItemId + "$FrontPage", out var val2))
                 {
                     if (!String.IsNullOrEmpty(val2 as string))
                     {
                         var bytes = Convert.FromBase64String(val2 as string);
-                        DataItems[acn.DataItemId].Pdf.firstImage = new ImageBytes(FileSignatures.ContentKind.Pdf, bytes);
+                        DataItems[row.DataItemId].Pdf.firstImage = new ImageBytes(FileSignatures.ContentKind.Pdf, bytes);
                     }
-                    acn.Columns.Remove(acn.DataItemId + "$FrontPage");
+                    row.Columns.Remove(row.DataItemId + "$FrontPage");
                 }
-                PrintDataItem(acn.DataItemId);
+                PrintDataItem(row.DataItemId);
             }
             catch (ReportException k)
             {
@@ -2474,74 +2474,74 @@ namespace AlveZa
                 switch (k.Failure)
                 {
                     case LoopAction.Skip:
-                        FinishDataItemGroup(acn.DataItemId);
+                        FinishDataItemGroup(row.DataItemId);
                         break;
                     case LoopAction.Quit:
                         throw k;
                     case LoopAction.Break:
-                        this.reportData.TrackSkipCount(DataItems[acn.DataItemId]);
+                        this.reportData.TrackSkipCount(DataItems[row.DataItemId]);
                         break;
                 }
             }
             DataItem
-                rD = GetDataItem(acn.DataItemId);
+                dataItem = GetDataItem(row.DataItemId);
             // Unless the next row is one of this item's sub-items, those sub-items are opened and
             // closed empty.
-            if (acn.nextDataItemId != acn.DataItemId)
+            if (row.nextDataItemId != row.DataItemId)
             {
-                if (!rD.ContextLabels.Contains(acn.nextDataItemId))
+                if (!dataItem.ContextLabels.Contains(row.nextDataItemId))
                 {
-                    ProcessSubItems(rD);
+                    ProcessSubItems(dataItem);
                     return;
                 }
             }
             else
-                ProcessSubItems(rD);
+                ProcessSubItems(dataItem);
         }
-        private void SetShowOutput(string aco)
+        private void SetShowOutput(string columnName)
         {
-            var o = this.reportData.ReadValue(aco, out bool found, Language, Labels);
+            var o = this.reportData.ReadValue(columnName, out bool found, Language, Labels);
             if (found)
                 ShowOutput = Convert.ToBoolean(o);
         }
-        private void WriteTotal(string rD, string rO)
+        private void WriteTotal(string dataItemId, string sectionId)
         {
             // The section is shown according to the "$Option" column. When totals caused by
             // something are pending, the "$Totals" column may hide it again.
-            this.SetShowOutput(rD + "$" + rO + "$Option");
-            var totalsCausedBy = GetDataItem(rD).TotalsCausedBy;
+            this.SetShowOutput(dataItemId + "$" + sectionId + "$Option");
+            var totalsCausedBy = GetDataItem(dataItemId).TotalsCausedBy;
             if (ShowOutput && (totalsCausedBy != 0))
-                this.SetShowOutput($"{rD}${rO}#{totalsCausedBy}$Totals");
+                this.SetShowOutput($"{dataItemId}${sectionId}#{totalsCausedBy}$Totals");
         }
-        private void WriteTotalFooter(string rD, string rO)
+        private void WriteTotalFooter(string dataItemId, string sectionId)
         {
-            this.SetShowOutput(rD + "$" + rO + "$Total");
-            var totalsCausedBy = GetDataItem(rD).TotalsCausedBy;
+            this.SetShowOutput(dataItemId + "$" + sectionId + "$Total");
+            var totalsCausedBy = GetDataItem(dataItemId).TotalsCausedBy;
             if (ShowOutput && (totalsCausedBy != 0))
-                this.SetShowOutput($"{rD}${rO}#{totalsCausedBy}$Total");
+                this.SetShowOutput($"{dataItemId}${sectionId}#{totalsCausedBy}$Total");
         }
         /// <summary>
         /// "Start" adds the current key field values to the totals. "Restore" writes the saved
         /// totals back and copies them to any duplicate columns.
         /// </summary>
-        private void ApplyTotals(string dataItem, string extra, int iO)
+        private void ApplyTotals(string dataItem, string extra, int groupTotalFieldNo)
         {
-            DataItem ads = GetDataItem(dataItem);
-            if (ads.KeyFields != null)
+            DataItem item = GetDataItem(dataItem);
+            if (item.KeyFields != null)
             {
-                for (int iR = 0; iR < ads.KeyFields.Length; iR++)
+                for (int iR = 0; iR < item.KeyFields.Length; iR++)
                 {
                     if (extra == "Start")
                     {
-                        AddTotal(dataItem, iR, reportData.GetDecimalValue(ads.KeyFields[iR]));
+                        AddTotal(dataItem, iR, reportData.GetDecimalValue(item.KeyFields[iR]));
                     }
                     else if (extra == "Restore")
                     {
-                        reportData.SetDecimal(ads.KeyFields[iR], RestoreTotal(dataItem, iR, iO));
+                        reportData.SetDecimal(item.KeyFields[iR], RestoreTotal(dataItem, iR, groupTotalFieldNo));
                         List<string> dupl;
-                        if (!ads.KeyFields[iR].Contains('$') && DuplicateSourceColumns.TryGetValue(ads.KeyFields[iR], out dupl))
+                        if (!item.KeyFields[iR].Contains('$') && DuplicateSourceColumns.TryGetValue(item.KeyFields[iR], out dupl))
                         {
-                            var value = reportData.GetDecimalValue(ads.KeyFields[iR]);
+                            var value = reportData.GetDecimalValue(item.KeyFields[iR]);
                             foreach (string s in dupl)
                             {
                                 reportData.SetDecimal(s, value);
@@ -2552,62 +2552,62 @@ namespace AlveZa
             }
         }
 
-        private void CollectCaptions(List<KeyValuePair<string, string>> aev, string iP, string iQ, List<string> aex)
+        private void CollectCaptions(List<KeyValuePair<string, string>> captions, string groupName, string prefix, List<string> lineNames)
         {
-            foreach (var lineName in aex)
+            foreach (var lineName in lineNames)
             {
-                reportData.settingsRow.ReadColumn(iP + "$" + lineName, reportData.CurrReport, out bool found);
+                reportData.settingsRow.ReadColumn(groupName + "$" + lineName, reportData.CurrReport, out bool found);
                 if (found)
                 {
-                    var caption = (string)reportData.settingsRow.ReadColumn(iP + "#" + lineName, reportData.CurrReport, out found);
+                    var caption = (string)reportData.settingsRow.ReadColumn(groupName + "#" + lineName, reportData.CurrReport, out found);
                     if (!found)
                         caption = lineName;
-                    if (iQ != null)
-                        caption = iQ + "_" + caption;
-                    aev.Add(new KeyValuePair<string, string>(lineName, caption));
+                    if (prefix != null)
+                        caption = prefix + "_" + caption;
+                    captions.Add(new KeyValuePair<string, string>(lineName, caption));
                 }
             }
         }
 
-        private void CollectValues(List<object> aey, string iP, List<string> aex)
+        private void CollectValues(List<object> values, string groupName, List<string> lineNames)
         {
-            foreach (var lineName in aex)
+            foreach (var lineName in lineNames)
             {
                 // A column marked "ND" is written raw, skipping the type conversion done by
                 // ReadColumn.
-                if (reportData.settingsRow.Columns.TryGetValue(iP + "$" + lineName + "$ExtraTableMulitple", out var value1) && value1 as string == "ND")
+                if (reportData.settingsRow.Columns.TryGetValue(groupName + "$" + lineName + "$ExtraTableMulitple", out var value1) && value1 as string == "ND")
                 {
-                    if (reportData.settingsRow.Columns.TryGetValue(iP + "$" + lineName, out var value))
-                        aey.Add(value);
+                    if (reportData.settingsRow.Columns.TryGetValue(groupName + "$" + lineName, out var value))
+                        values.Add(value);
                 }
                 else
                 {
-                    var val = reportData.settingsRow.ReadColumn(iP + "$" + lineName, reportData.CurrReport, out bool found);
+                    var val = reportData.settingsRow.ReadColumn(groupName + "$" + lineName, reportData.CurrReport, out bool found);
                     if (found)
-                        aey.Add(val);
+                        values.Add(val);
                 }
             }
         }
 
-        private string LookupCaption(string iP)
+        private string LookupCaption(string name)
         {
-            var val = (string)reportData.settingsRow.ReadColumn(iP + "#Caption", reportData.CurrReport, out bool found);
+            var val = (string)reportData.settingsRow.ReadColumn(name + "#Caption", reportData.CurrReport, out bool found);
             if (!found)
                 return null;
             return val;
         }
 
-        private void WriteFieldGroup(SpreadsheetExporter aec, List<object> aey, List<KeyValuePair<string, string>> aev, string iP, bool first)
+        private void WriteFieldGroup(SpreadsheetExporter exporter, List<object> values, List<KeyValuePair<string, string>> captions, string groupName, bool first)
         {
-            aec.FieldNames.TryGetValue(iP, out var lines);
+            exporter.FieldNames.TryGetValue(groupName, out var lines);
             if (first)
-                CollectCaptions(aev, iP, LookupCaption(iP) ?? iP, lines);
-            CollectValues(aey, iP, lines);
+                CollectCaptions(captions, groupName, LookupCaption(groupName) ?? groupName, lines);
+            CollectValues(values, groupName, lines);
             // Descriptors whose Description names this group are its nested groups, and their
             // columns are added recursively.
-            foreach (var child in scriptObjects.FindAll(x => x.Description == iP))
+            foreach (var child in scriptObjects.FindAll(x => x.Description == groupName))
             {
-                WriteFieldGroup(aec, aey, aev, child.Name, first);
+                WriteFieldGroup(exporter, values, captions, child.Name, first);
             }
         }
         private void WriteDocument(Stream stream, License aeo, string version)
@@ -2615,33 +2615,33 @@ namespace AlveZa
             var exporter = new SpreadsheetExporter(stream, null);
             exporter.Initialize(Caption, UserId, PrinterSettings.OutputType, PrinterSettings.reportLayout, reportData.GetLanguage(), DataItems, aeo, version);
             exporter.AddJsonDocuments(reportData.documentParts);
-            var td = new Dictionary<string, List<Descriptor>>();
+            var descriptorsByOwner = new Dictionary<string, List<Descriptor>>();
             // Descriptors are grouped under their data item, or under a parent descriptor when the
             // Description names one.
-            foreach (var erd in scriptObjects)
+            foreach (var descriptor in scriptObjects)
             {
-                if (erd.Description != null)
+                if (descriptor.Description != null)
                 {
-                    if (DataItems.TryGetValue(erd.Description, out var dataItem))
+                    if (DataItems.TryGetValue(descriptor.Description, out var dataItem))
                     {
-                        if (!td.TryGetValue(dataItem.DataItemId, out var lines))
+                        if (!descriptorsByOwner.TryGetValue(dataItem.DataItemId, out var lines))
                         {
                             lines = new List<Descriptor>();
-                            td.Add(dataItem.DataItemId, lines);
+                            descriptorsByOwner.Add(dataItem.DataItemId, lines);
                         }
-                        lines.Add(erd);
+                        lines.Add(descriptor);
                     }
                     else
                     {
-                        var parent = scriptObjects.FirstOrDefault(x => x.Name == erd.Description);
+                        var parent = scriptObjects.FirstOrDefault(x => x.Name == descriptor.Description);
                         if (parent != null)
                         {
-                            if (!td.TryGetValue(parent.Name, out var extra))
+                            if (!descriptorsByOwner.TryGetValue(parent.Name, out var extra))
                             {
                                 extra = new List<Descriptor>();
-                                td.Add(parent.Name, extra);
+                                descriptorsByOwner.Add(parent.Name, extra);
                             }
-                            extra.Add(erd);
+                            extra.Add(descriptor);
                         }
                     }
                 }
@@ -2654,10 +2654,10 @@ namespace AlveZa
                 bool first = false;
                 // One sheet is made per data item. Captions are written only for the first row of
                 // each sheet.
-                if (!dictionary.TryGetValue(row.DataItemId, out var pagef))
+                if (!dictionary.TryGetValue(row.DataItemId, out var sheet))
                 {
-                    pagef = exporter.CreateSheetWriter(row.DataItemId, LookupCaption(row.DataItemId));
-                    dictionary.Add(row.DataItemId, pagef);
+                    sheet = exporter.CreateSheetWriter(row.DataItemId, LookupCaption(row.DataItemId));
+                    dictionary.Add(row.DataItemId, sheet);
                     first = true;
                 }
                 if (exporter.FieldNames == null)
@@ -2669,16 +2669,16 @@ namespace AlveZa
                         CollectCaptions(titles, row.DataItemId, null, lines);
                     CollectValues(data, row.DataItemId, lines);
                 }
-                if (DataItems.TryGetValue(row.DataItemId, out var RO))
+                if (DataItems.TryGetValue(row.DataItemId, out var dataItem))
                 {
-                    if (td.TryGetValue(row.DataItemId, out var eras))
+                    if (descriptorsByOwner.TryGetValue(row.DataItemId, out var children))
                     {
-                        foreach (var era in eras)
+                        foreach (var child in children)
                         {
-                            WriteFieldGroup(exporter, data, titles, era.Name, first);
+                            WriteFieldGroup(exporter, data, titles, child.Name, first);
                         }
                     }
-                    foreach (var field in RO.Labels2)
+                    foreach (var field in dataItem.Labels2)
                     {
                         var column = reportData.settingsRow.ReadColumn(field, reportData.CurrReport, out bool found);
                         if (found)
@@ -2694,8 +2694,8 @@ namespace AlveZa
                     if (first)
                     {
                         foreach (var kv in titles)
-                            pagef.MapField(kv.Key, kv.Value);
-                        pagef.NextRow();
+                            sheet.MapField(kv.Key, kv.Value);
+                        sheet.NextRow();
                     }
                     {
                         var p = reportData.settingsRow.ReadColumn(row.DataItemId + "#ZDescription", reportData.CurrReport, out bool found) as string;
@@ -2706,26 +2706,26 @@ namespace AlveZa
                                 p += " " + dp;
                         }
                         foreach (var data1 in data)
-                            pagef.WriteCell(data1, p);
-                        pagef.NextRow();
+                            sheet.WriteCell(data1, p);
+                        sheet.NextRow();
                     }
                 }
             }
             // Descriptors without a parent get a sheet of their own holding a single row after the
             // data rows.
-            foreach (var erd in scriptObjects)
+            foreach (var descriptor in scriptObjects)
             {
-                if (erd.Description == null && exporter.FieldNames.TryGetValue(erd.Name, out var lines))
+                if (descriptor.Description == null && exporter.FieldNames.TryGetValue(descriptor.Name, out var lines))
                 {
                     var titles = new List<KeyValuePair<string, string>>();
                     var data = new List<object>();
-                    var pagef = exporter.CreateSheetWriter(erd.Name, LookupCaption(erd.Name));
+                    var sheet = exporter.CreateSheetWriter(descriptor.Name, LookupCaption(descriptor.Name));
                     foreach (var lineName in lines)
                     {
-                        var val = reportData.settingsRow.ReadColumn(erd.Name + "$" + lineName, reportData.CurrReport, out bool found);
+                        var val = reportData.settingsRow.ReadColumn(descriptor.Name + "$" + lineName, reportData.CurrReport, out bool found);
                         if (found)
                         {
-                            var caption = (string)reportData.settingsRow.ReadColumn(erd.Name + "#" + lineName, reportData.CurrReport, out found);
+                            var caption = (string)reportData.settingsRow.ReadColumn(descriptor.Name + "#" + lineName, reportData.CurrReport, out found);
                             if (!found)
                                 caption = lineName;
                             titles.Add(new KeyValuePair<string, string>(lineName, caption));
@@ -2733,23 +2733,23 @@ namespace AlveZa
                         }
 
                     }
-                    if (td.TryGetValue(erd.Name, out var eras))
+                    if (descriptorsByOwner.TryGetValue(descriptor.Name, out var children))
                     {
-                        foreach (var era in eras)
+                        foreach (var child in children)
                         {
-                            exporter.FieldNames.TryGetValue(era.Name, out var childLines);
-                            CollectCaptions(titles, era.Name, LookupCaption(era.Name) ?? era.Name, childLines);
-                            CollectValues(data, era.Name, childLines);
+                            exporter.FieldNames.TryGetValue(child.Name, out var childLines);
+                            CollectCaptions(titles, child.Name, LookupCaption(child.Name) ?? child.Name, childLines);
+                            CollectValues(data, child.Name, childLines);
                         }
                     }
                     if (data.Count != 0)
                     {
                         foreach (var kv in titles)
-                            pagef.MapField(kv.Key, kv.Value);
-                        pagef.NextRow();
+                            sheet.MapField(kv.Key, kv.Value);
+                        sheet.NextRow();
                         foreach (var data1 in data)
-                            pagef.WriteCell(data1, null);
-                        pagef.NextRow();
+                            sheet.WriteCell(data1, null);
+                        sheet.NextRow();
                     }
                 }
             }

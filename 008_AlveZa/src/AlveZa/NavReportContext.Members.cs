@@ -235,27 +235,27 @@ namespace AlveZa
             }
 
             /// <summary>The ERP report's own totals trigger (the converter's OnTotals).</summary>
-            internal void alx(string dataItemId, string operation, int groupTotalFieldNo)
+            internal void RunOnTotals(string dataItemId, string operation, int groupTotalFieldNo)
             {
                 InvokeMemberReport<object>("OnTotals", dataItemId, operation, groupTotalFieldNo);
             }
 
             /// <summary>Ends the ERP data item's record loop (after a Skip, Break or Quit).</summary>
-            internal void alu(Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
+            internal void EndDataItemLoop(Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
             {
                 dataItem.Break();
             }
 
-            internal void alu(ReportException exception, Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
+            internal void EndDataItemLoop(ReportException exception, Microsoft.Dynamics.Nav.Runtime.DataItem dataItem)
             {
                 if (exception.Failure == LoopAction.Quit)
-                    alw();
+                    QuitReport();
                 if (exception.Failure != LoopAction.Skip)
                     dataItem.Break();
             }
 
             /// <summary>Quits the ERP report.</summary>
-            internal void alw()
+            internal void QuitReport()
             {
                 throw new NavCSideException("The report was quit.");
             }
@@ -264,7 +264,7 @@ namespace AlveZa
             /// The codeunit and method that build a temporary data item's rows: codeunit 6188517's
             /// Run, when the ERP holds it.
             /// </summary>
-            internal (object, MethodInfo) bil()
+            internal (object, MethodInfo) GetTemporaryRowsCodeunit()
             {
                 NCLMetaCodeunit metaCodeunit = null;
                 try

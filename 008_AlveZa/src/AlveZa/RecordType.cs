@@ -153,7 +153,7 @@ namespace AlveZa
                 // When the context supplies a codeunit method, that method builds this item's rows
                 // for the given parent. The current rows are deleted first so rows from an earlier
                 // parent do not remain.
-                var processReportCodeUnitAndMethod = (Report.Env as Report.NavReportContext).bil();
+                var processReportCodeUnitAndMethod = (Report.Env as Report.NavReportContext).GetTemporaryRowsCodeunit();
 
                 if (processReportCodeUnitAndMethod.Item1!=null)
                 {                    

@@ -351,7 +351,7 @@ namespace AlveZa
                     // it is not merged into the cells below.
                     if (row.Properties.ContainsKey(StringLookup.gp(1335173980)))
                         row.Properties.Remove(StringLookup.gp(1335173980));
-                    section.aqe(table, rowItem);
+                    section.AddItem(table, rowItem);
 
                     // If any cell in the row has an alternate or secondary style, every cell in
                     // that row gets the variant, so variant rows are never partial.
@@ -373,7 +373,7 @@ namespace AlveZa
                         MergeProperties(cell.Properties, rowStyle ?? tableStyle);
                         if (parent != null)
                         {
-                            // Cells are attached with section.aqe directly rather than through
+                            // Cells are attached with section.AddItem directly rather than through
                             // LinkItems, so the parent offset has to be applied here.
                             cell.Bounds.X += parent.Left;
                             cell.Bounds.Y += parent.Top;
@@ -381,7 +381,7 @@ namespace AlveZa
 
                         var item = new FieldMap(Printer, cell.Text4, StringLookup.gp(1335202141), cell.Bounds.X, cell.Bounds.Y, cell.Bounds.Width, cell.Bounds.Height, cell.Properties, true);
                         ApplyItemScale(item, cell.Height2, rowWidth, row.Height3, tableHeight, offsetX, rows.Count);
-                        section.aqe(rowItem, item);
+                        section.AddItem(rowItem, item);
                         if (cell.Node != null)
                             LoadItems(definition, cell.Node.ChildNodes, dataItemName, sectionName, item);
 
@@ -403,7 +403,7 @@ namespace AlveZa
 
                             var alternateItem = new FieldMap(Printer, StringLookup.gp(1335203810) + cell.Text4, StringLookup.gp(1335202141), cell.Bounds.X, cell.Bounds.Y, cell.Bounds.Width, cell.Bounds.Height, alternateProperties, true);
                             ApplyItemScale(alternateItem, cell.Height2, rowWidth, row.Height3, tableHeight, offsetX, rows.Count);
-                            section.aqg(rowItem, alternateItem);
+                            section.AddAlternateItem(rowItem, alternateItem);
                             // The variant reuses the children loaded for the main item instead of
                             // loading the cell content again.
                             alternateItem.Children = item.Children;
@@ -423,7 +423,7 @@ namespace AlveZa
 
                             var secondaryItem = new FieldMap(Printer, StringLookup.gp(1335203823) + cell.Text4, StringLookup.gp(1335202141), cell.Bounds.X, cell.Bounds.Y, cell.Bounds.Width, cell.Bounds.Height, secondaryProperties, true);
                             ApplyItemScale(secondaryItem, cell.Height2, rowWidth, row.Height3, tableHeight, offsetX, rows.Count);
-                            section.aqf(rowItem, secondaryItem);
+                            section.AddSecondaryItem(rowItem, secondaryItem);
                             secondaryItem.Children = item.Children;
                         }
 
@@ -483,7 +483,7 @@ namespace AlveZa
                 DataSection section = GetDataItemSection(dataItemName, sectionName);
                 if (parent == null)
                 {
-                    section.aqe(item, insert);
+                    section.AddItem(item, insert);
                 }
                 else
                 {
@@ -497,7 +497,7 @@ namespace AlveZa
                         item.BoxWidth = parent.Left + parent.BoxWidth - item.Left;
                     if (item.BoxHeight > parent.Top + parent.BoxHeight - item.Top)
                         item.BoxHeight = parent.Top + parent.BoxHeight - item.Top;
-                    section.aqe(parent, item);
+                    section.AddItem(parent, item);
                 }
             }
             catch (ArgumentException)

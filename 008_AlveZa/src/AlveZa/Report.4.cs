@@ -100,17 +100,17 @@ namespace AlveZa
 
                                 string section;
                                 section = GetXmlAttribute(n, StringLookup.gp(1335202927));
-                                int section_t;
+                                int sectionNo;
                                 // A missing or non-integer section value falls back to 0 instead
                                 // of failing the load.
-                                if (string.IsNullOrEmpty(section) || !int.TryParse(section, out section_t))
-                                    section_t = 0;
+                                if (string.IsNullOrEmpty(section) || !int.TryParse(section, out sectionNo))
+                                    sectionNo = 0;
 
                                 // Sections start with a height of 0; the width was converted from
                                 // the report unit above.
                                 var dataSection = new DataSection(itemName, kind, 0f, width, canShrink, canGrow, keepTogether,
                                     printSection, condition, style, newPageBefore, newPageAfter, dataMemberName, repeat,
-                                    resetPageNumber, section_t);
+                                    resetPageNumber, sectionNo);
                                 // An ArgumentException from InsertSection is rethrown as a plain
                                 // Exception naming the item key and the section. The original
                                 // exception is not kept as the inner exception.

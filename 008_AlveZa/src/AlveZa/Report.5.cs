@@ -502,14 +502,14 @@ namespace AlveZa
         public void DownloadDesignNewReportPackage()
         {
             // Env must be a NavReportContext here, because the as-cast otherwise yields null.
-            NavReportContext dsgnr = Env as NavReportContext;
-            dsgnr.DownloadPackage();
+            NavReportContext context = Env as NavReportContext;
+            context.DownloadPackage();
         }
 
         public void DownloadDesignerDefaultSettings()
         {
-            NavReportContext dsgnr = Env as NavReportContext;
-            dsgnr.DownloadDefaultSettings();
+            NavReportContext context = Env as NavReportContext;
+            context.DownloadDefaultSettings();
         }
         public DataItem GetDataItem(string DataItemId)
         {
@@ -864,10 +864,10 @@ namespace AlveZa
         {
             foreach (XmlNode node in names)
             {
-                MemberNameFilter lbl = new MemberNameFilter();
+                MemberNameFilter filter = new MemberNameFilter();
                 string nameValue = GetXmlAttribute(node, "naam");
 
-                lbl.MemberName = GetXmlAttribute(node, "caption");
+                filter.MemberName = GetXmlAttribute(node, "caption");
                 string xValue = GetXmlAttribute(node, "x");
                 string yValue = GetXmlAttribute(node, "y");
                 string groupValue = GetXmlAttribute(node, "group");
@@ -879,14 +879,14 @@ namespace AlveZa
                 string translatedValue = GetXmlAttribute(node, "translated");
 
                 // An entry lacking either "naam" or "caption" is ignored.
-                if (nameValue != null && lbl.MemberName != null)
+                if (nameValue != null && filter.MemberName != null)
                 {
-                    if (this.scriptObjects.FindIndex(new Predicate<Descriptor>(lbl.MatchesName)) == -1)
+                    if (this.scriptObjects.FindIndex(new Predicate<Descriptor>(filter.MatchesName)) == -1)
                     {
                         // The first descriptor for a name wins. "naam" and "translated" must parse
                         // as integers, and a missing "translated" becomes 0. The size text joins
                         // only the parts that are set, so h=2 and w=3 without d give "h2iw3i".
-                        this.scriptObjects.Add(new Descriptor(int.Parse(nameValue), lbl.MemberName, xValue, yValue, groupValue, string.Concat(new string[]
+                        this.scriptObjects.Add(new Descriptor(int.Parse(nameValue), filter.MemberName, xValue, yValue, groupValue, string.Concat(new string[]
                         {
                             string.IsNullOrWhiteSpace(hValue) ? null : ("h" + hValue + "i"),
                             string.IsNullOrWhiteSpace(wValue) ? null : ("w" + wValue + "i"),

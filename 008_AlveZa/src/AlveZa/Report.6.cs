@@ -242,10 +242,10 @@ namespace AlveZa
                             }
                             if (xmlMasterScripts != null)
                             {
-                                var test1 = xmlMasterScripts.ChildNodes[0];
-                                var test3 = test1.Attributes["Script"];
+                                var rootNode = xmlMasterScripts.ChildNodes[0];
+                                var scriptAttribute = rootNode.Attributes["Script"];
 
-                                string masterScript = test3?.Value;
+                                string masterScript = scriptAttribute?.Value;
                                 // The master script runs ahead of the report's own pre-report
                                 // script by plain concatenation. A null part counts as empty text.
                                 layoutName = masterScript + variables.OnPreReportScript;
@@ -497,9 +497,9 @@ namespace AlveZa
                     return false;
                 }
             }
-            catch (ReportException pfee)
+            catch (ReportException ex)
             {
-                throw pfee;
+                throw ex;
             }
             catch (Exception e)
             {
@@ -750,9 +750,9 @@ namespace AlveZa
                     CompleteGroupTotals(dataItem, false);
                 }
             }
-            catch (ReportException pfee)
+            catch (ReportException ex)
             {
-                throw pfee;
+                throw ex;
             }
             catch (Exception e)
             {
@@ -974,9 +974,9 @@ namespace AlveZa
             {
                 return PrepareReport();
             }
-            catch (ReportException pfee)
+            catch (ReportException ex)
             {
-                throw pfee;
+                throw ex;
             }
             catch (Exception e)
             {

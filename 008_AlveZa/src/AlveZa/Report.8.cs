@@ -331,7 +331,7 @@ namespace AlveZa
                         }
                         if (DataItemDefinition.TableAlias.Contains(StringLookup.gp(1335214751)))
                         {
-                            OwnerReport.totalsHandler = new OnTotalsEventHandler((OwnerReport.Env as NavReportContext).alx);
+                            OwnerReport.totalsHandler = new OnTotalsEventHandler((OwnerReport.Env as NavReportContext).RunOnTotals);
                         }
                     }
                     if (DataItemDefinition != null && DataItemDefinition.ShowHeader)
@@ -353,12 +353,12 @@ namespace AlveZa
                     {
                         if (!OwnerReport.ProcessDataItem(GetKeyFilter()))
                         {
-                            Context.alu(NavDataItem);
+                            Context.EndDataItemLoop(NavDataItem);
                         }
                     }
                     catch (global::ReportException e)
                     {
-                        Context.alu(e, NavDataItem);
+                        Context.EndDataItemLoop(e, NavDataItem);
                     }
                 }
             }
@@ -524,7 +524,7 @@ namespace AlveZa
                                 switch (e.Failure)
                                 {
                                     case LoopAction.Quit:
-                                        Context.alw();
+                                        Context.QuitReport();
                                         break;
                                     case LoopAction.Break:
                                         breakRecord = true;
@@ -601,7 +601,7 @@ namespace AlveZa
                 }
                 catch (global::ReportException ex2)
                 {
-                    Context.alu(ex2, NavDataItem);
+                    Context.EndDataItemLoop(ex2, NavDataItem);
                 }
                 if (item.ContextLabels.Count > 0)
                 {
@@ -961,19 +961,19 @@ namespace AlveZa
                     // not be disposed, because later references point at it.
                     case ElementKind.Image:
                         {
-                            var cmd = (tImage)item;
-                            uint num = cmd.Image2.Hash;
+                            var image = (tImage)item;
+                            uint num = image.Image2.Hash;
                             if (ImageHashes.TryGetValue(num, out int num2))
                             {
-                                item = new tImageRef(cmd.ControlId, num2, cmd.RealHeight);
+                                item = new tImageRef(image.ControlId, num2, image.RealHeight);
                             }
                             else if (ImageHashes.Count > 5)
                             {
-                                cmd.Cache = false;
+                                image.Cache = false;
                             }
                             else
                             {
-                                cmd.CanBeDisposed = false;
+                                image.CanBeDisposed = false;
                                 ImageHashes.Add(num, ImageHashes.Count);
                             }
                             break;

@@ -728,7 +728,7 @@ namespace AlveZa
             /// Adds a top-level control; insert puts it before the others. A second control with the
             /// same name throws ArgumentException.
             /// </summary>
-            internal void aqe(FieldMap item, bool insert)
+            internal void AddItem(FieldMap item, bool insert)
             {
                 Properties.Add(item.ControlName, item);
                 if (insert)
@@ -737,7 +737,7 @@ namespace AlveZa
                     Items.Add(item);
             }
 
-            internal void aqe(FieldMap parent, FieldMap item)
+            internal void AddItem(FieldMap parent, FieldMap item)
             {
                 Properties.Add(item.ControlName, item);
                 parent.Children = parent.Children ?? new List<FieldMap>();
@@ -746,7 +746,7 @@ namespace AlveZa
             }
 
             /// <summary>The variant drawn on odd rows.</summary>
-            internal void aqf(FieldMap parent, FieldMap item)
+            internal void AddSecondaryItem(FieldMap parent, FieldMap item)
             {
                 Properties.Add(item.ControlName, item);
                 parent.Headers = parent.Headers ?? new List<FieldMap>();
@@ -755,7 +755,7 @@ namespace AlveZa
             }
 
             /// <summary>The variant drawn on even rows.</summary>
-            internal void aqg(FieldMap parent, FieldMap item)
+            internal void AddAlternateItem(FieldMap parent, FieldMap item)
             {
                 Properties.Add(item.ControlName, item);
                 parent.Details = parent.Details ?? new List<FieldMap>();

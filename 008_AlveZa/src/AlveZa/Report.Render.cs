@@ -31,13 +31,12 @@ namespace AlveZa
                 // branch has its own Restore, so the two stay balanced.
                 mixedGraphics.Save();
 
-                var pdfDocumentState2 = pdfDocumentState;
                 // The filter delegate is created once and kept in a static field, so later calls
                 // reuse it instead of binding a new one.
                 pdfDocumentState.DocumentFacade.FlattenAnnotations(AnnotationFilterHolder.AnnotationFilter ??
                     (AnnotationFilterHolder.AnnotationFilter = AnnotationFilterHolder.Instance.ShouldFlatten));
 
-                var page = pdfDocumentState2.Document.Pages[pageIndex];
+                var page = pdfDocumentState.Document.Pages[pageIndex];
                 if (rotateContent)
                 {
                     // The page's rotation moves into the printer settings and the page itself is
@@ -314,7 +313,7 @@ namespace AlveZa
             /// the field's display mode. With a render context it draws into an off-screen bitmap
             /// and writes that out as base64 PNG text, and it skips the borders.
             /// </summary>
-            public void RenderContent(AlveZaPrinterSettings thisAutoS, double yOffset, Image InputImage, byte[] bytesStream,
+            public void RenderContent(AlveZaPrinterSettings settings, double yOffset, Image InputImage, byte[] bytesStream,
                 MixedGraphics mixedGraphics, float maxHeight)
             {
                 // Hidden fields draw nothing and write no context item.
@@ -330,7 +329,7 @@ namespace AlveZa
                 float imageWidth;
                 float imageHeight;
                 PdfDocumentState pdfDocumentState;
-                var hasRenderContext = thisAutoS.RenderContext != null;
+                var hasRenderContext = settings.RenderContext != null;
                 RectangleF rectF;
                 int index2;
                 int index3;
@@ -352,7 +351,7 @@ namespace AlveZa
                         if ((hasRenderContext || mixedGraphics.Graphics != null) && firstPage != null)
                         {
                             var renderingParameters = PdfPageRenderingParameters.CreateWithResolution(
-                                hasRenderContext ? thisAutoS.GetResolution() : mixedGraphics.Graphics.DpiX);
+                                hasRenderContext ? settings.GetResolution() : mixedGraphics.Graphics.DpiX);
                             InputImage = inputPDFProcessor.CreateDXBitmap(1, renderingParameters).ConvertToGdiPlusImage();
                             bytesStream = null;
                         }
@@ -370,11 +369,11 @@ namespace AlveZa
                     var offset = Convert.ToSingle(yOffset);
                     // The box is the field's rectangle inset by its padding. yOffset shifts it
                     // down the page.
-                    rectF = thisAutoS.BoxF(Left + LeftPadding, Top + offset + PaddingTop, BoxWidth - LeftPadding - PaddingLeft,
+                    rectF = settings.BoxF(Left + LeftPadding, Top + offset + PaddingTop, BoxWidth - LeftPadding - PaddingLeft,
                         BoxHeight - PaddingTop - BottomPadding);
                     if (hasRenderContext)
                     {
-                        var resolution = thisAutoS.GetResolution();
+                        var resolution = settings.GetResolution();
                         if (resolution > 0f)
                         {
                             // The off-screen bitmap covers just the box at the render resolution.
@@ -439,7 +438,7 @@ namespace AlveZa
                             // the padding added back.
                             rectF.Width = InputImage.Width / mixedGraphics.DpiX;
                             rectF.Height = InputImage.Height / mixedGraphics.DpiY;
-                            rectangleF = thisAutoS.BoxF(Left, Top + offset,
+                            rectangleF = settings.BoxF(Left, Top + offset,
                                 InputImage.Width / mixedGraphics.DpiY * 100f + PaddingLeft + LeftPadding,
                                 InputImage.Height / mixedGraphics.DpiY * 100f + PaddingTop + BottomPadding);
                         }
@@ -460,21 +459,21 @@ namespace AlveZa
                         if (text2 == StringLookup.Get(1335174696) || text2 == StringLookup.Get(1335174682))
                         {
                             if (blockRedirect)
-                                RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectF, null, false, bytesStream);
+                                RenderPage(settings, pdfDocumentState, 0, mixedGraphics, rectF, null, false, bytesStream);
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                Draw(thisAutoS, offset, mixedGraphics);
+                                Draw(settings, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174837))
                         {
                             if (blockRedirect)
-                                RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectF, null, false,
+                                RenderPage(settings, pdfDocumentState, 0, mixedGraphics, rectF, null, false,
                                     bytesStream);
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF.X, rectF.Y);
                             if (!hasRenderContext)
-                                DrawBorderSides(thisAutoS, offset, mixedGraphics, rectangleF);
+                                DrawBorderSides(settings, offset, mixedGraphics, rectangleF);
                         }
                         else if (text2 == StringLookup.Get(1335180466) || text2 == StringLookup.Get(1335174691))
                         {
@@ -514,12 +513,12 @@ namespace AlveZa
 
                             rectF = new RectangleF(x, rectF.Y, fitWidth, fitHeight);
                             if (blockRedirect)
-                                RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectF, null, false,
+                                RenderPage(settings, pdfDocumentState, 0, mixedGraphics, rectF, null, false,
                                     bytesStream);
                             else
                                 mixedGraphics.DrawImage(InputImage, rectF);
                             if (!hasRenderContext)
-                                Draw(thisAutoS, offset, mixedGraphics);
+                                Draw(settings, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335180289))
                         {
@@ -539,7 +538,7 @@ namespace AlveZa
                                         // Each tile is drawn from a fresh copy of the page, because RenderPage changes the page it draws.
                                         var tileState = LoadDocumentState(bytesStream);
                                         tileState.Document.Pages[0].Rotate = inputPage.Rotate;
-                                        RenderPage(thisAutoS, tileState, 0, mixedGraphics, rectangle4, null,
+                                        RenderPage(settings, tileState, 0, mixedGraphics, rectangle4, null,
                                             false, bytesStream);
                                     }
                                     else
@@ -549,7 +548,7 @@ namespace AlveZa
                             }
 
                             if (!hasRenderContext)
-                                Draw(thisAutoS, offset, mixedGraphics);
+                                Draw(settings, offset, mixedGraphics);
                         }
                         else if (text2 == StringLookup.Get(1335174772) || text2 == StringLookup.Get(1335180583) ||
                                  text2 == StringLookup.Get(1335174671))
@@ -563,7 +562,7 @@ namespace AlveZa
                                 (rectF.Width < imageWidth || rectF.Height < imageHeight))
                             {
                                 if (blockRedirect)
-                                    RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectF,
+                                    RenderPage(settings, pdfDocumentState, 0, mixedGraphics, rectF,
                                         new RectangleF(0f, 0f, imageWidth, imageHeight), false, bytesStream);
                                 else
                                     mixedGraphics.DrawImage(InputImage, rectF);
@@ -649,14 +648,14 @@ namespace AlveZa
                                 }
 
                                 if (blockRedirect)
-                                    RenderPage(thisAutoS, pdfDocumentState, 0, mixedGraphics, rectangle5, rect, false,
+                                    RenderPage(settings, pdfDocumentState, 0, mixedGraphics, rectangle5, rect, false,
                                         bytesStream);
                                 else
                                     mixedGraphics.DrawImage(InputImage, rectangle5, rect, GraphicsUnit.Inch);
                             }
 
                             if (!hasRenderContext)
-                                Draw(thisAutoS, offset, mixedGraphics);
+                                Draw(settings, offset, mixedGraphics);
                         }
 
                         // The signature is placed over the final box with the full image as its
@@ -668,26 +667,26 @@ namespace AlveZa
                         // Accessibility tags are added only for raster images in tagged PDF
                         // output, and only when a description is set. The region is in points,
                         // with Y flipped to count from the bottom of the visible page.
-                        if (thisAutoS.HasDefaultPrinter() && thisAutoS.OutputType == OutputFormat.PDF && !blockRedirect &&
+                        if (settings.HasDefaultPrinter() && settings.OutputType == OutputFormat.PDF && !blockRedirect &&
                             !string.IsNullOrEmpty(TagDescription) && mixedGraphics.Graphics != null)
                         {
                             var pageHeight = mixedGraphics.Graphics.VisibleClipBounds.Height * 72f;
                             var tagRegion = new RectangleF(rectF.X * 72f, pageHeight - (rectF.Y + rectF.Height) * 72f, rectF.Width * 72f,
                                 rectF.Height * 72f);
 
-                            thisAutoS.TagRegions.Add(new PdfUaTagRegion(thisAutoS.PageCount2, tagRegion, PdfUaTagKind.Figure, TagDescription));
+                            settings.TagRegions.Add(new PdfUaTagRegion(settings.PageCount2, tagRegion, PdfUaTagKind.Figure, TagDescription));
                         }
                     }
                 }
 
                 // Only here is the off-screen bitmap turned into PNG and written as base64 text
                 // for the current field.
-                if (hasRenderContext && thisAutoS.GetResolution() > 0f && bitmapImg != null)
+                if (hasRenderContext && settings.GetResolution() > 0f && bitmapImg != null)
                 {
                     using var memoryStream = new MemoryStream();
                     bitmapImg.Save(memoryStream, ImageFormat.Png);
                     var base64 = Convert.ToBase64String(memoryStream.ToArray());
-                    thisAutoS.RenderContext.WriteTextItem(this, base64, StringLookup.Get(1335173445), null, yOffset, null, DefaultForeColor,
+                    settings.RenderContext.WriteTextItem(this, base64, StringLookup.Get(1335173445), null, yOffset, null, DefaultForeColor,
                         BackColor2);
                     mixedGraphics.Graphics.Dispose();
                     bitmapImg.Dispose();
@@ -698,7 +697,7 @@ namespace AlveZa
             /// Draws this field only for the copy numbers listed in its option, if that option is
             /// set.
             /// </summary>
-            internal void RenderSections(AlveZaPrinterSettings thisAutoS, MixedGraphics mixedGraphics)
+            internal void RenderSections(AlveZaPrinterSettings settings, MixedGraphics mixedGraphics)
             {
                 var text = Options.GetOrDefault(StringLookup.Get(1335174762), null);
                 if (text != null)
@@ -733,7 +732,7 @@ namespace AlveZa
                             min = max;
                         }
 
-                        if (thisAutoS.CopyNumber >= min && thisAutoS.CopyNumber <= max)
+                        if (settings.CopyNumber >= min && settings.CopyNumber <= max)
                         {
                             inRange = true;
                             break;
@@ -750,20 +749,20 @@ namespace AlveZa
                     {
                         if (Content.Pdf != null)
                         {
-                            DrawPdfPage(thisAutoS, LoadDocumentState(GetImage().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
+                            DrawPdfPage(settings, LoadDocumentState(GetImage().Pdf), 0, mixedGraphics, new PointF(0f, 0f),
                                 null, false, GetImage().Pdf);
                         }
                         else
                         {
-                            // 2.1474836E+09 is int.MaxValue as a float, so the height is
+                            // int.MaxValue as the height limit makes the height
                             // effectively unlimited.
-                            RenderContent(thisAutoS, 0.0, GetImage().Image, null, mixedGraphics, 2.1474836E+09f);
+                            RenderContent(settings, 0.0, GetImage().Image, null, mixedGraphics, int.MaxValue);
                         }
                     }
 
                     if (Options.TryGetValue(StringLookup.Get(1335172691), out var text3))
                     {
-                        Render(thisAutoS, 0.0, text3, StringLookup.Get(1335172691), mixedGraphics, null, true, 2.1474836E+09f);
+                        Render(settings, 0.0, text3, StringLookup.Get(1335172691), mixedGraphics, null, true, int.MaxValue);
                     }
                 }
             }

@@ -223,17 +223,17 @@ namespace AlveZa
                 // must match one comma-separated entry, ignoring case and surrounding spaces.
                 if (!string.IsNullOrEmpty(designerUsers))
                 {
-                    var userisIn = false;
+                    var isListed = false;
                     var currentUser = Environment.UserName.ToLower();
-                    foreach (var area in designerUsers.Split(','))
+                    foreach (var entry in designerUsers.Split(','))
                     {
-                        if (currentUser == area.Trim().ToLower())
+                        if (currentUser == entry.Trim().ToLower())
                         {
-                            userisIn = true;
+                            isListed = true;
                             break;
                         }
                     }
-                    if (!userisIn)
+                    if (!isListed)
                         return false;
                 }
 

@@ -1013,18 +1013,18 @@ namespace AlveZa
                     {
                         lastFooterIndex = i;
                         section.BottomMargin2 = section.TopMargin2;
-                        bool afterBgnTrans = section.IsSplit;
+                        bool inSplitRun = section.IsSplit;
                         for (int j = i + 1; j < Sections.Count; j++)
                         {
                             // Adds every later section flagged IsHidden, plus the run of IsSplit sections
                             // right after this one.
-                            if (afterBgnTrans || Sections[j].IsHidden)
+                            if (inSplitRun || Sections[j].IsHidden)
                             {
                                 section.BottomMargin2 += Sections[j].TopMargin2;
                             }
-                            if (afterBgnTrans && !Sections[j].IsSplit)
+                            if (inSplitRun && !Sections[j].IsSplit)
                             {
-                                afterBgnTrans = false;
+                                inSplitRun = false;
                             }
                         }
                     }
@@ -1034,18 +1034,18 @@ namespace AlveZa
                     }
                     else
                     {
-                        DataSection.SectionKind hdr = section.Kind;
+                        DataSection.SectionKind kind = section.Kind;
                         // Starts at i itself, so RightMargin2 includes this section's own height.
                         for (int j = i; j < Sections.Count; j++)
                         {
                             DataSection next = Sections[j];
-                            if (next.Kind == hdr ||
+                            if (next.Kind == kind ||
                                 next.Kind == DataSection.SectionKind.Footer && next.IsHidden ||
                                 next.Kind == DataSection.SectionKind.TransFooter)
                             {
                                 section.RightMargin2 += next.TopMargin2;
                                 if (!next.IsSplit)
-                                    hdr = DataSection.SectionKind.None;
+                                    kind = DataSection.SectionKind.None;
                             }
                         }
                     }
