@@ -33,8 +33,7 @@ namespace AlveZa
         {
             if (File.Exists(OutputFileName)) File.Delete(OutputFileName);
             var Stream = File.Create(OutputFileName);
-            var Writer = new System.IO.StreamWriter(Stream, EncodingHelper.GetSpecialEncoding(System.Text.Encoding.GetEncoding(CodePage)));
-            return Writer;
+            return new System.IO.StreamWriter(Stream, EncodingHelper.GetSpecialEncoding(System.Text.Encoding.GetEncoding(CodePage)));
         }
 
         
@@ -148,20 +147,20 @@ namespace AlveZa
                 s.Text = "Converting objects";
                 WriteMessage(Color.Black, String.Format("Converting using codepage {0}", Utils.GetSystemDefaultCodePage()));
 
-                bool hasAlSourceFile = false;
+                bool hasTxtSourceFile = false;
                 bool hasRDLSourceFile = false;
 
                 if (navCompability == Utils.NavCompatibility.BCOnPrem || navCompability == Utils.NavCompatibility.BC)
                 {
                     foreach (var t in TextObjects.Values)
                     {
-                        // The name is inverted in meaning: hasAlSourceFile is true when any object
-                        // is not yet AL, which means txt input needs a txt-to-AL conversion.
-                        if (!t.IsAl) hasAlSourceFile = true;
+                        // True when any object is not yet AL: txt input needs a txt-to-AL
+                        // conversion.
+                        if (!t.IsAl) hasTxtSourceFile = true;
                         if (t.RdlcLayout != null || t.RdlcPath != null) hasRDLSourceFile = true;
                     }
                 }
-                if ((navCompability == Utils.NavCompatibility.BC && ((hasAlSourceFile || hasRDLSourceFile)) && MessageBox.Show(
+                if ((navCompability == Utils.NavCompatibility.BC && ((hasTxtSourceFile || hasRDLSourceFile)) && MessageBox.Show(
                         "All AL - code will convert and run when it is converted to Business Central Cloud.\n\n" +
                         "However, because the AlveZa rendering engine runs as a service and not a dll, side - effects in section triggers and CurrReport.PageNo in AL - code is not supported and will give a warning when converted.These constructs can easily be reconstructed in JavaScript, which is run in the service, and the report will work as before.\n\n" +
                         "The JavaScript functions – SetRange, SetFilter, and Get – only work under some conditions for universal code. To resolve this, the best thing to do is to replace the calls with property values on the JavaScript records.\n\n" +
@@ -171,13 +170,13 @@ namespace AlveZa
 
                 // Converting from txt or removing WITH needs symbols from an .app project. The
                 // .txt and web service sources are rejected here.
-                if ((removeWith || hasAlSourceFile) && !WebServiceUrl.ToLower().EndsWith(".app"))
+                if ((removeWith || hasTxtSourceFile) && !WebServiceUrl.ToLower().EndsWith(".app"))
                 {
                     MessageBox.Show("When converting from txt to al format or fixing 'with' an extension project folder needs to be used for symbol defintions.", "Conversion Help", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
 
                 }
-                if (removeWith && !hasAlSourceFile)
+                if (removeWith && !hasTxtSourceFile)
                 {
                     var e = ExtensionHelper.CheckCompiledState(WebServiceUrl, InputFileName);
                     if (e != null) { MessageBox.Show(e, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -192,7 +191,7 @@ namespace AlveZa
                     return;
                 }
 
-                if (removeWith || hasAlSourceFile)
+                if (removeWith || hasTxtSourceFile)
                 {
                     // This adds the DataItems to the DataItemTableViews for the temporary entries as we cannot use this information from FieldTable
                     if (navCompability == Utils.NavCompatibility.BC || navCompability == Utils.NavCompatibility.BCOnPrem)
@@ -223,7 +222,7 @@ namespace AlveZa
                             // Only classic reports honour UseRequestPage. All others always get a
                             // request page. This first pass always uses the default layout syntax.
                             r.Generate(t, fieldTable, RequestPageOptionCaptionML,
-                                t.ReportType == TextObject.ReportTypes.ClassicReport ? UseRequestPage : true, navCompability, LayoutSyntaxType.Default, targetDllVersion, hasAlSourceFile, createCrossRefInformation, convertAutoFormat);
+                                t.ReportType == TextObject.ReportTypes.ClassicReport ? UseRequestPage : true, navCompability, LayoutSyntaxType.Default, targetDllVersion, hasTxtSourceFile, createCrossRefInformation, convertAutoFormat);
 
                             if (navCompability == Utils.NavCompatibility.BC)
                             {
@@ -238,7 +237,7 @@ namespace AlveZa
                                 }
                                 // Txt-to-AL input is checked in the layout pass after Txt2Al
                                 // instead, so the same report is not reported twice.
-                                if (!hasAlSourceFile)
+                                if (!hasTxtSourceFile)
                                     CheckForAlErrors(r, t.TextDefinition, ref HasError);
                             }
                             var fieldErrors = r.CheckTotals();
@@ -257,7 +256,7 @@ namespace AlveZa
                         }
                     }
                 }
-                if (hasAlSourceFile)
+                if (hasTxtSourceFile)
                 {
                     // A non-null result signals an error. Layouts are generated only after this
                     // step, from the converted text definitions.
@@ -289,7 +288,7 @@ namespace AlveZa
                 if (removeWith)
                 {
                     s.ResetProgress("Removing implict and explicit WITH");
-                    if (!WithRemover.Convert(fieldTable.AppSymbolsReference, TextObjects, hasAlSourceFile,
+                    if (!WithRemover.Convert(fieldTable.AppSymbolsReference, TextObjects, hasTxtSourceFile,
                             s.UpdateProgress))
                     {
                         s.ResetProgress("Please make sure that all al-files can compile before using the remove with option");
@@ -373,7 +372,7 @@ namespace AlveZa
                     if (!file.Name.EndsWith("PermissionSetExt.al") && !file.Name.EndsWith("permissionsetextension.al") && !file.Name.EndsWith("PermissionSet.al"))
                     {
                         var b = File.ReadAllText(file.FullName);
-                        var error_match = true;
+                        var interfaceFound = true;
                         // Interfaces are stripped only for bcVersion 16 and 17. Cloud2OnPrem
                         // passes int.MaxValue for the plain copies, and 14, 15, 16 and 18 for the
                         // derived trees, so in practice only the BC16 pass runs this.
@@ -385,8 +384,8 @@ namespace AlveZa
                                 // every such interface declaration from files aimed at versions 16
                                 // and 17.
                                 var s = b.IndexOf("interface \"AlveZa ");
-                                error_match = s >= 0;
-                                if (error_match)
+                                interfaceFound = s >= 0;
+                                if (interfaceFound)
                                 {
                                     // Deletes from the interface keyword through the first closing
                                     // brace after it, so no lone "}" is left behind. If no "}"
@@ -394,7 +393,7 @@ namespace AlveZa
                                     // Remove throw.
                                     b = b.Remove(s, b.IndexOf('}', s) - s).Remove(s, 1);
                                 }
-                            } while (error_match);
+                            } while (interfaceFound);
                         }
 
                         // Replacements run in the order listed. An earlier replacement can alter
@@ -738,16 +737,16 @@ namespace AlveZa
             {
                 throw new DirectoryNotFoundException($"Template directory '{templatedir}' was not found.");
             }
-            var templatedir2 = Path.Combine(templatedir, "ProjectTemplate");
-            if (!Directory.Exists(templatedir2))
+            var projectTemplateDir = Path.Combine(templatedir, "ProjectTemplate");
+            if (!Directory.Exists(projectTemplateDir))
             {
-                throw new DirectoryNotFoundException($"ProjectTemplate directory '{templatedir2}' was not found.");
+                throw new DirectoryNotFoundException($"ProjectTemplate directory '{projectTemplateDir}' was not found.");
             }
 
-            var nextid = args[4];
-            if (!Version.TryParse(nextid, out Version targetDllVersion))
+            var versionText = args[4];
+            if (!Version.TryParse(versionText, out Version targetDllVersion))
             {
-                throw new Exception($"The specified AlveZa version '{nextid}' is not a valid version number.");
+                throw new Exception($"The specified AlveZa version '{versionText}' is not a valid version number.");
             }
 
             var symboldir = args[5];
@@ -755,7 +754,7 @@ namespace AlveZa
             {
                 throw new Exception($"Symbol directory '{symboldir}' was not found.");
             }
-            var webserviceUrl = new ConnectionHelper.ConnectionString($"NAME=\"Customizable Report Pack e4\" VER=\"BC18\" TYPE=\"Extension\" DIR=\"{symboldir}\"");
+            var symbolConnection = new ConnectionHelper.ConnectionString($"NAME=\"Customizable Report Pack e4\" VER=\"BC18\" TYPE=\"Extension\" DIR=\"{symboldir}\"");
 
             // int.MaxValue falls through to the default case, so these copies resolve the #if
             // blocks without any version-specific rewrites.
@@ -774,10 +773,10 @@ namespace AlveZa
 
             // The project template is copied last, so where names match, its files overwrite the
             // sources copied above.
-            DirectoryCopy(templatedir2, out18, null, noToConvert, targetDllVersion);
+            DirectoryCopy(projectTemplateDir, out18, null, noToConvert, targetDllVersion);
 
             // Convert reports in Report Pack
-            ConvertReports($@"{dir}\Report Pack\*.al", webserviceUrl.Url, out18 + @"\Report Pack\", false, null, "", 0, true, Utils.NavCompatibility.BCOnPrem, false, targetDllVersion);
+            ConvertReports($@"{dir}\Report Pack\*.al", symbolConnection.Url, out18 + @"\Report Pack\", false, null, "", 0, true, Utils.NavCompatibility.BCOnPrem, false, targetDllVersion);
 
             // Copy files
             File.Copy($@"{dir}\Core\TempTable.Codeunit.al", $@"{out18}\Core\TempTable.Codeunit.al");

@@ -68,14 +68,14 @@ namespace AlveZa {
             if (chars > 1000000) { // Allow at most a megabytes to read
                 chars = 1000000;
             }
-            int bytesRead = 0;
+            int charsRead = 0;
             var buffer = new char[chars];
             using (StreamReader sr = new StreamReader(info.FullName, Encoding.Default, true, chars)) {
-                bytesRead = sr.ReadBlock(buffer, 0, chars);
+                charsRead = sr.ReadBlock(buffer, 0, chars);
             }
             // The count is of bytes, so multi-byte characters and a byte order mark give fewer
             // characters; only those read are checked.
-            string data = new string(buffer, 0, bytesRead);
+            string data = new string(buffer, 0, charsRead);
             var objectConstraint = new Regex("^OBJECT Table [0-9]+");
             return objectConstraint.IsMatch(data);
         }

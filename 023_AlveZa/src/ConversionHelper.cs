@@ -183,9 +183,8 @@ namespace AlveZa {
                 if (x.Replace.Count > 0) {
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml("<foo/>");
-                    List<FromTo> list = x.Replace;
                     StringBuilder r = new StringBuilder(Definition);
-                    foreach (FromTo y in list) {
+                    foreach (FromTo y in x.Replace) {
                         // Each pair is escaped the way XML text is serialised, so a rule written
                         // as "A & B" matches "A &amp; B". These replacements are always literal;
                         // the regex flag is not consulted.
@@ -502,19 +501,19 @@ namespace AlveZa {
                             if (parms == null) {
                                 throw new Exception("DELETE must have a value");
                             }
-                            var hintparms = parms.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            var deleteParms = parms.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             // Expects "id [moveWeightToId]".
-                            Current.delete.Add(new Delete(hintparms[0], hintparms.Length > 1 ? hintparms[1] : null));
+                            Current.delete.Add(new Delete(deleteParms[0], deleteParms.Length > 1 ? deleteParms[1] : null));
                             break;
                         case "attribute":
-                            var parms2 = parms?.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            var attributeParms = parms?.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             string[] nv;
                             // Expects "id name=value". Only the part between the first and second
                             // "=" becomes the value, so "a=b=c" sets a to "b".
-                            if (parms == null || parms2.Length < 2 || (nv = parms2[1].Split('=')).Length < 2) {
+                            if (parms == null || attributeParms.Length < 2 || (nv = attributeParms[1].Split('=')).Length < 2) {
                                 throw new Exception("ATTRIBUTE must have a control id and a name=value");
                             }
-                            Current.attribute.Add(new Attribute(parms2[0], nv[0], nv[1]));
+                            Current.attribute.Add(new Attribute(attributeParms[0], nv[0], nv[1]));
                             break;
                     }
                 } catch (Exception e) {

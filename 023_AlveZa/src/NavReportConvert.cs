@@ -2469,8 +2469,8 @@ namespace AlveZa
             List<Property> GetProperties(Block b, int Indent)
             {
                 PropertyClass Properties = new PropertyClass(null);
-                bool Knipp = false;
-                bool CheckSumDoc = false;
+                bool InCode = false;
+                bool InBracket = false;
 
                 int MultiLineCount = 0;
                 bool first = true;
@@ -2488,13 +2488,13 @@ namespace AlveZa
                         // are blank; otherwise it adds nothing. A line shorter than the value
                         // column adds nothing either.
                         string Text = (line.Length <= prop.Offset) ? "" : line.Substring(0, prop.Offset).Trim() == "" ? line.Substring(prop.Offset) : "";
-                        if (Knipp)
+                        if (InCode)
                         {
                             // The closing "END;" loses its ';', so a stored trigger reads "BEGIN
                             // ... END". An empty body "BEGIN\r\nEND" is then dropped below.
                             if (Text == "END;")
                             {
-                                Knipp = false;
+                                InCode = false;
                                 Text = Text.TrimEnd(new char[] { '\r', '\n', ';' });
                                 MultiLineCount = 0;
                             }
@@ -2502,7 +2502,7 @@ namespace AlveZa
                             prop.Value += ("\r\n" + Text);
                         }
                         else
-                        if (CheckSumDoc)
+                        if (InBracket)
                         {
                             if (Text.EndsWith("];"))
                             {
@@ -2515,7 +2515,7 @@ namespace AlveZa
                                     prop.Value = prop.Value.TrimStart(new char[] { '[' });
                                     prop.Value = prop.Value.TrimEnd(new char[] { ']' });
                                 }
-                                CheckSumDoc = false;
+                                InBracket = false;
                                 MultiLineCount = 0;
                             }
                             else
@@ -2557,7 +2557,7 @@ namespace AlveZa
                             if (prop.Delim != ';')
                             {
                                 if (prop.Value == "BEGIN" || prop.Value == "VAR")
-                                    Knipp = true;
+                                    InCode = true;
 
                                 MultiLineCount = i;
                             }
@@ -2574,7 +2574,7 @@ namespace AlveZa
                                 }
                                 else
                                 {
-                                    CheckSumDoc = true;
+                                    InBracket = true;
                                     MultiLineCount = i;
                                 }
                             }
@@ -2855,8 +2855,8 @@ namespace AlveZa
                                     if (Control.SourceExprField != null && Control.SourceExprField.Type == "Decimal" && !Control.SourceExprField.HasDecimalPlacesProperty)
                                         Format = @"<Precision,<2:2>" + Format;
 
-                                    Property sou = Control.Find("SourceExpr");
-                                    sou.Value = "FORMAT(" + sou.Value + string.Format(",0,'{0}')", Format);
+                                    Property SourceExprProperty = Control.Find("SourceExpr");
+                                    SourceExprProperty.Value = "FORMAT(" + SourceExprProperty.Value + string.Format(",0,'{0}')", Format);
                                     // The control now shows a formatted expression and is no
                                     // longer bound to the plain field.
                                     Control.SourceExprField = null;
@@ -3522,10 +3522,9 @@ namespace AlveZa
                     else
                         break;
                 }
-                string string1 = sourceExpr;
-                for (int i = 0; i < string1.Length; i++)
+                for (int i = 0; i < sourceExpr.Length; i++)
                 {
-                    Char ch = string1[i];
+                    Char ch = sourceExpr[i];
                     if (!Char.IsLetterOrDigit(ch) && ch != '.') return true;
                 }
                 return false;
@@ -3674,8 +3673,7 @@ namespace AlveZa
                 {
                     if (Description != "")
                         Description = ", style=" + Description.Substring(1);
-                    string out1 = string.Format("{0}, {1}pt{2}", FontName, FontSize, Description);
-                    x.WriteAttributeString("Font", out1);
+                    x.WriteAttributeString("Font", string.Format("{0}, {1}pt{2}", FontName, FontSize, Description));
                     return FontName == DeviceFontName;
                 }
                 return false;
@@ -4015,7 +4013,7 @@ namespace AlveZa
                 return null;
             }
 
-            private void InterpretXMLInterpretXMLControls(RuntimeDefinition Report, XmlNodeList Nodes, string DataItemId, string SectionId)
+            private void InterpretXMLControls(RuntimeDefinition Report, XmlNodeList Nodes, string DataItemId, string SectionId)
             {
                 foreach (XmlNode ChildNode in Nodes)
                 {
@@ -4086,9 +4084,9 @@ namespace AlveZa
                 byte[] bytes = Convert.FromBase64String(Report.Base64Value);
                 int len = BitConverter.ToInt32(bytes, 0);
                 MemoryStream from = new MemoryStream(bytes, 4, bytes.Length - 4);
-                DeflateStream to1 = new DeflateStream(from, CompressionMode.Decompress);
+                DeflateStream deflate = new DeflateStream(from, CompressionMode.Decompress);
 
-                XmlReader reader = XmlReader.Create(to1);
+                XmlReader reader = XmlReader.Create(deflate);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(reader);
@@ -4100,7 +4098,7 @@ namespace AlveZa
                 file.Close();
 
                 file.Close();
-                to1.Close();
+                deflate.Close();
                 from.Close();
             }
 

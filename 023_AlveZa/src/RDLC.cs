@@ -148,9 +148,9 @@ namespace AlveZa
             /// </summary>
             public Token Peek()
             {
-                int tl = line, tm = column, tp = pos;
+                int savedLine = line, savedColumn = column, savedPos = pos;
                 Token tok = Next();
-                line = tl; column = tm; pos = tp;
+                line = savedLine; column = savedColumn; pos = savedPos;
                 return tok;
             }
 
@@ -1781,8 +1781,7 @@ namespace AlveZa
             {
                 string Visible = RDLC.Visible(Rdlc, Hidden, SectionColumns);
 
-                string ctl = string.Format("Item{0}", CtrlNo);
-                x.WriteStartElement(ctl);
+                x.WriteStartElement(string.Format("Item{0}", CtrlNo));
                 x.WriteAttributeString("Name", Name);
                 x.WriteAttributeString("Dpi", "254");
                 if (Visible == "false") x.WriteAttributeString("Visible", "false");

@@ -367,7 +367,7 @@ namespace AlveZa
                     decimal rowlenext = (rowKeys[r + 1] - rowpos + rowlen);
                     if (rowlenext * POINTS_TO_SPREADSHEET_HEIGHT < 0.01m)
                     {
-                        for (uint r1 = (uint)r + 1; r1 < rowKeys.Length; r1++)
+                        for (uint r1 = r + 1; r1 < rowKeys.Length; r1++)
                             rows[rowKeys[r1]]--;
                         rowlen = rowlenext;
                         continue;

@@ -60,11 +60,10 @@ namespace AlveZa
 			/// </summary>
 			public static Boolean GetIsMDY(String formatHint)
 			{
-				int hintMonth = formatHint.IndexOf("22");
-				int hintDay = formatHint.IndexOf("11");
+				int hintDay = formatHint.IndexOf("22");
+				int hintMonth = formatHint.IndexOf("11");
 				int hintYear = formatHint.IndexOf("3333");
-				Boolean isMDY = hintMonth > hintDay;
-				return isMDY;
+				return hintDay > hintMonth;
 			}
 			/// <summary>
 			/// Removing every '1' leaves only separators, and the last one is the decimal point:

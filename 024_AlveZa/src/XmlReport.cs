@@ -110,10 +110,10 @@ namespace AlveZa
                         // gives 4. Non-numeric text throws.
                         decimal x = Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
                         decimal y = Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
-                        // w and h hold the right and bottom edges, not sizes. For example, x 10.4
-                        // and width 5.6 give x 10 and w 16.
-                        decimal w = x + Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
-                        decimal h = y + Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
+                        // The right and bottom edges, from the width and height. For example, x
+                        // 10.4 and width 5.6 give x 10 and right 16.
+                        decimal right = x + Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
+                        decimal bottom = y + Math.Round(decimal.Parse(fields[index++], CultureInfo.InvariantCulture));
                         string horizontalAlignment = fields[index++];
                         float rotation = float.Parse(fields[index++], CultureInfo.InvariantCulture);
                         string fontName = fields[index++];

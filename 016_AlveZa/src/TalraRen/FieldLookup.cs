@@ -764,15 +764,15 @@ namespace TalraRen
         public static string[] LookupFields(string ExternalFieldName)
         {
             // Receives the comma-separated suffix list when the key is found.
-            string SubObj;
+            string suffixList;
             // The lookup is exact and case-sensitive; a field name with different casing or extra
             // spaces is treated as unknown and falls through to the null return.
-            if (Fields.TryGetValue(ExternalFieldName,out SubObj)) {
+            if (Fields.TryGetValue(ExternalFieldName,out suffixList)) {
                 // A single-suffix entry such as "Name" splits into a one-element array, so the
                 // output always has as many names as the entry has commas plus one. Split keeps
                 // empty pieces, so a stray or trailing comma in an entry would produce a name that
                 // is just the short prefix.
-                string[] subs = SubObj.Split(',');
+                string[] subs = suffixList.Split(',');
                 // The result array has the same length and order as the suffixes, so position i in
                 // the result always matches suffix i in the table entry.
                 string [] ret=new string[subs.Length];

@@ -603,10 +603,10 @@ namespace AlveZa
                         string reportXml = null;
                         if (o.ReportType == TextObject.ReportTypes.AlveZaReport)
                         {
-                            var o2 = NavReportConvert.ReportDefinition.GetEncodedReportDefinition(o, this.fieldTable, null);
-                            if (o2 != null)
+                            var encodedDefinition = NavReportConvert.ReportDefinition.GetEncodedReportDefinition(o, this.fieldTable, null);
+                            if (encodedDefinition != null)
                             {
-                                reportXml = o2.XtraReportXml;
+                                reportXml = encodedDefinition.XtraReportXml;
                                 var ControlsDefinition = new XmlDocument();
                                 // Parsing starts at the first "<Controls>" tag; reportXml without
                                 // that tag makes IndexOf return -1 and Substring throw, which the
@@ -677,9 +677,9 @@ namespace AlveZa
 
                                     if (diffDictionary != null)
                                     {
-                                        if (diffDictionary.TryGetValue(o.Name, out TextObject o3))
+                                        if (diffDictionary.TryGetValue(o.Name, out TextObject baselineObject))
                                         {
-                                            string text = NavReportConvert.ReportDefinition.GetEncodedReportDefinition(o3, this.fieldTable, null)?.XtraReportXml;
+                                            string text = NavReportConvert.ReportDefinition.GetEncodedReportDefinition(baselineObject, this.fieldTable, null)?.XtraReportXml;
                                             if (text != null)
                                             {
                                                 doc2.LoadXml(text);

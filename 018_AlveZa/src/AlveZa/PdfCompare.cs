@@ -29,16 +29,16 @@ namespace AlveZa
                     {
                         // PageNumber is 1-based, hence the minus one when indexing Pages below.
                         int pageIndex = currentWord.PageNumber;
-                        PdfOrientedRectangle loi = currentWord.Rectangles[i];
-                        int numPrecBVside = 2;
+                        PdfOrientedRectangle rectangle = currentWord.Rectangles[i];
+                        int roundingDecimals = 2;
                         // Rounding to two decimals lets segments with nearly equal coordinates
                         // share a key, which makes line grouping and the saved numbers stable
                         // between runs.
-                        double left = Math.Round(loi.Left, numPrecBVside);
+                        double left = Math.Round(rectangle.Left, roundingDecimals);
                         // PDF y grows upward, so subtracting from the bleed box height turns it
                         // into a distance from the top; the sorted line keys then run top to
                         // bottom.
-                        double top = Math.Round(doc.Document.Pages[pageIndex - 1].BleedBox.Height - loi.Top, numPrecBVside);
+                        double top = Math.Round(doc.Document.Pages[pageIndex - 1].BleedBox.Height - rectangle.Top, roundingDecimals);
                         // Font name and size come from the word's first character only, so a word
                         // whose font changes partway is filed entirely under that first font.
                         string fontName = currentWord.Characters[0].Font.FontName;
@@ -66,14 +66,14 @@ namespace AlveZa
                         {
                             fontSizeCollection.Add(fontSize, new SortedDictionary<double, object>());
                         }
-                        SortedDictionary<double, object> topCollection = (SortedDictionary<double, object>) fontSizeCollection[fontSize];
+                        SortedDictionary<double, object> leftCollection = (SortedDictionary<double, object>) fontSizeCollection[fontSize];
 
-                        if (!topCollection.ContainsKey(left))
+                        if (!leftCollection.ContainsKey(left))
                         {
-                            topCollection.Add(left, new List<PdfWordSegment>());
+                            leftCollection.Add(left, new List<PdfWordSegment>());
                         }
 
-                        List<PdfWordSegment> segments = (List<PdfWordSegment>) topCollection[left];
+                        List<PdfWordSegment> segments = (List<PdfWordSegment>) leftCollection[left];
 
                         // Segments and Rectangles are read with the same index, so each segment is
                         // filed under the position of its matching rectangle.
@@ -100,34 +100,34 @@ namespace AlveZa
                     jPage.Add(new JProperty("page", pageNumber));
                     JArray linesArray = new JArray();
 
-                    foreach (var lkv in lineCollection)
+                    foreach (var lineEntry in lineCollection)
                     {
-                        SortedDictionary<string, object> fontCollection = (SortedDictionary<string, object>) lineCollection[lkv.Key];
-                        foreach (var fkv in fontCollection)
+                        SortedDictionary<string, object> fontCollection = (SortedDictionary<string, object>) lineCollection[lineEntry.Key];
+                        foreach (var fontEntry in fontCollection)
                         {
-                            SortedDictionary<double, object> fontSizeCollection = (SortedDictionary<double, object>) fontCollection[fkv.Key];
+                            SortedDictionary<double, object> fontSizeCollection = (SortedDictionary<double, object>) fontCollection[fontEntry.Key];
                             // One JSON line is written per top, font and size combination, so text
                             // on a single baseline in two fonts appears as two lines with the same
                             // lineTop.
-                            foreach (var fskv in fontSizeCollection)
+                            foreach (var fontSizeEntry in fontSizeCollection)
                             {
-                                double topF = fskv.Key / 2;
-                                SortedDictionary<double, object> topCollection = (SortedDictionary<double, object>) fontSizeCollection[fskv.Key];
+                                double halfFontSize = fontSizeEntry.Key / 2;
+                                SortedDictionary<double, object> leftCollection = (SortedDictionary<double, object>) fontSizeCollection[fontSizeEntry.Key];
 
                                 // The cursor restarts at zero for each combination, so leading
                                 // spaces reflect the distance from the page's left edge.
                                 double cursorX = 0;
                                 string line = string.Empty;
-                                foreach (var lefkv in topCollection)
+                                foreach (var leftEntry in leftCollection)
                                 {
-                                    var wordCollection = (List<PdfWordSegment>) topCollection[lefkv.Key];
+                                    var wordCollection = (List<PdfWordSegment>) leftCollection[leftEntry.Key];
                                     foreach (var word in wordCollection)
                                     {
                                         // The gap before a segment becomes spaces at one space per
                                         // half the font size, e.g. a 9 pt gap at size 10 gives
                                         // round(9 / 5) = 2 spaces; overlapping segments give none,
                                         // never a negative count.
-                                        var spaces = (int) Math.Round(Math.Max(0, word.Rectangle.Left - cursorX) / topF, 0);
+                                        var spaces = (int) Math.Round(Math.Max(0, word.Rectangle.Left - cursorX) / halfFontSize, 0);
                                         line += new string(' ', spaces);
                                         line += word.Text;
                                         cursorX = word.Rectangle.Left + word.Rectangle.Width;
@@ -136,9 +136,9 @@ namespace AlveZa
 
                                 JObject jLine = new JObject();
                                 jLine.Add("line", line);
-                                jLine.Add("lineTop", lkv.Key);
+                                jLine.Add("lineTop", lineEntry.Key);
                                 // Size and font are joined as "size@font" in one string.
-                                jLine.Add("fontSize", $"{fskv.Key}@{fkv.Key}");
+                                jLine.Add("fontSize", $"{fontSizeEntry.Key}@{fontEntry.Key}");
                                 linesArray.Add(jLine);
                             }
                         }

@@ -46,7 +46,7 @@ namespace AlveZa
             bool xlf = option.TryGetValue("NF", out value) ? value.Equals("Xlf", StringComparison.OrdinalIgnoreCase) : Path.GetExtension(args[1]).ToLower() == ".xlf" || Directory.Exists(args[1]);
             if (args.Length < (import ? 4 : 3))
             {
-                throw new Exception(ev);
+                throw new Exception(usageText);
             }
             for (int i = !import && xlf ? 2 : 1; i < (import ? 3 : 2); i++)
             {

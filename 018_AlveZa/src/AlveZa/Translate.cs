@@ -24,7 +24,7 @@ namespace AlveZa
         /// Column letters for GetColumnForIndex. The position in this array is the digit value of a
         /// base-26 column name.
         /// </summary>
-        private static char[] ep = new char[] { 
+        private static char[] columnLetters = new char[] { 
             'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K', 'L', 'M', 'N', 'O', 'P', 
             'Q', 'R', 'S', 'T', 'U', 'V', 'W', 'X', 'Y', 'Z'
          };
@@ -32,20 +32,20 @@ namespace AlveZa
         /// Matches MLSTR only when it is not the start of MLSTRING, and captures the single
         /// non-word character that follows it. Text scanning resumes right after that character.
         /// </summary>
-        private static Regex er = new Regex(@"MLSTR(?!ING)(\W)", RegexOptions.Compiled);
+        private static Regex mlstrRegex = new Regex(@"MLSTR(?!ING)(\W)", RegexOptions.Compiled);
         /// <summary>
         /// Each prefix is searched for in the source text with the caption pattern appended. Both
         /// CollectAllMultiLanguageObjects and CreateMlLines loop over all of them, so the extract
         /// and combine passes see the same set of objects.
         /// </summary>
-        private static string[] es = new string[] { "$MD$", "$RM$", "$RL$", "$RLR$", "$RLS$", "$RP$", "$PP$", "$RRH$" };
+        private static string[] multiLanguagePrefixes = new string[] { "$MD$", "$RM$", "$RL$", "$RLR$", "$RLS$", "$RP$", "$PP$", "$RRH$" };
         /// <summary>
-        /// The form with a MLSHortcut or TerminalSCHeader keyword is tried first. eu is used only
-        /// when this finds nothing in the file.
+        /// The form with a MLSHortcut or TerminalSCHeader keyword is tried first. messageRegex is
+        /// used only when this finds nothing in the file.
         /// </summary>
-        private static Regex et = new Regex(@"(MLSHortcut|TerminalSCHeader)\s+?'(?<msg>.*?)'", RegexOptions.Compiled);
-        private static Regex eu = new Regex(@"msg\s+?'(?<msg>.*?)'", RegexOptions.Compiled);
-        private static string ev = "Usage:\r\n A) extract MLS from Excel  AlveZa.Translate.exe extract mlFile.ts translations.xlsx\r\nB) combine translations  AlveZa.Translate.exe combine mlFile.ts translations.xlsx newMlFile.ts\r\nc) extract MLS from json AlveZa.Translate.exe json excel mlFile.json translations.xlsx\r\nD) combine translationsfrom json AlveZa.Translate.exe json combine mlFile.json translations.xlsx newMlFile.ts\r\nD) combine multiple app translations to json  AlveZa.Translate.exe apps json translations.Json\r\nD) combine translationsfrom json AlveZa.Translate.exe app combine mlFile.json translations.Json newMlFile.ts\r\nD) extract MLS from as file  AlveZa.Translate.exe as json mlFile.al translations.Json";
+        private static Regex shortcutMessageRegex = new Regex(@"(MLSHortcut|TerminalSCHeader)\s+?'(?<msg>.*?)'", RegexOptions.Compiled);
+        private static Regex messageRegex = new Regex(@"msg\s+?'(?<msg>.*?)'", RegexOptions.Compiled);
+        private static string usageText = "Usage:\r\n A) extract MLS from Excel  AlveZa.Translate.exe extract mlFile.ts translations.xlsx\r\nB) combine translations  AlveZa.Translate.exe combine mlFile.ts translations.xlsx newMlFile.ts\r\nc) extract MLS from json AlveZa.Translate.exe json excel mlFile.json translations.xlsx\r\nD) combine translationsfrom json AlveZa.Translate.exe json combine mlFile.json translations.xlsx newMlFile.ts\r\nD) combine multiple app translations to json  AlveZa.Translate.exe apps json translations.Json\r\nD) combine translationsfrom json AlveZa.Translate.exe app combine mlFile.json translations.Json newMlFile.ts\r\nD) extract MLS from as file  AlveZa.Translate.exe as json mlFile.al translations.Json";
 
         /// <summary>
         /// Adds one worksheet named "Translations" with SheetId 1. The caller must already have
@@ -153,9 +153,9 @@ namespace AlveZa
             int num = index / 0x1a;
             if (num > 0)
             {
-                return (GetColumnForIndex(num) + ep[index % 0x1a]);
+                return (GetColumnForIndex(num) + columnLetters[index % 0x1a]);
             }
-            return ep[index % 0x1a].ToString();
+            return columnLetters[index % 0x1a].ToString();
         }
 
         /// <summary>
@@ -246,7 +246,7 @@ namespace AlveZa
         {
             int startIndex = 0;
             Match match;
-            while ((match = er.Match(fileLines, startIndex)).Success)
+            while ((match = mlstrRegex.Match(fileLines, startIndex)).Success)
             {
                 startIndex = match.Index + match.Length;
                 int num2 = fileLines.IndexOf("',", startIndex);
@@ -365,7 +365,7 @@ namespace AlveZa
             num = 0;
             int index = 0;
             Match match;
-            while ((match = er.Match(fileLines, num)).Success)
+            while ((match = mlstrRegex.Match(fileLines, num)).Success)
             {
                 int num3;
                 num = match.Index;
@@ -431,7 +431,7 @@ namespace AlveZa
             translations.Clear();
             allLanguages.Clear();
             string fileLines = Utils.GetAll(filePath, Utils.GetSystemDefaultCodePage());
-            foreach (string str2 in es)
+            foreach (string str2 in multiLanguagePrefixes)
             {
                 CollectAllMultiLanguageObjects(str2, fileLines, translations, allLanguages);
             }
@@ -477,10 +477,10 @@ namespace AlveZa
                 {
                     allLanguages.Add(name);
                 }
-                matchs = et.Matches(str);
+                matchs = shortcutMessageRegex.Matches(str);
                 if (matchs.Count == 0)
                 {
-                    matchs = eu.Matches(str);
+                    matchs = messageRegex.Matches(str);
                 }
                 foreach (Match match in matchs)
                 {
@@ -671,7 +671,7 @@ namespace AlveZa
         private static void CombineTranslations(string filePath, string newFilePath, Dictionary<string, Dictionary<string, string>> translations, List<string> allLanguages)
         {
             string fileLines = Utils.GetAll(filePath, Utils.GetSystemDefaultCodePage());
-            foreach (string str in es)
+            foreach (string str in multiLanguagePrefixes)
             {
                 fileLines = CreateMlLines(str, fileLines, translations);
             }
@@ -709,10 +709,10 @@ namespace AlveZa
                 }
             }
             int num = fileLines.IndexOf("MS Sans Serif") + 0x11;
-            MatchCollection matchs = et.Matches(fileLines);
+            MatchCollection matchs = shortcutMessageRegex.Matches(fileLines);
             if (matchs.Count == 0)
             {
-                matchs = eu.Matches(fileLines);
+                matchs = messageRegex.Matches(fileLines);
             }
             HashSet<string> set2 = new HashSet<string>();
             foreach (string str3 in translations.Keys)
@@ -852,7 +852,7 @@ namespace AlveZa
 #endif
             if (args.Count<string>() < 3)
             {
-                Console.WriteLine(ev);
+                Console.WriteLine(usageText);
                 return;
             }
             string extension = Path.GetExtension(args[1]).ToLower();
@@ -866,7 +866,7 @@ namespace AlveZa
                 {
                     if ((extension != ".al") || (str2 != ".xlsx"))
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (!File.Exists(args[1]))
                     {
@@ -880,11 +880,11 @@ namespace AlveZa
                 {
                     if (args.Count<string>() < 4)
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (((extension != ".al") || (str2 != ".xlsx")) || (Path.GetExtension(args[3]).ToLower() != ".al"))
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (!File.Exists(args[1]))
                     {
@@ -903,11 +903,11 @@ namespace AlveZa
                     object[] objArray1;
                     if (args.Count<string>() < 4)
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (((extension != ".al") || (str2 != ".json")) || (Path.GetExtension(args[3]).ToLower() != ".al"))
                     {
-                        Console.WriteLine(ev);
+                        Console.WriteLine(usageText);
                         return;
                     }
                     if (!File.Exists(args[1]))
@@ -928,7 +928,7 @@ namespace AlveZa
                 {
                     if ((extension != ".al") || (str2 != ".json"))
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (!File.Exists(args[1]))
                     {
@@ -952,7 +952,7 @@ namespace AlveZa
                 {
                     if (str2 != ".json")
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     ExtractMlsMultiLanguageObjects(args[1], translations, allLanguages);
                     SaveJsonFile(args[2], translations);
@@ -962,11 +962,11 @@ namespace AlveZa
                 {
                     if (((extension != ".mlts") && (extension != ".mlsx")) || (str2 != ".xlsx"))
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (args.Count<string>() < 4)
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (!File.Exists(args[1]))
                     {
@@ -990,11 +990,11 @@ namespace AlveZa
                 {
                     if (((extension != ".mlts") && (extension != ".mlsx")) || (str2 != ".json"))
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (args.Count<string>() < 4)
                     {
-                        throw new Exception(ev);
+                        throw new Exception(usageText);
                     }
                     if (!File.Exists(args[1]))
                     {

@@ -38,10 +38,10 @@ namespace AlveZa
         /// </summary>
         public static String WrapText(String input, Int32 language) 
         {
-            int i18N;
-            if (LANGUAGEID.TryGetValue(language, out i18N))
+            int baseLanguage;
+            if (LANGUAGEID.TryGetValue(language, out baseLanguage))
             {
-                language = i18N;
+                language = baseLanguage;
             }
 
             // Languages without a word list get the input back unchanged.
