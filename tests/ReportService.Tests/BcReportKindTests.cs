@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using AlveZa.Tests;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -93,7 +94,7 @@ namespace ReportService.Tests
         public void AddAttachment2PdfEmbedsTheInvoiceThatPdf2JsonReadsBack()
         {
             var currReport = Datasets.Invoice();
-            currReport["Pdf"] = Convert.ToBase64String(Pdfs.MakePdf("Invoice 1001"));
+            currReport["Pdf"] = Convert.ToBase64String(Pdfs.MakePdf("Invoice 1001", "CRONUS AG"));
 
             var pdf = Convert.FromBase64String((string)PostForJson("AddAttachment2Pdf", currReport)["Pdf"]);
             Assert.Contains("factur-x.xml", Datasets.Poppler("pdfdetach", pdf, "-list {0}"));
@@ -102,6 +103,9 @@ namespace ReportService.Tests
             var read = PostForJson("Pdf2Json", new JObject { ["Pdf"] = Convert.ToBase64String(pdf) });
             Assert.Equal(1, (int)read["DocumentType"]); // ZugFeRD
             Assert.Equal("1001", (string)read["Invoice"]["InvoiceNo"]);
+            var info = Datasets.Poppler("pdfinfo", pdf, "{0}");
+            Assert.Equal(Regex.Match(info, @"^Producer:\s*(.*)$", RegexOptions.Multiline).Groups[1].Value.Trim(), (string)read["Producer"]);
+            Assert.NotEqual((string)read["Author"], (string)read["Producer"]);
         }
 
         /// <summary>

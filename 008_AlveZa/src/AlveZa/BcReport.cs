@@ -3013,7 +3013,7 @@ namespace AlveZa
                         document.LoadDocument(stream, false);
                         var pdfJson = new PdfJson();
                         pdfJson.Author = document.Document.Author;
-                        pdfJson.Producer = document.Document.Author;
+                        pdfJson.Producer = document.Document.Producer;
                         pdfJson.Subject = document.Document.Subject;
                         pdfJson.Title = document.Document.Title;
                         if (document.Document.CreationDate.HasValue)
