@@ -930,8 +930,7 @@ namespace AlveZa
                         pdfProcessor.LoadDocument(inputStream, false);
                         var invoiceJson = new PdfJson();
                         invoiceJson.Author = pdfProcessor.Document.Author;
-                        // Producer is filled from Author.
-                        invoiceJson.Producer = pdfProcessor.Document.Author;
+                        invoiceJson.Producer = pdfProcessor.Document.Producer;
                         invoiceJson.Subject = pdfProcessor.Document.Subject;
                         invoiceJson.Title = pdfProcessor.Document.Title;
                         if (pdfProcessor.Document.CreationDate.HasValue)
