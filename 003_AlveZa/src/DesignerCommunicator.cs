@@ -141,7 +141,7 @@ namespace AlveZa
             XmlDocument doc = new XmlDocument();
             // SetXml looks up each of these element names. If one is renamed here but not there,
             // SelectSingleNode returns null and SetXml throws.
-            doc.LoadXml("<DesignerPackage><Info><Created/></Info><ObjectNumber/><ObjectId/><OData/><IsCustomLayout/><ClientPath/><ServerName/><Database/><Layout/></DesignerPackage>");
+            doc.LoadXml("<DesignerPackage><Info><Created/></Info><ObjectNumber/><ObjectId/><OData/><IsCustomLayout/><AllowCustomLayout/><ClientPath/><ServerName/><Database/><Layout/></DesignerPackage>");
             // "u" gives the form yyyy-MM-dd HH:mm:ssZ. SetXml never reads this element.
             doc.SelectSingleNode("//Created").InnerText = DateTime.UtcNow.ToString("u");
             // Invariant culture keeps the number free of locale-specific formatting, so the
@@ -157,6 +157,7 @@ namespace AlveZa
             doc.SelectSingleNode("//OData").InnerText = this.OData;
             // SetXml treats any text other than "1" as false.
             doc.SelectSingleNode("//IsCustomLayout").InnerText = this.IsCustomLayout ? "1" : "0";
+            doc.SelectSingleNode("//AllowCustomLayout").InnerText = this.AllowCustomLayout ? "1" : "0";
             return doc;
         }
 
@@ -171,6 +172,7 @@ namespace AlveZa
             this.Database = doc.SelectSingleNode("//Database").InnerText;
             this.OData = doc.SelectSingleNode("//OData").InnerText;
             this.IsCustomLayout = doc.SelectSingleNode("//IsCustomLayout").InnerText == "1";
+            this.AllowCustomLayout = doc.SelectSingleNode("//AllowCustomLayout").InnerText == "1";
         }
 
         public void Load(FileInfo fileInfo)

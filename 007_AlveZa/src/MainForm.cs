@@ -259,20 +259,20 @@ namespace AlveZa
 
         private string GetDialogPrinterName(string jobPrinterName)
         {
-            // A remembered replacement wins over the current list selection, so once a job printer
-            // is mapped, later jobs for it go to the same local printer without asking.
-            if (PrinterReplacement.Instance.ContainsKey(jobPrinterName))
+            // Without a selection in the list a remembered replacement is used, so once a job
+            // printer is mapped, later jobs for it go to the same local printer without asking.
+            if (this.lvPrinters.SelectedItems.Count != 1 && PrinterReplacement.Instance.ContainsKey(jobPrinterName))
             {
                 return PrinterReplacement.Instance[jobPrinterName];
             }
 
             string localPrinterName = string.Empty;
-            // Choosing a printer in the list records the mapping for this job printer; with no
-            // single selection the job's own name is used unchanged and nothing is stored.
+            // Choosing a printer in the list records (or replaces) the mapping for this job printer;
+            // with no single selection the job's own name is used unchanged and nothing is stored.
             if (this.lvPrinters.SelectedItems.Count == 1)
             {
                 localPrinterName = this.lvPrinters.SelectedItems[0].Text;
-                PrinterReplacement.Instance.Add(jobPrinterName, localPrinterName);
+                PrinterReplacement.Instance[jobPrinterName] = localPrinterName;
             }
             else
             {

@@ -87,6 +87,7 @@ namespace AlveZa
                         + "<ObjectId />"
                         + "<OData />"
                         + "<IsCustomLayout />"
+                        + "<AllowCustomLayout />"
                         + "<ClientPath />"
                         + "<ServerName />"
                         + "<Database />"
@@ -108,6 +109,7 @@ namespace AlveZa
             doc.SelectSingleNode("//OData").InnerText = OData;
             // Stored as "1" or "0". SetXml reads any value other than "1" as false.
             doc.SelectSingleNode("//IsCustomLayout").InnerText = IsCustomLayout ? "1" : "0";
+            doc.SelectSingleNode("//AllowCustomLayout").InnerText = AllowCustomLayout ? "1" : "0";
             return doc;
         }
 
@@ -123,6 +125,7 @@ namespace AlveZa
             Database = doc.SelectSingleNode("//Database").InnerText;
             OData = doc.SelectSingleNode("//OData").InnerText;
             IsCustomLayout = doc.SelectSingleNode("//IsCustomLayout").InnerText == "1" ? true : false;
+            AllowCustomLayout = doc.SelectSingleNode("//AllowCustomLayout").InnerText == "1";
         }
 
         public void Load(FileInfo fileInfo)

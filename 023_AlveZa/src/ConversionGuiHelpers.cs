@@ -70,7 +70,7 @@ namespace AlveZa {
             }
             int charsRead = 0;
             var buffer = new char[chars];
-            using (StreamReader sr = new StreamReader(info.FullName, Encoding.Default, true, chars)) {
+            using (StreamReader sr = new StreamReader(info.FullName, Encoding.Default, true, Math.Max(chars, 1))) {
                 charsRead = sr.ReadBlock(buffer, 0, chars);
             }
             // The count is of bytes, so multi-byte characters and a byte order mark give fewer
@@ -88,7 +88,7 @@ namespace AlveZa {
         public static bool TestWebService(string url) {
             string mess;
             if (url.Trim().EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase)) {
-                if (!IsValidTableFile(url)) {
+                if (!File.Exists(url) || !IsValidTableFile(url)) {
                     mess = "The file does not contain exported tables.";
                 }
                 else {

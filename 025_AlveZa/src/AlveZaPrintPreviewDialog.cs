@@ -483,8 +483,9 @@ namespace AlveZa
         {
             var code = c.KeyCode;
 
-            // Ctrl+P reaches this handler through KeyPreview, whichever control has focus.
-            if (code == Keys.P && c.Control)
+            // Ctrl+P reaches this handler through KeyPreview, whichever control has focus; it
+            // prints only where the print button is offered.
+            if (code == Keys.P && c.Control && m_tbPrint.Available)
             {
                 Print();
             }

@@ -151,7 +151,7 @@ namespace AlveZa
 
         public double Round(double Number)
         {
-            return (int)Number;
+            return Math.Round(Number, MidpointRounding.AwayFromZero);
         }
 
         public string ToString(object Value)
@@ -206,12 +206,12 @@ namespace AlveZa
 
         public string TrimEnd(string Value)
         {
-            return Value.TrimStart();
+            return Value.TrimEnd();
         }
 
         public string TrimStart(string Value)
         {
-            return Value.TrimEnd();
+            return Value.TrimStart();
         }
 
         public string Upper(string Value)
@@ -350,7 +350,7 @@ namespace AlveZa
             int idx = Value.IndexOf(Value2);
             if (idx < 0)
                 return string.Empty;
-            return Right(Value, Value.Length - idx + 1);
+            return Right(Value, Value.Length - idx - Value2.Length);
         }
 
         public bool IsNull(object Value)

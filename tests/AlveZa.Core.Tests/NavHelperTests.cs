@@ -38,13 +38,14 @@ namespace AlveZa.Core.Tests
         public void DesignerPackagesGoBetweenClientAndDesigner()
         {
             var designer = new DesignerCommunicator { Folder = NewFolder("designer") };
-            new DesignPackage { ObjectNumber = 50000, ObjectId = "Report 50000", ServerName = "srv", Database = "Demo", Layout = "<x/>", ClientPath = "/nav", OData = "", IsCustomLayout = true }
+            new DesignPackage { ObjectNumber = 50000, ObjectId = "Report 50000", ServerName = "srv", Database = "Demo", Layout = "<x/>", ClientPath = "/nav", OData = "", IsCustomLayout = true, AllowCustomLayout = true }
                 .Save(designer.PackageFileInfo(PackageType.Designer));
 
             designer.LoadPackage();
             Assert.Equal(50000, designer.DesignPackage.ObjectNumber);
             Assert.Equal("srv", designer.DesignPackage.ServerName);
             Assert.True(designer.DesignPackage.IsCustomLayout);
+            Assert.True(designer.DesignPackage.AllowCustomLayout);
             Assert.Equal(Path.Combine("/nav", "finsql.exe"), designer.DesignPackage.FinSql.FullName);
 
             var layout = EncodedReportDefinition.Encode("<XtraReportsLayoutSerializer />");

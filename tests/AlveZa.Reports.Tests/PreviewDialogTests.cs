@@ -36,6 +36,25 @@ namespace AlveZa.Reports.Tests
             Assert.False(File.Exists(pages));
         }
 
+        /// <summary>A preview that may not print hides its print button, and Ctrl+P does not print either.</summary>
+        [Fact]
+        public void PreviewThatMayNotPrintIgnoresCtrlP()
+        {
+            var report = new Report(EncodedReportDefinition.Encode("<Report />").Base64Value);
+            report.PrintPreviewDialog(Path.GetTempFileName(), "PDF", false);
+            var preview = Application.OpenForms.OfType<AlveZaPrintPreviewDialog>().Single();
+            var opened = new List<string>();
+            var closer = new Timer { Interval = 300 };
+            closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { opened.Add(f.GetType().Name); f.Close(); });
+            closer.Start();
+
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(preview, new object[] { new KeyEventArgs(Keys.Control | Keys.P) });
+            closer.Stop();
+            preview.Close();
+
+            Assert.Empty(opened);
+        }
+
         private static IEnumerable<Control> Controls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
     }
 }

@@ -239,8 +239,14 @@ namespace AlveZa.Converter.Tests
             {
                 window.TableDefinitions.Text = Write(dir, "reports.txt", Reports);
                 window.TestButton.PerformClick();
+                // An empty file, and a mistyped path, get the same warning.
+                window.TableDefinitions.Text = Write(dir, "empty.txt", "");
+                window.TestButton.PerformClick();
+                window.TableDefinitions.Text = Path.Combine(dir, "mistyped.txt");
+                window.TestButton.PerformClick();
             }, messages));
-            Assert.Contains("The file does not contain exported tables.", Assert.Single(messages));
+            Assert.Equal(3, messages.Count);
+            Assert.All(messages, message => Assert.Contains("The file does not contain exported tables.", message));
         }
 
         const string Layout = @"<XtraReportsLayoutSerializer ReportUnit=""TenthsOfAMillimeter"" DisplayName=""Customer Labels"" ObjectNo=""50100""><Bands>

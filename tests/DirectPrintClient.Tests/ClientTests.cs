@@ -7,8 +7,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using AlveZa.Tests;
 using DevExpress.Pdf;
 using DirectPrint;
@@ -153,6 +155,32 @@ public class ClientTests
             Handlers.Run("lpadmin", "-x ZebraClientTest");
             zebra.Stop();
         }
+    }
+
+    /// <summary>
+    /// A retry prints to the printer picked in the list, also when another was picked for the job's
+    /// printer before; a later job with no pick goes to the printer picked last.
+    /// </summary>
+    [Fact]
+    public void RetryPrintsToThePrinterPickedLast()
+    {
+        var pick = typeof(AlveZa.MainForm).GetMethod("GetDialogPrinterName", BindingFlags.Instance | BindingFlags.NonPublic);
+        var printers = typeof(AlveZa.MainForm).GetField("lvPrinters", BindingFlags.Instance | BindingFlags.NonPublic);
+        using (var form = new AlveZa.MainForm(new FileInfo("Retry" + Extension), new FileInfo("Retry" + Extension)))
+        {
+            var list = (ListView)printers.GetValue(form);
+            // The list keeps its selection once it has a window, as on the shown form.
+            Assert.NotEqual(IntPtr.Zero, list.Handle);
+            list.Items.Add("First");
+            list.Items.Add("Second");
+            list.Items[0].Selected = true;
+            Assert.Equal("First", pick.Invoke(form, new object[] { "RetryPrinter" }));
+            list.Items[0].Selected = false;
+            list.Items[1].Selected = true;
+            Assert.Equal("Second", pick.Invoke(form, new object[] { "RetryPrinter" }));
+        }
+        using (var form = new AlveZa.MainForm(new FileInfo("Later" + Extension), new FileInfo("Later" + Extension)))
+            Assert.Equal("Second", pick.Invoke(form, new object[] { "RetryPrinter" }));
     }
 
     [Fact]

@@ -184,9 +184,8 @@ namespace DirectPrint
 
         public static List<Company> GetCompanies(string environmentName, OAuth2Token token)
         {
-            // The Uri is relative. The Uri(string) constructor rejects relative strings, so this
-            // throws UriFormatException before any request is made.
-            var result = ApiHelper.CallBusinessCentralAPI(new Uri($"environments/{environmentName}/api/v1.0/companies"), token);
+            // The environment's API is read from the Business Central API host, as the token's scope names it.
+            var result = ApiHelper.CallBusinessCentralAPI(new Uri(new Uri("https://api.businesscentral.dynamics.com/v2.0/"), $"{environmentName}/api/v1.0/companies"), token);
             if (result.IsSuccessStatusCode)
             {
                 List<Company> companies = new List<Company>();

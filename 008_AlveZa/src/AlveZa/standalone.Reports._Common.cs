@@ -649,7 +649,7 @@ namespace AlveZa
             internal List<string> Labels2;
             internal bool IsLoaded;
             internal string SourceExpression;
-            internal TotalsSet[] TotalColumns;
+            internal TotalsSet[] TotalColumns = new TotalsSet[0];
             public PDF Pdf;
             internal List<DataSection> Sections;
             internal List<int> TotalsCausedByList;
@@ -703,8 +703,7 @@ namespace AlveZa
                 parent?.ContextLabels.Add(dataItemId);
             }
             /// <summary>
-            /// Throws when TotalColumns was never created, because CreateTotals only allocates it
-            /// when there are total field numbers.
+            /// TotalColumns stays empty until CreateTotals finds total field numbers.
             /// </summary>
             internal bool HasTotalColumns()
             {
@@ -874,8 +873,7 @@ namespace AlveZa
             {
                 if (PendingTotals != null)
                 {
-                    // Links the main set and every total column to the pending set; TotalColumns
-                    // must exist whenever PendingTotals does.
+                    // Links the main set and every total column to the pending set.
                     MainTotals.AddTotals(PendingTotals);
                     foreach (TotalsSet totals in TotalColumns)
                     {
@@ -895,12 +893,12 @@ namespace AlveZa
                 }
                 if (index >= PendingTotals.GetLength())
                 {
+                    TotalsSet previousMain = this.MainTotals;
                     TotalsSet previousPending = this.PendingTotals;
                     TotalsSet[] previousColumns = this.TotalColumns;
                     this.TotalsSetId = index + 1;
                     CreateTotals();
-                    // The main set is copied from the new empty instance and not from the old one.
-                    MainTotals.CopyFrom(MainTotals);
+                    MainTotals.CopyFrom(previousMain);
                     PendingTotals.CopyFrom(previousPending);
                     if (this.TotalColumns != null)
                     {

@@ -39,7 +39,7 @@ namespace AlveZa
             public int DataSetId;
             internal List<int> TotalFieldNos;
             internal DataItem LinkedDataItem;
-            internal AmountBuffer[] GroupTotals;
+            internal AmountBuffer[] GroupTotals = new AmountBuffer[0];
             internal int[] KeyFieldNos;
             internal string[] KeyFieldNames;
             internal string DataSetName, DataSetAlias;

@@ -395,6 +395,11 @@ public class ScriptHelperFunctions
 	private Report report;
 	private double runningTotal = 0;
 
+	public ScriptHelperFunctions(Report report)
+	{
+		this.report = report;
+	}
+
 	private int pageOffset = 0;
 
 	private object lastCodeGroup = null;
@@ -418,7 +423,7 @@ public class ScriptHelperFunctions
 	private int previousLines = 0;
 	private int linesPerPageCount = 0;
 	private string lines;
-	private object[] pictures;
+	private object[] pictures = new object[] { null, null, null };
 	private string textPage;
 	
 	public string Space(int count)
@@ -548,11 +553,11 @@ public class ScriptHelperFunctions
 	}
 
 	/// <summary>
-	/// Truncates toward zero rather than rounding: 2.7 gives 2 and -2.7 gives -2.
+	/// Rounds to the nearest whole number, halves away from zero: 2.7 gives 3 and -2.5 gives -3.
 	/// </summary>
 	public double Round(double Number)
 	{
-		return (int)Number;
+		return Math.Round(Number, MidpointRounding.AwayFromZero);
 	}
 
 	public string ToString(object Value)
@@ -697,9 +702,8 @@ public class ScriptHelperFunctions
 	{
 		int i = Value.IndexOf(Value2);
 		if (i < 0) return string.Empty;
-		// Takes Length - i + 1 characters from the end: for "ab-cd" and "-", i is 2 and the result
-		// is "ab-cd".Substring(1) which is "b-cd".
-		return Right(Value, Value.Length - i + 1);
+		// The text after the first match: for "ab-cd" and "-" the result is "cd".
+		return Right(Value, Value.Length - i - Value2.Length);
 	}
 
 	public bool IsNull(object Value)
@@ -815,8 +819,7 @@ public class ScriptHelperFunctions
 	}
 	
 	/// <summary>
-	/// Group is 1-based. pictures is never allocated here, so it must be assigned before use; null
-	/// or DBNull leaves the slot unchanged.
+	/// Group is 1-based, from 1 to 3; null or DBNull leaves the slot unchanged.
 	/// </summary>
 	public bool SetPicture(object Value, int Group)
 	{

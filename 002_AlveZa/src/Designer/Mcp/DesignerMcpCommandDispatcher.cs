@@ -1742,7 +1742,8 @@ namespace Designer.Mcp
             var allControls = new List<XRControl>();
             // Only controls inside bands are visited, including nested controls. Bands themselves
             // and the report are not changed.
-            CollectControlsRecursive(panel.Report.Bands, allControls);
+            foreach (Band band in panel.Report.Bands)
+                CollectControlsRecursive(band.Controls, allControls);
 
             int appliedCount = 0;
             var skipped = new List<string>();
