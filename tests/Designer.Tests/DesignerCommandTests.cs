@@ -73,7 +73,9 @@ namespace AlveZa.Designer.Tests
             var set = designer.Ok("SetProperty", new { targetId = "label1", propertyName = "ForeColor", value = "Red" });
             Assert.Equal("ForeColor_", set.GetProperty("property").GetString());
             designer.Ok("SetProperty", new { targetId = "HeaderBand1", propertyName = "PrintOnEveryPage", value = true });
-            // Setting a property on all controls leaves the bands alone: only data items have IsVirtual.
+            // Setting a property on all controls reaches the controls in a data item's sections and
+            // leaves the bands alone: only data items have IsVirtual.
+            Assert.NotEqual(0, designer.Ok("SetPropertyOnAllControls", new { propertyName = "ForeColor_", value = "Red" }).GetProperty("appliedCount").GetInt32());
             Assert.Equal(0, designer.Ok("SetPropertyOnAllControls", new { propertyName = "IsVirtual", value = false }).GetProperty("appliedCount").GetInt32());
             Assert.Equal("UnknownField", designer.Send("SetProperty", new { targetId = "label1", propertyName = "Colour", value = "Red" }).ErrorCode);
         }

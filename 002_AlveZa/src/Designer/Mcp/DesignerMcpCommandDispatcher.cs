@@ -1740,10 +1740,9 @@ namespace Designer.Mcp
                 return DesignerCommandResponse.Error("InternalError", "Designer host services are unavailable.");
 
             var allControls = new List<XRControl>();
-            // Only controls inside bands are visited, including nested controls. Bands themselves
-            // and the report are not changed.
-            foreach (Band band in panel.Report.Bands)
-                CollectControlsRecursive(band.Controls, allControls);
+            // Only controls inside bands are visited, including nested controls and the bands of
+            // nested data items. Bands themselves and the report are not changed.
+            CollectControlsRecursive(panel.Report.Bands, allControls);
 
             int appliedCount = 0;
             var skipped = new List<string>();
@@ -1819,9 +1818,12 @@ namespace Designer.Mcp
         {
             foreach (XRControl control in controls)
             {
-                result.Add(control);
+                if (!(control is Band))
+                    result.Add(control);
                 if (control.Controls != null && control.Controls.Count > 0)
                     CollectControlsRecursive(control.Controls, result);
+                if (control is XtraReportBase)
+                    CollectControlsRecursive(((XtraReportBase)control).Bands, result);
             }
         }
 
