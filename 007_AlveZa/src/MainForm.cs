@@ -259,22 +259,17 @@ namespace AlveZa
 
         private string GetDialogPrinterName(string jobPrinterName)
         {
-            // Without a selection in the list a remembered replacement is used, so once a job
-            // printer is mapped, later jobs for it go to the same local printer without asking.
-            if (this.lvPrinters.SelectedItems.Count != 1 && PrinterReplacement.Instance.ContainsKey(jobPrinterName))
-            {
-                return PrinterReplacement.Instance[jobPrinterName];
-            }
-
             string localPrinterName = string.Empty;
-            // Choosing a printer in the list records (or replaces) the mapping for this job printer;
-            // with no single selection the job's own name is used unchanged and nothing is stored.
+            // Choosing a printer in the list records (or replaces) the mapping for this job printer.
+            // With no single selection a remembered replacement is used, so once a job printer is
+            // mapped, later jobs for it go to the same local printer without asking; else the
+            // job's own name is used unchanged and nothing is stored.
             if (this.lvPrinters.SelectedItems.Count == 1)
             {
                 localPrinterName = this.lvPrinters.SelectedItems[0].Text;
                 PrinterReplacement.Instance[jobPrinterName] = localPrinterName;
             }
-            else
+            else if (!PrinterReplacement.Instance.TryGetValue(jobPrinterName, out localPrinterName))
             {
                 localPrinterName = jobPrinterName;
             }

@@ -22,9 +22,7 @@ namespace AlveZa.Reports.Tests
                 Application.DoEvents();
             var items = Controls(preview).OfType<ToolStrip>().SelectMany(t => t.Items.Cast<ToolStripItem>()).ToList();
             var opened = new List<string>();
-            var closer = new Timer { Interval = 300 };
-            closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { opened.Add(f.GetType().Name); f.Close(); });
-            closer.Start();
+            var closer = CloseEachDialog(opened);
 
             items.Single(i => i.Text == "Print").PerformClick();
             items.Single(i => i.ToolTipText == "Report Runtime Settings").PerformClick();
@@ -44,15 +42,22 @@ namespace AlveZa.Reports.Tests
             report.PrintPreviewDialog(Path.GetTempFileName(), "PDF", false);
             var preview = Application.OpenForms.OfType<AlveZaPrintPreviewDialog>().Single();
             var opened = new List<string>();
-            var closer = new Timer { Interval = 300 };
-            closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { opened.Add(f.GetType().Name); f.Close(); });
-            closer.Start();
+            var closer = CloseEachDialog(opened);
 
             typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(preview, new object[] { new KeyEventArgs(Keys.Control | Keys.P) });
             closer.Stop();
             preview.Close();
 
             Assert.Empty(opened);
+        }
+
+        /// <summary>A running timer that closes each dialog that opens and notes its type in opened.</summary>
+        private static Timer CloseEachDialog(List<string> opened)
+        {
+            var closer = new Timer { Interval = 300 };
+            closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { opened.Add(f.GetType().Name); f.Close(); });
+            closer.Start();
+            return closer;
         }
 
         private static IEnumerable<Control> Controls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
