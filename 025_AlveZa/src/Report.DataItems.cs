@@ -96,8 +96,7 @@ namespace AlveZa
 
             public void PrependPdf(System.IO.Stream blobStream)
             {
-                byte[] bytes = new byte[blobStream.Length];
-                blobStream.Read(bytes, 0, (int)blobStream.Length);
+                byte[] bytes = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 AddPrependedImage(Utils.PdfImage(bytes));
             }
 
@@ -110,8 +109,7 @@ namespace AlveZa
 
             public void AppendPdf(Stream blobStream)
             {
-                byte[] bytes = new byte[blobStream.Length];
-                blobStream.Read(bytes, 0, (int)blobStream.Length);
+                byte[] bytes = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 AddAppendedImage(Utils.PdfImage(bytes));
             }
 

@@ -550,7 +550,7 @@ namespace AlveZa
             internal bool TryGetFieldCaption(string name, out string caption)
             {
                 if (name.EndsWith("DefinitionPackage") &&
-                    columnsByName.TryGetValue(name.Substring(0, name.Length - 7), out var column)) {
+                    columnsByName.TryGetValue(name.Substring(0, name.Length - "DefinitionPackage".Length), out var column)) {
                     // A FieldNo of -1 means the column comes from a source expression. A report
                     // field holding a NavRecordHandle is matched by its table name or its variable
                     // name as the prefix before the dot. Throws when no report field matches.

@@ -533,7 +533,7 @@ namespace AlveZa
 
         public bool CodeChanged(object CodeGroup)
         {
-            if (CodeGroup != _codeChanged)
+            if (!Equals(CodeGroup, _codeChanged))
             {
                 _codeChanged = CodeGroup;
                 return true;
@@ -612,7 +612,7 @@ namespace AlveZa
         /// </summary>
         public bool IsShown(object Group)
         {
-            if (Group == _lastGroup)
+            if (Equals(Group, _lastGroup))
             {
                 _lastGtPage++;
                 if (_lastGtPage <= 2)
@@ -655,12 +655,14 @@ namespace AlveZa
         }
 
         /// <summary>
-        /// Always resets, so the result is PageCaption + "1". It shares _pageNo3 with the other
-        /// overload.
+        /// As the other overload, with PageCaption before the number. It shares _pageNo3 with it.
         /// </summary>
         public string GetGroupPageNumber(string PageCaption, bool NewPage, int PageNumber)
         {
-            _pageNo3 = PageNumber - 1;
+            if (NewPage)
+            {
+                _pageNo3 = PageNumber - 1;
+            }
             return PageCaption + (PageNumber - _pageNo3).ToString();
         }
         public bool IsNewPage()
@@ -676,13 +678,13 @@ namespace AlveZa
         /// </summary>
         public bool IsNewPage(object Group, object Group2)
         {
-            if (Group != _group)
+            if (!Equals(Group, _group))
             {
                 _group2 = Group2;
                 _group = Group;
                 return true;
             }
-            else if (Group2 != _group2)
+            else if (!Equals(Group2, _group2))
             {
                 _group2 = Group2;
                 return true;
@@ -693,20 +695,20 @@ namespace AlveZa
         public bool IsNewPage(object Group, object Group2, object Group3)
         {
             var rslt = false;
-            if (Group != _group)
+            if (!Equals(Group, _group))
             {
                 rslt = true;
                 _group = Group;
                 _group2 = Group2;
                 _group3 = Group3;
             }
-            else if (Group2 != _group2)
+            else if (!Equals(Group2, _group2))
             {
                 rslt = true;
                 _group2 = Group2;
                 _group3 = Group3;
             }
-            else if (Group3 != _group3)
+            else if (!Equals(Group3, _group3))
             {
                 rslt = true;
                 _group3 = Group3;
@@ -804,7 +806,7 @@ namespace AlveZa
                 return true;
 
             }
-            if (_hideRow2GroupEval == Group)
+            if (Equals(_hideRow2GroupEval, Group))
                 return false;
             else
             {

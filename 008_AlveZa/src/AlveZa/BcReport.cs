@@ -330,13 +330,14 @@ namespace AlveZa
                             var format = date.ToString("d", culture);
                             value = value.Contains("yyyy") ? format : format.Replace("yyyy", "yy");
                         }
-                        // The replacements run through the temporary token "kk" so that "dd" and
+                        // Year tokens become .NET year tokens and stay out of the swap. The
+                        // replacements then run through the temporary token "kk" so that "dd" and
                         // "MM" can swap places without one overwriting the other. The order of the
-                        // steps matters. Example: "mm/dd" becomes "MM/dd", then "MM/kk", then
-                        // "dd/kk", and finally "dd/MM".
+                        // steps matters. Example: "mm/dd/yyyy" becomes "MM/dd/yyyy", then
+                        // "MM/kk/yyyy", then "dd/kk/yyyy", and finally "dd/MM/yyyy".
                         var sb = new StringBuilder(value);
-                        sb = sb.Replace("yy", "dd");
-                        sb = sb.Replace("yyyy", "dd");
+                        sb = sb.Replace("YYYY", "yyyy");
+                        sb = sb.Replace("YY", "yy");
                         sb = sb.Replace("mm", "MM");
                         sb = sb.Replace("dd", "kk");
                         sb = sb.Replace("MM", "dd");

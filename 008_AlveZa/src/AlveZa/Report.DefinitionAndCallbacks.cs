@@ -1039,8 +1039,7 @@ namespace AlveZa
         public void LoadWatermark(int pageNo, Stream stream)
         {
             // stream.Length requires a seekable stream.
-            byte[] image = new byte[stream.Length];
-            stream.Read(image, 0, image.Length);
+            byte[] image = new BinaryReader(stream).ReadBytes((int)(stream.Length - stream.Position));
 
             // In the Windows client the watermark is rendered at once. Otherwise it is stored per
             // page, and a later image for the same page replaces the earlier one.

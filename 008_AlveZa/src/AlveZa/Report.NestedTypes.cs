@@ -575,8 +575,7 @@ namespace AlveZa {
             }
             public void Load(Stream blobStream) {
                 // The stream must report its Length; bytes are read from the current position.
-                byte[] bytes = new byte[blobStream.Length];
-                blobStream.Read(bytes, 0, bytes.Length);
+                byte[] bytes = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 this.Image = (ImageBytes)FileSignatures.FromByteArray(bytes);
             }
         }
@@ -600,19 +599,19 @@ namespace AlveZa {
                 return type.IsPrimitive || type.IsEnum || type.Equals(typeof(string)) || type.Equals(typeof(decimal));
             }
             /// <summary>
-            /// Escapes &amp; before =, so "a=b&amp;c" becomes "a&amp;eq;b&amp;amp;c" and = then
-            /// appears only as the name/value separator.
+            /// Escapes &amp; before = and the comma, so "a=b&amp;c" becomes "a&amp;eq;b&amp;amp;c"
+            /// and = and , then appear only as the name/value and entry separators.
             /// </summary>
             internal static string EscapeValue(string s) {
-                return s.Replace("&", "&amp;").Replace("=", "&eq;");
+                return s.Replace("&", "&amp;").Replace("=", "&eq;").Replace(",", "&comma;");
             }
             /// <summary>
-            /// Undoes EscapeValue in the reverse order: &amp;eq; is replaced before &amp;amp;, so a
-            /// literal "&amp;eq;" that was escaped to "&amp;amp;eq;" comes back as "&amp;eq;"
-            /// rather than "=".
+            /// Undoes EscapeValue in the reverse order: &amp;eq; and &amp;comma; are replaced
+            /// before &amp;amp;, so a literal "&amp;eq;" that was escaped to "&amp;amp;eq;" comes
+            /// back as "&amp;eq;" rather than "=".
             /// </summary>
             internal static string UnescapeValue(string s) {
-                return s.Replace("&eq;", "=").Replace("&amp;", "&");
+                return s.Replace("&comma;", ",").Replace("&eq;", "=").Replace("&amp;", "&");
             }
             /// <summary>
             /// Serializes non-null public properties as comma-separated path + name = value

@@ -347,6 +347,9 @@ namespace AlveZa
             else
             {
                 tBase item;
+                // The cells of a fitted row with their own font sizes, which they get back at the
+                // row's end.
+                var fittedFontSizes = new Dictionary<FieldMap, float>();
                 if (mixedGraphics.HasGraphics)
                 {
                     mixedGraphics.PageUnit = GraphicsUnit.Inch;
@@ -681,6 +684,9 @@ namespace AlveZa
                             {
                                 double rowOffset = ((tRowOffset)item).RowOffset;
                                 currentY += rowOffset;
+                                foreach (var fitted in fittedFontSizes)
+                                    fitted.Key.FontSize = fitted.Value;
+                                fittedFontSizes.Clear();
                                 break;
                             }
                         case ElementKind.FitRow:
@@ -720,7 +726,10 @@ namespace AlveZa
                                         if (item.GetKind() == ElementKind.Text)
                                         {
                                             tText tText = (tText)item;
-                                            currentSection.Properties[tText.ControlId].FontSize = minFontSize;
+                                            FieldMap fittedField = currentSection.Properties[tText.ControlId];
+                                            if (!fittedFontSizes.ContainsKey(fittedField))
+                                                fittedFontSizes.Add(fittedField, fittedField.FontSize);
+                                            fittedField.FontSize = minFontSize;
                                         }
                                     }
                                 }

@@ -710,25 +710,22 @@ namespace AlveZa
                 return TotalColumns.Length != 0;
             }
             /// <summary>
-            /// Reads the whole stream from its current position into a buffer sized to the full
-            /// length, and assumes one Read call fills it. Streams over 2 GB overflow the cast.
+            /// Reads the rest of the stream from its current position, over as many reads as it
+            /// takes. Streams over 2 GB overflow the cast.
             /// </summary>
             public void PrependPdf(Stream blobStream)
             {
-                byte[] blobImage = new byte[blobStream.Length];
-                blobStream.Read(blobImage, 0, (int) blobStream.Length);
+                byte[] blobImage = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Prepend(new ImageBytes(FileSignatures.ContentKind.Pdf, blobImage));
             }
             public void AppendPdf(Stream blobStream)
             {
-                byte[] blobImage = new byte[blobStream.Length];
-                blobStream.Read(blobImage, 0, (int) blobStream.Length);
+                byte[] blobImage = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Append(new ImageBytes(FileSignatures.ContentKind.Pdf, blobImage));
             }
             public void StorePdf(string key, Stream blobStream)
             {
-                byte[] blobImage = new byte[blobStream.Length];
-                blobStream.Read(blobImage, 0, (int) blobStream.Length);
+                byte[] blobImage = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Store(key, new ImageBytes(FileSignatures.ContentKind.Pdf, blobImage));
             }
             internal void ClearEvents()

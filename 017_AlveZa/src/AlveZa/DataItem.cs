@@ -74,11 +74,10 @@ namespace AlveZa
             ///     </param>
             public void PrependPdf(Stream blobStream)
             {
-                // The whole stream is read into memory in one Read call, starting at the current
-                // position. The buffer size comes from Length, so this assumes a seekable stream
-                // that is positioned at its start and no larger than int.MaxValue.
-                byte[] buffer = new byte[blobStream.Length];
-                blobStream.Read(buffer, 0, (int)blobStream.Length);
+                // The rest of the stream, from the current position, is read into memory over as
+                // many reads as it takes. Its size comes from Length, so this assumes a seekable
+                // stream no larger than int.MaxValue.
+                byte[] buffer = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Prepend(new ImageBytes(ImageCodec.ImageFormat2.Pdf, buffer));
             }
 
@@ -90,8 +89,7 @@ namespace AlveZa
             ///     </param>
             public void AppendPdf(Stream blobStream)
             {
-                byte[] buffer = new byte[blobStream.Length];
-                blobStream.Read(buffer, 0, (int)blobStream.Length);
+                byte[] buffer = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Append(new ImageBytes(ImageCodec.ImageFormat2.Pdf, buffer));
             }
 
@@ -106,8 +104,7 @@ namespace AlveZa
             ///     </param>
             public void StorePdf(string key, Stream blobStream)
             {
-                byte[] buffer = new byte[blobStream.Length];
-                blobStream.Read(buffer, 0, (int)blobStream.Length);
+                byte[] buffer = new BinaryReader(blobStream).ReadBytes((int)(blobStream.Length - blobStream.Position));
                 Pdf.Store(key, new ImageBytes(ImageCodec.ImageFormat2.Pdf, buffer));
             }
 

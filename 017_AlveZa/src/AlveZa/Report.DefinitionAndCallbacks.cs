@@ -1141,10 +1141,9 @@ namespace AlveZa
 
         public void LoadWatermark(int pageNo, System.IO.Stream stream)
         {
-            // A single Read call may return fewer bytes than asked for. The stream must be
+            // The rest of the stream is read over as many reads as it takes. The stream must be
             // seekable, because its Length is read.
-            byte[] bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, bytes.Length);
+            byte[] bytes = new BinaryReader(stream).ReadBytes((int)(stream.Length - stream.Position));
             // The Windows client writes page watermarks straight to the page writer. Otherwise
             // they are kept by page number, and a later one for the same page replaces the
             // earlier.

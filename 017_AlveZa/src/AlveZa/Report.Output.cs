@@ -1174,7 +1174,7 @@ namespace AlveZa
             // margin. The margins are formatted with the invariant culture so a comma decimal
             // separator cannot split a field in this comma-separated list.
             return string.Format(@"printercontrollanguage=OTHER,portraitOrientation={0},emulationUnitsPerInch=385,customHardMarginLeft={2},customHardMarginTop={3},customHardMarginRight={1},customHardMarginBottom={4},resetHardMargins=%false,pageWidthInPixels=180,pageHeightInPixels=180,lineHeight=10,linesPerPage=40.5,pageSetupEscape=[""],pageSetupEscape2=NULL,pageSetupEscape3=NULL,pageSetupCustomCodeModule=,pageSetupCustomCodeFunction=,envFromNAV=%false,statusEscape=[""],statusEscape2=NULL,statusEscape3=NULL,statusCustomCodeModule=,statusCustomCodeFunction=,emptyEscape=[""],emptyEscape2=NULL,emptyEscape3=NULL,emptyCustomCodeModule=,emptyCustomCodeFunction=,overrideEscape=[""],overrideEscape2=NULL,overrideLaterCommandLimit=-1,overrideCustomCodeModule=,overrideCustomCodeFunction=,beginDocEscape=[],beginDocEscape2=NULL,beginDocEscape3=NULL,beginDocCustomCodeModule=,beginDocCustomCodeFunction=",
-                Printer.Landscape,
+                !Printer.Landscape,
                 marginright,
                 marginleft,
                 margintop,

@@ -845,11 +845,11 @@ public class ScriptHelperFunctions
 	}
 	
 	/// <summary>
-	/// Compares by reference, so boxed equal values from different rows count as changed.
+	/// Compares by value, so boxed equal values from different rows count as unchanged.
 	/// </summary>
 	public bool CodeChanged(object CodeGroup)
 	{
-		if (CodeGroup == this.lastCodeGroup) return false;
+		if (Equals(CodeGroup, this.lastCodeGroup)) return false;
 		this.lastCodeGroup = CodeGroup;
 		return true;
 	}
@@ -906,9 +906,9 @@ public class ScriptHelperFunctions
 
 	public bool IsShown(object Group)
 	{
-		// Returns true only from the third repeat of the same group object on; a new group resets
+		// Returns true only from the third repeat of the same group value on; a new group resets
 		// the count.
-		if (Group == this.lastShownGroup)
+		if (Equals(Group, this.lastShownGroup))
 		{
 			groupRepeatCount++;
 			return groupRepeatCount > 2;
@@ -938,11 +938,11 @@ public class ScriptHelperFunctions
 	}
 
 	/// <summary>
-	/// Always resets the offset, so this overload always appends 1 to the caption.
+	/// As the other overload, with PageCaption before the number.
 	/// </summary>
 	public string GetGroupPageNumber(string PageCaption, bool NewPage, int PageNumber)
 	{
-		groupPageOffset = PageNumber - 1;
+		if (NewPage) groupPageOffset = PageNumber - 1;
 		return PageCaption + (PageNumber - groupPageOffset);
 	}
 
@@ -957,13 +957,13 @@ public class ScriptHelperFunctions
 	/// </summary>
 	public bool IsNewPage(object Group, object Group2)
 	{
-		if (Group != this.groupKey1)
+		if (!Equals(Group, this.groupKey1))
 		{
 			this.groupKey1 = Group;
 			this.groupKey2 = Group2;
 			return true;
 		}
-		if (Group2 != this.groupKey2)
+		if (!Equals(Group2, this.groupKey2))
 		{
 			this.groupKey2 = Group2;
 			return true;
@@ -972,12 +972,12 @@ public class ScriptHelperFunctions
 	}
 
 	/// <summary>
-	/// Keys are compared by reference; a change at a level stores that level and all lower ones.
+	/// Keys are compared by value; a change at a level stores that level and all lower ones.
 	/// </summary>
 	public bool IsNewPage(object Group, object Group2, object Group3)
 	{
 		newPageChanged = false;
-		if (Group != this.groupKey1)
+		if (!Equals(Group, this.groupKey1))
 		{
 			newPageChanged = true;
 			this.groupKey1 = Group;
@@ -985,14 +985,14 @@ public class ScriptHelperFunctions
 			this.groupKey3 = Group3;
 		}
 		else
-			if (Group2 != this.groupKey2)
+			if (!Equals(Group2, this.groupKey2))
 			{
 				newPageChanged = true;
 				this.groupKey2 = Group2;
 				this.groupKey3 = Group3;
 			}
 			else
-				if (Group3 != this.groupKey3)
+				if (!Equals(Group3, this.groupKey3))
 				{
 					newPageChanged = true;
 					this.groupKey3 = Group3;
@@ -1072,7 +1072,7 @@ public class ScriptHelperFunctions
 	}
 
 	/// <summary>
-	/// First sight of a group returns true; a repeat of the same object returns false.
+	/// First sight of a group returns true; a repeat of the same value returns false.
 	/// </summary>
 	public bool HideRow2(object Group)
 	{
@@ -1081,7 +1081,7 @@ public class ScriptHelperFunctions
 			hideRow2Flag = false;
 			return true; // second line is hidden
 		}
-		if (this.lastRowGroup == Group) return false; // first line is Visible
+		if (Equals(this.lastRowGroup, Group)) return false; // first line is Visible
 		this.lastRowGroup = Group;
 		return true; // Second line is hidden
 	}
@@ -1135,13 +1135,14 @@ public class ScriptHelperFunctions
 
 	/// <summary>
 	/// Non-positive values print as their absolute value without markup; positive values are
-	/// wrapped in RTF underline codes. The format string uses digit placeholders with spaces as
-	/// literal separators.
+	/// wrapped in RTF underline codes. Digits are grouped by three with spaces: 1234567 gives
+	/// "1 234 567".
 	/// </summary>
 	public string FormatAmount(double Value)
 	{
-		if (Value <= 0) return Math.Round(-Value, 0).ToString("1 000 000 000");
-		return @"\ul " + Math.Round(Value, 0).ToString("1 000 000 000") + @" \ulnone ";
+		var spaceGroups = new NumberFormatInfo { NumberGroupSeparator = " " };
+		if (Value <= 0) return Math.Round(-Value, 0).ToString("#,0", spaceGroups);
+		return @"\ul " + Math.Round(Value, 0).ToString("#,0", spaceGroups) + @" \ulnone ";
 	}
 
 }

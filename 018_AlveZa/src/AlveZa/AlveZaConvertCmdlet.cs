@@ -568,7 +568,7 @@ namespace AlveZa
             // is rejected here.
             if ((this.RemoveWith || textScript) && !this.TableDefinitions.ToLower().EndsWith(".app"))
             {
-                throw new Exception("You need to provide URL to the BC web service or the BC extension app (.app file) to use option -RemoveWith or if converting to .AL and the input includes TEXT.");
+                throw new Exception("You need to provide the BC extension app (.app file) to use option -RemoveWith or if converting to .AL and the input includes TEXT.");
             }
 
             // The compiled-state check applies only when all input is already AL.
