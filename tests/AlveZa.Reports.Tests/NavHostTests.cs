@@ -7,7 +7,6 @@ using Xunit;
 namespace AlveZa.Reports.Tests
 {
     /// <summary>The engine as the ERP server hosts it (the Nav runtime stand-in and its example host).</summary>
-    [Collection("ERP host")]
     public class NavHostTests
     {
         /// <summary>

@@ -7,7 +7,6 @@ using Xunit;
 namespace AlveZa.Reports.Tests
 {
     /// <summary>The client's preview (025) with its print (017) and licence dialogs, under Xvfb.</summary>
-    [Collection("ERP host")]
     public class PreviewDialogTests
     {
         [Fact]

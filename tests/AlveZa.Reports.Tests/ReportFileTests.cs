@@ -4,7 +4,6 @@ using Xunit;
 namespace AlveZa.Reports.Tests
 {
     /// <summary>Files the engine writes and reads beside a report run: its debug trace and page watermarks.</summary>
-    [Collection("ERP host")]
     public class ReportFileTests
     {
         /// <summary>Debug output switched on gets a trace file of its own, and a closed trace makes way for a new one.</summary>

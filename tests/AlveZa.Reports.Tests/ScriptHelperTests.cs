@@ -3,7 +3,6 @@ using Xunit;
 namespace AlveZa.Reports.Tests
 {
     /// <summary>The functions that a layout's scripts call on texts and numbers.</summary>
-    [Collection("ERP host")]
     public class ScriptHelperTests
     {
         [Fact]
